@@ -1,0 +1,12 @@
+namespace PelvaZo.Domain.Enums;
+
+public enum QueueItemStatus
+{
+    /// <summary>
+    /// Unplayed has value zero, the default for an unset status.
+    /// </summary>
+    Unplayed,
+    Playing,
+    Played,
+    Skipped
+}

@@ -1,0 +1,24 @@
+using PelvaZo.Domain.Models;
+
+namespace PelvaZo.Domain.Interfaces;
+
+public record TrackEditDto(
+    string? Title = null,
+    string? Artist = null,
+    string? Album = null,
+    string? AlbumArtist = null,
+    int? Year = null,
+    int? TrackNumber = null,
+    int? DiscNumber = null,
+    int? Bpm = null,
+    string? Genres = null,
+    string? UserNotes = null)
+{
+    /// <summary>
+    /// Sentinel for the int fields meaning "clear this value", because null is already the default
+    /// for a field that isn't set.
+    /// </summary>
+    public const int ClearInt = int.MinValue;
+}
+
+public record TrackEditResult(bool Success, string? ErrorMessage = null, Track? Track = null);

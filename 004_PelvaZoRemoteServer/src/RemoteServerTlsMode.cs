@@ -1,0 +1,11 @@
+namespace PelvaZo.Remote.Server;
+
+/// <summary>
+/// Chooses the certificate source, or no TLS at all.
+/// </summary>
+public enum RemoteServerTlsMode
+{
+    None,
+    SelfSigned,
+    UserCert,
+}

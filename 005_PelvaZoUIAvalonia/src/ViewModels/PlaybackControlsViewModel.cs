@@ -1,0 +1,710 @@
+using System.ComponentModel;
+using PelvaZo.Domain.Models;
+using CommunityToolkit.Mvvm.ComponentModel;
+using PelvaZo.Domain.Interfaces;
+using PelvaZo.Domain.Enums;
+using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.DependencyInjection;
+using PelvaZo.Presentation.Services;
+using PelvaZo.Presentation.ViewModels;
+using PelvaZo.Remote.Contracts;
+using PelvaZo.Remote.Client;
+namespace PelvaZo.UI.Avalonia.ViewModels;
+
+public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
+{
+    /// <summary>
+    /// Switches playback to a specific queue item: the previously current item
+    /// is marked played and the chosen one becomes current.
+    /// </summary>
+    private Task SwitchToQueueItemAsync(
+        int queueItemId,
+        TrackViewModel track,
+        Func<Task> save)
+    {
+        var previousCurrent = _currentQueueItemId;
+        SetContextMode(PlaybackContextMode.Queue);
+        _restoredPositionMs = 0;
+        _consecutivePlaybackErrors = 0;
+        _activePlaylistId = null;
+        _activeSessionId = null;
+        _queue = [];
+
+        // Choosing a different item records the old one as played and the new one as current.
+        // Re-choosing the item that is already current lists only the current status, so that item
+        // is never marked played.
+        IReadOnlyList<(int Id, QueueItemStatus Status)> cancellationIds =
+            previousCurrent is int previous && previous != queueItemId
+                ? [(previous, QueueItemStatus.Played), (queueItemId, QueueItemStatus.Current)]
+                : [(queueItemId, QueueItemStatus.Current)];
+
+        return ChooseQueueItemAsync(queueItemId, track, save, cancellationIds);
+    }
+
+    /// <summary>
+    /// Starts the chosen track, unless it has already started or another track
+    /// was chosen in the meantime.
+    /// </summary>
+    private async Task StartQueueItemAsync(TrackViewModel track)
+    {
+        // This returns unless a load exists that has not started yet and the chosen track is still
+        // the current reference. A later choice replaces _currentTrack, so a stale start finishes
+        // here without playing.
+        if (_trackLoad is not { Started: false } || !ReferenceEquals(_currentTrack, track))
+        {
+            return;
+        }
+
+        // If the audio fails to start, no history or state is written for this track.
+        if (!await StartTrackAudioAsync(track))
+        {
+            return;
+        }
+
+        IsPlaying = EngineIsPlaying;
+        _trackStartedAt = DateTime.UtcNow;
+        ShowTrackChangeNotification(track);
+
+        await RecordPlayHistoryAsync(track, false);
+        // When the engine did not end up playing, the track is saved as the startup track so it
+        // can be resumed later.
+        await PersistStateAsync(setAsStartupTrack: !IsPlaying);
+    }
+
+    /// <summary>
+    /// Records the natural end of the queue once the player has stopped.
+    /// </summary>
+    private async Task SettlePlaybackAsync()
+    {
+        // This applies only to local playback with no track load in flight, where the view still
+        // believes it is playing but the engine has already stopped.
+        if (IsHostSelected || _trackLoad is not null ||
+            !IsPlaying || _audioPlayer.State != AudioPlayerState.Stopped)
+        {
+            return;
+        }
+
+        IsPlaying = false;
+        await PersistStateAsync(setAsStartupTrack: true);
+    }
+
+    /// <summary>Completes the queue-end settlement after an asynchronous advance.</summary>
+    private SettleOnExit SettleWhenDone() => new(this);
+
+    /// <summary>
+    /// Advances the queue to the item after current, or, with session repeat, to
+    /// the front of the queue. End of queue stops.
+    /// </summary>
+    private async Task AdvanceQueueAsync(bool wasSkipped, Func<bool> superseded)
+    {
+        int currentId;
+        TrackViewModel? chosen = null;
+        Task? ending = null;
+
+        // Queue changes are serialised. The superseded check is repeated after every await inside
+        // the lock, because the database read yields and a newer skip can claim playback
+        // meanwhile.
+        await _queueChanges.WaitAsync();
+        try
+        {
+            // A skip or replacement arriving while we wait for the lock owns playback
+            // instead: its choice is already persisted, and advancing from the position
+            // it started on would undo it.
+            if (superseded() || _contextMode != PlaybackContextMode.Queue ||
+                _currentQueueItemId is not int current)
+            {
+                return;
+            }
+
+            currentId = current;
+            var (session, items) = await _queueService.GetActiveQueueAsync();
+            if (superseded())
+            {
+                return;
+            }
+
+            var status = wasSkipped ? QueueItemStatus.Skipped : QueueItemStatus.Played;
+            // If the current item is missing from the queue, the position falls back to -1, so the
+            // first pending item is chosen. With positions 0, 1 and 2 and the current item at 1,
+            // the next pick is the pending item at 2.
+            var currentItem = items.FirstOrDefault(i => i.Id == currentId);
+            var next = items
+                .Where(i => i.Status == QueueItemStatus.Pending
+                            && i.Position > (currentItem?.Position ?? -1))
+                .OrderBy(i => i.Position)
+                .FirstOrDefault();
+
+            // Session repeat (all) reopens the queue at the front instead of stopping.
+            var startOver = next is null && session.RepeatSession;
+            if (startOver)
+            {
+                // On repeat, the lowest position is chosen whatever its status, because every item
+                // is reset to pending below.
+                next = items.OrderBy(i => i.Position).FirstOrDefault();
+            }
+
+            // A missing next item, or one whose track is gone, ends playback. The end starts
+            // before the status write but is awaited only after the lock is released.
+            if (next?.Track is null)
+            {
+                ending = EndPlaybackAsync();
+                await SaveQueueAsync(
+                    () => _queueService.SetItemStatusAsync(currentId, status),
+                    [(currentId, status)]);
+            }
+            else
+            {
+                var nextId = next.Id;
+                chosen = new TrackViewModel(next.Track);
+
+                // When repeating the whole queue, every item goes pending again (the
+                // just-started one is current). The choice is recorded before the
+                // decoder starts.
+                var cancellationStatuses = !startOver
+                    ? new List<(int Id, QueueItemStatus Status)>(1) { (currentId, status) }
+                    : items.Select(i => (i.Id, QueueItemStatus.Pending)).ToList();
+                cancellationStatuses.Add((nextId, QueueItemStatus.Current));
+
+                await ChooseQueueItemAsync(nextId, chosen, async () =>
+                {
+                    // In the repeat case, the pending loop below overwrites this status, and
+                    // SetCurrentItemAsync runs last so the chosen item ends up current.
+                    await _queueService.SetItemStatusAsync(currentId, status);
+                    if (startOver)
+                    {
+                        foreach (var item in items)
+                        {
+                            await _queueService.SetItemStatusAsync(item.Id, QueueItemStatus.Pending);
+                        }
+                    }
+                    await _queueService.SetCurrentItemAsync(nextId);
+                }, cancellationStatuses);
+            }
+        }
+        finally
+        {
+            _queueChanges.Release();
+        }
+
+        // Ending and starting happen outside the lock, so a long decoder start does not block
+        // other queue changes.
+        if (ending is not null)
+        {
+            await ending;
+        }
+
+        if (chosen is not null)
+        {
+            // chosen is set only when the choice was saved under the lock; StartQueueItemAsync
+            // then drops it if a newer choice has replaced it.
+            await StartQueueItemAsync(chosen);
+        }
+    }
+
+    /// <summary>
+    /// Moves to the item before the current one in the queue; nothing happens
+    /// when there is none.
+    /// </summary>
+    private async Task PreviousQueueItemAsync(long request)
+    {
+        // Assignment is deferred until after the lock is taken; every path that leaves track
+        // unassigned returns before the start below.
+        int currentId;
+
+        await _queueChanges.WaitAsync();
+        TrackViewModel track;
+        try
+        {
+            if (IsReplaced(request) || _contextMode != PlaybackContextMode.Queue ||
+                _currentQueueItemId is not int current)
+            {
+                return;
+            }
+
+            currentId = current;
+            var (_, items) = await _queueService.GetActiveQueueAsync();
+            var currentItem = items.FirstOrDefault(i => i.Id == currentId);
+            // Only lower positions that were already played, or are marked current, count as
+            // previous. A missing current item uses position 0.
+            var previous = items
+                .Where(i => i.Position < (currentItem?.Position ?? 0)
+                         && i.Status is QueueItemStatus.Played or QueueItemStatus.Current)
+                .OrderByDescending(i => i.Position)
+                .FirstOrDefault();
+
+            // The replacement check is repeated after the queue read, because the read yields
+            // while holding the lock.
+            if (previous?.Track is null || IsReplaced(request))
+            {
+                return;
+            }
+
+            // Playback is claimed only after the last replacement check, so a request that loses
+            // the race changes nothing.
+            Claim(request);
+            var previousId = previous.Id;
+            track = new TrackViewModel(previous.Track);
+
+            // Both rows are written together, before the decoder starts.
+            await SwitchToQueueItemAsync(previousId, track, async () =>
+            {
+                // The earlier item is reopened as pending and then made current.
+                // SwitchToQueueItemAsync marks the item it leaves as played.
+                await _queueService.SetItemStatusAsync(previousId, QueueItemStatus.Pending);
+                await _queueService.SetCurrentItemAsync(previousId);
+            });
+        }
+        finally
+        {
+            _queueChanges.Release();
+        }
+
+        await StartQueueItemAsync(track);
+    }
+
+    /// <summary>
+    /// Raised when host playback state or the shared queue changes.
+    /// </summary>
+    public event Action? HostQueueChanged;
+
+    /// <summary>
+    /// Id of the queue item currently playing, or <c>null</c> — locally or on the
+    /// application selected as the host player.
+    /// </summary>
+    public int? CurrentPlayingQueueItemId =>
+        IsHostSelected
+            ? _hostSnapshot?.State == "stopped" ? null : _hostSnapshot?.QueueItemId
+            : _currentQueueItemId;
+
+    public bool HasHostPlayback => _hasHostPlayback;
+
+    public bool IsHostSelected => _selectedPlaybackDestination == 1;
+    public bool PlaybackControlsEnabled => !IsHostSelected || _hostAvailable;
+    public NowPlayingViewModel NowPlaying => IsHostSelected && _hostNowPlaying is not null
+        ? _hostNowPlaying : _nowPlaying;
+
+    public int SelectedPlaybackDestination
+    {
+        get => _selectedPlaybackDestination;
+        set
+        {
+            // Only 0 (local) and 1 (host) are accepted, and the host only when host playback
+            // exists. Setting the same value again is ignored, so nothing is re-raised.
+            if (value is < 0 or > 1 || (value == 1 && !HasHostPlayback) ||
+                value == _selectedPlaybackDestination)
+            {
+                return;
+            }
+            // Lookahead prepared for the old destination is dropped before the switch.
+            InvalidateGaplessLookahead();
+            _selectedPlaybackDestination = value;
+            NotifyPlaybackPresentation();
+            HostQueueChanged?.Invoke();
+            if (IsHostSelected)
+            {
+                _ = RefreshHostAsync();
+            }
+        }
+    }
+
+    private void ConfigureHostPlayback(IServiceProvider services)
+    {
+        _hostClient = services.GetService<RemoteClient>();
+        _hostSession = services.GetService<IRemoteSession>();
+        _uiDispatcher = services.GetRequiredService<IUiDispatcher>();
+        // Without both a client and a session, _hostNowPlaying stays null and no handlers are
+        // attached. ApplyHostSnapshotAsync is only reached through these handlers or through
+        // RefreshHostAsync, which has the same guard.
+        if (_hostClient is null || _hostSession is null)
+        {
+            return;
+        }
+        _hostNowPlaying = ActivatorUtilities.CreateInstance<NowPlayingViewModel>(services);
+        _hostSession.PlaybackChanged += OnHostPlaybackChanged;
+        _hostSession.HubStateChanged += OnHostConnectionChanged;
+        _hostSession.Revoked += OnHostRevoked;
+        _ = RefreshHostAsync();
+    }
+
+    private void OnHostPlaybackChanged(HostPlaybackSnapshotDto snapshot) =>
+        _ = OnUiAsync(() => ApplyHostSnapshotAsync(snapshot));
+
+    private void OnHostRevoked(RevokedDto _) => OnHostConnectionChanged(HubConnectionState.Disconnected);
+
+    private void OnHostConnectionChanged(HubConnectionState state)
+    {
+        _ = OnUiAsync(() =>
+        {
+            // Raising the epoch makes SendHostAsync discard any reply that was requested before
+            // this connection change.
+            _hostConnectionEpoch++;
+            _hostAvailable = false;
+            if (IsHostSelected)
+            {
+                NotifyPlaybackPresentation();
+            }
+            return Task.CompletedTask;
+        });
+        // This is queued after the invalidation above, so a reconnect first marks the host
+        // unavailable and then refetches from an empty snapshot.
+        if (state == HubConnectionState.Connected)
+        {
+            _ = OnUiAsync(async () =>
+            {
+                _hostSnapshot = null;
+                await RefreshHostAsync();
+            });
+        }
+    }
+
+    private async Task OnUiAsync(Func<Task> action)
+    {
+        // After disposal, queued host callbacks do nothing.
+        if (_hostLifetime.IsCancellationRequested)
+        {
+            return;
+        }
+        if (_uiDispatcher is null)
+        {
+            await action();
+            return;
+        }
+        Task? task = null;
+        // Only the start of the action runs inside the dispatcher call. Its task is awaited
+        // afterwards, so an asynchronous action does not hold the dispatcher.
+        await _uiDispatcher.InvokeAsync(() => { task = action(); });
+        if (task is not null)
+        {
+            await task;
+        }
+    }
+
+    private async Task RefreshHostAsync()
+    {
+        if (_hostClient is null || _hostSession is null)
+        {
+            return;
+        }
+        try
+        {
+            var snapshot = await _hostClient.GetHostPlaybackAsync();
+            await ApplyHostSnapshotAsync(snapshot);
+        }
+        catch (Exception)
+        {
+            _hostAvailable = false;
+            if (IsHostSelected)
+            {
+                NotifyPlaybackPresentation();
+            }
+        }
+    }
+
+    private async Task ApplyHostSnapshotAsync(HostPlaybackSnapshotDto snapshot)
+    {
+        _hostSnapshot = snapshot;
+        _hostAvailable = true;
+        try
+        {
+            // This is compared before the snapshot is applied, so favourite state is reloaded only
+            // when the host track actually changes.
+            var trackChanged = _hostNowPlaying!.CurrentTrack?.Id != snapshot.TrackId;
+            // A queue item id takes precedence over a playlist id; with neither, the context is
+            // album.
+            _contextMode = snapshot.QueueItemId is not null
+                ? PlaybackContextMode.Queue
+                : snapshot.PlaylistId is not null ? PlaybackContextMode.Playlist : PlaybackContextMode.Album;
+            _activePlaylistId = snapshot.PlaylistId;
+            RepeatMode = snapshot.RepeatMode.ParseRepeatMode();
+            await _hostNowPlaying.ApplyHostSnapshotAsync(snapshot, CancellationToken.None);
+            if (trackChanged)
+            {
+                await LoadFavoriteStateAsync(_hostNowPlaying);
+            }
+            HostQueueChanged?.Invoke();
+        }
+        catch (Exception ex)
+        {
+            _notifications.Show($"Could not load the host playback state: {ex.Message}",
+                NotificationType.Error, 4000);
+        }
+        // The presentation is refreshed even when applying the snapshot failed, because
+        // availability has already changed.
+        NotifyPlaybackPresentation();
+    }
+
+    private void NotifyPlaybackPresentation()
+    {
+        string[] names =
+        [
+            nameof(SelectedPlaybackDestination), nameof(PlaybackControlsEnabled), nameof(NowPlaying),
+            nameof(IsPlaying), nameof(CurrentPlayingTrackId), nameof(Volume), nameof(ShuffleEnabled),
+            nameof(RepeatIcon), nameof(RepeatTooltip), nameof(IsRepeatActive),
+            nameof(CurrentTrackIsFavorite), nameof(CurrentTrackRating), nameof(PlaybackContextLabel),
+            nameof(IsQueueContextActive), nameof(CurrentPlayingQueueItemId)
+        ];
+        foreach (var name in names)
+        {
+            OnPropertyChanged(name);
+        }
+        OnPropertyChanged(nameof(PlayPauseIcon));
+        OnPropertyChanged(nameof(PlayPauseIconKind));
+        OnPropertyChanged(nameof(RepeatIconKind));
+        OnPropertyChanged(nameof(FavoriteIconKind));
+        OnPropertyChanged(nameof(WindowTitle));
+        OnPropertyChanged(nameof(HasPlaybackContext));
+    }
+
+    private async Task<bool> SendHostAsync(HostPlaybackCommandDto command)
+    {
+        if (_hostClient is null || !_hostAvailable)
+        {
+            _notifications.Show("The library host player is unavailable.", NotificationType.Error, 4000);
+            return false;
+        }
+        try
+        {
+            // Only one host command runs at a time. Waiting ends with cancellation when the owner
+            // is disposed.
+            await _hostCommands.WaitAsync(_hostLifetime.Token);
+            try
+            {
+                // Starting or skipping on the host pauses local playback first.
+                if (command.Command is "play" or "next" or "previous")
+                {
+                    if (_audioPlayer.State == AudioPlayerState.Playing)
+                    {
+                        PauseLocalAudio();
+                        IsPlaying = false;
+                        await PersistStateAsync(setAsStartupTrack: true);
+                    }
+                }
+
+                // If the connection changed while the command was in flight, the reply belongs to
+                // an older connection and is not applied.
+                var epoch = _hostConnectionEpoch;
+                var snapshot = await _hostClient.SendHostPlaybackCommandAsync(command, _hostLifetime.Token);
+                if (epoch != _hostConnectionEpoch)
+                {
+                    return false;
+                }
+                await ApplyHostSnapshotAsync(snapshot);
+                return true;
+            }
+            finally
+            {
+                _hostCommands.Release();
+            }
+        }
+        catch (OperationCanceledException) when (_hostLifetime.IsCancellationRequested)
+        {
+            // The owner is being disposed.
+            return false;
+        }
+        catch (Exception ex)
+        {
+            _notifications.Show($"Host playback failed: {ex.Message}", NotificationType.Error, 5000);
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Pauses the host before local playback starts.
+    /// </summary>
+    private async Task<bool> PauseHostBeforeLocalStartAsync()
+    {
+        // With no host there is nothing to pause, so local start may proceed.
+        if (!HasHostPlayback || _hostClient is null)
+        {
+            return true;
+        }
+        try
+        {
+            var snapshot = await _hostClient.SendHostPlaybackCommandAsync(
+                new HostPlaybackCommandDto("pause"), _hostLifetime.Token);
+            await ApplyHostSnapshotAsync(snapshot);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            _notifications.Show($"Could not pause the library host: {ex.Message}",
+                NotificationType.Error, 5000);
+            // Returning false tells the caller not to start local playback while the host may
+            // still be playing.
+            return false;
+        }
+    }
+
+    public IHostPlayback CreateHostPlayback(IUiDispatcher dispatcher, IPlaylistService playlists)
+    {
+        _desktopPlayback = new DesktopHostPlayback(
+            dispatcher,
+            () => new HostPlaybackSnapshotDto(
+                0,
+                _currentTrack?.Id,
+                _audioPlayer.State.ToString().ToLowerInvariant(),
+                (int)_audioPlayer.Position.TotalMilliseconds,
+                (int)_audioPlayer.Duration.TotalMilliseconds,
+                _audioPlayer.Volume,
+                shuffleEnabled,
+                RepeatMode.ToDbString(),
+                _contextMode.ToString(),
+                _activePlaylistId,
+                _currentQueueItemId),
+            command => ExecuteHostCommandAsync(command, playlists));
+        // The host is told about local changes only for the properties listed in the handler
+        // below.
+        PropertyChanged += OnDesktopPlaybackPropertyChanged;
+        return _desktopPlayback;
+    }
+
+    private void OnDesktopPlaybackPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName is nameof(IsPlaying) or nameof(CurrentPlayingTrackId)
+            or nameof(ShuffleEnabled) or nameof(RepeatMode) or nameof(Volume))
+        {
+            _desktopPlayback?.NotifyChanged();
+        }
+    }
+
+    private async Task ExecuteHostCommandAsync(HostPlaybackCommandDto command, IPlaylistService playlists)
+    {
+        switch (command.Command)
+        {
+            case "pause":
+                // Local audio is paused only when TryHoldPlayState does not take the request and
+                // the engine is actually playing.
+                if (!TryHoldPlayState(playing: false) && _audioPlayer.State == AudioPlayerState.Playing)
+                {
+                    PauseLocalAudio();
+                    IsPlaying = false;
+                    await PersistStateAsync(setAsStartupTrack: true);
+                }
+                break;
+            case "stop":
+                Stop();
+                break;
+            case "previous":
+                await PreviousTrackAsync();
+                break;
+            case "next":
+                await NextTrackAsync();
+                break;
+            case "seek":
+                // The requested position is capped at the current duration unless a track is
+                // loading.
+                SeekLocalAudio(TimeSpan.FromMilliseconds(
+                    // While a track loads, the previous track's length does not apply.
+                    _trackLoad is not null
+                        ? command.PositionMs!.Value
+                        : Math.Min(command.PositionMs!.Value, _audioPlayer.Duration.TotalMilliseconds)));
+                break;
+            case "volume":
+                Volume = command.Volume!.Value;
+                break;
+            case "shuffle":
+                if (ShuffleEnabled != command.ShuffleEnabled)
+                {
+                    await ToggleShuffleAsync();
+                }
+                break;
+            case "repeat":
+                RepeatMode = command.RepeatMode.ParseRepeatMode();
+                break;
+            // Case order matters: an explicit queue item wins over a track id, and a bare play
+            // only toggles play/pause.
+            case "play" when command.QueueItemId is { } itemId:
+            {
+                var (_, items) = await _queueService.GetActiveQueueAsync();
+                var item = items.FirstOrDefault(i => i.Id == itemId)
+                    ?? throw new ArgumentException("The queue item is not available in the active queue.");
+                // A track id sent with a queue item must match that item's track, so a play that
+                // has gone stale after a queue change is rejected.
+                if (item.Track is null || (command.TrackId is not null && command.TrackId != item.TrackId))
+                {
+                    throw new ArgumentException("The queue item is not available in the active queue.");
+                }
+                await PlayFromQueueAsync(itemId, new TrackViewModel(item.Track));
+                break;
+            }
+            case "play" when command.TrackId is { } trackId:
+            {
+                var track = await _libraryBrowseService.GetTrackWithFullDetailsAsync(trackId)
+                    ?? throw new ArgumentException("The track is not available in the host library.");
+                var tracks = new List<TrackViewModel>();
+                if (command.PlaylistId is { } requestedPlaylistId)
+                {
+                    tracks.AddRange((await playlists.GetPlaylistTracksAsync(requestedPlaylistId))
+                        .Select(item => new TrackViewModel(item.Track)));
+                }
+                else
+                {
+                    // Without a track list, the context is just the requested track.
+                    var trackIds = command.TrackIds ?? [trackId];
+                    for (int index = 0; index < trackIds.Length; index++)
+                    {
+                        // The track already loaded is reused instead of fetched again.
+                        var loaded = trackIds[index] == trackId
+                            ? track
+                            : await _libraryBrowseService.GetTrackWithFullDetailsAsync(trackIds[index]);
+                        if (loaded is null)
+                        {
+                            throw new ArgumentException("A playback-context track is not available.");
+                        }
+                        tracks.Add(new TrackViewModel(loaded));
+                    }
+                }
+                var startIndex = tracks.FindIndex(item => item.Id == trackId);
+                if (startIndex < 0)
+                {
+                    throw new ArgumentException("The track is not in the requested playback context.");
+                }
+                if (command.PlaylistId is { } playlistId)
+                {
+                    await PlayTrackInPlaylistAsync(tracks[startIndex], tracks, startIndex, playlistId);
+                }
+                else
+                {
+                    await PlayTrackAsync(tracks[startIndex], tracks, startIndex);
+                }
+                break;
+            }
+            case "play":
+                if (command.TrackIds is { Length: > 0 } contextTrackIds)
+                {
+                    // Every track is checked before playback starts, so one missing track leaves
+                    // playback unchanged.
+                    foreach (var trackId in contextTrackIds)
+                    {
+                        if (await _libraryBrowseService.GetTrackWithFullDetailsAsync(trackId) is null)
+                        {
+                            throw new ArgumentException("A playback-context track is not available.");
+                        }
+                    }
+                    await PlayNowFromLibraryAsync(contextTrackIds);
+                }
+                else if (!TryHoldPlayState(playing: true) && _audioPlayer.State != AudioPlayerState.Playing)
+                {
+                    await PlayPauseAsync();
+                }
+                break;
+        }
+        // State is saved after every command. The track becomes the startup track whenever the
+        // engine is not playing.
+        await PersistStateAsync(setAsStartupTrack: _audioPlayer.State != AudioPlayerState.Playing);
+    }
+
+    private void DisposeHostPlayback()
+    {
+        // Cancelling first makes pending OnUiAsync callbacks and waiting host commands stop before
+        // the handlers are detached.
+        _hostLifetime.Cancel();
+        if (_hostSession is not null)
+        {
+            _hostSession.PlaybackChanged -= OnHostPlaybackChanged;
+            _hostSession.HubStateChanged -= OnHostConnectionChanged;
+            _hostSession.Revoked -= OnHostRevoked;
+        }
+        PropertyChanged -= OnDesktopPlaybackPropertyChanged;
+    }
+}

@@ -1,0 +1,34 @@
+#nullable enable
+using Avalonia;
+using Avalonia.Collections;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Markup.Xaml.Styling;
+using Avalonia.Media;
+using Avalonia.Metadata;
+namespace PelvaZo.UI.Avalonia.Views.Controls
+{
+    public class SettingsAiAssistedTab : global::Avalonia.Controls.UserControl
+    {
+        public SettingsAiAssistedTab()
+        {
+            InitializeComponent();
+        }
+
+        [global::System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.2.0")]
+        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
+        public void InitializeComponent(bool loadXaml = true)
+        {
+            if (loadXaml)
+            {
+                global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
+            }
+        }
+    }
+}

@@ -1,0 +1,554 @@
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using Microsoft.Win32;
+using PelvaZo.Domain.Interfaces;
+using PelvaZo.Domain.Models;
+using PelvaZo.Domain.Enums;
+using PelvaZo.Presentation.ViewModels;
+using PelvaZo.Presentation.Services;
+using PelvaZo.UI.ViewModels;
+using PelvaZo.UI.Services;
+using PelvaZo.Services;
+using PelvaZo.Presentation.Services.API;
+using PelvaZo.Data;
+using PelvaZo.Presentation.Helpers;
+using PelvaZo.Playback.Plugin;
+using System.Windows;
+using PelvaZo.Domain.Extensions;
+using PelvaZo.Playback.NAudio.Windows;
+using System.Windows.Threading;
+using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Messaging;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.EntityFrameworkCore;
+
+namespace PelvaZo.UI.ViewModels;
+
+public partial class LibraryViewModel : LibraryViewModelBase, PelvaZo.Presentation.Services.ILibraryFollowSurface
+{
+private async Task<bool> LoadTracksForFollowAsync(CancellationToken cancellationToken)
+    {
+        // Each call takes a new version number; only the call still holding the latest number may
+        // write Tracks and the status line.
+        var loadVersion = ++_libraryTrackLoadVersion;
+        var loadedMode = ActiveViewMode;
+        LibraryFilter? combinedFilter = null;
+        int? totalTrackCount = null;
+
+        // Snapshot search/filter state for this load
+        var drillArtist = DrillArtist;
+        var drillAlbum = DrillAlbum;
+        var drillGenre = DrillGenre;
+        var searchText = SearchText;
+        var sortOption = SortOption;
+        var sortDescending = SortDescending;
+
+        IReadOnlyList<TrackViewModel> trackViewModels;
+
+        if (drillArtist != null && drillAlbum != null)
+        {
+            // Drilled into an album — load tracks by album+artist
+            trackViewModels = await Task.Run(async () =>
+            {
+                // The caller's token is not passed to the query; cancellation is checked only
+                // after the data returns.
+                var tracks = await _browseService.GetTracksByAlbumAsync(drillAlbum, drillArtist!, cancellationToken: default);
+                return tracks.Select(t => new TrackViewModel(t, false)).ToList();
+            });
+        }
+        else if (drillGenre != null)
+        {
+            trackViewModels = await Task.Run(async () =>
+            {
+                var tracks = await _browseService.GetTracksByGenreAsync(drillGenre, cancellationToken: default);
+                return tracks.Select(t => new TrackViewModel(t, false)).ToList();
+            });
+        }
+        else
+        {
+            // Normal track list with facet filter
+            combinedFilter = MergeFilters(Filter.BuildFilter(), _facetFilter);
+            var localFilter = combinedFilter;
+            // The display cap applies only with no search text and no active filter. Any search or
+            // filter returns every match, so the cap never hides a real result.
+            var isUnbounded = string.IsNullOrWhiteSpace(searchText)
+                              && (localFilter is null || localFilter.IsEmpty);
+            // Zero or a negative TrackDisplayLimit means no cap.
+            var searchResultLimit = TrackDisplayLimit <= 0 ? (int?)null : TrackDisplayLimit;
+            var displayLimit = isUnbounded ? searchResultLimit : null;
+
+            trackViewModels = await Task.Run(async () =>
+            {
+                var results = await _browseService.SearchTracksAsync(
+                    searchText, localFilter, sortOption, sortDescending, displayLimit, cancellationToken: default);
+                return results.Select(r => new TrackViewModel(r.Track, r.IsSemanticMatch, r.SemanticMatchLabel, r.SemanticMatchReason)).ToList();
+            });
+
+            // The extra count query runs only when the capped list came back full. With a limit of
+            // 500 and 500 rows returned, the total, say 12,000, yields "Showing 500 of 12,000
+            // tracks".
+            if (isUnbounded
+                && displayLimit.HasValue
+                && trackViewModels.Count >= displayLimit.Value)
+            {
+                totalTrackCount = await Task.Run(() =>
+                    _browseService.GetTotalTrackCountAsync(cancellationToken: default));
+            }
+        }
+
+        cancellationToken.ThrowIfCancellationRequested();
+        // A newer load or a view-mode switch while awaiting makes this result stale; returning
+        // false leaves the list the newer load produced untouched.
+        if (loadVersion != _libraryTrackLoadVersion || loadedMode != ActiveViewMode)
+        {
+            return false;
+        }
+
+        // The temporary track is removed before ReplaceAll so it never survives into the new list.
+        RemoveTemporaryTrack();
+
+        Tracks.ReplaceAll(trackViewModels);
+
+        // Mark currently playing track
+        if (_playback.CurrentPlayingTrackId is { } playingId)
+        {
+            // Only the new list is marked; the view models were just built, so none carry a stale
+            // playing flag.
+            var playingTrack = Tracks.FirstOrDefault(t => t.Id == playingId);
+            if (playingTrack is not null)
+                playingTrack.IsCurrentlyPlaying = true;
+        }
+
+        var semanticMatchCount = trackViewModels.Count(t => t.IsSemanticMatch);
+        var hasActiveSearchOrFilter = !string.IsNullOrWhiteSpace(searchText) || (combinedFilter is not null && !combinedFilter.IsEmpty);
+
+        // The truncated message takes precedence; the empty and semantic-match messages apply only
+        // when the full result set is shown.
+        if (totalTrackCount is int total && Tracks.Count < total)
+            StatusMessage = $"Showing {Tracks.Count:N0} of {total:N0} tracks — use search or filters to narrow results";
+        else if (Tracks.Count == 0)
+            StatusMessage = hasActiveSearchOrFilter
+                ? "No tracks match the current search/filter."
+                : "Library empty. Use File > Manage Folders to add music.";
+        else if (semanticMatchCount > 0)
+            StatusMessage = $"{Tracks.Count:N0} track{(Tracks.Count == 1 ? "" : "s")} ({semanticMatchCount} semantic matches)";
+        else
+            StatusMessage = $"{Tracks.Count:N0} track{(Tracks.Count == 1 ? "" : "s")}";
+
+        // Re-evaluate follow state after the data has settled
+        RequestLibraryFollowAsync(true);
+
+        // Update facet sidebar counts
+        if (IsFacetSidebarVisible)
+        {
+            // Detail views leave combinedFilter null, so the sidebar falls back to the primary
+            // filter alone.
+            var f = combinedFilter ?? Filter.BuildFilter();
+            // Not awaited; the sidebar fills in later and cannot delay or fail the load, because
+            // RefreshFacetSidebarAsync swallows its own errors.
+            _ = RefreshFacetSidebarAsync(f, searchText);
+        }
+
+        return true;
+    }
+
+    /// <summary>Flip IsCurrentlyPlaying bit on every TrackViewModel in the
+    /// current list, without rebuilding.</summary>
+    private void UpdateNowPlayingHighlight()
+    {
+        var playingId = _playback.CurrentPlayingTrackId;
+        foreach (var t in Tracks)
+            t.IsCurrentlyPlaying = t.Id == playingId;
+    }
+
+    /// <summary>Merge a primary filter with a facet sidebar filter (additive only).</summary>
+    private static LibraryFilter? MergeFilters(LibraryFilter? primary, LibraryFilter? facet)
+    {
+        // An empty side is dropped so the other is returned as it is, with no copy.
+        if (facet is null || facet.IsEmpty) return primary;
+        if (primary is null || primary.IsEmpty) return facet;
+
+        // Genres and moods are merged; everything else is taken from the primary filter
+        return new LibraryFilter
+        {
+            RequiredGenres = primary.RequiredGenres.Concat(facet.RequiredGenres).Distinct().ToList(),
+            ExcludedGenres = primary.ExcludedGenres,
+            RequiredSubgenres = primary.RequiredSubgenres,
+            ExcludedSubgenres = primary.ExcludedSubgenres,
+            RequiredMoods = primary.RequiredMoods.Concat(facet.RequiredMoods).Distinct().ToList(),
+            ExcludedMoods = primary.ExcludedMoods,
+            RequiredThemes = primary.RequiredThemes,
+            ExcludedThemes = primary.ExcludedThemes,
+            RequiredTags = primary.RequiredTags,
+            ExcludedTags = primary.ExcludedTags,
+            RequiredInstruments = primary.RequiredInstruments,
+            ExcludedInstruments = primary.ExcludedInstruments,
+            RequiredVocalTypes = primary.RequiredVocalTypes,
+            RequiredProductionStyles = primary.RequiredProductionStyles,
+
+            // Range constraints — primary wins
+            EraRange = primary.EraRange,
+            MinRating = primary.MinRating,
+            PlayCountRange = primary.PlayCountRange,
+            UnplayedOnly = primary.UnplayedOnly
+        };
+    }
+
+    // =========================================================================
+    // SWITCH VIEW DATA LOADERS — grid/tree browse modes
+    // =========================================================================
+
+    private async Task LoadArtistsAsync()
+    {
+        var searchText = SearchText;
+        var filter     = Filter.BuildFilter();
+        var artists    = await Task.Run(async () =>
+            await _browseService.GetArtistsAsync(searchText, filter));
+
+        ArtistGrid.Load(artists);
+        var semanticMatchCount = artists.Count(a => a.IsSemanticMatch);
+        StatusMessage = semanticMatchCount > 0
+            ? $"{artists.Count} artist{(artists.Count == 1 ? "" : "s")} ({semanticMatchCount} semantic matches)"
+            : $"{artists.Count} artist{(artists.Count == 1 ? "" : "s")}";
+    }
+
+    private async Task LoadAlbumsAsync()
+    {
+        var searchText   = SearchText;
+        var filterArtist = AlbumGrid.FilterArtist;
+        var filter       = Filter.BuildFilter();
+        var albums       = await Task.Run(async () =>
+            await _browseService.GetAlbumsAsync(searchText, filterArtist, filter));
+
+        AlbumGrid.Load(albums);
+        var semanticMatchCount = albums.Count(a => a.IsSemanticMatch);
+        StatusMessage = semanticMatchCount > 0
+            ? $"{albums.Count} album{(albums.Count == 1 ? "" : "s")} ({semanticMatchCount} semantic matches)"
+            : $"{albums.Count} album{(albums.Count == 1 ? "" : "s")}";
+    }
+
+    private async Task LoadGenresAsync()
+    {
+        var searchText = SearchText;
+        var facets     = await Task.Run(async () =>
+            await _browseService.GetGenreFacetsAsync(searchText));
+
+        GenreTree.Load(facets);
+        var semanticMatchCount = facets.Count(f => f.IsSemanticMatch);
+        StatusMessage = semanticMatchCount > 0
+            ? $"{facets.Count} genre result{(facets.Count == 1 ? "" : "s")} ({semanticMatchCount} semantic matches)"
+            : $"{facets.Count} genre result{(facets.Count == 1 ? "" : "s")}";
+    }
+
+    private async Task LoadMoodsAsync()
+    {
+        var searchText = SearchText;
+        var facets     = await Task.Run(async () =>
+            await _browseService.GetMoodFacetsAsync(searchText));
+
+        MoodBrowse.Load(facets);
+        var semanticMatchCount = facets.Count(f => f.IsSemanticMatch);
+        StatusMessage = semanticMatchCount > 0
+            ? $"{facets.Count} mood result{(facets.Count == 1 ? "" : "s")} ({semanticMatchCount} semantic matches)"
+            : $"{facets.Count} mood result{(facets.Count == 1 ? "" : "s")}";
+    }
+
+    private async Task LoadLocationsAsync()
+    {
+        var nodes = await Task.Run(async () => await _browseService.GetFolderTreeAsync());
+        LocationTree.LoadFolders(nodes);
+    }
+
+    /// <summary>Refresh the facet sidebar with updated counts (async, non-blocking).</summary>
+    private async Task RefreshFacetSidebarAsync(LibraryFilter filter, string searchText)
+    {
+        // Facet counts are secondary; any failure leaves the sidebar showing its previous
+        // contents.
+        try
+        {
+            var groups = await Task.Run(async () =>
+                await _browseService.GetTrackFacetsAsync(filter, searchText));
+
+            FacetSidebar.LoadFromPrefetched(groups);
+        }
+        catch (Exception) { /* silently ignore facet load errors */ }
+    }
+
+    // =========================================================================
+    // LIBRARY COMMANDS
+    // =========================================================================
+
+    [RelayCommand]
+    public async Task PlayTrackAsync(TrackViewModel track)
+    {
+        // True means the prompt already handled the click, either by playing the track in the
+        // queue or by cancelling, so library playback must not start.
+        if (await TryHandleQueueContextSwitch(track)) return;
+
+        // IndexOf gives -1 when the track is not in the current list.
+        var index = Tracks.IndexOf(track);
+        await _playback.PlayTrackAsync(track, Tracks, index);
+    }
+
+    // =========================================================================
+    // CONTEXT-MENU PLAY VARIANTS (target right-clicked track, fall back to selection)
+    // =========================================================================
+
+    /// <summary>Play Now: interrupt playback with the right-clicked track (or current selection).</summary>
+    [RelayCommand]
+    public async Task PlayNowTrackAsync(TrackViewModel? track)
+    {
+        var target = track ?? SelectedTrack;
+        if (target is null) return;
+        if (await TryHandleQueueContextSwitch(target)) return;
+        await _playback.PlayTrackAsync(target, Tracks, Tracks.IndexOf(target));
+    }
+
+    public async Task PlayNowSelectedTracksAsync()
+    {
+        var ids = GetSelectedTrackIds();
+        if (ids.Count == 0) return;
+        await _playback.PlayNowFromLibraryAsync(ids);
+        await RefreshQueueIfVisibleAsync();
+    }
+
+    /// <summary>Play Next: insert target track immediately after the current track in the queue.</summary>
+    [RelayCommand]
+    public async Task PlayNextTrackAsync(TrackViewModel? track)
+    {
+        var target = track ?? SelectedTrack;
+        if (target is null) return;
+        await _queueService.InsertNextAsync(target.Id);
+        await RefreshQueueIfVisibleAsync();
+        _queueViewModel.PulseQueueFlash();
+        _notifications.Show($"Playing next: {target.Title}");
+        await AutoPlayIfEmptyQueueAsync();
+    }
+
+    [RelayCommand]
+    public async Task PlayNextSelectedTracksAsync()
+    {
+        var selected = GetSelectedTrackIds();
+        if (selected.Count == 0) return;
+        await _queueService.InsertNextBatchAsync(selected);
+        await RefreshQueueIfVisibleAsync();
+        _queueViewModel.PulseQueueFlash();
+        _notifications.Show($"Playing next: {selected.Count} tracks");
+        await AutoPlayIfEmptyQueueAsync();
+    }
+
+    // =========================================================================
+    // QUEUE COMMANDS
+    // =========================================================================
+
+    /// <summary>Add a track to the end of the queue.</summary>
+    [RelayCommand]
+    public async Task QueueTrackAsync(TrackViewModel? track)
+    {
+        var t = track ?? SelectedTrack;
+        if (t is null) return;
+        await _queueService.AddTrackAsync(t.Id);
+        await RefreshQueueIfVisibleAsync();
+        _queueViewModel.PulseQueueFlash();
+        _notifications.Show($"Added to queue: {t.Title}");
+        await AutoPlayIfEmptyQueueAsync();
+    }
+
+    /// <summary>Batch-add selected tracks to queue.</summary>
+    [RelayCommand]
+    public async Task QueueSelectedTracksAsync()
+    {
+        var selected = GetSelectedTrackIds();
+        if (selected.Count == 0) return;
+        await _queueService.AddTracksAsync(selected);
+        await RefreshQueueIfVisibleAsync();
+        _queueViewModel.PulseQueueFlash();
+        _notifications.Show($"Added {selected.Count} tracks to queue");
+        await AutoPlayIfEmptyQueueAsync();
+    }
+
+    public List<int> GetSelectedTrackIds()
+    {
+        // A context menu's captured ids take priority over the live selection, which may have
+        // changed since the menu opened.
+        if (ContextTrackIds is not null)
+            return ContextTrackIds.ToList();
+        var ids = Tracks.Where(t => t.IsSelected).Select(t => t.Id).ToList();
+        // With no checked rows, the single focused track stands in as the selection.
+        if (ids.Count == 0 && SelectedTrack is not null)
+            ids.Add(SelectedTrack.Id);
+        return ids;
+    }
+
+    public IReadOnlyList<int>? ContextTrackIds
+    {
+        get => _contextTrackIds;
+        set
+        {
+            _contextTrackIds = value;
+            // Assigning ids directly drops any favorite state captured for an earlier menu;
+            // SetContextTrackIds sets both together.
+            ContextAllFavorite = null;
+        }
+    }
+
+    public bool? ContextAllFavorite { get; private set; }
+
+    public void SetContextTrackIds(IReadOnlyList<int>? ids, bool? allFavorite)
+    {
+        // The setter clears ContextAllFavorite, so the value is assigned after it.
+        ContextTrackIds = ids;
+        ContextAllFavorite = allFavorite;
+    }
+
+    /// <summary>Raised when the user chooses "Show in Library".</summary>
+    public event Action<int>? ShowInLibraryRequested;
+
+    /// <summary>Called by the context menu to navigate to a track in the library.</summary>
+    public void RequestShowInLibrary(int trackId) => ShowInLibraryRequested?.Invoke(trackId);
+
+    private async Task<bool> TryHandleQueueContextSwitch(TrackViewModel track)
+    {
+        // The prompt appears only while a queue is driving playback, the user has not suppressed
+        // it, and pending items remain.
+        if (!_playback.IsQueueContextActive) return false;
+
+        await using var ctx = await _contextFactory.CreateDbContextAsync();
+        // The row with the lowest Id is treated as the preferences record; with no row, the prompt
+        // stays enabled.
+        var prefs = await ctx.UserPreferences.OrderBy(p => p.Id).FirstOrDefaultAsync();
+        if (prefs?.SuppressQueueAbandonPrompt == true) return false;
+
+        var (_, items) = await _queueService.GetActiveQueueAsync();
+        var remaining = items.Count(i => i.Status == QueueItemStatus.Pending);
+        if (remaining == 0) return false;
+
+        var owner = Application.Current.MainWindow;
+        var choice = AppDialog.Show(owner, $"You have {remaining} unplayed track{(remaining == 1 ? "" : "s")} in your queue.\n\n" +
+            "• Yes — Insert this track into the queue and play it there\n" +
+            "• No — Leave the queue and play from the library\n" +
+            "• Cancel — Do nothing",
+            "Active Queue", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
+
+        if (choice == MessageBoxResult.Yes)
+        {
+            await _playback.InsertAndPlayInQueueAsync(track.Id, track);
+            await RefreshQueueIfVisibleAsync();
+            return true;
+        }
+        // No returns false so the caller plays from the library; a dialog closed any other way
+        // also falls through to library playback.
+        if (choice == MessageBoxResult.Cancel) return true;
+        return false;
+    }
+
+    private async Task AutoPlayIfEmptyQueueAsync()
+    {
+        if (_playback.IsPlaying) return;
+        var (_, items) = await _queueService.GetActiveQueueAsync();
+        // Exactly one item means the action just queued the first track. In that case, and only
+        // while nothing is playing, playback starts on it.
+        if (items.Count != 1) return;
+        var first = items.FirstOrDefault();
+        if (first?.Track is null) return;
+        var vm = new TrackViewModel(first.Track);
+        await _playback.PlayFromQueueAsync(first.Id, vm);
+        await RefreshQueueIfVisibleAsync();
+    }
+
+    // =========================================================================
+    // FAVORITE COMMANDS
+    // =========================================================================
+
+    [RelayCommand]
+    public async Task ToggleFavoriteAsync(TrackViewModel? track)
+    {
+        var t = track ?? SelectedTrack;
+        if (t is null) return;
+
+        var nowFavorite = await _trackFavoriteService.ToggleFavoriteAsync(t.Id);
+        _notifications.Show(nowFavorite
+            ? $"Added to favorites: {t.Title}"
+            : $"Removed from favorites: {t.Title}");
+    }
+
+    /// <summary>Batch-toggle favorites for all selected tracks. If any selected track is not favorited, favorites all; otherwise unfavorites all.</summary>
+    public async Task ToggleSelectedFavoritesAsync()
+    {
+        var ids = GetSelectedTrackIds();
+        if (ids.Count == 0) return;
+
+        // Folder-view tracks are included because the selected ids may come from the location tree
+        // rather than Tracks.
+        var allViewModels = Tracks.Where(t => ids.Contains(t.Id))
+            .Concat(LocationTree.FolderTracks.Where(t => ids.Contains(t.Id)))
+            .DistinctBy(t => t.Id).ToList();
+
+        // A known context-menu favorite state wins over the loaded view models
+        var setFavorite = ContextAllFavorite is { } allFav ? !allFav : allViewModels.Any(t => !t.IsFavorite);
+
+        await _trackFavoriteService.SetFavoritesAsync(ids, setFavorite);
+        _notifications.Show(setFavorite
+            ? $"Added {ids.Count} tracks to favorites"
+            : $"Removed {ids.Count} tracks from favorites");
+    }
+
+    // =========================================================================
+    // CONTEXT-MENU ACTIONS
+    // =========================================================================
+
+    [RelayCommand]
+    public void RevealInFolderAsync(TrackViewModel? track)
+    {
+        var target = track ?? SelectedTrack;
+        if (target is null) return;
+        RevealPathInFolder(target.FilePath);
+    }
+
+    public void RevealPathInFolder(string? filePath)
+    {
+        if (string.IsNullOrEmpty(filePath)) return;
+        // The path is quoted so spaces survive explorer's /select argument. A launch failure is
+        // ignored.
+        try { Process.Start("explorer.exe", $"/select,\"{filePath}\""); } catch { }
+    }
+
+    /// <summary>Set rating for one or more tracks. Pass null for halfStars to clear.</summary>
+    public async Task SetRatingForTracksAsync(IReadOnlyList<int> trackIds, int? halfStars)
+    {
+        // Ratings are written one at a time in order. A failure stops the loop, and earlier tracks
+        // keep their new rating.
+        foreach (var id in trackIds)
+            await _trackRatingService.SetRatingAsync(id, halfStars);
+    }
+
+    // =========================================================================
+    // ARTIST MULTI-CONTEXT
+    // =========================================================================
+    /// <summary>Full selection of artist cards for context-menu track resolution.</summary>
+    public IReadOnlyList<ArtistCardViewModel>? ContextArtists { get; set; }
+
+    private async Task<List<int>> GetArtistTrackIdsAsync(ArtistCardViewModel artist)
+    {
+        // A multi-selection of artist cards wins; otherwise only the clicked card is used.
+        var artists = ContextArtists is { Count: > 0 } ? ContextArtists : new[] { artist };
+        var ids = new List<int>();
+        var seen = new HashSet<int>();
+        foreach (var a in artists)
+        {
+            var tracks = await _browseService.GetTracksByArtistAsync(a.Name);
+            foreach (var t in tracks)
+            {
+                // The HashSet drops ids already added by an earlier artist, so a shared track is
+                // listed once, in first-seen order.
+                if (seen.Add(t.Id))
+                    ids.Add(t.Id);
+            }
+        }
+        return ids;
+    }
+
+}

@@ -1,0 +1,42 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace PelvaZo.Data.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(PelvaZoDbContext))]
+    [Migration("20261130162254_AddAutoEnrichOnScan")]
+    public partial class AddAutoEnrichOnScan : Migration
+    {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // SQLite has no boolean type, so the flag is stored as INTEGER. Because the column is
+            // non-nullable, the default of true is what every existing row gets when the column is
+            // added.
+            migrationBuilder.AddColumn<bool>(
+                name: "AutoEnrichOnScan",
+                table: "user_preferences",
+                type: "INTEGER",
+                nullable: false,
+                defaultValue: true);
+
+            // Sets the flag on the preferences row with Id 1.
+            migrationBuilder.UpdateData(
+                table: "user_preferences",
+                keyColumn: "Id",
+                keyValue: 1,
+                column: "AutoEnrichOnScan",
+                value: true);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            // Dropping the column discards every stored value of the flag.
+            migrationBuilder.DropColumn(
+                name: "AutoEnrichOnScan",
+                table: "user_preferences");
+        }
+    }
+}

@@ -1,0 +1,8 @@
+#nullable disable
+
+namespace PelvaZo.Data.Migrations;
+
+/// <inheritdoc />
+public partial class AddRemoteServerPreferences : Microsoft.EntityFrameworkCore.Migrations.Migration
+{
+}
