@@ -16,13 +16,13 @@ public static class SimilarityWeightDefaults
     /// </summary>
     public static PromptToPlaylistWeights BuiltIn { get; } = SimilarityFeatures.IsToneEnabled
         ? new PromptToPlaylistWeights(
-            Genre: 0.15, Subgenre: 0.12, Mood: 0.14, VocalStyle: 0.13,
-            Era: 0.10, Tempo: 0.08, Instrumentation: 0.11, LyricalThemes: 0.09,
-            ProductionStyle: 0.10, Tone: 0.08)
+            Genre: 0.15, Subgenre: 0.12, Mood: 0.14, Vocal: 0.13,
+            Era: 0.10, Tempo: 0.08, Instrumentation: 0.11, Lyrical: 0.09,
+            Production: 0.10, Tone: 0.08)
         : new PromptToPlaylistWeights(
-            Genre: 0.16, Subgenre: 0.13, Mood: 0.00, VocalStyle: 0.14,
-            Era: 0.10, Tempo: 0.08, Instrumentation: 0.11, LyricalThemes: 0.10,
-            ProductionStyle: 0.10, Tone: 0.08);
+            Genre: 0.16, Subgenre: 0.13, Mood: 0.00, Vocal: 0.14,
+            Era: 0.10, Tempo: 0.08, Instrumentation: 0.11, Lyrical: 0.10,
+            Production: 0.10, Tone: 0.08);
 
     /// <summary>
     /// Any positive weight means the user set weights; Tone counts only when tone is enabled, so a
