@@ -10,7 +10,7 @@ using PelvaZo.UI.Views;
 
 namespace PelvaZo.UI.ViewModels;
 
-public class AlbumDetailsViewModel : ObservableObject
+public partial class AlbumDetailsViewModel : ObservableObject
 {
     private readonly ILibraryBrowseService _browseService;
     private readonly IAiLibrarySummaryService? _summaryService;

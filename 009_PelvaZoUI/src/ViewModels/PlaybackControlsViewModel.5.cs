@@ -460,12 +460,5 @@ namespace PelvaZo.UI.ViewModels
             NotifyPlaybackPresentation();
             return Task.CompletedTask;
         }
-
-        private sealed partial record ContextBuildResult(
-            long RequestVersion,
-            long ContextVersion,
-            PlaybackNavigationContext Context,
-            IReadOnlyDictionary<string, TrackViewModel> Tracks,
-            IReadOnlyDictionary<string, PlaybackTrackSnapshot> Snapshots);
     }
 }

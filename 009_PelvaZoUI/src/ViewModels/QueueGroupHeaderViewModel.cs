@@ -7,7 +7,7 @@ namespace PelvaZo.UI.ViewModels;
 /// binds to, plus two local display fields: <see cref="SummaryText"/> and
 /// <see cref="ExpandCollapseIndicator"/>.
 /// </summary>
-public class QueueGroupHeaderViewModel : ObservableObject
+public partial class QueueGroupHeaderViewModel : ObservableObject
 {
     public string GroupName { get; }
     public int? GroupSourcePlaylistId { get; }

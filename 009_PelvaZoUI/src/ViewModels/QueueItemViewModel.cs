@@ -7,7 +7,7 @@ namespace PelvaZo.UI.ViewModels;
 /// <summary>
 /// UI-local display shell for a queue track row.
 /// </summary>
-public class QueueItemViewModel : ObservableObject
+public partial class QueueItemViewModel : ObservableObject
 {
     public int Id { get; }
 
