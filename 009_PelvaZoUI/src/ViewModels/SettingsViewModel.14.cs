@@ -9,7 +9,7 @@ namespace PelvaZo.UI.ViewModels;
 
 public partial class SettingsViewModel : SettingsViewModelBase
 {
-    public async Task LoadSettingsAsync(CancellationToken ct = default)
+    public async Task LoadAsync(CancellationToken ct = default)
     {
         // One context is used for all reads in this load and is disposed when the method ends.
         await using var context = await _contextFactory.CreateDbContextAsync(ct);
