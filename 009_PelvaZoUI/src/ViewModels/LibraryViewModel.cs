@@ -54,6 +54,12 @@ public partial class LibraryViewModel : LibraryViewModelBase, ILibraryFollowSurf
 
     // ===== Navigation history =====
 
+    /// <summary>
+    /// One place in the library's history: the view, the "artist|album" drill context of an album
+    /// drill-down (null otherwise), and the breadcrumb label.
+    /// </summary>
+    private sealed record NavigationEntry(LibraryViewMode Mode, string? DrillContext, string Label);
+
     private readonly Stack<NavigationEntry> _backStack = new();
     private readonly Stack<NavigationEntry> _forwardStack = new();
 
