@@ -40,7 +40,7 @@ public sealed class RemotePlaylistImportExportService : IPlaylistImportExportSer
         await _writer.WriteAsync(
             filePath,
             async (_, token) => await _client.ExportPlaylistAsync(playlistId, format, token).ConfigureAwait(false),
-            cancellationToken: cancellationToken).ConfigureAwait(false);
+            ct: cancellationToken).ConfigureAwait(false);
     }
 
     private async Task<Playlist> ImportAsync(string format, string filePath, CancellationToken cancellationToken)
