@@ -1,5 +1,11 @@
 using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
 using System.Security.Authentication;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.Json;
 using PelvaZo.Remote.Client;
 using PelvaZo.Remote.Contracts;
 
@@ -31,13 +37,49 @@ public class RemoteConnectionValidatorTests
     }
 
     [Fact]
-    public async Task A_tls_failure_is_a_pin_mismatch_only_when_the_pairing_pins_a_fingerprint()
+    public async Task A_self_signed_server_passes_with_its_pinned_fingerprint_and_is_refused_with_another()
     {
-        var handler = new RecordingHandler(_ => throw new HttpRequestException("handshake", new AuthenticationException("remote certificate rejected")));
-        var validator = new RemoteConnectionValidator(_ => handler.Client());
-        var pinned = Pairing with { Endpoint = "https://127.0.0.1:5734", CertFingerprint = string.Join(":", Enumerable.Repeat("AB", 32)) };
+        using var key = ECDsa.Create();
+        var request = new CertificateRequest("CN=pelvazo-test", key, HashAlgorithmName.SHA256);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddIpAddress(IPAddress.Loopback);
+        request.CertificateExtensions.Add(names.Build());
+        using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        _ = ServeAsync(listener, certificate);
+        var endpoint = $"https://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
+        var validator = new RemoteConnectionValidator();
 
-        Assert.Equal(RemoteConnectionValidationOutcome.TlsPinMismatch, (await validator.ValidateAsync(pinned)).Outcome);
-        Assert.Equal(RemoteConnectionValidationOutcome.Unreachable, (await validator.ValidateAsync(Pairing)).Outcome);
+        var pinned = await validator.ValidateAsync(Pairing with { Endpoint = endpoint, CertFingerprint = CertificatePinningHandler.ComputeFingerprint(certificate).ToLowerInvariant() });
+        var swapped = await validator.ValidateAsync(Pairing with { Endpoint = endpoint, CertFingerprint = string.Join(":", Enumerable.Repeat("AB", 32)) });
+        listener.Stop();
+
+        Assert.Equal(RemoteConnectionValidationOutcome.Success, pinned.Outcome);
+        Assert.Equal(RemoteConnectionValidationOutcome.TlsPinMismatch, swapped.Outcome);
+    }
+
+    /// <summary>A one-request-per-connection HTTPS responder for health and info.</summary>
+    private static async Task ServeAsync(TcpListener listener, X509Certificate2 certificate)
+    {
+        var info = JsonSerializer.Serialize(new ServerInfoDto("1.0", RemoteConnectionValidator.RequiredCapabilities.ToArray(), "/hub/v1", "SelfSigned", "nas"), JsonSerializerOptions.Web);
+        var health = JsonSerializer.Serialize(new HealthDto("ok", 1, "1.0", 5), JsonSerializerOptions.Web);
+        while (true)
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            try
+            {
+                await using var tls = new SslStream(client.GetStream());
+                await tls.AuthenticateAsServerAsync(certificate);
+                using var reader = new StreamReader(tls, leaveOpen: true);
+                var path = (await reader.ReadLineAsync())!.Split(' ')[1];
+                while (!string.IsNullOrEmpty(await reader.ReadLineAsync())) { }
+                var body = Encoding.UTF8.GetBytes(path == RemoteRoutes.Health ? health : info);
+                await tls.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"));
+                await tls.WriteAsync(body);
+            }
+            catch (AuthenticationException) { }
+            catch (IOException) { }
+        }
     }
 }
