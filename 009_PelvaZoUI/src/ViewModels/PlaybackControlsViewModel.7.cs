@@ -221,7 +221,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
             {
                 _notifications.Show(
                     "Playback continued after the queue or playlist changed.",
-                    NotificationType.Information,
+                    NotificationType.Info,
                     4000);
                 coordinatorApplication.ReconciliationReported = true;
             }
