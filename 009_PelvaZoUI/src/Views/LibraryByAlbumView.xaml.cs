@@ -207,7 +207,7 @@ public partial class LibraryByAlbumView : UserControl
             .ToList();
         _trackMenu.Rebuild(
             TrackMenuActions.ToSelection(rows),
-            TrackMenuSurface.AlbumTracks,
+            TrackMenuSurface.AlbumDrilldown,
             TrackMenuActions.ToContext(vm),
             (action, rating) => TrackMenuActions.TryExecuteCommonAsync(vm, action, rating, rows));
     }

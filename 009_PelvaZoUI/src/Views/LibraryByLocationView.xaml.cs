@@ -70,8 +70,7 @@ public partial class LibraryByLocationView : UserControl
         var rows = TrackMenuController.SelectedInDisplayOrder<TrackViewModel>(LocationTrackListView, LocationTrackListView.SelectedItems)
             .Select(TrackMenuActions.ToRow).ToList();
 
-        // Library rows can't be edited, deleted or opened at source here; only the shared actions
-        // run.
-        _trackMenu.Rebuild(TrackMenuActions.ToSelection(rows), Presentation.ContextMenus.TrackMenuSurface.Library, TrackMenuActions.ToContext(vm, canModify: false, includeOpenSource: false, canDelete: false), (action, rating) => TrackMenuActions.TryExecuteCommonAsync(vm, action, rating, rows));
+        // Only the shared actions run on library rows here.
+        _trackMenu.Rebuild(TrackMenuActions.ToSelection(rows), Presentation.ContextMenus.TrackMenuSurface.Library, TrackMenuActions.ToContext(vm), (action, rating) => TrackMenuActions.TryExecuteCommonAsync(vm, action, rating, rows));
     }
 }

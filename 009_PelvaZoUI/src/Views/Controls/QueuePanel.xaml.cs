@@ -256,12 +256,10 @@ public partial class QueuePanel : UserControl
         var queue = vm.Queue;
         _trackMenu.Rebuild(
             TrackMenuActions.ToSelection(rows),
-            Presentation.ContextMenus.TrackMenuSurface.PlaylistQueue,
+            Presentation.ContextMenus.TrackMenuSurface.Queue,
             TrackMenuActions.ToContext(
                 vm,
-                showRadioAction: false,
-                belongsToPlaylist: selected.Any(i => i.BelongsToPlaylist),
-                showContainerMembership: false),
+                belongsToPlaylist: selected.Any(i => i.BelongsToPlaylist)),
             async (action, rating) =>
             {
                 // Queue-specific rows act on the selection captured when
@@ -272,7 +270,7 @@ public partial class QueuePanel : UserControl
                     case MenuAction.PlayNow:
                         await queue.PlayNowContextCommand.ExecuteAsync(null);
                         break;
-                    case MenuAction.PlayNext:
+                    case MenuAction.MoveToTop:
                         await queue.PlayNextContextCommand.ExecuteAsync(null);
                         break;
                     case MenuAction.MoveUp:
@@ -293,7 +291,7 @@ public partial class QueuePanel : UserControl
                     case MenuAction.MarkUnplayed:
                         await queue.MarkContextUnplayedCommand.ExecuteAsync(null);
                         break;
-                    case MenuAction.ScanMetadata:
+                    case MenuAction.Enrich:
                         await queue.EnrichContextCommand.ExecuteAsync(null);
                         break;
                     case MenuAction.RemoveFromQueue:
@@ -308,9 +306,9 @@ public partial class QueuePanel : UserControl
                         break;
                 }
             },
-            extraCommands: null,
-            onMenuOpened: () => queue.SetContextItems(queueIds),
-            onMenuClosed: queue.ClearContextItems);
+            extras: null,
+            onOpened: () => queue.SetContextItems(queueIds),
+            onClosed: queue.ClearContextItems);
     }
 
     private void BuildGroupMenu(MainWindowViewModel vm, QueueGroupHeaderViewModel header)

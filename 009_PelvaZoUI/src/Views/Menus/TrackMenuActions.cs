@@ -61,13 +61,13 @@ public static class TrackMenuActions
             case TrackMenuAction.PlayNext:
                 await library.PlayNextSelectedTracksCommand.ExecuteAsync(null);
                 return true;
-            case TrackMenuAction.Queue:
+            case TrackMenuAction.AddToQueue:
                 await library.QueueSelectedTracksCommand.ExecuteAsync(null);
                 return true;
-            case TrackMenuAction.Favorite:
+            case TrackMenuAction.ToggleFavorite:
                 await library.ToggleSelectedFavoritesAsync();
                 return true;
-            case TrackMenuAction.Rating:
+            case TrackMenuAction.SetRating:
                 await library.SetRatingForTracksAsync(ids, ratingValue);
                 return true;
             case TrackMenuAction.Enrich:
@@ -76,7 +76,7 @@ public static class TrackMenuActions
                 else
                     await library.EnrichSelectedTracksCommand.ExecuteAsync(null);
                 return true;
-            case TrackMenuAction.EnrichAll:
+            case TrackMenuAction.ReEnrich:
                 await library.ReEnrichContextTracksCommand.ExecuteAsync(null);
                 return true;
             case TrackMenuAction.Reveal:
@@ -98,7 +98,7 @@ public static class TrackMenuActions
                     DetailsDialogStack.CloseAllThen(() => library.RequestShowInLibrary(id));
                 }
                 return true;
-            case TrackMenuAction.Remove:
+            case TrackMenuAction.RemoveFromLibrary:
                 await library.RemoveSelectedTracksCommand.ExecuteAsync(null);
                 return true;
             // Unknown actions return false so the caller can handle surface-specific actions
