@@ -293,7 +293,7 @@ public sealed class AudioPlayer : IAudioPlayer, IGaplessAudioPlayer
                 {
                     _pendingPlaybackCancellation = null;
                     CleanupReaders();
-                    State = AudioPlayerState.Idle;
+                    State = AudioPlayerState.Stopped;
                     playbackError = new PlaybackErrorEventArgs(filePath, ClassifyError(ex), ex);
                 }
             }
@@ -378,7 +378,7 @@ public sealed class AudioPlayer : IAudioPlayer, IGaplessAudioPlayer
                     _pendingPlaybackCancellation = null;
                     CleanupReaders();
                     TearDownWavePlayer();
-                    State = AudioPlayerState.Idle;
+                    State = AudioPlayerState.Stopped;
                     playbackError = new PlaybackErrorEventArgs(filePath, ClassifyError(ex), ex);
                 }
             }
@@ -466,7 +466,7 @@ public sealed class AudioPlayer : IAudioPlayer, IGaplessAudioPlayer
                     _pendingPlaybackCancellation = null;
                     CleanupReaders();
                     TearDownWavePlayer();
-                    State = AudioPlayerState.Idle;
+                    State = AudioPlayerState.Stopped;
                     playbackError = new PlaybackErrorEventArgs(filePath, ClassifyError(ex), ex);
                 }
             }
@@ -564,7 +564,7 @@ public sealed class AudioPlayer : IAudioPlayer, IGaplessAudioPlayer
         CleanupReaders();
         _exclusivePausePosition = null;
         _currentFilePath = null;
-        State = AudioPlayerState.Idle;
+        State = AudioPlayerState.Stopped;
     }
 
     /// <summary>
@@ -719,12 +719,12 @@ public sealed class AudioPlayer : IAudioPlayer, IGaplessAudioPlayer
         {
             // The path is null after Stop, so errors raised then are reported under "unknown".
             var filePath = _currentFilePath ?? "unknown";
-            State = AudioPlayerState.Idle;
+            State = AudioPlayerState.Stopped;
             PlaybackError?.Invoke(this, new PlaybackErrorEventArgs(filePath, ClassifyError(e.Exception), e.Exception));
         }
         else
         {
-            State = AudioPlayerState.Idle;
+            State = AudioPlayerState.Stopped;
             TrackEnded?.Invoke(this, EventArgs.Empty);
         }
     }
@@ -1090,19 +1090,19 @@ public sealed class AudioPlayer : IAudioPlayer, IGaplessAudioPlayer
         lock (_playbackSync)
         {
             if (_disposed || _gaplessRouter == null || _gaplessDsp == null || _gaplessRouter.Active.Request.Token != currentToken || !lease.IsValid)
-                return GaplessPreloadResult.Invalidated;
+                return GaplessPreloadResult.Cancelled;
             // A repeat call with the lease already pending returns the current staging result
             // instead of restarting the load, so the same request is idempotent.
             if (ReferenceEquals(lease, _pendingNextLease))
-                return _gaplessRouter.HasStaged(lease, next.Token) ? GaplessPreloadResult.Staged : GaplessPreloadResult.Invalidated;
+                return _gaplessRouter.HasStaged(lease, next.Token) ? GaplessPreloadResult.Ready : GaplessPreloadResult.Cancelled;
             // Any earlier pending preload is cancelled and its lease revoked before this one
             // starts, so at most one next track is ever in flight.
             InvalidateNextCore();
             if (!PlaybackTrackSource.IsEligible(next))
-                return GaplessPreloadResult.Fallback;
+                return GaplessPreloadResult.Ineligible;
             router = _gaplessRouter;
             shared = _gaplessDsp;
-            if (router.Active.Request.SequenceId != next.SequenceId) return GaplessPreloadResult.Invalidated;
+            if (router.Active.Request.SequenceId != next.SequenceId) return GaplessPreloadResult.Cancelled;
             cancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             _pendingNextCancellation = cancellation;
             _pendingNextLease = lease;
@@ -1130,18 +1130,18 @@ public sealed class AudioPlayer : IAudioPlayer, IGaplessAudioPlayer
                     generation != _playbackOperationId || !ReferenceEquals(router, _gaplessRouter) ||
                     router.Active.Request.Token != currentToken || !lease.IsValid)
                 {
-                    return GaplessPreloadResult.Invalidated;
+                    return GaplessPreloadResult.Cancelled;
                 }
-                if (!router.StageNext(source, lease)) return GaplessPreloadResult.Fallback;
+                if (!router.StageNext(source, lease)) return GaplessPreloadResult.Ineligible;
                 source = null; // ownership transferred
                 // StageNext can succeed while the router has already run out of audio or the lease
-                // was revoked meanwhile; both report Invalidated so the caller falls back to an
+                // was revoked meanwhile; both report Cancelled so the caller falls back to an
                 // ordinary start.
-                return router.IsExhausted || !lease.IsValid ? GaplessPreloadResult.Invalidated : GaplessPreloadResult.Staged;
+                return router.IsExhausted || !lease.IsValid ? GaplessPreloadResult.Cancelled : GaplessPreloadResult.Ready;
             }
         }
-        catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { return GaplessPreloadResult.Invalidated; }
-        catch (NotSupportedException) { return GaplessPreloadResult.Fallback; }
+        catch (OperationCanceledException) when (cancellation.IsCancellationRequested) { return GaplessPreloadResult.Cancelled; }
+        catch (NotSupportedException) { return GaplessPreloadResult.Ineligible; }
         catch { return GaplessPreloadResult.Failed; }
         finally
         {
@@ -1320,7 +1320,7 @@ public sealed class AudioPlayer : IAudioPlayer, IGaplessAudioPlayer
                         // exclusive pause, new start) is stale and is dropped without changing
                         // State.
                         if (!ReferenceEquals(_gaplessRouter, terminal.Router) || _playbackOperationId != terminal.Generation) continue;
-                        request = terminal.Router.Active.Request; _positionTimer.Stop(); State = AudioPlayerState.Idle;
+                        request = terminal.Router.Active.Request; _positionTimer.Stop(); State = AudioPlayerState.Stopped;
                     }
                     if (terminal.Error != null) NotifyHandlers(PlaybackError, new PlaybackErrorEventArgs(
                         request.Track.FilePath, ClassifyError(terminal.Error), terminal.Error));

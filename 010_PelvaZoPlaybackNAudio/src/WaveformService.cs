@@ -38,12 +38,11 @@ public sealed class WaveformService : IWaveformService
     private static float[] ReadPeaks(WaveStream reader, int buckets)
     {
         var sampleProvider = reader.ToSampleProvider();
-        var channels = reader.WaveFormat.Channels;
         // Counts samples at the file's bit depth across all channels.
         var totalSamples = reader.Length / (reader.WaveFormat.BitsPerSample / 8);
-        // Total samples are divided by channels but each bucket then counts interleaved samples,
-        // and at least one sample per bucket is guaranteed.
-        var samplesPerBucket = Math.Max(1, totalSamples / buckets / channels);
+        // Each bucket counts interleaved samples, so the buckets span the whole file; at least one
+        // sample per bucket is guaranteed.
+        var samplesPerBucket = Math.Max(1, totalSamples / buckets);
 
         var buffer = new float[4096];
         var peaks = new float[buckets];

@@ -1,0 +1,6 @@
+namespace PelvaZo.Domain.Models;
+
+/// <summary>
+/// One equalizer band: its centre frequency and its gain in dB.
+/// </summary>
+public sealed record EqualizerBand(float FrequencyHz, float GainDb);
