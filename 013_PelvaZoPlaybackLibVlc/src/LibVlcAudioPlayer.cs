@@ -90,7 +90,7 @@ public sealed class LibVlcAudioPlayer : IAudioPlayer
     public event EventHandler<TimeSpan>? PositionChanged;
     public event EventHandler? TrackEnded;
     public event EventHandler<PlaybackErrorEventArgs>? PlaybackError;
-    public event EventHandler<float[]>? FftDataAvailable;
+    public event EventHandler<float[]>? FftDataAvailable { add { } remove { } }
 
     public void SetReplayGainValues(float? trackGainDb, float? trackPeak, float? albumGainDb, float? albumPeak, bool isSequentialAlbumPlay)
     {
