@@ -13,7 +13,7 @@ public static class AppStorageProfileResolver
         // Always returns the production profile, with both data paths pointing at the same
         // PelvaZo folder under local application data.
         return new AppStorageProfile(
-            ProfileName: "Production",
+            Name: "Production",
             AppDataPath: roamingAppDataPath,
             ProductionAppDataPath: roamingAppDataPath,
             string.Empty);
