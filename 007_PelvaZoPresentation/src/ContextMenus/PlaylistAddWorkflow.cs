@@ -51,8 +51,8 @@ public sealed class PlaylistAddWorkflow
         if (ids.Count == 0) return 0;
 
         var checks = await _duplicates.CheckManyAsync(playlistId, ids, cancellationToken);
-        // Tracks whose confidence is neither NotDuplicate, Probable nor Definite are never added.
-        var toAdd = checks.Where(c => c.Confidence == Domain.Enums.DuplicateConfidence.NotDuplicate)
+        // Tracks whose confidence is neither None, Probable nor Definite are never added.
+        var toAdd = checks.Where(c => c.Confidence == Domain.Enums.DuplicateConfidence.None)
             .Select(c => c.TrackId).ToList();
         var definites = checks.Where(c => c.Confidence == Domain.Enums.DuplicateConfidence.Definite).ToList();
         var probables = checks.Where(c => c.Confidence == Domain.Enums.DuplicateConfidence.Probable).ToList();

@@ -81,7 +81,7 @@ public static class TrackContextMenuModel
             var visible = group.Where(d => context.IsLocalMode || !d.LocalOnly).ToList();
             if (visible.Count == 0) continue;
             // Separators go only between visible groups: never first, never trailing.
-            if (flat.Count > 0) flat.Add(new TrackMenuItemState(TrackMenuAction.Separator, "", Visible: true, IsEnabled: true, IsChecked: false));
+            if (flat.Count > 0) flat.Add(new TrackMenuItemState(TrackMenuAction.Separator, "", IsVisible: true, IsEnabled: true, IsChecked: false));
             foreach (var d in visible)
             {
                 // Mutating items are disabled when writes are off; single-only items when several
@@ -89,7 +89,7 @@ public static class TrackContextMenuModel
                 var enabled = d.Enabled && (!d.Mutating || context.WritesEnabled) && (!d.SingleOnly || !multi);
                 // Rating children inherit the parent's enabled state, so they are disabled
                 // together when writes are off.
-                flat.Add(new TrackMenuItemState(d.Action, d.Header, Visible: true, IsEnabled: enabled) { Children = d.Children?.Select(c => c with { IsEnabled = enabled }).ToList() ?? [] });
+                flat.Add(new TrackMenuItemState(d.Action, d.Header, IsVisible: true, IsEnabled: enabled) { Children = d.Children?.Select(c => c with { IsEnabled = enabled }).ToList() ?? [] });
             }
         }
         return flat;
@@ -100,9 +100,9 @@ public static class TrackContextMenuModel
         var children = new List<TrackMenuItemState>();
         // Ratings run from 10 half stars (five stars) down to 1, highest first.
         for (var h = 10; h >= 1; h--)
-            children.Add(new TrackMenuItemState(TrackMenuAction.SetRating, StarRatingLabels.Format(h), Visible: true, IsEnabled: true, IsChecked: selection.Count == 1 && selection.SingleRating == h, RatingHalfStars: h));
+            children.Add(new TrackMenuItemState(TrackMenuAction.SetRating, StarRatingLabels.Format(h), IsVisible: true, IsEnabled: true, IsChecked: selection.Count == 1 && selection.SingleRating == h, RatingValue: h));
         // A null half-star value means clear the rating.
-        children.Add(new TrackMenuItemState(TrackMenuAction.SetRating, "✕ Clear Rating", Visible: true, IsEnabled: true, IsChecked: false, RatingHalfStars: null));
+        children.Add(new TrackMenuItemState(TrackMenuAction.SetRating, "✕ Clear Rating", IsVisible: true, IsEnabled: true, IsChecked: false, RatingValue: null));
         return children;
     }
 

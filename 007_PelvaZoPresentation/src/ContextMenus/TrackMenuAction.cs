@@ -10,7 +10,7 @@ public enum TrackMenuAction
     AddToQueue,
     ToggleFavorite,
     Rate,
-    RateValue,
+    SetRating,
     AddToPlaylist,
     Enrich,
     ReEnrich,

@@ -12,20 +12,20 @@ public static class LastFmDeliveryStatusFormatter
     {
         string waiting = status.Waiting switch
         {
-            LastFmDeliveryWaiting.UserDisabled => "Delivery disabled in saved settings.",
+            LastFmDeliveryWaiting.Disabled => "Delivery disabled in saved settings.",
             LastFmDeliveryWaiting.Offline => "Delivery waiting for an online connection.",
-            LastFmDeliveryWaiting.NoUsableSession => "Delivery waiting for a connected, verified account.",
-            LastFmDeliveryWaiting.Processing => "Sending queued plays.",
-            LastFmDeliveryWaiting.RetryLaterTransient => "Delivery waiting after a temporary failure.",
-            LastFmDeliveryWaiting.AccountTerminal => "Delivery blocked by an invalid session. Disconnect, then connect Last.fm again.",
-            LastFmDeliveryWaiting.ClientTerminal => "Delivery blocked by a Last.fm request error. Review API credentials before reconnecting.",
+            LastFmDeliveryWaiting.Unverified => "Delivery waiting for a connected, verified account.",
+            LastFmDeliveryWaiting.Sending => "Sending queued plays.",
+            LastFmDeliveryWaiting.RetryDelay => "Delivery waiting after a temporary failure.",
+            LastFmDeliveryWaiting.Reconnect => "Delivery blocked by an invalid session. Disconnect, then connect Last.fm again.",
+            LastFmDeliveryWaiting.RequestBlocked => "Delivery blocked by a Last.fm request error. Review API credentials before reconnecting.",
             _ => "Automatic delivery ready."
         };
         string outcome = status.LastOutcome switch
         {
-            LastFmDeliveryOutcome.StartedInProgress => "in progress",
-            LastFmDeliveryOutcome.AcknowledgedComplete => "acknowledged plays processed",
-            LastFmDeliveryOutcome.TransientRetryable => "unacknowledged plays retained",
+            LastFmDeliveryOutcome.Sending => "in progress",
+            LastFmDeliveryOutcome.Completed => "acknowledged plays processed",
+            LastFmDeliveryOutcome.Retained => "unacknowledged plays retained",
             LastFmDeliveryOutcome.Interrupted => "interrupted; unacknowledged plays retained",
             _ => "unknown"
         };

@@ -65,7 +65,7 @@ public sealed class DesktopHostPlayback : IHostPlayback, IDisposable
         // The revision only advances when the state differs from the previous capture, so repeated
         // reads of unchanged state return the same number, e.g. 5, 5, then 6 after a pause.
         if (current != _previous) { _revision++; _previous = current; }
-        return current!.Value with { Revision = _revision };
+        return current! with { Revision = _revision };
     }
 
     public void Dispose() { }

@@ -21,6 +21,7 @@ public sealed partial class DeviceRowViewModel
     public DateTime? LastUsedAt { get; }
     public string LastUsedIp { get; }
     public DateTime? RevokedAt { get; }
+    public bool IsRevoked => RevokedAt.HasValue;
 
     /// <summary>
     /// ToLocalTime treats values of Unspecified kind as UTC.

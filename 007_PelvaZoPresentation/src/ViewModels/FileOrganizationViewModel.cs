@@ -59,6 +59,29 @@ public partial class FileOrganizationViewModel : ObservableObject
         }
     }
 
+    public FileOrganizationViewModel(
+        IFileOrganizationService organizationService,
+        IFileOrganizationTemplateEngine templateEngine,
+        ILogger<FileOrganizationViewModel> logger,
+        IFileDialogService fileDialogService,
+        IUiDispatcher dispatcher,
+        IConfirmationDialogService? confirmation = null)
+    {
+        _organizationService = organizationService;
+        _templateEngine = templateEngine;
+        _logger = logger;
+        _fileDialogService = fileDialogService;
+        _dispatcher = dispatcher;
+        _confirmation = confirmation;
+        _template = string.Empty;
+        _baseFolderPath = string.Empty;
+        _conflictMode = ConflictModes[0];
+        _statusText = string.Empty;
+        PreviewCommand = new AsyncRelayCommand(PreviewAsync, CanPreview);
+        ExecuteCommand = new AsyncRelayCommand(ExecuteAsync, CanExecute);
+        LoadHistoryCommand = new AsyncRelayCommand(LoadHistoryAsync);
+    }
+
     public ObservableCollection<FileOrganizationPreview> Previews { get; } = new();
     public ObservableCollection<FileOrganizationPreset> Presets { get; } = new();
     public ObservableCollection<FileOrganizationSession> History { get; } = new();

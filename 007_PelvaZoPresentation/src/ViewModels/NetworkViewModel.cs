@@ -134,7 +134,7 @@ public partial class NetworkViewModel : ObservableObject
             // Disable ReplayGain for remote playback
             if (_audioPlayer.SupportsReplayGain)
             {
-                _audioPlayer.SetReplayGainValues(null, null, null, null, enabled: false);
+                _audioPlayer.SetReplayGainValues(null, null, null, null, isSequentialAlbumPlay: false);
             }
 
             await _audioPlayer.PlayAsync(track.StreamUrl, track.ContentType);

@@ -120,18 +120,17 @@ public abstract partial class PlaylistsViewModelBase : ObservableObject
         try
         {
             var result = await _promptToPlaylistService.CreateFromPromptAsync(
-                PromptText,
-                createSpotifyPlaylist: false);
+                PromptText);
 
             PromptStatus = result.Status switch
             {
-                PromptToPlaylistStatus.Created => $"Generating '{result.PlaylistName}'…",
-                PromptToPlaylistStatus.NoProvider => result.Message ?? "No AI provider is configured for prompt-based playlists.",
-                PromptToPlaylistStatus.NotParseable => result.Message ?? "Couldn't interpret that prompt. Try describing the vibe, genres, or artists.",
+                PromptToPlaylistStatus.Generated => $"Generating '{result.PlaylistName}'…",
+                PromptToPlaylistStatus.Unavailable => result.Message ?? "No AI provider is configured for prompt-based playlists.",
+                PromptToPlaylistStatus.NoInterpretation => result.Message ?? "Couldn't interpret that prompt. Try describing the vibe, genres, or artists.",
                 _ => result.Message ?? "Something went wrong generating the playlist.",
             };
 
-            if (result.Status == PromptToPlaylistStatus.Created)
+            if (result.Status == PromptToPlaylistStatus.Generated)
             {
                 // The prompt is cleared only on success, so a failed prompt can be edited and
                 // retried.

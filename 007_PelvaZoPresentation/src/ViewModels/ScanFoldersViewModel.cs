@@ -91,7 +91,7 @@ public partial class ScanFoldersViewModel : ObservableObject
     private ScanFolderItemViewModel CreateItemViewModel(LibraryFolder folder, int trackCount) =>
         new(folder, trackCount,
             onToggleChanged: (id, isEnabled, rescan) => _ = OnToggleChangedAsync(id, isEnabled, rescan),
-            onRescan: OnScanNowAsync,
+            onScanNow: OnScanNowAsync,
             onRemove: item => ConfirmRemoveRequested?.Invoke(this, item));
 
     /// <summary>
@@ -101,7 +101,7 @@ public partial class ScanFoldersViewModel : ObservableObject
     private ScanFolderItemViewModel CreatePendingItemViewModel(LibraryFolder folder) =>
         new(folder, trackCount: 0,
             onToggleChanged: (id, isEnabled, rescan) => _ = OnToggleChangedAsync(id, isEnabled, rescan),
-            onRescan: OnScanNowAsync,
+            onScanNow: OnScanNowAsync,
             onRemove: item => ConfirmRemoveRequested?.Invoke(this, item))
         {
             IsPending = true,
