@@ -1,8 +1,7 @@
 namespace PelvaZo.Domain.Models;
 
 /// <summary>
-/// What IMetadataExtractor reads from one audio file: its tags and audio properties, as the
-/// library scan writes them onto a Track.
+/// The tags and audio properties read from one audio file; a value the file lacks stays null.
 /// </summary>
 public sealed class TrackMetadata
 {
@@ -17,6 +16,7 @@ public sealed class TrackMetadata
     public int? Bitrate { get; init; }
     public int? SampleRate { get; init; }
     public string? FileFormat { get; init; }
+    public long? FileSizeBytes { get; init; }
     public int? Bpm { get; init; }
     public IReadOnlyList<string> Genres { get; init; } = [];
     public float? ReplayGainTrackGain { get; init; }
