@@ -6,5 +6,5 @@ namespace PelvaZo.Domain.Models;
 /// </summary>
 public static class FileOrganizationHandling
 {
-    public static List<string> SupportedConflictModes => ["Skip", "Rename", "Overwrite"];
+    public static List<string> SupportedConflictModes => ["skip", "rename", "overwrite"];
 }

@@ -19,5 +19,7 @@ public class FileOrganizationSession
     public int TotalFiles { get; set; }
     public DateTime? UndoneAt { get; set; }
 
+    public string Summary => $"{MovedFiles} moved, {SkippedFiles} skipped, {FailedFiles} failed of {TotalFiles} file(s).";
+
     public ICollection<FileOrganizationLog> Logs { get; set; } = new List<FileOrganizationLog>();
 }

@@ -30,6 +30,16 @@ public sealed record LibraryFilter
     /// <summary>
     /// True when the filter would keep every track.
     /// </summary>
+    /// <summary>
+    /// Chosen values plus each set range, rating or unplayed flag, as the filter badge counts them.
+    /// </summary>
+    public int ActiveFilterCount =>
+        RequiredGenres.Count + ExcludedGenres.Count + RequiredSubgenres.Count + ExcludedSubgenres.Count +
+        RequiredMoods.Count + ExcludedMoods.Count + RequiredThemes.Count + ExcludedThemes.Count +
+        RequiredTags.Count + ExcludedTags.Count + RequiredInstruments.Count + ExcludedInstruments.Count +
+        RequiredVocalTypes.Count + RequiredProductionStyles.Count +
+        (EraRange is null ? 0 : 1) + (MinRating is null ? 0 : 1) + (PlayCountRange is null ? 0 : 1) + (UnplayedOnly ? 1 : 0);
+
     public bool IsEmpty =>
         RequiredGenres.Count == 0 && ExcludedGenres.Count == 0 &&
         RequiredSubgenres.Count == 0 && ExcludedSubgenres.Count == 0 &&

@@ -78,7 +78,7 @@ public sealed class LibraryScanner(
             if (fileSystem.File.Exists(track.FilePath)
                 && await TryReadAsync(track, track.FilePath, force: true, cancellationToken).ConfigureAwait(false))
                 synced++;
-            progress?.Report(new ScanProgress { Processed = ++processed, Total = tracks.Count });
+            progress?.Report(new ScanProgress(++processed, tracks.Count, track.FilePath));
         }
         await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
         return synced;
@@ -101,7 +101,7 @@ public sealed class LibraryScanner(
             .GroupBy(t => t.FilePath, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
-        progress?.Report(new ScanProgress { Processed = 0, Total = files.Count });
+        progress?.Report(new ScanProgress(0, files.Count, string.Empty));
         var processed = 0;
         foreach (var file in files)
         {
@@ -120,7 +120,7 @@ public sealed class LibraryScanner(
             processed++;
             if (processed % SaveBatchSize == 0)
                 await db.SaveChangesAsync(ct).ConfigureAwait(false);
-            progress?.Report(new ScanProgress { Processed = processed, Total = files.Count });
+            progress?.Report(new ScanProgress(processed, files.Count, file));
         }
 
         // Tracks left over no longer have a file under the folder.
