@@ -10,8 +10,6 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 namespace PelvaZo.Data.Migrations
 {
-    [DbContext(typeof(PelvaZoDbContext))]
-    [Migration("20260406203048_AddAiDailyTokenCap")]
     partial class AddAiDailyTokenCap
     {
         /// <inheritdoc />

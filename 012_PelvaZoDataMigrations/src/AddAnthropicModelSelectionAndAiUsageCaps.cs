@@ -65,9 +65,9 @@ namespace PelvaZo.Data.Migrations
                 {
                     Id = table.Column<int>(type: "INTEGER", nullable: false)
                         .Annotation("Sqlite:Autoincrement", true),
-                    BackendId = table.Column<string>(type: "TEXT", nullable: false),
-                    ActionType = table.Column<string>(type: "TEXT", nullable: false),
-                    OccurredAt = table.Column<DateTime>(type: "TEXT", nullable: false)
+                    Provider = table.Column<string>(type: "TEXT", nullable: false),
+                    Feature = table.Column<string>(type: "TEXT", nullable: false),
+                    CalledAt = table.Column<DateTime>(type: "TEXT", nullable: false)
                 },
                 constraints: table =>
                 {
@@ -76,9 +76,11 @@ namespace PelvaZo.Data.Migrations
 
             migrationBuilder.UpdateData(
                 table: "user_preferences",
-                keyColumn: "Id",
-                keyValue: 1,
+                keyColumns: new[] { "Id" },
+                keyColumnTypes: new[] { "INTEGER" },
+                keyValues: new object[] { 1 },
                 columns: new[] { "AiMonthlyCallCapAnthropicApi", "AiMonthlyCallCapAnthropicCli", "AiMonthlyCallCapCopilotCli", "AiMonthlyCallCapOllama", "AnthropicApiModel", "AnthropicCliModel" },
+                columnTypes: new[] { "INTEGER", "INTEGER", "INTEGER", "INTEGER", "TEXT", "TEXT" },
                 values: new object[] { 0, 0, 0, 0, "claude-haiku-4-5-20251001", "" });
         }
 

@@ -24,10 +24,12 @@ namespace PelvaZo.Data.Migrations
             // Sets the flag on the preferences row with Id 1.
             migrationBuilder.UpdateData(
                 table: "user_preferences",
-                keyColumn: "Id",
-                keyValue: 1,
-                column: "AutoEnrichOnScan",
-                value: true);
+                keyColumns: new[] { "Id" },
+                keyColumnTypes: new[] { "INTEGER" },
+                keyValues: new object[] { 1 },
+                columns: new[] { "AutoEnrichOnScan" },
+                columnTypes: new[] { "INTEGER" },
+                values: new object[] { true });
         }
 
         /// <inheritdoc />

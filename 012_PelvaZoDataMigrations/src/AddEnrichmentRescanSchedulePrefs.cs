@@ -63,11 +63,186 @@ namespace PelvaZo.Data.Migrations
                 keyValue: 1,
                 columns: ["EnrichmentRescanLastRunUtc", "EnrichmentRescanSchedule", "EnrichmentRescanScheduleAnchorUtc", "EnrichmentRescanTime"],
                 values: new object[] { null, "manual", null, "03:00" });
+
+            // The rest of what this migration's target model adds over the previous one.
+            migrationBuilder.AddColumn<int>(
+                name: "AudioBufferCount",
+                table: "user_preferences",
+                type: "INTEGER",
+                nullable: true);
+
+            migrationBuilder.AddColumn<int>(
+                name: "AudioBufferLatencyMs",
+                table: "user_preferences",
+                type: "INTEGER",
+                nullable: true);
+
+            migrationBuilder.AddColumn<bool>(
+                name: "SuppressQueueAbandonPrompt",
+                table: "user_preferences",
+                type: "INTEGER",
+                nullable: false,
+                defaultValue: false);
+
+            migrationBuilder.AddColumn<DateTime>(
+                name: "PlaybackErrorAt",
+                table: "tracks",
+                type: "TEXT",
+                nullable: true);
+
+            migrationBuilder.AddColumn<string>(
+                name: "PlaybackErrorReason",
+                table: "tracks",
+                type: "TEXT",
+                nullable: true);
+
+            migrationBuilder.AddColumn<int>(
+                name: "EnrichmentAttemptCount",
+                table: "track_processing_status",
+                type: "INTEGER",
+                nullable: false,
+                defaultValue: 0);
+
+            migrationBuilder.AddColumn<string>(
+                name: "ExternalDescriptorSummary",
+                table: "library_expansion_recommendations",
+                type: "TEXT",
+                maxLength: 300,
+                nullable: true);
+
+            migrationBuilder.AddColumn<string>(
+                name: "ExternalLookupUrl",
+                table: "library_expansion_recommendations",
+                type: "TEXT",
+                maxLength: 2000,
+                nullable: true);
+
+            migrationBuilder.AddColumn<string>(
+                name: "ExternalRecommendedTrackTitle",
+                table: "library_expansion_recommendations",
+                type: "TEXT",
+                maxLength: 256,
+                nullable: true);
+
+            migrationBuilder.CreateTable(
+                name: "dynamic_playlist_excluded_tracks",
+                columns: table => new
+                {
+                    Id = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    PlaylistId = table.Column<int>(type: "INTEGER", nullable: false),
+                    TrackId = table.Column<int>(type: "INTEGER", nullable: false),
+                    ExcludedAt = table.Column<DateTime>(type: "TEXT", nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_dynamic_playlist_excluded_tracks", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_dynamic_playlist_excluded_tracks_playlists_PlaylistId",
+                        column: x => x.PlaylistId,
+                        principalTable: "playlists",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                    table.ForeignKey(
+                        name: "FK_dynamic_playlist_excluded_tracks_tracks_TrackId",
+                        column: x => x.TrackId,
+                        principalTable: "tracks",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateTable(
+                name: "track_enricher_attempts",
+                columns: table => new
+                {
+                    Id = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    TrackId = table.Column<int>(type: "INTEGER", nullable: false),
+                    AttemptCount = table.Column<int>(type: "INTEGER", nullable: false, defaultValue: 0),
+                    IsPermanentFailure = table.Column<bool>(type: "INTEGER", nullable: false, defaultValue: false),
+                    LastAttemptUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                    LastError = table.Column<string>(type: "TEXT", maxLength: 500, nullable: true),
+                    SourceName = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_track_enricher_attempts", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_track_enricher_attempts_tracks_TrackId",
+                        column: x => x.TrackId,
+                        principalTable: "tracks",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateIndex(
+                name: "idx_excluded_tracks_playlist_track",
+                table: "dynamic_playlist_excluded_tracks",
+                columns: new[] { "PlaylistId", "TrackId" },
+                unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "IX_dynamic_playlist_excluded_tracks_TrackId",
+                table: "dynamic_playlist_excluded_tracks",
+                column: "TrackId");
+
+            migrationBuilder.CreateIndex(
+                name: "idx_enricher_attempt_permanent",
+                table: "track_enricher_attempts",
+                column: "IsPermanentFailure");
+
+            migrationBuilder.CreateIndex(
+                name: "idx_enricher_attempt_track_source",
+                table: "track_enricher_attempts",
+                columns: new[] { "TrackId", "SourceName" },
+                unique: true);
         }
 
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
+            migrationBuilder.DropTable(
+                name: "dynamic_playlist_excluded_tracks");
+
+            migrationBuilder.DropTable(
+                name: "track_enricher_attempts");
+
+            migrationBuilder.DropColumn(
+                name: "AudioBufferCount",
+                table: "user_preferences");
+
+            migrationBuilder.DropColumn(
+                name: "AudioBufferLatencyMs",
+                table: "user_preferences");
+
+            migrationBuilder.DropColumn(
+                name: "SuppressQueueAbandonPrompt",
+                table: "user_preferences");
+
+            migrationBuilder.DropColumn(
+                name: "PlaybackErrorAt",
+                table: "tracks");
+
+            migrationBuilder.DropColumn(
+                name: "PlaybackErrorReason",
+                table: "tracks");
+
+            migrationBuilder.DropColumn(
+                name: "EnrichmentAttemptCount",
+                table: "track_processing_status");
+
+            migrationBuilder.DropColumn(
+                name: "ExternalDescriptorSummary",
+                table: "library_expansion_recommendations");
+
+            migrationBuilder.DropColumn(
+                name: "ExternalLookupUrl",
+                table: "library_expansion_recommendations");
+
+            migrationBuilder.DropColumn(
+                name: "ExternalRecommendedTrackTitle",
+                table: "library_expansion_recommendations");
+
             // Down drops all four columns, so any saved rescan schedule, time, anchor and last-run
             // value is lost when rolling back. Reapplying Up brings back the defaults, not the
             // user's settings.

@@ -49,11 +49,22 @@ namespace PelvaZo.Data.Migrations
                 keyValue: 1,
                 columns: new[] { "AiMonthlyCallCapGeminiApi", "AiMonthlyCallCapGeminiCli", "GeminiApiModel", "GeminiCliModel" },
                 values: new object[] { 0, 0, "gemini-2.0-flash", "" });
+
+            // The target model also adds the track language from here on.
+            migrationBuilder.AddColumn<string>(
+                name: "Language",
+                table: "tracks",
+                type: "TEXT",
+                nullable: true);
         }
 
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
+            migrationBuilder.DropColumn(
+                name: "Language",
+                table: "tracks");
+
             // Dropping these columns also discards any values stored in them.
             migrationBuilder.DropColumn(
                 name: "AiMonthlyCallCapGeminiApi",

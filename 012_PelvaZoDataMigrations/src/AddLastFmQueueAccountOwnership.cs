@@ -39,8 +39,8 @@ namespace PelvaZo.Data.Migrations
                     SessionFingerprint = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
                     AccountKey = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
                     Username = table.Column<string>(type: "TEXT", maxLength: 500, nullable: false),
-                    Revision = table.Column<long>(type: "INTEGER", nullable: false),
-                    LastSeenAt = table.Column<DateTime>(type: "TEXT", nullable: false)
+                    RegisteredUnixTime = table.Column<long>(type: "INTEGER", nullable: false),
+                    VerifiedAt = table.Column<DateTime>(type: "TEXT", nullable: false)
                 },
                 constraints: table =>
                 {

@@ -10,8 +10,8 @@ namespace PelvaZo.Data.Migrations;
 public partial class AddLibraryExpansionRecommendations : Migration {
     /// <inheritdoc />
     protected override void Up(MigrationBuilder migrationBuilder) {
-        // GeneratedAt defaults to SQLite CURRENT_TIMESTAMP, which is UTC text such as "2026-03-22
-        // 22:02:30". ReviewStatus defaults to "pending", and both scores default to 0 when an
+        // CreatedAt defaults to SQLite CURRENT_TIMESTAMP, which is UTC text such as "2026-03-22
+        // 22:02:30". ReviewStatus defaults to "pending", and both counts default to 0 when an
         // insert omits them.
         migrationBuilder.CreateTable(
             name: "library_expansion_recommendations",
@@ -24,14 +24,14 @@ public partial class AddLibraryExpansionRecommendations : Migration {
                 AlbumTitle = table.Column<string>(type: "TEXT", maxLength: 256, nullable: true),
                 SampleTrackId = table.Column<int>(type: "INTEGER", nullable: true),
                 SampleTrackTitle = table.Column<string>(type: "TEXT", maxLength: 256, nullable: true),
-                Confidence = table.Column<double>(type: "REAL", nullable: false),
-                SimilarityScore = table.Column<int>(type: "INTEGER", nullable: false, defaultValue: 0),
-                DiscoveryScore = table.Column<int>(type: "INTEGER", nullable: false, defaultValue: 0),
-                WhyNowSummary = table.Column<string>(type: "TEXT", maxLength: 300, nullable: true),
-                RecommendationReason = table.Column<string>(type: "TEXT", maxLength: 1000, nullable: true),
+                AverageSimilarity = table.Column<double>(type: "REAL", nullable: false),
+                MatchCount = table.Column<int>(type: "INTEGER", nullable: false, defaultValue: 0),
+                NormalizedConfidence = table.Column<int>(type: "INTEGER", nullable: false, defaultValue: 0),
+                SeedSummary = table.Column<string>(type: "TEXT", maxLength: 300, nullable: true),
+                ExplanationText = table.Column<string>(type: "TEXT", maxLength: 1000, nullable: true),
                 InputSnapshotHash = table.Column<string>(type: "TEXT", maxLength: 128, nullable: false),
                 ReviewStatus = table.Column<string>(type: "TEXT", maxLength: 16, nullable: false, defaultValue: "pending"),
-                GeneratedAt = table.Column<DateTime>(type: "TEXT", nullable: false, defaultValueSql: "CURRENT_TIMESTAMP"),
+                CreatedAt = table.Column<DateTime>(type: "TEXT", nullable: false, defaultValueSql: "CURRENT_TIMESTAMP"),
                 ReviewedAt = table.Column<DateTime>(type: "TEXT", nullable: true)
             },
             constraints: table => {

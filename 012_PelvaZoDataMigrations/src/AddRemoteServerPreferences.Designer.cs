@@ -10,8 +10,6 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 namespace PelvaZo.Data.Migrations
 {
-    [DbContext(typeof(PelvaZoDbContext))]
-    [Migration("20260422144450_AddRemoteServerPreferences")]
     public partial class AddRemoteServerPreferences : Migration
     {
         /// <inheritdoc />

@@ -9,8 +9,6 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 namespace PelvaZo.Data.Migrations
 {
-    [DbContext(typeof(PelvaZoDbContext))]
-    [Migration("20260923134520_AddRemoteServerPublicEndpoint")]
     public partial class AddRemoteServerPublicEndpoint : Migration
     {
         /// <inheritdoc />

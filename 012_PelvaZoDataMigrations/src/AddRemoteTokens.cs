@@ -12,6 +12,46 @@ namespace PelvaZo.Data.Migrations
     [Migration("20260422181050_AddRemoteTokens")]
     public partial class AddRemoteTokens : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.CreateTable(
+                name: "remote_tokens",
+                columns: table => new
+                {
+                    Id = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    CreatedAt = table.Column<DateTime>(type: "TEXT", nullable: false, defaultValueSql: "CURRENT_TIMESTAMP"),
+                    LastUsedAt = table.Column<DateTime>(type: "TEXT", nullable: true),
+                    LastUsedIp = table.Column<string>(type: "TEXT", maxLength: 64, nullable: true),
+                    Name = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                    RevokedAt = table.Column<DateTime>(type: "TEXT", nullable: true),
+                    TokenHash = table.Column<string>(type: "TEXT", maxLength: 128, nullable: false)
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_remote_tokens", x => x.Id);
+                });
+
+            migrationBuilder.CreateIndex(
+                name: "idx_remote_tokens_hash",
+                table: "remote_tokens",
+                column: "TokenHash",
+                unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "idx_remote_tokens_revoked_at",
+                table: "remote_tokens",
+                column: "RevokedAt");
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropTable(
+                name: "remote_tokens");
+        }
+
         /// <summary>
         /// Snapshot of the whole model as it stands after this migration; EF Core diffs the next
         /// migration against it, so a hand edit here makes the next generated migration add or drop

@@ -67,10 +67,10 @@ namespace PelvaZo.Data.Migrations
                 {
                     Id = table.Column<int>(type: "INTEGER", nullable: false)
                         .Annotation("Sqlite:Autoincrement", true),
-                    TrackTitle = table.Column<string>(type: "TEXT", maxLength: 500, nullable: false),
-                    ArtistName = table.Column<string>(type: "TEXT", maxLength: 500, nullable: false),
-                    AlbumArtistName = table.Column<string>(type: "TEXT", maxLength: 500, nullable: true),
-                    AlbumTitle = table.Column<string>(type: "TEXT", maxLength: 500, nullable: true),
+                    Track = table.Column<string>(type: "TEXT", maxLength: 500, nullable: false),
+                    Artist = table.Column<string>(type: "TEXT", maxLength: 500, nullable: false),
+                    AlbumArtist = table.Column<string>(type: "TEXT", maxLength: 500, nullable: true),
+                    Album = table.Column<string>(type: "TEXT", maxLength: 500, nullable: true),
                     DurationSeconds = table.Column<int>(type: "INTEGER", nullable: true),
                     TrackNumber = table.Column<int>(type: "INTEGER", nullable: true),
                     Timestamp = table.Column<long>(type: "INTEGER", nullable: false),

@@ -10,8 +10,6 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 namespace PelvaZo.Data.Migrations
 {
-    [DbContext(typeof(PelvaZoDbContext))]
-    [Migration("20260717144008_AddRoamingSessionOwner")]
     public partial class AddRoamingSessionOwner : Migration
     {
         /// <inheritdoc />

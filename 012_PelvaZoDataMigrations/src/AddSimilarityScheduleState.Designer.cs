@@ -30,9 +30,11 @@ namespace PelvaZo.Data.Migrations
 
             migrationBuilder.UpdateData(
                 table: "user_preferences",
-                keyColumn: "Id",
-                keyValue: 1,
+                keyColumns: new[] { "Id" },
+                keyColumnTypes: new[] { "INTEGER" },
+                keyValues: new object[] { 1 },
                 columns: new[] { "SimilarityComputationLastRunUtc", "SimilarityComputationScheduleAnchorUtc" },
+                columnTypes: new[] { "TEXT", "TEXT" },
                 values: new object[] { null, null });
         }
 

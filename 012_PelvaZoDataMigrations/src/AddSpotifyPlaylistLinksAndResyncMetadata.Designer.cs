@@ -14,6 +14,52 @@ namespace PelvaZo.Data.Migrations
     public partial class AddSpotifyPlaylistLinksAndResyncMetadata : Migration
     {
         /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.CreateTable(
+                name: "spotify_playlist_links",
+                columns: table => new
+                {
+                    Id = table.Column<int>(type: "INTEGER", nullable: false)
+                        .Annotation("Sqlite:Autoincrement", true),
+                    CreatedAt = table.Column<DateTime>(type: "TEXT", nullable: false, defaultValueSql: "CURRENT_TIMESTAMP"),
+                    LastSyncedAt = table.Column<DateTime>(type: "TEXT", nullable: true),
+                    PlaylistId = table.Column<int>(type: "INTEGER", nullable: false),
+                    SpotifyPlaylistId = table.Column<string>(type: "TEXT", maxLength: 128, nullable: false),
+                    SpotifyPlaylistName = table.Column<string>(type: "TEXT", maxLength: 512, nullable: false),
+                    UpdatedAt = table.Column<DateTime>(type: "TEXT", nullable: false, defaultValueSql: "CURRENT_TIMESTAMP")
+                },
+                constraints: table =>
+                {
+                    table.PrimaryKey("PK_spotify_playlist_links", x => x.Id);
+                    table.ForeignKey(
+                        name: "FK_spotify_playlist_links_playlists_PlaylistId",
+                        column: x => x.PlaylistId,
+                        principalTable: "playlists",
+                        principalColumn: "Id",
+                        onDelete: ReferentialAction.Cascade);
+                });
+
+            migrationBuilder.CreateIndex(
+                name: "idx_spotify_playlist_links_playlist",
+                table: "spotify_playlist_links",
+                column: "PlaylistId",
+                unique: true);
+
+            migrationBuilder.CreateIndex(
+                name: "idx_spotify_playlist_links_spotify_id",
+                table: "spotify_playlist_links",
+                column: "SpotifyPlaylistId");
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropTable(
+                name: "spotify_playlist_links");
+        }
+
+        /// <inheritdoc />
         protected override void BuildTargetModel(ModelBuilder modelBuilder)
         {
 #pragma warning disable 612, 618

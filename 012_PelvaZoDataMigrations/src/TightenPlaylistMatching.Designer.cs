@@ -9,8 +9,6 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 namespace PelvaZo.Data.Migrations
 {
-    [DbContext(typeof(PelvaZoDbContext))]
-    [Migration("20260928194512_TightenPlaylistMatching")]
     public partial class TightenPlaylistMatching : Migration
     {
         /// <inheritdoc />

@@ -6,6 +6,7 @@ public enum QueueItemStatus
     /// Unplayed has value zero, the default for an unset status.
     /// </summary>
     Unplayed,
+    Upcoming = Unplayed,
     Playing,
     Played,
     Skipped
