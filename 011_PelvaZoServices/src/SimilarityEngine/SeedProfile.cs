@@ -27,15 +27,15 @@ public record SeedProfile
     /// <summary>Average production quality [0-1].</summary>
     public double? AvgProductionQuality { get; init; }
 
-    /// <summary>Normalized weight vector for genres found in the seed (0-1).</summary>
+    /// <summary>Normalized weight vector for genres found in the seed: summed confidence per seed track (0-100).</summary>
     public IReadOnlyDictionary<string, double> GenreWeights { get; init; } = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
-    /// <summary>Normalized weight vector for subgenres found in the seed (0-1).</summary>
+    /// <summary>Normalized weight vector for subgenres found in the seed: summed confidence per seed track (0-100).</summary>
     public IReadOnlyDictionary<string, double> SubgenreWeights { get; init; } = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
-    /// <summary>Normalized weight vector for moods found in the seed (0-1).</summary>
+    /// <summary>Normalized weight vector for moods found in the seed: summed confidence per seed track (0-100).</summary>
     public IReadOnlyDictionary<string, double> MoodWeights { get; init; } = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
-    /// <summary>Normalized weight vector for themes found in the seed (0-1).</summary>
+    /// <summary>Normalized weight vector for themes found in the seed: summed confidence per seed track (0-100).</summary>
     public IReadOnlyDictionary<string, double> ThemeWeights { get; init; } = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
-    /// <summary>Normalized weight vector for instruments found in the seed (0-1).</summary>
+    /// <summary>Normalized weight vector for instruments found in the seed: summed confidence per seed track (0-100).</summary>
     public IReadOnlyDictionary<string, double> InstrumentWeights { get; init; } = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Most common vocal gender in the seed.</summary>
