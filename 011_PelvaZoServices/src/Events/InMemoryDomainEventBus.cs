@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using PelvaZo.Domain.Events;
 using Microsoft.Extensions.Logging;
 
 namespace PelvaZo.Services.Events;
