@@ -50,13 +50,13 @@ public partial class LibraryBrowseService : ILibraryBrowseService
             .OrderBy(g => g.Key)
             .ToListAsync(cancellationToken);
 
-        // Only the keys go on, in descending count order; the counts themselves are dropped here.
+        // Keys and counts go on in descending count order.
         IReadOnlyList<FacetBrowseResult> genreResults = BuildNormalizedFacetResults(
-            genreCounts.Select(r => r.Key),
+            genreCounts.Select(r => (r.Key, r.Count)),
             "genre");
 
         IReadOnlyList<FacetBrowseResult> moodResults = BuildNormalizedFacetResults(
-            moodCounts.Select(r => r.Key),
+            moodCounts.Select(r => (r.Key, r.Count)),
             "mood");
 
         genreResults = await AppendSemanticGenreFacetResultsAsync(

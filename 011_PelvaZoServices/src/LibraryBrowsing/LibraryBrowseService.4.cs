@@ -162,7 +162,7 @@ public partial class LibraryBrowseService(IDbContextFactory<PelvaZoDbContext> co
             .Select(a => a with
             {
                 SemanticScore = bestMatchByAlbum[(a.Title, a.Artist)].Score,
-                MatchSource = bestMatchByAlbum[(a.Title, a.Artist)].Source
+                SemanticMatchLabel = bestMatchByAlbum[(a.Title, a.Artist)].Source
             })
             .OrderByDescending(a => a.SemanticScore)
             .ThenBy(a => a.Artist, StringComparer.OrdinalIgnoreCase)
@@ -179,12 +179,10 @@ public partial class LibraryBrowseService(IDbContextFactory<PelvaZoDbContext> co
     {
         await using PelvaZoDbContext context = await contextFactory.CreateDbContextAsync(cancellationToken);
 
-        // These are exact, whole-value comparisons with no partial matching. Tracks without
-        // Content never match.
+        // These are exact, whole-value comparisons with no partial matching.
         return await context.Tracks
-            .Where(t => t.Content != null &&
-                (t.Content.Title == query || t.Content.Artist == query ||
-                 t.Content.Album == query || t.Content.Genre == query || t.Content.FilePath == query))
+            .Where(t => t.Title == query || t.Artist == query ||
+                 t.Album == query || t.Genres.Any(g => g.Genre == query) || t.FilePath == query)
             .ToListAsync(cancellationToken);
     }
 }

@@ -33,7 +33,7 @@ public static class EnrichmentFieldSelection
         ScalarRow(EnrichmentField.EnergyLevel, "Energy Level", current.EnergyLevel, proposed.EnergyLevel, rows);
         ScalarRow(EnrichmentField.Brightness, "Brightness", current.Brightness, proposed.Brightness, rows);
         ScalarRow(EnrichmentField.Warmth, "Warmth", current.Warmth, proposed.Warmth, rows);
-        ScalarRow(EnrichmentField.Distortion, "Distortion", current.DistortionLevel, proposed.DistortionLevel, rows);
+        ScalarRow(EnrichmentField.DistortionLevel, "Distortion", current.DistortionLevel, proposed.DistortionLevel, rows);
         ScalarRow(EnrichmentField.DynamicRange, "Dynamic Range", current.DynamicRange, proposed.DynamicRange, rows);
         // The track-level prominence wins over the vocal-characteristics one on the current side,
         // while the proposed side prefers the vocal-characteristics value; either side may be
@@ -54,20 +54,20 @@ public static class EnrichmentFieldSelection
         ScalarRow(EnrichmentField.ProductionQuality, "Production Quality", current.ProductionQuality, production?.ProductionQuality, rows);
 
         IdRow(EnrichmentField.Language, "Language", current.Language, proposed.Language, rows);
-        IdRow(EnrichmentField.MusicVideoUrl, "Music Video", current.MusicVideoUrl, proposed.MusicVideoUrl, rows);
-        TextRow(EnrichmentField.AlbumArtworkUrl, "Album Artwork", current.ArtworkUrl, proposed.AlbumArtworkUrl, rows);
+        IdRow(EnrichmentField.MusicVideo, "Music Video", current.MusicVideoUrl, proposed.MusicVideoUrl, rows);
+        TextRow(EnrichmentField.AlbumArtwork, "Album Artwork", current.ArtworkUrl, proposed.AlbumArtworkUrl, rows);
         // The current artwork only counts as the artist artwork when it is the exact same URL, so
         // any other proposed artist URL always shows as a change against an empty current value.
-        TextRow(EnrichmentField.ArtistArtworkUrl, "Artist Artwork", string.Equals(current.ArtworkUrl, proposed.ArtistArtworkUrl, StringComparison.Ordinal) ? current.ArtworkUrl : null, proposed.ArtistArtworkUrl, rows);
+        TextRow(EnrichmentField.ArtistArtwork, "Artist Artwork", string.Equals(current.ArtworkUrl, proposed.ArtistArtworkUrl, StringComparison.Ordinal) ? current.ArtworkUrl : null, proposed.ArtistArtworkUrl, rows);
 
         if (artwork is not null && current.ArtworkUrl is not null)
         {
             // Review only applies when the track already has artwork, since a first picture
             // replaces nothing. Rows skipped as empty are never marked.
-            ReviewRequirement(EnrichmentField.AlbumArtworkUrl, proposed.AlbumArtworkUrl, artwork.ApprovedAlbumUrls, artwork.DownloadsToCache, artwork, rows);
+            ReviewRequirement(EnrichmentField.AlbumArtwork, proposed.AlbumArtworkUrl, artwork.ApprovedAlbumUrls, artwork.DownloadsToCache, artwork, rows);
             // Artist artwork is only downloaded to the cache when no album artwork URL is
             // proposed, so the album URL takes the cache slot when both are present.
-            ReviewRequirement(EnrichmentField.ArtistArtworkUrl, proposed.ArtistArtworkUrl, artwork.ApprovedArtistUrls, artwork.DownloadsToCache && string.IsNullOrWhiteSpace(proposed.AlbumArtworkUrl), artwork, rows);
+            ReviewRequirement(EnrichmentField.ArtistArtwork, proposed.ArtistArtworkUrl, artwork.ApprovedArtistUrls, artwork.DownloadsToCache && string.IsNullOrWhiteSpace(proposed.AlbumArtworkUrl), artwork, rows);
         }
 
         return rows;
@@ -98,7 +98,7 @@ public static class EnrichmentFieldSelection
             Keep(EnrichmentField.EnergyLevel, proposed.EnergyLevel, keep),
             Keep(EnrichmentField.Brightness, proposed.Brightness, keep),
             Keep(EnrichmentField.Warmth, proposed.Warmth, keep),
-            Keep(EnrichmentField.Distortion, proposed.DistortionLevel, keep),
+            Keep(EnrichmentField.DistortionLevel, proposed.DistortionLevel, keep),
             Keep(EnrichmentField.DynamicRange, proposed.DynamicRange, keep),
             Keep(EnrichmentField.VocalProminence, proposed.VocalProminence, keep),
             Keep(EnrichmentField.Genres, proposed.Genres, keep),
@@ -109,9 +109,9 @@ public static class EnrichmentFieldSelection
             vocal is null || vocal.VocalGender is null && vocal.VocalStyle is null && vocal.VocalProminence is null ? null : vocal,
             production is null || production.ProductionStyle is null && production.ProductionQuality is null ? null : production,
             proposed.MusicBrainzId,
-            Keep(EnrichmentField.MusicVideoUrl, proposed.MusicVideoUrl, keep),
-            Keep(EnrichmentField.AlbumArtworkUrl, proposed.AlbumArtworkUrl, keep),
-            Keep(EnrichmentField.ArtistArtworkUrl, proposed.ArtistArtworkUrl, keep),
+            Keep(EnrichmentField.MusicVideo, proposed.MusicVideoUrl, keep),
+            Keep(EnrichmentField.AlbumArtwork, proposed.AlbumArtworkUrl, keep),
+            Keep(EnrichmentField.ArtistArtwork, proposed.ArtistArtworkUrl, keep),
             Keep(EnrichmentField.Language, proposed.Language, keep));
     }
 
@@ -169,7 +169,7 @@ public static class EnrichmentFieldSelection
         bool isNew = currentValue is null;
         // Differing values get the note, while equal values produce an unchecked row with no note.
         bool differs = !isNew && currentValue != proposedValue;
-        rows.Add(new(field, name, currentValue ?? string.Empty, proposedValue!, HasChange: isNew, DefaultSelected: isNew, Note: differs ? ExistingValueKeptNote : null));
+        rows.Add(new(field, name, currentValue ?? string.Empty, proposedValue!, HasChange: isNew, IsSelectedByDefault: isNew, Note: differs ? ExistingValueKeptNote : null));
     }
 
     private static void ListRow(EnrichmentField field, string name, IReadOnlyList<string> currentValues, IEnumerable<string>? proposedValues, List<EnrichmentFieldRow> rows)

@@ -303,7 +303,7 @@ public sealed class FavoritesExportCoordinator : IFavoritesExportCoordinator, IA
         try
         {
             config = await ReadConfigurationAsync(ct).ConfigureAwait(false);
-            SetStatus(FavoritesExportState.Refreshing, DisplayPath(config));
+            SetStatus(FavoritesExportState.Running, DisplayPath(config));
             var playlist = await _reconciler.ReconcileAsync(ct).ConfigureAwait(false);
             reconciled = true;
             if (!config.Enabled)
@@ -326,7 +326,7 @@ public sealed class FavoritesExportCoordinator : IFavoritesExportCoordinator, IA
                 },
                 token => EnterPublicationAsync(generation, epoch, config, token),
                 ct).ConfigureAwait(false);
-            if (result.Published) SetStatus(FavoritesExportState.Published, result.DestinationPath, published: true);
+            if (result.Published) SetStatus(FavoritesExportState.Current, result.DestinationPath, published: true);
             else
             {
                 // An unpublished write means this pass was superseded, so a fresh generation is
@@ -363,10 +363,14 @@ public sealed class FavoritesExportCoordinator : IFavoritesExportCoordinator, IA
             _reconciliationError = error;
             ready = _waiters.Where(x => x.Generation <= _completed).ToArray();
             foreach (var waiter in ready) _waiters.Remove(waiter);
-            _status = snapshot = _status with { CompletedGeneration = _completed, RequestedGeneration = _requested };
             // The pass state survives unless more work is queued; a request that arrived during
             // the pass shows Pending so the worker's next loop is visible to observers.
-            snapshot.State = !_stopped && _requested > _completed ? FavoritesExportState.Pending : _status.State;
+            _status = snapshot = _status with
+            {
+                CompletedGeneration = _completed,
+                RequestedGeneration = _requested,
+                State = !_stopped && _requested > _completed ? FavoritesExportState.Pending : _status.State,
+            };
         }
         Notify(snapshot);
         foreach (var waiter in ready)

@@ -11,8 +11,8 @@ public static class PlaylistExportRenderer
     /// </summary>
     public static PlaylistExportFormat ParseFormat(string format) => format?.Trim().ToLowerInvariant() switch
     {
-        "m3u" or "m3u8" => PlaylistExportFormat.m3u,
-        "pls" => PlaylistExportFormat.pls,
+        "m3u" or "m3u8" => PlaylistExportFormat.M3u,
+        "pls" => PlaylistExportFormat.Pls,
         _ => throw new ArgumentException("Unsupported playlist format.", nameof(format))
     };
 
@@ -24,7 +24,7 @@ public static class PlaylistExportRenderer
         }
         string directory = Path.GetDirectoryName(Path.GetFullPath(destinationPath))!;
         StringBuilder sb = new();
-        sb.AppendLine(format == PlaylistExportFormat.pls ? "[playlist]" : "#EXTM3U");
+        sb.AppendLine(format == PlaylistExportFormat.Pls ? "[playlist]" : "#EXTM3U");
         for (int i = 0; i < tracks.Count; i++)
         {
             PlaylistExportTrack track = tracks[i];
@@ -39,7 +39,7 @@ public static class PlaylistExportRenderer
             string title = Regex.Replace((track.Artist + " - " + track.Title).Trim(' ', '-'), "[\\r\\n]+", " ");
             // Integer division truncates, so 1999 ms gives 1 second; a missing duration gives 0.
             int seconds = (track.DurationMs ?? 0) / 1000;
-            if (format == PlaylistExportFormat.pls)
+            if (format == PlaylistExportFormat.Pls)
             {
                 // PLS keys are numbered from 1, and NumberOfEntries below must equal the last
                 // number.
@@ -54,7 +54,7 @@ public static class PlaylistExportRenderer
                 sb.AppendLine(location);
             }
         }
-        if (format == PlaylistExportFormat.pls)
+        if (format == PlaylistExportFormat.Pls)
         {
             sb.AppendLine($"NumberOfEntries={tracks.Count}");
             sb.AppendLine("Version=2");

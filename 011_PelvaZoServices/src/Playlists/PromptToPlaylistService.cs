@@ -90,7 +90,7 @@ public sealed class PromptToPlaylistService : IPromptToPlaylistService
                     // grounded against the same vocabulary that was sent in the request.
                     var grounded = GroundResponse(providerResult.Response!, vocab);
                     return new PromptToPlaylistInterpretation(
-                        PromptToPlaylistStatus.Success,
+                        PromptToPlaylistStatus.Generated,
                         grounded,
                         providerResult.Message,
                         providerResult.ProviderName);
@@ -144,12 +144,12 @@ public sealed class PromptToPlaylistService : IPromptToPlaylistService
         var interpretation = await InterpretAsync(prompt, cancellationToken);
         // Any non-success outcome is passed through with its status and message, and nothing is
         // written to the database.
-        if (interpretation.Status != PromptToPlaylistStatus.Success || interpretation.GroundedResponse == null)
+        if (interpretation.Status != PromptToPlaylistStatus.Generated || interpretation.GroundedResponse == null)
         {
             return new PromptToPlaylistResult(
                 interpretation.Status,
                 PlaylistId: null,
-                Name: null,
+                PlaylistName: null,
                 Interpretation: null,
                 Message: interpretation.Message,
                 ProviderName: interpretation.ProviderName);
@@ -194,10 +194,10 @@ public sealed class PromptToPlaylistService : IPromptToPlaylistService
         // The returned task is not awaited, so this method returns before generation finishes.
         // CancellationToken.None keeps generation from being cancelled along with this request.
         if (startGeneration)
-            _generationService.StartGenerationAsync(playlist.Id, CancellationToken.None, force: false);
+            _generationService.StartGenerationAsync(playlist.Id, CancellationToken.None, topUp: false);
 
         return new PromptToPlaylistResult(
-            PromptToPlaylistStatus.Success,
+            PromptToPlaylistStatus.Generated,
             playlist.Id,
             name,
             grounded.Interpretation,

@@ -185,12 +185,12 @@ public sealed class TrackDuplicateDetectionService : IDuplicateTrackDetectionSer
                     // A result other than None always carries at least one match.
                     var existing = result.Matches![0];
                     pairs.Add(new IntraPlaylistDuplicatePair(
-                        ExistingTrackId:     existing.Id,
-                        ExistingTitle:       existing.Title ?? "Unknown",
-                        ExistingArtist:      existing.Artist ?? "Unknown",
-                        DuplicateTrackId:    entry.TrackId,
-                        DuplicateTitle:      entry.Track.Title ?? "Unknown",
-                        DuplicateArtist:     entry.Track.Artist ?? "Unknown",
+                        KeepTrackId:         existing.Id,
+                        KeepTitle:           existing.Title ?? "Unknown",
+                        KeepArtist:          existing.Artist ?? "Unknown",
+                        RemoveTrackId:       entry.TrackId,
+                        RemoveTitle:         entry.Track.Title ?? "Unknown",
+                        RemoveArtist:        entry.Track.Artist ?? "Unknown",
                         Confidence:          result.Confidence,
                         Reason:              result.Reason ?? "Duplicate detected"));
                 }

@@ -480,7 +480,7 @@ public sealed class LastFmAccountSessionService : ILastFmAccountSessionService
                 var rows = await db.PendingScrobbles.Where(p => batch.Contains(p.Id) &&
                     p.OwnerAccountKey == null && p.OwnerSessionFingerprint == null).ToListAsync(ct).ConfigureAwait(false);
                 if (discard) db.PendingScrobbles.RemoveRange(rows);
-                else foreach (var row in rows) { row.OwnerAccountKey = state.AccountKey; row.OwnerSessionFingerprint = null; row.VerificationState = 0; }
+                else foreach (var row in rows) { row.OwnerAccountKey = state.AccountKey; row.OwnerSessionFingerprint = null; }
                 await db.SaveChangesAsync(ct).ConfigureAwait(false);
             }
             await transaction.CommitAsync(ct).ConfigureAwait(false);

@@ -53,14 +53,14 @@ public sealed class PlaylistMatchingAiService(
             cancellationToken.ThrowIfCancellationRequested();
             // Any cap result other than Proceed stops all remaining batches, and the tracks
             // labelled so far are still returned.
-            if (await capService.CheckCapAsync(provider, cancellationToken) != CapCheckResult.Proceed) break;
+            if (await capService.CheckCapAsync(provider, cancellationToken) != CapCheckResult.Allowed) break;
             string? raw;
             try { raw = await client.CompleteAsync(PlaylistMatchingPrompt.BuildStyles(seedStyles, batch), false, cancellationToken); }
             catch (Exception ex) when (ex is not OperationCanceledException) { logger.LogWarning(ex, "Playlist style assistance failed for {Provider}", provider); break; }
             if (raw is null) break;
             // Usage is recorded only after a non-null reply, so failed or empty calls never count
             // against the cap.
-            await capService.RecordCallAsync(provider, "playlist-style-assist", cancellationToken: cancellationToken);
+            await capService.RecordCallAsync(provider, "playlist-style-assist", ct: cancellationToken);
             var parsed = PlaylistMatchingPrompt.ParseStyles(raw, [.. batch.Select(t => t.Id)]);
             // Tracks the reply leaves out are neither cached nor added to the result, so the next
             // call retries them.
@@ -92,12 +92,12 @@ public sealed class PlaylistMatchingAiService(
         foreach (var batch in tracks.Take(100).Chunk(BatchSize))
         {
             cancellationToken.ThrowIfCancellationRequested();
-            if (await capService.CheckCapAsync(provider, cancellationToken) != CapCheckResult.Proceed) break;
+            if (await capService.CheckCapAsync(provider, cancellationToken) != CapCheckResult.Allowed) break;
             string? raw;
             try { raw = await client.CompleteAsync(PlaylistMatchingPrompt.BuildReview(seedStyles, batch), true, cancellationToken); }
             catch (Exception ex) when (ex is not OperationCanceledException) { logger.LogWarning(ex, "Playlist final review failed for {Provider}", provider); break; }
             if (raw is null) break;
-            await capService.RecordCallAsync(provider, "playlist-review", cancellationToken: cancellationToken);
+            await capService.RecordCallAsync(provider, "playlist-review", ct: cancellationToken);
             foreach (var (id, verdict) in PlaylistMatchingPrompt.ParseReview(raw, [.. batch.Select(t => t.Id)]))
                 verdicts[id] = verdict;
         }

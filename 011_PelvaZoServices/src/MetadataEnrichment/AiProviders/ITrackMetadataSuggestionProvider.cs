@@ -32,5 +32,11 @@ public enum TrackMetadataSuggestionProviderStatus
     Unavailable = 2,
 
     /// <summary>The provider attempted execution and failed.</summary>
-    Failed = 3
+    Failed = 3,
+
+    /// <summary>The provider lacks a setting it needs, such as its model.</summary>
+    NotConfigured = 4,
+
+    /// <summary>The provider answered, but not with a usable suggestion.</summary>
+    Invalid = 5
 }

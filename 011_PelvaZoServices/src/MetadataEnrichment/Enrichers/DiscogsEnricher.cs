@@ -101,7 +101,7 @@ public class DiscogsEnricher(
                 .ToList();
 
             return new EnrichmentResult(
-                SourceName: SourceName,
+                Source: SourceName,
                 Genres: genres,
                 Subgenres: subgenres);
         }

@@ -145,24 +145,9 @@ public class LastFmEnricher : IMetadataEnricher, IMetadataEnricherAvailability
 
         // Only genres and moods come from this source; all other fields stay null.
         return new EnrichmentResult(
-            ApiSource: SourceName,
-            EnergyScore: null,
-            Acousticness: null,
-            Danceability: null,
-            Instrumentalness: null,
-            Liveness: null,
-            Speechiness: null,
-            Valence: null,
+            Source: SourceName,
             Genres: genres,
-            Subgenres: null,
-            Moods: moods,
-            Themes: null,
-            Instruments: null,
-            VocalCharacteristics: null,
-            ProductionStyle: null,
-            EnergyExplanation: null,
-            Summary: null,
-            RawJson: null);
+            Moods: moods);
     }
 
     private static bool IsGenreTag(string tag)

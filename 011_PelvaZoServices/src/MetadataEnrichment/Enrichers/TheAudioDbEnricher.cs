@@ -140,27 +140,15 @@ public class TheAudioDbEnricher : IMetadataEnricher, IMetadataEnricherAvailabili
         if (!string.IsNullOrWhiteSpace(audioDbTrack.Style))
             subgenres.Add(new EnrichedSubgenre(audioDbTrack.Style, Confidence: 65));
 
+        // TheAudioDB provides no BPM or audio features, so those stay null.
         return new EnrichmentResult(
-            SourceName:               SourceName,
-            BPM:                      null,   // TheAudioDB doesn't provide BPM or key
-            EnergyLevel:              null,
-            DanceabilityLevel:        null,
-            Acousticness:             null,
-            Instrumentalness:         null,
-            Valence:                  null,
-            VocalCharacter:           null,
+            Source:                   SourceName,
             Genres:                   genres.Count > 0 ? genres : null,
             Subgenres:                subgenres.Count > 0 ? subgenres : null,
             Moods:                    moods.Count > 0 ? moods : null,
-            Themes:                   null,
-            Instruments:              null,
-            Vocals:                   null,
-            ProductionStyle:          null,
-            MusicalKey:               null,
-            MusicVidUrl:              NullIfEmpty(audioDbTrack.MusicVid),
-            AudioDbAlbumThumbUrl:     NullIfEmpty(audioDbTrack.AlbumThumb),
-            AudioDbArtistThumbUrl:    NullIfEmpty(audioDbTrack.ArtistThumb),
-            RawSourceData:            null);
+            MusicVideoUrl:            NullIfEmpty(audioDbTrack.MusicVid),
+            AlbumArtworkUrl:          NullIfEmpty(audioDbTrack.AlbumThumb),
+            ArtistArtworkUrl:         NullIfEmpty(audioDbTrack.ArtistThumb));
     }
 
     private async Task<AudioDbTrack?> LookupByMbidAsync(

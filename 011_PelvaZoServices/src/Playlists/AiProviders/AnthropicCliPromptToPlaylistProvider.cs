@@ -34,7 +34,7 @@ public sealed class AnthropicCliPromptToPlaylistProvider(ILogger<AnthropicCliPro
         {
             // If the executable is missing, the start error is caught below and reported as
             // Failed, not Unavailable.
-            var response = await processRunner.RunAsync(startInfo, PromptToPlaylistPromptBuilder.Build(request, compact: false), cancellationToken);
+            var response = await processRunner.RunAsync(startInfo, PromptToPlaylistPromptBuilder.Build(request, strictOutput: false), cancellationToken);
             // Any non-zero exit code is treated as failure, and standard error is logged only,
             // never returned to the caller.
             if (response.ExitCode != 0)

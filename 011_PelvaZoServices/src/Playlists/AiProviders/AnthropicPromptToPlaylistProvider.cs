@@ -58,7 +58,7 @@ public sealed class AnthropicPromptToPlaylistProvider(
             max_tokens = 1200,
             messages = new object[]
             {
-                new { role = "user", content = PromptToPlaylistPromptBuilder.Build(request, compact: false) },
+                new { role = "user", content = PromptToPlaylistPromptBuilder.Build(request, strictOutput: false) },
             },
         });
 

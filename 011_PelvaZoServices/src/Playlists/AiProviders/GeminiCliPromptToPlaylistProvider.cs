@@ -47,7 +47,7 @@ public sealed class GeminiCliPromptToPlaylistProvider : IPromptToPlaylistProvide
         try
         {
             var response = await _processHost.SendAsync(
-                PromptToPlaylistPromptBuilder.Build(request, jsonIssue: false),
+                PromptToPlaylistPromptBuilder.Build(request, strictOutput: false),
                 model: model,
                 systemPrompt: null,
                 cancellationToken);

@@ -61,7 +61,7 @@ public sealed class GeminiPromptToPlaylistProvider : IPromptToPlaylistProvider
         var client = _httpClientFactory.CreateClient("Gemini");
         // Built with jsonIssue set to false, the same as both CLI providers; only the
         // OpenAI-compatible path may set it.
-        var prompt = PromptToPlaylistPromptBuilder.Build(request, jsonIssue: false);
+        var prompt = PromptToPlaylistPromptBuilder.Build(request, strictOutput: false);
 
         var payload = JsonSerializer.Serialize(new
         {

@@ -46,7 +46,7 @@ public sealed class OllamaPromptToPlaylistProvider(
             var payload = JsonSerializer.Serialize(new
             {
                 model,
-                prompt = PromptToPlaylistPromptBuilder.Build(request, compact: false),
+                prompt = PromptToPlaylistPromptBuilder.Build(request, strictOutput: false),
                 stream = false,
                 options = new { temperature = 0.3 },
             });

@@ -1,0 +1,7 @@
+namespace PelvaZo.Domain.Enums;
+
+public enum TrackSortDirection
+{
+    Ascending,
+    Descending
+}
