@@ -106,7 +106,9 @@ public sealed class TagNormalizationService : ITagNormalizationService
         SuggestGroups(v => new string(v.ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray()), 0.95,
             "Same letters with different separators");
 
-        var byValue = values.ToDictionary(v => v.Value, StringComparer.OrdinalIgnoreCase);
+        // Semantic scores are stored per spelling ignoring case; the most used spelling stands for the rest.
+        var byValue = values.GroupBy(v => v.Value, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.MaxBy(v => v.Count), StringComparer.OrdinalIgnoreCase);
         var semantic = await db.TagSemanticSimilarities.AsNoTracking()
             .Where(s => s.TagType.ToLower() == type && s.SimilarityScore >= MinSemanticSuggestionScore)
             .ToListAsync(cancellationToken);
