@@ -20,7 +20,7 @@ public sealed class GaplessPlaybackCoordinator : IDisposable
         // one count as neighbours, so played-later or skipped items don't break an album run.
         var orderedEntries = context.Kind == PlaybackNavigationKind.Queue
             ? context.LibraryOrder.Where(e => e.OccurrenceKey == context.CurrentOccurrenceKey
-                || e.Status == QueueItemStatus.Pending || e.Position < entry.Position).ToArray()
+                || e.Status == QueueItemStatus.Unplayed || e.Position < entry.Position).ToArray()
             : context.LibraryOrder;
         var current = orderedEntries.FirstOrDefault(e => e.OccurrenceKey == context.CurrentOccurrenceKey);
         var currentIndex = orderedEntries.ToList().FindIndex(e => e.OccurrenceKey == entry.OccurrenceKey);
