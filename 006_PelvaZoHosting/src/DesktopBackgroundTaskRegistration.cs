@@ -25,6 +25,8 @@ public static class DesktopBackgroundTaskRegistration
             ISimilarityWarmupService,
             PelvaZo.Services.SimilarityEngine.
             SimilarityWarmupService>();
+        services.TryAddSingleton<SimilarityCalculator>();
+        services.TryAddSingleton<ISemanticTagService, SemanticTagService>();
         services.TryAddSingleton<IAiBatchSchedulerService,
             AiBatchSchedulerService>();
         services.TryAddSingleton<IDatabaseBackupSchedulerService,

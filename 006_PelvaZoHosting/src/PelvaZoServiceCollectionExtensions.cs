@@ -2,6 +2,7 @@ using PelvaZo.Data;
 using PelvaZo.Domain.Models;
 using PelvaZo.Presentation.Storage;
 using PelvaZo.Remote.Client;
+using PelvaZo.Services.Connectivity;
 using PelvaZo.Services.LibraryScanning;
 using PelvaZo.Services.LocalArtwork;
 using PelvaZo.Services.Playlists;
@@ -57,6 +58,7 @@ public static class PelvaZoServiceCollectionExtensions
             .AddSingleton<IApiCredentialProvider>(sp =>
                 sp.GetRequiredService<CredentialStoreApiCredentialProvider>())
             .AddSingleton<IPinnedCertStore, CredentialProviderPinnedCertStore>()
+            .AddSingleton<IConnectivityService, ConnectivityService>()
             .AddSingleton<IRemoteConnectionStore>(sp =>
                 new RemoteConnectionStore(
                     sp.GetRequiredService<IApiCredentialProvider>()))
