@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PelvaZo.Data;
 using PelvaZo.Domain.Interfaces;
+using PelvaZo.Domain.Models;
 using PelvaZo.Hosting;
 using PelvaZo.Playback.NAudio;
 using PelvaZo.Presentation.Columns;

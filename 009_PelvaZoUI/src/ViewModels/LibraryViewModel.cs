@@ -6,21 +6,14 @@ using CommunityToolkit.Mvvm.Input;
 using PelvaZo.Domain.Enums;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
-using PelvaZo.Presentation.Playback;
-using PelvaZo.Presentation.Ratings;
 using PelvaZo.Presentation.Collections;
-using PelvaZo.Presentation.Controls;
 using PelvaZo.Presentation.Columns;
-using PelvaZo.Presentation.Extensions;
-using PelvaZo.Presentation.Favorites;
 using PelvaZo.Presentation.Services;
 using PelvaZo.Presentation.ViewModels;
 using PelvaZo.Data;
 using PelvaZo.Services.LocalArtwork;
 using PelvaZo.UI.Services;
 using Microsoft.EntityFrameworkCore;
-using PelvaZo.Presentation.Rescan;
-using static PelvaZo.Presentation.Common.RelativeTimeFormatter;
 
 namespace PelvaZo.UI.ViewModels;
 
@@ -317,7 +310,10 @@ public partial class LibraryViewModel : LibraryViewModelBase, ILibraryFollowSurf
             // The match is by property-name string, so renaming CurrentPlayingTrackId on the
             // playback view model stops the highlight from updating.
             if (e.PropertyName == "CurrentPlayingTrackId")
+            {
                 UpdateNowPlayingHighlight();
+                _ = RequestLibraryFollowAsync();
+            }
         };
     }
 

@@ -1,10 +1,8 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using PelvaZo.Data.Repositories;
 using PelvaZo.Domain.Enums;
 using PelvaZo.Domain.Models;
-using PelvaZo.Data.Events;
 using PelvaZo.Presentation.Collections;
 using PelvaZo.Services.Events;
 using PelvaZo.Presentation.Services;

@@ -17,7 +17,6 @@ using PelvaZo.Domain.Models;
 using PelvaZo.Presentation.Services;
 using PelvaZo.Remote.Client;
 using PelvaZo.Remote.Contracts;
-using PelvaZo.UI.Converters;
 using PelvaZo.UI.Services;
 
 namespace PelvaZo.UI.ViewModels

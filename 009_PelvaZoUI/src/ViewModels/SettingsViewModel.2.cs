@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PelvaZo.Domain.Interfaces;
-using PelvaZo.Domain.Metadata;
 using PelvaZo.Data;
 using PelvaZo.Presentation.Services;
 using PelvaZo.Presentation.ViewModels;

@@ -13,7 +13,6 @@ using PelvaZo.Services;
 using PelvaZo.Services.Maintenance;
 using PelvaZo.Presentation.ViewModels;
 using PelvaZo.Services.Playback;
-using PelvaZo.Playback.NAudio.Windows;
 using PelvaZo.UI.Services;
 using Microsoft.Extensions.Logging;
 using PelvaZo.Remote.Server;

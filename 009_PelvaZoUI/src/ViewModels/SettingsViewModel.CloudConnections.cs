@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using PelvaZo.Domain.Models;
-using PelvaZo.UI.ComponentModel;
 using Microsoft.Extensions.Logging;
 using PelvaZo.Presentation.ViewModels;
 using PelvaZo.Services;

@@ -1,3 +1,4 @@
+using PelvaZo.Presentation.ViewModels;
 using PelvaZo.Services;
 using PelvaZo.UI.ViewModels;
 using Microsoft.Win32;

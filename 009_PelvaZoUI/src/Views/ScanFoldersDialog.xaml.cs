@@ -3,6 +3,7 @@ using PelvaZo.UI.Services;
 using PelvaZo.UI.ViewModels;
 using System.Windows;
 using System.Windows.Controls;
+using ScanFoldersViewModel = PelvaZo.UI.ViewModels.ScanFoldersViewModel;
 
 namespace PelvaZo.UI.Views;
 
