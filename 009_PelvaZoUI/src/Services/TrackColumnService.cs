@@ -28,7 +28,7 @@ namespace PelvaZo.UI.Services
                 new() { Id = "Title",       Header = "Title",       BindingPath = "DisplayTitle",        DefaultWidth = 280, Category = ColumnCategory.Core,        IsDefault = true,  SortBy = SortOption.Title,          SortLabel = "Sort: Title ↑",      SortNaturallyDescending = false },
                 new() { Id = "Artist",      Header = "Artist",      BindingPath = "Artist",              DefaultWidth = 180, Category = ColumnCategory.Core,        IsDefault = true,  SortBy = SortOption.Artist,         SortLabel = "Sort: Artist ↑",     SortNaturallyDescending = false },
                 new() { Id = "Album",       Header = "Album",       BindingPath = "Album",               DefaultWidth = 180, Category = ColumnCategory.Core,        IsDefault = true,  SortBy = SortOption.Album,          SortLabel = "Sort: Album ↑",      SortNaturallyDescending = false },
-                new() { Id = "Duration",    Header = "Duration",    BindingPath = "DurationFormatted",   DefaultWidth = 70,  Category = ColumnCategory.Core,        IsDefault = true,  SortBy = SortOption.DurationDesc,   SortLabel = "Sort: Duration ↓",   SortNaturallyDescending = true  },
+                new() { Id = "Duration",    Header = "Duration",    BindingPath = "DurationFormatted",   DefaultWidth = 70,  Category = ColumnCategory.Core,        IsDefault = true,  SortBy = SortOption.Duration,   SortLabel = "Sort: Duration ↓",   SortNaturallyDescending = true  },
 
                 // ── Metadata ────────────────────────────────────────────────
                 new() { Id = "AlbumArtist",  Header = "Album Artist", BindingPath = "AlbumArtist",    DefaultWidth = 160, Category = ColumnCategory.Metadata,    SortBy = SortOption.AlbumArtist,    SortLabel = "Sort: Album Artist ↑", SortNaturallyDescending = false },
@@ -36,7 +36,7 @@ namespace PelvaZo.UI.Services
                 new() { Id = "TrackNumber",  Header = "Track #",      BindingPath = "TrackNumber",      DefaultWidth = 60,  Category = ColumnCategory.Metadata,    SortBy = SortOption.TrackNumber,    SortLabel = "Sort: Track # ↑",    SortNaturallyDescending = false },
                 new() { Id = "DiscNumber",   Header = "Disc #",       BindingPath = "DiscNumber",       DefaultWidth = 55,  Category = ColumnCategory.Metadata,    SortBy = SortOption.DiscNumber,    SortLabel = "Sort: Disc # ↑",     SortNaturallyDescending = false },
                 new() { Id = "Genre",        Header = "Genre",        BindingPath = "Genre",           DefaultWidth = 140, Category = ColumnCategory.Metadata,    IsQuick = true                    },
-                new() { Id = "DateAdded",    Header = "Date Added",   BindingPath = "DateAdded",       DefaultWidth = 110, Category = ColumnCategory.Metadata,    SortBy = SortOption.DateAddedDesc, SortLabel = "Sort: Date Added ↓", SortNaturallyDescending = true  },
+                new() { Id = "DateAdded",    Header = "Date Added",   BindingPath = "DateAdded",       DefaultWidth = 110, Category = ColumnCategory.Metadata,    SortBy = SortOption.DateAdded, SortLabel = "Sort: Date Added ↓", SortNaturallyDescending = true  },
 
                 // ── Playback ────────────────────────────────────────────────
                 new() { Id = "PlayCount",      Header = "Plays",       BindingPath = "PlayCount",            DefaultWidth = 60,  Category = ColumnCategory.Playback, IsQuick = true,
@@ -59,25 +59,25 @@ namespace PelvaZo.UI.Services
                         SortBy = null as SortOption?, SortNaturallyDescending = false,
                         Description = "Completions ÷ plays" },
                 new() { Id = "TotalListenTime", Header = "Listen Time", BindingPath = "TotalListenTime",    DefaultWidth = 100, Category = ColumnCategory.Playback,
-                        SortBy = SortOption.TotalDuration,   SortLabel = "Sort: Listen Time ↓", SortNaturallyDescending = true,
+                        SortBy = SortOption.TotalListenTime,   SortLabel = "Sort: Listen Time ↓", SortNaturallyDescending = true,
                         Description = "Cumulative time listened" },
 
                 // ── Audio Analysis ───────────────────────────────────────────
-                new() { Id = "Bpm",     Header = "BPM",    BindingPath = "BpmFormatted",    DefaultWidth = 60, Category = ColumnCategory.Analysis, IsQuick = true,
+                new() { Id = "Bpm",     Header = "BPM",    BindingPath = "BpmFormatted",    DefaultWidth = 60, Category = ColumnCategory.Audio, IsQuick = true,
                         SortBy = SortOption.Bpm, SortLabel = "Sort: BPM ↑",    SortNaturallyDescending = false },
-                new() { Id = "Energy",  Header = "Energy", BindingPath = "EnergyFormatted", DefaultWidth = 65, Category = ColumnCategory.Analysis,
-                        SortBy = SortOption.EnergyDesc, SortLabel = "Sort: Energy ↓", SortNaturallyDescending = true,
+                new() { Id = "Energy",  Header = "Energy", BindingPath = "EnergyFormatted", DefaultWidth = 65, Category = ColumnCategory.Audio,
+                        SortBy = SortOption.Energy, SortLabel = "Sort: Energy ↓", SortNaturallyDescending = true,
                         Description = "Energy level 0–100" },
 
                 // ── Technical ────────────────────────────────────────────────
-                new() { Id = "FileFormat",  Header = "Format",      BindingPath = "FileFormat",           DefaultWidth = 65,  Category = ColumnCategory.Technical,
-                        SortBy = SortOption.FormatAsc,       SortLabel = "Sort: Format ↑",    SortNaturallyDescending = false },
-                new() { Id = "Bitrate",     Header = "Bitrate",     BindingPath = "BitrateFormatted",     DefaultWidth = 80,  Category = ColumnCategory.Technical,
-                        SortBy = SortOption.BitrateDesc,      SortLabel = "Sort: Bitrate ↓",   SortNaturallyDescending = true  },
-                new() { Id = "FileSize",    Header = "Size",        BindingPath = "FileSizeFormatted",    DefaultWidth = 75,  Category = ColumnCategory.Technical,
-                        SortBy = SortOption.FileSizeDesc,     SortLabel = "Sort: Size ↓",      SortNaturallyDescending = true  },
-                new() { Id = "SampleRate",  Header = "Sample Rate", BindingPath = "SampleRateFormatted",  DefaultWidth = 90,  Category = ColumnCategory.Technical,
-                        SortBy = SortOption.SampleRateDesc,   SortLabel = "Sort: Sample Rate ↓", SortNaturallyDescending = true },
+                new() { Id = "FileFormat",  Header = "Format",      BindingPath = "FileFormat",           DefaultWidth = 65,  Category = ColumnCategory.File,
+                        SortBy = SortOption.FileFormat,       SortLabel = "Sort: Format ↑",    SortNaturallyDescending = false },
+                new() { Id = "Bitrate",     Header = "Bitrate",     BindingPath = "BitrateFormatted",     DefaultWidth = 80,  Category = ColumnCategory.File,
+                        SortBy = SortOption.Bitrate,      SortLabel = "Sort: Bitrate ↓",   SortNaturallyDescending = true  },
+                new() { Id = "FileSize",    Header = "Size",        BindingPath = "FileSizeFormatted",    DefaultWidth = 75,  Category = ColumnCategory.File,
+                        SortBy = SortOption.FileSize,     SortLabel = "Sort: Size ↓",      SortNaturallyDescending = true  },
+                new() { Id = "SampleRate",  Header = "Sample Rate", BindingPath = "SampleRateFormatted",  DefaultWidth = 90,  Category = ColumnCategory.File,
+                        SortBy = SortOption.SampleRate,   SortLabel = "Sort: Sample Rate ↓", SortNaturallyDescending = true },
             };
 
         /// <summary>

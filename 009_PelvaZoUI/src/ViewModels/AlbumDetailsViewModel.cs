@@ -175,7 +175,7 @@ public partial class AlbumDetailsViewModel : ObservableObject
         {
             // Callers only reach here after checking _summaryService for null.
             var result = await _summaryService!.GenerateAlbumSummaryAsync(albumDetails, forceRegenerate, cancellationToken);
-            if (result.Status == AiLibrarySummaryStatus.Completed)
+            if (result.Status == AiLibrarySummaryStatus.Generated)
             {
                 AiSummary = result.Summary;
                 AiSummaryStatus = null;
@@ -278,14 +278,14 @@ public partial class AlbumDetailsViewModel : ObservableObject
             var dupResult = await _duplicateDetector.CheckAsync(playlistId, rec.SampleTrackId);
             // A certain duplicate is skipped without asking; the skip is reported as a success
             // notification.
-            if (dupResult.Confidence == Domain.Enums.DuplicateConfidence.Certain)
+            if (dupResult.Confidence == Domain.Enums.DuplicateConfidence.Definite)
             {
                 _notifications.Show($"Skipped — {dupResult.Reason}", NotificationType.Success, durationMs: 3000);
                 return;
             }
             // A high-confidence match asks the user, and any answer other than Yes cancels the
             // add; lower confidence adds silently.
-            if (dupResult.Confidence == Domain.Enums.DuplicateConfidence.High)
+            if (dupResult.Confidence == Domain.Enums.DuplicateConfidence.Probable)
             {
                 var answer = System.Windows.MessageBox.Show(
                     $"{dupResult.Reason}.\n\nAdd it anyway?",

@@ -186,7 +186,7 @@ namespace PelvaZo.UI.ViewModels
             {
                 var result = await _summaryService.GenerateArtistSummaryAsync(artistDetails, forceRegenerate, cancellationToken);
                 // Only Success fills the summary; other statuses fall through to the reset below.
-                if (result.Status == AiLibrarySummaryStatus.Success)
+                if (result.Status == AiLibrarySummaryStatus.Generated)
                 {
                     AiSummary = result.Summary;
                     AiSummaryStatus = null;
@@ -278,12 +278,12 @@ namespace PelvaZo.UI.ViewModels
                 var check = await _duplicateDetector.CheckAsync(playlistId, rec.SampleTrackId);
                 // Strong duplicates are skipped without asking; Likely ones need the user to
                 // confirm; any other confidence adds directly.
-                if (check.Confidence == DuplicateConfidence.Strong)
+                if (check.Confidence == DuplicateConfidence.Definite)
                 {
                     _notifications.Show($"Skipped — {check.Reason}", NotificationType.Success, 3000);
                     return;
                 }
-                if (check.Confidence == DuplicateConfidence.Likely)
+                if (check.Confidence == DuplicateConfidence.Probable)
                 {
                     var result = System.Windows.MessageBox.Show(
                         $"{check.Reason}.\n\nAdd it anyway?",

@@ -418,7 +418,7 @@ private async Task<bool> LoadTracksForFollowAsync(CancellationToken cancellation
         if (prefs?.SuppressQueueAbandonPrompt == true) return false;
 
         var (_, items) = await _queueService.GetActiveQueueAsync();
-        var remaining = items.Count(i => i.Status == QueueItemStatus.Pending);
+        var remaining = items.Count(i => i.Status == QueueItemStatus.Unplayed);
         if (remaining == 0) return false;
 
         var owner = Application.Current.MainWindow;

@@ -18,7 +18,8 @@ public partial class LibraryViewModel
     public event Action<int>? ScrollPlayingTrackRequested;
 
     /// <summary>Follows the playing track when it changes.</summary>
-    private Task RequestLibraryFollowAsync() => (_libraryFollow ??= new LibraryFollowController(this)).RequestAsync();
+    private Task RequestLibraryFollowAsync(bool listReloaded = false) =>
+        (_libraryFollow ??= new LibraryFollowController(this)).RequestAsync(listReloaded);
 
     int? ILibraryFollowSurface.CurrentTrackId => _playback.CurrentPlayingTrackId;
     bool ILibraryFollowSurface.FollowEnabled => TrackActiveSongInLibrary;
@@ -67,7 +68,7 @@ public partial class LibraryViewModel
         RemoveTemporaryTrack();
         if (Tracks.Any(t => t.Id == track.Id))
             return;
-        _temporaryPlayingTrack = new TrackViewModel(track, isPlaying: true);
+        _temporaryPlayingTrack = new TrackViewModel(track) { IsPlaying = true };
         Tracks.Insert(0, _temporaryPlayingTrack);
     }
 

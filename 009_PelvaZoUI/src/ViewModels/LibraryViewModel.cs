@@ -41,7 +41,7 @@ public partial class LibraryViewModel : LibraryViewModelBase, ILibraryFollowSurf
     private string searchText = string.Empty;
 
     [ObservableProperty]
-    private SortOption sortOption = SortOption.ByTitle;
+    private SortOption sortOption = SortOption.Title;
 
     public ObservableCollection<SortOptionItem> AvailableSortOptions { get; } = new();
 
@@ -491,7 +491,7 @@ public partial class LibraryViewModel : LibraryViewModelBase, ILibraryFollowSurf
 
         // Restore selection if the option is still available
         if (!AvailableSortOptions.Any(s => s.Value == current))
-            SortOption = AvailableSortOptions.FirstOrDefault()?.Value ?? SortOption.ByTitle;
+            SortOption = AvailableSortOptions.FirstOrDefault()?.Value ?? SortOption.Title;
     }
 
     // ===== Search Debouncing =====

@@ -69,7 +69,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         // The previous item is marked completed only when it differs from the chosen one.
         // Re-choosing the same item only reports Playing.
         IReadOnlyList<(int Id, QueueItemStatus Status)> changed = previous is { } done && done != queueItemId
-            ? new[] { (done, QueueItemStatus.Completed), (queueItemId, QueueItemStatus.Playing) }
+            ? new[] { (done, QueueItemStatus.Played), (queueItemId, QueueItemStatus.Playing) }
             : new[] { (queueItemId, QueueItemStatus.Playing) };
         return ChooseQueueItemAsync(queueItemId, track, save, changed);
     }
@@ -114,11 +114,11 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
             if (superseded() || _contextMode != PlaybackContextMode.Queue || _currentQueueItemId is not { } currentId) return;
             var (session, items) = await _queueService.GetActiveQueueAsync();
             if (superseded()) return;
-            var status = wasSkipped ? QueueItemStatus.Skipped : QueueItemStatus.Completed;
+            var status = wasSkipped ? QueueItemStatus.Skipped : QueueItemStatus.Played;
             var current = items.FirstOrDefault(i => i.Id == currentId);
             // When the current item is missing, -1 lets any pending item at position 0 or more
             // qualify. With current at 3 and pending items at 2 and 5, it picks 5.
-            var next = items.Where(i => i.Status == QueueItemStatus.Pending && i.Position > (current?.Position ?? -1))
+            var next = items.Where(i => i.Status == QueueItemStatus.Unplayed && i.Position > (current?.Position ?? -1))
                             .OrderBy(i => i.Position).FirstOrDefault();
             bool startOver = next is null && session.RepeatSession;
             // Repeat takes the lowest position whatever its status. The changed list then resets
@@ -135,7 +135,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                 var nextId = next.Id;
                 chosen = new TrackViewModel(next.Track);
                 var changed = startOver
-                    ? items.Select(i => (i.Id, QueueItemStatus.Pending)).ToList()
+                    ? items.Select(i => (i.Id, QueueItemStatus.Unplayed)).ToList()
                     : new List<(int, QueueItemStatus)> { (currentId, status) };
                 // Added last, so its Playing event follows the Pending one for the same item and
                 // wins.
@@ -147,7 +147,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                         // repeat, then move the current pointer.
                         await _queueService.SetItemStatusAsync(currentId, status);
                         if (startOver)
-                            foreach (var item in items) await _queueService.SetItemStatusAsync(item.Id, QueueItemStatus.Pending);
+                            foreach (var item in items) await _queueService.SetItemStatusAsync(item.Id, QueueItemStatus.Unplayed);
                         await _queueService.SetCurrentItemAsync(nextId);
                     }, changed);
             }
@@ -173,7 +173,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
             var (_, items) = await _queueService.GetActiveQueueAsync();
             var current = items.FirstOrDefault(i => i.Id == currentId);
             var previous = items.Where(i => i.Position < (current?.Position ?? 0)
-                    && (i.Status == QueueItemStatus.Completed || i.Status == QueueItemStatus.Playing))
+                    && (i.Status == QueueItemStatus.Played || i.Status == QueueItemStatus.Playing))
                 .OrderByDescending(i => i.Position).FirstOrDefault();
             if (previous?.Track is null) return; // start of history — nothing earlier to go to
             // Rechecked because the queue read above awaited and a newer request may have arrived.
@@ -183,7 +183,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
             track = new TrackViewModel(previous.Track);
             await SwitchToQueueItemAsync(previousId, track, async () =>
             {
-                await _queueService.SetItemStatusAsync(previousId, QueueItemStatus.Pending);
+                await _queueService.SetItemStatusAsync(previousId, QueueItemStatus.Unplayed);
                 await _queueService.SetCurrentItemAsync(previousId);
             });
         }

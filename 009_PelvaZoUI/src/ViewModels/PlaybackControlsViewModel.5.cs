@@ -238,7 +238,7 @@ namespace PelvaZo.UI.ViewModels
                                 .OrderByDescending(item => item.Position).FirstOrDefault()?.Track;
                             var after = items
                                 .Where(item => item.Position > current.Position
-                                    && item.Status == QueueItemStatus.Pending)
+                                    && item.Status == QueueItemStatus.Unplayed)
                                 .OrderBy(item => item.Position).FirstOrDefault()?.Track;
                             if (before != null) previous = ReplayGainTrack.FromTrack(before);
                             if (after != null) next = ReplayGainTrack.FromTrack(after);

@@ -114,17 +114,17 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                 };
                 _currentIndex = decision.Candidate.Next.Position;
 
-                if (_gaplessContext.Kind == PlaybackNavigationKind.LibraryTrack)
+                if (_gaplessContext.Kind == PlaybackNavigationKind.Library)
                 {
                     // For library navigation, the index is found by track id among items not
-                    // skipped or failed, then by file path. If neither matches it stays -1.
+                    // skipped, then by file path. If neither matches it stays -1.
                     _currentIndex = _queue.ToList().FindIndex(
-                        track => track.QueueItemStatus is not (QueueItemStatus.Skipped or QueueItemStatus.Failed)
+                        track => track.QueueItemStatus is not QueueItemStatus.Skipped
                             && track.Id == coordinatorApplication.Incoming.Id);
 
                     if (_currentIndex < 0)
                         _currentIndex = _queue.ToList().FindIndex(
-                            track => track.QueueItemStatus is not (QueueItemStatus.Skipped or QueueItemStatus.Failed)
+                            track => track.QueueItemStatus is not QueueItemStatus.Skipped
                                 && track.FilePath == decision.Request.Track.FilePath);
                 }
 
@@ -145,7 +145,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                         foreach (var item in _gaplessContext.LibraryOrder)
                         {
                             var queueItemId = int.Parse(item.OccurrenceKey.Split(':')[2]);
-                            QueueItemStatusChanged?.Invoke(queueItemId, QueueItemStatus.Pending);
+                            QueueItemStatusChanged?.Invoke(queueItemId, QueueItemStatus.Unplayed);
                         }
                     }
 
@@ -216,7 +216,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
             }
 
             // Reported at most once per token.
-            if (decision.CommitResult == NavigationCommitResult.ReconciledBeforeCommit &&
+            if (decision.CommitResult == NavigationCommitResult.ReconcileRequired &&
                 !coordinatorApplication.ReconciliationReported)
             {
                 _notifications.Show(

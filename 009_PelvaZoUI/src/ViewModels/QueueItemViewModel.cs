@@ -56,12 +56,11 @@ public partial class QueueItemViewModel : ObservableObject
         {
             QueueItemStatus.Played => "✓",
             QueueItemStatus.Skipped => "⊘",
-            QueueItemStatus.Completed => "✓",
             _ => string.Empty
         };
 
     /// <summary>Local composition — whether this track row gets the "muted/played" text treatment.</summary>
-    public bool IsPlayed => !IsCurrentItem && Status is QueueItemStatus.Completed or QueueItemStatus.Played or QueueItemStatus.Skipped;
+    public bool IsPlayed => !IsCurrentItem && Status is QueueItemStatus.Played or QueueItemStatus.Skipped;
 
     /// <summary>
     /// The item is dereferenced at once, so it must not be null.

@@ -1,5 +1,6 @@
 using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
+using PelvaZo.Domain.Enums;
 using PelvaZo.Domain.Models;
 using PelvaZo.Presentation.ViewModels;
 
@@ -16,6 +17,9 @@ public partial class TrackViewModel : ObservableObject
     /// <summary>Null when the file's length is unknown; <see cref="Duration"/> is then zero.</summary>
     public int? DurationMs { get; }
     public ReplayGainTrack PlaybackGainMetadata { get; }
+    public bool IsSemanticMatch { get; }
+    public string? SemanticMatchLabel { get; }
+    public string? SemanticMatchReason { get; }
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(DisplayTitle))] private string _title;
     [ObservableProperty] private string _artist;
@@ -30,6 +34,8 @@ public partial class TrackViewModel : ObservableObject
     [ObservableProperty] private bool _isFavorite;
     [ObservableProperty] private int? _userRating;
     [ObservableProperty] private bool _isSelected;
+    /// <summary>The row's status in the play queue; null outside a queue.</summary>
+    [ObservableProperty] private QueueItemStatus? _queueItemStatus;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(DisplayTitle))] private bool _isPlaying;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(DisplayTitle))] private bool _isPlaybackPaused;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(SkipRate), nameof(CompletionRate))] private int _playCount;
@@ -44,9 +50,12 @@ public partial class TrackViewModel : ObservableObject
     [ObservableProperty] private long? _fileSizeBytes;
     [ObservableProperty] private int? _sampleRate;
 
-    /// <param name="isPlaying">Whether the row starts marked as the playing track.</param>
-    public TrackViewModel(Track track, bool isPlaying = false)
+    /// <param name="isSemanticMatch">The row is a search hit by meaning rather than by text.</param>
+    public TrackViewModel(Track track, bool isSemanticMatch = false, string? semanticMatchLabel = null, string? semanticMatchReason = null)
     {
+        IsSemanticMatch = isSemanticMatch;
+        SemanticMatchLabel = semanticMatchLabel;
+        SemanticMatchReason = semanticMatchReason;
         Id = track.Id;
         FilePath = track.FilePath;
         DurationMs = track.DurationMs;
@@ -63,7 +72,6 @@ public partial class TrackViewModel : ObservableObject
         _dateAdded = track.CreatedAt;
         _isFavorite = track.IsFavorite;
         _userRating = track.UserRating;
-        _isPlaying = isPlaying;
         _playCount = track.PlayCount;
         _skipCount = track.SkipCount;
         _completedCount = track.CompletedCount;
