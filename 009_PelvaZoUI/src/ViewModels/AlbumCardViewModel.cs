@@ -1,3 +1,4 @@
+using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using PelvaZo.Domain.Models;
 using PelvaZo.Services.LocalArtwork;

@@ -121,7 +121,7 @@ public partial class SettingsViewModel : SettingsViewModelBase
                         // The count is kept so the status message still has a number to show if
                         // the start result reports zero items.
                         requestedAutoAcceptPendingItemCount = pendingCount;
-                        shouldAutoAcceptExistingPending = _confirmationDialogService.Confirm(
+                        shouldAutoAcceptExistingPending = await _confirmationDialogService.ConfirmAsync(
                             $"There {(pendingCount == 1 ? "is" : "are")} {pendingCount:N0} item{(pendingCount == 1 ? string.Empty : "s")} in the Review Pending queue.\n\nDo you want to auto-accept {(pendingCount == 1 ? "it" : "all pending items")} now?",
                             "Auto-Accept Pending Review Items");
                     }

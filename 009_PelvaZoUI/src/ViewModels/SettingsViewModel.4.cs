@@ -22,7 +22,7 @@ public partial class SettingsViewModel : SettingsViewModelBase
     {
         // Either a newly typed client ID or one already stored is enough to proceed.
         if (string.IsNullOrWhiteSpace(SpotifyClientId)
-            && !_credentials.HasCredential(PelvaZo.Presentation.ViewModels.SettingsViewModelBase.SpotifyClientIdResource))
+            && !_credentials.HasCredential(SpotifyClientIdResource))
         {
             SpotifyConnectionStatus = "Enter your Spotify Client ID first";
             return;
@@ -38,14 +38,14 @@ public partial class SettingsViewModel : SettingsViewModelBase
             var clientId = SpotifyClientId;
             if (!string.IsNullOrWhiteSpace(clientId))
             {
-                _credentials.StoreCredential(PelvaZo.Presentation.ViewModels.SettingsViewModelBase.SpotifyClientIdResource,
-                    PelvaZo.Presentation.ViewModels.SettingsViewModelBase.CredentialUser, clientId);
+                _credentials.StoreCredential(SpotifyClientIdResource,
+                    CredentialUser, clientId);
                 SpotifyClientId = string.Empty;
                 SpotifyClientIdStatus = "[saved]";
             }
             else
             {
-                clientId = _credentials.GetCredential(PelvaZo.Presentation.ViewModels.SettingsViewModelBase.SpotifyClientIdResource);
+                clientId = _credentials.GetCredential(SpotifyClientIdResource);
             }
 
             // clientId is non-empty on both paths: either typed text or a stored credential that
@@ -211,7 +211,7 @@ public partial class SettingsViewModel : SettingsViewModelBase
             return;
         }
 
-        if (!_confirmationDialogService.Confirm(
+        if (!await _confirmationDialogService.ConfirmAsync(
                 $"The device “{row.Name}” will stop working immediately and cannot be restored. You can issue a new token if needed.",
                 "Revoke device?"))
         {
@@ -306,7 +306,7 @@ public partial class SettingsViewModel : SettingsViewModelBase
     private async Task RegenerateCertificateAsync(CancellationToken ct)
     {
         // Regeneration invalidates every pairing, so it is confirmed first.
-        if (!_confirmationDialogService.Confirm(
+        if (!await _confirmationDialogService.ConfirmAsync(
                 "Regenerate the server certificate? All paired devices will need to re-pair.",
                 "Regenerate certificate?"))
         {
@@ -611,7 +611,7 @@ public partial class SettingsViewModel : SettingsViewModelBase
             var action = discard
                 ? $"Permanently discard these {ids.Length} unassigned plays? This cannot be undone."
                 : $"Assign these {ids.Length} unassigned plays to {summary.Username}? They may include listening from a different account.";
-            if (!_confirmationDialogService.Confirm(action, "Last.fm queued plays"))
+            if (!await _confirmationDialogService.ConfirmAsync(action, "Last.fm queued plays"))
             {
                 return;
             }

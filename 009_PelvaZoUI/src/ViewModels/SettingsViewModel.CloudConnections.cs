@@ -252,19 +252,19 @@ public partial class SettingsViewModel
     private async Task RefreshAiUsageSummariesAsync(CancellationToken ct = default)
     {
         (int used, int cap, string label) = await _capService.GetUsageAsync("anthropic", ct);
-        AiUsageSummaryAnthropicApi = agg(used, cap, label);
+        AiUsageSummaryAnthropicApi = FormatProviderUsage(used, cap, label);
         (used, cap, label) = await _capService.GetUsageAsync("anthropic-cli", ct);
-        AiUsageSummaryAnthropicCli = agg(used, cap, label);
+        AiUsageSummaryAnthropicCli = FormatProviderUsage(used, cap, label);
         (used, cap, label) = await _capService.GetUsageAsync("copilot-cli", ct);
-        AiUsageSummaryCopilotCli = agg(used, cap, label);
+        AiUsageSummaryCopilotCli = FormatProviderUsage(used, cap, label);
         (used, cap, label) = await _capService.GetUsageAsync("ollama", ct);
-        AiUsageSummaryOllama = agg(used, cap, label);
+        AiUsageSummaryOllama = FormatProviderUsage(used, cap, label);
         (used, cap, label) = await _capService.GetUsageAsync("gemini", ct);
-        AiUsageSummaryGeminiApi = agg(used, cap, label);
+        AiUsageSummaryGeminiApi = FormatProviderUsage(used, cap, label);
         (used, cap, label) = await _capService.GetUsageAsync("gemini-cli", ct);
-        AiUsageSummaryGeminiCli = agg(used, cap, label);
+        AiUsageSummaryGeminiCli = FormatProviderUsage(used, cap, label);
         (used, cap, label) = await _capService.GetUsageAsync("openai-compatible", ct);
-        AiUsageSummaryOpenAiCompatible = agg(used, cap, label);
+        AiUsageSummaryOpenAiCompatible = FormatProviderUsage(used, cap, label);
     }
 
     [RelayCommand]

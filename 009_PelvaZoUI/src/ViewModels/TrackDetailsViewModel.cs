@@ -257,12 +257,12 @@ public partial class TrackDetailsViewModel : ObservableObject, IDisposable
             // An exact duplicate is skipped silently with an informational notice, while a
             // possible duplicate asks the user first. Playlists created from the dialog skip this
             // check because they start empty.
-            if (duplicateCheck.Confidence == DuplicateConfidence.Exact)
+            if (duplicateCheck.Confidence == DuplicateConfidence.Definite)
             {
                 _notifications.Show($"Skipped — {duplicateCheck.Reason}", NotificationType.Success, durationMs: 3000);
                 return;
             }
-            if (duplicateCheck.Confidence == DuplicateConfidence.Possible)
+            if (duplicateCheck.Confidence == DuplicateConfidence.Probable)
             {
                 var addAnyway = MessageBox.Show($"{duplicateCheck.Reason}.\n\nAdd it anyway?", "Possible Duplicate", MessageBoxButton.YesNo, MessageBoxImage.Question);
                 if (addAnyway != MessageBoxResult.Yes) return;

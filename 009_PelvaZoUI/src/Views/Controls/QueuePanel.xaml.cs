@@ -239,7 +239,7 @@ public partial class QueuePanel : UserControl
     private void RebuildTrackMenu(MainWindowViewModel vm)
     {
         // Rows without a Track are dropped, which makes the Track! dereference below sound.
-        var selected = TrackMenuController.SelectedInDisplayOrder(QueueList, QueueList.SelectedItems)
+        var selected = TrackMenuController.SelectedInDisplayOrder<QueueItemViewModel>(QueueList, QueueList.SelectedItems)
             .Where(i => i.Track is not null)
             .ToList();
         // The Ids are captured now, so the actions use the selection as it was when the menu was
