@@ -188,7 +188,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                 {
                     // When the hold succeeds or the item is already playing, the double-click
                     // changes nothing.
-                    if (TryHoldPlayState(pausing: true) || _audioPlayer.State is AudioPlayerState.Playing)
+                    if (TryHoldPlayState(play: false) || _audioPlayer.State is AudioPlayerState.Playing)
                     {
                         return;
                     }
@@ -458,9 +458,9 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                 return;
             }
 
-            // bumpVersion invalidates the checks held by requests still in flight, so an older
-            // play or advance stops at its next check.
-            var superseded = SupersededCheck(bumpVersion: true);
+            // An automatic check also gives way to a later Next, so an older advance stops at its
+            // next check.
+            var superseded = SupersededCheck(automatic: true);
         
             // A track that reached its end counts as a success, so the run of consecutive errors
             // starts again.
@@ -489,7 +489,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         // thread, and a synchronous wait for the UI thread could deadlock against it.
         Application.Current.Dispatcher.InvokeAsync(async () =>
         {
-            var superseded = SupersededCheck(bumpVersion: true);
+            var superseded = SupersededCheck(automatic: true);
             var failedTrack = _currentTrack;
             // Cleared before any await so the UI stops showing play for a track that failed.
             IsPlaying = false;
@@ -597,7 +597,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
 
     private async Task AdvanceToNextAsync(bool wasSkipped, Func<bool>? superseded = null)
     {
-        superseded ??= SupersededCheck(bumpVersion: true);
+        superseded ??= SupersededCheck(automatic: true);
         if (wasSkipped)
         {
             // A skip breaks any prepared gapless handover, so the sequence is reset before the

@@ -370,7 +370,7 @@ namespace PelvaZo.UI.ViewModels
             {
                 // Without a reserved request, a new sequence and token are built. It must publish
                 // against the given version before a request is made for the current entry.
-                var build = await BuildGaplessContextAsync(Guid.NewGuid(), Guid.NewGuid());
+                var build = await BuildPlaybackContextAsync(Guid.NewGuid(), Guid.NewGuid());
                 if (build is null || !TryPublishGaplessContext(build, version))
                     return false;
                 var context = build.Context;
@@ -394,7 +394,7 @@ namespace PelvaZo.UI.ViewModels
             var version = Volatile.Read(ref _audioStartVersion);
             // The rebuild keeps the sequence id and current token, and publishes only if the
             // context is still the same instance it started from.
-            var build = await BuildGaplessContextAsync(old.SequenceId, old.CurrentToken);
+            var build = await BuildPlaybackContextAsync(old.SequenceId, old.CurrentToken);
             if (build is null || !TryPublishGaplessContext(build, version, old))
                 return;
             await _gaplessCoordinator.RefreshNextAsync(build.Context, GaplessPreferences);
@@ -496,7 +496,7 @@ namespace PelvaZo.UI.ViewModels
                     return;
                 var decision = await _gaplessCoordinator.ConsumeBoundaryAsync(boundary);
                 if (decision is not null)
-                    await ApplyGaplessDecisionAsync(decision);
+                    await EvaluatePlaybackDecisionAsync(decision);
             });
         }
 
@@ -577,7 +577,7 @@ namespace PelvaZo.UI.ViewModels
                         ? await _gaplessCoordinator.ConsumeBoundaryAsync(retryBoundary)
                         : await _gaplessCoordinator.TakeFallbackAsync(pending.Candidate.Context.CurrentToken);
                 if (resumed is not null)
-                    await ApplyGaplessDecisionAsync(resumed);
+                    await EvaluatePlaybackDecisionAsync(resumed);
                 if (_gaplessCoordinator.PendingPresentation is not null)
                 {
                     ScheduleGaplessRetry();
@@ -594,7 +594,7 @@ namespace PelvaZo.UI.ViewModels
             // queue path.
             var decision = await _gaplessCoordinator.TakeFallbackAsync(_gaplessContext.CurrentToken);
             if (decision is not null)
-                await ApplyGaplessDecisionAsync(decision);
+                await EvaluatePlaybackDecisionAsync(decision);
             else
                 await AdvanceToNextAsync(false);
         }

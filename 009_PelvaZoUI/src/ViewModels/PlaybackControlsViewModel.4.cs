@@ -84,7 +84,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         _trackStartedAt = DateTime.UtcNow;
         _nowPlaying.Update(track);
         ShowTrackChangeNotification(track);
-        await RecordPlayHistoryAsync(track);
+        await RecordPlayHistoryAsync(track, wasSkipped: false, false, false);
         await PersistStateAsync(isPaused: !IsPlaying);
     }
 

@@ -263,7 +263,7 @@ namespace PelvaZo.UI.ViewModels
                     // Ordered relation facts only: the neighbours decide whether
                     // this track is part of an album run.
                     usedQueueOrder = ReplayGainPlayback.IsOrderedAlbumRun(
-                        metadata, previous, next, bridgeAlbum: false);
+                        metadata, previous, next, shuffled: false);
                 }
                 // Cancelled start: no session was created, so apply no values.
                 if (version != Volatile.Read(ref _audioStartVersion)) return false;

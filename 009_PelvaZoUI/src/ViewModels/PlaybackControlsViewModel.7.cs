@@ -183,7 +183,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
             if (!decision.AlreadyPlaying && !coordinatorApplication.AudioStarted)
             {
                 // On failure AudioStarted stays false, so a retry attempts the start again.
-                if (!await StartTrackAudioAsync(coordinatorApplication.Incoming, request: decision.Request))
+                if (!await StartTrackAudioAsync(coordinatorApplication.Incoming, reserved: decision.Request))
                     return;
                 coordinatorApplication.AudioStarted = true;
                 // The start may itself change the version. Re-reading it keeps the later checks
@@ -196,7 +196,8 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                 await _playEventService.RecordAsync(
                     coordinatorApplication.Incoming.Id,
                     _activePlaylistId,
-                    coordinatorApplication.IncomingStartedAt);
+                    coordinatorApplication.IncomingStartedAt,
+                    0, false, false, false);
                 coordinatorApplication.StartRecorded = true;
             }
 

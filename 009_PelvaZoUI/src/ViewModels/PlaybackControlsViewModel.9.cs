@@ -20,7 +20,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         Playlist,
     }
 
-    private async Task TryConnectHostPlaybackClientAsync()
+    private async Task RefreshHostAsync()
     {
         if (_hostClient is null || _hostSession is null)
             return;
@@ -38,8 +38,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
             var supported = info?.Features.Contains("host-playback") == true;
             await OnUiAsync(() =>
             {
-                _hostServerInfo = info;
-                _hostPlaybackSupported = supported;
+                _hasHostPlayback = supported;
                 return Task.CompletedTask;
             }).ConfigureAwait(false);
 
@@ -51,11 +50,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
             if (snapshot is null || epoch != _hostConnectionEpoch)
                 return;
 
-            await OnUiAsync(() =>
-            {
-                ApplyHostSnapshotOnUi(snapshot);
-                return Task.CompletedTask;
-            }).ConfigureAwait(false);
+            await OnUiAsync(() => ApplyHostSnapshotAsync(snapshot)).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (_hostLifetime.IsCancellationRequested)
         {
@@ -65,7 +60,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         {
             // Any failure other than cancellation during shutdown hands control back to the local
             // player.
-            _logger.LogDebug(ex, "Host playback not available; local player remains active.");
+            Serilog.Log.Debug(ex, "Host playback not available; local player remains active.");
             await OnUiAsync(() =>
             {
                 _hostAvailable = false;

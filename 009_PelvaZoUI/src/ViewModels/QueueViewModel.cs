@@ -112,7 +112,7 @@ public partial class QueueViewModel : QueueViewModelBase
 
         // The handler may be raised off the UI thread, so the reload is queued on the dispatcher
         // before Items is touched.
-        _playback.QueueItemStatusChanged += (_, status) =>
+        _playback.QueueItemStatusChanged += (_, _) =>
         {
             if (_suppressQueueReload) return;
             _ = Application.Current.Dispatcher.InvokeAsync(async () =>

@@ -27,7 +27,8 @@ public partial class TrackViewModel : ObservableObject
     [ObservableProperty] private string? _albumArtist;
     [ObservableProperty] private string _genre;
     [ObservableProperty] private int? _year;
-    [ObservableProperty] private int? _trackNumber;
+    /// <summary>The track number as shown; null when the file has none.</summary>
+    [ObservableProperty] private string? _trackNumber;
     [ObservableProperty] private int? _discNumber;
     [ObservableProperty] private TimeSpan _duration;
     [ObservableProperty] private DateTime _dateAdded;
@@ -66,7 +67,7 @@ public partial class TrackViewModel : ObservableObject
         _albumArtist = track.AlbumArtist;
         _genre = string.Join(", ", track.Genres.Select(g => g.Genre));
         _year = track.Year;
-        _trackNumber = track.TrackNumber;
+        _trackNumber = track.TrackNumber?.ToString();
         _discNumber = track.DiscNumber;
         _duration = TimeSpan.FromMilliseconds(track.DurationMs ?? 0);
         _dateAdded = track.CreatedAt;
