@@ -176,7 +176,7 @@ public partial class LibraryBrowseService : ILibraryBrowseService
         var matches = Sort(ApplyTextQuery(baseQuery, query), sort, sortDescending);
         if (maxResults is > 0)
             matches = matches.Take(maxResults.Value);
-        var results = (await WithTags(matches).ToListAsync(cancellationToken))
+        var results = (await TrackQueryExtensions.WithTags(matches).ToListAsync(cancellationToken))
             .Select(t => new TrackSearchResult(t)).ToList();
 
         // Semantic matches fill up a short text result, after the text matches.
@@ -189,7 +189,7 @@ public partial class LibraryBrowseService : ILibraryBrowseService
         var ids = semantic.Keys.Where(id => !known.Contains(id)).ToList();
         if (ids.Count == 0)
             return results;
-        var extra = await WithTags(baseQuery.Where(t => ids.Contains(t.Id))).ToListAsync(cancellationToken);
+        var extra = await TrackQueryExtensions.WithTags(baseQuery.Where(t => ids.Contains(t.Id))).ToListAsync(cancellationToken);
         results.AddRange(extra
             .Select(t => new TrackSearchResult(t, true, semantic[t.Id].Source, null, semantic[t.Id].Score))
             .OrderByDescending(r => r.SemanticScore)
@@ -241,7 +241,7 @@ public partial class LibraryBrowseService : ILibraryBrowseService
     public async Task<IReadOnlyList<Track>> GetTracksByAlbumAsync(string albumTitle, string artistName, CancellationToken cancellationToken = default)
     {
         await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
-        return await WithTags(CreateBrowseBaseQuery(context, TrackQueryFilter.None, artistName)
+        return await TrackQueryExtensions.WithTags(CreateBrowseBaseQuery(context, TrackQueryFilter.None, artistName)
                 .Where(t => t.Album == albumTitle)
                 .OrderBy(t => t.DiscNumber ?? 0).ThenBy(t => t.TrackNumber ?? 0).ThenBy(t => t.Title))
             .ToListAsync(cancellationToken);
@@ -250,7 +250,7 @@ public partial class LibraryBrowseService : ILibraryBrowseService
     public async Task<IReadOnlyList<Track>> GetTracksByArtistAsync(string artistName, CancellationToken cancellationToken = default)
     {
         await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
-        return await WithTags(CreateBrowseBaseQuery(context, TrackQueryFilter.None, artistName)
+        return await TrackQueryExtensions.WithTags(CreateBrowseBaseQuery(context, TrackQueryFilter.None, artistName)
                 .OrderBy(t => t.Year ?? 0).ThenBy(t => t.Album).ThenBy(t => t.DiscNumber ?? 0).ThenBy(t => t.TrackNumber ?? 0))
             .ToListAsync(cancellationToken);
     }
@@ -260,7 +260,7 @@ public partial class LibraryBrowseService : ILibraryBrowseService
     {
         await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
         var prefix = Path.TrimEndingDirectorySeparator(folderPath) + Path.DirectorySeparatorChar;
-        return await WithTags(CreateBrowseBaseQuery(context, TrackQueryFilter.None, null)
+        return await TrackQueryExtensions.WithTags(CreateBrowseBaseQuery(context, TrackQueryFilter.None, null)
                 .Where(t => t.FilePath.StartsWith(prefix))
                 .OrderBy(t => t.FilePath))
             .ToListAsync(cancellationToken);
@@ -402,7 +402,7 @@ public partial class LibraryBrowseService : ILibraryBrowseService
     public async Task<Track?> GetTrackWithFullDetailsAsync(int trackId, CancellationToken cancellationToken = default)
     {
         await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
-        return await WithTags(context.Tracks.AsNoTracking())
+        return await TrackQueryExtensions.WithTags(context.Tracks.AsNoTracking())
             .Include(t => t.ProcessingStatus)
             .Include(t => t.LibraryFolder)
             .FirstOrDefaultAsync(t => t.Id == trackId, cancellationToken);
@@ -662,16 +662,6 @@ public partial class LibraryBrowseService : ILibraryBrowseService
             TrackSortColumn.DateAdded => SortOption.DateAdded,
             _ => SortOption.Artist,
         }, direction == TrackSortDirection.Descending);
-
-    private static IQueryable<Track> WithTags(IQueryable<Track> tracks) => tracks
-        .AsSplitQuery()
-        .Include(t => t.Genres)
-        .Include(t => t.Subgenres)
-        .Include(t => t.Moods)
-        .Include(t => t.Themes)
-        .Include(t => t.Instruments)
-        .Include(t => t.VocalCharacteristics)
-        .Include(t => t.ProductionStyle);
 
     /// <summary>
     /// Merges spellings that clean to the same tag ("Hip-Hop", "hip-hop"), adding their counts

@@ -81,7 +81,7 @@ public sealed class PlaylistGeneratorService : IPlaylistGeneratorService
             .Select(e => e.TrackId).ToListAsync(cancellationToken)).ToHashSet();
 
         progress?.Report(new("Loading candidate tracks..."));
-        var library = await SeedProfileBuilder.WithTags(db.Tracks.AsNoTracking())
+        var library = await db.Tracks.AsNoTracking().WithTags()
             .Where(t => !t.IsHidden)
             .ToListAsync(cancellationToken);
         var candidates = FilterCandidates(library, config, seed, keptIds, excludedIds);

@@ -70,20 +70,9 @@ public sealed class SeedProfileBuilder
                 .Select(t => t.Id).Take(TracksPerValueSeed).ToListAsync(ct));
         }
 
-        var tracks = await WithTags(db.Tracks.AsNoTracking()).Where(t => ids.Contains(t.Id)).ToListAsync(ct);
+        var tracks = await db.Tracks.AsNoTracking().WithTags().Where(t => ids.Contains(t.Id)).ToListAsync(ct);
         return BuildFromTracks(tracks, explicitIds, _tagNormalization, true);
     }
-
-    /// <summary>Includes every tag collection the scorers read.</summary>
-    internal static IQueryable<Track> WithTags(IQueryable<Track> tracks) => tracks
-        .AsSplitQuery()
-        .Include(t => t.Genres)
-        .Include(t => t.Subgenres)
-        .Include(t => t.Moods)
-        .Include(t => t.Themes)
-        .Include(t => t.Instruments)
-        .Include(t => t.VocalCharacteristics)
-        .Include(t => t.ProductionStyle);
 
     /// <summary>
     /// Averages the numeric features (0-100 track values become 0-1) and turns each tag dimension
