@@ -4,7 +4,6 @@ using PelvaZo.Domain.Interfaces;
 using PelvaZo.Remote.Contracts;
 using PelvaZo.Remote.Server;
 using PelvaZo.Remote.Server.Abstractions;
-using PelvaZo.Remote.Server.Hubs;
 using PelvaZo.Remote.Server.Internal;
 using PelvaZo.Remote.Server.Tls;
 using PelvaZo.Remote.Server.Transcoding;
@@ -345,7 +344,7 @@ public static class Program
         var status = FfmpegManagedPaths.GetDefaultStatus();
         switch (status.State)
         {
-            case FfmpegInstallationState.Installed:
+            case FfmpegInstallationState.Verified:
                 Console.WriteLine($"FFmpeg {status.Version} is verified.");
                 Console.WriteLine($"executable={status.ExecutablePath}");
                 Console.WriteLine($"license={status.LicensePath}");

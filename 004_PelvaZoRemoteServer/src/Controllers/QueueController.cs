@@ -1,10 +1,8 @@
 using PelvaZo.Data;
-using PelvaZo.Domain.Contracts;
 using PelvaZo.Domain.Enums;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
 using PelvaZo.Remote.Contracts;
-using PelvaZo.Remote.Contracts.Events;
 using PelvaZo.Remote.Server.Abstractions;
 using PelvaZo.Services.Events;
 using Microsoft.AspNetCore.Authorization;

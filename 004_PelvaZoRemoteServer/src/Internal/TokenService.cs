@@ -66,7 +66,7 @@ internal sealed class TokenService : ITokenService
         return row;
     }
 
-    public async Task<MintedToken> MintAsync(string deviceName, CancellationToken ct)
+    public async Task<MintedToken> MintAsync(string deviceName, CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(deviceName))
         {
@@ -97,7 +97,7 @@ internal sealed class TokenService : ITokenService
         return new MintedToken(row.Id, row.Name, raw);
     }
 
-    public async Task<IReadOnlyList<RemoteToken>> ListAsync(bool includeRevoked, CancellationToken ct)
+    public async Task<IReadOnlyList<RemoteToken>> ListAsync(bool includeRevoked, CancellationToken ct = default)
     {
         await using var db = await _factory.CreateDbContextAsync(ct).ConfigureAwait(false);
         IQueryable<RemoteToken> q = db.RemoteTokens.AsNoTracking();
@@ -113,7 +113,7 @@ internal sealed class TokenService : ITokenService
     /// Idempotent: an already revoked token returns true without changing RevokedAt or publishing
     /// again; false only when the id does not exist.
     /// </summary>
-    public async Task<bool> RevokeAsync(int tokenId, CancellationToken ct)
+    public async Task<bool> RevokeAsync(int tokenId, CancellationToken ct = default)
     {
         await using var db = await _factory.CreateDbContextAsync(ct).ConfigureAwait(false);
         var row = await db.RemoteTokens.FirstOrDefaultAsync(t => t.Id == tokenId, ct).ConfigureAwait(false);

@@ -2,7 +2,7 @@ using System.IO;
 using System.Security.Cryptography;
 using PelvaZo.Remote.Server.Abstractions;
 
-namespace PelvaZo.Remote.Server.Internal;
+namespace PelvaZo.Remote.Server.Security;
 
 /// <summary>
 /// Holds one bearer token as the trimmed text of a file. An empty or whitespace-only file counts as

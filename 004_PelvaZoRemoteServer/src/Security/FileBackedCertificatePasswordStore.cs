@@ -5,7 +5,7 @@ using System.Text;
 using System.Text.Json;
 using PelvaZo.Remote.Server.Abstractions;
 
-namespace PelvaZo.Remote.Server.Internal;
+namespace PelvaZo.Remote.Server.Security;
 
 /// <summary>
 /// Keeps certificate passwords as a JSON map of ref key to value in one file. Every public call

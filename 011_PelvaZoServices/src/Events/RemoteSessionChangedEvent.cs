@@ -1,0 +1,4 @@
+namespace PelvaZo.Services.Events;
+
+/// <summary>The remote session changed; ChangeKind is "queue" or "state".</summary>
+public sealed record RemoteSessionChangedEvent(string ChangeKind);
