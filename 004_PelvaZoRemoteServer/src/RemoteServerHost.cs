@@ -189,11 +189,11 @@ public sealed class RemoteServerHost : IHostedService, IAsyncDisposable
             if (_options.ForwardedHeadersKnownNetworks.Count > 0)
             {
                 // Only the configured proxies are trusted, not the default loopback ones.
-                forwarded.KnownIPNetworks.Clear();
+                forwarded.KnownNetworks.Clear();
                 forwarded.KnownProxies.Clear();
                 foreach (var entry in _options.ForwardedHeadersKnownNetworks)
-                    if (RemoteServerOptionsValidator.TryParseNetwork(entry, out var network))
-                        forwarded.KnownIPNetworks.Add(network);
+                    if (RemoteServerOptionsValidator.TryParseNetwork(entry, out var address, out var prefix))
+                        forwarded.KnownNetworks.Add(new Microsoft.AspNetCore.HttpOverrides.IPNetwork(address, prefix));
             }
 
             app.UseForwardedHeaders(forwarded);
@@ -228,11 +228,11 @@ public sealed class RemoteServerHost : IHostedService, IAsyncDisposable
         var clients = app.Services.GetRequiredService<IHubContext<PelvaZoHub>>().Clients;
         var registry = app.Services.GetRequiredService<IHubConnectionRegistry>();
         _subscriptions.Add(bus.Subscribe<PlaylistChangedEvent>((e, ct) =>
-            clients.All.SendAsync(HubMethods.PlaylistChanged, new PlaylistChangedDto(e.PlaylistId, e.ChangeKind), ct)));
+            clients.All.SendAsync(HubMethods.PlaylistChanged, new PlaylistChangedDto(e.PlaylistId, e.Change), ct)));
         _subscriptions.Add(bus.Subscribe<RemoteSessionChangedEvent>((e, ct) =>
-            clients.All.SendAsync(HubMethods.SessionChanged, new SessionChangedDto(e.ChangeKind), ct)));
+            clients.All.SendAsync(HubMethods.SessionChanged, new SessionChangedDto(e.Area), ct)));
         _subscriptions.Add(bus.Subscribe<PlaybackSessionMovedEvent>((e, ct) =>
-            clients.All.SendAsync(HubMethods.PlaybackMoved, new PlaybackMovedDto(e.OwnerDeviceId ?? string.Empty, e.OwnerDeviceName ?? string.Empty, e.UpdatedAt), ct)));
+            clients.All.SendAsync(HubMethods.PlaybackMoved, new PlaybackMovedDto(e.TokenId ?? string.Empty, e.TokenName ?? string.Empty, e.MovedAt), ct)));
         _subscriptions.Add(bus.Subscribe<TokenRevokedEvent>(async (e, ct) =>
         {
             // The revoked device hears why before its connections close.

@@ -23,27 +23,24 @@ public sealed class RemoteServerOptionsValidator : IValidateOptions<RemoteServer
 
         foreach (var entry in options.ForwardedHeadersKnownNetworks ?? [])
         {
-            if (!TryParseNetwork(entry, out var network))
+            if (!TryParseNetwork(entry, out var address, out var prefix))
                 failures.Add($"Known network '{entry}' is not an IP address or CIDR network.");
             // On a LAN bind only exact proxy addresses are trusted, as the help text says.
-            else if (options.BindMode == RemoteServerBindMode.Lan &&
-                     network.PrefixLength != network.BaseAddress.GetAddressBytes().Length * 8)
+            else if (options.BindMode == RemoteServerBindMode.Lan && prefix != address.GetAddressBytes().Length * 8)
                 failures.Add($"Known network '{entry}' must be a single address (/32 or /128) on a Lan bind.");
         }
 
         return failures.Count == 0 ? ValidateOptionsResult.Success : ValidateOptionsResult.Fail(failures);
     }
 
-    /// <summary>A bare address counts as its own /32 or /128 network.</summary>
-    internal static bool TryParseNetwork(string? value, out IPNetwork network)
+    /// <summary>"address" or "address/prefix"; a bare address counts as its own /32 or /128 network.</summary>
+    internal static bool TryParseNetwork(string? value, out IPAddress address, out int prefix)
     {
-        var text = value?.Trim();
-        if (IPAddress.TryParse(text, out var address) && !text!.Contains('/'))
-        {
-            network = new IPNetwork(address, address.GetAddressBytes().Length * 8);
-            return true;
-        }
-
-        return IPNetwork.TryParse(text, out network);
+        var parts = (value ?? string.Empty).Trim().Split('/');
+        prefix = -1;
+        if (!IPAddress.TryParse(parts[0], out address!) || parts.Length > 2) return false;
+        var bits = address.GetAddressBytes().Length * 8;
+        prefix = parts.Length == 1 ? bits : int.TryParse(parts[1], out var parsed) ? parsed : -1;
+        return prefix >= 0 && prefix <= bits;
     }
 }

@@ -476,14 +476,14 @@ internal sealed class RemoteLibraryQueryService(
             SortOption.Duration => Descending(true) ? query.OrderByDescending(track => track.DurationMs) : query.OrderBy(track => track.DurationMs),
             SortOption.SkipCount => Descending(true) ? query.OrderByDescending(track => track.SkipCount) : query.OrderBy(track => track.SkipCount),
             SortOption.CompletedCount => Descending(true) ? query.OrderByDescending(track => track.CompletedCount) : query.OrderBy(track => track.CompletedCount),
-            SortOption.LastPlayedAt => Descending(true) ? query.OrderByDescending(track => track.LastPlayedAt) : query.OrderBy(track => track.LastPlayedAt),
+            SortOption.LastPlayed => Descending(true) ? query.OrderByDescending(track => track.LastPlayedAt) : query.OrderBy(track => track.LastPlayedAt),
             SortOption.Bpm => Descending(false) ? query.OrderByDescending(track => track.Bpm) : query.OrderBy(track => track.Bpm),
-            SortOption.EnergyLevel => Descending(true) ? query.OrderByDescending(track => track.EnergyLevel) : query.OrderBy(track => track.EnergyLevel),
+            SortOption.Energy => Descending(true) ? query.OrderByDescending(track => track.EnergyLevel) : query.OrderBy(track => track.EnergyLevel),
             SortOption.FileFormat => Descending(false) ? query.OrderByDescending(track => track.FileFormat) : query.OrderBy(track => track.FileFormat),
             SortOption.Bitrate => Descending(true) ? query.OrderByDescending(track => track.Bitrate) : query.OrderBy(track => track.Bitrate),
             SortOption.FileSize => Descending(true) ? query.OrderByDescending(track => track.FileSizeBytes) : query.OrderBy(track => track.FileSizeBytes),
             SortOption.SampleRate => Descending(true) ? query.OrderByDescending(track => track.SampleRate) : query.OrderBy(track => track.SampleRate),
-            SortOption.TotalPlayDuration => Descending(true) ? query.OrderByDescending(track => track.TotalPlayDurationMs) : query.OrderBy(track => track.TotalPlayDurationMs),
+            SortOption.TotalListenTime => Descending(true) ? query.OrderByDescending(track => track.TotalPlayDurationMs) : query.OrderBy(track => track.TotalPlayDurationMs),
             _ => Descending(false) ? query.OrderByDescending(track => track.Artist).ThenByDescending(track => track.Album).ThenByDescending(track => track.TrackNumber) : query.OrderBy(track => track.Artist).ThenBy(track => track.Album).ThenBy(track => track.TrackNumber)
         };
 
