@@ -63,7 +63,7 @@ public partial class AddDeviceDialog : Window
         {
             // The raw token exists only in this result; once the window closes it cannot be shown
             // again.
-            var minted = await _tokens.MintAsync(name);
+            var minted = await _tokens.MintAsync(name, CancellationToken.None);
             // Set before the pairing and QR steps, so a failure after minting still leaves a token
             // id and turns the primary button into a plain close.
             CreatedTokenId = minted.Id;

@@ -105,16 +105,16 @@ public partial class SettingsRemoteServerTab : UserControl
         var installationStatus = FfmpegManagedPaths.GetDefaultStatus();
         FfmpegInstallButton.Content = installationStatus.State switch
         {
-            FfmpegInstallationState.Installed => "Update pinned FFmpeg",
-            FfmpegInstallationState.Invalid => "Repair pinned FFmpeg",
-            FfmpegInstallationState.Unknown => "FFmpeg unavailable",
+            FfmpegInstallationState.Verified => "Update pinned FFmpeg",
+            FfmpegInstallationState.Corrupt => "Repair pinned FFmpeg",
+            FfmpegInstallationState.Unsupported => "FFmpeg unavailable",
             _ => "Install pinned FFmpeg"
         };
 
         // Leaves the button alone while an install is running, so a refresh cannot re-enable it
         // mid-install.
         if (_ffmpegCancellation is null)
-            FfmpegInstallButton.IsEnabled = installationStatus.State != FfmpegInstallationState.Unknown;
+            FfmpegInstallButton.IsEnabled = installationStatus.State != FfmpegInstallationState.Unsupported;
 
         if (preserveMessage)
             return;
