@@ -66,6 +66,13 @@ public partial class App : Application
         services.AddFavoritesExportInfrastructure();
         services.AddPlaylistExportWriter();
 
+        // Playback (010)
+        services.AddSingleton<AudioOutputSettings>();
+        services.AddSingleton<IWavePlayerFactory, WasapiPlayerFactory>();
+        services.AddSingleton<IAudioPlayer, AudioPlayer>();
+        services.AddSingleton<INAudioOutputDeviceProvider, NAudioOutputDeviceProvider>();
+        services.AddSingleton<IWaveformService, WaveformService>();
+
         // Windows services
         services.AddSingleton<IUiDispatcher, WpfUiDispatcher>();
         services.AddSingleton<IThemeService, ThemeService>();
