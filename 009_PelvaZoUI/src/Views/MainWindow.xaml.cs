@@ -18,6 +18,7 @@ public partial class MainWindow : Window
         vm.OpenSettingsRequested = () =>
             new SettingsDialog(services.GetRequiredService<SettingsViewModel>()) { Owner = this }.ShowDialog();
         vm.OpenShortcutsRequested = () => new KeyboardShortcutsDialog { Owner = this }.ShowDialog();
+        vm.Library.ScrollPlayingTrackRequested += AlbumView.ScrollPlayingTrackIntoView;
         Loaded += async (_, _) =>
         {
             await vm.Library.LoadTracksAsync();
