@@ -1,6 +1,9 @@
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Services.SimilarityEngine;
 using PelvaZo.Services.MetadataEnrichment;
+using PelvaZo.Services.MetadataEnrichment.AiProviders;
+using PelvaZo.Services.MetadataEnrichment.Enrichers;
+using PelvaZo.Services.MetadataEnrichment.RateLimiting;
 using PelvaZo.Services.Maintenance;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
@@ -17,6 +20,24 @@ public static class DesktopBackgroundTaskRegistration
     public static IServiceCollection AddDesktopBackgroundTasks(
         this IServiceCollection services)
     {
+        // The enrichment and AI suggestion services the two queues work through, with the
+        // enrichers and the AI provider they call; the enrichers' relative URLs need these bases.
+        services.AddHttpClient("LastFm", c => c.BaseAddress = new Uri("https://ws.audioscrobbler.com/2.0/"));
+        services.AddHttpClient("Discogs", c =>
+        {
+            c.BaseAddress = new Uri("https://api.discogs.com/");
+            c.DefaultRequestHeaders.UserAgent.ParseAdd("PelvaZo/1.0");
+        });
+        services.AddHttpClient("TheAudioDb", c => c.BaseAddress = new Uri("https://www.theaudiodb.com/api/v1/json/"));
+        services.TryAddSingleton<ApiRateLimiter>();
+        services.TryAddEnumerable([
+            ServiceDescriptor.Singleton<IMetadataEnricher, LastFmEnricher>(),
+            ServiceDescriptor.Singleton<IMetadataEnricher, DiscogsEnricher>(),
+            ServiceDescriptor.Singleton<IMetadataEnricher, TheAudioDbEnricher>()]);
+        services.TryAddEnumerable(ServiceDescriptor.Singleton<ITrackMetadataSuggestionProvider,
+            OllamaTrackMetadataSuggestionProvider>());
+        services.TryAddSingleton<IMetadataEnrichmentService, MetadataEnrichmentService>();
+        services.TryAddSingleton<IAiMetadataSuggestionService, AiMetadataSuggestionService>();
         services.TryAddSingleton<IEnrichmentQueueService,
             EnrichmentQueueService>();
         services.TryAddSingleton<IAiMetadataSuggestionQueueService,
