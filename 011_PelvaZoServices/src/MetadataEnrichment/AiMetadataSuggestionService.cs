@@ -40,10 +40,7 @@ public sealed class AiMetadataSuggestionService(
             return AiSuggestionResult.NotEligible;
         }
 
-        var track = await db.Tracks.AsNoTracking().AsSplitQuery()
-            .Include(t => t.Genres).Include(t => t.Subgenres).Include(t => t.Moods).Include(t => t.Themes)
-            .Include(t => t.Instruments).Include(t => t.VocalCharacteristics).Include(t => t.ProductionStyle)
-            .FirstOrDefaultAsync(t => t.Id == trackId, cancellationToken);
+        var track = await db.Tracks.AsNoTracking().WithTags().FirstOrDefaultAsync(t => t.Id == trackId, cancellationToken);
         if (track is null || string.IsNullOrWhiteSpace(track.Title) || string.IsNullOrWhiteSpace(track.Artist))
             return AiSuggestionResult.NotEligible;
 

@@ -385,16 +385,7 @@ public partial class MetadataEnrichmentService
     private static async Task ApplyEnrichmentRecordAsync(
         PelvaZoDbContext context, TrackMetadataEnrichment record, EnrichmentResult result, CancellationToken cancellationToken)
     {
-        var track = await context.Tracks
-            .AsSplitQuery()
-            .Include(t => t.Genres)
-            .Include(t => t.Subgenres)
-            .Include(t => t.Moods)
-            .Include(t => t.Themes)
-            .Include(t => t.Instruments)
-            .Include(t => t.VocalCharacteristics)
-            .Include(t => t.ProductionStyle)
-            .FirstAsync(t => t.Id == record.TrackId, cancellationToken);
+        var track = await context.Tracks.WithTags().FirstAsync(t => t.Id == record.TrackId, cancellationToken);
         var now = DateTime.UtcNow;
         var source = result.Source;
 
@@ -456,17 +447,13 @@ public partial class MetadataEnrichmentService
         await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
         var rows = await context.TrackMetadataEnrichments
             .AsNoTracking()
-            .AsSplitQuery()
             .Where(e => e.EnrichmentStatus == PendingStatus && (trackId == null || e.TrackId == trackId))
-            .Include(e => e.Track).ThenInclude(t => t.Genres)
-            .Include(e => e.Track).ThenInclude(t => t.Subgenres)
-            .Include(e => e.Track).ThenInclude(t => t.Moods)
-            .Include(e => e.Track).ThenInclude(t => t.Themes)
-            .Include(e => e.Track).ThenInclude(t => t.Instruments)
-            .Include(e => e.Track).ThenInclude(t => t.VocalCharacteristics)
-            .Include(e => e.Track).ThenInclude(t => t.ProductionStyle)
             .OrderBy(e => e.FetchedAt).ThenBy(e => e.Id)
             .ToListAsync(cancellationToken);
+        var trackIds = rows.Select(e => e.TrackId).Distinct().ToList();
+        var tracks = await context.Tracks.AsNoTracking().WithTags()
+            .Where(t => trackIds.Contains(t.Id))
+            .ToDictionaryAsync(t => t.Id, cancellationToken);
 
         var pending = new List<PendingEnrichmentDto>();
         foreach (var row in rows)
@@ -476,7 +463,7 @@ public partial class MetadataEnrichmentService
                 _logger.LogWarning("Enrichment {EnrichmentId} holds no readable proposal", row.Id);
                 continue;
             }
-            var track = row.Track;
+            var track = tracks[row.TrackId];
             pending.Add(new PendingEnrichmentDto
             {
                 EnrichmentId = row.Id,
