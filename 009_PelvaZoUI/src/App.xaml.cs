@@ -58,6 +58,7 @@ public partial class App : Application
     private static void Register(IServiceCollection services, AppStorageProfile profile)
     {
         services.AddLogging();
+        services.AddHttpClient();
 
         // Hosting (006)
         services.AddPelvaZoStorage(profile);
