@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using PelvaZo.Domain.Interfaces;
+using PelvaZo.UI.Avalonia.ViewModels;
 
 namespace PelvaZo.UI.Avalonia.Services;
 
@@ -9,14 +10,14 @@ namespace PelvaZo.UI.Avalonia.Services;
 /// </summary>
 public sealed class AvaloniaNotificationService : INotificationService, IDisposable
 {
-    private readonly ObservableCollection<NotificationItem> _notifications = [];
+    private readonly ObservableCollection<NotificationToastViewModel> _notifications = [];
     private readonly object _lock = new();
 
-    public ObservableCollection<NotificationItem> Notifications => _notifications;
+    public ObservableCollection<NotificationToastViewModel> Notifications => _notifications;
 
     public void Show(string message, NotificationType type = NotificationType.Info, int durationMs = 3000)
     {
-        var item = new NotificationItem(message, type, DateTime.UtcNow);
+        var item = new NotificationToastViewModel(message, type);
 
         lock (_lock)
         {

@@ -19,5 +19,5 @@ public sealed class NotificationOverlayViewModel
     /// Returns the service's own collection, so toasts the service adds or removes show up in the
     /// overlay.
     /// </summary>
-    public ObservableCollection<NotificationItem> ActiveToasts => _notificationService.Notifications;
+    public ObservableCollection<NotificationToastViewModel> ActiveToasts => _notificationService.Notifications;
 }

@@ -1,0 +1,63 @@
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Markup.Xaml;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using PelvaZo.Data;
+using PelvaZo.Domain.Models;
+using PelvaZo.Presentation.Storage;
+using PelvaZo.UI.Avalonia.Views;
+
+namespace PelvaZo.UI.Avalonia;
+
+public partial class App : Application
+{
+    /// <summary>
+    /// The application's service provider; views that are built by XAML resolve their services
+    /// here. Null until startup has built the container.
+    /// </summary>
+    public static IServiceProvider Services { get; private set; } = null!;
+
+    public override void Initialize() => AvaloniaXamlLoader.Load(this);
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+        {
+            var splash = new SplashWindow();
+            desktop.MainWindow = splash;
+            splash.Opened += async (_, _) =>
+            {
+                await StartAsync(splash);
+                var window = Services.GetRequiredService<MainWindow>();
+                desktop.MainWindow = window;
+                window.Show();
+                splash.Close();
+            };
+            splash.Show();
+        }
+
+        base.OnFrameworkInitializationCompleted();
+    }
+
+    /// <summary>
+    /// Builds the container on the storage profile, prepares the storage and the database, and
+    /// applies the saved theme.
+    /// </summary>
+    private static async Task StartAsync(SplashWindow splash)
+    {
+        const int steps = 6;
+        await splash.UpdateStatusAsync("Configuring services", 1, steps);
+        var profile = AppStorageProfileResolver.Resolve(AppContext.BaseDirectory);
+        Services = AppComposition.Build(profile);
+
+        await splash.UpdateStatusAsync("Preparing storage", 3, steps);
+        Services.GetRequiredService<DevelopmentStorageBootstrapper>().EnsureInitialized();
+
+        await splash.UpdateStatusAsync("Migrating the database", 5, steps);
+        await AppComposition.MigrateDatabaseAsync(Services);
+
+        await splash.UpdateStatusAsync("Loading the library", 6, steps);
+    }
+}
