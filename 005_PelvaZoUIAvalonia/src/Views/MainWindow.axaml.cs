@@ -1,0 +1,149 @@
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Interactivity;
+using Avalonia.Media;
+using Microsoft.Extensions.DependencyInjection;
+using PelvaZo.Domain.Enums;
+using PelvaZo.Domain.Interfaces;
+using PelvaZo.Presentation.Columns;
+using PelvaZo.Presentation.Services;
+using PelvaZo.UI.Avalonia.Services;
+using PelvaZo.UI.Avalonia.ViewModels;
+using PelvaZo.UI.Avalonia.Views.Controls;
+
+namespace PelvaZo.UI.Avalonia.Views;
+
+public partial class MainWindow
+{
+    private readonly ITrackColumnService _columnService;
+    private readonly IServiceProvider _services;
+    /// <summary>The library whose playing track the list follows; set once following starts.</summary>
+    private LibraryViewModel? _followLibrary;
+
+    /// <summary>The open main window, the owner of pickers and dialogs started from view models.</summary>
+    public static MainWindow? Current { get; private set; }
+
+    private MainWindowViewModel? Vm => DataContext as MainWindowViewModel;
+
+    /// <summary>The player whose active track the library follows.</summary>
+    private PlaybackControlsViewModel PlaybackController => Vm!.Playback;
+
+    public MainWindow(MainWindowViewModel viewModel, ITrackColumnService columnService, IServiceProvider services)
+    {
+        _columnService = columnService;
+        _services = services;
+        InitializeComponent();
+        DataContext = viewModel;
+        Current = this;
+
+        ThemeSelector.ItemTemplate = DisplayNameItemTemplate;
+        ToastList.ItemTemplate = ToastItemTemplate;
+        SeekSliderInteraction.Attach(SeekSlider, () => Vm?.Playback);
+
+        var library = viewModel.Library;
+        InitializePlaybackCommands(library);
+        WirePlaylistEditCallback(services.GetRequiredService<IPlaylistService>());
+        WireLibraryPlayingTracking(library);
+        InitializeSidebarNavigation(library);
+        WireRequests(viewModel);
+
+        _columnService.ColumnsChanged += (_, _) => RebuildTrackColumns();
+        RebuildTrackColumns();
+        UpdateSidebarForViewMode(library.ActiveViewMode);
+
+        library.ScrollPlayingTrackRequested += id =>
+        {
+            var track = library.Tracks.FirstOrDefault(t => t.Id == id);
+            if (track is not null)
+                TrackDataGrid.ScrollIntoView(track, null);
+        };
+
+        services.GetRequiredService<AvaloniaConfirmationDialogService>().Initialize(this);
+        Opened += async (_, _) =>
+        {
+            await library.InitializeAsync();
+            _followLibrary = library;
+            library.StartLibraryFollow();
+            await viewModel.Queue.LoadAsync();
+            await viewModel.Playlists.LoadAsync();
+        };
+        Closed += (_, _) => library.StopLibraryFollow();
+    }
+
+    /// <summary>
+    /// Shows the library's track list with the given track in it, scrolled into view.
+    /// </summary>
+    public async Task ShowTrackInLibraryAsync(int trackId)
+    {
+        if (Vm?.Library is not { } library)
+            return;
+
+        // The same reset that following the playing track uses: back to the unfiltered track list.
+        ILibraryFollowSurface surface = library;
+        if (!surface.IsTrackVisible(trackId))
+            await surface.RevealLibraryAsync(CancellationToken.None);
+        var track = library.Tracks.FirstOrDefault(t => t.Id == trackId);
+        if (track is not null)
+        {
+            library.SelectedTrack = track;
+            TrackDataGrid.ScrollIntoView(track, null);
+        }
+    }
+
+    /// <summary>Builds the grid's columns from the active column choice, and the menu that toggles them.</summary>
+    private void RebuildTrackColumns()
+    {
+        TrackDataGrid.Columns.Clear();
+        foreach (var column in _columnService.ActiveColumns)
+        {
+            TrackDataGrid.Columns.Add(new DataGridTextColumn
+            {
+                Header = column.Header,
+                Binding = new ReflectionBinding(column.BindingPath),
+                Width = new DataGridLength(column.DefaultWidth)
+            });
+        }
+
+        ColumnCategory? category = null;
+        var items = new List<ColumnToggleItem>();
+        foreach (var column in _columnService.AllColumns)
+        {
+            items.Add(new ColumnToggleItem(column, _columnService.IsColumnActive(column.Id), _columnService)
+            {
+                ShowCategoryHeader = column.Category != category
+            });
+            category = column.Category;
+        }
+
+        ColumnMenu.ItemsSource = items.Select(item =>
+        {
+            var check = new CheckBox { Content = item.Header, IsChecked = item.IsActive };
+            check.IsCheckedChanged += (_, _) => item.IsActive = check.IsChecked == true;
+            return check;
+        }).ToList();
+    }
+
+    /// <summary>Marks the sidebar button of the shown view.</summary>
+    private void UpdateSidebarForViewMode(LibraryViewMode mode)
+    {
+        foreach (var button in Sidebar.Children.OfType<Button>())
+            button.FontWeight = Equals(button.Tag, mode.ToString())
+                ? FontWeight.Bold
+                : FontWeight.Normal;
+    }
+
+    private void Nav_Click(object? sender, RoutedEventArgs e)
+    {
+        if (sender is Button { Tag: string name } && Enum.TryParse<LibraryViewMode>(name, out var mode))
+            Vm?.Library.NavigateToViewCommand.Execute(mode);
+    }
+
+    /// <summary>Opens the windows the view models ask for.</summary>
+    private void WireRequests(MainWindowViewModel viewModel)
+    {
+        viewModel.SearchFocusRequested = () => SearchBox.Focus();
+        viewModel.OpenShortcutsRequested = () => new KeyboardShortcutsDialog().ShowDialog(this);
+        viewModel.Library.ScanFoldersRequested += () =>
+            new ScanFoldersDialog(_services.GetRequiredService<ScanFoldersViewModel>()).ShowDialog(this);
+    }
+}
