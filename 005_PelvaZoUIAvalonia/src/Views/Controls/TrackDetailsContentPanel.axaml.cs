@@ -15,6 +15,11 @@ public partial class TrackDetailsContentPanel : UserControl
         StarRating.AddHandler(StarRatingControl.RatingChangedEvent, StarRating_RatingChanged);
         // Right-click also selects the clicked play row before the menu opens.
         DetailsTrackMenu.AttachRightClickSelection<PlayHistory>(RecentPlaysGrid);
+        // Similar tracks show as wrapped cards; each card's menu reaches the view model through
+        // the list's Tag.
+        SimilarTracksList.ItemsPanel = CreateWrapItemsPanel();
+        SimilarTracksList.ItemTemplate = new global::Avalonia.Controls.Templates.FuncDataTemplate<object>(
+            (_, _) => (Control)XamlClosure_28.Build_2(null!));
     }
 
     private void RecentPlaysContextMenu_Opening(object? sender, System.ComponentModel.CancelEventArgs e)
