@@ -1,0 +1,314 @@
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using Microsoft.Win32;
+using PelvaZo.Domain.Interfaces;
+using PelvaZo.Domain.Models;
+using PelvaZo.Domain.Enums;
+using PelvaZo.Presentation.ViewModels;
+using PelvaZo.Presentation.Services;
+using PelvaZo.UI.ViewModels;
+using PelvaZo.UI.Services;
+using PelvaZo.Services;
+using PelvaZo.Presentation.Services.API;
+using PelvaZo.Data;
+using PelvaZo.Presentation.Helpers;
+using PelvaZo.Playback.Plugin;
+using PelvaZo.Domain.Extensions;
+using PelvaZo.Playback.NAudio.Windows;
+using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Messaging;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.EntityFrameworkCore;
+
+namespace PelvaZo.UI.Avalonia.ViewModels;
+
+public partial class LibraryViewModel : LibraryViewModelBase, PelvaZo.Presentation.Services.ILibraryFollowSurface
+{
+private async Task<bool> LoadTracksForFollowAsync(CancellationToken cancellationToken)
+    {
+        // Each call takes a new version number; only the call still holding the latest number may
+        // write Tracks and the status line.
+        var loadVersion = ++_libraryTrackLoadVersion;
+        var loadedMode = ActiveViewMode;
+        LibraryFilter? combinedFilter = null;
+        int? totalTrackCount = null;
+
+        // Snapshot search/filter state for this load
+        var drillArtist = DrillArtist;
+        var drillAlbum = DrillAlbum;
+        var drillGenre = DrillGenre;
+        var searchText = SearchText;
+        var sortOption = SortOption;
+        var sortDescending = SortDescending;
+
+        IReadOnlyList<TrackViewModel> trackViewModels;
+
+        if (drillArtist != null && drillAlbum != null)
+        {
+            // Drilled into an album — load tracks by album+artist
+            trackViewModels = await Task.Run(async () =>
+            {
+                // The caller's token is not passed to the query; cancellation is checked only
+                // after the data returns.
+                var tracks = await _browseService.GetTracksByAlbumAsync(drillAlbum, drillArtist!, cancellationToken: default);
+                return tracks.Select(t => new TrackViewModel(t, false)).ToList();
+            });
+        }
+        else if (drillGenre != null)
+        {
+            trackViewModels = await Task.Run(async () =>
+            {
+                var tracks = await _browseService.GetTracksByGenreAsync(drillGenre, cancellationToken: default);
+                return tracks.Select(t => new TrackViewModel(t, false)).ToList();
+            });
+        }
+        else
+        {
+            // Normal track list with facet filter
+            combinedFilter = MergeFilters(Filter.BuildFilter(), _facetFilter);
+            var localFilter = combinedFilter;
+            // The display cap applies only with no search text and no active filter. Any search or
+            // filter returns every match, so the cap never hides a real result.
+            var isUnbounded = string.IsNullOrWhiteSpace(searchText)
+                              && (localFilter is null || localFilter.IsEmpty);
+            // Zero or a negative TrackDisplayLimit means no cap.
+            var searchResultLimit = TrackDisplayLimit <= 0 ? (int?)null : TrackDisplayLimit;
+            var displayLimit = isUnbounded ? searchResultLimit : null;
+
+            trackViewModels = await Task.Run(async () =>
+            {
+                var results = await _browseService.SearchTracksAsync(
+                    searchText, localFilter, sortOption, sortDescending, displayLimit, cancellationToken: default);
+                return results.Select(r => new TrackViewModel(r.Track, r.IsSemanticMatch, r.SemanticMatchLabel, r.SemanticMatchReason)).ToList();
+            });
+
+            // The extra count query runs only when the capped list came back full. With a limit of
+            // 500 and 500 rows returned, the total, say 12,000, yields "Showing 500 of 12,000
+            // tracks".
+            if (isUnbounded
+                && displayLimit.HasValue
+                && trackViewModels.Count >= displayLimit.Value)
+            {
+                totalTrackCount = await Task.Run(() =>
+                    _browseService.GetTotalTrackCountAsync(cancellationToken: default));
+            }
+        }
+
+        cancellationToken.ThrowIfCancellationRequested();
+        // A newer load or a view-mode switch while awaiting makes this result stale; returning
+        // false leaves the list the newer load produced untouched.
+        if (loadVersion != _libraryTrackLoadVersion || loadedMode != ActiveViewMode)
+        {
+            return false;
+        }
+
+        // The temporary track is removed before ReplaceAll so it never survives into the new list.
+        RemoveTemporaryTrack();
+
+        Tracks.ReplaceAll(trackViewModels);
+
+        // Mark currently playing track
+        if (_playback.CurrentPlayingTrackId is { } playingId)
+        {
+            // Only the new list is marked; the view models were just built, so none carry a stale
+            // playing flag.
+            var playingTrack = Tracks.FirstOrDefault(t => t.Id == playingId);
+            if (playingTrack is not null)
+                playingTrack.IsCurrentlyPlaying = true;
+        }
+
+        var semanticMatchCount = trackViewModels.Count(t => t.IsSemanticMatch);
+        var hasActiveSearchOrFilter = !string.IsNullOrWhiteSpace(searchText) || (combinedFilter is not null && !combinedFilter.IsEmpty);
+
+        // The truncated message takes precedence; the empty and semantic-match messages apply only
+        // when the full result set is shown.
+        if (totalTrackCount is int total && Tracks.Count < total)
+            StatusMessage = $"Showing {Tracks.Count:N0} of {total:N0} tracks — use search or filters to narrow results";
+        else if (Tracks.Count == 0)
+            StatusMessage = hasActiveSearchOrFilter
+                ? "No tracks match the current search/filter."
+                : "Library empty. Use File > Manage Folders to add music.";
+        else if (semanticMatchCount > 0)
+            StatusMessage = $"{Tracks.Count:N0} track{(Tracks.Count == 1 ? "" : "s")} ({semanticMatchCount} semantic matches)";
+        else
+            StatusMessage = $"{Tracks.Count:N0} track{(Tracks.Count == 1 ? "" : "s")}";
+
+        // Re-evaluate follow state after the data has settled
+        RequestLibraryFollowAsync(true);
+
+        // Update facet sidebar counts
+        if (IsFacetSidebarVisible)
+        {
+            // Detail views leave combinedFilter null, so the sidebar falls back to the primary
+            // filter alone.
+            var f = combinedFilter ?? Filter.BuildFilter();
+            // Not awaited; the sidebar fills in later and cannot delay or fail the load, because
+            // RefreshFacetSidebarAsync swallows its own errors.
+            _ = RefreshFacetSidebarAsync(f, searchText);
+        }
+
+        return true;
+    }
+
+    /// <summary>Merge a primary filter with a facet sidebar filter (additive only).</summary>
+    private static LibraryFilter? MergeFilters(LibraryFilter? primary, LibraryFilter? facet)
+    {
+        // An empty side is dropped so the other is returned as it is, with no copy.
+        if (facet is null || facet.IsEmpty) return primary;
+        if (primary is null || primary.IsEmpty) return facet;
+
+        // Genres and moods are merged; everything else is taken from the primary filter
+        return new LibraryFilter
+        {
+            RequiredGenres = primary.RequiredGenres.Concat(facet.RequiredGenres).Distinct().ToList(),
+            ExcludedGenres = primary.ExcludedGenres,
+            RequiredSubgenres = primary.RequiredSubgenres,
+            ExcludedSubgenres = primary.ExcludedSubgenres,
+            RequiredMoods = primary.RequiredMoods.Concat(facet.RequiredMoods).Distinct().ToList(),
+            ExcludedMoods = primary.ExcludedMoods,
+            RequiredThemes = primary.RequiredThemes,
+            ExcludedThemes = primary.ExcludedThemes,
+            RequiredTags = primary.RequiredTags,
+            ExcludedTags = primary.ExcludedTags,
+            RequiredInstruments = primary.RequiredInstruments,
+            ExcludedInstruments = primary.ExcludedInstruments,
+            RequiredVocalTypes = primary.RequiredVocalTypes,
+            RequiredProductionStyles = primary.RequiredProductionStyles,
+
+            // Range constraints — primary wins
+            EraRange = primary.EraRange,
+            MinRating = primary.MinRating,
+            PlayCountRange = primary.PlayCountRange,
+            UnplayedOnly = primary.UnplayedOnly
+        };
+    }
+
+    // =========================================================================
+    // SWITCH VIEW DATA LOADERS — grid/tree browse modes
+    // =========================================================================
+
+    private async Task LoadArtistsAsync()
+    {
+        var searchText = SearchText;
+        var filter     = Filter.BuildFilter();
+        var artists    = await Task.Run(async () =>
+            await _browseService.GetArtistsAsync(searchText, filter));
+
+        ArtistGrid.Load(artists);
+        var semanticMatchCount = artists.Count(a => a.IsSemanticMatch);
+        StatusMessage = semanticMatchCount > 0
+            ? $"{artists.Count} artist{(artists.Count == 1 ? "" : "s")} ({semanticMatchCount} semantic matches)"
+            : $"{artists.Count} artist{(artists.Count == 1 ? "" : "s")}";
+    }
+
+    private async Task LoadAlbumsAsync()
+    {
+        var searchText   = SearchText;
+        var filterArtist = AlbumGrid.FilterArtist;
+        var filter       = Filter.BuildFilter();
+        var albums       = await Task.Run(async () =>
+            await _browseService.GetAlbumsAsync(searchText, filterArtist, filter));
+
+        AlbumGrid.Load(albums);
+        var semanticMatchCount = albums.Count(a => a.IsSemanticMatch);
+        StatusMessage = semanticMatchCount > 0
+            ? $"{albums.Count} album{(albums.Count == 1 ? "" : "s")} ({semanticMatchCount} semantic matches)"
+            : $"{albums.Count} album{(albums.Count == 1 ? "" : "s")}";
+    }
+
+    // =========================================================================
+    // LIBRARY COMMANDS
+    // =========================================================================
+
+    // =========================================================================
+    // CONTEXT-MENU PLAY VARIANTS (target right-clicked track, fall back to selection)
+    // =========================================================================
+
+    public async Task PlayNowSelectedTracksAsync()
+    {
+        var ids = GetSelectedTrackIds();
+        if (ids.Count == 0) return;
+        await _playback.PlayNowFromLibraryAsync(ids);
+        await RefreshQueueIfVisibleAsync();
+    }
+
+    // =========================================================================
+    // QUEUE COMMANDS
+    // =========================================================================
+
+    public IReadOnlyList<int>? ContextTrackIds
+    {
+        get => _contextTrackIds;
+        set
+        {
+            _contextTrackIds = value;
+            // Assigning ids directly drops any favorite state captured for an earlier menu;
+            // SetContextTrackIds sets both together.
+            ContextAllFavorite = null;
+        }
+    }
+
+    public bool? ContextAllFavorite { get; private set; }
+
+    /// <summary>Raised when the user chooses "Show in Library".</summary>
+    public event Action<int>? ShowInLibraryRequested;
+
+    /// <summary>Called by the context menu to navigate to a track in the library.</summary>
+    public void RequestShowInLibrary(int trackId) => ShowInLibraryRequested?.Invoke(trackId);
+
+    private async Task AutoPlayIfEmptyQueueAsync()
+    {
+        if (_playback.IsPlaying) return;
+        var (_, items) = await _queueService.GetActiveQueueAsync();
+        // Exactly one item means the action just queued the first track. In that case, and only
+        // while nothing is playing, playback starts on it.
+        if (items.Count != 1) return;
+        var first = items.FirstOrDefault();
+        if (first?.Track is null) return;
+        var vm = new TrackViewModel(first.Track);
+        await _playback.PlayFromQueueAsync(first.Id, vm);
+        await RefreshQueueIfVisibleAsync();
+    }
+
+    // =========================================================================
+    // FAVORITE COMMANDS
+    // =========================================================================
+
+    /// <summary>Batch-toggle favorites for all selected tracks. If any selected track is not favorited, favorites all; otherwise unfavorites all.</summary>
+    public async Task ToggleSelectedFavoritesAsync()
+    {
+        var ids = GetSelectedTrackIds();
+        if (ids.Count == 0) return;
+
+        // Folder-view tracks are included because the selected ids may come from the location tree
+        // rather than Tracks.
+        var allViewModels = Tracks.Where(t => ids.Contains(t.Id))
+            .Concat(LocationTree.FolderTracks.Where(t => ids.Contains(t.Id)))
+            .DistinctBy(t => t.Id).ToList();
+
+        // A known context-menu favorite state wins over the loaded view models
+        var setFavorite = ContextAllFavorite is { } allFav ? !allFav : allViewModels.Any(t => !t.IsFavorite);
+
+        await _trackFavoriteService.SetFavoritesAsync(ids, setFavorite);
+        _notifications.Show(setFavorite
+            ? $"Added {ids.Count} tracks to favorites"
+            : $"Removed {ids.Count} tracks from favorites");
+    }
+
+    // =========================================================================
+    // CONTEXT-MENU ACTIONS
+    // =========================================================================
+
+    /// <summary>Set rating for one or more tracks. Pass null for halfStars to clear.</summary>
+    public async Task SetRatingForTracksAsync(IReadOnlyList<int> trackIds, int? halfStars)
+    {
+        // Ratings are written one at a time in order. A failure stops the loop, and earlier tracks
+        // keep their new rating.
+        foreach (var id in trackIds)
+            await _trackRatingService.SetRatingAsync(id, halfStars);
+    }
+
+}
