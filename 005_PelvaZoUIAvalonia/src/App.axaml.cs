@@ -3,9 +3,8 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
 using PelvaZo.Data;
-using PelvaZo.Domain.Models;
+using PelvaZo.Presentation.Services;
 using PelvaZo.Presentation.Storage;
 using PelvaZo.UI.Avalonia.Views;
 
@@ -59,5 +58,9 @@ public partial class App : Application
         await AppComposition.MigrateDatabaseAsync(Services);
 
         await splash.UpdateStatusAsync("Loading the library", 6, steps);
+        // The theme saved in the preferences; a blank or unknown one falls back to dark.
+        await using var db = await Services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>().CreateDbContextAsync();
+        var prefs = await db.UserPreferences.AsNoTracking().OrderBy(p => p.Id).FirstOrDefaultAsync();
+        Services.GetRequiredService<IThemeService>().ApplyTheme(prefs?.Theme ?? string.Empty);
     }
 }

@@ -1,0 +1,79 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using PelvaZo.Data;
+using PelvaZo.Domain.Interfaces;
+using PelvaZo.Domain.Models;
+using PelvaZo.Hosting;
+using PelvaZo.Playback.LibVlc;
+using PelvaZo.Presentation.Columns;
+using PelvaZo.Presentation.Services;
+using PelvaZo.Services.DapSync;
+using PelvaZo.UI.Avalonia.Services;
+using PelvaZo.UI.Avalonia.ViewModels;
+using PelvaZo.UI.Avalonia.Views;
+
+namespace PelvaZo.UI.Avalonia;
+
+/// <summary>
+/// The desktop app's composition root: Hosting's storage, credential, export and background-task
+/// registrations, the services, the LibVLC player, and the Avalonia services, view models and
+/// main window.
+/// </summary>
+internal static class AppComposition
+{
+    public static ServiceProvider Build(AppStorageProfile profile)
+    {
+        var services = new ServiceCollection();
+        Register(services, profile);
+        return services.BuildServiceProvider();
+    }
+
+    public static void Register(IServiceCollection services, AppStorageProfile profile)
+    {
+        services.AddLogging();
+
+        // Hosting (006)
+        services.AddPelvaZoStorage(profile);
+        services.AddPelvaZoCredentialStorage();
+        services.AddDesktopBackgroundTasks();
+        services.AddFavoritesExportInfrastructure();
+        services.AddPlaylistExportWriter();
+        services.AddDapSyncSafety();
+
+        // Playback (013)
+        services.AddLibVlcPlayback();
+
+        // Avalonia services
+        services.AddSingleton<IUiDispatcher, AvaloniaUiDispatcher>();
+        services.AddSingleton<ThemeService>();
+        services.AddSingleton<IThemeService>(sp => sp.GetRequiredService<ThemeService>());
+        services.AddSingleton<AvaloniaNotificationService>();
+        services.AddSingleton<INotificationService>(sp => sp.GetRequiredService<AvaloniaNotificationService>());
+        services.AddSingleton<AvaloniaConfirmationDialogService>();
+        services.AddSingleton<IConfirmationDialogService>(sp => sp.GetRequiredService<AvaloniaConfirmationDialogService>());
+        services.AddSingleton<IFileDialogService, AvaloniaFileDialogService>();
+        services.AddSingleton<ITrackColumnService, AvaloniaTrackColumnService>();
+        services.AddSingleton<IDuplicateTrackDetectionService, NoDuplicateTrackDetectionService>();
+
+        // View models and the main window
+        services.AddSingleton<NowPlayingViewModel>();
+        services.AddSingleton<PlaybackControlsViewModel>();
+        services.AddSingleton<QueueViewModel>();
+        services.AddSingleton<LibraryFilterViewModel>();
+        services.AddSingleton<LibraryViewModel>();
+        services.AddSingleton<PlaylistsViewModel>();
+        services.AddSingleton<PlaylistEditorViewModel>();
+        services.AddSingleton<NetworkViewModel>();
+        services.AddTransient<ScanFoldersViewModel>();
+        services.AddSingleton<MainWindowViewModel>();
+        services.AddSingleton<MainWindow>();
+    }
+
+    /// <summary>Brings the app's database to the latest migration, creating it on first start.</summary>
+    public static async Task MigrateDatabaseAsync(IServiceProvider services)
+    {
+        var factory = services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>();
+        await using var db = await factory.CreateDbContextAsync();
+        await db.Database.MigrateAsync();
+    }
+}
