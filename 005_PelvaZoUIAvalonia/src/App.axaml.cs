@@ -6,6 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using PelvaZo.Data;
 using PelvaZo.Presentation.Services;
 using PelvaZo.Presentation.Storage;
+using PelvaZo.UI.Avalonia.Services;
 using PelvaZo.UI.Avalonia.Views;
 
 namespace PelvaZo.UI.Avalonia;
@@ -50,6 +51,7 @@ public partial class App : Application
         await splash.UpdateStatusAsync("Configuring services", 1, steps);
         var profile = AppStorageProfileResolver.Resolve(AppContext.BaseDirectory);
         Services = AppComposition.Build(profile);
+        CrashLog.Directory = profile.LogDirectoryPath;
 
         await splash.UpdateStatusAsync("Preparing storage", 3, steps);
         Services.GetRequiredService<DevelopmentStorageBootstrapper>().EnsureInitialized();

@@ -54,6 +54,7 @@ internal static class AppComposition
         services.AddSingleton<IFileDialogService, AvaloniaFileDialogService>();
         services.AddSingleton<ITrackColumnService, AvaloniaTrackColumnService>();
         services.AddSingleton<IDuplicateTrackDetectionService, NoDuplicateTrackDetectionService>();
+        services.AddSingleton<WindowStateService>();
 
         // View models and the main window
         services.AddSingleton<NowPlayingViewModel>();
