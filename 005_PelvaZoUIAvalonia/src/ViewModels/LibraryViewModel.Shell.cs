@@ -46,8 +46,8 @@ public partial class LibraryViewModel
 
     private void FollowPlaybackChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName is nameof(PlaybackControlViewModel.CurrentPlayingTrackId)
-            or nameof(PlaybackControlViewModel.SelectedPlaybackDestination))
+        if (e.PropertyName is nameof(PlaybackControlsViewModel.CurrentPlayingTrackId)
+            or nameof(PlaybackControlsViewModel.SelectedPlaybackDestination))
             DispatchFollowRequest();
     }
 

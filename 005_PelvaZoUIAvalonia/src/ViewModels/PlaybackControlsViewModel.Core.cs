@@ -160,8 +160,15 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         // A host snapshot in the "stopped" state reports no current track even if it still carries
         // a track id.
         get => IsHostSelected ? (_hostSnapshot?.State == "stopped" ? null : _hostSnapshot?.TrackId) : currentPlayingTrackId;
-        set => SetProperty(ref currentPlayingTrackId, value);
+        set
+        {
+            if (SetProperty(ref currentPlayingTrackId, value) && value is int id)
+                ActiveTrackChanged?.Invoke(this, id);
+        }
     }
+
+    /// <summary>Raised with the track id when a new local track becomes the playing one.</summary>
+    public event EventHandler<int>? ActiveTrackChanged;
     public bool ShuffleEnabled
     {
         get => IsHostSelected ? _hostSnapshot?.ShuffleEnabled ?? false : shuffleEnabled;
