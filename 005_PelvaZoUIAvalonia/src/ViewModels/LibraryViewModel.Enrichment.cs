@@ -7,7 +7,6 @@ using PelvaZo.Presentation.Services;
 using PelvaZo.Presentation.ViewModels;
 using PelvaZo.Services;
 using PelvaZo.Services.LocalArtwork;
-using PelvaZo.UI.Views;
 using Microsoft.EntityFrameworkCore;
 
 namespace PelvaZo.UI.Avalonia.ViewModels

@@ -3,12 +3,10 @@ using PelvaZo.Data;
 using PelvaZo.Domain.Enums;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
-using PelvaZo.Domain.Paths;
 using PelvaZo.Presentation.Services;
 using PelvaZo.Services;
 using Microsoft.Extensions.Logging;
 using Microsoft.EntityFrameworkCore;
-using PresScan = PelvaZo.Presentation.Services.MusicLibraryScanService;
 
 namespace PelvaZo.UI.Avalonia.ViewModels;
 

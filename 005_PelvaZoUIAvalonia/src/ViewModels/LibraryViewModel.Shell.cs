@@ -3,12 +3,9 @@ using Avalonia.Collections;
 using PelvaZo.Domain.Enums;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
-using PelvaZo.Domain.Paths;
-using PelvaZo.Presentation.Extensions;
 using PelvaZo.Presentation.Services;
 using PelvaZo.Services;
 using Microsoft.EntityFrameworkCore;
-using PresScan = PelvaZo.Presentation.Services.MusicLibraryScanService;
 
 namespace PelvaZo.UI.Avalonia.ViewModels;
 

@@ -4,10 +4,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PelvaZo.Domain.Enums;
 using PelvaZo.Domain.Interfaces;
-using PelvaZo.Presentation.Interfaces;
-using PelvaZo.Presentation.Models;
 using PelvaZo.Presentation.Services;
-using PelvaZo.Presentation.Extensions;
 using PelvaZo.Services;
 
 namespace PelvaZo.UI.Avalonia.ViewModels;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Presentation.Services;
 using PelvaZo.Presentation.ViewModels;
-using PelvaZo.Presentation.ViewModels.ContentState;
 using PelvaZo.Remote.Client;
 using PelvaZo.UI.Avalonia.Services;
 using Microsoft.Extensions.Logging;

@@ -2,30 +2,18 @@ using CommunityToolkit.Mvvm.Input;
 using System.Collections.Frozen;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.EntityFrameworkCore;
-using Serilog;
 using PelvaZo.Data;
 using PelvaZo.Domain.Enums;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
-using PelvaZo.Playback.NAudio;
-using PelvaZo.UI.Models;
 
 namespace PelvaZo.UI.Avalonia.ViewModels;
-using PelvaZo.UI.ComponentModel;
-using PelvaZo.UI.Services;
 using Microsoft.Extensions.DependencyInjection;
 using PelvaZo.Hosting;
 using PelvaZo.Remote.Contracts;
 using PelvaZo.Remote.Client;
 
-using static PelvaZo.UI.Models.LoopGlyphs;
 using SWindows = System.Windows;
-using SWControls = System.Windows.Controls;
-using HorizontalAlignment = System.Windows.HorizontalAlignment;
-using VerticalAlignment = System.Windows.VerticalAlignment;
-using Orientation = System.Windows.Controls.Orientation;
-using FontStyle = PelvaZo.UI.ComponentModel.FontStyle;
-using PropertyDescriptor = PelvaZo.UI.ComponentModel.PropertyDescriptor;
 
 public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
 {

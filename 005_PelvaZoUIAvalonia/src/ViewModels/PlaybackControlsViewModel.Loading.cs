@@ -15,8 +15,6 @@ using PelvaZo.Domain.Models;
 using PelvaZo.Presentation.Services;
 using PelvaZo.Remote.Client;
 using PelvaZo.Remote.Contracts;
-using PelvaZo.UI.Converters;
-using PelvaZo.UI.Services;
 
 namespace PelvaZo.UI.Avalonia.ViewModels
 {
@@ -346,11 +344,5 @@ namespace PelvaZo.UI.Avalonia.ViewModels
             return Task.CompletedTask;
         }
 
-        private sealed partial record ContextBuildResult(
-            long RequestVersion,
-            long ContextVersion,
-            PlaybackNavigationContext Context,
-            IReadOnlyDictionary<string, TrackViewModel> Tracks,
-            IReadOnlyDictionary<string, PlaybackTrackSnapshot> Snapshots);
     }
 }

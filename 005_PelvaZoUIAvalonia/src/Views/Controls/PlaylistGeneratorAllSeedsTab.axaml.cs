@@ -12,13 +12,4 @@ public partial class PlaylistGeneratorAllSeedsTab : UserControl
     {
         InitializeComponent();
     }
-
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-    }
 }

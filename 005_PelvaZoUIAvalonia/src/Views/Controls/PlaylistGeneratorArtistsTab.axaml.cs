@@ -7,11 +7,8 @@ using PelvaZo.UI.Avalonia.ViewModels;
 
 namespace PelvaZo.UI.Avalonia.Views.Controls;
 
-public class PlaylistGeneratorArtistsTab : UserControl
+public partial class PlaylistGeneratorArtistsTab : UserControl
 {
-    internal TextBox ArtistSearchBox = null!;
-    internal ListBox ArtistSuggestionList = null!;
-
     public PlaylistGeneratorArtistsTab()
     {
         InitializeComponent();
@@ -37,18 +34,5 @@ public class PlaylistGeneratorArtistsTab : UserControl
             return;
         if (DataContext is PlaylistGeneratorViewModel vm)
             vm.AddArtistSeedCommand.Execute(selected);
-    }
-
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-
-        var nameScope = this.FindNameScope();
-        ArtistSearchBox = (nameScope?.Find<TextBox>("ArtistSearchBox"))!;
-        ArtistSuggestionList = (nameScope?.Find<ListBox>("ArtistSuggestionList"))!;
     }
 }

@@ -14,21 +14,11 @@ using Avalonia.Media;
 using Avalonia.Metadata;
 namespace PelvaZo.UI.Avalonia.Views.Controls
 {
-    public class SettingsAiAssistedTab : global::Avalonia.Controls.UserControl
+    public partial class SettingsAiAssistedTab : global::Avalonia.Controls.UserControl
     {
         public SettingsAiAssistedTab()
         {
             InitializeComponent();
-        }
-
-        [global::System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.2.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-            }
         }
     }
 }

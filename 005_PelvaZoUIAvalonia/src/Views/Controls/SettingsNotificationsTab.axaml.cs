@@ -20,21 +20,11 @@ namespace PelvaZo.UI.Avalonia.Views.Controls
     /// <summary>
     /// Notifications settings tab.
     /// </summary>
-    public class SettingsNotificationsTab : global::Avalonia.Controls.UserControl
+    public partial class SettingsNotificationsTab : global::Avalonia.Controls.UserControl
     {
         public SettingsNotificationsTab()
         {
             InitializeComponent(true);
-        }
-
-        [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverageAttribute]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.2.0")]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                AvaloniaXamlLoader.Load(this);
-            }
         }
     }
 }

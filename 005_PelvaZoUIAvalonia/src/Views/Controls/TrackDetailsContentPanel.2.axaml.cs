@@ -4,7 +4,6 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Markup.Xaml;
 using PelvaZo.Presentation.ViewModels;
-using PelvaZo.UI.Avalonia.Units;
 
 namespace PelvaZo.UI.Avalonia.Views.Controls
 {

@@ -1,4 +1,3 @@
-using PelvaZo.UI.Avalonia.Models;
 using Avalonia.Controls;
 using Avalonia.Input;
 using System;
@@ -21,9 +20,6 @@ using Avalonia.Metadata;
 using Avalonia.Controls.Presenters;
 using Avalonia.Markup.Xaml;
 using Avalonia.Styling;
-using PelvaZo.UI.Avalonia.Presentation;
-using static PelvaZo.UI.Avalonia.Formatting.PropertyVerbalization;
-using PelvaZo.UI.Avalonia.Formatting;
 
 namespace PelvaZo.UI.Avalonia.Views.Controls
 {
