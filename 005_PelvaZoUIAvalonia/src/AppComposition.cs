@@ -7,7 +7,6 @@ using PelvaZo.Hosting;
 using PelvaZo.Playback.LibVlc;
 using PelvaZo.Presentation.Columns;
 using PelvaZo.Presentation.Services;
-using PelvaZo.Services.DapSync;
 using PelvaZo.UI.Avalonia.Services;
 using PelvaZo.UI.Avalonia.ViewModels;
 using PelvaZo.UI.Avalonia.Views;
@@ -38,7 +37,6 @@ internal static class AppComposition
         services.AddDesktopBackgroundTasks();
         services.AddFavoritesExportInfrastructure();
         services.AddPlaylistExportWriter();
-        services.AddDapSyncSafety();
 
         // Playback (013)
         services.AddLibVlcPlayback();

@@ -400,39 +400,6 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         }
     }
 
-    private async Task ApplyHostSnapshotAsync(HostPlaybackSnapshotDto snapshot)
-    {
-        _hostSnapshot = snapshot;
-        _hostAvailable = true;
-        try
-        {
-            // This is compared before the snapshot is applied, so favourite state is reloaded only
-            // when the host track actually changes.
-            var trackChanged = _hostNowPlaying!.CurrentTrack?.Id != snapshot.TrackId;
-            // A queue item id takes precedence over a playlist id; with neither, the context is
-            // album.
-            _contextMode = snapshot.QueueItemId is not null
-                ? PlaybackContextMode.Queue
-                : snapshot.PlaylistId is not null ? PlaybackContextMode.Playlist : PlaybackContextMode.Album;
-            _activePlaylistId = snapshot.PlaylistId;
-            RepeatMode = snapshot.RepeatMode.ParseRepeatMode();
-            await _hostNowPlaying.ApplyHostSnapshotAsync(snapshot, CancellationToken.None);
-            if (trackChanged)
-            {
-                await LoadFavoriteStateAsync(_hostNowPlaying);
-            }
-            HostQueueChanged?.Invoke();
-        }
-        catch (Exception ex)
-        {
-            _notifications.Show($"Could not load the host playback state: {ex.Message}",
-                NotificationType.Error, 4000);
-        }
-        // The presentation is refreshed even when applying the snapshot failed, because
-        // availability has already changed.
-        NotifyPlaybackPresentation();
-    }
-
     private void NotifyPlaybackPresentation()
     {
         string[] names =

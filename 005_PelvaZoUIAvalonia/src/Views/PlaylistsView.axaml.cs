@@ -8,6 +8,7 @@ using Avalonia.VisualTree;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.UI.Avalonia.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
+using PelvaZo.Presentation.ViewModels;
 
 namespace PelvaZo.UI.Avalonia.Views;
 

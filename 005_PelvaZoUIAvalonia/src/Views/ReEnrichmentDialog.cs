@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using PelvaZo.UI.Avalonia.ViewModels;
+using PelvaZo.Presentation.ViewModels;
 
 namespace PelvaZo.UI.Avalonia.Views;
 

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using Avalonia.Controls;
 using Avalonia.Threading;
 using PelvaZo.UI.Avalonia.ViewModels;
+using PelvaZo.Presentation.ViewModels;
 
 namespace PelvaZo.UI.Avalonia.Views;
 

@@ -1,12 +1,12 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using PelvaZo.UI.Avalonia.Services;
+using PelvaZo.Presentation.Columns;
 
 namespace PelvaZo.UI.Avalonia.Views;
 
 public sealed class ColumnToggleItem : ObservableObject
 {
-    private readonly PelvaZo.UI.Avalonia.Services.ITrackColumnService _columnService;
-    private readonly PelvaZo.UI.Avalonia.Services.TrackColumnDefinition _col;
+    private readonly ITrackColumnService _columnService;
+    private readonly TrackColumnDefinition _col;
     private bool _isActive;
     private bool _updatingFromService;
 

@@ -9,11 +9,6 @@ namespace PelvaZo.UI.Avalonia.Views.Controls;
 
 public partial class PlaylistEditorNotesPanel : UserControl
 {
-    public PlaylistEditorNotesPanel()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Builds one card whose bindings resolve against the card's DataContext, which is expected to
     /// be a single learned preference item. Every text and the Id parameter are looked up by name

@@ -8,14 +8,6 @@ using Avalonia.Media;
 namespace PelvaZo.UI.Avalonia.Views.Controls {
     public partial class PlaylistEditorNotesPanel : UserControl {
         
-        public PlaylistEditorNotesPanel() {
-            this.InitializeComponent();
-        }
-        
-        private void InitializeComponent() {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
-
         /// <summary>
         /// Builds one card in code; every text and parameter binding resolves against the
         /// recommendation set as DataContext, so the card shows nothing useful until one is

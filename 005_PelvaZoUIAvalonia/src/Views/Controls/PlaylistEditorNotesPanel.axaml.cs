@@ -1,3 +1,5 @@
+using Avalonia.Controls.Templates;
+
 namespace PelvaZo.UI.Avalonia.Views.Controls;
 
 using AvaloniaUserControl = global::Avalonia.Controls.UserControl;
@@ -8,5 +10,10 @@ public partial class PlaylistEditorNotesPanel : AvaloniaUserControl
     {
         // Loads the layout from the paired markup; must run before accessing named child controls.
         this.InitializeComponent();
+        // The lists' items are built in code by the panel's other pieces.
+        AiHintsList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildBulletItem());
+        GenerationHistoryList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildNoteBlock());
+        LearnedPreferencesList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildLearnedPreferenceCard());
+        ExpansionRecommendationsList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildLibraryExpansionRecommendationCard());
     }
 }
