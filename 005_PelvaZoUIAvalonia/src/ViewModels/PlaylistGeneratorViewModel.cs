@@ -1,0 +1,297 @@
+using System.Collections.ObjectModel;
+using System.Text.Json;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.EntityFrameworkCore;
+using PelvaZo.Data;
+using PelvaZo.Domain.Interfaces;
+using PelvaZo.Domain.Models;
+
+namespace PelvaZo.UI.Avalonia.ViewModels;
+
+/// <summary>
+/// The dynamic playlist dialog: seeds (tracks and artists), filters and similarity weights are
+/// saved as the playlist's dynamic configuration, then generation starts in the background.
+/// Opened with a playlist id it edits that playlist's configuration.
+/// </summary>
+public partial class PlaylistGeneratorViewModel : ObservableObject
+{
+    private readonly IDbContextFactory<PelvaZoDbContext> _contextFactory;
+    private readonly ILibraryBrowseService _browseService;
+    private readonly IPlaylistGenerationBackgroundService _generationService;
+    private readonly int? _playlistId;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CanGenerate))]
+    [NotifyCanExecuteChangedFor(nameof(GeneratePlaylistCommand))]
+    private string _playlistName = string.Empty;
+
+    [ObservableProperty] private string _artistSearchText = string.Empty;
+    [ObservableProperty] private string _trackSearchText = string.Empty;
+    [ObservableProperty] private string _statusMessage = string.Empty;
+    [ObservableProperty] private bool _showAdvancedFilters;
+
+    [ObservableProperty] private int _resultLimit = 50;
+    [ObservableProperty] private int _minSimilarityThreshold;
+    [ObservableProperty] private bool _requireTopTracksOnly;
+    [ObservableProperty] private bool _excludeLiveTracks = true;
+    [ObservableProperty] private bool _generateAiPlaylistNotes;
+    [ObservableProperty] private string _aiMatchingMode = "Assist";
+    [ObservableProperty] private string _requiredGenresText = string.Empty;
+    [ObservableProperty] private string _requiredMoodsText = string.Empty;
+    [ObservableProperty] private string? _excludedGenres;
+    [ObservableProperty] private string? _excludedMoods;
+    [ObservableProperty] private string? _excludedThemes;
+    [ObservableProperty] private string? _excludedInstruments;
+    [ObservableProperty] private string? _excludedSubgenres;
+    [ObservableProperty] private string? _requiredSubgenres;
+    [ObservableProperty] private string? _requiredThemes;
+    [ObservableProperty] private string? _requiredInstruments;
+    [ObservableProperty] private string? _requiredVocalTypes;
+    [ObservableProperty] private string? _requiredProductionStyles;
+    [ObservableProperty] private string? _requiredLanguage;
+    [ObservableProperty] private int? _eraStartYear;
+    [ObservableProperty] private int? _eraEndYear;
+
+    [ObservableProperty] private double _weightGenre;
+    [ObservableProperty] private double _weightSubgenre;
+    [ObservableProperty] private double _weightTone;
+    [ObservableProperty] private double _weightMood;
+    [ObservableProperty] private double _weightVocal;
+    [ObservableProperty] private double _weightEra;
+    [ObservableProperty] private double _weightTempo;
+    [ObservableProperty] private double _weightInstrumentation;
+    [ObservableProperty] private double _weightLyrical;
+    [ObservableProperty] private double _weightProduction;
+
+    public PlaylistGeneratorViewModel(
+        IDbContextFactory<PelvaZoDbContext> contextFactory,
+        ILibraryBrowseService browseService,
+        IPlaylistGenerationBackgroundService generationService,
+        int? playlistId = null)
+    {
+        _contextFactory = contextFactory;
+        _browseService = browseService;
+        _generationService = generationService;
+        _playlistId = playlistId;
+        ResetWeights();
+        Seeds.CollectionChanged += (_, _) =>
+        {
+            OnPropertyChanged(nameof(CanGenerate));
+            GeneratePlaylistCommand.NotifyCanExecuteChanged();
+        };
+    }
+
+    public string DialogTitle => _playlistId is null ? "Generate Dynamic Playlist" : "Edit Dynamic Playlist";
+    public string GenerateButtonLabel => _playlistId is null ? "Generate Playlist" : "Save and Regenerate";
+    public bool IsToneEnabled => SimilarityFeatures.IsToneEnabled;
+    public IReadOnlyList<string> AiMatchingModes { get; } = ["Off", "Assist", "Review"];
+
+    public ObservableCollection<SeedItemViewModel> Seeds { get; } = [];
+    public IEnumerable<SeedItemViewModel> ArtistSeeds => Seeds.Where(s => s.SeedType == "Artist");
+    public IEnumerable<SeedItemViewModel> TrackSeeds => Seeds.Where(s => s.SeedType == "Track");
+    public ObservableCollection<string> ArtistSuggestions { get; } = [];
+    public ObservableCollection<TrackViewModel> TrackSuggestions { get; } = [];
+
+    public bool CanGenerate => !string.IsNullOrWhiteSpace(PlaylistName) && Seeds.Count > 0;
+
+    /// <summary>Raised once the playlist is saved and its generation has started.</summary>
+    public event EventHandler? PlaylistGenerated;
+
+    /// <summary>Fills the dialog from the edited playlist's saved configuration; a new playlist starts empty.</summary>
+    public async Task LoadSuggestionsAsync()
+    {
+        if (_playlistId is not int id)
+            return;
+        await using var db = await _contextFactory.CreateDbContextAsync();
+        var playlist = await db.Playlists.AsNoTracking()
+            .Include(p => p.DynamicConfig).ThenInclude(c => c!.Seeds).ThenInclude(s => s.SeedTrack)
+            .SingleOrDefaultAsync(p => p.Id == id);
+        if (playlist?.DynamicConfig is not { } c)
+            return;
+
+        PlaylistName = playlist.Name;
+        ResultLimit = c.ResultLimit;
+        MinSimilarityThreshold = c.MinSimilarityThreshold;
+        RequireTopTracksOnly = c.RequireTopTracksOnly;
+        ExcludeLiveTracks = c.ExcludeLiveTracks;
+        GenerateAiPlaylistNotes = c.GenerateAiPlaylistNotes;
+        AiMatchingMode = c.AiMatchingMode;
+        RequiredGenresText = string.Join(", ", FromJson(c.RequiredGenres));
+        RequiredMoodsText = string.Join(", ", FromJson(c.RequiredMoods));
+        (ExcludedGenres, ExcludedMoods, ExcludedThemes, ExcludedInstruments) =
+            (c.ExcludedGenres, c.ExcludedMoods, c.ExcludedThemes, c.ExcludedInstruments);
+        (RequiredSubgenres, ExcludedSubgenres, RequiredThemes, RequiredInstruments) =
+            (c.RequiredSubgenres, c.ExcludedSubgenres, c.RequiredThemes, c.RequiredInstruments);
+        (RequiredVocalTypes, RequiredProductionStyles, RequiredLanguage) =
+            (c.RequiredVocalTypes, c.RequiredProductionStyles, c.RequiredLanguage);
+        (EraStartYear, EraEndYear) = (c.EraStartYear, c.EraEndYear);
+        (WeightGenre, WeightSubgenre, WeightTone, WeightMood, WeightVocal) =
+            (c.WeightGenre, c.WeightSubgenre, c.WeightTone, c.WeightMood, c.WeightVocal);
+        (WeightEra, WeightTempo, WeightInstrumentation, WeightLyrical, WeightProduction) =
+            (c.WeightEra, c.WeightTempo, c.WeightInstrumentation, c.WeightLyrical, c.WeightProduction);
+
+        Seeds.Clear();
+        foreach (var seed in c.Seeds)
+        {
+            var label = seed.SeedTrack is { } t ? $"{t.Title} — {t.Artist}" : seed.SeedValue ?? seed.SeedType;
+            Seeds.Add(new SeedItemViewModel(seed.SeedType, label, seed.SeedValue, seed.SeedTrackId));
+        }
+        NotifySeedsChanged();
+    }
+
+    [RelayCommand]
+    private async Task SearchArtistsAsync()
+    {
+        ArtistSuggestions.Clear();
+        if (string.IsNullOrWhiteSpace(ArtistSearchText))
+            return;
+        foreach (var artist in (await _browseService.GetArtistsAsync(ArtistSearchText.Trim())).Take(20))
+            ArtistSuggestions.Add(artist.Name);
+    }
+
+    [RelayCommand]
+    private async Task SearchTracksAsync()
+    {
+        TrackSuggestions.Clear();
+        if (string.IsNullOrWhiteSpace(TrackSearchText))
+            return;
+        foreach (var result in await _browseService.SearchTracksAsync(TrackSearchText.Trim(), maxResults: 20))
+            TrackSuggestions.Add(new TrackViewModel(result.Track));
+    }
+
+    [RelayCommand]
+    private void AddArtistSeed(string? artist)
+    {
+        if (string.IsNullOrWhiteSpace(artist) || Seeds.Any(s => s.SeedType == "Artist" && s.SeedValue == artist))
+            return;
+        Seeds.Add(new SeedItemViewModel("Artist", artist, artist));
+        NotifySeedsChanged();
+    }
+
+    [RelayCommand]
+    private void AddTrackSeed(TrackViewModel? track)
+    {
+        if (track is null || Seeds.Any(s => s.TrackId == track.Id))
+            return;
+        Seeds.Add(new SeedItemViewModel("Track", $"{track.Title} — {track.Artist}", null, track.Id));
+        NotifySeedsChanged();
+    }
+
+    [RelayCommand]
+    private void RemoveSeed(SeedItemViewModel? seed)
+    {
+        if (seed is not null && Seeds.Remove(seed))
+            NotifySeedsChanged();
+    }
+
+    [RelayCommand]
+    private void ResetWeights()
+    {
+        var w = SimilarityWeightDefaults.BuiltIn;
+        WeightGenre = w.Genre ?? 0;
+        WeightSubgenre = w.Subgenre ?? 0;
+        WeightTone = w.Tone ?? 0;
+        WeightMood = w.Mood ?? 0;
+        WeightVocal = w.Vocal ?? 0;
+        WeightEra = w.Era ?? 0;
+        WeightTempo = w.Tempo ?? 0;
+        WeightInstrumentation = w.Instrumentation ?? 0;
+        WeightLyrical = w.Lyrical ?? 0;
+        WeightProduction = w.Production ?? 0;
+    }
+
+    /// <summary>Saves the dynamic configuration (creating the playlist when new) and starts generation.</summary>
+    [RelayCommand(CanExecute = nameof(CanGenerate))]
+    private async Task GeneratePlaylistAsync()
+    {
+        StatusMessage = "Saving…";
+        int playlistId;
+        await using (var db = await _contextFactory.CreateDbContextAsync())
+        {
+            Playlist playlist;
+            if (_playlistId is int id)
+            {
+                playlist = await db.Playlists.Include(p => p.DynamicConfig).ThenInclude(c => c!.Seeds)
+                    .SingleAsync(p => p.Id == id);
+                playlist.DynamicConfig ??= new DynamicPlaylistConfig { AlgorithmVersion = 1 };
+                db.DynamicPlaylistSeeds.RemoveRange(playlist.DynamicConfig.Seeds);
+                playlist.UpdatedAt = DateTime.UtcNow;
+                playlist.DynamicConfig.LastGeneratedAt = null;
+            }
+            else
+            {
+                playlist = new Playlist
+                {
+                    PlaylistType = "dynamic",
+                    CanAutoGrow = true,
+                    CreatedAt = DateTime.UtcNow,
+                    UpdatedAt = DateTime.UtcNow,
+                    DynamicConfig = new DynamicPlaylistConfig { AlgorithmVersion = 1 }
+                };
+                db.Playlists.Add(playlist);
+            }
+
+            ApplyTo(playlist);
+            await db.SaveChangesAsync();
+            playlistId = playlist.Id;
+        }
+
+        var start = await _generationService.StartGenerationAsync(playlistId);
+        StatusMessage = start.Message ?? "Generating…";
+        PlaylistGenerated?.Invoke(this, EventArgs.Empty);
+    }
+
+    private void ApplyTo(Playlist playlist)
+    {
+        playlist.Name = PlaylistName.Trim();
+        playlist.MaxTrackCount = ResultLimit;
+        var c = playlist.DynamicConfig!;
+        c.ResultLimit = ResultLimit;
+        c.MinSimilarityThreshold = MinSimilarityThreshold;
+        c.RequireTopTracksOnly = RequireTopTracksOnly;
+        c.ExcludeLiveTracks = ExcludeLiveTracks;
+        c.GenerateAiPlaylistNotes = GenerateAiPlaylistNotes;
+        c.AiMatchingMode = AiMatchingMode is "Off" or "Assist" or "Review" ? AiMatchingMode : "Assist";
+        c.RequiredGenres = ToJson(RequiredGenresText);
+        c.RequiredMoods = ToJson(RequiredMoodsText);
+        (c.ExcludedGenres, c.ExcludedMoods, c.ExcludedThemes, c.ExcludedInstruments) =
+            (ExcludedGenres, ExcludedMoods, ExcludedThemes, ExcludedInstruments);
+        (c.RequiredSubgenres, c.ExcludedSubgenres, c.RequiredThemes, c.RequiredInstruments) =
+            (RequiredSubgenres, ExcludedSubgenres, RequiredThemes, RequiredInstruments);
+        (c.RequiredVocalTypes, c.RequiredProductionStyles, c.RequiredLanguage) =
+            (RequiredVocalTypes, RequiredProductionStyles, RequiredLanguage);
+        (c.EraStartYear, c.EraEndYear) = (EraStartYear, EraEndYear);
+        (c.WeightGenre, c.WeightSubgenre, c.WeightTone, c.WeightMood, c.WeightVocal) =
+            (WeightGenre, WeightSubgenre, WeightTone, WeightMood, WeightVocal);
+        (c.WeightEra, c.WeightTempo, c.WeightInstrumentation, c.WeightLyrical, c.WeightProduction) =
+            (WeightEra, WeightTempo, WeightInstrumentation, WeightLyrical, WeightProduction);
+        c.Seeds = Seeds.Select(s => new DynamicPlaylistSeed
+        {
+            SeedType = s.SeedType,
+            SeedValue = s.SeedValue,
+            SeedTrackId = s.TrackId
+        }).ToList();
+    }
+
+    private void NotifySeedsChanged()
+    {
+        OnPropertyChanged(nameof(ArtistSeeds));
+        OnPropertyChanged(nameof(TrackSeeds));
+    }
+
+    /// <summary>"rock, jazz" becomes the JSON array ["rock","jazz"]; blank text stores nothing.</summary>
+    private static string? ToJson(string text)
+    {
+        var values = text.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        return values.Length == 0 ? null : JsonSerializer.Serialize(values);
+    }
+
+    private static IReadOnlyList<string> FromJson(string? json)
+    {
+        if (string.IsNullOrWhiteSpace(json))
+            return [];
+        try { return JsonSerializer.Deserialize<List<string>>(json) ?? []; }
+        catch (JsonException) { return []; }
+    }
+}
