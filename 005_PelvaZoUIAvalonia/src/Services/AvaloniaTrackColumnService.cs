@@ -29,130 +29,130 @@ public sealed class AvaloniaTrackColumnService : ITrackColumnService, ITrackColu
         {
             Id = "Title", Header = "Title", BindingPath = "Title", DefaultWidth = 280,
             Category = ColumnCategory.Core, IsDefault = true,
-            SortBy = SortOption.TitleAsc, SortLabel = "Sort: Title ↑", SortNaturallyDescending = false
+            SortBy = SortOption.Title, SortLabel = "Sort: Title ↑", SortNaturallyDescending = false
         },
         new()
         {
             Id = "Artist", Header = "Artist", BindingPath = "Artist", DefaultWidth = 180,
             Category = ColumnCategory.Core, IsDefault = true,
-            SortBy = SortOption.ArtistAsc, SortLabel = "Sort: Artist ↑", SortNaturallyDescending = false
+            SortBy = SortOption.Artist, SortLabel = "Sort: Artist ↑", SortNaturallyDescending = false
         },
         new()
         {
             Id = "Album", Header = "Album", BindingPath = "Album", DefaultWidth = 180,
             Category = ColumnCategory.Core, IsDefault = true,
-            SortBy = SortOption.AlbumAsc, SortLabel = "Sort: Album ↑", SortNaturallyDescending = false
+            SortBy = SortOption.Album, SortLabel = "Sort: Album ↑", SortNaturallyDescending = false
         },
         new()
         {
             Id = "Duration", Header = "Duration", BindingPath = "DurationFormatted", DefaultWidth = 70,
             Category = ColumnCategory.Core, IsDefault = true,
-            SortBy = SortOption.DurationDesc, SortLabel = "Sort: Duration ↓", SortNaturallyDescending = true
+            SortBy = SortOption.Duration, SortLabel = "Sort: Duration ↓", SortNaturallyDescending = true
         },
 
         new()
         {
             Id = "AlbumArtist", Header = "Album Artist", BindingPath = "AlbumArtist", DefaultWidth = 160,
-            Category = ColumnCategory.Extended,
-            SortBy = SortOption.AlbumArtistAsc, SortLabel = "Sort: Album Artist ↑", SortNaturallyDescending = false
+            Category = ColumnCategory.Metadata,
+            SortBy = SortOption.AlbumArtist, SortLabel = "Sort: Album Artist ↑", SortNaturallyDescending = false
         },
         new()
         {
             Id = "Year", Header = "Year", BindingPath = "Year", DefaultWidth = 60,
-            Category = ColumnCategory.Extended, IsQuick = true,
-            SortBy = SortOption.YearDesc, SortLabel = "Sort: Year ↓", SortNaturallyDescending = true
+            Category = ColumnCategory.Metadata, IsQuick = true,
+            SortBy = SortOption.Year, SortLabel = "Sort: Year ↓", SortNaturallyDescending = true
         },
         new()
         {
             Id = "TrackNumber", Header = "Track #", BindingPath = "TrackNumber", DefaultWidth = 60,
-            Category = ColumnCategory.Extended,
-            SortBy = SortOption.TrackNumberAsc, SortLabel = "Sort: Track # ↑", SortNaturallyDescending = false
+            Category = ColumnCategory.Metadata,
+            SortBy = SortOption.TrackNumber, SortLabel = "Sort: Track # ↑", SortNaturallyDescending = false
         },
         new()
         {
             Id = "DiscNumber", Header = "Disc #", BindingPath = "DiscNumber", DefaultWidth = 55,
-            Category = ColumnCategory.Extended,
-            SortBy = SortOption.DiscNumberAsc, SortLabel = "Sort: Disc # ↑", SortNaturallyDescending = false
+            Category = ColumnCategory.Metadata,
+            SortBy = SortOption.DiscNumber, SortLabel = "Sort: Disc # ↑", SortNaturallyDescending = false
         },
         new()
         {
             Id = "Genre", Header = "Genre", BindingPath = "Genre", DefaultWidth = 140,
-            Category = ColumnCategory.Extended, IsQuick = true,
+            Category = ColumnCategory.Metadata, IsQuick = true,
             SortBy = null
         },
         new()
         {
             Id = "DateAdded", Header = "Date Added", BindingPath = "DateAdded", DefaultWidth = 110,
-            Category = ColumnCategory.Extended,
-            SortBy = SortOption.DateAddedDesc, SortLabel = "Sort: Date Added ↓", SortNaturallyDescending = true
+            Category = ColumnCategory.Metadata,
+            SortBy = SortOption.DateAdded, SortLabel = "Sort: Date Added ↓", SortNaturallyDescending = true
         },
 
         new()
         {
             Id = "PlayCount", Header = "Plays", BindingPath = "PlayCount", DefaultWidth = 60,
-            Category = ColumnCategory.ListenTracking, IsQuick = true,
-            SortBy = SortOption.MostPlayed, SortLabel = "Sort: Plays ↓", SortNaturallyDescending = true,
+            Category = ColumnCategory.Playback, IsQuick = true,
+            SortBy = SortOption.PlayCount, SortLabel = "Sort: Plays ↓", SortNaturallyDescending = true,
             Description = "Total number of times played"
         },
         new()
         {
             Id = "SkipCount", Header = "Skips", BindingPath = "SkipCount", DefaultWidth = 60,
-            Category = ColumnCategory.ListenTracking, IsQuick = true,
-            SortBy = SortOption.MostSkipped, SortLabel = "Sort: Skips ↓", SortNaturallyDescending = true,
+            Category = ColumnCategory.Playback, IsQuick = true,
+            SortBy = SortOption.SkipCount, SortLabel = "Sort: Skips ↓", SortNaturallyDescending = true,
             Description = "Total number of times skipped"
         },
         new()
         {
             Id = "LastPlayed", Header = "Last Played", BindingPath = "LastPlayedFormatted", DefaultWidth = 110,
-            Category = ColumnCategory.ListenTracking, IsQuick = true,
-            SortBy = SortOption.RecentlyPlayed, SortLabel = "Sort: Last Played ↓", SortNaturallyDescending = true
+            Category = ColumnCategory.Playback, IsQuick = true,
+            SortBy = SortOption.LastPlayed, SortLabel = "Sort: Last Played ↓", SortNaturallyDescending = true
         },
         new()
         {
             Id = "Rating", Header = "Rating", BindingPath = "UserRating", DefaultWidth = 65,
-            Category = ColumnCategory.ListenTracking, IsQuick = true,
+            Category = ColumnCategory.Playback, IsQuick = true,
             SortBy = SortOption.Rating, SortLabel = "Sort: Rating ↓", SortNaturallyDescending = true
         },
         new()
         {
             Id = "CompletedCount", Header = "Completed", BindingPath = "CompletedCount", DefaultWidth = 90,
-            Category = ColumnCategory.ListenTracking,
-            SortBy = SortOption.MostCompleted, SortLabel = "Sort: Completed ↓", SortNaturallyDescending = true,
+            Category = ColumnCategory.Playback,
+            SortBy = SortOption.CompletedCount, SortLabel = "Sort: Completed ↓", SortNaturallyDescending = true,
             Description = "Times played to completion"
         },
         new()
         {
             Id = "SkipRate", Header = "Skip Rate", BindingPath = "SkipRate", DefaultWidth = 80,
-            Category = ColumnCategory.ListenTracking,
+            Category = ColumnCategory.Playback,
             SortBy = null,
             Description = "Skips ÷ plays"
         },
         new()
         {
             Id = "CompletionRate", Header = "Completion", BindingPath = "CompletionRate", DefaultWidth = 90,
-            Category = ColumnCategory.ListenTracking,
+            Category = ColumnCategory.Playback,
             SortBy = null,
             Description = "Completions ÷ plays"
         },
         new()
         {
             Id = "TotalListenTime", Header = "Listen Time", BindingPath = "TotalListenTime", DefaultWidth = 100,
-            Category = ColumnCategory.ListenTracking,
-            SortBy = SortOption.MostListened, SortLabel = "Sort: Listen Time ↓", SortNaturallyDescending = true,
+            Category = ColumnCategory.Playback,
+            SortBy = SortOption.TotalListenTime, SortLabel = "Sort: Listen Time ↓", SortNaturallyDescending = true,
             Description = "Cumulative time listened"
         },
 
         new()
         {
             Id = "Bpm", Header = "BPM", BindingPath = "BpmFormatted", DefaultWidth = 60,
-            Category = ColumnCategory.AudioFeatures, IsQuick = true,
-            SortBy = SortOption.BpmAsc, SortLabel = "Sort: BPM ↑", SortNaturallyDescending = false
+            Category = ColumnCategory.Audio, IsQuick = true,
+            SortBy = SortOption.Bpm, SortLabel = "Sort: BPM ↑", SortNaturallyDescending = false
         },
         new()
         {
             Id = "Energy", Header = "Energy", BindingPath = "EnergyFormatted", DefaultWidth = 65,
-            Category = ColumnCategory.AudioFeatures,
-            SortBy = SortOption.EnergyDesc, SortLabel = "Sort: Energy ↓", SortNaturallyDescending = true,
+            Category = ColumnCategory.Audio,
+            SortBy = SortOption.Energy, SortLabel = "Sort: Energy ↓", SortNaturallyDescending = true,
             Description = "Energy level 0–100"
         },
 
@@ -160,25 +160,25 @@ public sealed class AvaloniaTrackColumnService : ITrackColumnService, ITrackColu
         {
             Id = "FileFormat", Header = "Format", BindingPath = "FileFormat", DefaultWidth = 65,
             Category = ColumnCategory.File,
-            SortBy = SortOption.FileFormatAsc, SortLabel = "Sort: Format ↑", SortNaturallyDescending = false
+            SortBy = SortOption.FileFormat, SortLabel = "Sort: Format ↑", SortNaturallyDescending = false
         },
         new()
         {
             Id = "Bitrate", Header = "Bitrate", BindingPath = "BitrateFormatted", DefaultWidth = 80,
             Category = ColumnCategory.File,
-            SortBy = SortOption.BitrateDesc, SortLabel = "Sort: Bitrate ↓", SortNaturallyDescending = true
+            SortBy = SortOption.Bitrate, SortLabel = "Sort: Bitrate ↓", SortNaturallyDescending = true
         },
         new()
         {
             Id = "FileSize", Header = "Size", BindingPath = "FileSizeFormatted", DefaultWidth = 75,
             Category = ColumnCategory.File,
-            SortBy = SortOption.FileSizeDesc, SortLabel = "Sort: Size ↓", SortNaturallyDescending = true
+            SortBy = SortOption.FileSize, SortLabel = "Sort: Size ↓", SortNaturallyDescending = true
         },
         new()
         {
             Id = "SampleRate", Header = "Sample Rate", BindingPath = "SampleRateFormatted", DefaultWidth = 90,
             Category = ColumnCategory.File,
-            SortBy = SortOption.SampleRateDesc, SortLabel = "Sort: Sample Rate ↓", SortNaturallyDescending = true
+            SortBy = SortOption.SampleRate, SortLabel = "Sort: Sample Rate ↓", SortNaturallyDescending = true
         },
     };
 

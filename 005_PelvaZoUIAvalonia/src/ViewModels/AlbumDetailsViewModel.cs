@@ -192,7 +192,7 @@ public partial class AlbumDetailsViewModel : ObservableObject
                 cancellationToken);
 
             // Only Success shows text; every other status ends in the reset below.
-            if (result.Status == AiLibrarySummaryStatus.Success)
+            if (result.Status == AiLibrarySummaryStatus.Generated)
             {
                 AiSummary = result.Summary;
                 AiSummaryStatus = null;

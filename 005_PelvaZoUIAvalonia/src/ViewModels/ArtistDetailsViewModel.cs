@@ -186,7 +186,7 @@ namespace PelvaZo.UI.Avalonia.ViewModels
             {
                 var result = await _summaryService.GenerateArtistSummaryAsync(artistDetails, forceRegenerate, cancellationToken);
                 // Only Success fills the summary; other statuses fall through to the reset below.
-                if (result.Status == AiLibrarySummaryStatus.Success)
+                if (result.Status == AiLibrarySummaryStatus.Generated)
                 {
                     AiSummary = result.Summary;
                     AiSummaryStatus = null;

@@ -170,7 +170,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
             return;
         }
 
-        if (decision.CommitResult == NavigationCommitResult.ReconciledConflict && !application.ReconciliationReported)
+        if (decision.CommitResult == NavigationCommitResult.ReconcileRequired && !application.ReconciliationReported)
         {
             _notifications.Show("Playback continued after the queue or playlist changed.", NotificationType.Info, 4000);
             application.ReconciliationReported = true;

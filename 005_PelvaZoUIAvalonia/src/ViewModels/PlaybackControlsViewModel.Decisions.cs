@@ -114,7 +114,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                 };
                 _currentIndex = decision.Candidate.Next.Position;
 
-                if (_gaplessContext.Kind == PlaybackNavigationKind.LibraryTrack)
+                if (_gaplessContext.Kind == PlaybackNavigationKind.Library)
                 {
                     // For library navigation, the index is found by track id among items not
                     // skipped or failed, then by file path. If neither matches it stays -1.
@@ -216,12 +216,12 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
             }
 
             // Reported at most once per token.
-            if (decision.CommitResult == NavigationCommitResult.ReconciledBeforeCommit &&
+            if (decision.CommitResult == NavigationCommitResult.ReconcileRequired &&
                 !coordinatorApplication.ReconciliationReported)
             {
                 _notifications.Show(
                     "Playback continued after the queue or playlist changed.",
-                    NotificationType.Information,
+                    NotificationType.Info,
                     4000);
                 coordinatorApplication.ReconciliationReported = true;
             }

@@ -60,12 +60,12 @@ internal static class DetailDialogFactory
             playlistName = selected.Name;
             var check = await services.GetRequiredService<IDuplicateTrackDetectionService>()
                 .CheckAsync(playlistId, rec.SampleTrackId);
-            if (check.Confidence == DuplicateConfidence.Exact)
+            if (check.Confidence == DuplicateConfidence.Definite)
             {
                 notifications.Show($"Skipped — {check.Reason}", NotificationType.Info, 3000);
                 return;
             }
-            if (check.Confidence == DuplicateConfidence.Likely
+            if (check.Confidence == DuplicateConfidence.Probable
                 && !await services.GetRequiredService<IConfirmationDialogService>()
                     .ConfirmAsync($"{check.Reason}.\n\nAdd it anyway?", "Possible Duplicate"))
                 return;

@@ -42,7 +42,7 @@ public partial class LegacyTagFilterDialog : Window
 
     private void OnReviewClicked(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
     {
-        Close(LegacyTagFilterChoice.ReviewFilters);
+        Close(LegacyTagFilterChoice.ReviewInEditor);
     }
 
     private void OnCancelClicked(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)

@@ -171,7 +171,7 @@ public partial class LibraryByLocationView : UserControl
         Views.Menus.TrackContextMenuBuilder.Populate(
             menu,
             selection,
-            PelvaZo.Presentation.ContextMenus.TrackMenuSurface.Location,
+            PelvaZo.Presentation.ContextMenus.TrackMenuSurface.Folder,
             Views.Menus.TrackContextMenuBuilder.CreateContext(
                 vm,
                 showNavigationLinks: false,

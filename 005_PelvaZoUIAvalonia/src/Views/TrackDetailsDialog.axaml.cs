@@ -77,12 +77,12 @@ public partial class TrackDetailsDialog : Window
             var dupResult = await duplicateDetector.CheckAsync(playlistId, rec.TrackId);
             // Exact duplicates are never added; Likely ones need confirmation; any other
             // confidence adds directly.
-            if (dupResult.Confidence == DuplicateConfidence.Exact)
+            if (dupResult.Confidence == DuplicateConfidence.Definite)
             {
                 notifications.Show($"Skipped — {dupResult.Reason}", NotificationType.Info, 3000);
                 return;
             }
-            if (dupResult.Confidence == DuplicateConfidence.Likely)
+            if (dupResult.Confidence == DuplicateConfidence.Probable)
             {
                 var confirmed = await confirmationDialogService.ConfirmAsync(
                     $"{dupResult.Reason}.\n\nAdd it anyway?", "Possible Duplicate");

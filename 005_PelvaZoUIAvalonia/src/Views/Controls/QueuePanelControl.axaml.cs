@@ -437,7 +437,7 @@ public partial class QueuePanelControl : UserControl
                     case TrackMenuAction.ToggleFavorite:
                         await queue.ToggleContextFavoritesCommand.ExecuteAsync(null);
                         break;
-                    case TrackMenuAction.SetRating:
+                    case TrackMenuAction.Rate:
                         await queue.SetContextRatingCommand.ExecuteAsync(rating);
                         break;
                     case TrackMenuAction.MarkPlayed:
@@ -457,7 +457,7 @@ public partial class QueuePanelControl : UserControl
                         break;
                     }
 
-                    case TrackMenuAction.RevealInFolder:
+                    case TrackMenuAction.Reveal:
                         // Actions tied to one row do nothing silently when several rows are
                         // targeted.
                         if (single is not null)
@@ -466,14 +466,14 @@ public partial class QueuePanelControl : UserControl
                         }
 
                         break;
-                    case TrackMenuAction.ViewDetails:
+                    case TrackMenuAction.Details:
                         if (single is not null)
                         {
                             queue.ViewTrackDetailsCommand.Execute(single.Id);
                         }
 
                         break;
-                    case TrackMenuAction.GoToArtist:
+                    case TrackMenuAction.ShowInLibrary:
                         if (single is not null)
                         {
                             queue.ShowInLibraryCommand.Execute(single.Id);

@@ -72,7 +72,7 @@ internal static class DetailsTrackMenu
         TrackContextMenuBuilder.Populate(
             menu,
             selection,
-            TrackMenuSurface.DetailDialog,
+            TrackMenuSurface.Details,
             TrackContextMenuBuilder.CreateContext(vm),
             async (action, rating) =>
             {

@@ -44,7 +44,7 @@ internal static class TrackContextMenuBuilder
 
             switch (item.Action)
             {
-                case TrackMenuAction.Rating:
+                case TrackMenuAction.Rate:
                     mi.ItemsSource = BuildRatingItems(item, execute);
                     break;
                 case TrackMenuAction.AddToPlaylist:
@@ -285,10 +285,10 @@ internal static class TrackContextMenuBuilder
             case TrackMenuAction.RemoveFromPlaylist:
                 await library.RemoveContextTracksCommand.ExecuteAsync(null);
                 return true;
-            case TrackMenuAction.ShowFile:
+            case TrackMenuAction.Reveal:
                 library.RevealFileInFolder(singleFilePath);
                 return true;
-            case TrackMenuAction.ViewTrackDetails:
+            case TrackMenuAction.Details:
                 // Detail and library jumps need exactly one track; with several selected they
                 // return true without doing anything.
                 if (singleTrackId is { } detailId)
