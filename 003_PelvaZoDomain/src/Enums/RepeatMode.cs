@@ -23,7 +23,7 @@ public static class RepeatModeExtensions
     /// <summary>
     /// Matching ignores case. Null or unrecognized input gives Off.
     /// </summary>
-    public static RepeatMode ParseRepeatMode(string value) => value?.ToLowerInvariant() switch
+    public static RepeatMode ParseRepeatMode(this string value) => value?.ToLowerInvariant() switch
     {
         "all" => RepeatMode.All,
         "one" => RepeatMode.One,

@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Logging;
 using CommunityToolkit.Mvvm.Input;
 using System.Collections.Frozen;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -49,7 +50,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                 throw;
             }
 
-            Log.Warning(ex, "PersistStateAsync failed.");
+            _logger.LogWarning(ex, "PersistStateAsync failed.");
         }
 
         // The refresh runs after a successful save, or after a failed one that was only logged. A

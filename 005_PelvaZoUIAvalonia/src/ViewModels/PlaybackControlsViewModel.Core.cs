@@ -1,3 +1,5 @@
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using System;
 using System.Collections.Frozen;
 using System.Collections.Generic;
@@ -32,6 +34,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
     private readonly ITrackRatingService _trackRatingService;
     private readonly IPlayEventService _playEventService;
     private readonly ILibraryBrowseService _libraryBrowseService;
+    private readonly ILogger _logger;
 
     private TrackViewModel? _currentTrack;
     private bool _isSeekDragInProgress;
@@ -131,6 +134,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         _trackRatingService = trackRatingService;
         _playEventService = playEventService;
         _libraryBrowseService = libraryBrowseService;
+        _logger = services?.GetService<ILogger<PlaybackControlsViewModel>>() ?? (ILogger)NullLogger.Instance;
         if (services is not null)
             ConfigureHostPlayback(services);
         InitializeGaplessPlayback(services);

@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Frozen;
 using System.Collections.Generic;
@@ -70,7 +71,7 @@ namespace PelvaZo.UI.Avalonia.ViewModels
                         }
                         catch (Exception ex)
                         {
-                            Serilog.Log.Warning(ex, "RestoreStateAsync: remote queue lookup failed; cannot cue roaming resume.");
+                            _logger.LogWarning(ex, "RestoreStateAsync: remote queue lookup failed; cannot cue roaming resume.");
                         }
                     }
 
@@ -151,7 +152,7 @@ namespace PelvaZo.UI.Avalonia.ViewModels
             }
             catch (Exception ex)
             {
-                Serilog.Log.Warning(ex, "RestoreStateAsync failed. Startup will continue without restoring playback state.");
+                _logger.LogWarning(ex, "RestoreStateAsync failed. Startup will continue without restoring playback state.");
             }
         }
 
@@ -211,7 +212,7 @@ namespace PelvaZo.UI.Avalonia.ViewModels
             }
             catch (Exception ex)
             {
-                Serilog.Log.Warning(ex, "SaveStateSync failed.");
+                _logger.LogWarning(ex, "SaveStateSync failed.");
             }
         }
 
@@ -257,7 +258,7 @@ namespace PelvaZo.UI.Avalonia.ViewModels
             }
             catch (Exception ex)
             {
-                Serilog.Log.Warning(ex, "RefreshPreferencesAsync failed.");
+                _logger.LogWarning(ex, "RefreshPreferencesAsync failed.");
             }
             // This runs even when loading preferences failed.
             await RefreshGaplessLookaheadAsync();

@@ -1,3 +1,4 @@
+using PelvaZo.Remote.Contracts;
 using CommunityToolkit.Mvvm.ComponentModel;
 using PelvaZo.Domain.Models;
 using PelvaZo.Presentation.Services;
@@ -68,4 +69,11 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         public bool? HeldPlay { get; set; }
         public TimeSpan? HeldSeek { get; set; }
     }
+
+    /// <summary>The host's server name and whether it offers host playback, from its last info reply.</summary>
+    private string? _hostServerName;
+    private bool _hostSupportsPlayback;
+
+    /// <summary>Applies a host snapshot that the refresh accepted for the current connection.</summary>
+    private void ApplyAcceptedHostPlaybackSnapshot(HostPlaybackSnapshotDto snapshot) => _ = ApplyHostSnapshotAsync(snapshot);
 }
