@@ -20,7 +20,7 @@ namespace PelvaZo.UI.Avalonia.ViewModels;
 
 public partial class LibraryViewModel : LibraryViewModelBase, PelvaZo.Presentation.Services.ILibraryFollowSurface
 {
-private async Task<bool> LoadTracksForFollowAsync(CancellationToken cancellationToken)
+    private async Task<bool> LoadTracksForFollowAsync(CancellationToken cancellationToken)
     {
         // Each call takes a new version number; only the call still holding the latest number may
         // write Tracks and the status line.
@@ -38,6 +38,7 @@ private async Task<bool> LoadTracksForFollowAsync(CancellationToken cancellation
         var sortDescending = SortDescending;
 
         IReadOnlyList<TrackViewModel> trackViewModels;
+        var semanticMatchCount = 0;
 
         if (drillArtist != null && drillAlbum != null)
         {
@@ -47,7 +48,7 @@ private async Task<bool> LoadTracksForFollowAsync(CancellationToken cancellation
                 // The caller's token is not passed to the query; cancellation is checked only
                 // after the data returns.
                 var tracks = await _browseService.GetTracksByAlbumAsync(drillAlbum, drillArtist!, cancellationToken: default);
-                return tracks.Select(t => new TrackViewModel(t, false)).ToList();
+                return tracks.Select(t => new TrackViewModel(t)).ToList();
             });
         }
         else if (drillGenre != null)
@@ -55,7 +56,7 @@ private async Task<bool> LoadTracksForFollowAsync(CancellationToken cancellation
             trackViewModels = await Task.Run(async () =>
             {
                 var tracks = await _browseService.GetTracksByGenreAsync(drillGenre, cancellationToken: default);
-                return tracks.Select(t => new TrackViewModel(t, false)).ToList();
+                return tracks.Select(t => new TrackViewModel(t)).ToList();
             });
         }
         else
@@ -75,7 +76,8 @@ private async Task<bool> LoadTracksForFollowAsync(CancellationToken cancellation
             {
                 var results = await _browseService.SearchTracksAsync(
                     searchText, localFilter, sortOption, sortDescending, displayLimit, cancellationToken: default);
-                return results.Select(r => new TrackViewModel(r.Track, r.IsSemanticMatch, r.SemanticMatchLabel, r.SemanticMatchReason)).ToList();
+                semanticMatchCount = results.Count(r => r.IsSemanticMatch);
+                return results.Select(r => new TrackViewModel(r.Track)).ToList();
             });
 
             // The extra count query runs only when the capped list came back full. With a limit of
@@ -113,7 +115,6 @@ private async Task<bool> LoadTracksForFollowAsync(CancellationToken cancellation
                 playingTrack.IsCurrentlyPlaying = true;
         }
 
-        var semanticMatchCount = trackViewModels.Count(t => t.IsSemanticMatch);
         var hasActiveSearchOrFilter = !string.IsNullOrWhiteSpace(searchText) || (combinedFilter is not null && !combinedFilter.IsEmpty);
 
         // The truncated message takes precedence; the empty and semantic-match messages apply only

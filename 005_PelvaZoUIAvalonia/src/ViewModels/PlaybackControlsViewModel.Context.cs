@@ -18,7 +18,7 @@ using SWindows = System.Windows;
 
 public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
 {
-    private async Task PersistStateAsync(bool propagateErrors = false, bool isPaused = false)
+    private async Task PersistStateAsync(bool propagateErrors = false, bool setAsStartupTrack = false)
     {
         try
         {
@@ -37,7 +37,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                 CurrentPlaylistSessionId = _activeSessionId,
                 CurrentQueueItemId = _currentQueueItemId,
                 CurrentPositionMs = (int)_audioPlayer.Position.TotalMilliseconds,
-                IsPaused = isPaused,
+                IsPaused = setAsStartupTrack,
                 ShuffleEnabled = shuffleEnabled,
                 RepeatMode = RepeatMode.ToDbString(),
                 Volume = _audioPlayer.Volume

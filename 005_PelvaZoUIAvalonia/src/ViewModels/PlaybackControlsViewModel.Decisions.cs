@@ -116,16 +116,14 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
 
                 if (_gaplessContext.Kind == PlaybackNavigationKind.Library)
                 {
-                    // For library navigation, the index is found by track id among items not
-                    // skipped or failed, then by file path. If neither matches it stays -1.
+                    // For library navigation, the index is found by track id, then by file
+                    // path. If neither matches it stays -1.
                     _currentIndex = _queue.ToList().FindIndex(
-                        track => track.QueueItemStatus is not (QueueItemStatus.Skipped or QueueItemStatus.Failed)
-                            && track.Id == coordinatorApplication.Incoming.Id);
+                        track => track.Id == coordinatorApplication.Incoming.Id);
 
                     if (_currentIndex < 0)
                         _currentIndex = _queue.ToList().FindIndex(
-                            track => track.QueueItemStatus is not (QueueItemStatus.Skipped or QueueItemStatus.Failed)
-                                && track.FilePath == decision.Request.Track.FilePath);
+                            track => track.FilePath == decision.Request.Track.FilePath);
                 }
 
                 if (_gaplessContext.Kind == PlaybackNavigationKind.Queue)
@@ -183,7 +181,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
             if (!decision.AlreadyPlaying && !coordinatorApplication.AudioStarted)
             {
                 // On failure AudioStarted stays false, so a retry attempts the start again.
-                if (!await StartTrackAudioAsync(coordinatorApplication.Incoming, request: decision.Request))
+                if (!await StartTrackAudioAsync(coordinatorApplication.Incoming, reserved: decision.Request))
                     return;
                 coordinatorApplication.AudioStarted = true;
                 // The start may itself change the version. Re-reading it keeps the later checks
@@ -196,7 +194,11 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                 await _playEventService.RecordAsync(
                     coordinatorApplication.Incoming.Id,
                     _activePlaylistId,
-                    coordinatorApplication.IncomingStartedAt);
+                    coordinatorApplication.IncomingStartedAt,
+                    playDurationMs: 0,
+                    wasCompleted: false,
+                    wasSkipped: false,
+                    isFinal: false);
                 coordinatorApplication.StartRecorded = true;
             }
 

@@ -371,7 +371,7 @@ namespace PelvaZo.UI.Avalonia.ViewModels
             {
                 // Without a reserved request, a new sequence and token are built. It must publish
                 // against the given version before a request is made for the current entry.
-                var build = await BuildGaplessContextAsync(Guid.NewGuid(), Guid.NewGuid());
+                var build = await BuildPlaybackContextAsync(Guid.NewGuid(), Guid.NewGuid());
                 if (build is null || !TryPublishGaplessContext(build, version))
                     return false;
                 var context = build.Context;
@@ -395,7 +395,7 @@ namespace PelvaZo.UI.Avalonia.ViewModels
             var version = Volatile.Read(ref _audioStartVersion);
             // The rebuild keeps the sequence id and current token, and publishes only if the
             // context is still the same instance it started from.
-            var build = await BuildGaplessContextAsync(old.SequenceId, old.CurrentToken);
+            var build = await BuildPlaybackContextAsync(old.SequenceId, old.CurrentToken);
             if (build is null || !TryPublishGaplessContext(build, version, old))
                 return;
             await _gaplessCoordinator.RefreshNextAsync(build.Context, GaplessPreferences);

@@ -147,7 +147,7 @@ namespace PelvaZo.UI.Avalonia.ViewModels
                     // Ordered relation facts only: the neighbours decide whether
                     // this track is part of an album run.
                     usedQueueOrder = ReplayGainPlayback.IsOrderedAlbumRun(
-                        metadata, previous, next, bridgeAlbum: false);
+                        metadata, previous, next, shuffled: false);
                 }
                 // Cancelled start: no session was created, so apply no values.
                 if (version != Volatile.Read(ref _audioStartVersion)) return false;
@@ -313,17 +313,17 @@ namespace PelvaZo.UI.Avalonia.ViewModels
                 ResumeLocalAudio();
         }
 
-        private bool TryHoldPlayState(bool play)
+        private bool TryHoldPlayState(bool playing)
         {
             var load = _trackLoad;
             if (load == null) return false;
             // Before the load has started the engine may still autoplay, so the pause is also sent
             // now; after start, FinishTrackLoad re-asserts it.
-            if (!play && !load.Started)
+            if (!playing && !load.Started)
                 // The load's own autoplay is still pending.
                 PauseLocalAudio();
-            load.HeldPlay = play;
-            IsPlaying = play; // honest while still loading
+            load.HeldPlay = playing;
+            IsPlaying = playing; // honest while still loading
             return true;
         }
 

@@ -12,10 +12,10 @@ namespace PelvaZo.UI.Avalonia.ViewModels;
 public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
 {
     /// <summary>
-    /// A track number that does not parse becomes null. A missing duration becomes zero.
+    /// A missing duration becomes zero.
     /// </summary>
     private static PlaybackTrackSnapshot Snapshot(TrackViewModel track) => new(track.Id, track.Title, track.Artist, track.Album,
-        track.AlbumArtist, int.TryParse(track.TrackNumber, out var n) ? n : null,
+        track.AlbumArtist, track.TrackNumber,
         TimeSpan.FromMilliseconds(track.DurationMs ?? 0));
 
     private void PauseLocalAudio()

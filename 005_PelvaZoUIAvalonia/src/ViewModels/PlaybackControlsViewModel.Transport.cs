@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Logging;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -114,7 +115,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
             _nowPlaying.Update(track);
             ShowTrackChangeNotification(track);
             await RecordPlayHistoryAsync(track, wasSkipped: false, false, false);
-            await PersistStateAsync(isPaused: !IsPlaying);
+            await PersistStateAsync(setAsStartupTrack: !IsPlaying);
         }
         }
     }
@@ -159,7 +160,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
             ShowTrackChangeNotification(track);
             await _sessionService.RecordTrackPlayedAsync(resumed.Id, track.Id);
             await RecordPlayHistoryAsync(track, wasSkipped: false, false, false);
-            await PersistStateAsync(isPaused: !IsPlaying);
+            await PersistStateAsync(setAsStartupTrack: !IsPlaying);
         }
         }
     }
@@ -188,7 +189,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                 {
                     // When the hold succeeds or the item is already playing, the double-click
                     // changes nothing.
-                    if (TryHoldPlayState(pausing: true) || _audioPlayer.State is AudioPlayerState.Playing)
+                    if (TryHoldPlayState(playing: true) || _audioPlayer.State is AudioPlayerState.Playing)
                     {
                         return;
                     }
@@ -349,7 +350,10 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
     /// <summary>
     /// async void: any exception is caught inside, and the label falls back to the bare mode name.
     /// </summary>
-    private async void UpdatePlaybackContextLabel()
+    private async void UpdatePlaybackContextLabel() => await RefreshContextLabelAsync();
+
+    /// <summary>Rebuilds the "Playing from" label for the current playback context.</summary>
+    public async Task RefreshContextLabelAsync()
     {
         try
         {
@@ -458,9 +462,9 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                 return;
             }
 
-            // bumpVersion invalidates the checks held by requests still in flight, so an older
-            // play or advance stops at its next check.
-            var superseded = SupersededCheck(bumpVersion: true);
+            // A new automatic request invalidates the checks held by requests still in flight, so an
+            // older play or advance stops at its next check.
+            var superseded = SupersededCheck(automatic: true);
         
             // A track that reached its end counts as a success, so the run of consecutive errors
             // starts again.
@@ -489,7 +493,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         // thread, and a synchronous wait for the UI thread could deadlock against it.
         Dispatcher.UIThread.InvokeAsync(async () =>
         {
-            var superseded = SupersededCheck(bumpVersion: true);
+            var superseded = SupersededCheck(automatic: true);
             var failedTrack = _currentTrack;
             // Cleared before any await so the UI stops showing play for a track that failed.
             IsPlaying = false;
@@ -597,7 +601,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
 
     private async Task AdvanceToNextAsync(bool wasSkipped, Func<bool>? superseded = null)
     {
-        superseded ??= SupersededCheck(bumpVersion: true);
+        superseded ??= SupersededCheck(automatic: true);
         if (wasSkipped)
         {
             // A skip breaks any prepared gapless handover, so the sequence is reset before the
@@ -715,7 +719,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                     await _sessionService.RecordTrackPlayedAsync(_activeSessionId.Value, nextVm.Id);
                 }
 
-                await PersistStateAsync(isPaused: !IsPlaying);
+                await PersistStateAsync(setAsStartupTrack: !IsPlaying);
             }
             else
             {
@@ -763,7 +767,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                 
                 _nowPlaying.Update(nextVm);
                 ShowTrackChangeNotification(nextVm);
-                await PersistStateAsync(isPaused: !IsPlaying);
+                await PersistStateAsync(setAsStartupTrack: !IsPlaying);
             }
             else
             {
@@ -801,7 +805,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         _nowPlaying.Clear();
         _barTrackId = null;
         // Persisted as paused with no track, so the stopped state is what gets restored.
-        await PersistStateAsync(isPaused: true);
+        await PersistStateAsync(setAsStartupTrack: true);
     }
 
     #endregion
@@ -810,7 +814,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
 
     #region Helper Methods
 
-    private async Task RecordPlayHistoryAsync(TrackViewModel track, bool wasSkipped, bool wasCompleted, bool isFinal)
+    private async Task RecordPlayHistoryAsync(TrackViewModel track, bool wasSkipped, bool wasCompleted = false, bool isFinal = false)
     {
         try
         {
@@ -849,6 +853,31 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         catch (Exception)
         {
             // Metadata fire-and-forget
+        }
+    }
+
+    /// <summary>Raised with a track's stored play counters after they were read again.</summary>
+    public event Action<TrackPlaybackStats>? TrackStatsUpdated;
+
+    /// <summary>
+    /// Reads the track's play counters back from the database after a play was recorded, puts them
+    /// on the row and tells the library; a failed read leaves the row as it was.
+    /// </summary>
+    private async Task RefreshTrackStatsAsync(TrackViewModel track)
+    {
+        try
+        {
+            await using var ctx = await _contextFactory.CreateDbContextAsync();
+            var stored = await ctx.Tracks.AsNoTracking().FirstOrDefaultAsync(t => t.Id == track.Id);
+            if (stored is null)
+                return;
+            var stats = TrackPlaybackStats.FromTrack(stored);
+            track.UpdateStats(stats);
+            TrackStatsUpdated?.Invoke(stats);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Reading the play counters of track {TrackId} failed.", track.Id);
         }
     }
 
