@@ -165,7 +165,7 @@ public partial class LibraryViewModel : LibraryViewModelBase, IDisposable, ILibr
         {
             // The enrichment call receives the linked token, so both CancelEnrichment and the
             // caller's token can stop it.
-            await _enrichmentService.EnrichTrackAsync(track.Id, ct: enrichCt);
+            await _enrichmentService.EnrichTrackAsync(track.Id, cancellationToken: enrichCt);
             _notifications.Show($"Enrichment complete: {track.Title}", NotificationType.Success, 3000);
             // The current view and pending count refresh after success because enrichment can
             // change the displayed metadata and add pending items.
@@ -213,7 +213,7 @@ public partial class LibraryViewModel : LibraryViewModelBase, IDisposable, ILibr
             // Tracks are enriched one at a time. A cancellation or failure stops the rest of the
             // batch, and tracks already enriched keep their changes without a view refresh.
             foreach (var id in ids)
-                await _enrichmentService.EnrichTrackAsync(id, ct: enrichCt);
+                await _enrichmentService.EnrichTrackAsync(id, cancellationToken: enrichCt);
 
             _notifications.Show($"Batch enrichment complete ({ids.Count} tracks)", NotificationType.Success, 3000);
             await RefreshAfterMetadataChangeAsync();
@@ -484,7 +484,7 @@ public partial class LibraryViewModel : LibraryViewModelBase, IDisposable, ILibr
         // A declined confirmation removes nothing and leaves the list untouched.
         if (!confirmed) return;
 
-        await _trackRemovalService.RemoveTracksAsync(trackIds, ct: ct);
+        await _trackRemovalService.RemoveTracksAsync(trackIds, deleteFromDisk: false, cancellationToken: ct);
         _notifications.Show($"Removed {trackIds.Count} track(s) from library.", NotificationType.Success, 3000);
         await LoadTracksAsync();
     }

@@ -82,7 +82,7 @@ public partial class LibraryViewModel : LibraryViewModelBase, IDisposable, ILibr
         var folders = await _browseService.GetFolderTreeAsync();
         LocationTree.Folders.Clear();
         foreach (var node in folders)
-            LocationTree.Folders.Add(ConvertFolderNode(node));
+            LocationTree.Folders.Add(ToFolderNode(node));
         StatusMessage = $"{folders.Count} locations";
     }
 
@@ -599,9 +599,9 @@ public partial class LibraryViewModel : LibraryViewModelBase, IDisposable, ILibr
             // replaces it afterwards.
             _notifications.Show($"Rescanning {trackIds.Count} tracks for {label}…", NotificationType.Info, 0);
             var updated = await _scanner.RescanTracksAsync(trackIds, cancellationToken: ct);
-            // Corrections run with autoApply false. The returned count is reported only when it is
-            // above zero.
-            var corrected = await _artistCorrectionService.ApplyCorrectionsAsync(autoApply: false, ct: ct);
+            // Corrections are applied without writing to the files. The returned count is reported
+            // only when it is above zero.
+            var corrected = await _artistCorrectionService.ApplyCorrectionsAsync(writeToFile: false, ct: ct);
             _notifications.Show(
                 $"Rescan complete — {updated} of {trackIds.Count} tracks updated.{(corrected > 0 ? $" {corrected} artist correction(s) applied." : string.Empty)}",
                 NotificationType.Success, 5000);

@@ -48,7 +48,7 @@ namespace PelvaZo.UI.Avalonia.ViewModels
                 if (_enrichmentQueue.RemainingCount <= 0)
                     return;
 
-                UpdateBackgroundEnrichmentStatus(cooldown.SourceName);
+                UpdateBackgroundEnrichmentStatus();
 
                 _notifications.Show(
                     $"Background enrichment is continuing while {cooldown.SourceName} cools down; retries are being deferred.",

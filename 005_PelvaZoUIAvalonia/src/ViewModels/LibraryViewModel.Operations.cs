@@ -31,7 +31,7 @@ public partial class LibraryViewModel
                 result.Succeeded
                     ? result.OutcomeMessage is null ? NotificationType.Success : NotificationType.Warning
                     : NotificationType.Error,
-                duration: 5000);
+                durationMs: 5000);
 
             // The playlist is reloaded only when it is the one on screen, so generating another
             // playlist never replaces the current view.

@@ -83,4 +83,24 @@ public partial class LibraryViewModel
 
     /// <summary>Shows the artist-name review and tells whether anything changed; set by the view.</summary>
     public Func<string, Task<bool>>? ArtistNamesReviewRequested { get; set; }
+
+    /// <summary>
+    /// The facet sidebar's ticked values as a filter: ticked genres and moods are required; other
+    /// dimensions narrow nothing.
+    /// </summary>
+    private LibraryFilter BuildFacetFilter()
+    {
+        IReadOnlyList<string> Selected(string dimension) => FacetSidebar.FacetGroups
+            .Where(g => g.Name == dimension)
+            .SelectMany(g => g.Items)
+            .Where(i => i.IsSelected)
+            .Select(i => i.Value)
+            .ToList();
+
+        return new LibraryFilter
+        {
+            RequiredGenres = Selected("Genre"),
+            RequiredMoods = Selected("Mood")
+        };
+    }
 }

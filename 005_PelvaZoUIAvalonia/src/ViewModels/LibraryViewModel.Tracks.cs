@@ -191,7 +191,19 @@ public partial class LibraryViewModel : LibraryViewModelBase, PelvaZo.Presentati
         var artists    = await Task.Run(async () =>
             await _browseService.GetArtistsAsync(searchText, filter));
 
-        ArtistGrid.Load(artists);
+        ArtistGrid.Artists.Clear();
+        foreach (var artist in artists)
+        {
+            var card = new ArtistCardViewModel
+            {
+                Name = artist.Name,
+                AlbumCount = artist.AlbumCount,
+                TrackCount = artist.TrackCount,
+                SemanticMatchReason = artist.SemanticMatchReason ?? string.Empty
+            };
+            ArtistGrid.Artists.Add(card);
+            _ = ResolveArtistArtworkAsync(card, artist.SampleFilePath, artist.Name);
+        }
         var semanticMatchCount = artists.Count(a => a.IsSemanticMatch);
         StatusMessage = semanticMatchCount > 0
             ? $"{artists.Count} artist{(artists.Count == 1 ? "" : "s")} ({semanticMatchCount} semantic matches)"
@@ -206,7 +218,13 @@ public partial class LibraryViewModel : LibraryViewModelBase, PelvaZo.Presentati
         var albums       = await Task.Run(async () =>
             await _browseService.GetAlbumsAsync(searchText, filterArtist, filter));
 
-        AlbumGrid.Load(albums);
+        AlbumGrid.Albums.Clear();
+        foreach (var album in albums)
+        {
+            var card = new AlbumCardViewModel(album);
+            AlbumGrid.Albums.Add(card);
+            _ = ResolveAlbumArtworkAsync(card, album.SampleFilePath);
+        }
         var semanticMatchCount = albums.Count(a => a.IsSemanticMatch);
         StatusMessage = semanticMatchCount > 0
             ? $"{albums.Count} album{(albums.Count == 1 ? "" : "s")} ({semanticMatchCount} semantic matches)"
@@ -233,20 +251,6 @@ public partial class LibraryViewModel : LibraryViewModelBase, PelvaZo.Presentati
     // QUEUE COMMANDS
     // =========================================================================
 
-    public IReadOnlyList<int>? ContextTrackIds
-    {
-        get => _contextTrackIds;
-        set
-        {
-            _contextTrackIds = value;
-            // Assigning ids directly drops any favorite state captured for an earlier menu;
-            // SetContextTrackIds sets both together.
-            ContextAllFavorite = null;
-        }
-    }
-
-    public bool? ContextAllFavorite { get; private set; }
-
     /// <summary>Raised when the user chooses "Show in Library".</summary>
     public event Action<int>? ShowInLibraryRequested;
 
@@ -270,27 +274,6 @@ public partial class LibraryViewModel : LibraryViewModelBase, PelvaZo.Presentati
     // =========================================================================
     // FAVORITE COMMANDS
     // =========================================================================
-
-    /// <summary>Batch-toggle favorites for all selected tracks. If any selected track is not favorited, favorites all; otherwise unfavorites all.</summary>
-    public async Task ToggleSelectedFavoritesAsync()
-    {
-        var ids = GetSelectedTrackIds();
-        if (ids.Count == 0) return;
-
-        // Folder-view tracks are included because the selected ids may come from the location tree
-        // rather than Tracks.
-        var allViewModels = Tracks.Where(t => ids.Contains(t.Id))
-            .Concat(LocationTree.FolderTracks.Where(t => ids.Contains(t.Id)))
-            .DistinctBy(t => t.Id).ToList();
-
-        // A known context-menu favorite state wins over the loaded view models
-        var setFavorite = ContextAllFavorite is { } allFav ? !allFav : allViewModels.Any(t => !t.IsFavorite);
-
-        await _trackFavoriteService.SetFavoritesAsync(ids, setFavorite);
-        _notifications.Show(setFavorite
-            ? $"Added {ids.Count} tracks to favorites"
-            : $"Removed {ids.Count} tracks from favorites");
-    }
 
     // =========================================================================
     // CONTEXT-MENU ACTIONS

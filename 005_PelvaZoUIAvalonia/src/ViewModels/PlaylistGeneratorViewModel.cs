@@ -238,7 +238,9 @@ public partial class PlaylistGeneratorViewModel : ObservableObject
         }
 
         var start = await _generationService.StartGenerationAsync(playlistId);
-        StatusMessage = start.Message ?? "Generating…";
+        StatusMessage = start.Status == PlaylistGenerationStartStatus.AlreadyRunning
+            ? "Another playlist is still generating; this one starts when asked again."
+            : "Generating…";
         PlaylistGenerated?.Invoke(this, EventArgs.Empty);
     }
 

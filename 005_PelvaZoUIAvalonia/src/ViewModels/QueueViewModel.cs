@@ -47,8 +47,8 @@ public partial class QueueViewModel : QueueViewModelBase
     [ObservableProperty] private int queueItemCount;
 
     public event Action<int>? ShowInLibraryRequested;
-    public event Action? ItemsReplacing;
-    public event Action? ItemsReplaced;
+    public event Action? ItemsReloading;
+    public event Action? ItemsReloaded;
     [ObservableProperty] private bool queueFlashActive;
     [ObservableProperty] private bool trackActiveSongInQueue = true;
     private bool _suppressTrackActiveSongPreferenceWrite;
@@ -113,7 +113,7 @@ public partial class QueueViewModel : QueueViewModelBase
         _playback.QueueItemStatusChanged += (_, status) =>
         {
             if (_suppressQueueReload) return;
-            _ = Dispatcher.UIThread.InvokeAsync(async () =>
+            Dispatcher.UIThread.Post(async () =>
             {
                 try { await LoadAsync(); } catch (Exception) { /* intentional: best-effort */ }
             });
@@ -184,11 +184,11 @@ public partial class QueueViewModel : QueueViewModelBase
         // included.
         InsertUpNextSeparator(flat);
 
-        // Listeners are told before and after the swap; the finally makes sure ItemsReplaced is
+        // Listeners are told before and after the swap; the finally makes sure ItemsReloaded is
         // still raised when ReplaceAll throws.
-        ItemsReplacing?.Invoke();
+        ItemsReloading?.Invoke();
         try { Items.ReplaceAll(flat); }
-        finally { ItemsReplaced?.Invoke(); }
+        finally { ItemsReloaded?.Invoke(); }
         // The new row view models start without a current marker, so it is set again after every
         // rebuild.
         RefreshCurrentItem();
@@ -369,6 +369,12 @@ public partial class QueueViewModel : QueueViewModelBase
     /// </summary>
     public void SetContextItems(IEnumerable<int> queueItemIds) =>
         _contextItemIds = QueueSelectionModel.GetSelectedInQueueOrder(GetQueueRows(), queueItemIds);
+
+    /// <summary>Records the selected rows as the context, as the queue panel hands them over.</summary>
+    public void SetContextItems(IEnumerable<QueueItemViewModel> items) => SetContextItems(items.Select(i => i.Id));
+
+    /// <summary>The captured context rows, in queue order.</summary>
+    public IReadOnlyList<QueueItemViewModel> ContextItems => GetContextItems();
 
     /// <summary>Clears the captured selection snapshot after a mutation is applied.</summary>
     public void ClearContextItems() => _contextItemIds = Array.Empty<int>();
