@@ -78,6 +78,9 @@ public partial class LibraryViewModel
     public event Action<AlbumCardViewModel>? ViewAlbumDetailsRequested;
     public event Action<string>? RenameArtistRequested;
 
+    /// <summary>Raised when the library finds that the shown columns should be rebuilt.</summary>
+    public event EventHandler? ColumnsAutoDiscovered;
+
     /// <summary>Shows the review of pending enrichments and completes when the user closes it; set by the view.</summary>
     public Func<IReadOnlyList<PendingEnrichmentDto>, bool, Task>? ReviewEnrichmentRequested { get; set; }
 

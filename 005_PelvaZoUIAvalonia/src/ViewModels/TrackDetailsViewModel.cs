@@ -244,6 +244,7 @@ public partial class TrackDetailsViewModel : ObservableObject, IDisposable
         _notifications.Show(isNowFavorite ? $"Added to favorites: {Track.Title}" : $"Removed from favorites: {Track.Title}", NotificationType.Success);
     }
 
+    [RelayCommand]
     public async Task SetRatingAsync(int? rating)
     {
         if (Track is null) return;

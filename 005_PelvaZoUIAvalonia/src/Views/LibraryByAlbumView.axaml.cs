@@ -229,13 +229,13 @@ public partial class LibraryByAlbumView : UserControl
             snapshot,
             TrackMenuSurface.Library,
             TrackContextMenuBuilder.CreateContext(vm),
-            executeAsync: async (action, rating) =>
+            execute: async (action, rating) =>
             {
                 vm.Library.SetContextTracks(tracks);
                 await TrackContextMenuBuilder.TryExecuteCommonAsync(
                     AlbumTrackGrid, vm, action, rating, single?.Id, single?.FilePath);
             },
             loadPlaylists: TrackContextMenuBuilder.LoadPlaylistsAsync,
-            menuCleanup: TrackContextMenuBuilder.CreateAddToPlaylist(AlbumTrackGrid, vm, snapshot.TrackIds));
+            addToPlaylist: TrackContextMenuBuilder.CreateAddToPlaylist(AlbumTrackGrid, vm, snapshot.TrackIds));
     }
 }

@@ -172,11 +172,7 @@ public partial class LibraryByLocationView : UserControl
             menu,
             selection,
             PelvaZo.Presentation.ContextMenus.TrackMenuSurface.Folder,
-            Views.Menus.TrackContextMenuBuilder.CreateContext(
-                vm,
-                showNavigationLinks: false,
-                showTechnicalDetail: false,
-                showGoToLocation: false),
+            Views.Menus.TrackContextMenuBuilder.CreateContext(vm),
             async (action, rating) =>
             {
                 // The context tracks are set again when an action runs, because another menu could

@@ -32,7 +32,7 @@ public partial class TrackDetailsContentPanel : UserControl
             return;
         }
 
-        DetailsTrackMenu.Populate(RecentPlaysGrid, menu, e, () => track);
+        DetailsTrackMenu.Populate(RecentPlaysGrid, menu, e, [track]);
     }
 
     private void StarRating_RatingChanged(object? sender, RoutedEventArgs e)
