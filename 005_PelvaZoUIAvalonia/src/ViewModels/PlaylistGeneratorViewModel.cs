@@ -28,6 +28,8 @@ public partial class PlaylistGeneratorViewModel : ObservableObject
 
     [ObservableProperty] private string _artistSearchText = string.Empty;
     [ObservableProperty] private string _trackSearchText = string.Empty;
+    [ObservableProperty] private string _genreText = string.Empty;
+    [ObservableProperty] private string _moodText = string.Empty;
     [ObservableProperty] private string _statusMessage = string.Empty;
     [ObservableProperty] private bool _showAdvancedFilters;
 
@@ -88,8 +90,10 @@ public partial class PlaylistGeneratorViewModel : ObservableObject
     public IReadOnlyList<string> AiMatchingModes { get; } = ["Off", "Assist", "Review"];
 
     public ObservableCollection<SeedItemViewModel> Seeds { get; } = [];
-    public IEnumerable<SeedItemViewModel> ArtistSeeds => Seeds.Where(s => s.SeedType == "Artist");
-    public IEnumerable<SeedItemViewModel> TrackSeeds => Seeds.Where(s => s.SeedType == "Track");
+    public IEnumerable<SeedItemViewModel> ArtistSeeds => Seeds.Where(s => s.SeedType == "artist");
+    public IEnumerable<SeedItemViewModel> TrackSeeds => Seeds.Where(s => s.SeedType == "track");
+    public IEnumerable<SeedItemViewModel> GenreSeeds => Seeds.Where(s => s.SeedType == "genre");
+    public IEnumerable<SeedItemViewModel> MoodSeeds => Seeds.Where(s => s.SeedType == "mood");
     public ObservableCollection<string> ArtistSuggestions { get; } = [];
     public ObservableCollection<TrackViewModel> TrackSuggestions { get; } = [];
 
@@ -163,9 +167,9 @@ public partial class PlaylistGeneratorViewModel : ObservableObject
     [RelayCommand]
     private void AddArtistSeed(string? artist)
     {
-        if (string.IsNullOrWhiteSpace(artist) || Seeds.Any(s => s.SeedType == "Artist" && s.SeedValue == artist))
+        if (string.IsNullOrWhiteSpace(artist) || Seeds.Any(s => s.SeedType == "artist" && s.SeedValue == artist))
             return;
-        Seeds.Add(new SeedItemViewModel("Artist", artist, artist));
+        Seeds.Add(new SeedItemViewModel("artist", artist, artist));
         NotifySeedsChanged();
     }
 
@@ -174,7 +178,23 @@ public partial class PlaylistGeneratorViewModel : ObservableObject
     {
         if (track is null || Seeds.Any(s => s.TrackId == track.Id))
             return;
-        Seeds.Add(new SeedItemViewModel("Track", $"{track.Title} — {track.Artist}", null, track.Id));
+        Seeds.Add(new SeedItemViewModel("track", $"{track.Title} — {track.Artist}", null, track.Id));
+        NotifySeedsChanged();
+    }
+
+    [RelayCommand]
+    private void AddGenreSeed() => AddValueSeed("genre", GenreText, () => GenreText = string.Empty);
+
+    [RelayCommand]
+    private void AddMoodSeed() => AddValueSeed("mood", MoodText, () => MoodText = string.Empty);
+
+    private void AddValueSeed(string seedType, string value, Action clear)
+    {
+        value = value.Trim();
+        if (value.Length == 0 || Seeds.Any(s => s.SeedType == seedType && string.Equals(s.SeedValue, value, StringComparison.OrdinalIgnoreCase)))
+            return;
+        Seeds.Add(new SeedItemViewModel(seedType, value, value));
+        clear();
         NotifySeedsChanged();
     }
 
@@ -280,6 +300,8 @@ public partial class PlaylistGeneratorViewModel : ObservableObject
     {
         OnPropertyChanged(nameof(ArtistSeeds));
         OnPropertyChanged(nameof(TrackSeeds));
+        OnPropertyChanged(nameof(GenreSeeds));
+        OnPropertyChanged(nameof(MoodSeeds));
     }
 
     /// <summary>"rock, jazz" becomes the JSON array ["rock","jazz"]; blank text stores nothing.</summary>
