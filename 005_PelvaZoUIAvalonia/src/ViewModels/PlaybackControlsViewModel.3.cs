@@ -108,7 +108,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                     foreach (var entry in _gaplessContext.LibraryOrder)
                     {
                         int reset = int.Parse(entry.OccurrenceKey.Split(':')[2]);
-                        QueueItemStatusChanged?.Invoke(reset, QueueItemStatus.Pending);
+                        QueueItemStatusChanged?.Invoke(reset, QueueItemStatus.Unplayed);
                     }
                 }
                 QueueItemStatusChanged?.Invoke(_currentQueueItemId.Value, QueueItemStatus.Playing);

@@ -143,7 +143,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                         foreach (var item in _gaplessContext.LibraryOrder)
                         {
                             var queueItemId = int.Parse(item.OccurrenceKey.Split(':')[2]);
-                            QueueItemStatusChanged?.Invoke(queueItemId, QueueItemStatus.Pending);
+                            QueueItemStatusChanged?.Invoke(queueItemId, QueueItemStatus.Unplayed);
                         }
                     }
 

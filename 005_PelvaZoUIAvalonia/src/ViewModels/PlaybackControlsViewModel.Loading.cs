@@ -122,7 +122,7 @@ namespace PelvaZo.UI.Avalonia.ViewModels
                                 .OrderByDescending(item => item.Position).FirstOrDefault()?.Track;
                             var after = items
                                 .Where(item => item.Position > current.Position
-                                    && item.Status == QueueItemStatus.Pending)
+                                    && item.Status == QueueItemStatus.Unplayed)
                                 .OrderBy(item => item.Position).FirstOrDefault()?.Track;
                             if (before != null) previous = ReplayGainTrack.FromTrack(before);
                             if (after != null) next = ReplayGainTrack.FromTrack(after);

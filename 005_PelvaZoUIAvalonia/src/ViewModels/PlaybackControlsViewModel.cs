@@ -35,8 +35,8 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         // is never marked played.
         IReadOnlyList<(int Id, QueueItemStatus Status)> cancellationIds =
             previousCurrent is int previous && previous != queueItemId
-                ? [(previous, QueueItemStatus.Played), (queueItemId, QueueItemStatus.Current)]
-                : [(queueItemId, QueueItemStatus.Current)];
+                ? [(previous, QueueItemStatus.Played), (queueItemId, QueueItemStatus.Playing)]
+                : [(queueItemId, QueueItemStatus.Playing)];
 
         return ChooseQueueItemAsync(queueItemId, track, save, cancellationIds);
     }
@@ -129,7 +129,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
             // the next pick is the pending item at 2.
             var currentItem = items.FirstOrDefault(i => i.Id == currentId);
             var next = items
-                .Where(i => i.Status == QueueItemStatus.Pending
+                .Where(i => i.Status == QueueItemStatus.Unplayed
                             && i.Position > (currentItem?.Position ?? -1))
                 .OrderBy(i => i.Position)
                 .FirstOrDefault();
@@ -162,8 +162,8 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                 // decoder starts.
                 var cancellationStatuses = !startOver
                     ? new List<(int Id, QueueItemStatus Status)>(1) { (currentId, status) }
-                    : items.Select(i => (i.Id, QueueItemStatus.Pending)).ToList();
-                cancellationStatuses.Add((nextId, QueueItemStatus.Current));
+                    : items.Select(i => (i.Id, QueueItemStatus.Unplayed)).ToList();
+                cancellationStatuses.Add((nextId, QueueItemStatus.Playing));
 
                 await ChooseQueueItemAsync(nextId, chosen, async () =>
                 {
@@ -174,7 +174,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                     {
                         foreach (var item in items)
                         {
-                            await _queueService.SetItemStatusAsync(item.Id, QueueItemStatus.Pending);
+                            await _queueService.SetItemStatusAsync(item.Id, QueueItemStatus.Unplayed);
                         }
                     }
                     await _queueService.SetCurrentItemAsync(nextId);
@@ -228,7 +228,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
             // previous. A missing current item uses position 0.
             var previous = items
                 .Where(i => i.Position < (currentItem?.Position ?? 0)
-                         && i.Status is QueueItemStatus.Played or QueueItemStatus.Current)
+                         && i.Status is QueueItemStatus.Played or QueueItemStatus.Playing)
                 .OrderByDescending(i => i.Position)
                 .FirstOrDefault();
 
@@ -250,7 +250,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
             {
                 // The earlier item is reopened as pending and then made current.
                 // SwitchToQueueItemAsync marks the item it leaves as played.
-                await _queueService.SetItemStatusAsync(previousId, QueueItemStatus.Pending);
+                await _queueService.SetItemStatusAsync(previousId, QueueItemStatus.Unplayed);
                 await _queueService.SetCurrentItemAsync(previousId);
             });
         }

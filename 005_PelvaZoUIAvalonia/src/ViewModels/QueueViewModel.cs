@@ -304,8 +304,8 @@ public partial class QueueViewModel : QueueViewModelBase
     [RelayCommand]
     public async Task MarkAsUnplayedAsync(int queueItemId)
     {
-        await _queueService.SetItemStatusAsync(queueItemId, QueueItemStatus.Pending);
-        UpdateItemStatus(queueItemId, QueueItemStatus.Pending);
+        await _queueService.SetItemStatusAsync(queueItemId, QueueItemStatus.Unplayed);
+        UpdateItemStatus(queueItemId, QueueItemStatus.Unplayed);
         await UpdateProgressAsync();
     }
 
@@ -522,7 +522,7 @@ public partial class QueueViewModel : QueueViewModelBase
     public async Task MarkContextPlayedAsync() => await SetContextStatusAsync(QueueItemStatus.Played);
 
     [RelayCommand]
-    public async Task MarkContextUnplayedAsync() => await SetContextStatusAsync(QueueItemStatus.Pending);
+    public async Task MarkContextUnplayedAsync() => await SetContextStatusAsync(QueueItemStatus.Unplayed);
 
     private async Task SetContextStatusAsync(QueueItemStatus status)
     {
@@ -714,7 +714,7 @@ public partial class QueueViewModel : QueueViewModelBase
             if (flat[i] is not QueueItemViewModel vm) continue;
             if (vm.Status is QueueItemStatus.Playing or QueueItemStatus.Played or QueueItemStatus.Skipped)
                 lastPlayedIdx = i;
-            else if (vm.Status == QueueItemStatus.Pending)
+            else if (vm.Status == QueueItemStatus.Unplayed)
                 hasPending = true;
         }
         // The separator needs a played row and a pending row. For example, with rows [header,
@@ -722,7 +722,7 @@ public partial class QueueViewModel : QueueViewModelBase
         if (lastPlayedIdx >= 0 && hasPending)
         {
             var remaining = flat.OfType<QueueItemViewModel>()
-                .Count(i => i.Status == QueueItemStatus.Pending);
+                .Count(i => i.Status == QueueItemStatus.Unplayed);
             flat.Insert(lastPlayedIdx + 1, new QueueUpNextSeparatorViewModel(remaining));
         }
     }
