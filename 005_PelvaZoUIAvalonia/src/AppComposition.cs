@@ -6,6 +6,16 @@ using PelvaZo.Domain.Models;
 using PelvaZo.Hosting;
 using PelvaZo.Playback.LibVlc;
 using PelvaZo.Presentation.Columns;
+using PelvaZo.Remote.Client;
+using PelvaZo.Services.Events;
+using PelvaZo.Services.Network;
+using PelvaZo.Services.Library;
+using PelvaZo.Services.MetadataEnrichment;
+using PelvaZo.Services.LibraryBrowsing;
+using PelvaZo.Services.LocalArtwork;
+using PelvaZo.Services.Playback;
+using PelvaZo.Services.Playlists;
+using PelvaZo.Services.SimilarityEngine;
 using PelvaZo.Presentation.Services;
 using PelvaZo.UI.Avalonia.Services;
 using PelvaZo.UI.Avalonia.ViewModels;
@@ -40,6 +50,35 @@ internal static class AppComposition
 
         // Playback (013)
         services.AddLibVlcPlayback();
+
+        // Services (011)
+        services.AddSingleton<IDomainEventBus, InMemoryDomainEventBus>();
+        services.AddSingleton<IShuffleStrategy, CryptoShuffleStrategy>();
+        services.AddSingleton<ITagNormalizationService, TagNormalizationService>();
+        services.AddSingleton<SeedProfileBuilder>();
+        services.AddSingleton<IAiPlaylistCurationService, AiPlaylistCurationService>();
+        services.AddSingleton<IPlaylistGeneratorService, PlaylistGeneratorService>();
+        services.AddSingleton<IPromptToPlaylistService, PromptToPlaylistService>();
+        services.AddSingleton<ILocalArtworkResolver, LocalArtworkResolver>();
+        services.AddSingleton<IArtworkCacheService, ArtworkCacheService>();
+        services.AddSingleton<SemanticTrackSearchService>();
+        services.AddSingleton<ILibraryBrowseService, LibraryBrowseService>();
+        services.AddSingleton<FilterPresetService>();
+        services.AddSingleton<IPlayEventService, PlayEventService>();
+        services.AddSingleton<ILibraryFolderService, LibraryFolderService>();
+        services.AddSingleton<IPlaylistService, PlaylistService>();
+        services.AddSingleton<IQueueService, QueueService>();
+        services.AddSingleton<IPlaylistSessionService, PlaylistSessionService>();
+        services.AddSingleton<IPlaybackStateService, PlaybackStateService>();
+        services.AddSingleton<ITrackFavoriteService, TrackFavoriteService>();
+        services.AddSingleton<ITrackRatingService, TrackRatingService>();
+        services.AddSingleton<ITrackRemovalService, TrackRemovalService>();
+        services.AddSingleton<IArtistCompilationService, ArtistCompilationService>();
+        services.AddSingleton<ISemanticTrackSearchService>(sp => sp.GetRequiredService<SemanticTrackSearchService>());
+        // The background runner takes any generator and playlist service, so it serves the local ones too.
+        services.AddSingleton<IPlaylistGenerationBackgroundService, RemotePlaylistGenerationBackgroundService>();
+        services.AddSingleton<IPlaylistImportExportService, PlaylistImportExportService>();
+        services.AddSingleton<INetworkDiscoveryService, NetworkDiscoveryService>();
 
         // Avalonia services
         services.AddSingleton<IUiDispatcher, AvaloniaUiDispatcher>();
