@@ -17,7 +17,9 @@ using PelvaZo.Services.Playback;
 using PelvaZo.Services.Playlists;
 using PelvaZo.Services.SimilarityEngine;
 using PelvaZo.Presentation.Services;
+using PelvaZo.UI.Avalonia.Platform.Linux;
 using PelvaZo.UI.Avalonia.Services;
+using Spotify.Connector;
 using PelvaZo.UI.Avalonia.ViewModels;
 using PelvaZo.UI.Avalonia.Views;
 
@@ -91,6 +93,8 @@ internal static class AppComposition
         services.AddSingleton<IFileDialogService, AvaloniaFileDialogService>();
         services.AddSingleton<ITrackColumnService, AvaloniaTrackColumnService>();
         services.AddSingleton<IDuplicateTrackDetectionService, NoDuplicateTrackDetectionService>();
+        services.AddSingleton<IPlatformShell, LinuxPlatformShell>();
+        services.AddSingleton<ISpotifyConnectorService, UnconnectedSpotifyConnector>();
         services.AddSingleton<WindowStateService>();
 
         // View models and the main window
