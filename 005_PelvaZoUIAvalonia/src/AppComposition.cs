@@ -6,8 +6,11 @@ using PelvaZo.Domain.Models;
 using PelvaZo.Hosting;
 using PelvaZo.Playback.LibVlc;
 using PelvaZo.Presentation.Columns;
+using PelvaZo.Presentation.ContextMenus;
 using PelvaZo.Remote.Client;
+using PelvaZo.Services;
 using PelvaZo.Services.Events;
+using PelvaZo.Services.Scrobbling;
 using PelvaZo.Services.Network;
 using PelvaZo.Services.Library;
 using PelvaZo.Services.MetadataEnrichment;
@@ -81,6 +84,9 @@ internal static class AppComposition
         services.AddSingleton<IPlaylistGenerationBackgroundService, RemotePlaylistGenerationBackgroundService>();
         services.AddSingleton<IPlaylistImportExportService, PlaylistImportExportService>();
         services.AddSingleton<INetworkDiscoveryService, NetworkDiscoveryService>();
+        services.AddSingleton<ILastFmAccountSessionService, LastFmAccountSessionService>();
+        services.AddSingleton<LibraryReconstructionService>();
+        services.AddSingleton<PlaylistAddWorkflow>();
 
         // Avalonia services
         services.AddSingleton<IUiDispatcher, AvaloniaUiDispatcher>();
@@ -107,6 +113,7 @@ internal static class AppComposition
         services.AddSingleton<PlaylistEditorViewModel>();
         services.AddSingleton<NetworkViewModel>();
         services.AddTransient<ScanFoldersViewModel>();
+        services.AddTransient<SettingsViewModel>();
         services.AddSingleton<MainWindowViewModel>();
         services.AddSingleton<MainWindow>();
     }

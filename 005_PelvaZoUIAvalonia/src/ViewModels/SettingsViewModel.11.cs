@@ -4,7 +4,6 @@ using PelvaZo.Data;
 using PelvaZo.Domain.Enums;
 using PelvaZo.Domain.Models;
 using PelvaZo.Presentation.Services;
-using PelvaZo.Presentation.Themes;
 using PelvaZo.Presentation.ViewModels;
 using PelvaZo.Services;
 using Microsoft.EntityFrameworkCore;

@@ -1,5 +1,6 @@
 using PelvaZo.Presentation.ViewModels;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 
 namespace PelvaZo.UI.Avalonia.ViewModels;
 
@@ -48,16 +49,17 @@ public partial class SettingsViewModel : SettingsViewModelBase
 	/// </summary>
 	partial void OnIsApplyingTagNormalizationChanged(bool value)
 	{
-		if (ApplyMappedTagsCommand is null)
+		OnPropertyChanged(nameof(IsNotApplyingTagNormalization));
+		if (ApplyTagNormalizationsToLibraryCommand is null)
 			return;
 
 		if (value)
 		{
-			ApplyMappedTagsCommand.NotifyCanExecuteChanged();
+			ApplyTagNormalizationsToLibraryCommand.NotifyCanExecuteChanged();
 		}
 		else
 		{
-			ApplyMappedTagsCommand.CancelCommand.NotifyCanExecuteChanged();
+			((IRelayCommand)ApplyTagNormalizationsToLibraryCancelCommand).NotifyCanExecuteChanged();
 		}
 	}
 
@@ -67,13 +69,25 @@ public partial class SettingsViewModel : SettingsViewModelBase
 	[ObservableProperty]
 	private string semanticTagProvider = string.Empty;
 
+	/// <summary>
+	/// Each Is...Selected flag is derived from SemanticTagProvider, so every one is re-raised
+	/// on a provider change. A new provider flag must be added to this list, or its bound
+	/// controls will not update.
+	/// </summary>
 	partial void OnSemanticTagProviderChanged(string? value)
 	{
-		if (!string.IsNullOrWhiteSpace(value) && SemanticProviderOptions is not null)
+		OnPropertyChanged(nameof(IsOllamaSelected));
+		OnPropertyChanged(nameof(IsAnthropicSelected));
+		OnPropertyChanged(nameof(IsAnthropicCliSelected));
+		OnPropertyChanged(nameof(IsCopilotCliSelected));
+		OnPropertyChanged(nameof(IsGeminiSelected));
+		OnPropertyChanged(nameof(IsGeminiCliSelected));
+		OnPropertyChanged(nameof(IsOpenAiCompatibleSelected));
+		if (!string.IsNullOrWhiteSpace(value) && AvailableSemanticProviders is not null)
 		{
 			// Selects the provider by exact, case-sensitive match; a blank name or one that is not
 			// among the options leaves the current selection as it is.
-			var index = SemanticProviderOptions.ToList().FindIndex(o => o == value);
+			var index = AvailableSemanticProviders.ToList().FindIndex(o => o == value);
 			if (index >= 0)
 				SelectedSemanticProviderIndex = index;
 		}
@@ -85,8 +99,13 @@ public partial class SettingsViewModel : SettingsViewModelBase
 	[ObservableProperty]
 	private string ollamaMetadataSuggestionModel = string.Empty;
 
+	/// <summary>
+	/// Keeps the chosen Ollama model present in what the view shows, even when it is not among
+	/// the known models.
+	/// </summary>
 	partial void OnOllamaMetadataSuggestionModelChanged(string? value)
 	{
+		EnsureOllamaMetadataModelVisible(value);
 		if (!string.IsNullOrWhiteSpace(value) && OllamaModelOptions is not null)
 		{
 			// The model index is one more than the position in the options, so a model at position

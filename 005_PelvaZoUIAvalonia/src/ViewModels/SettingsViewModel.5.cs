@@ -6,15 +6,11 @@ using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
-using PelvaZo.Application.Interfaces;
-using PelvaZo.Domain.Entities;
 using PelvaZo.Presentation.Services;
 using PelvaZo.Presentation.ViewModels;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Serilog;
 
-using PelvaZo.Application.Services.Logging;
 
 namespace PelvaZo.UI.Avalonia.ViewModels;
 

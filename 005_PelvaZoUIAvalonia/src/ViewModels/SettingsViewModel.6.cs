@@ -9,9 +9,9 @@ using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using PelvaZo.Remote.Contracts;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Http;
 using PelvaZo.Remote.Client;
-using PelvaZo.Remote.Client.Models;
 using PelvaZo.Remote.Server;
 
 namespace PelvaZo.UI.Avalonia.ViewModels
@@ -29,10 +29,10 @@ namespace PelvaZo.UI.Avalonia.ViewModels
         private double similarityWeightSubgenre;
 
         [ObservableProperty]
-        private string _lastFmDeliveryStatus = _("Last.fm delivery not wired yet");
+        private string _lastFmDeliveryStatus = "Last.fm delivery not wired yet";
 
         [ObservableProperty]
-        private string _lastFmQueueStatus = _("Queue not started yet");
+        private string _lastFmQueueStatus = "Queue not started yet";
 
         [ObservableProperty]
         private bool _canAssignLastFmPlays;
@@ -86,28 +86,6 @@ namespace PelvaZo.UI.Avalonia.ViewModels
             OnPropertyChanged(nameof(IsAutomatedBackupWeekly));
             OnPropertyChanged(nameof(IsAutomatedBackupMonthly));
         }
-        partial void OnIsSpotifyConnectedChanged(bool value) => OnPropertyChanged(nameof(IsSpotifyNotConnected));
-        partial void OnIsApplyingTagNormalizationChanged(bool value) => OnPropertyChanged(nameof(IsNotApplyingTagNormalization));
-        /// <summary>
-        /// Each Is...Selected flag is derived from SemanticTagProvider, so every one is re-raised
-        /// on a provider change. A new provider flag must be added to this list, or its bound
-        /// controls will not update.
-        /// </summary>
-        partial void OnSemanticTagProviderChanged(string value)
-        {
-            OnPropertyChanged(nameof(IsOllamaSelected));
-            OnPropertyChanged(nameof(IsAnthropicSelected));
-            OnPropertyChanged(nameof(IsAnthropicCliSelected));
-            OnPropertyChanged(nameof(IsCopilotCliSelected));
-            OnPropertyChanged(nameof(IsGeminiSelected));
-            OnPropertyChanged(nameof(IsGeminiCliSelected));
-            OnPropertyChanged(nameof(IsOpenAiCompatibleSelected));
-        }
-        /// <summary>
-        /// Keeps the chosen Ollama model present in what the view shows, even when it is not among
-        /// the known models.
-        /// </summary>
-        partial void OnOllamaMetadataSuggestionModelChanged(string value) => EnsureOllamaMetadataModelVisible(value);
         partial void OnAiProcessingScheduleModeChanged(string value) => OnPropertyChanged(nameof(IsAfterHoursModeSelected));
         partial void OnIsWarmupRunningChanged(bool value) => OnPropertyChanged(nameof(IsNotWarmupRunning));
 
@@ -167,31 +145,67 @@ namespace PelvaZo.UI.Avalonia.ViewModels
         }
 
         [RelayCommand]
-        private Task LoadAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+        private Task SaveAsync(CancellationToken cancellationToken = default) => SaveSettingsAsync(cancellationToken);
 
         [RelayCommand]
-        private Task SaveAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+        private void Cancel()
+        {
+            RevertTheme();
+            Cancelled?.Invoke(this, EventArgs.Empty);
+        }
 
         [RelayCommand]
-        private void Cancel() { }
+        private async Task WriteAllAcceptedToFilesAsync(CancellationToken cancellationToken = default)
+        {
+            WriteToFilesStatus = "Writing...";
+            try
+            {
+                var result = await _enrichmentService.WriteApprovedEnrichmentsToFilesAsync(
+                    new Progress<int>(n => WriteToFilesStatus = $"Writing... ({n} processed)"), cancellationToken);
+                WriteToFilesStatus = result.Failed == 0
+                    ? $"Done — {result.Succeeded} file(s) updated."
+                    : $"Done — {result.Succeeded} updated, {result.Failed} failed.";
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "WriteAllAcceptedToFiles failed");
+                WriteToFilesStatus = $"Error: {ex.Message}";
+            }
+        }
 
         [RelayCommand]
-        private Task WriteAllAcceptedToFilesAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+        private async Task TestLastFmAsync(CancellationToken cancellationToken = default) =>
+            LastFmTestResult = await TestApiKeyAsync(LastFmApiKey, LastFmResource, key => Get(
+                $"https://ws.audioscrobbler.com/2.0/?method=chart.gettoptracks&api_key={Uri.EscapeDataString(key)}&format=json&limit=1"), cancellationToken);
 
         [RelayCommand]
-        private Task TestLastFmAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+        private async Task TestGeniusAsync(CancellationToken cancellationToken = default) =>
+            GeniusTestResult = await TestApiKeyAsync(GeniusToken, GeniusResource, key =>
+            {
+                var req = Get("https://api.genius.com/search?q=test");
+                req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", key);
+                return req;
+            }, cancellationToken);
 
         [RelayCommand]
-        private Task TestGeniusAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+        private async Task TestDiscogsAsync(CancellationToken cancellationToken = default) =>
+            DiscogsTestResult = await TestApiKeyAsync(DiscogsToken, DiscogsResource, key =>
+            {
+                var req = Get("https://api.discogs.com/database/search?q=test&type=release&per_page=1");
+                req.Headers.Add("Authorization", $"Discogs token={key}");
+                req.Headers.UserAgent.ParseAdd("PelvaZo/1.0");
+                return req;
+            }, cancellationToken);
 
         [RelayCommand]
-        private Task TestDiscogsAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+        private async Task TestAcoustIdAsync(CancellationToken cancellationToken = default) =>
+            AcoustIdTestResult = await TestApiKeyAsync(AcoustIdApiKey, AcoustIdResource, key => Get(
+                $"https://api.acoustid.org/v2/lookup?client={Uri.EscapeDataString(key)}&duration=1&fingerprint=AQAA"), cancellationToken);
 
         [RelayCommand]
-        private Task TestAcoustIdAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
-
-        [RelayCommand]
-        private Task TestTheAudioDbAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+        private async Task TestTheAudioDbAsync(CancellationToken cancellationToken = default) =>
+            TheAudioDbTestResult = await TestApiKeyAsync(TheAudioDbApiKey, TheAudioDbResource, key => Get(
+                $"https://www.theaudiodb.com/api/v1/json/{Uri.EscapeDataString(key)}/search.php?s=test"), cancellationToken);
 
         [RelayCommand]
         private void TriggerWarmup() { }
@@ -227,22 +241,141 @@ namespace PelvaZo.UI.Avalonia.ViewModels
         private Task SuggestTagMappingAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
 
         [RelayCommand]
-        private Task RefreshTagNormalizationMappingsAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+        private async Task RefreshTagNormalizationMappingsAsync(CancellationToken cancellationToken = default)
+        {
+            IsRefreshingTagMappings = true;
+            try
+            {
+                var selectedId = SelectedTagNormalizationMapping?.Id;
+                TagNormalizationMappings = new(
+                    (await _tagNormalizationService.GetMappingsAsync(cancellationToken)).Select(m => new TagNormalizationMappingItem
+                    {
+                        Id = m.Id, TagType = m.TagType, RawValue = m.RawValue, CanonicalValue = m.CanonicalValue,
+                        Provenance = m.Provenance, IsBuiltIn = m.IsBuiltIn, ImpactedRowCount = m.ImpactedRowCount,
+                    }));
+                SelectedTagNormalizationMapping = TagNormalizationMappings.FirstOrDefault(m => m.Id == selectedId)
+                    ?? TagNormalizationMappings.FirstOrDefault();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Failed to load tag normalization mappings");
+                TagNormalizationStatus = "Error loading mappings: " + ex.Message;
+            }
+            finally
+            {
+                IsRefreshingTagMappings = false;
+            }
+        }
 
         [RelayCommand]
-        private Task RefreshTagNormalizationSuggestionsAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+        private async Task RefreshTagNormalizationSuggestionsAsync(CancellationToken cancellationToken = default)
+        {
+            if (string.IsNullOrWhiteSpace(SelectedNormalizationTagType))
+            {
+                return;
+            }
+
+            IsRefreshingTagSuggestions = true;
+            try
+            {
+                TagNormalizationSuggestions = new(
+                    (await _tagNormalizationService.GetSuggestedMappingsAsync(SelectedNormalizationTagType, cancellationToken)).Select(x => new TagNormalizationSuggestionItem
+                    {
+                        TagType = x.TagType, RawValue = x.RawValue, CanonicalValue = x.CanonicalValue, SimilarityScore = x.SimilarityScore,
+                        RawValueCount = x.RawValueCount, CanonicalValueCount = x.CanonicalValueCount, Basis = x.Basis,
+                    }));
+                SelectedTagNormalizationSuggestion = TagNormalizationSuggestions.FirstOrDefault();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Failed to load tag normalization suggestions");
+                TagNormalizationStatus = "Error loading semantic suggestions: " + ex.Message;
+            }
+            finally
+            {
+                IsRefreshingTagSuggestions = false;
+            }
+        }
 
         [RelayCommand]
-        private Task SaveTagNormalizationMappingAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+        private Task SaveTagNormalizationMappingAsync(CancellationToken cancellationToken = default) =>
+            SaveTagMappingAsync(SelectedNormalizationTagType, NormalizationRawValue, NormalizationCanonicalValue, "manual-review", cancellationToken);
 
         [RelayCommand]
-        private Task RemoveTagNormalizationMappingAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+        private async Task RemoveTagNormalizationMappingAsync(CancellationToken cancellationToken = default)
+        {
+            if (SelectedTagNormalizationMapping is not { } mapping)
+            {
+                TagNormalizationStatus = "Select a custom mapping to remove.";
+                return;
+            }
+
+            try
+            {
+                await _tagNormalizationService.DeleteMappingAsync(mapping.Id, cancellationToken);
+                SelectedTagNormalizationMapping = null;
+                await RefreshTagNormalizationMappingsAsync(cancellationToken);
+                await RefreshTagNormalizationSuggestionsAsync(cancellationToken);
+                TagNormalizationStatus = $"Removed mapping for {mapping.RawValue}.";
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Failed to remove tag normalization mapping");
+                TagNormalizationStatus = "Error removing mapping: " + ex.Message;
+            }
+        }
+
+        [RelayCommand(IncludeCancelCommand = true)]
+        private async Task ApplyTagNormalizationsToLibraryAsync(CancellationToken cancellationToken = default)
+        {
+            IsApplyingTagNormalization = true;
+            TagNormalizationStatus = "Applying mapped normalizations...";
+            try
+            {
+                var updatedRows = await _tagNormalizationService.ApplyMappingsToLibraryAsync(cancellationToken);
+                await RefreshTagNormalizationMappingsAsync(cancellationToken);
+                TagNormalizationStatus = updatedRows == 0
+                    ? "No stored tag rows needed normalization."
+                    : $"Applied normalization to {updatedRows} stored tag row(s).";
+            }
+            catch (OperationCanceledException)
+            {
+                TagNormalizationStatus = "Cancelled.";
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Failed to apply tag normalization mappings");
+                TagNormalizationStatus = "Error applying mappings: " + ex.Message;
+            }
+            finally
+            {
+                IsApplyingTagNormalization = false;
+            }
+        }
 
         [RelayCommand]
-        private Task ApplyTagNormalizationsToLibraryAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+        private Task SaveSelectedTagNormalizationSuggestionAsync(CancellationToken cancellationToken = default) =>
+            SelectedTagNormalizationSuggestion is { } suggestion
+                ? SaveTagMappingAsync(suggestion.TagType, suggestion.RawValue, suggestion.CanonicalValue, "semantic-suggested", cancellationToken)
+                : Task.CompletedTask;
 
-        [RelayCommand]
-        private Task SaveSelectedTagNormalizationSuggestionAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+        /// <summary>Stores a mapping, reloads both lists and selects the stored mapping.</summary>
+        private async Task SaveTagMappingAsync(string tagType, string rawValue, string canonicalValue, string provenance, CancellationToken ct)
+        {
+            try
+            {
+                var saved = await _tagNormalizationService.SaveMappingAsync(tagType, rawValue, canonicalValue, provenance, ct);
+                await RefreshTagNormalizationMappingsAsync(ct);
+                await RefreshTagNormalizationSuggestionsAsync(ct);
+                SelectedTagNormalizationMapping = TagNormalizationMappings.FirstOrDefault(x => x.Id == saved.Id);
+                TagNormalizationStatus = $"Saved mapping for {saved.TagType}: {saved.RawValue} -> {saved.CanonicalValue}.";
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Failed to save tag normalization mapping");
+                TagNormalizationStatus = "Error saving mapping: " + ex.Message;
+            }
+        }
 
         [RelayCommand]
         private Task ConnectSpotifyAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
@@ -251,9 +384,12 @@ namespace PelvaZo.UI.Avalonia.ViewModels
         private Task DisconnectSpotifyAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
 
         [RelayCommand]
-        private Task BrowseBackupFolderAsync() => Task.CompletedTask;
-
-        [RelayCommand]
-        private Task BackupDatabaseAsync() => Task.CompletedTask;
+        private async Task BrowseBackupFolderAsync()
+        {
+            if (await _fileDialogs.PickFolderAsync("Pick a folder for database backups") is { Length: > 0 } folder)
+            {
+                AutomatedDatabaseBackupFolder = folder;
+            }
+        }
     }
 }

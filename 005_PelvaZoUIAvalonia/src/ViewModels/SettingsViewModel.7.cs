@@ -1,14 +1,13 @@
+using Avalonia.Input.Platform;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using PelvaZo.Data;
-using PelvaZo.Domain.Entities;
 using PelvaZo.Domain.Enums;
-using PelvaZo.Presentation.Navigation;
+using PelvaZo.Domain.Interfaces;
 using PelvaZo.Presentation.ViewModels;
 using PelvaZo.Services;
-using PelvaZo.Services.Integration;
-using PelvaZo.UI.Avalonia.Models;
+using PelvaZo.UI.Avalonia.Views;
 using Microsoft.EntityFrameworkCore;
 
 namespace PelvaZo.UI.Avalonia.ViewModels;
@@ -152,11 +151,10 @@ public partial class SettingsViewModel : SettingsViewModelBase
         // leaves the library as it is. The returned pair feeds the toast counts, e.g. (0, 0) when
         // the library was already empty.
         var (songs, genres) = await ReconstructionService.ResetEntireLibraryAsync();
-        // The toast is fire-and-forget and skipped when no ToastManager exists; the reset has
-        // already finished by this point either way.
-        _ = ToastManager.Current?.ShowAsync(
-            "Library reset",
-            $"Removed {songs} song(s), {genres} genre link(s). Re-import the audio files to rebuild the library.");
+        // The notification only reports; the reset has already finished by this point.
+        _notificationService.Show(
+            $"Library reset: removed {songs} song(s), {genres} genre link(s). Re-import the audio files to rebuild the library.",
+            NotificationType.Success);
     }
 
     [RelayCommand]
@@ -172,13 +170,13 @@ public partial class SettingsViewModel : SettingsViewModelBase
     {
         // An empty or null fingerprint ends the command early, so the clipboard is never
         // overwritten with an empty string and no "Copied" toast appears.
-        if (string.IsNullOrEmpty(CertificateFingerprint)) return;
+        if (string.IsNullOrEmpty(RemoteServerCertFingerprint)) return;
         var window = StatusWindow.Current;
         // Needs both a window and a clipboard; when either is missing the command quietly does
         // nothing rather than throwing.
         if (window?.Clipboard is null) return;
-        await window.Clipboard.SetTextAsync(CertificateFingerprint);
-        _ = ToastManager.Current?.ShowAsync("Copied", "Certificate fingerprint copied to the clipboard.");
+        await window.Clipboard.SetTextAsync(RemoteServerCertFingerprint);
+        _notificationService.Show("Certificate fingerprint copied to the clipboard.", NotificationType.Success);
     }
 
     [RelayCommand]
@@ -204,14 +202,14 @@ public partial class SettingsViewModel : SettingsViewModelBase
         if (string.IsNullOrWhiteSpace(path)) return;
         // Only records the chosen path; the wallet is not opened or validated here, and its
         // password is saved through a separate command.
-        UserCertPath = path;
+        RemoteServerUserCertPath = path;
     }
 
     [RelayCommand]
     private async Task SaveUserCertPasswordAsync(CancellationToken ct)
     {
         // Passes the current UserCertPassword field value as it is at the moment the command runs.
-        await RunSaveUserCertPasswordAsync(UserCertPassword, ct);
+        await RunSaveUserCertPasswordAsync(RemoteServerUserCertPassword, ct);
     }
 
     [RelayCommand]
@@ -220,25 +218,11 @@ public partial class SettingsViewModel : SettingsViewModelBase
         await RunRegenerateRemoteServerTokenAsync(ct);
     }
 
-    [RelayCommand]
-    private async Task CopyRemoteServerTokenAsync()
-    {
-        // Same guard as for the fingerprint: with no token there is nothing to copy and no toast
-        // is shown.
-        if (string.IsNullOrEmpty(RemoteServerToken)) return;
-        var window = StatusWindow.Current;
-        if (window?.Clipboard is null) return;
-        // Copies the token in full, whether or not the reveal toggle is currently unmasking it in
-        // the field.
-        await window.Clipboard.SetTextAsync(RemoteServerToken);
-        _ = ToastManager.Current?.ShowAsync("Copied", "Remote server token copied to the clipboard.");
-    }
-
     /// <summary>Show/hide the admin token itself. Client-only — toggles the
     /// field's PasswordChar mask; nothing is saved or re-read from the server.</summary>
     [RelayCommand]
     private void ToggleRemoteServerTokenReveal() =>
-        IsRemoteServerTokenRevealed = !IsRemoteServerTokenRevealed;
+        RemoteServerTokenRevealed = !RemoteServerTokenRevealed;
 
     // ------------------------------------------------------------------
     // Paired remote devices card.
@@ -280,7 +264,7 @@ public partial class SettingsViewModel : SettingsViewModelBase
         });
         var path = picked.Count > 0 ? picked[0].Path.LocalPath : null;
         // An empty or cancelled pick keeps the existing export path instead of clearing it.
-        if (!string.IsNullOrEmpty(path)) FavAutoExportPath = path;
+        if (!string.IsNullOrEmpty(path)) FavoritesAutoExportPath = path;
     }
 
     [RelayCommand]

@@ -143,6 +143,8 @@ public partial class MainWindow
     {
         viewModel.SearchFocusRequested = () => SearchBox.Focus();
         viewModel.OpenShortcutsRequested = () => new KeyboardShortcutsDialog().ShowDialog(this);
+        viewModel.OpenSettingsRequested = () =>
+            new SettingsWindow(_services.GetRequiredService<SettingsViewModel>()).ShowDialog(this);
         viewModel.Library.ScanFoldersRequested += () =>
             new ScanFoldersDialog(_services.GetRequiredService<ScanFoldersViewModel>()).ShowDialog(this);
     }
