@@ -10,5 +10,7 @@ public enum DapSyncAction
     ReuseVerified,
     Retained,
     Recover,
-    Conflict
+    Conflict,
+    /// <summary>A run's problem: the file whose publication failed.</summary>
+    Failed
 }

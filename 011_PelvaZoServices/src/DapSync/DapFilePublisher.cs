@@ -56,7 +56,7 @@ internal sealed class DapFilePublisher(IDbContextFactory<PelvaZoDbContext> conte
                     while ((read = await input.ReadAsync(buffer, ct)) > 0)
                     {
                         await output.WriteAsync(buffer.AsMemory(0, read), ct); copied += read;
-                        progress?.Report(new(runId, plan.Preview.DeviceId, DapSyncPhase.Staging, 0, plan.Files.Count, copied, file.ExpectedFingerprint.Length, file.RelativePath));
+                        progress?.Report(new(runId, plan.Preview.DeviceId, DapSyncPhase.Copying, 0, plan.Files.Count, copied, file.ExpectedFingerprint.Length, file.RelativePath));
                         ct.ThrowIfCancellationRequested();
                     }
                 }

@@ -27,6 +27,6 @@ internal sealed class DapProgressReporter(IProgress<DapSyncProgress> observer, T
     /// there is no observer.
     /// </summary>
     public static Action<long, long>? ForFile(IProgress<DapSyncProgress>? progress, int deviceId, string path, Guid runId = default,
-        DapSyncPhase phase = DapSyncPhase.Resolving, int completedFiles = 0, int totalFiles = 0) => progress is null ? null
+        DapSyncPhase phase = DapSyncPhase.Verifying, int completedFiles = 0, int totalFiles = 0) => progress is null ? null
         : (done, total) => progress.Report(new(runId, deviceId, phase, completedFiles, totalFiles, done, total, path));
 }

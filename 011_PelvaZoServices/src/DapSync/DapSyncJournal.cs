@@ -70,17 +70,17 @@ var entry=await db.DapSyncEntries.SingleAsync(x=>x.Id==entryId,ct);
   await CompleteEntryAsync(entryId,db,ct,publicationRoot);
   await transaction.CommitAsync(ct);}
 
- public async Task CompleteProfileAsync(Guid runId,int profileId,CancellationToken ct)
+ public async Task CompleteProfileAsync(Guid runId,int profileId,CancellationToken ct=default)
  { await using var db=await _contexts.CreateDbContextAsync(ct);var run=await db.DapSyncRuns.SingleAsync(x=>x.Id==runId,ct);
   // The profile must belong to the run's device; a missing or foreign profile is ignored without
   // error.
   var profile=await db.SyncProfiles.SingleOrDefaultAsync(x=>x.Id==profileId&&x.DeviceId==run.DeviceId,ct);
  if(profile!=null){profile.LastSyncAt=_clock.GetUtcNow().UtcDateTime;await db.SaveChangesAsync(ct);}}
 
- public async Task<DapSyncResult> FinishRunAsync(Guid runId,DapSyncOutcome outcome,IReadOnlyList<DapSyncPreviewItem> problems,CancellationToken ct)
+ public async Task<DapSyncResult> FinishRunAsync(Guid runId,DapSyncOutcome outcome,IReadOnlyList<DapSyncPreviewItem> problems,CancellationToken ct=default)
  {await using var db=await _contexts.CreateDbContextAsync(ct);var run=await db.DapSyncRuns.SingleAsync(x=>x.Id==runId,ct);
   run.Outcome=outcome;run.ProblemsJson=JsonSerializer.Serialize(problems);run.FinishedAt=_clock.GetUtcNow().UtcDateTime;
-  if(outcome==DapSyncOutcome.Success)
+  if(outcome==DapSyncOutcome.Completed)
   {
    var device=await db.SyncDevices.SingleOrDefaultAsync(x=>x.Id==run.DeviceId&&x.TargetId==run.TargetId,ct);
    // Stamps the device only when its root, made absolute with any trailing separator trimmed,

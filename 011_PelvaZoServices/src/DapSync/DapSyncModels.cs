@@ -42,12 +42,12 @@ internal sealed record DapSyncPlan(
     IReadOnlyList<DapRecoveryAction> RecoveryActions)
 {
     /// <summary>
-    /// Counts every planned file once, plus each Promote recovery whose intent path no planned file
-    /// already covers, compared with the target's path comparer. Example: 3 files and 2 Promote
+    /// Counts every planned file once, plus each FinishCheckpoint recovery whose intent path no planned file
+    /// already covers, compared with the target's path comparer. Example: 3 files and 2 FinishCheckpoint
     /// actions, one matching a planned path, gives 4.
     /// </summary>
     public int TotalFiles => Files.Count + RecoveryActions.Count(x =>
-        x.Action == DapRecoveryKind.Promote &&
+        x.Action == DapRecoveryKind.FinishCheckpoint &&
         x.Intent is not null &&
         !Files.Any(f => DapTargetAccess.PathComparer.Equals(f.RelativePath, x.Intent.RelativePath)));
 

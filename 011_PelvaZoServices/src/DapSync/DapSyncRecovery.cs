@@ -18,7 +18,7 @@ internal sealed class DapSyncRecovery(
         await using (var db = await contexts.CreateDbContextAsync(ct))
             entries = await (from e in db.DapSyncEntries.AsNoTracking()
                              join r in db.DapSyncRuns.AsNoTracking() on e.RunId equals r.Id
-                             where r.TargetId == targetId && e.Phase != DapSyncEntryPhase.Completed && e.Phase != DapSyncEntryPhase.Pending
+                             where r.TargetId == targetId && e.Phase != DapSyncEntryPhase.Completed && e.Phase != DapSyncEntryPhase.RestartRequired
                              select e).ToListAsync(ct);
 
         // When two interrupted entries resolve to the same destination key, neither can be
@@ -127,14 +127,14 @@ internal sealed class DapSyncRecovery(
             {
                 await using var check = await contexts.CreateDbContextAsync(ct);
                 var entry = await check.DapSyncEntries.SingleAsync(x => x.Id == action.EntryId, ct);
-                // A restarted entry goes back to Pending, which InspectAsync skips, so it is not
+                // A restarted entry is marked RestartRequired, which InspectAsync skips, so it is not
                 // offered for recovery again.
-                entry.Phase = DapSyncEntryPhase.Pending;
+                entry.Phase = DapSyncEntryPhase.RestartRequired;
                 entry.Error = "Approved retry restarts from the beginning.";
                 await check.SaveChangesAsync(ct);
             }
             progress?.Report(new DapSyncProgress(runId, plan.Preview.DeviceId,
-                DapSyncPhase.Checkpoint, completedRecovery, plan.TotalFiles, 0, 0, intent.RelativePath));
+                DapSyncPhase.Recovering, completedRecovery, plan.TotalFiles, 0, 0, intent.RelativePath));
         }
     }
 
@@ -146,7 +146,7 @@ internal sealed class DapSyncRecovery(
         if (files.Directory.Exists(path)) return new(true, true, null);
         if (!files.File.Exists(path)) return new(false, false, null);
         var fingerprint = await hashes.ReadAsync(path, ct,
-            DapProgressReporter.ForFile(progress, deviceId, path, runId, DapSyncPhase.Verification));
+            DapProgressReporter.ForFile(progress, deviceId, path, runId, DapSyncPhase.Verifying));
         return new(true, false, fingerprint);
     }
 

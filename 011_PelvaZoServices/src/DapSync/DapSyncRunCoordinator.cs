@@ -85,10 +85,10 @@ public sealed class DapSyncRunCoordinator : IDapSyncRunCoordinator, IAsyncDispos
                 DapSyncPlan plan = await _planner.TakeValidatedAsync(cached.Preview.Token, token, reporter).ConfigureAwait(false);
                 recoveryId = await _journal.BeginRunAsync(plan, token, id).ConfigureAwait(false);
                 await _recovery.ApplyAsync(plan, id, reporter, token).ConfigureAwait(false);
-                foreach (DapPlannedFile file in plan.Files.Where(static x => x.Kind == DapSyncFileKind.Transfer))
+                foreach (DapPlannedFile file in plan.Files.Where(static x => x.Kind == DapSyncFileKind.Audio))
                 {
                     failedPath = file.RelativePath; await _publisher.PublishAsync(id, plan, file, reporter, token).ConfigureAwait(false);
-                    completed++; reporter.Report(new(id, cached.Preview.DeviceId, DapSyncPhase.Transferring, completed + recovered, cached.TotalFiles, 0, 0, file.RelativePath));
+                    completed++; reporter.Report(new(id, cached.Preview.DeviceId, DapSyncPhase.Publishing, completed + recovered, cached.TotalFiles, 0, 0, file.RelativePath));
                 }
                 foreach (DapPlannedProfile profile in plan.Profiles)
                 {
@@ -96,8 +96,8 @@ public sealed class DapSyncRunCoordinator : IDapSyncRunCoordinator, IAsyncDispos
                     // written, and the profile is marked complete in the journal only after all of
                     // them succeed.
                     token.ThrowIfCancellationRequested(); await _publisher.VerifyReferencesAsync(plan, profile, token, reporter, id).ConfigureAwait(false);
-                    foreach (DapPlannedFile file in plan.Files.Where(x => x.Kind == DapSyncFileKind.ProfileReference && x.ProfileId == profile.ProfileId))
-                    { failedPath = file.RelativePath; await _publisher.PublishAsync(id, plan, file, reporter, token).ConfigureAwait(false); completed++; reporter.Report(new(id, cached.Preview.DeviceId, DapSyncPhase.Transferring, completed + recovered, cached.TotalFiles, 0, 0, file.RelativePath)); }
+                    foreach (DapPlannedFile file in plan.Files.Where(x => x.Kind == DapSyncFileKind.Playlist && x.ProfileId == profile.ProfileId))
+                    { failedPath = file.RelativePath; await _publisher.PublishAsync(id, plan, file, reporter, token).ConfigureAwait(false); completed++; reporter.Report(new(id, cached.Preview.DeviceId, DapSyncPhase.Publishing, completed + recovered, cached.TotalFiles, 0, 0, file.RelativePath)); }
                     await _journal.CompleteProfileAsync(id, profile.ProfileId).ConfigureAwait(false);
                 }
                 // A cancel arriving after the last file still counts as cancelled rather than
@@ -113,8 +113,8 @@ public sealed class DapSyncRunCoordinator : IDapSyncRunCoordinator, IAsyncDispos
             {
                 // Only runs that reached the journal get a terminal record; the outcome maps
                 // cancellation to Cancelled, InvalidOperationException to
-                // RejectedPreservedRecovery and anything else to Failed.
-                try { result = await _journal.FinishRunAsync(id, exception is OperationCanceledException ? DapSyncOutcome.Cancelled : exception is InvalidOperationException ? DapSyncOutcome.RejectedPreservedRecovery : DapSyncOutcome.Failed, new[] { new DapSyncPreviewItem(null, null, failedPath ?? cached.RootPath, DapSyncAction.Failed, exception.Message) }).ConfigureAwait(false); }
+                // Conflicted and anything else to Failed.
+                try { result = await _journal.FinishRunAsync(id, exception is OperationCanceledException ? DapSyncOutcome.Cancelled : exception is InvalidOperationException ? DapSyncOutcome.Conflicted : DapSyncOutcome.Failed, new[] { new DapSyncPreviewItem(null, null, failedPath ?? cached.RootPath, DapSyncAction.Failed, exception.Message) }).ConfigureAwait(false); }
                 catch (Exception terminal) { toSettle = new AggregateException("Sync stopped; terminal status could not be persisted. Create a fresh recovery preview.", exception, terminal); }
             } else toSettle = exception;
             failure = toSettle;

@@ -141,10 +141,10 @@ public sealed class DapSyncService : IDapSyncService, IDapSyncSafetyService
     {
         var preview = await PreviewReviewedSyncAsync(deviceId, ct: ct);
         var plan = await _planner.PeekAsync(preview.Token, ct);
-        return new(preview.TrackCount, plan.Files.Where(x => x.Kind == DapSyncFileKind.AudioTrack).Sum(x => x.ExpectedFingerprint.Length),
+        return new(preview.TrackCount, plan.Files.Where(x => x.Kind == DapSyncFileKind.Audio).Sum(x => x.ExpectedFingerprint.Length),
             preview.FreeBytes, preview.CopyCount, preview.RetainedCount,
             preview.Items.Where(x => x.TrackId is not null).Select(x => new SyncPreviewItem(x.TrackId!.Value, x.SourcePath ?? "", x.DevicePath,
-                x.Action == DapSyncAction.Skip ? "skip" : x.Action.ToString().ToLowerInvariant())).ToList());
+                x.Action == DapSyncAction.ReuseVerified ? "skip" : x.Action.ToString().ToLowerInvariant())).ToList());
     }
 
     /// <summary>

@@ -1,4 +1,5 @@
 using PelvaZo.Data;
+using PelvaZo.Services.FileOrganization;
 using PelvaZo.Services.Playlists;
 using PelvaZo.Domain.Interfaces;
 using Microsoft.EntityFrameworkCore;
@@ -27,14 +28,16 @@ public static class DapSyncServiceCollectionExtensions
         services.TryAddSingleton<DapSyncPlanner>();
         services.TryAddSingleton<DapFilePublisher>();
         services.TryAddSingleton<DapSyncRecovery>();
+        services.TryAddSingleton<IFileOrganizationTemplateEngine, FileOrganizationTemplateEngine>();
         // Built with a factory because IRemoteModeGate is optional: GetService passes null when no
-        // gate is registered, where constructor injection would fail.
-        services.TryAddSingleton(p => new DapSyncRunCoordinator(
+        // gate is registered, where constructor injection would fail. The coordinator is started as
+        // it is made; nothing else opens it for runs.
+        services.TryAddSingleton(p => Started(new DapSyncRunCoordinator(
             p.GetRequiredService<DapSyncPlanner>(), p.GetRequiredService<DapTargetAccess>(),
             p.GetRequiredService<DapFilePublisher>(),
             p.GetRequiredService<DapSyncRecovery>(), p.GetRequiredService<DapSyncJournal>(),
             p.GetRequiredService<TimeProvider>(), p.GetRequiredService<ILogger<DapSyncRunCoordinator>>(),
-            p.GetService<IRemoteModeGate>()));
+            p.GetService<IRemoteModeGate>())));
         // Interface aliases resolve the concrete singleton, so the coordinator, IDapSyncService
         // and IDapSyncSafetyService each share one instance instead of creating separate ones.
         services.TryAddSingleton<IDapSyncRunCoordinator>(p => p.GetRequiredService<DapSyncRunCoordinator>());
@@ -45,5 +48,11 @@ public static class DapSyncServiceCollectionExtensions
         services.TryAddSingleton<IDapSyncService>(p => p.GetRequiredService<DapSyncService>());
         services.TryAddSingleton<IDapSyncSafetyService>(p => p.GetRequiredService<DapSyncService>());
         return services;
+    }
+
+    private static DapSyncRunCoordinator Started(DapSyncRunCoordinator coordinator)
+    {
+        coordinator.StartAsync().GetAwaiter().GetResult();
+        return coordinator;
     }
 }

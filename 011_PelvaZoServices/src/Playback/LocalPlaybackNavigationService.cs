@@ -62,9 +62,9 @@ public sealed class LocalPlaybackNavigationService : ILocalPlaybackNavigationSer
             // after the current one, or a repeat-off unshuffled playlist whose tracks were all
             // played.
             bool sequenceMatches = context.Kind == PlaybackNavigationKind.Queue
-                ? !snapshot.Entries.Any(e => e.Position > snapshot.Entries.FirstOrDefault(c => c.OccurrenceKey == context.CurrentOccurrenceKey)?.Position && e.Status == QueueItemStatus.Pending) && snapshot.RepeatSession
-                : context.Kind == PlaybackNavigationKind.Playlist && context.RepeatMode != RepeatMode.Shuffle && snapshot.Entries.All(e => snapshot.PlayedTrackIds.Contains(e.Track.TrackId)) && context.RepeatMode == RepeatMode.Off;
-            if (context.Kind == PlaybackNavigationKind.Playlist && context.Shuffle && context.RepeatMode != RepeatMode.Shuffle)
+                ? !snapshot.Entries.Any(e => e.Position > snapshot.Entries.FirstOrDefault(c => c.OccurrenceKey == context.CurrentOccurrenceKey)?.Position && e.Status == QueueItemStatus.Unplayed) && snapshot.RepeatSession
+                : context.Kind == PlaybackNavigationKind.Playlist && snapshot.Entries.All(e => snapshot.PlayedTrackIds.Contains(e.Track.TrackId)) && context.RepeatMode == RepeatMode.Off;
+            if (context.Kind == PlaybackNavigationKind.Playlist && context.Shuffle)
             {
                 // A new shuffle order is drawn when the sequence ends or none is stored; it is
                 // only proposed here and saved on commit.
@@ -94,15 +94,15 @@ public sealed class LocalPlaybackNavigationService : ILocalPlaybackNavigationSer
         long? attemptedRevision = null;
         try
         {
-            if (_lastCommitted == candidate.IncomingToken) return NavigationCommitResult.AlreadyCommitted;
+            if (_lastCommitted == candidate.IncomingToken) return NavigationCommitResult.AlreadyApplied;
             // A retry after a failed save expects the revision already advanced by its own
             // mutation, not the peek revision.
             long expected = _retryToken == candidate.IncomingToken ? _retryRevision : candidate.Revision;
             // Only a candidate whose lease was consumed may commit; any revision change or running
             // mutation since the peek makes it stale.
-            if (!candidate.Lease.IsConsumed || _revision.IsMutating || _revision.Revision != expected) return NavigationCommitResult.Stale;
+            if (!candidate.Lease.IsConsumed || _revision.IsMutating || _revision.Revision != expected) return NavigationCommitResult.ReconcileRequired;
             using var mutation = _revision.TryBeginMutation(expected);
-            if (mutation == null) return NavigationCommitResult.Stale;
+            if (mutation == null) return NavigationCommitResult.ReconcileRequired;
             // TryBeginMutation has already bumped the revision, so the commit checks against this
             // new value rather than the expected one.
             long commitVersion = _revision.Revision;
@@ -112,23 +112,23 @@ public sealed class LocalPlaybackNavigationService : ILocalPlaybackNavigationSer
             // Reads with the peek revision inside the transaction so the target must still exist
             // at commit time.
             var snapshot = await ReadSnapshotAsync(db, candidate.Context, candidate.Revision, cancellationToken);
-            if (snapshot == null || !snapshot.Entries.Any(e => e.OccurrenceKey == candidate.Next.OccurrenceKey)) return NavigationCommitResult.Stale;
+            if (snapshot == null || !snapshot.Entries.Any(e => e.OccurrenceKey == candidate.Next.OccurrenceKey)) return NavigationCommitResult.ReconcileRequired;
             if (candidate.Context.Kind == PlaybackNavigationKind.Queue)
             {
                 var items = await db.QueueItems.Include(i => i.QueueSession).Where(i => i.QueueSession.IsActive).ToListAsync(cancellationToken);
                 var target = items.FirstOrDefault(i => QueueKey(i) == candidate.Next.OccurrenceKey);
                 var current = items.FirstOrDefault(i => QueueKey(i) == candidate.Context.CurrentOccurrenceKey);
-                if (target == null || current == null || target.QueueSessionId != current.QueueSessionId) return NavigationCommitResult.Stale;
+                if (target == null || current == null || target.QueueSessionId != current.QueueSessionId) return NavigationCommitResult.ReconcileRequired;
                 // Wrapping a repeating queue session makes every item in that session pending
                 // again before the target starts playing.
-                if (candidate.WrapsSession) { foreach (var item in items.Where(i => i.QueueSessionId == target.QueueSessionId)) item.Status = QueueItemStatus.Pending; }
-                else current.Status = QueueItemStatus.Completed;
+                if (candidate.WrapsSession) { foreach (var item in items.Where(i => i.QueueSessionId == target.QueueSessionId)) item.Status = QueueItemStatus.Unplayed; }
+                else current.Status = QueueItemStatus.Played;
                 target.Status = QueueItemStatus.Playing; target.QueueSession.CurrentPosition = target.Position;
             }
             else if (candidate.Context.Kind == PlaybackNavigationKind.Playlist)
             {
                 var session = await db.PlaylistSessions.Include(s => s.PlayedTracks).SingleOrDefaultAsync(s => s.Id == snapshot.PlaylistSessionId && s.IsActive, cancellationToken);
-                if (session == null) return NavigationCommitResult.Stale;
+                if (session == null) return NavigationCommitResult.ReconcileRequired;
                 // Wrapping a playlist closes the active session and starts a fresh one, so played
                 // tracks begin empty.
                 if (candidate.WrapsSession)
@@ -147,8 +147,8 @@ public sealed class LocalPlaybackNavigationService : ILocalPlaybackNavigationSer
             cancellationToken.ThrowIfCancellationRequested();
             // Save and transaction commit run under the revision lock only while this call holds
             // the single mutation.
-            if (!_revision.TryCommit(commitVersion, () => { db.SaveChanges(); transaction.Commit(); })) return NavigationCommitResult.Stale;
-            _lastCommitted = candidate.IncomingToken; _retryToken = null; _reservation = null; return NavigationCommitResult.Committed;
+            if (!_revision.TryCommit(commitVersion, () => { db.SaveChanges(); transaction.Commit(); })) return NavigationCommitResult.ReconcileRequired;
+            _lastCommitted = candidate.IncomingToken; _retryToken = null; _reservation = null; return NavigationCommitResult.Applied;
         }
         catch { if (attemptedRevision != null) { _retryToken = candidate.IncomingToken; _retryRevision = attemptedRevision.Value + 1; } throw; }
         finally { _gate.Release(); }
@@ -162,19 +162,21 @@ public sealed class LocalPlaybackNavigationService : ILocalPlaybackNavigationSer
             // Items whose track failed to load are left out, so positions may have gaps.
             var entries = items.Where(i => i.Track != null).Select(i => new PlaybackNavigationEntry(QueueKey(i), Descriptor(i.Track!), i.Position, i.Status)).ToArray();
             var session = await db.QueueSessions.FirstOrDefaultAsync(s => s.IsActive, ct);
-            return new PlaybackNavigationSnapshot(context.Kind, version, entries, context.CurrentOccurrenceKey, session?.RepeatSession == true);
+            return new PlaybackNavigationSnapshot(context, version, entries, null, new HashSet<int>(), [], session?.RepeatSession == true);
         }
         if (context.Kind == PlaybackNavigationKind.Playlist)
         {
             var session = await db.PlaylistSessions.Include(s => s.PlayedTracks).SingleOrDefaultAsync(s => s.PlaylistId == context.PlaylistId && s.IsActive, ct);
-            var tracks = await db.PlaylistTracks.Include(p => p.Track).Where(p => p.PlaylistId == context.PlaylistId && p.Track != null && !p.Track.IsUnavailable).OrderBy(p => p.Position).ToListAsync(ct);
+            var tracks = await db.PlaylistTracks.Include(p => p.Track).Where(p => p.PlaylistId == context.PlaylistId && p.Track != null && p.Track.PlaybackErrorReason == null).OrderBy(p => p.Position).ToListAsync(ct);
             var entries = tracks.Select(p => new PlaybackNavigationEntry($"playlist:{p.PlaylistId}:{p.Id}", Descriptor(p.Track!), p.Position)).ToArray();
             IReadOnlyList<int>? shuffle = session?.ShuffleOrder == null ? null : JsonSerializer.Deserialize<int[]>(session.ShuffleOrder)?.ToArray();
             // A stored shuffle order holding duplicates is discarded rather than used.
             if (shuffle != null && shuffle.Distinct().Count() != shuffle.Count) shuffle = null;
             // With no active session the id is 0 and the played set is empty.
-            return new PlaybackNavigationSnapshot(context.Kind, version, entries, context.CurrentOccurrenceKey, PlaylistId: context.PlaylistId, PlaylistSessionId: session?.Id ?? 0, ShuffleOrder: shuffle, PlayedTrackIds: session?.PlayedTracks.Select(p => p.TrackId).ToHashSet() ?? new HashSet<int>());
+            return new PlaybackNavigationSnapshot(context, version, entries, session?.Id ?? 0, session?.PlayedTracks.Select(p => p.TrackId).ToHashSet() ?? new HashSet<int>(), shuffle ?? [], false);
         }
+        // Library playback moves through the order the caller hands in; nothing is stored for it.
+        if (context.Kind == PlaybackNavigationKind.Library) return new PlaybackNavigationSnapshot(context, version, context.LibraryOrder, null, new HashSet<int>(), [], false);
         return null;
     }
     private static bool SameContext(PlaybackNavigationContext a, PlaybackNavigationContext b) =>

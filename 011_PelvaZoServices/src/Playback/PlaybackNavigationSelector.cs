@@ -21,7 +21,7 @@ public static class PlaybackNavigationSelector
         }
 
         PlaybackNavigationEntry current = entries[index];
-        if (context.Kind == PlaybackNavigationKind.AutoAdvance)
+        if (context.Kind == PlaybackNavigationKind.Library)
         {
             if (context.RepeatMode == RepeatMode.One)
             {
@@ -40,7 +40,7 @@ public static class PlaybackNavigationSelector
         {
             PlaybackNavigationEntry? next = entries
                 .Skip(index + 1)
-                .FirstOrDefault(e => e.Status == QueueItemStatus.Pending);
+                .FirstOrDefault(e => e.Status == QueueItemStatus.Unplayed);
             // Queue mode skips non-pending items and wraps to the first entry only when the
             // session repeats.
             return next ?? (snapshot.RepeatSession ? entries.FirstOrDefault() : null);
