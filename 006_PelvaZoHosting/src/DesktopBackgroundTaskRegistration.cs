@@ -5,6 +5,8 @@ using PelvaZo.Services.MetadataEnrichment.AiProviders;
 using PelvaZo.Services.MetadataEnrichment.Enrichers;
 using PelvaZo.Services.MetadataEnrichment.RateLimiting;
 using PelvaZo.Services.Maintenance;
+using PelvaZo.Services.DapSync;
+using PelvaZo.Services.Playback;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 
@@ -60,6 +62,8 @@ public static class DesktopBackgroundTaskRegistration
         // of these calls does not matter.
         services.TryAddSingleton<IBackgroundTaskCoordinator,
             BackgroundTaskCoordinator>();
+        // The desktop's DAP sync screen and the lookahead of its gapless playback.
+        services.AddDapSyncSafety().AddLocalPlaybackNavigation();
         return services;
     }
 }
