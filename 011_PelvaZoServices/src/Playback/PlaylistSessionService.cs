@@ -104,7 +104,7 @@ public sealed class PlaylistSessionService(
             PlaylistId = playlistId,
             IsActive = true,
             StartedAt = DateTime.UtcNow,
-            ShuffleOrder = string.Join(',', shuffle.ComputeShuffleOrder(members))
+            ShuffleOrder = System.Text.Json.JsonSerializer.Serialize(shuffle.ComputeShuffleOrder(members))
         };
         db.PlaylistSessions.Add(session);
         await db.SaveChangesAsync(cancellationToken);
@@ -112,5 +112,5 @@ public sealed class PlaylistSessionService(
     }
 
     private static List<int> ParseOrder(string? order) =>
-        string.IsNullOrEmpty(order) ? [] : order.Split(',').Select(int.Parse).ToList();
+        string.IsNullOrEmpty(order) ? [] : System.Text.Json.JsonSerializer.Deserialize<List<int>>(order) ?? [];
 }
