@@ -197,6 +197,7 @@ public partial class SettingsViewModel : SettingsViewModelBase
     }
 
     partial void OnSelectedOutputDeviceIdChanged(string? value) => OnPropertyChanged(nameof(SelectedOutputDevice));
+    partial void OnAvailableOutputDevicesChanged(ObservableCollection<AudioDeviceItem> value) => OnPropertyChanged(nameof(SelectedOutputDevice));
 
     public bool IsOllamaSelected => SemanticTagProvider == "ollama";
     public bool IsAnthropicSelected => SemanticTagProvider == "anthropic";
