@@ -230,6 +230,8 @@ public static class Program
         builder.Services.AddSingleton<IShuffleStrategy, CryptoShuffleStrategy>();
         builder.Services.AddSingleton<IAiPlaylistCurationService, AiPlaylistCurationService>();
         builder.Services.AddSingleton<IPlaylistGeneratorService, PlaylistGeneratorService>();
+        builder.Services.AddSingleton<IPlaylistService, PlaylistService>().AddFavoritesExportServices().AddHttpClient()
+            .AddSingleton<Services.Playlists.AiProviders.IPlaylistCurationProvider, Services.Playlists.AiProviders.OllamaPlaylistCurationProvider>();
         builder.Services.AddSingleton<ILocalArtworkResolver, LocalArtworkResolver>();
 
         // Override relevant tokens so paths persist in the data directory.

@@ -20,6 +20,8 @@ public static class RemoteApi
             // Registered by type, so the filter is resolved per request and applies to every
             // controller action.
             options.Filters.Add(typeof(Internal.WriteRateLimitActionFilter));
+            // The contracts' strings may be null (the controllers check them), so none is implicitly required.
+            options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true;
         }).AddApplicationPart(typeof(SystemController).Assembly);
 
         services.AddOpenApi("v1", options =>
