@@ -11,13 +11,8 @@ using PelvaZo.Presentation.Services;
 using PelvaZo.UI.ViewModels;
 using PelvaZo.UI.Services;
 using PelvaZo.Services;
-using PelvaZo.Presentation.Services.API;
 using PelvaZo.Data;
-using PelvaZo.Presentation.Helpers;
-using PelvaZo.Playback.Plugin;
 using System.Windows;
-using PelvaZo.Domain.Extensions;
-using PelvaZo.Playback.NAudio.Windows;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -423,7 +418,7 @@ private async Task<bool> LoadTracksForFollowAsync(CancellationToken cancellation
         if (prefs?.SuppressQueueAbandonPrompt == true) return false;
 
         var (_, items) = await _queueService.GetActiveQueueAsync();
-        var remaining = items.Count(i => i.Status == QueueItemStatus.Pending);
+        var remaining = items.Count(i => i.Status == QueueItemStatus.Unplayed);
         if (remaining == 0) return false;
 
         var owner = Application.Current.MainWindow;

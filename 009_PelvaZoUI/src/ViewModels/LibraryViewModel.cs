@@ -6,21 +6,14 @@ using CommunityToolkit.Mvvm.Input;
 using PelvaZo.Domain.Enums;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
-using PelvaZo.Presentation.Playback;
-using PelvaZo.Presentation.Ratings;
 using PelvaZo.Presentation.Collections;
-using PelvaZo.Presentation.Controls;
 using PelvaZo.Presentation.Columns;
-using PelvaZo.Presentation.Extensions;
-using PelvaZo.Presentation.Favorites;
 using PelvaZo.Presentation.Services;
 using PelvaZo.Presentation.ViewModels;
 using PelvaZo.Data;
 using PelvaZo.Services.LocalArtwork;
 using PelvaZo.UI.Services;
 using Microsoft.EntityFrameworkCore;
-using PelvaZo.Presentation.Rescan;
-using static PelvaZo.Presentation.Common.RelativeTimeFormatter;
 
 namespace PelvaZo.UI.ViewModels;
 
@@ -48,11 +41,17 @@ public partial class LibraryViewModel : LibraryViewModelBase, ILibraryFollowSurf
     private string searchText = string.Empty;
 
     [ObservableProperty]
-    private SortOption sortOption = SortOption.ByTitle;
+    private SortOption sortOption = SortOption.Title;
 
     public ObservableCollection<SortOptionItem> AvailableSortOptions { get; } = new();
 
     // ===== Navigation history =====
+
+    /// <summary>
+    /// One place in the library's history: the view, the "artist|album" drill context of an album
+    /// drill-down (null otherwise), and the breadcrumb label.
+    /// </summary>
+    private sealed record NavigationEntry(LibraryViewMode Mode, string? DrillContext, string Label);
 
     private readonly Stack<NavigationEntry> _backStack = new();
     private readonly Stack<NavigationEntry> _forwardStack = new();
@@ -311,7 +310,10 @@ public partial class LibraryViewModel : LibraryViewModelBase, ILibraryFollowSurf
             // The match is by property-name string, so renaming CurrentPlayingTrackId on the
             // playback view model stops the highlight from updating.
             if (e.PropertyName == "CurrentPlayingTrackId")
+            {
                 UpdateNowPlayingHighlight();
+                _ = RequestLibraryFollowAsync();
+            }
         };
     }
 
@@ -489,7 +491,7 @@ public partial class LibraryViewModel : LibraryViewModelBase, ILibraryFollowSurf
 
         // Restore selection if the option is still available
         if (!AvailableSortOptions.Any(s => s.Value == current))
-            SortOption = AvailableSortOptions.FirstOrDefault()?.Value ?? SortOption.ByTitle;
+            SortOption = AvailableSortOptions.FirstOrDefault()?.Value ?? SortOption.Title;
     }
 
     // ===== Search Debouncing =====

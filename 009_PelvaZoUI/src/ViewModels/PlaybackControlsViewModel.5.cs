@@ -17,7 +17,6 @@ using PelvaZo.Domain.Models;
 using PelvaZo.Presentation.Services;
 using PelvaZo.Remote.Client;
 using PelvaZo.Remote.Contracts;
-using PelvaZo.UI.Converters;
 using PelvaZo.UI.Services;
 
 namespace PelvaZo.UI.ViewModels
@@ -239,7 +238,7 @@ namespace PelvaZo.UI.ViewModels
                                 .OrderByDescending(item => item.Position).FirstOrDefault()?.Track;
                             var after = items
                                 .Where(item => item.Position > current.Position
-                                    && item.Status == QueueItemStatus.Pending)
+                                    && item.Status == QueueItemStatus.Unplayed)
                                 .OrderBy(item => item.Position).FirstOrDefault()?.Track;
                             if (before != null) previous = ReplayGainTrack.FromTrack(before);
                             if (after != null) next = ReplayGainTrack.FromTrack(after);
@@ -264,7 +263,7 @@ namespace PelvaZo.UI.ViewModels
                     // Ordered relation facts only: the neighbours decide whether
                     // this track is part of an album run.
                     usedQueueOrder = ReplayGainPlayback.IsOrderedAlbumRun(
-                        metadata, previous, next, bridgeAlbum: false);
+                        metadata, previous, next, shuffled: false);
                 }
                 // Cancelled start: no session was created, so apply no values.
                 if (version != Volatile.Read(ref _audioStartVersion)) return false;
@@ -460,12 +459,5 @@ namespace PelvaZo.UI.ViewModels
             NotifyPlaybackPresentation();
             return Task.CompletedTask;
         }
-
-        private sealed partial record ContextBuildResult(
-            long RequestVersion,
-            long ContextVersion,
-            PlaybackNavigationContext Context,
-            IReadOnlyDictionary<string, TrackViewModel> Tracks,
-            IReadOnlyDictionary<string, PlaybackTrackSnapshot> Snapshots);
     }
 }

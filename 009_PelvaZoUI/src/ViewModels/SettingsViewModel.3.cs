@@ -13,7 +13,6 @@ using PelvaZo.Services;
 using PelvaZo.Services.Maintenance;
 using PelvaZo.Presentation.ViewModels;
 using PelvaZo.Services.Playback;
-using PelvaZo.Playback.NAudio.Windows;
 using PelvaZo.UI.Services;
 using Microsoft.Extensions.Logging;
 using PelvaZo.Remote.Server;
@@ -122,7 +121,7 @@ public partial class SettingsViewModel : SettingsViewModelBase
                         // The count is kept so the status message still has a number to show if
                         // the start result reports zero items.
                         requestedAutoAcceptPendingItemCount = pendingCount;
-                        shouldAutoAcceptExistingPending = _confirmationDialogService.Confirm(
+                        shouldAutoAcceptExistingPending = await _confirmationDialogService.ConfirmAsync(
                             $"There {(pendingCount == 1 ? "is" : "are")} {pendingCount:N0} item{(pendingCount == 1 ? string.Empty : "s")} in the Review Pending queue.\n\nDo you want to auto-accept {(pendingCount == 1 ? "it" : "all pending items")} now?",
                             "Auto-Accept Pending Review Items");
                     }

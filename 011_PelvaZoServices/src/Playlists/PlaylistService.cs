@@ -90,7 +90,9 @@ public sealed class PlaylistService(IDbContextFactory<PelvaZoDbContext> contextF
     public async Task<List<PlaylistTrack>> GetPlaylistTracksAsync(int playlistId, CancellationToken cancellationToken = default)
     {
         await using var db = await contextFactory.CreateDbContextAsync(cancellationToken);
-        return await db.PlaylistTracks.AsNoTracking().Include(pt => pt.Track)
+        return await db.PlaylistTracks.AsNoTracking()
+            .Include(pt => pt.Track).ThenInclude(t => t.Genres)
+            .Include(pt => pt.Track).ThenInclude(t => t.Moods)
             .Where(pt => pt.PlaylistId == playlistId).OrderBy(pt => pt.Position).ToListAsync(cancellationToken);
     }
 
@@ -161,7 +163,8 @@ public sealed class PlaylistService(IDbContextFactory<PelvaZoDbContext> contextF
 
     public Task SavePlaybackPositionAsync(int playlistId, int trackIndex, int positionMs, CancellationToken cancellationToken = default) =>
         UpdateAsync(p => p.Id == playlistId, s => s
-            .SetProperty(p => p.CurrentTrackIndex, trackIndex).SetProperty(p => p.CurrentTrackPositionMs, positionMs), cancellationToken);
+            .SetProperty(p => p.CurrentTrackIndex, trackIndex).SetProperty(p => p.CurrentTrackPositionMs, positionMs)
+            .SetProperty(p => p.LastPlayedAt, DateTime.UtcNow), cancellationToken);
 
     /// <summary>The tracks removed from the playlist that its generation leaves out.</summary>
     public async Task<int> GetExcludedTrackCountAsync(int playlistId, CancellationToken cancellationToken = default)
