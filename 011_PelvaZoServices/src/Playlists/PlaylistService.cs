@@ -1,94 +1,91 @@
-using Microsoft.EntityFrameworkCore;
 using PelvaZo.Data;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
+using Microsoft.EntityFrameworkCore;
 
 namespace PelvaZo.Services.Playlists;
 
 /// <summary>
-/// The local playlists in the database: their tracks in order (positions 0, 1, 2 …), names and
-/// descriptions, generated notes, and the tracks a dynamic playlist excludes.
+/// The playlists of the local library database. Every change stamps the playlist's UpdatedAt, and
+/// a playlist's tracks always hold the positions 0..n-1. A track removed from a dynamic playlist
+/// becomes one of its exclusions, so generation leaves it out until the exclusions are cleared.
 /// </summary>
 public sealed class PlaylistService(IDbContextFactory<PelvaZoDbContext> contextFactory) : IPlaylistService
 {
     public async Task<List<Playlist>> GetAllPlaylistsAsync(CancellationToken cancellationToken = default)
     {
         await using var db = await contextFactory.CreateDbContextAsync(cancellationToken);
-        return await db.Playlists.AsNoTracking().Include(p => p.Tracks)
-            .OrderBy(p => p.Name).ToListAsync(cancellationToken);
+        var rows = await db.Playlists.AsNoTracking().OrderBy(p => p.Name).ThenBy(p => p.Id)
+            .Select(p => new { Playlist = p, Count = p.Tracks.Count }).ToListAsync(cancellationToken);
+        foreach (var row in rows)
+            row.Playlist.SummaryTrackCount = row.Count;
+        return rows.Select(row => row.Playlist).ToList();
     }
 
+    /// <summary>The playlist with its dynamic config and seeds and its tracks in order.</summary>
     public async Task<Playlist?> GetPlaylistByIdAsync(int playlistId, CancellationToken cancellationToken = default)
     {
         await using var db = await contextFactory.CreateDbContextAsync(cancellationToken);
-        return await db.Playlists.AsNoTracking().Include(p => p.Tracks)
+        return await db.Playlists.AsNoTracking().AsSplitQuery()
+            .Include(p => p.DynamicConfig).ThenInclude(c => c!.Seeds)
+            .Include(p => p.Tracks.OrderBy(pt => pt.Position)).ThenInclude(pt => pt.Track)
             .FirstOrDefaultAsync(p => p.Id == playlistId, cancellationToken);
     }
 
-    /// <summary>The playlist's most recent generation runs, newest first.</summary>
-    public async Task<List<PlaylistGenerationHistory>> GetGenerationHistoryAsync(int playlistId, int limit = 5, CancellationToken cancellationToken = default)
+    /// <summary>Newest run first.</summary>
+    public async Task<List<PlaylistGenerationHistory>> GetGenerationHistoryAsync(
+        int playlistId, int limit = 5, CancellationToken cancellationToken = default)
     {
         await using var db = await contextFactory.CreateDbContextAsync(cancellationToken);
-        return await db.PlaylistGenerationHistories.AsNoTracking()
-            .Where(h => h.PlaylistId == playlistId)
-            .OrderByDescending(h => h.GeneratedAt).Take(limit).ToListAsync(cancellationToken);
+        return await db.PlaylistGenerationHistories.AsNoTracking().Where(h => h.PlaylistId == playlistId)
+            .OrderByDescending(h => h.GeneratedAt).ThenByDescending(h => h.Id).Take(limit).ToListAsync(cancellationToken);
     }
 
     public async Task<Playlist> CreatePlaylistAsync(string name, string? description = null, CancellationToken cancellationToken = default)
     {
-        if (string.IsNullOrWhiteSpace(name))
-            throw new ArgumentException("A playlist needs a name.", nameof(name));
-
         await using var db = await contextFactory.CreateDbContextAsync(cancellationToken);
         var now = DateTime.UtcNow;
         var playlist = new Playlist
         {
-            Name = name.Trim(),
+            Name = name,
             Description = description,
-            PlaylistType = "static",
+            PlaylistType = PlaylistTypes.Static,
+            SortOrder = "manual",
             CreatedAt = now,
-            UpdatedAt = now
+            UpdatedAt = now,
         };
         db.Playlists.Add(playlist);
         await db.SaveChangesAsync(cancellationToken);
         return playlist;
     }
 
+    /// <summary>The database's cascades remove the playlist's tracks, config, history and exclusions.</summary>
     public async Task DeletePlaylistAsync(int playlistId, CancellationToken cancellationToken = default)
     {
         await using var db = await contextFactory.CreateDbContextAsync(cancellationToken);
         await db.Playlists.Where(p => p.Id == playlistId).ExecuteDeleteAsync(cancellationToken);
     }
 
+    /// <summary>Sets the name and the description, a null description included.</summary>
     public Task RenamePlaylistAsync(int playlistId, string name, string? description = null, CancellationToken cancellationToken = default) =>
-        UpdateAsync(playlistId, p =>
-        {
-            if (string.IsNullOrWhiteSpace(name))
-                throw new ArgumentException("A playlist needs a name.", nameof(name));
-            p.Name = name.Trim();
-            p.Description = description;
-        }, cancellationToken);
+        UpdateAsync(p => p.Id == playlistId, s => s
+            .SetProperty(p => p.Name, name).SetProperty(p => p.Description, description), cancellationToken);
 
     public Task UpdateDescriptionAsync(int playlistId, string? description, CancellationToken cancellationToken = default) =>
-        UpdateAsync(playlistId, p => p.Description = description, cancellationToken);
+        UpdateAsync(p => p.Id == playlistId, s => s.SetProperty(p => p.Description, description), cancellationToken);
 
-    /// <summary>Copies the latest generated summary into the playlist's explicit description.</summary>
+    /// <summary>Does nothing while the playlist holds no generated summary.</summary>
     public Task PromoteGeneratedDescriptionAsync(int playlistId, CancellationToken cancellationToken = default) =>
-        UpdateAsync(playlistId, p =>
-        {
-            if (!string.IsNullOrWhiteSpace(p.AiGeneratedDescription))
-                p.Description = p.AiGeneratedDescription;
-        }, cancellationToken);
+        UpdateAsync(p => p.Id == playlistId && p.AiGeneratedDescription != null && p.AiGeneratedDescription != "",
+            s => s.SetProperty(p => p.Description, p => p.AiGeneratedDescription), cancellationToken);
 
-    /// <summary>Removes the content left by generation from the playlist.</summary>
+    /// <summary>Clears the AI notes on the playlist; the generation history keeps its copy.</summary>
     public Task ClearGeneratedCurationAsync(int playlistId, CancellationToken cancellationToken = default) =>
-        UpdateAsync(playlistId, p =>
-        {
-            p.AiGeneratedDescription = null;
-            p.AiGeneratedCurationHintsJson = null;
-            p.AiGeneratedProviderName = null;
-            p.AiGeneratedAt = null;
-        }, cancellationToken);
+        UpdateAsync(p => p.Id == playlistId, s => s
+            .SetProperty(p => p.AiGeneratedDescription, (string?)null)
+            .SetProperty(p => p.AiGeneratedCurationHintsJson, (string?)null)
+            .SetProperty(p => p.AiGeneratedProviderName, (string?)null)
+            .SetProperty(p => p.AiGeneratedAt, (DateTime?)null), cancellationToken);
 
     public async Task<List<PlaylistTrack>> GetPlaylistTracksAsync(int playlistId, CancellationToken cancellationToken = default)
     {
@@ -96,106 +93,80 @@ public sealed class PlaylistService(IDbContextFactory<PelvaZoDbContext> contextF
         return await db.PlaylistTracks.AsNoTracking()
             .Include(pt => pt.Track).ThenInclude(t => t.Genres)
             .Include(pt => pt.Track).ThenInclude(t => t.Moods)
-            .Where(pt => pt.PlaylistId == playlistId)
-            .OrderBy(pt => pt.Position)
-            .ToListAsync(cancellationToken);
+            .Where(pt => pt.PlaylistId == playlistId).OrderBy(pt => pt.Position).ToListAsync(cancellationToken);
     }
 
     public Task AddTrackAsync(int playlistId, int trackId, CancellationToken cancellationToken = default) =>
         AddTracksAsync(playlistId, [trackId], cancellationToken);
 
-    /// <summary>Appends the tracks in the given order; a track already in the playlist is not added twice.</summary>
-    public async Task AddTracksAsync(int playlistId, IEnumerable<int> trackIds, CancellationToken cancellationToken = default)
-    {
-        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken);
-        var present = await db.PlaylistTracks.Where(pt => pt.PlaylistId == playlistId)
-            .Select(pt => new { pt.TrackId, pt.Position }).ToListAsync(cancellationToken);
-        var next = present.Count == 0 ? 0 : present.Max(p => p.Position) + 1;
-        var known = present.Select(p => p.TrackId).ToHashSet();
-        var now = DateTime.UtcNow;
-        foreach (var trackId in trackIds)
+    /// <summary>Appends the tracks in the given order as user-added; a track already in the playlist is skipped.</summary>
+    public Task AddTracksAsync(int playlistId, IEnumerable<int> trackIds, CancellationToken cancellationToken = default) =>
+        ChangeTracksAsync(playlistId, (db, playlist, entries) =>
         {
-            if (!known.Add(trackId))
-                continue;
-            db.PlaylistTracks.Add(new PlaylistTrack
+            var present = entries.Select(pt => pt.TrackId).ToHashSet();
+            foreach (var trackId in trackIds.Where(present.Add))
             {
-                PlaylistId = playlistId,
-                TrackId = trackId,
-                Position = next++,
-                AddedAt = now,
-                UserAdded = true
-            });
-        }
-        await db.SaveChangesAsync(cancellationToken);
-        await TouchAsync(db, playlistId, cancellationToken);
-    }
+                var entry = new PlaylistTrack { PlaylistId = playlistId, TrackId = trackId, UserAdded = true, AddedAt = DateTime.UtcNow, Position = entries.Count };
+                db.PlaylistTracks.Add(entry);
+                entries.Add(entry);
+            }
+            return entries;
+        }, cancellationToken);
 
     public Task RemoveTrackAsync(int playlistId, int trackId, CancellationToken cancellationToken = default) =>
         RemoveTracksAsync(playlistId, [trackId], cancellationToken);
 
-    public async Task RemoveTracksAsync(int playlistId, IReadOnlyCollection<int> trackIds, CancellationToken cancellationToken = default)
-    {
-        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken);
-        var rows = await db.PlaylistTracks.Where(pt => pt.PlaylistId == playlistId)
-            .OrderBy(pt => pt.Position).ToListAsync(cancellationToken);
-        db.PlaylistTracks.RemoveRange(rows.Where(r => trackIds.Contains(r.TrackId)));
-        Renumber(rows.Where(r => !trackIds.Contains(r.TrackId)));
-        await db.SaveChangesAsync(cancellationToken);
-        await TouchAsync(db, playlistId, cancellationToken);
-    }
-
-    /// <summary>Moves one track to the given zero-based position; positions past the end put it last.</summary>
-    public async Task MoveTrackAsync(int playlistId, int trackId, int newPosition, CancellationToken cancellationToken = default)
-    {
-        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken);
-        var rows = await db.PlaylistTracks.Where(pt => pt.PlaylistId == playlistId)
-            .OrderBy(pt => pt.Position).ToListAsync(cancellationToken);
-        var moving = rows.FirstOrDefault(r => r.TrackId == trackId);
-        if (moving is null)
-            return;
-        rows.Remove(moving);
-        rows.Insert(Math.Clamp(newPosition, 0, rows.Count), moving);
-        Renumber(rows);
-        await db.SaveChangesAsync(cancellationToken);
-    }
-
-    /// <summary>
-    /// Moves the selected tracks one place up (negative direction) or down (positive); a selected
-    /// track already at that end stays, and the others keep their order around it.
-    /// </summary>
-    public async Task MoveTracksAsync(int playlistId, IReadOnlyCollection<int> trackIds, int direction, CancellationToken cancellationToken = default)
-    {
-        if (direction == 0)
-            return;
-        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken);
-        var rows = await db.PlaylistTracks.Where(pt => pt.PlaylistId == playlistId)
-            .OrderBy(pt => pt.Position).ToListAsync(cancellationToken);
-        var selected = trackIds.ToHashSet();
-        if (direction < 0)
+    public Task RemoveTracksAsync(int playlistId, IReadOnlyCollection<int> trackIds, CancellationToken cancellationToken = default) =>
+        ChangeTracksAsync(playlistId, (db, playlist, entries) =>
         {
-            for (var i = 1; i < rows.Count; i++)
-                if (selected.Contains(rows[i].TrackId) && !selected.Contains(rows[i - 1].TrackId))
-                    (rows[i - 1], rows[i]) = (rows[i], rows[i - 1]);
-        }
-        else
-        {
-            for (var i = rows.Count - 2; i >= 0; i--)
-                if (selected.Contains(rows[i].TrackId) && !selected.Contains(rows[i + 1].TrackId))
-                    (rows[i + 1], rows[i]) = (rows[i], rows[i + 1]);
-        }
-        Renumber(rows);
-        await db.SaveChangesAsync(cancellationToken);
-    }
-
-    /// <summary>Saves where playback stopped in the playlist so it can resume there.</summary>
-    public Task SavePlaybackPositionAsync(int playlistId, int trackIndex, int positionMs, CancellationToken cancellationToken = default) =>
-        UpdateAsync(playlistId, p =>
-        {
-            p.CurrentTrackIndex = trackIndex;
-            p.CurrentTrackPositionMs = positionMs;
-            p.LastPlayedAt = DateTime.UtcNow;
+            var removed = entries.Where(pt => trackIds.Contains(pt.TrackId)).ToList();
+            db.PlaylistTracks.RemoveRange(removed);
+            if (playlist.PlaylistType == PlaylistTypes.Dynamic)
+            {
+                var excluded = playlist.ExcludedTracks.Select(e => e.TrackId).ToHashSet();
+                foreach (var entry in removed.Where(pt => excluded.Add(pt.TrackId)))
+                    db.DynamicPlaylistExcludedTracks.Add(new DynamicPlaylistExcludedTrack { PlaylistId = playlistId, TrackId = entry.TrackId, ExcludedAt = DateTime.UtcNow });
+            }
+            return entries.Except(removed).ToList();
         }, cancellationToken);
 
+    /// <summary>A position past the end moves the track to the end.</summary>
+    public Task MoveTrackAsync(int playlistId, int trackId, int newPosition, CancellationToken cancellationToken = default) =>
+        ChangeTracksAsync(playlistId, (_, _, entries) =>
+        {
+            var entry = entries.FirstOrDefault(pt => pt.TrackId == trackId);
+            if (entry is null)
+                return entries;
+            entries.Remove(entry);
+            entries.Insert(Math.Clamp(newPosition, 0, entries.Count), entry);
+            return entries;
+        }, cancellationToken);
+
+    /// <summary>
+    /// Each selected track moves one place up (direction below 0) or down past its unselected
+    /// neighbour; a selected block at the edge stays, e.g. moving [a b] of a b c up leaves a b c.
+    /// </summary>
+    public Task MoveTracksAsync(int playlistId, IReadOnlyCollection<int> trackIds, int direction, CancellationToken cancellationToken = default) =>
+        ChangeTracksAsync(playlistId, (_, _, entries) =>
+        {
+            // Walking from the edge the tracks move to, a selected track swaps with the unselected
+            // one ahead of it, so a selected block moves as one.
+            var step = Math.Sign(direction);
+            foreach (var i in Enumerable.Range(0, entries.Count).Select(i => step < 0 ? i : entries.Count - 1 - i))
+            {
+                var ahead = i + step;
+                if (ahead >= 0 && ahead < entries.Count && trackIds.Contains(entries[i].TrackId) && !trackIds.Contains(entries[ahead].TrackId))
+                    (entries[i], entries[ahead]) = (entries[ahead], entries[i]);
+            }
+            return entries;
+        }, cancellationToken);
+
+    public Task SavePlaybackPositionAsync(int playlistId, int trackIndex, int positionMs, CancellationToken cancellationToken = default) =>
+        UpdateAsync(p => p.Id == playlistId, s => s
+            .SetProperty(p => p.CurrentTrackIndex, trackIndex).SetProperty(p => p.CurrentTrackPositionMs, positionMs)
+            .SetProperty(p => p.LastPlayedAt, DateTime.UtcNow), cancellationToken);
+
+    /// <summary>The tracks removed from the playlist that its generation leaves out.</summary>
     public async Task<int> GetExcludedTrackCountAsync(int playlistId, CancellationToken cancellationToken = default)
     {
         await using var db = await contextFactory.CreateDbContextAsync(cancellationToken);
@@ -208,24 +179,43 @@ public sealed class PlaylistService(IDbContextFactory<PelvaZoDbContext> contextF
         await db.DynamicPlaylistExcludedTracks.Where(e => e.PlaylistId == playlistId).ExecuteDeleteAsync(cancellationToken);
     }
 
-    private static void Renumber(IEnumerable<PlaylistTrack> ordered)
-    {
-        var position = 0;
-        foreach (var row in ordered)
-            row.Position = position++;
-    }
-
-    private async Task UpdateAsync(int playlistId, Action<Playlist> change, CancellationToken cancellationToken)
+    private async Task UpdateAsync(
+        System.Linq.Expressions.Expression<Func<Playlist, bool>> where,
+        Action<Microsoft.EntityFrameworkCore.Query.UpdateSettersBuilder<Playlist>> set,
+        CancellationToken cancellationToken)
     {
         await using var db = await contextFactory.CreateDbContextAsync(cancellationToken);
-        var playlist = await db.Playlists.FirstOrDefaultAsync(p => p.Id == playlistId, cancellationToken)
-            ?? throw new KeyNotFoundException($"Playlist {playlistId} not found.");
-        change(playlist);
-        playlist.UpdatedAt = DateTime.UtcNow;
-        await db.SaveChangesAsync(cancellationToken);
+        var now = DateTime.UtcNow;
+        await db.Playlists.Where(where).ExecuteUpdateAsync(s => { set(s); s.SetProperty(p => p.UpdatedAt, now); }, cancellationToken);
     }
 
-    private static async Task TouchAsync(PelvaZoDbContext db, int playlistId, CancellationToken cancellationToken) =>
-        await db.Playlists.Where(p => p.Id == playlistId)
-            .ExecuteUpdateAsync(s => s.SetProperty(p => p.UpdatedAt, DateTime.UtcNow), cancellationToken);
+    /// <summary>
+    /// Loads the playlist's entries in order, lets <paramref name="change"/> return the new order
+    /// and numbers it 0..n-1 in one transaction. An unknown playlist is left alone.
+    /// </summary>
+    private async Task ChangeTracksAsync(
+        int playlistId,
+        Func<PelvaZoDbContext, Playlist, List<PlaylistTrack>, List<PlaylistTrack>> change,
+        CancellationToken cancellationToken)
+    {
+        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken);
+        var playlist = await db.Playlists.Include(p => p.ExcludedTracks)
+            .FirstOrDefaultAsync(p => p.Id == playlistId, cancellationToken);
+        if (playlist is null)
+            return;
+        var entries = await db.PlaylistTracks.Where(pt => pt.PlaylistId == playlistId)
+            .OrderBy(pt => pt.Position).ToListAsync(cancellationToken);
+        await using var transaction = await db.Database.BeginTransactionAsync(cancellationToken);
+        var ordered = change(db, playlist, entries);
+        // Positions are unique per playlist, so the rows first move to negative places no row
+        // holds, then take 0..n-1.
+        for (var i = 0; i < ordered.Count; i++)
+            ordered[i].Position = -1 - i;
+        await db.SaveChangesAsync(cancellationToken);
+        for (var i = 0; i < ordered.Count; i++)
+            ordered[i].Position = i;
+        playlist.UpdatedAt = DateTime.UtcNow;
+        await db.SaveChangesAsync(cancellationToken);
+        await transaction.CommitAsync(cancellationToken);
+    }
 }
