@@ -13,7 +13,7 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
     /// preview-and-apply path that also writes audio files; otherwise only database rows are
     /// updated, in one transaction.
     /// </summary>
-    public async Task<int> ApplySavedMappingsAsync(bool writeToFile, CancellationToken ct = default)
+    public async Task<int> ApplyCorrectionsAsync(bool writeToFile, CancellationToken ct = default)
     {
         EnsureLocal();
         if (writeToFile)

@@ -8,7 +8,7 @@ namespace PelvaZo.Services;
 
 public sealed partial class ArtistCorrectionService : IArtistCorrectionService
 {
-    public async Task<ArtistCorrectionResult> ApplyAsync(
+    public async Task<ArtistCorrectionResult> ApplyPreviewAsync(
         Guid token,
         bool writeToFiles,
         CancellationToken ct)
@@ -52,8 +52,8 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
             // recorded, so the session's change list holds just what this apply altered.
             var changes = snapshot.After
                 .Where(x => !beforeKeys.TryGetValue(x.Key, out var old) ||
-                            old.Canonical != x.Canonical || old.Source != x.Source)
-                .Select(x => new MappingChange(x.Key, x.Canonical, x.Source))
+                            old.CanonicalName != x.CanonicalName || old.Provenance != x.Provenance)
+                .Select(x => new MappingChange(beforeKeys.GetValueOrDefault(x.Key), x))
                 .ToArray();
 
             var session = new ArtistCorrectionSession
@@ -90,8 +90,9 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
                     AlbumArtistAfter = row.AlbumArtistAfter,
                     UpdateArtist = row.UpdateArtist,
                     UpdateAlbumArtist = row.UpdateAlbumArtist,
-                    FileWriteRequested = writeToFiles,
-                    FileWriteState = writeToFiles ? "Pending" : "Not requested"
+                    // Only a track whose tags change has a file to write.
+                    FileWriteRequested = writeToFiles && (row.UpdateArtist || row.UpdateAlbumArtist),
+                    FileWriteState = writeToFiles && (row.UpdateArtist || row.UpdateAlbumArtist) ? "Pending" : "Not requested"
                 });
             }
 
@@ -162,15 +163,13 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
                 return new ArtistCorrectionTrackPreview(
                     x.Id,
                     x.FilePath!,
-                    x.Album,
                     x.Artist,
                     x.AlbumArtist,
                     artistAfter,
                     albumArtistAfter,
+                    x.Album,
                     artistAfter != x.Artist,
-                    albumArtistAfter != x.AlbumArtist,
-                    0,
-                    0);
+                    albumArtistAfter != x.AlbumArtist);
             })
             .ToArray();
     }

@@ -19,17 +19,13 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
 		// Mappings whose raw value equals the canonical value are hidden, because they correct
 		// nothing.
 		return mappings.Where(x => !string.Equals(x.RawValue, x.CanonicalValue, StringComparison.Ordinal)).Select(x =>
-			new ArtistCorrectionMapping(x.RawValue, x.CanonicalValue, x.UserDefined)).ToArray();
+			new ArtistCorrectionMapping(x.Id, x.RawValue, x.CanonicalValue, names.Count(n => n.Artist == x.RawValue || n.AlbumArtist == x.RawValue))).ToArray();
 	}
 
 	public async Task<IReadOnlyList<ArtistNameSuggestion>> GetArtistSuggestionsAsync(string? focusArtist = null, CancellationToken ct = default)
 	{
-		EnsureLocal();
-		await using PelvaZoDbContext db = await _contextFactory.CreateDbContextAsync(ct);
-		List<TagNormalizationMapping> mappings = await LoadMappingsAsync(db, ct);
-		var names = await db.Tracks.AsNoTracking().Select(x => new { x.Artist, x.AlbumArtist }).ToListAsync(ct);
-
-		return BuildSuggestions(names.SelectMany(x => new[] { x.Artist, x.AlbumArtist }).Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x!), mappings, focusArtist);
+		// The same suggestions as GetSuggestionsAsync, which also counts album-artist uses.
+		return await GetSuggestionsAsync(ct, focusArtist);
 	}
 
 	public async Task<ArtistCorrectionPreview> CreatePreviewAsync(IReadOnlyCollection<string> variants, string canonicalName, CancellationToken ct = default)
@@ -54,7 +50,7 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
 		ArtistCorrectionTrackPreview[] tracks = await CaptureTracksAsync(db, raw, canonical, ct);
 			// The count is of distinct (Artist, AlbumArtist) pairs, not of tracks. Five tracks
 			// that share two pairs give 2.
-			var result = new ArtistCorrectionPreview(Guid.NewGuid(), canonical, Array.AsReadOnly(tracks), tracks.Select(x => (x.RawArtist, x.RawAlbumArtist)).Distinct().Count());
+			var result = new ArtistCorrectionPreview(Guid.NewGuid(), canonical, Array.AsReadOnly(tracks), tracks.Select(x => (x.ArtistBefore, x.AlbumArtistBefore)).Distinct().Count());
 			// Expired previews are dropped first, so they do not count toward the cap of eight
 			// below.
 			foreach (Guid old in _previews.Where(x => x.Value.ExpiresAtUtc <= _clock.GetUtcNow().UtcDateTime).Select(x => x.Key).ToArray()) _previews.Remove(old);

@@ -8,9 +8,10 @@ namespace PelvaZo.Services;
 public sealed partial class ArtistCorrectionService : IArtistCorrectionService
 {
     /// <summary>
-    /// Retries only changes whose tag write was attempted and left an error; undo=true restores the
-    /// recorded original tags, undo=false re-applies the corrected values. Returns counts of fully
-    /// restored rows and of rows that failed or were only partly restored.
+    /// Works through the changes that asked for a file write: undo=false writes the corrected values
+    /// where no write has succeeded yet (first write or retry); undo=true restores the recorded
+    /// original tags where a write succeeded and no restore has. Returns counts of fully restored
+    /// rows and of rows that failed or were only partly restored.
     /// </summary>
     public async Task<(int Restored, int Failed)> RestoreAsync(
         int sessionId, int? changeId, bool undo, CancellationToken ct)
@@ -23,7 +24,8 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
         if (!undo && session.LibraryUndoneAt is not null)
             throw new InvalidOperationException("Library correction was undone; use explicit file-tag restoration.");
         int restored = 0, failed = 0;
-        foreach (var row in session.Changes.Where(x => x.TagWriteAttempted && x.FileError is not null &&
+        foreach (var row in session.Changes.Where(x => x.FileWriteRequested &&
+            (undo ? x.FileWriteState == "Succeeded" && x.FileUndoState != "Succeeded" : x.FileWriteState != "Succeeded") &&
             (changeId is null || x.Id == changeId)))
         {
             ct.ThrowIfCancellationRequested();

@@ -13,7 +13,7 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
     /// Undoes one correction session, field by field, and reverts its mappings only once every
     /// field is back. Repeated calls resume from the saved Reverted flags.
     /// </summary>
-    public async Task<ArtistCorrectionResult> RestoreAsync(int sessionId, bool restoreFileTags, CancellationToken ct)
+    public async Task<ArtistCorrectionResult> UndoAsync(int sessionId, bool restoreFileTags, CancellationToken ct)
     {
         EnsureLocal();
         // Serialises restores so two undos cannot interleave their reads and writes of the same
@@ -27,9 +27,9 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
             var failures = new List<string>(); var updated = 0;
             var mappingChanges = JsonSerializer.Deserialize<MappingChange[]>(session.MappingChangesJson)!;
             var currentMappings = Snapshot(await LoadMappingsAsync(context, ct)).ToDictionary(x => x.Key, StringComparer.Ordinal);
-            // If any mapping no longer matches its saved Before state, the undo stops before
+            // If any mapping no longer matches the state this correction left, the undo stops before
             // touching any track, so newer corrections are never overwritten.
-            if (!session.MappingsReverted && mappingChanges.Any(x => !Matches(x.Before, currentMappings)))
+            if (!session.MappingsReverted && mappingChanges.Any(x => !Matches(x.After, currentMappings)))
             {
                 return new(sessionId, 0, 0, 0, ["Saved artist corrections changed; review them before undo."]);
             }
@@ -90,7 +90,7 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
             NotifyChanged();
             // File tags are processed after the commit, so a file failure never rolls back the
             // library undo.
-            var fileResult = restoreFileTags ? await ProcessFileWritesAsync(sessionId, dryRun: true, ct) : (0, 0);
+            var fileResult = restoreFileTags ? await ProcessFileWritesAsync(sessionId, undo: true, ct) : (Applied: 0, Failed: 0);
             return new(sessionId, updated, fileResult.Applied, fileResult.Failed, failures);
         }
         finally { _gate.Release(); }
