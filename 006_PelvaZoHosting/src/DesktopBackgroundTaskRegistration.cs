@@ -1,5 +1,8 @@
 using PelvaZo.Domain.Interfaces;
+using PelvaZo.Services;
 using PelvaZo.Services.SimilarityEngine;
+using PelvaZo.Services.LibraryBrowsing;
+using PelvaZo.Services.LibraryBrowsing.AiProviders;
 using PelvaZo.Services.MetadataEnrichment;
 using PelvaZo.Services.MetadataEnrichment.AiProviders;
 using PelvaZo.Services.MetadataEnrichment.Enrichers;
@@ -38,6 +41,18 @@ public static class DesktopBackgroundTaskRegistration
             OllamaTrackMetadataSuggestionProvider>());
         services.TryAddSingleton<IMetadataEnrichmentService, MetadataEnrichmentService>();
         services.TryAddSingleton<IAiMetadataSuggestionService, AiMetadataSuggestionService>();
+        services.TryAddSingleton<IEnrichmentReviewAssistanceService, EnrichmentReviewAssistanceService>();
+        services.TryAddSingleton<IPendingEnrichmentBulkAcceptanceService, PendingEnrichmentBulkAcceptanceService>();
+        // The artist and album pages' AI summaries, and the artist-name corrections with their
+        // MusicBrainz artist lookup (which asks for a user agent).
+        services.TryAddEnumerable(ServiceDescriptor.Singleton<ILibrarySummaryProvider, OllamaLibrarySummaryProvider>());
+        services.TryAddSingleton<IAiLibrarySummaryService, AiLibrarySummaryService>();
+        services.AddHttpClient("MusicBrainz", c =>
+        {
+            c.BaseAddress = new Uri("https://musicbrainz.org/ws/2/");
+            c.DefaultRequestHeaders.UserAgent.ParseAdd("PelvaZo/1.0");
+        });
+        services.TryAddSingleton<IArtistCorrectionService, ArtistCorrectionService>();
         services.TryAddSingleton<IEnrichmentQueueService,
             EnrichmentQueueService>();
         services.TryAddSingleton<IAiMetadataSuggestionQueueService,

@@ -109,7 +109,7 @@ public sealed partial class ArtistCorrectionService
                 // A focus artist that matches a group member overrides the ranking below and
                 // becomes that group's recommended name.
                 ArtistNameVariant? focused = !string.IsNullOrWhiteSpace(focusArtist)
-                    ? group.FirstOrDefault(item => Key(item.Name) == Key(focusArtist))
+                    ? group.FirstOrDefault(item => item.Name == focusArtist.Trim())
                     : null;
 
                 // Ranking: most tracks in total, then a capitalised first letter, then the
