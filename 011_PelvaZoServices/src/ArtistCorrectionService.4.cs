@@ -48,9 +48,8 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
 			MappingSnapshot[] before = Snapshot(await LoadMappingsAsync(db, ct));
 			MappingSnapshot[] after = PlanMappings(before, raw, canonical);
 		ArtistCorrectionTrackPreview[] tracks = await CaptureTracksAsync(db, raw, canonical, ct);
-			// The count is of distinct (Artist, AlbumArtist) pairs, not of tracks. Five tracks
-			// that share two pairs give 2.
-			var result = new ArtistCorrectionPreview(Guid.NewGuid(), canonical, Array.AsReadOnly(tracks), tracks.Select(x => (x.ArtistBefore, x.AlbumArtistBefore)).Distinct().Count());
+			// The count is of distinct albums, not of tracks. Five tracks on two albums give 2.
+			var result = new ArtistCorrectionPreview(Guid.NewGuid(), canonical, Array.AsReadOnly(tracks), tracks.Select(x => x.Album).Distinct().Count());
 			// Expired previews are dropped first, so they do not count toward the cap of eight
 			// below.
 			foreach (Guid old in _previews.Where(x => x.Value.ExpiresAtUtc <= _clock.GetUtcNow().UtcDateTime).Select(x => x.Key).ToArray()) _previews.Remove(old);

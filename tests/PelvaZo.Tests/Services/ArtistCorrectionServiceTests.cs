@@ -26,6 +26,7 @@ public sealed class ArtistCorrectionServiceTests
         Assert.Equal("Abba", group.RecommendedName);
         var preview = await service.CreatePreviewAsync(["Abba", "Abbá", "abba"], "ABBA");
         Assert.Equal([upper.Id, mixed.Id, accented.Id], preview.Tracks.Select(t => t.TrackId));
+        Assert.Equal(1, preview.AlbumCount);
 
         // No tag writer is registered, so the requested file writes fail and the library change stays.
         var applied = await service.ApplyPreviewAsync(preview.Token, true);
