@@ -32,12 +32,8 @@ public sealed class AiLibrarySummaryService(
             $"In the library: {artistDetails.TotalTracks} tracks on {artistDetails.TotalAlbums} albums, played {artistDetails.TotalPlayCount} times",
         ];
         AddList(facts, "Albums", artistDetails.Albums.Select(a => a.Year is { } year ? $"{a.Title} ({year})" : a.Title));
-        AddList(facts, "Top genres", artistDetails.TopGenres.Select(t => t.Name));
-        AddList(facts, "Top moods", artistDetails.TopMoods.Select(t => t.Name));
         AddList(facts, "Most played tracks", artistDetails.TopTracks.Select(t => t.Title));
-        AddList(facts, "Similar artists in the library", artistDetails.SimilarArtists.Select(s => s.ArtistName));
-        if (artistDetails.AverageBpm is { } bpm) facts.Add($"Average tempo: {bpm:0} BPM");
-        if (artistDetails.AverageEnergy is { } energy) facts.Add($"Average energy: {energy:0}");
+        AddCommon(facts, artistDetails.TopGenres, artistDetails.TopMoods, artistDetails.SimilarArtists, artistDetails.AverageBpm, artistDetails.AverageEnergy);
         return await SummarizeAsync(
             db => db.ArtistSummaryCacheEntries, e => e.ArtistNameNormalized == key,
             () => new ArtistSummaryCacheEntry { ArtistName = artistDetails.Name, ArtistNameNormalized = key },
@@ -53,11 +49,7 @@ public sealed class AiLibrarySummaryService(
         List<string> facts = [$"Album: {albumDetails.Title} by {albumDetails.Artist}", $"Tracks in the library: {albumDetails.Tracks.Count}"];
         if (albumDetails.Year is { } year) facts.Add($"Year: {year}");
         AddList(facts, "Track list", albumDetails.Tracks.Select(t => t.Title));
-        AddList(facts, "Top genres", albumDetails.TopGenres.Select(t => t.Name));
-        AddList(facts, "Top moods", albumDetails.TopMoods.Select(t => t.Name));
-        AddList(facts, "Similar artists in the library", albumDetails.SimilarArtists.Select(s => s.ArtistName));
-        if (albumDetails.AverageBpm is { } bpm) facts.Add($"Average tempo: {bpm:0} BPM");
-        if (albumDetails.AverageEnergy is { } energy) facts.Add($"Average energy: {energy:0}");
+        AddCommon(facts, albumDetails.TopGenres, albumDetails.TopMoods, albumDetails.SimilarArtists, albumDetails.AverageBpm, albumDetails.AverageEnergy);
         return await SummarizeAsync(
             db => db.AlbumSummaryCacheEntries, e => e.ArtistNameNormalized == artistKey && e.AlbumTitleNormalized == albumKey,
             () => new AlbumSummaryCacheEntry
@@ -139,6 +131,16 @@ public sealed class AiLibrarySummaryService(
         cached.UpdatedAt = now;
         await db.SaveChangesAsync(cancellationToken);
         return new(AiLibrarySummaryStatus.Generated, getText(cached), result.Message, cached.ProviderName, cached.GeneratedAt, cached.UpdatedAt);
+    }
+
+    private static void AddCommon(List<string> facts, IReadOnlyList<TagCount> genres, IReadOnlyList<TagCount> moods,
+        IReadOnlyList<SimilarArtistRecommendation> similar, double? averageBpm, double? averageEnergy)
+    {
+        AddList(facts, "Top genres", genres.Select(t => t.Name));
+        AddList(facts, "Top moods", moods.Select(t => t.Name));
+        AddList(facts, "Similar artists in the library", similar.Select(s => s.ArtistName));
+        if (averageBpm is { } bpm) facts.Add($"Average tempo: {bpm:0} BPM");
+        if (averageEnergy is { } energy) facts.Add($"Average energy: {energy:0}");
     }
 
     private static void AddList(List<string> facts, string label, IEnumerable<string?> values)
