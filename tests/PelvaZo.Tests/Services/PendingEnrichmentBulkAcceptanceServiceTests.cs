@@ -29,7 +29,7 @@ public sealed class PendingEnrichmentBulkAcceptanceServiceTests
             await db.SaveChangesAsync();
         }
         var service = host.Get<IPendingEnrichmentBulkAcceptanceService>();
-        var completed = new TaskCompletionSource<PendingEnrichmentAutoAcceptCompleted>();
+        var completed = new TaskCompletionSource<PendingEnrichmentAutoAcceptCompleted>(TaskCreationOptions.RunContinuationsAsynchronously);
         var progress = new List<int>();
         service.ProgressChanged += (done, _) => progress.Add(done);
         service.Completed += completed.SetResult;
