@@ -231,6 +231,7 @@ public static class Program
         builder.Services.AddSingleton<IAiPlaylistCurationService, AiPlaylistCurationService>();
         builder.Services.AddSingleton<IPlaylistGeneratorService, PlaylistGeneratorService>();
         builder.Services.AddSingleton<ILocalArtworkResolver, LocalArtworkResolver>();
+        builder.Services.AddSingleton<IQueueService, QueueService>();
 
         // Override relevant tokens so paths persist in the data directory.
         builder.Services.AddSingleton<ISecureTokenStore>(_ => new FileBackedSecureTokenStore(paths.TokenFile));

@@ -37,6 +37,9 @@ public sealed class RemoteServerHost : IHostedService, IAsyncDisposable
 
     private const int WritesPerMinute = 120;
 
+    /// <summary>How often the running server reads what admin commands in another process changed.</summary>
+    private static readonly TimeSpan AdminChangePoll = TimeSpan.FromSeconds(5);
+
     /// <summary>App services the controllers take per request, resolved in a scope of the app.</summary>
     private static readonly Type[] PerRequestAppServices =
     [
@@ -52,6 +55,8 @@ public sealed class RemoteServerHost : IHostedService, IAsyncDisposable
     private readonly List<IDisposable> _subscriptions = new();
     private WebApplication? _app;
     private MdnsAdvertisingPolicy? _mdns;
+    private CancellationTokenSource? _watch;
+    private Task? _watching;
 
     public RemoteServerHost(IServiceProvider services, RemoteServerOptions options, ILogger<RemoteServerHost> logger)
     {
@@ -109,6 +114,8 @@ public sealed class RemoteServerHost : IHostedService, IAsyncDisposable
         await app.StartAsync(cancellationToken).ConfigureAwait(false);
         _app = app;
         SubscribeHubEvents(app);
+        _watch = new CancellationTokenSource();
+        _watching = WatchAdminChangesAsync(app, _watch.Token);
         _mdns = new MdnsAdvertisingPolicy(_options, _services.GetService<IConnectivityService>()!, () => new MdnsAdvertiser(),
             ex => _logger.LogWarning(ex, "mDNS advertisement failed."));
         _mdns.Start();
@@ -124,6 +131,10 @@ public sealed class RemoteServerHost : IHostedService, IAsyncDisposable
         _mdns = null;
         _subscriptions.ForEach(subscription => subscription.Dispose());
         _subscriptions.Clear();
+        _watch?.Cancel();
+        await (_watching ?? Task.CompletedTask).ConfigureAwait(false);
+        _watch?.Dispose();
+        _watch = null;
         try
         {
             await app.StopAsync(cancellationToken).ConfigureAwait(false);
@@ -241,6 +252,51 @@ public sealed class RemoteServerHost : IHostedService, IAsyncDisposable
                 await clients.Clients(connections).SendAsync(HubMethods.Revoked, new RevokedDto("revoked"), ct).ConfigureAwait(false);
             RemoteServerLog.HubRevokedDisconnect(_logger, e.TokenId, registry.AbortConnectionsForToken(e.TokenId));
         }));
+    }
+
+    /// <summary>
+    /// --revoke-device and --regenerate-cert run in a process of their own and publish nothing
+    /// here, so the running server reads what they wrote: tokens revoked since its last look go
+    /// out as <see cref="TokenRevokedEvent"/>, and a rewritten certificate file is served and
+    /// announced.
+    /// </summary>
+    private async Task WatchAdminChangesAsync(WebApplication app, CancellationToken cancellationToken)
+    {
+        var bus = _services.GetService<IDomainEventBus>();
+        var factory = _services.GetService<IDbContextFactory<PelvaZoDbContext>>();
+        var rotation = app.Services.GetService<CertificateRotationService>();
+        var registry = app.Services.GetRequiredService<IHubConnectionRegistry>();
+        var revokedSince = DateTime.UtcNow;
+        using var timer = new PeriodicTimer(AdminChangePoll);
+        try
+        {
+            while (await timer.WaitForNextTickAsync(cancellationToken).ConfigureAwait(false))
+            {
+                try
+                {
+                    // Revocations matter only to connected hub clients; a revoked token's requests
+                    // are refused anyway.
+                    if (bus is not null && factory is not null && registry.ActiveConnectionCount > 0)
+                    {
+                        await using var db = await factory.CreateDbContextAsync(cancellationToken).ConfigureAwait(false);
+                        var revoked = await db.RemoteTokens.AsNoTracking().Where(token => token.RevokedAt > revokedSince)
+                            .Select(token => new { token.Id, RevokedAt = token.RevokedAt!.Value }).ToListAsync(cancellationToken).ConfigureAwait(false);
+                        revoked.ForEach(token => bus.Publish(new TokenRevokedEvent(token.Id)));
+                        if (revoked.Count > 0) revokedSince = revoked.Max(token => token.RevokedAt);
+                    }
+
+                    if (rotation is not null) await rotation.ReloadChangedAsync(cancellationToken).ConfigureAwait(false);
+                }
+                catch (Exception exception) when (exception is not OperationCanceledException)
+                {
+                    _logger.LogWarning(exception, "Reading admin changes failed; trying again.");
+                }
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            // The server stopped.
+        }
     }
 
     private async Task<X509Certificate2> LoadUserCertificateAsync(CancellationToken cancellationToken)

@@ -1,3 +1,4 @@
+using System.Security.Cryptography.X509Certificates;
 using PelvaZo.Remote.Contracts;
 using PelvaZo.Remote.Server.Hub;
 using PelvaZo.Remote.Server.Tls;
@@ -124,9 +125,21 @@ internal sealed class CertificateRotationService : BackgroundService
     /// Force a rotation + broadcast without waiting for the expiry timer.
     /// </summary>
     public async Task RotateAsync(CancellationToken ct)
+        => await BroadcastAsync(await _provisioner.RegenerateAsync(ct).ConfigureAwait(false), ct).ConfigureAwait(false);
+
+    /// <summary>
+    /// Serves and announces a certificate that pelvazo-remote --regenerate-cert wrote from another
+    /// process, once its file and password can be read.
+    /// </summary>
+    public async Task ReloadChangedAsync(CancellationToken ct)
     {
-        var fresh = await _provisioner.RegenerateAsync(ct).ConfigureAwait(false);
-        // Taken after RegenerateAsync completes, so it marks when the new cert became active.
+        if (await _provisioner.ReloadIfChangedAsync(ct).ConfigureAwait(false) is { } fresh)
+            await BroadcastAsync(fresh, ct).ConfigureAwait(false);
+    }
+
+    private async Task BroadcastAsync(X509Certificate2 fresh, CancellationToken ct)
+    {
+        // Taken once the new cert is loaded, so it marks when the new cert became active.
         var rotatedAt = _clock.GetUtcNow();
 
         // Best-effort broadcast to every connected hub client.

@@ -38,6 +38,8 @@ public sealed class CertificateProvisioner : IDisposable
     private X509Certificate2? _current;
     private X509Certificate2? _previous;
     private DateTimeOffset _previousExpiresAt = DateTimeOffset.MinValue;
+    /// <summary>Last-write time of the PFX this instance loaded or wrote last.</summary>
+    private DateTime _loadedWriteTime;
 
     /// <summary>Creates a new instance.</summary>
     public CertificateProvisioner(
@@ -80,7 +82,7 @@ public sealed class CertificateProvisioner : IDisposable
                 {
                     try
                     {
-                        _current = LoadPfx(_pfxPath, password);
+                        _current = LoadOwnPfx(password);
                         _logger.LogInformation(
                             "Loaded self-signed remote server certificate from {Path} (fingerprint {Fingerprint}, expires {NotAfter:u}).",
                             _pfxPath, FormatFingerprint(_current), _current.NotAfter.ToUniversalTime());
@@ -121,20 +123,9 @@ public sealed class CertificateProvisioner : IDisposable
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            var priorCurrent = _current;
             // Mint before swapping, so a throw here leaves _current and _previous untouched.
             var fresh = await MintAndWriteLocked(ct).ConfigureAwait(false);
-            _current = fresh;
-            if (priorCurrent is not null)
-            {
-                // Only one previous cert is kept. A second rotation inside the grace window
-                // disposes the older one at once, cutting its window short.
-                _previous?.Dispose();
-                _previous = priorCurrent;
-                // The window runs from the rotation moment on the injected clock. For example, a
-                // rotation at 12:00 keeps the old cert listed until 12:05.
-                _previousExpiresAt = _clock.GetUtcNow().Add(GraceWindow);
-            }
+            Swap(fresh);
 
             _logger.LogWarning("Regenerated self-signed remote server certificate (fingerprint {Fingerprint}).",
                 FormatFingerprint(fresh));
@@ -144,6 +135,66 @@ public sealed class CertificateProvisioner : IDisposable
         finally
         {
             _gate.Release();
+        }
+    }
+
+    /// <summary>
+    /// Loads the PFX again when another process (pelvazo-remote --regenerate-cert) rewrote it since
+    /// this instance loaded or wrote it, and rotates to it as <see cref="RegenerateAsync"/> does.
+    /// Returns the new certificate; null when none is loaded yet or the file holds no new one.
+    /// </summary>
+    public async Task<X509Certificate2?> ReloadIfChangedAsync(CancellationToken ct = default)
+    {
+        await _gate.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            if (_current is null || !File.Exists(_pfxPath) || File.GetLastWriteTimeUtc(_pfxPath) == _loadedWriteTime)
+            {
+                return null;
+            }
+
+            string? password = await _passwordStore.TryGetAsync(SelfSignedPasswordRef, ct).ConfigureAwait(false);
+            X509Certificate2 fresh;
+            try
+            {
+                fresh = LoadOwnPfx(password ?? string.Empty);
+            }
+            catch (CryptographicException)
+            {
+                // The writer stores the new password after the file; a later call finds both.
+                return null;
+            }
+
+            if (fresh.RawData.AsSpan().SequenceEqual(_current.RawData))
+            {
+                fresh.Dispose();
+                return null;
+            }
+
+            Swap(fresh);
+            RemoteServerLog.CertRotated(_logger, FormatFingerprint(fresh), fresh.NotAfter.ToUniversalTime());
+            return fresh;
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
+
+    /// <summary>Makes <paramref name="fresh"/> current and keeps the one before it for the grace window.</summary>
+    private void Swap(X509Certificate2 fresh)
+    {
+        var priorCurrent = _current;
+        _current = fresh;
+        if (priorCurrent is not null)
+        {
+            // Only one previous cert is kept. A second rotation inside the grace window
+            // disposes the older one at once, cutting its window short.
+            _previous?.Dispose();
+            _previous = priorCurrent;
+            // The window runs from the rotation moment on the injected clock. For example, a
+            // rotation at 12:00 keeps the old cert listed until 12:05.
+            _previousExpiresAt = _clock.GetUtcNow().Add(GraceWindow);
         }
     }
 
@@ -220,6 +271,12 @@ public sealed class CertificateProvisioner : IDisposable
         await _passwordStore.SetAsync(SelfSignedPasswordRef, password, ct).ConfigureAwait(false);
 
         // Re-load from disk so the runtime uses the same PFX that was just written.
+        return LoadOwnPfx(password);
+    }
+
+    private X509Certificate2 LoadOwnPfx(string password)
+    {
+        _loadedWriteTime = File.GetLastWriteTimeUtc(_pfxPath);
         return LoadPfx(_pfxPath, password);
     }
 
