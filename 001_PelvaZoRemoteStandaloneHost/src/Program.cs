@@ -228,10 +228,10 @@ public static class Program
         builder.Services.AddSingleton<SeedProfileBuilder>();
         builder.Services.AddSingleton<SimilarityCalculator>();
         builder.Services.AddSingleton<IShuffleStrategy, CryptoShuffleStrategy>();
+        builder.Services.AddSingleton<IQueueService, QueueService>();
         builder.Services.AddSingleton<IAiPlaylistCurationService, AiPlaylistCurationService>();
         builder.Services.AddSingleton<IPlaylistGeneratorService, PlaylistGeneratorService>();
         builder.Services.AddSingleton<ILocalArtworkResolver, LocalArtworkResolver>();
-        builder.Services.AddSingleton<IQueueService, QueueService>();
 
         // Override relevant tokens so paths persist in the data directory.
         builder.Services.AddSingleton<ISecureTokenStore>(_ => new FileBackedSecureTokenStore(paths.TokenFile));

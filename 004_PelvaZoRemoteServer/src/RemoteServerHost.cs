@@ -113,8 +113,8 @@ public sealed class RemoteServerHost : IHostedService, IAsyncDisposable
         ConfigurePipeline(app);
         await app.StartAsync(cancellationToken).ConfigureAwait(false);
         _app = app;
-        SubscribeHubEvents(app);
         _watch = new CancellationTokenSource();
+        SubscribeHubEvents(app, _watch.Token);
         _watching = WatchAdminChangesAsync(app, _watch.Token);
         _mdns = new MdnsAdvertisingPolicy(_options, _services.GetService<IConnectivityService>()!, () => new MdnsAdvertiser(),
             ex => _logger.LogWarning(ex, "mDNS advertisement failed."));
@@ -233,7 +233,7 @@ public sealed class RemoteServerHost : IHostedService, IAsyncDisposable
             title: "Too many requests", type: "rate-limited").ExecuteAsync(context);
 
     /// <summary>Pushes the app's domain events to hub clients as <see cref="HubMethods"/> events.</summary>
-    private void SubscribeHubEvents(WebApplication app)
+    private void SubscribeHubEvents(WebApplication app, CancellationToken stopping)
     {
         if (_services.GetService<IDomainEventBus>() is not { } bus) return;
         var clients = app.Services.GetRequiredService<IHubContext<PelvaZoHub>>().Clients;
@@ -252,6 +252,25 @@ public sealed class RemoteServerHost : IHostedService, IAsyncDisposable
                 await clients.Clients(connections).SendAsync(HubMethods.Revoked, new RevokedDto("revoked"), ct).ConfigureAwait(false);
             RemoteServerLog.HubRevokedDisconnect(_logger, e.TokenId, registry.AbortConnectionsForToken(e.TokenId));
         }));
+        // The host player's own changes go out as its new snapshot.
+        if (_services.GetService<IHostPlayback>() is { } playback)
+        {
+            void OnChanged() => _ = SendPlaybackAsync(playback, clients);
+            playback.Changed += OnChanged;
+            stopping.Register(() => playback.Changed -= OnChanged);
+        }
+    }
+
+    private async Task SendPlaybackAsync(IHostPlayback playback, IHubClients clients)
+    {
+        try
+        {
+            await clients.All.SendAsync(HubMethods.PlaybackChanged, await playback.GetSnapshotAsync().ConfigureAwait(false)).ConfigureAwait(false);
+        }
+        catch (Exception exception)
+        {
+            _logger.LogWarning(exception, "Sending the host playback snapshot to hub clients failed.");
+        }
     }
 
     /// <summary>
