@@ -3,12 +3,10 @@ using PelvaZo.Data;
 using PelvaZo.Domain.Enums;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
-using PelvaZo.Domain.Paths;
 using PelvaZo.Presentation.Services;
 using PelvaZo.Services;
 using Microsoft.Extensions.Logging;
 using Microsoft.EntityFrameworkCore;
-using PresScan = PelvaZo.Presentation.Services.MusicLibraryScanService;
 
 namespace PelvaZo.UI.Avalonia.ViewModels;
 
@@ -33,7 +31,7 @@ public partial class LibraryViewModel
                 result.Succeeded
                     ? result.OutcomeMessage is null ? NotificationType.Success : NotificationType.Warning
                     : NotificationType.Error,
-                duration: 5000);
+                durationMs: 5000);
 
             // The playlist is reloaded only when it is the one on screen, so generating another
             // playlist never replaces the current view.

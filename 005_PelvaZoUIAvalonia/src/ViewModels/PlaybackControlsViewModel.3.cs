@@ -108,7 +108,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                     foreach (var entry in _gaplessContext.LibraryOrder)
                     {
                         int reset = int.Parse(entry.OccurrenceKey.Split(':')[2]);
-                        QueueItemStatusChanged?.Invoke(reset, QueueItemStatus.Pending);
+                        QueueItemStatusChanged?.Invoke(reset, QueueItemStatus.Unplayed);
                     }
                 }
                 QueueItemStatusChanged?.Invoke(_currentQueueItemId.Value, QueueItemStatus.Playing);
@@ -170,7 +170,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
             return;
         }
 
-        if (decision.CommitResult == NavigationCommitResult.ReconciledConflict && !application.ReconciliationReported)
+        if (decision.CommitResult == NavigationCommitResult.ReconcileRequired && !application.ReconciliationReported)
         {
             _notifications.Show("Playback continued after the queue or playlist changed.", NotificationType.Info, 4000);
             application.ReconciliationReported = true;

@@ -171,12 +171,8 @@ public partial class LibraryByLocationView : UserControl
         Views.Menus.TrackContextMenuBuilder.Populate(
             menu,
             selection,
-            PelvaZo.Presentation.ContextMenus.TrackMenuSurface.Location,
-            Views.Menus.TrackContextMenuBuilder.CreateContext(
-                vm,
-                showNavigationLinks: false,
-                showTechnicalDetail: false,
-                showGoToLocation: false),
+            PelvaZo.Presentation.ContextMenus.TrackMenuSurface.Folder,
+            Views.Menus.TrackContextMenuBuilder.CreateContext(vm),
             async (action, rating) =>
             {
                 // The context tracks are set again when an action runs, because another menu could

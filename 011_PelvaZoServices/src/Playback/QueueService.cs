@@ -1,210 +1,272 @@
+using Microsoft.EntityFrameworkCore;
 using PelvaZo.Data;
 using PelvaZo.Domain.Enums;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
-using Microsoft.EntityFrameworkCore;
 
 namespace PelvaZo.Services.Playback;
 
 /// <summary>
-/// The play queue kept in the database: one active queue session whose items are ordered by
-/// Position from 0. The current item is the one marked Playing; every change renumbers the items
-/// and moves the session's CurrentPosition along with the current item.
+/// The play queue: one active session whose items keep positions 0, 1, 2 … in play order. The
+/// playing item has the status Playing, items already heard Played or Skipped, the rest Unplayed.
 /// </summary>
-public sealed class QueueService(IDbContextFactory<PelvaZoDbContext> contextFactory, IShuffleStrategy shuffle) : IQueueService
+public sealed class QueueService(
+    IDbContextFactory<PelvaZoDbContext> contextFactory,
+    IShuffleStrategy shuffle) : IQueueService
 {
     public async Task<(QueueSession Session, List<QueueItem> Items)> GetActiveQueueAsync(CancellationToken cancellationToken = default)
     {
-        await using PelvaZoDbContext db = await contextFactory.CreateDbContextAsync(cancellationToken);
-        QueueSession session = await GetOrCreateSessionAsync(db, cancellationToken);
-        List<QueueItem> items = await db.QueueItems.AsNoTracking().Include(item => item.Track)
-            .Where(item => item.QueueSessionId == session.Id)
-            .OrderBy(item => item.Position).ThenBy(item => item.Id)
+        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken);
+        var session = await GetOrCreateSessionAsync(db, cancellationToken);
+        var items = await db.QueueItems.AsNoTracking()
+            .Include(i => i.Track).ThenInclude(t => t!.Genres)
+            .Where(i => i.QueueSessionId == session.Id)
+            .OrderBy(i => i.Position)
             .ToListAsync(cancellationToken);
         return (session, items);
     }
 
-    public Task AddTrackAsync(int trackId, CancellationToken cancellationToken = default)
-        => AddTracksAsync([trackId], cancellationToken);
+    public Task AddTrackAsync(int trackId, CancellationToken cancellationToken = default) =>
+        AddTracksAsync([trackId], cancellationToken);
 
-    public Task AddTracksAsync(IEnumerable<int> trackIds, CancellationToken cancellationToken = default)
-        => InsertAsync(trackIds, false, null, null, cancellationToken);
+    public Task AddTracksAsync(IEnumerable<int> trackIds, CancellationToken cancellationToken = default) =>
+        AppendAsync(trackIds, null, null, cancellationToken);
 
-    public Task AddPlaylistTracksAsync(int playlistId, string groupName, IEnumerable<int> trackIds, CancellationToken cancellationToken = default)
-        => InsertAsync(trackIds, false, playlistId, groupName, cancellationToken);
+    /// <summary>The group name labels the block of playlist tracks added together to the queue.</summary>
+    public Task AddPlaylistTracksAsync(int playlistId, string groupName, IEnumerable<int> trackIds, CancellationToken cancellationToken = default) =>
+        AppendAsync(trackIds, groupName, playlistId, cancellationToken);
 
-    public Task InsertNextAsync(int trackId, CancellationToken cancellationToken = default)
-        => InsertNextBatchAsync([trackId], cancellationToken);
+    public Task RemoveItemAsync(int queueItemId, CancellationToken cancellationToken = default) =>
+        RemoveItemsAsync([queueItemId], cancellationToken);
 
-    public Task InsertNextBatchAsync(IEnumerable<int> trackIds, CancellationToken cancellationToken = default)
-        => InsertAsync(trackIds, true, null, null, cancellationToken);
-
-    public Task RemoveItemAsync(int queueItemId, CancellationToken cancellationToken = default)
-        => RemoveItemsAsync([queueItemId], cancellationToken);
-
-    public Task RemoveItemsAsync(IReadOnlyCollection<int> queueItemIds, CancellationToken cancellationToken = default)
-        => ChangeAsync((db, _, items) => Remove(db, items, item => queueItemIds.Contains(item.Id)), cancellationToken);
-
-    public Task ClearAsync(CancellationToken cancellationToken = default)
-        => ChangeAsync((db, _, items) => Remove(db, items, _ => true), cancellationToken);
-
-    public Task ClearPlayedAsync(CancellationToken cancellationToken = default)
-        => ChangeAsync((db, _, items) => Remove(db, items, item => item.Status is QueueItemStatus.Played or QueueItemStatus.Skipped), cancellationToken);
-
-    public Task MoveItemAsync(int queueItemId, int newPosition, CancellationToken cancellationToken = default)
-        => ChangeAsync((_, _, items) =>
+    public Task RemoveItemsAsync(IReadOnlyCollection<int> queueItemIds, CancellationToken cancellationToken = default) =>
+        EditAsync(items =>
         {
-            if (items.Find(item => item.Id == queueItemId) is not { } moved) return;
-            items.Remove(moved);
-            items.Insert(Math.Clamp(newPosition, 0, items.Count), moved);
+            items.RemoveAll(i => queueItemIds.Contains(i.Id));
+            return items;
         }, cancellationToken);
 
-    public Task MoveItemsAsync(IReadOnlyCollection<int> queueItemIds, int direction, CancellationToken cancellationToken = default)
-        => ChangeAsync((_, _, items) =>
+    /// <summary>The new position is a queue index; moving an item does not change which item is current.</summary>
+    public Task MoveItemAsync(int queueItemId, int newPosition, CancellationToken cancellationToken = default) =>
+        EditAsync(items =>
         {
-            // Each selected item swaps with an unselected neighbour, so a selected block moves as
-            // one and a block already at the edge stays.
-            bool Selected(int index) => queueItemIds.Contains(items[index].Id);
+            var item = items.FirstOrDefault(i => i.Id == queueItemId);
+            if (item is null)
+                return items;
+            items.Remove(item);
+            items.Insert(Math.Clamp(newPosition, 0, items.Count), item);
+            return items;
+        }, cancellationToken);
+
+    /// <summary>Minus one moves the items up one place and plus one down; an item at that end stays.</summary>
+    public Task MoveItemsAsync(IReadOnlyCollection<int> queueItemIds, int direction, CancellationToken cancellationToken = default) =>
+        EditAsync(items =>
+        {
+            var selected = queueItemIds.ToHashSet();
             if (direction < 0)
             {
                 for (var i = 1; i < items.Count; i++)
-                    if (Selected(i) && !Selected(i - 1)) (items[i - 1], items[i]) = (items[i], items[i - 1]);
+                    if (selected.Contains(items[i].Id) && !selected.Contains(items[i - 1].Id))
+                        (items[i - 1], items[i]) = (items[i], items[i - 1]);
             }
-            else
+            else if (direction > 0)
             {
                 for (var i = items.Count - 2; i >= 0; i--)
-                    if (Selected(i) && !Selected(i + 1)) (items[i + 1], items[i]) = (items[i], items[i + 1]);
+                    if (selected.Contains(items[i].Id) && !selected.Contains(items[i + 1].Id))
+                        (items[i + 1], items[i]) = (items[i], items[i + 1]);
             }
+            return items;
         }, cancellationToken);
 
-    public Task MoveItemsNextAsync(IReadOnlyList<int> queueItemIds, CancellationToken cancellationToken = default)
-        => ChangeAsync((_, _, items) =>
+    /// <summary>Moves the items, in the given order, to just after the playing item (or to the front).</summary>
+    public Task MoveItemsNextAsync(IReadOnlyList<int> queueItemIds, CancellationToken cancellationToken = default) =>
+        EditAsync(items =>
         {
-            List<QueueItem> moved = queueItemIds.Distinct()
-                .Select(id => items.Find(item => item.Id == id)).OfType<QueueItem>().ToList();
-            items.RemoveAll(moved.Contains);
-            items.InsertRange(NextIndex(items), moved);
+            var moving = queueItemIds.Select(id => items.FirstOrDefault(i => i.Id == id))
+                .OfType<QueueItem>().Where(i => i.Status != QueueItemStatus.Playing).ToList();
+            foreach (var item in moving)
+                items.Remove(item);
+            items.InsertRange(InsertionIndex(items), moving);
+            return items;
         }, cancellationToken);
 
-    public Task SetItemStatusAsync(int queueItemId, QueueItemStatus status, CancellationToken cancellationToken = default)
-        => SetItemsStatusAsync([queueItemId], status, cancellationToken);
+    public async Task ClearAsync(CancellationToken cancellationToken = default)
+    {
+        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken);
+        var session = await GetOrCreateSessionAsync(db, cancellationToken);
+        await db.QueueItems.Where(i => i.QueueSessionId == session.Id).ExecuteDeleteAsync(cancellationToken);
+        session.CurrentPosition = 0;
+        await db.SaveChangesAsync(cancellationToken);
+    }
 
-    public Task SetItemsStatusAsync(IReadOnlyCollection<int> queueItemIds, QueueItemStatus status, CancellationToken cancellationToken = default)
-        => ChangeAsync((_, _, items) => items.Where(item => queueItemIds.Contains(item.Id)).ToList().ForEach(item => item.Status = status),
-            cancellationToken);
+    public Task SetItemStatusAsync(int queueItemId, QueueItemStatus status, CancellationToken cancellationToken = default) =>
+        SetItemsStatusAsync([queueItemId], status, cancellationToken);
 
-    public Task SetCurrentItemAsync(int queueItemId, CancellationToken cancellationToken = default)
-        => ChangeAsync((_, _, items) => MarkCurrent(items, items.FindIndex(item => item.Id == queueItemId)), cancellationToken);
+    public async Task SetItemsStatusAsync(IReadOnlyCollection<int> queueItemIds, QueueItemStatus status, CancellationToken cancellationToken = default)
+    {
+        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken);
+        await db.QueueItems.Where(i => queueItemIds.Contains(i.Id))
+            .ExecuteUpdateAsync(s => s.SetProperty(i => i.Status, status), cancellationToken);
+    }
+
+    /// <summary>
+    /// Makes the given item the playing one; an item that was playing before it counts as played.
+    /// The order of the queue stays as it is.
+    /// </summary>
+    public async Task SetCurrentItemAsync(int queueItemId, CancellationToken cancellationToken = default)
+    {
+        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken);
+        var session = await GetOrCreateSessionAsync(db, cancellationToken);
+        var items = await db.QueueItems.Where(i => i.QueueSessionId == session.Id).ToListAsync(cancellationToken);
+        var current = items.FirstOrDefault(i => i.Id == queueItemId);
+        if (current is null)
+            return;
+        foreach (var item in items.Where(i => i.Status == QueueItemStatus.Playing && i.Id != queueItemId))
+            item.Status = QueueItemStatus.Played;
+        current.Status = QueueItemStatus.Playing;
+        session.CurrentPosition = current.Position;
+        await db.SaveChangesAsync(cancellationToken);
+    }
 
     [Obsolete("Use SetCurrentItemAsync instead.")]
-    public Task SetCurrentPositionAsync(int position, CancellationToken cancellationToken = default)
-        => ChangeAsync((_, _, items) => MarkCurrent(items, position), cancellationToken);
+    public async Task SetCurrentPositionAsync(int position, CancellationToken cancellationToken = default)
+    {
+        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken);
+        var session = await GetOrCreateSessionAsync(db, cancellationToken);
+        var id = await db.QueueItems.Where(i => i.QueueSessionId == session.Id && i.Position == position)
+            .Select(i => (int?)i.Id).FirstOrDefaultAsync(cancellationToken);
+        if (id is int itemId)
+            await SetCurrentItemAsync(itemId, cancellationToken);
+    }
 
-    public Task ShuffleRemainingAsync(CancellationToken cancellationToken = default)
-        => ChangeAsync((_, _, items) =>
+    /// <summary>Removes items already marked Played and leaves queued and current items in place.</summary>
+    public Task ClearPlayedAsync(CancellationToken cancellationToken = default) =>
+        EditAsync(items =>
         {
-            // The unplayed items trade places among the slots they hold; every other item stays.
-            List<int> slots = Enumerable.Range(0, items.Count).Where(i => items[i].Status == QueueItemStatus.Unplayed).ToList();
-            Dictionary<int, QueueItem> byId = slots.Select(i => items[i]).ToDictionary(item => item.Id);
-            IReadOnlyList<int> order = shuffle.ComputeShuffleOrder(byId.Keys.ToList());
-            for (var i = 0; i < slots.Count; i++) items[slots[i]] = byId[order[i]];
+            items.RemoveAll(i => i.Status == QueueItemStatus.Played);
+            return items;
         }, cancellationToken);
 
-    public Task SetRepeatSessionAsync(bool repeat, CancellationToken cancellationToken = default)
-        => ChangeAsync((_, session, _) => session.RepeatSession = repeat, cancellationToken);
+    /// <summary>Shuffles only the items not yet played, so the current item and the history keep their order.</summary>
+    public Task ShuffleRemainingAsync(CancellationToken cancellationToken = default) =>
+        EditAsync(items =>
+        {
+            var start = InsertionIndex(items);
+            var remaining = items.Skip(start).Where(i => i.Status == QueueItemStatus.Unplayed).ToList();
+            var order = shuffle.ComputeShuffleOrder(remaining.Select(i => i.Id).ToList());
+            var byId = remaining.ToDictionary(i => i.Id);
+            var rest = items.Skip(start).Where(i => i.Status != QueueItemStatus.Unplayed).ToList();
+            return items.Take(start).Concat(order.Select(id => byId[id])).Concat(rest).ToList();
+        }, cancellationToken);
 
+    public async Task SetRepeatSessionAsync(bool repeat, CancellationToken cancellationToken = default)
+    {
+        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken);
+        var session = await GetOrCreateSessionAsync(db, cancellationToken);
+        session.RepeatSession = repeat;
+        await db.SaveChangesAsync(cancellationToken);
+    }
+
+    /// <summary>Counts Played items and items still to play; both are zero for an empty queue.</summary>
     public async Task<(int Played, int Remaining)> GetProgressAsync(CancellationToken cancellationToken = default)
     {
         var (_, items) = await GetActiveQueueAsync(cancellationToken);
-        var played = items.Count(item => item.Status is QueueItemStatus.Played or QueueItemStatus.Skipped);
-        return (played, items.Count - played);
+        return (items.Count(i => i.Status is QueueItemStatus.Played or QueueItemStatus.Skipped),
+            items.Count(i => i.Status is QueueItemStatus.Unplayed or QueueItemStatus.Playing));
     }
 
-    private async Task InsertAsync(IEnumerable<int> trackIds, bool next, int? playlistId, string? groupName, CancellationToken cancellationToken)
+    public Task InsertNextAsync(int trackId, CancellationToken cancellationToken = default) =>
+        InsertNextBatchAsync([trackId], cancellationToken);
+
+    /// <summary>Inserts the batch after the current item, keeping the order in which the ids are given.</summary>
+    public async Task InsertNextBatchAsync(IEnumerable<int> trackIds, CancellationToken cancellationToken = default)
     {
-        List<int> ids = trackIds.ToList();
-        await using PelvaZoDbContext db = await contextFactory.CreateDbContextAsync(cancellationToken);
-        Dictionary<int, int?> durations = await db.Tracks.Where(track => ids.Contains(track.Id))
-            .ToDictionaryAsync(track => track.Id, track => track.DurationMs, cancellationToken);
-        var (session, items) = await LoadAsync(db, cancellationToken);
-        // Ids that name no track are passed over; the rest keep the order they were given in.
-        List<QueueItem> added = ids.Where(durations.ContainsKey).Select(id => new QueueItem
+        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken);
+        var session = await GetOrCreateSessionAsync(db, cancellationToken);
+        var items = await db.QueueItems.Where(i => i.QueueSessionId == session.Id)
+            .OrderBy(i => i.Position).ToListAsync(cancellationToken);
+        var added = await NewItemsAsync(db, session, trackIds, null, null, cancellationToken);
+        items.InsertRange(InsertionIndex(items), added);
+        Renumber(items);
+        await db.SaveChangesAsync(cancellationToken);
+    }
+
+    /// <summary>The index just after the playing item, or the first unplayed one when nothing plays.</summary>
+    private static int InsertionIndex(List<QueueItem> items)
+    {
+        var playing = items.FindIndex(i => i.Status == QueueItemStatus.Playing);
+        if (playing >= 0)
+            return playing + 1;
+        var firstUnplayed = items.FindIndex(i => i.Status == QueueItemStatus.Unplayed);
+        return firstUnplayed >= 0 ? firstUnplayed : items.Count;
+    }
+
+    private async Task AppendAsync(IEnumerable<int> trackIds, string? groupName, int? playlistId, CancellationToken cancellationToken)
+    {
+        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken);
+        var session = await GetOrCreateSessionAsync(db, cancellationToken);
+        var next = await db.QueueItems.Where(i => i.QueueSessionId == session.Id)
+            .Select(i => (int?)i.Position).MaxAsync(cancellationToken) ?? -1;
+        foreach (var item in await NewItemsAsync(db, session, trackIds, groupName, playlistId, cancellationToken))
+            item.Position = ++next;
+        await db.SaveChangesAsync(cancellationToken);
+    }
+
+    /// <summary>Queue rows for the tracks that exist, in the given order, added to the context.</summary>
+    private static async Task<List<QueueItem>> NewItemsAsync(PelvaZoDbContext db, QueueSession session,
+        IEnumerable<int> trackIds, string? groupName, int? playlistId, CancellationToken cancellationToken)
+    {
+        var ids = trackIds.ToList();
+        var durations = await db.Tracks.Where(t => ids.Contains(t.Id))
+            .ToDictionaryAsync(t => t.Id, t => t.DurationMs, cancellationToken);
+        var now = DateTime.UtcNow;
+        var added = ids.Where(durations.ContainsKey).Select(id => new QueueItem
         {
             QueueSessionId = session.Id,
             TrackId = id,
             DurationMs = durations[id],
+            Status = QueueItemStatus.Unplayed,
+            AddedAt = now,
             GroupName = groupName,
             GroupSourcePlaylistId = playlistId,
-            Status = QueueItemStatus.Unplayed,
-            AddedAt = DateTime.UtcNow,
+            PlaylistId = playlistId
         }).ToList();
         db.QueueItems.AddRange(added);
-        items.InsertRange(next ? NextIndex(items) : items.Count, added);
-        await SaveAsync(db, session, items, cancellationToken);
+        return added;
     }
 
-    private async Task ChangeAsync(Action<PelvaZoDbContext, QueueSession, List<QueueItem>> change, CancellationToken cancellationToken)
+    /// <summary>Loads the session's items in order, lets the edit reorder or drop them, and saves the new positions.</summary>
+    private async Task EditAsync(Func<List<QueueItem>, List<QueueItem>> edit, CancellationToken cancellationToken)
     {
-        await using PelvaZoDbContext db = await contextFactory.CreateDbContextAsync(cancellationToken);
-        var (session, items) = await LoadAsync(db, cancellationToken);
-        change(db, session, items);
-        await SaveAsync(db, session, items, cancellationToken);
+        await using var db = await contextFactory.CreateDbContextAsync(cancellationToken);
+        var session = await GetOrCreateSessionAsync(db, cancellationToken);
+        var items = await db.QueueItems.Where(i => i.QueueSessionId == session.Id)
+            .OrderBy(i => i.Position).ToListAsync(cancellationToken);
+        var kept = edit(items.ToList());
+        db.QueueItems.RemoveRange(items.Except(kept));
+        Renumber(kept);
+        // The session's position follows the playing item wherever the edit moved it.
+        if (kept.FindIndex(i => i.Status == QueueItemStatus.Playing) is var playing and >= 0)
+            session.CurrentPosition = playing;
+        await db.SaveChangesAsync(cancellationToken);
     }
 
-    private static async Task<(QueueSession Session, List<QueueItem> Items)> LoadAsync(PelvaZoDbContext db, CancellationToken cancellationToken)
+    private static void Renumber(IEnumerable<QueueItem> ordered)
     {
-        QueueSession session = await GetOrCreateSessionAsync(db, cancellationToken);
-        List<QueueItem> items = await db.QueueItems.Where(item => item.QueueSessionId == session.Id)
-            .OrderBy(item => item.Position).ThenBy(item => item.Id)
-            .ToListAsync(cancellationToken);
-        return (session, items);
+        var position = 0;
+        foreach (var item in ordered)
+            item.Position = position++;
     }
 
     private static async Task<QueueSession> GetOrCreateSessionAsync(PelvaZoDbContext db, CancellationToken cancellationToken)
     {
-        QueueSession? session = await db.QueueSessions.Where(item => item.IsActive)
-            .OrderByDescending(item => item.Id).FirstOrDefaultAsync(cancellationToken);
-        if (session is not null) return session;
+        var session = await db.QueueSessions.Where(s => s.IsActive)
+            .OrderByDescending(s => s.Id).FirstOrDefaultAsync(cancellationToken);
+        if (session is not null)
+            return session;
         session = new QueueSession { IsActive = true, CreatedAt = DateTime.UtcNow };
         db.QueueSessions.Add(session);
         await db.SaveChangesAsync(cancellationToken);
         return session;
-    }
-
-    /// <summary>Numbers the items in list order and points CurrentPosition at the Playing item.</summary>
-    private static async Task SaveAsync(PelvaZoDbContext db, QueueSession session, List<QueueItem> items, CancellationToken cancellationToken)
-    {
-        for (var i = 0; i < items.Count; i++) items[i].Position = i;
-        var current = items.FindIndex(item => item.Status == QueueItemStatus.Playing);
-        session.CurrentPosition = current >= 0 ? current : Math.Clamp(session.CurrentPosition, 0, Math.Max(items.Count - 1, 0));
-        await db.SaveChangesAsync(cancellationToken);
-    }
-
-    private static void Remove(PelvaZoDbContext db, List<QueueItem> items, Predicate<QueueItem> match)
-    {
-        db.QueueItems.RemoveRange(items.FindAll(match));
-        items.RemoveAll(match);
-    }
-
-    /// <summary>
-    /// The item at <paramref name="index"/> becomes Playing; any other Playing item and the unplayed
-    /// items before it become Played. An index outside the queue changes nothing.
-    /// </summary>
-    private static void MarkCurrent(List<QueueItem> items, int index)
-    {
-        if (index < 0 || index >= items.Count) return;
-        for (var i = 0; i < items.Count; i++)
-        {
-            if (i == index) items[i].Status = QueueItemStatus.Playing;
-            else if (items[i].Status == QueueItemStatus.Playing || (i < index && items[i].Status == QueueItemStatus.Unplayed))
-                items[i].Status = QueueItemStatus.Played;
-        }
-    }
-
-    /// <summary>The place after the Playing item, else after the last played or skipped item, else the front.</summary>
-    private static int NextIndex(List<QueueItem> items)
-    {
-        var current = items.FindIndex(item => item.Status == QueueItemStatus.Playing);
-        return (current >= 0 ? current : items.FindLastIndex(item => item.Status is QueueItemStatus.Played or QueueItemStatus.Skipped)) + 1;
     }
 }

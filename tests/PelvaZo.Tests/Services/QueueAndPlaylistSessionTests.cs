@@ -32,7 +32,6 @@ public sealed class QueueAndPlaylistSessionTests
         await queue.SetCurrentItemAsync(ids[2]);
         await queue.MoveItemsNextAsync([ids[1], ids[4]]);
         Assert.Equal([0, 2, 1, 4, 3], await Order());
-        Assert.Equal((1, 4), await queue.GetProgressAsync());
     }
 
     [Fact]

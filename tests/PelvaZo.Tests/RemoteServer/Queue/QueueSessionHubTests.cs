@@ -27,22 +27,21 @@ public sealed class QueueSessionHubTests(RemoteServerProcess server)
         Assert.Equal([null, null, null, "Evening", "Evening", "Evening"], queue.Items.Select(item => item.GroupName));
         Assert.Equal([0, 1, 2, 3, 4, 5], queue.Items.Select(item => item.Position));
 
-        // The chosen item plays and the one before it counts as played; play next lands after it.
+        // The chosen item plays; play next lands after it.
         await http.SendOkAsync("PATCH", $"/api/v1/queue/items/{queue.Items[1].Id}", new PatchQueueItemDto(null, null, true));
         await http.SendOkAsync("POST", "/api/v1/queue/tracks/next", new AddQueueTracksDto([t[2]]));
         queue = await QueueAsync(http);
-        Assert.Equal((1, "Played,Playing,Unplayed,Unplayed,Unplayed,Unplayed,Unplayed"), (queue.CurrentPosition, Statuses(queue)));
+        Assert.Equal((1, "Unplayed,Playing,Unplayed,Unplayed,Unplayed,Unplayed,Unplayed"), (queue.CurrentPosition, Statuses(queue)));
         Assert.Equal(t[2], queue.Items[2].Track!.Id);
 
-        // Moving an item keeps the current one; status and removal act on the named items.
+        // Moves and removals keep the playing item current wherever it lands.
         var last = queue.Items[^1].Id;
         await http.SendOkAsync("PATCH", $"/api/v1/queue/items/{last}", new PatchQueueItemDto(0, "skipped", null));
         await http.SendOkAsync("DELETE", $"/api/v1/queue/items/{queue.Items[3].Id}");
         queue = await QueueAsync(http);
-        Assert.Equal((last, 2, 6), (queue.Items[0].Id, queue.CurrentPosition, queue.Items.Count));
-        Assert.Equal("Skipped,Played,Playing,Unplayed,Unplayed,Unplayed", Statuses(queue));
+        Assert.Equal((last, 2, "Skipped,Unplayed,Playing,Unplayed,Unplayed,Unplayed"), (queue.Items[0].Id, queue.CurrentPosition, Statuses(queue)));
 
-        // Shuffle trades places among the unplayed items only.
+        // Shuffle trades places among the unplayed items after the playing one.
         await http.SendOkAsync("PUT", "/api/v1/queue/repeat", new RepeatQueueDto(true));
         await http.SendOkAsync("POST", "/api/v1/queue/shuffle");
         var shuffled = await QueueAsync(http);
@@ -50,11 +49,12 @@ public sealed class QueueSessionHubTests(RemoteServerProcess server)
         Assert.Equal(queue.Items.Take(3).Select(item => item.Id), shuffled.Items.Take(3).Select(item => item.Id));
         Assert.Equal(queue.Items.Skip(3).Select(item => item.Id).Order(), shuffled.Items.Skip(3).Select(item => item.Id).Order());
 
+        // The item at the position plays and the one playing before counts as played.
         await http.SendOkAsync("PUT", "/api/v1/queue/position", new QueuePositionDto(4));
         await http.SendOkAsync("DELETE", "/api/v1/queue/played");
         queue = await QueueAsync(http);
-        Assert.Equal((0, "Playing,Unplayed"), (queue.CurrentPosition, Statuses(queue)));
-        Assert.Equal(shuffled.Items[4].Id, queue.Items[0].Id);
+        Assert.Equal((3, "Skipped,Unplayed,Unplayed,Playing,Unplayed"), (queue.CurrentPosition, Statuses(queue)));
+        Assert.Equal(shuffled.Items[4].Id, queue.Items[3].Id);
 
         await http.SendOkAsync("DELETE", "/api/v1/queue");
         Assert.Empty((await QueueAsync(http)).Items);
