@@ -228,6 +228,7 @@ public static class Program
         builder.Services.AddSingleton<SeedProfileBuilder>();
         builder.Services.AddSingleton<SimilarityCalculator>();
         builder.Services.AddSingleton<IShuffleStrategy, CryptoShuffleStrategy>();
+        builder.Services.AddSingleton<IQueueService, QueueService>();
         builder.Services.AddSingleton<IAiPlaylistCurationService, AiPlaylistCurationService>();
         builder.Services.AddSingleton<IPlaylistGeneratorService, PlaylistGeneratorService>();
         builder.Services.AddSingleton<IPlaylistService, PlaylistService>().AddFavoritesExportServices().AddHttpClient()
