@@ -7,6 +7,7 @@ using PelvaZo.Remote.Server.Abstractions;
 using PelvaZo.Remote.Server.Internal;
 using PelvaZo.Remote.Server.Tls;
 using PelvaZo.Remote.Server.Transcoding;
+using PelvaZo.Services.LibraryBrowsing;
 using PelvaZo.Services.LocalArtwork;
 using PelvaZo.Services.MetadataEnrichment;
 using PelvaZo.Services.Playback;
@@ -231,6 +232,9 @@ public static class Program
         builder.Services.AddSingleton<IAiPlaylistCurationService, AiPlaylistCurationService>();
         builder.Services.AddSingleton<IPlaylistGeneratorService, PlaylistGeneratorService>();
         builder.Services.AddSingleton<ILocalArtworkResolver, LocalArtworkResolver>();
+        builder.Services.AddSingleton<ISemanticTrackSearchService, SemanticTrackSearchService>();
+        builder.Services.AddSingleton<ILibraryBrowseService, LibraryBrowseService>();
+        builder.Services.AddFavoritesExportServices();
 
         // Override relevant tokens so paths persist in the data directory.
         builder.Services.AddSingleton<ISecureTokenStore>(_ => new FileBackedSecureTokenStore(paths.TokenFile));

@@ -7,6 +7,7 @@ using PelvaZo.Remote.Server.Abstractions;
 using PelvaZo.Remote.Server.Hub;
 using PelvaZo.Remote.Server.Internal;
 using PelvaZo.Remote.Server.Tls;
+using PelvaZo.Remote.Server.Transcoding;
 using PelvaZo.Services.Events;
 using PelvaZo.Services.LocalArtwork;
 using PelvaZo.Services.Playlists;
@@ -173,6 +174,9 @@ public sealed class RemoteServerHost : IHostedService, IAsyncDisposable
         services.AddScoped<IRemoteQueueQueryService, RemoteQueueQueryService>();
         services.AddScoped<IRemoteSessionService, RemoteSessionService>();
         services.AddScoped<IRemoteArtworkProvider, RemoteArtworkProvider>();
+        services.AddScoped<IRemoteMediaFileLocator, RemoteMediaFileLocator>();
+        services.AddSingleton<ITranscodingProcessFactory, ProcessTranscodingProcessFactory>();
+        services.AddSingleton<ITranscodingService, FfmpegTranscodingService>();
 
         services.AddAuthentication(BearerTokenAuthenticationHandler.SchemeName)
             .AddScheme<BearerTokenSchemeOptions, BearerTokenAuthenticationHandler>(BearerTokenAuthenticationHandler.SchemeName, null);

@@ -273,13 +273,18 @@ internal sealed class RemoteLibraryQueryService(
 
     public async Task<ArtistDetailsResponseDto> GetArtistDetailsAsync(string artist, CancellationToken ct)
     {
-        ArtistDetailsDto details = await browse.GetArtistDetailsAsync(artist, ct);
+        // An artist no visible track carries gets empty details (no tracks), which the API answers
+        // with 404.
+        ArtistDetailsDto details = await browse.GetArtistDetailsAsync(artist, ct)
+            ?? new ArtistDetailsDto(artist, null, 0, 0, 0, 0, [], [], [], [], null, null, []);
         return RemoteLibraryDtoMapper.ToDto(details);
     }
 
     public async Task<AlbumDetailsResponseDto> GetAlbumDetailsAsync(string title, string artist, CancellationToken ct)
     {
-        AlbumDetailsDto details = await browse.GetAlbumDetailsAsync(title, artist, ct);
+        // Likewise an album with no visible tracks gets empty details.
+        AlbumDetailsDto details = await browse.GetAlbumDetailsAsync(title, artist, ct)
+            ?? new AlbumDetailsDto(title, artist, null, null, [], [], [], null, null, null, null, []);
         return RemoteLibraryDtoMapper.ToDto(details);
     }
 
