@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Security.Claims;
 using System.Text.Encodings.Web;
+using PelvaZo.Remote.Contracts;
 using PelvaZo.Remote.Server.Abstractions;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Http;
@@ -114,6 +115,14 @@ internal sealed class BearerTokenAuthenticationHandler : AuthenticationHandler<B
 
         return AuthenticateResult.Success(new AuthenticationTicket(principal, SchemeName));
     }
+
+    /// <summary>
+    /// A request without a valid token gets 401 with a problem body of type
+    /// <see cref="ProblemCodes.Unauthorized"/>, like the API's other errors.
+    /// </summary>
+    protected override Task HandleChallengeAsync(AuthenticationProperties properties) =>
+        Results.Problem("A valid device token is required.", statusCode: StatusCodes.Status401Unauthorized,
+            title: "Unauthorized", type: ProblemCodes.Unauthorized).ExecuteAsync(Context);
 
     private static bool IsHubPath(PathString path) =>
         path.StartsWithSegments("/hub/v1", StringComparison.OrdinalIgnoreCase);

@@ -49,9 +49,9 @@ public sealed class LibraryErrorTests(LibraryServer server)
         Assert.Equal((1, 500), (albums.Page, albums.PageSize));
 
         using var anonymous = new HttpClient { BaseAddress = server.Http.BaseAddress };
-        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync("/api/v1/tracks")).StatusCode);
+        Assert.Equal((HttpStatusCode.Unauthorized, "unauthorized"), await LibraryServer.ProblemAsync(await anonymous.GetAsync("/api/v1/tracks")));
         anonymous.DefaultRequestHeaders.Authorization = new("Bearer", "not-a-token");
-        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync($"/api/v1/tracks/{id}/stream")).StatusCode);
+        Assert.Equal((HttpStatusCode.Unauthorized, "unauthorized"), await LibraryServer.ProblemAsync(await anonymous.GetAsync($"/api/v1/tracks/{id}/stream")));
     }
 
     [Fact]
