@@ -232,7 +232,7 @@ public static class Program
         builder.Services.AddSingleton<IQueueService, QueueService>();
         builder.Services.AddSingleton<IAiPlaylistCurationService, AiPlaylistCurationService>();
         builder.Services.AddSingleton<IPlaylistGeneratorService, PlaylistGeneratorService>();
-        builder.Services.AddSingleton<IPlaylistService, PlaylistService>().AddFavoritesExportServices().AddHttpClient()
+        builder.Services.AddSingleton<IPlaylistService, PlaylistService>().AddHttpClient()
             .AddSingleton<Services.Playlists.AiProviders.IPlaylistCurationProvider, Services.Playlists.AiProviders.OllamaPlaylistCurationProvider>();
         builder.Services.AddSingleton<ILocalArtworkResolver, LocalArtworkResolver>();
         builder.Services.AddSingleton<ISemanticTrackSearchService, SemanticTrackSearchService>();
