@@ -7,6 +7,7 @@ using PelvaZo.Remote.Server.Abstractions;
 using PelvaZo.Remote.Server.Internal;
 using PelvaZo.Remote.Server.Tls;
 using PelvaZo.Remote.Server.Transcoding;
+using PelvaZo.Services.LibraryBrowsing;
 using PelvaZo.Services.LocalArtwork;
 using PelvaZo.Services.MetadataEnrichment;
 using PelvaZo.Services.Playback;
@@ -228,9 +229,15 @@ public static class Program
         builder.Services.AddSingleton<SeedProfileBuilder>();
         builder.Services.AddSingleton<SimilarityCalculator>();
         builder.Services.AddSingleton<IShuffleStrategy, CryptoShuffleStrategy>();
+        builder.Services.AddSingleton<IQueueService, QueueService>();
         builder.Services.AddSingleton<IAiPlaylistCurationService, AiPlaylistCurationService>();
         builder.Services.AddSingleton<IPlaylistGeneratorService, PlaylistGeneratorService>();
+        builder.Services.AddSingleton<IPlaylistService, PlaylistService>().AddHttpClient()
+            .AddSingleton<Services.Playlists.AiProviders.IPlaylistCurationProvider, Services.Playlists.AiProviders.OllamaPlaylistCurationProvider>();
         builder.Services.AddSingleton<ILocalArtworkResolver, LocalArtworkResolver>();
+        builder.Services.AddSingleton<ISemanticTrackSearchService, SemanticTrackSearchService>();
+        builder.Services.AddSingleton<ILibraryBrowseService, LibraryBrowseService>();
+        builder.Services.AddFavoritesExportServices();
 
         // Override relevant tokens so paths persist in the data directory.
         builder.Services.AddSingleton<ISecureTokenStore>(_ => new FileBackedSecureTokenStore(paths.TokenFile));

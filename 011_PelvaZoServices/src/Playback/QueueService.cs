@@ -245,6 +245,9 @@ public sealed class QueueService(
         var kept = edit(items.ToList());
         db.QueueItems.RemoveRange(items.Except(kept));
         Renumber(kept);
+        // The session's position follows the playing item wherever the edit moved it.
+        if (kept.FindIndex(i => i.Status == QueueItemStatus.Playing) is var playing and >= 0)
+            session.CurrentPosition = playing;
         await db.SaveChangesAsync(cancellationToken);
     }
 
