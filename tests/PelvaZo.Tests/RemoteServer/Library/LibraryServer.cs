@@ -46,17 +46,36 @@ public sealed class LibraryServer : IAsyncLifetime
         Http = await StartAsync(null, "--max-transcodes", "1");
     }
 
-    /// <summary>Starts another pelvazo-remote on the same data; environment values override the test's.</summary>
-    public async Task<HttpClient> StartAsync(IDictionary<string, string>? environment, params string[] args)
+    private ProcessStartInfo Remote(string[] args)
     {
-        var port = RemoteServerHostTests.FreePort();
-        var start = new ProcessStartInfo("dotnet", ["pelvazo-remote.dll", "--port", port.ToString(), .. args])
+        var start = new ProcessStartInfo("dotnet", ["pelvazo-remote.dll", .. args])
         {
             WorkingDirectory = AppContext.BaseDirectory,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
         start.Environment["PELVAZO_DATA_DIR"] = Data;
+        return start;
+    }
+
+    /// <summary>Runs an admin command on the same data in its own process and returns what it printed.</summary>
+    public async Task<string> CommandAsync(params string[] args)
+    {
+        using var process = Process.Start(Remote(args))!;
+        var (output, error) = (process.StandardOutput.ReadToEndAsync(), process.StandardError.ReadToEndAsync());
+        await process.WaitForExitAsync();
+        Assert.True(process.ExitCode == 0, await error);
+        return await output;
+    }
+
+    /// <summary>
+    /// Starts another pelvazo-remote on the same data; environment values override the test's. With
+    /// --tls the client takes the server's self-signed certificate without a pin.
+    /// </summary>
+    public async Task<HttpClient> StartAsync(IDictionary<string, string>? environment, params string[] args)
+    {
+        var port = RemoteServerHostTests.FreePort();
+        var start = Remote(["--port", port.ToString(), .. args]);
         foreach (var (key, value) in environment ?? new Dictionary<string, string>())
             start.Environment[key] = value;
         var log = new StringBuilder();
@@ -66,7 +85,9 @@ public sealed class LibraryServer : IAsyncLifetime
         server.ErrorDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
         server.BeginOutputReadLine();
         server.BeginErrorReadLine();
-        var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
+        var http = args.Contains("--tls")
+            ? new HttpClient(new SocketsHttpHandler { SslOptions = { RemoteCertificateValidationCallback = (_, _, _, _) => true } }) { BaseAddress = new Uri($"https://127.0.0.1:{port}") }
+            : new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Token);
         for (var attempt = 0; attempt < 120 && !server.HasExited; attempt++)
         {

@@ -10,6 +10,7 @@ using PelvaZo.Remote.Server;
 using PelvaZo.Remote.Server.Abstractions;
 using PelvaZo.Remote.Server.Security;
 using PelvaZo.Remote.Server.Tls;
+using PelvaZo.Tests.RemoteServer.Library;
 
 namespace PelvaZo.Tests.RemoteServer.Queue;
 
@@ -55,7 +56,8 @@ public sealed class HostPlayerTests : IAsyncLifetime
     [Fact]
     public async Task Playback_routes_go_through_the_host_player_and_its_changes_reach_the_hub()
     {
-        using var http = RemoteApiClient.Create($"https://127.0.0.1:{_port}", _token);
+        using var http = new HttpClient(new SocketsHttpHandler { SslOptions = { RemoteCertificateValidationCallback = (_, _, _, _) => true } })
+            { BaseAddress = new Uri($"https://127.0.0.1:{_port}"), DefaultRequestHeaders = { Authorization = new("Bearer", _token) } };
         await using var hub = await ListenAsync();
 
         Assert.Equal("playing", (await http.GetFromJsonAsync<HostPlaybackSnapshotDto>("/api/v1/playback"))!.State);
@@ -64,8 +66,8 @@ public sealed class HostPlayerTests : IAsyncLifetime
         Assert.Equal(4000, (await hub.NextAsync<HostPlaybackSnapshotDto>()).PositionMs);
 
         // The contract's checks answer 400 before the player is asked; the player's refusal is a 409.
-        Assert.Equal((HttpStatusCode.BadRequest, "bad-request"), await http.SendAsync("POST", "/api/v1/playback/commands", new HostPlaybackCommandDto("seek")));
-        Assert.Equal(HttpStatusCode.Conflict, (await http.SendAsync("POST", "/api/v1/playback/commands", new HostPlaybackCommandDto("next"))).Status);
+        Assert.Equal((HttpStatusCode.BadRequest, "bad-request"), await LibraryServer.ProblemAsync(await http.PostAsJsonAsync("/api/v1/playback/commands", new HostPlaybackCommandDto("seek"))));
+        Assert.Equal(HttpStatusCode.Conflict, (await http.PostAsJsonAsync("/api/v1/playback/commands", new HostPlaybackCommandDto("next"))).StatusCode);
         Assert.Single(_player.Commands);
     }
 
