@@ -246,6 +246,8 @@ public sealed class RemoteServerHost : IHostedService, IAsyncDisposable
             clients.All.SendAsync(HubMethods.PlaylistChanged, new PlaylistChangedDto(e.PlaylistId, e.Change), ct)));
         _subscriptions.Add(bus.Subscribe<RemoteSessionChangedEvent>((e, ct) =>
             clients.All.SendAsync(HubMethods.SessionChanged, new SessionChangedDto(e.Area), ct)));
+        _subscriptions.Add(bus.Subscribe<LibraryScanProgressEvent>((e, ct) =>
+            clients.All.SendAsync(HubMethods.LibraryScanProgress, new LibraryScanProgressDto(e.Processed, e.Total, e.CurrentFile), ct)));
         _subscriptions.Add(bus.Subscribe<PlaybackSessionMovedEvent>((e, ct) =>
             clients.All.SendAsync(HubMethods.PlaybackMoved, new PlaybackMovedDto(e.TokenId ?? string.Empty, e.TokenName ?? string.Empty, e.MovedAt), ct)));
         _subscriptions.Add(bus.Subscribe<TokenRevokedEvent>(async (e, ct) =>

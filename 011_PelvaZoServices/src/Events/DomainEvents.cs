@@ -14,3 +14,6 @@ public sealed record TokenRevokedEvent(int TokenId);
 
 /// <summary>Playback moved back to the host from the device whose token claims are given.</summary>
 public sealed record PlaybackSessionMovedEvent(string? TokenId, string? TokenName, DateTimeOffset MovedAt);
+
+/// <summary>A library scan moved on; the remote server forwards it to hub clients.</summary>
+public sealed record LibraryScanProgressEvent(int Processed, int Total, string CurrentFile);

@@ -2,6 +2,7 @@ using System.IO.Abstractions;
 using PelvaZo.Data;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
+using PelvaZo.Services.Events;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
@@ -18,7 +19,8 @@ public sealed class LibraryScanner(
     IMetadataExtractor extractor,
     FileHashService hashes,
     IFileSystem fileSystem,
-    ILogger<LibraryScanner> logger) : ILibraryScanner
+    ILogger<LibraryScanner> logger,
+    IDomainEventBus? bus = null) : ILibraryScanner
 {
     private const string TagSource = "Tags";
     private const int SaveBatchSize = 200;
@@ -91,6 +93,8 @@ public sealed class LibraryScanner(
         PelvaZoDbContext db, LibraryFolder folder, IProgress<ScanProgress>? progress, CancellationToken ct)
     {
         if (!folder.IsEnabled) return;
+        // Each step also goes on the event bus, so a remote server hosted beside the scan can pass it on.
+        progress = new ScanProgressTee(progress, bus);
         var files = fileSystem.Directory
             .EnumerateFiles(folder.FolderPath, "*", SearchOption.AllDirectories)
             .Where(f => AudioExtensions.Contains(fileSystem.Path.GetExtension(f)))
@@ -197,5 +201,14 @@ public sealed class LibraryScanner(
             {
                 Genre = m.Genres[i], IsPrimary = i == 0, Confidence = 100, Source = TagSource, CreatedAt = now,
             });
+    }
+
+    private sealed class ScanProgressTee(IProgress<ScanProgress>? inner, IDomainEventBus? bus) : IProgress<ScanProgress>
+    {
+        public void Report(ScanProgress value)
+        {
+            inner?.Report(value);
+            bus?.Publish(new LibraryScanProgressEvent(value.Processed, value.Total, value.CurrentFile));
+        }
     }
 }

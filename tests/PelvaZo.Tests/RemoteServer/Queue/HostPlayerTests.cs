@@ -11,6 +11,10 @@ using PelvaZo.Remote.Server.Abstractions;
 using PelvaZo.Remote.Server.Security;
 using PelvaZo.Remote.Server.Tls;
 using PelvaZo.Tests.RemoteServer.Library;
+using PelvaZo.Tests.Playback;
+using PelvaZo.Hosting;
+using PelvaZo.Services.Events;
+using PelvaZo.Services.LibraryScanning;
 
 namespace PelvaZo.Tests.RemoteServer.Queue;
 
@@ -82,6 +86,22 @@ public sealed class HostPlayerTests : IAsyncLifetime
         var rotated = await hub.NextAsync<PairingRotatedDto>();
         Assert.NotEqual(before, rotated.NewFingerprint);
         Assert.Equal(Provisioner.CurrentFingerprint, rotated.NewFingerprint);
+    }
+
+    [Fact]
+    public async Task A_library_scan_beside_the_server_reaches_the_hub_as_scan_progress()
+    {
+        await using var hub = await ListenAsync();
+        using var audio = new GeneratedAudio();
+        var file = audio.Make("tone.wav", "-r 8000 -c 1", "synth 0.2 sine 440");
+        var fileSystem = new System.IO.Abstractions.FileSystem();
+        var scanner = new LibraryScanner(_services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>(),
+            new TagLibMetadataExtractor(), new FileHashService(fileSystem), fileSystem,
+            NullLogger<LibraryScanner>.Instance, _services.GetRequiredService<IDomainEventBus>());
+
+        await scanner.ScanFolderAsync(audio.Folder);
+
+        Assert.Equal(file, (await hub.NextAsync<LibraryScanProgressDto>(p => p.Processed == 1)).CurrentFile);
     }
 
     private sealed class TestPlayer : IHostPlayback

@@ -16,6 +16,7 @@ public sealed class HubListener : IAsyncDisposable
         session.PlaybackChanged += Add;
         session.PairingRotated += Add;
         session.Revoked += Add;
+        session.LibraryScanProgress += Add;
     }
 
     public RemoteHubSession Session { get; }
