@@ -9,6 +9,8 @@ using PelvaZo.Services.MetadataEnrichment.Enrichers;
 using PelvaZo.Services.MetadataEnrichment.RateLimiting;
 using PelvaZo.Services.Maintenance;
 using PelvaZo.Services.DapSync;
+using PelvaZo.Services.FileOrganization;
+using PelvaZo.Services.Library;
 using PelvaZo.Services.Playback;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
@@ -55,6 +57,10 @@ public static class DesktopBackgroundTaskRegistration
             c.DefaultRequestHeaders.UserAgent.ParseAdd("PelvaZo/1.0");
         });
         services.TryAddSingleton<IArtistCorrectionService, ArtistCorrectionService>();
+        // File-tag writes of approved enrichments and artist corrections (both take it optionally),
+        // and the file organization screen, which moves library files by template.
+        services.TryAddSingleton<ITagWritingService, TagWritingService>();
+        services.TryAddSingleton<IFileOrganizationService, FileOrganizationService>();
         services.TryAddSingleton<IEnrichmentQueueService,
             EnrichmentQueueService>();
         services.TryAddSingleton<IAiMetadataSuggestionQueueService,
@@ -77,8 +83,10 @@ public static class DesktopBackgroundTaskRegistration
         // of these calls does not matter.
         services.TryAddSingleton<IBackgroundTaskCoordinator,
             BackgroundTaskCoordinator>();
-        // The desktop's DAP sync screen and the lookahead of its gapless playback.
+        // The desktop's DAP sync screen with its removable-drive detection, and the lookahead of
+        // its gapless playback.
         services.AddDapSyncSafety().AddLocalPlaybackNavigation();
+        services.TryAddSingleton<IDeviceDetectionService>(_ => new DeviceDetectionService());
         return services;
     }
 }
