@@ -10,6 +10,11 @@ using PelvaZo.Remote.Server;
 using PelvaZo.Remote.Server.Abstractions;
 using PelvaZo.Remote.Server.Security;
 using PelvaZo.Remote.Server.Tls;
+using PelvaZo.Tests.RemoteServer.Library;
+using PelvaZo.Tests.Playback;
+using PelvaZo.Hosting;
+using PelvaZo.Services.Events;
+using PelvaZo.Services.LibraryScanning;
 
 namespace PelvaZo.Tests.RemoteServer.Queue;
 
@@ -55,7 +60,8 @@ public sealed class HostPlayerTests : IAsyncLifetime
     [Fact]
     public async Task Playback_routes_go_through_the_host_player_and_its_changes_reach_the_hub()
     {
-        using var http = RemoteApiClient.Create($"https://127.0.0.1:{_port}", _token);
+        using var http = new HttpClient(new SocketsHttpHandler { SslOptions = { RemoteCertificateValidationCallback = (_, _, _, _) => true } })
+            { BaseAddress = new Uri($"https://127.0.0.1:{_port}"), DefaultRequestHeaders = { Authorization = new("Bearer", _token) } };
         await using var hub = await ListenAsync();
 
         Assert.Equal("playing", (await http.GetFromJsonAsync<HostPlaybackSnapshotDto>("/api/v1/playback"))!.State);
@@ -64,8 +70,8 @@ public sealed class HostPlayerTests : IAsyncLifetime
         Assert.Equal(4000, (await hub.NextAsync<HostPlaybackSnapshotDto>()).PositionMs);
 
         // The contract's checks answer 400 before the player is asked; the player's refusal is a 409.
-        Assert.Equal((HttpStatusCode.BadRequest, "bad-request"), await http.SendAsync("POST", "/api/v1/playback/commands", new HostPlaybackCommandDto("seek")));
-        Assert.Equal(HttpStatusCode.Conflict, (await http.SendAsync("POST", "/api/v1/playback/commands", new HostPlaybackCommandDto("next"))).Status);
+        Assert.Equal((HttpStatusCode.BadRequest, "bad-request"), await LibraryServer.ProblemAsync(await http.PostAsJsonAsync("/api/v1/playback/commands", new HostPlaybackCommandDto("seek"))));
+        Assert.Equal(HttpStatusCode.Conflict, (await http.PostAsJsonAsync("/api/v1/playback/commands", new HostPlaybackCommandDto("next"))).StatusCode);
         Assert.Single(_player.Commands);
     }
 
@@ -80,6 +86,22 @@ public sealed class HostPlayerTests : IAsyncLifetime
         var rotated = await hub.NextAsync<PairingRotatedDto>();
         Assert.NotEqual(before, rotated.NewFingerprint);
         Assert.Equal(Provisioner.CurrentFingerprint, rotated.NewFingerprint);
+    }
+
+    [Fact]
+    public async Task A_library_scan_beside_the_server_reaches_the_hub_as_scan_progress()
+    {
+        await using var hub = await ListenAsync();
+        using var audio = new GeneratedAudio();
+        var file = audio.Make("tone.wav", "-r 8000 -c 1", "synth 0.2 sine 440");
+        var fileSystem = new System.IO.Abstractions.FileSystem();
+        var scanner = new LibraryScanner(_services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>(),
+            new TagLibMetadataExtractor(), new FileHashService(fileSystem), fileSystem,
+            NullLogger<LibraryScanner>.Instance, _services.GetRequiredService<IDomainEventBus>());
+
+        await scanner.ScanFolderAsync(audio.Folder);
+
+        Assert.Equal(file, (await hub.NextAsync<LibraryScanProgressDto>(p => p.Processed == 1)).CurrentFile);
     }
 
     private sealed class TestPlayer : IHostPlayback
