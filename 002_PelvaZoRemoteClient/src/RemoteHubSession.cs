@@ -215,11 +215,11 @@ public sealed class RemoteHubSession : IRemoteSession, IAsyncDisposable
                     };
                 }
 
-                if (httpMessageHandlerFactory is not null || connectivity is not null)
                 {
-                    // Without connectivity, the caller's factory is used as is. This line runs
-                    // only when that factory is non-null.
-                    if (connectivity is null) opts.HttpMessageHandlerFactory = _ => httpMessageHandlerFactory!()!;
+                    // Without connectivity, the caller's factory is used as is, else the pinning
+                    // handler over the pin store.
+                    if (connectivity is null) opts.HttpMessageHandlerFactory = _ => httpMessageHandlerFactory?.Invoke()
+                        ?? new CertificatePinningHandler(pinStore, new SocketsHttpHandler { AllowAutoRedirect = false });
 
                     // Mirror the SocketsHttpHandler pin-validation callback so that the
                     // WebSocket upgrade path also rejects cert drift. SocketsHttpHandler's
