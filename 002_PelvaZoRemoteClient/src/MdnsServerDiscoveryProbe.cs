@@ -59,9 +59,10 @@ internal sealed class MdnsServerDiscoveryProbe(TimeProvider timeProvider) : ISer
                 var now = timeProvider.GetUtcNow();
                 const string suffix = "._pelvazo-remote._tcp.local";
                 // The service suffix is stripped for display, e.g.
-                // "Kitchen._pelvazo-remote._tcp.local" shows as "Kitchen".
+                // "Kitchen._pelvazo-remote._tcp.local" shows as "Kitchen"; the label is shown
+                // unescaped, so "PelvaZo\032on\032nas" shows as "PelvaZo on nas".
                 var displayName = instance.EndsWith(suffix, StringComparison.OrdinalIgnoreCase)
-                    ? instance[..^suffix.Length]
+                    ? args.ServiceInstanceName.Labels[0]
                     : instance;
 
                 onServer(new DiscoveredServer(instance, displayName, endpoint, apiMajor, now, now + ttl));

@@ -4,17 +4,17 @@ using PelvaZo.Remote.Contracts;
 
 namespace PelvaZo.Tests.Client;
 
+internal sealed class MemoryCredentials : IApiCredentialProvider
+{
+    public Dictionary<string, string> Values { get; } = new();
+    public string? GetCredential(string resourceName) => Values.GetValueOrDefault(resourceName);
+    public void StoreCredential(string resourceName, string userName, string password) => Values[resourceName] = password;
+    public void RemoveCredential(string resourceName) => Values.Remove(resourceName);
+    public bool HasCredential(string resourceName) => Values.ContainsKey(resourceName);
+}
+
 public class RemoteConnectionStoreTests
 {
-    private sealed class MemoryCredentials : IApiCredentialProvider
-    {
-        public Dictionary<string, string> Values { get; } = new();
-        public string? GetCredential(string resourceName) => Values.GetValueOrDefault(resourceName);
-        public void StoreCredential(string resourceName, string userName, string password) => Values[resourceName] = password;
-        public void RemoveCredential(string resourceName) => Values.Remove(resourceName);
-        public bool HasCredential(string resourceName) => Values.ContainsKey(resourceName);
-    }
-
     private static readonly string OldPin = string.Join(":", Enumerable.Repeat("AA", 32));
     private static readonly string NewPin = string.Join(":", Enumerable.Repeat("BB", 32));
 

@@ -50,13 +50,7 @@ public sealed class LibraryServer : IAsyncLifetime
     public async Task<HttpClient> StartAsync(IDictionary<string, string>? environment, params string[] args)
     {
         var port = RemoteServerHostTests.FreePort();
-        var start = new ProcessStartInfo("dotnet", ["pelvazo-remote.dll", "--port", port.ToString(), .. args])
-        {
-            WorkingDirectory = AppContext.BaseDirectory,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
-        start.Environment["PELVAZO_DATA_DIR"] = Data;
+        var start = Info(["--port", port.ToString(), .. args]);
         foreach (var (key, value) in environment ?? new Dictionary<string, string>())
             start.Environment[key] = value;
         var log = new StringBuilder();
@@ -66,7 +60,10 @@ public sealed class LibraryServer : IAsyncLifetime
         server.ErrorDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
         server.BeginOutputReadLine();
         server.BeginErrorReadLine();
-        var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
+        // --bind Lan and --tls SelfSigned serve a self-signed certificate, which the probe takes.
+        var scheme = args.Contains("Lan") || args.Contains("SelfSigned") ? "https" : "http";
+        var http = new HttpClient(new SocketsHttpHandler { SslOptions = { RemoteCertificateValidationCallback = (_, _, _, _) => true } })
+            { BaseAddress = new Uri($"{scheme}://127.0.0.1:{port}") };
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Token);
         for (var attempt = 0; attempt < 120 && !server.HasExited; attempt++)
         {
@@ -80,6 +77,29 @@ public sealed class LibraryServer : IAsyncLifetime
             await Task.Delay(250);
         }
         throw new InvalidOperationException("pelvazo-remote did not start: " + log);
+    }
+
+    /// <summary>How pelvazo-remote is started on this data.</summary>
+    public ProcessStartInfo Info(params string[] args)
+    {
+        var start = new ProcessStartInfo("dotnet", ["pelvazo-remote.dll", .. args])
+        {
+            WorkingDirectory = AppContext.BaseDirectory,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        start.Environment["PELVAZO_DATA_DIR"] = Data;
+        return start;
+    }
+
+    /// <summary>Runs an admin command (--add-device, --revoke-device, ...) and returns what it printed.</summary>
+    public async Task<string> CommandAsync(params string[] args)
+    {
+        using var process = Process.Start(Info(args))!;
+        var (output, error) = (process.StandardOutput.ReadToEndAsync(), process.StandardError.ReadToEndAsync());
+        await process.WaitForExitAsync();
+        Assert.True(process.ExitCode == 0, await error);
+        return await output;
     }
 
     public async Task<T> GetAsync<T>(string path, HttpClient? http = null)
