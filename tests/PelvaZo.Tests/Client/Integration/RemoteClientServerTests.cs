@@ -35,7 +35,7 @@ public sealed class RemoteClientServerTests(LibraryServer server)
 
     private async Task<Paired> PairAsync()
     {
-        var port = (await server.StartAsync(new Dictionary<string, string> { ["PELVAZO_RemoteServer__AdvertiseMdns"] = "false" }, "--bind", "Lan")).BaseAddress!.Port;
+        var port = (await server.StartAsync(new Dictionary<string, string> { ["PELVAZO_RemoteServer__AdvertiseMdns"] = "false" }, "--bind", "Lan", "--tls", "SelfSigned")).BaseAddress!.Port;
         var (pairing, _) = await AddDeviceAsync("laptop", port);
         var credentials = new MemoryCredentials();
         new RemoteConnectionStore(credentials).Save(pairing);
@@ -218,7 +218,7 @@ public sealed class RemoteClientServerTests(LibraryServer server)
     public async Task Discovery_finds_a_server_that_advertises_itself_by_mdns()
     {
         var port = RemoteServerHostTests.FreePort();
-        var start = server.Info("--bind", "Lan", "--port", port.ToString());
+        var start = server.Remote("--bind", "Lan", "--port", port.ToString());
         start.FileName = "unshare";
         string[] netns = ["-n", "sh", "-c", "ip link set lo up multicast on && ip route add 224.0.0.0/4 dev lo && exec \"$@\"", "sh", "dotnet"];
         for (var i = 0; i < netns.Length; i++) start.ArgumentList.Insert(i, netns[i]);
