@@ -98,6 +98,11 @@ public sealed class RemoteClientServerTests(LibraryServer server)
         session.PlaylistChanged += e => changed.TrySetResult(e);
         session.Revoked += e => revoked.TrySetResult(e);
         await session.StartAsync();
+        // A swapped certificate fails the pin: a session whose store pins another fingerprint is refused.
+        var otherPin = new CredentialProviderPinnedCertStore(new MemoryCredentials());
+        await otherPin.SetAsync($"localhost:{endpoint.Port}", string.Join(":", Enumerable.Repeat("AB", 32)));
+        await using (var pinnedElsewhere = RemoteHubSession.Build(endpoint, tablet.Token, otherPin))
+            await Assert.ThrowsAsync<HttpRequestException>(() => pinnedElsewhere.StartAsync());
 
         var playlist = await new RemotePlaylistService(paired.Client).CreatePlaylistAsync("Hub");
         Assert.Equal(new PlaylistChangedDto(playlist.Id, "created"), await Within(changed.Task));
