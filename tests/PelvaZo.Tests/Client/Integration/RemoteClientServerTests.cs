@@ -233,6 +233,7 @@ public sealed class RemoteClientServerTests(LibraryServer server)
         advertiser.BeginOutputReadLine();
         advertiser.BeginErrorReadLine();
         IReadOnlyList<PelvaZo.Remote.Client.DiscoveredServer> found = [];
+        var discovery = new ServerDiscoveryService(new ConnectivityService(server.Db));
         var joined = -1;
         Exception? failure = null;
         var probe = new Thread(() =>
@@ -243,7 +244,7 @@ public sealed class RemoteClientServerTests(LibraryServer server)
             try
             {
                 for (var attempt = 0; joined == 0 && attempt < 20 && found.Count == 0 && !advertiser.HasExited; attempt++)
-                    found = new ServerDiscoveryService().DiscoverAsync(TimeSpan.FromSeconds(1)).GetAwaiter().GetResult();
+                    found = discovery.DiscoverAsync(TimeSpan.FromSeconds(1)).GetAwaiter().GetResult();
             }
             catch (Exception e) { failure = e; }
         });
