@@ -10,6 +10,8 @@ using PelvaZo.Services.MetadataEnrichment.RateLimiting;
 using PelvaZo.Services.Maintenance;
 using PelvaZo.Services.DapSync;
 using PelvaZo.Services.Playback;
+using PelvaZo.Services.Network;
+using PelvaZo.Services.Scrobbling;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 
@@ -42,6 +44,9 @@ public static class DesktopBackgroundTaskRegistration
         services.TryAddEnumerable(ServiceDescriptor.Singleton<ITrackMetadataSuggestionProvider,
             OllamaTrackMetadataSuggestionProvider>());
         services.TryAddSingleton<IMetadataEnrichmentService, MetadataEnrichmentService>();
+        services.TryAddSingleton<IEnrichmentDiagnosticsService, EnrichmentDiagnosticsService>();
+        // The AI providers' usage caps, which the AI services check before each call.
+        services.TryAddSingleton<IAiUsageCapService, AiUsageCapService>();
         services.TryAddSingleton<IAiMetadataSuggestionService, AiMetadataSuggestionService>();
         services.TryAddSingleton<IEnrichmentReviewAssistanceService, EnrichmentReviewAssistanceService>();
         services.TryAddSingleton<IPendingEnrichmentBulkAcceptanceService, PendingEnrichmentBulkAcceptanceService>();
@@ -77,6 +82,14 @@ public static class DesktopBackgroundTaskRegistration
         // of these calls does not matter.
         services.TryAddSingleton<IBackgroundTaskCoordinator,
             BackgroundTaskCoordinator>();
+        // Last.fm scrobbling of the desktop's plays, queued in the database until delivered, and
+        // the account link it delivers to.
+        services.AddHttpClient("LastFmScrobbling", c => c.BaseAddress = new Uri("https://ws.audioscrobbler.com/2.0/"));
+        services.TryAddSingleton<ILastFmAccountSessionService, LastFmAccountSessionService>();
+        services.TryAddSingleton<ILastFmScrobblingService, LastFmScrobblingService>();
+        // The network view's client for the DAAP shares that its scan finds.
+        services.AddHttpClient("Daap");
+        services.TryAddEnumerable(ServiceDescriptor.Singleton<INetworkLibraryClient, DaapLibraryClient>());
         // The desktop's DAP sync screen and the lookahead of its gapless playback.
         services.AddDapSyncSafety().AddLocalPlaybackNavigation();
         return services;

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Net;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
@@ -231,6 +232,7 @@ public partial class MetadataEnrichmentService
     {
         if (_cooldownUntil.ContainsKey(source.SourceName))
         {
+            EnrichmentTelemetry.RecordDeferral(source.SourceName);
             return new EnricherExecutionResult(source, null, ShouldRetryAfterCooldown: true);
         }
         if (enricher is IMetadataEnricherAvailability availability && availability.GetAvailability() is { IsAvailable: false } unavailable)
@@ -244,12 +246,14 @@ public partial class MetadataEnrichmentService
         var request = new EnrichmentRequest(
             track.Id, track.Title ?? string.Empty, track.Artist ?? string.Empty, track.Album ?? string.Empty,
             track.Year, track.DurationMs, musicBrainzId, track.FilePath);
+        var started = Stopwatch.GetTimestamp();
         try
         {
             return new EnricherExecutionResult(source, await enricher.EnrichAsync(request, cancellationToken));
         }
         catch (HttpRequestException ex) when (ex.StatusCode is HttpStatusCode.TooManyRequests or HttpStatusCode.ServiceUnavailable)
         {
+            EnrichmentTelemetry.RecordDeferral(source.SourceName, ex.StatusCode == HttpStatusCode.TooManyRequests, !_cooldownUntil.ContainsKey(source.SourceName));
             StartCooldown(source.SourceName, ex.Message);
             return new EnricherExecutionResult(source, null, ShouldRetryAfterCooldown: true);
         }
@@ -257,6 +261,10 @@ public partial class MetadataEnrichmentService
         {
             _logger.LogWarning(ex, "{Source} failed for track {TrackId}", source.SourceName, track.Id);
             return new EnricherExecutionResult(source, null, Error: ex.Message);
+        }
+        finally
+        {
+            EnrichmentTelemetry.RecordSourceRun(source.SourceName, Stopwatch.GetElapsedTime(started));
         }
     }
 

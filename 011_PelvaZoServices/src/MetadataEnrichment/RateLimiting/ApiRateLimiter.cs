@@ -23,6 +23,7 @@ public sealed class ApiRateLimiter(TimeProvider? clock = null)
     public async Task<T> ExecuteAsync<T>(string resource, Func<Task<T>> action, CancellationToken cancellationToken = default)
     {
         var slot = _slots.GetOrAdd(resource, _ => new Slot());
+        var queued = _clock.GetTimestamp();
         await slot.Gate.WaitAsync(cancellationToken);
         try
         {
@@ -35,7 +36,15 @@ public sealed class ApiRateLimiter(TimeProvider? clock = null)
         {
             slot.Gate.Release();
         }
-        return await action();
+        var started = _clock.GetTimestamp();
+        try
+        {
+            return await action();
+        }
+        finally
+        {
+            EnrichmentTelemetry.RecordClientCall(resource, _clock.GetElapsedTime(queued, started), _clock.GetElapsedTime(started));
+        }
     }
 
     private sealed class Slot
