@@ -78,7 +78,7 @@ public sealed class NetworkDiscoveryService : INetworkDiscoveryService
         return new DiscoveredServer
         {
             Id = instance,
-            Name = instance[..instance.IndexOf("." + serviceType, StringComparison.OrdinalIgnoreCase)],
+            Name = args.ServiceInstanceName.Labels[0],
             Host = host,
             Port = srv.Port,
             Protocol = protocol,
