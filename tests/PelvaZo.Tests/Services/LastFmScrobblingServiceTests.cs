@@ -1,3 +1,4 @@
+using System.Net;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -8,6 +9,7 @@ using PelvaZo.Domain.Models;
 using PelvaZo.Presentation.Services;
 using PelvaZo.Services.MetadataEnrichment.RateLimiting;
 using PelvaZo.Services.Scrobbling;
+using PelvaZo.Tests.Client;
 using PelvaZo.Tests.RemoteServer;
 
 namespace PelvaZo.Tests.Services;
@@ -31,17 +33,19 @@ public sealed class LastFmScrobblingServiceTests
         public void Raise(PlaybackObservation observation) => Observation?.Invoke(this, observation);
     }
 
-    [Fact]
-    public async Task A_play_heard_long_enough_is_queued_for_the_verified_account_and_stays_queued_while_Last_fm_cannot_be_reached()
+    /// <summary>
+    /// A host with scrobbling turned on and a stored Last.fm session verified as "account", whose
+    /// Last.fm client goes through <paramref name="lastFm"/>.
+    /// </summary>
+    private static async Task<ServicesHost> CreateAsync(Action<IHttpClientBuilder> lastFm)
     {
         var credentials = new Credentials();
-        // Nothing listens at the Last.fm address, so every delivery fails to connect.
-        await using var host = await ServicesHost.CreateAsync(s =>
+        var host = await ServicesHost.CreateAsync(s =>
         {
             s.AddSingleton<IApiCredentialProvider>(credentials).AddSingleton<ApiRateLimiter>()
                 .AddSingleton<ILastFmAccountSessionService, LastFmAccountSessionService>()
-                .AddSingleton<ILastFmScrobblingService, LastFmScrobblingService>()
-                .AddHttpClient("LastFmScrobbling", c => c.BaseAddress = new Uri($"http://127.0.0.1:{RemoteServerHostTests.FreePort()}/"));
+                .AddSingleton<ILastFmScrobblingService, LastFmScrobblingService>();
+            lastFm(s.AddHttpClient("LastFmScrobbling"));
         });
         credentials.StoreCredential("MusicPlayer:LastFm", "PelvaZo", "key");
         credentials.StoreCredential("MusicPlayer:LastFmSharedSecret", "PelvaZo", "secret");
@@ -56,8 +60,17 @@ public sealed class LastFmScrobblingServiceTests
             });
             await db.SaveChangesAsync();
         }
+        await host.Get<ILastFmAccountSessionService>().InitializeAsync();
+        return host;
+    }
+
+    [Fact]
+    public async Task A_play_heard_long_enough_is_queued_for_the_verified_account_and_stays_queued_while_Last_fm_cannot_be_reached()
+    {
+        // Nothing listens at the Last.fm address, so every delivery fails to connect.
+        await using var host = await CreateAsync(c => c.ConfigureHttpClient(
+            http => http.BaseAddress = new Uri($"http://127.0.0.1:{RemoteServerHostTests.FreePort()}/")));
         var accounts = host.Get<ILastFmAccountSessionService>();
-        await accounts.InitializeAsync();
         var scrobbler = host.Get<ILastFmScrobblingService>();
         var time = new FakeTimeProvider();
         var observations = new Observations();
@@ -91,6 +104,56 @@ public sealed class LastFmScrobblingServiceTests
                 observations.Raise(at = at with { Kind = PlaybackObservationKind.Sample, Position = TimeSpan.FromSeconds(second), Timestamp = time.GetTimestamp() });
             }
             observations.Raise(at with { Kind = PlaybackObservationKind.Stopped, State = AudioPlayerState.Stopped, Timestamp = time.GetTimestamp() });
+        }
+    }
+
+    [Fact]
+    public async Task Delivery_sends_only_the_current_accounts_plays_drops_the_acknowledged_and_keeps_them_on_an_invalid_session()
+    {
+        var invalidSession = false;
+        var handler = new RecordingHandler(request =>
+        {
+            if (invalidSession)
+                return new HttpResponseMessage(HttpStatusCode.Forbidden) { Content = new StringContent("<lfm status=\"failed\"><error code=\"9\">Invalid session key</error></lfm>") };
+            // Last.fm echoes each play's timestamp; these plays are all accepted.
+            var form = request.Content!.ReadAsStringAsync().Result.Split('&').Select(p => p.Split('=')).ToDictionary(p => Uri.UnescapeDataString(p[0]), p => p[1]);
+            var stamps = form.Where(p => p.Key.StartsWith("timestamp[")).OrderBy(p => p.Key).Select(p => p.Value).ToList();
+            var echoes = string.Concat(stamps.Select(t => $"<scrobble><timestamp>{t}</timestamp><ignoredMessage code=\"0\"/></scrobble>"));
+            return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent($"<lfm status=\"ok\"><scrobbles accepted=\"{stamps.Count}\" ignored=\"0\">{echoes}</scrobbles></lfm>") };
+        });
+        await using var host = await CreateAsync(c => c.ConfigureHttpClient(http => http.BaseAddress = new Uri("http://lastfm.test/"))
+            .ConfigurePrimaryHttpMessageHandler(() => handler));
+        await QueueAsync(("First", "account", 100), ("Elsewhere", "other", 150), ("Second", "account", 200));
+        var scrobbler = host.Get<ILastFmScrobblingService>();
+
+        await scrobbler.FlushQueueAsync();
+
+        var sent = Assert.Single(handler.Requests).Body!;
+        Assert.Contains("method=track.scrobble", sent);
+        Assert.Contains("track%5B0%5D=First", sent);
+        Assert.Contains("track%5B1%5D=Second", sent);
+        Assert.DoesNotContain("Elsewhere", sent);
+        Assert.Equal(1, await scrobbler.GetPendingCountAsync());
+        Assert.Equal(LastFmDeliveryOutcome.Completed, (await scrobbler.GetDeliveryStatusAsync()).LastOutcome);
+
+        invalidSession = true;
+        await QueueAsync(("Third", "account", 300));
+        await scrobbler.FlushQueueAsync();
+        await scrobbler.FlushQueueAsync();
+
+        Assert.Equal(2, handler.Requests.Count);
+        Assert.Equal(2, await scrobbler.GetPendingCountAsync());
+        var status = await scrobbler.GetDeliveryStatusAsync();
+        Assert.Equal((LastFmDeliveryWaiting.Reconnect, LastFmDeliveryOutcome.Retained), (status.Waiting, status.LastOutcome));
+
+        async Task QueueAsync(params (string Track, string Owner, long Timestamp)[] plays)
+        {
+            await using var db = await host.Db.CreateDbContextAsync();
+            db.PendingScrobbles.AddRange(plays.Select(p => new PendingScrobble
+            {
+                Artist = "Artist", Track = p.Track, OwnerAccountKey = p.Owner, Timestamp = p.Timestamp, CreatedAt = DateTime.UtcNow,
+            }));
+            await db.SaveChangesAsync();
         }
     }
 }
