@@ -9,6 +9,8 @@ using PelvaZo.Services.MetadataEnrichment.Enrichers;
 using PelvaZo.Services.MetadataEnrichment.RateLimiting;
 using PelvaZo.Services.Maintenance;
 using PelvaZo.Services.DapSync;
+using PelvaZo.Services.FileOrganization;
+using PelvaZo.Services.Library;
 using PelvaZo.Services.Playback;
 using PelvaZo.Services.Network;
 using PelvaZo.Services.Scrobbling;
@@ -60,6 +62,10 @@ public static class DesktopBackgroundTaskRegistration
             c.DefaultRequestHeaders.UserAgent.ParseAdd("PelvaZo/1.0");
         });
         services.TryAddSingleton<IArtistCorrectionService, ArtistCorrectionService>();
+        // File-tag writes of approved enrichments and artist corrections (both take it optionally),
+        // and the file organization screen, which moves library files by template.
+        services.TryAddSingleton<ITagWritingService, TagWritingService>();
+        services.TryAddSingleton<IFileOrganizationService, FileOrganizationService>();
         services.TryAddSingleton<IEnrichmentQueueService,
             EnrichmentQueueService>();
         services.TryAddSingleton<IAiMetadataSuggestionQueueService,
@@ -90,8 +96,10 @@ public static class DesktopBackgroundTaskRegistration
         // The network view's client for the DAAP shares that its scan finds.
         services.AddHttpClient("Daap");
         services.TryAddEnumerable(ServiceDescriptor.Singleton<INetworkLibraryClient, DaapLibraryClient>());
-        // The desktop's DAP sync screen and the lookahead of its gapless playback.
+        // The desktop's DAP sync screen with its removable-drive detection, and the lookahead of
+        // its gapless playback.
         services.AddDapSyncSafety().AddLocalPlaybackNavigation();
+        services.TryAddSingleton<IDeviceDetectionService>(_ => new DeviceDetectionService());
         return services;
     }
 }
