@@ -53,7 +53,7 @@ public sealed class RemoteClientServerTests(LibraryServer server)
         return (PairingBlob.Decode(Value("pairing-blob")) with { Endpoint = $"https://localhost:{port}" }, Value("id"));
     }
 
-    /// <summary>A client for the stored pairing, pinned through the stored pin, as the desktop builds it.</summary>
+    /// <summary>A client for the stored pairing that pins the stored fingerprint.</summary>
     private static RemoteClient Connect(IApiCredentialProvider credentials)
     {
         var pairing = new RemoteConnectionStore(credentials).TryLoad()!;
