@@ -13,6 +13,7 @@ using PelvaZo.Services.FileOrganization;
 using PelvaZo.Services.Library;
 using PelvaZo.Services.Playback;
 using PelvaZo.Services.Network;
+using PelvaZo.Services.Playlists.AiProviders;
 using PelvaZo.Services.Scrobbling;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
@@ -56,6 +57,28 @@ public static class DesktopBackgroundTaskRegistration
         // MusicBrainz artist lookup (which asks for a user agent).
         services.TryAddEnumerable(ServiceDescriptor.Singleton<ILibrarySummaryProvider, OllamaLibrarySummaryProvider>());
         services.TryAddSingleton<IAiLibrarySummaryService, AiLibrarySummaryService>();
+        // The AI providers of prompt-to-playlist, of the generated playlist notes and of Expand
+        // Library discovery; each service picks one by the configured provider name. Ollama and
+        // the OpenAI-compatible endpoint take their addresses from the preferences, the hosted
+        // APIs relative paths; the CLI providers run their tools through the process runner.
+        services.AddHttpClient("Ollama");
+        services.AddHttpClient("OpenAiCompatible");
+        services.AddHttpClient("Anthropic", c => c.BaseAddress = new Uri("https://api.anthropic.com/"));
+        services.AddHttpClient("Gemini", c => c.BaseAddress = new Uri("https://generativelanguage.googleapis.com/"));
+        services.TryAddSingleton<ICloudCliProcessLauncher, SystemCloudCliProcessLauncher>();
+        services.TryAddSingleton<CloudCliProcessRunner>();
+        services.TryAddSingleton<GeminiCliProcessHost>();
+        services.TryAddEnumerable([
+            ServiceDescriptor.Singleton<IPromptToPlaylistProvider, OllamaPromptToPlaylistProvider>(),
+            ServiceDescriptor.Singleton<IPromptToPlaylistProvider, OpenAiCompatiblePromptToPlaylistProvider>(),
+            ServiceDescriptor.Singleton<IPromptToPlaylistProvider, AnthropicPromptToPlaylistProvider>(),
+            ServiceDescriptor.Singleton<IPromptToPlaylistProvider, AnthropicCliPromptToPlaylistProvider>(),
+            ServiceDescriptor.Singleton<IPromptToPlaylistProvider, GeminiPromptToPlaylistProvider>(),
+            ServiceDescriptor.Singleton<IPromptToPlaylistProvider, GeminiCliPromptToPlaylistProvider>(),
+            ServiceDescriptor.Singleton<IPromptToPlaylistProvider, GithubCopilotCliPromptToPlaylistProvider>()]);
+        services.TryAddEnumerable(ServiceDescriptor.Singleton<IPlaylistCurationProvider, OllamaPlaylistCurationProvider>());
+        services.TryAddEnumerable(ServiceDescriptor.Singleton<ILibraryExpansionDiscoveryProvider,
+            OllamaLibraryExpansionDiscoveryProvider>());
         services.AddHttpClient("MusicBrainz", c =>
         {
             c.BaseAddress = new Uri("https://musicbrainz.org/ws/2/");

@@ -1,10 +1,14 @@
-// Stand-in for an Ollama server (POST /api/generate, "stream": false), which cannot be had on
-// this machine. It answers the playlist-notes prompt of OllamaPlaylistCurationProvider: it reads
-// the JSON after "Context:" in the prompt and writes the description and hints from the
-// playlist's name, seeds, tracks, genres and moods. Start it with --urls http://127.0.0.1:11434
-// and point UserPreferences.OllamaBaseUrl at that address.
+// Stand-in for an Ollama server (POST /api/generate, "stream": false) and an OpenAI-compatible
+// endpoint (POST /v1/chat/completions), which cannot be had on this machine. It answers the
+// playlist-notes prompt of OllamaPlaylistCurationProvider: it reads the JSON after "Context:" in
+// the prompt and writes the description and hints from the playlist's name, seeds, tracks, genres
+// and moods. It answers the prompt-to-playlist prompt (PromptToPlaylistPromptBuilder) with a plan
+// built from the vocabulary terms the listener's words name. Start it with --urls
+// http://127.0.0.1:11434 and point UserPreferences.OllamaBaseUrl at that address, or
+// OpenAiCompatibleBaseUrl at that address followed by /v1.
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 
 namespace PelvaZo.Stubs.AiChat;
 
@@ -24,12 +28,26 @@ public static class AiChatServer
             response = Compose(request.Prompt ?? string.Empty),
             done = true,
         }));
+        // The last user message is the prompt; the reply is the one choice's message content.
+        app.MapPost("/v1/chat/completions", (ChatRequest request) =>
+        {
+            var content = Compose(request.Messages?.LastOrDefault(m => m.Role == "user")?.Content ?? string.Empty);
+            return Results.Json(new
+            {
+                id = $"chatcmpl-{Guid.NewGuid():N}",
+                model = request.Model,
+                choices = new[] { new { index = 0, message = new { role = "assistant", content }, finish_reason = "stop" } },
+                usage = new { total_tokens = content.Length / 4 },
+            });
+        });
         return app;
     }
 
     /// <summary>An empty object when the prompt carries no context to write about.</summary>
     public static string Compose(string prompt)
     {
+        if (prompt.Contains("Library vocabulary:", StringComparison.Ordinal))
+            return ComposePlaylistPlan(prompt);
         var at = prompt.IndexOf("Context:", StringComparison.Ordinal);
         if (at < 0 || JsonNode.Parse(prompt[(at + "Context:".Length)..]) is not JsonObject context)
             return "{}";
@@ -52,8 +70,83 @@ public static class AiChatServer
         return JsonSerializer.Serialize(new { description, curationHints = hints });
     }
 
+    /// <summary>
+    /// The artists, genres and moods the listener's words name become seeds (artists at most
+    /// three); any term named becomes an exclusion when "no", "not", "without" or "avoid" stands
+    /// before it in the same clause, and a required filter (besides a seed) when "only" or "must"
+    /// does; a decade ("90s", "1980s") becomes the era, "N songs" the result limit, "studio" or
+    /// "no live" and "best of" or "hits" their flags. An empty object when the words name nothing
+    /// the library has.
+    /// </summary>
+    public static string ComposePlaylistPlan(string prompt)
+    {
+        var listenerAt = prompt.IndexOf("Listener prompt:", StringComparison.Ordinal);
+        var vocabularyAt = prompt.IndexOf("Library vocabulary:", StringComparison.Ordinal);
+        if (listenerAt < 0 || listenerAt > vocabularyAt
+            || JsonNode.Parse(prompt[(vocabularyAt + "Library vocabulary:".Length)..]) is not JsonObject vocabulary)
+            return "{}";
+        var words = prompt[(listenerAt + "Listener prompt:".Length)..vocabularyAt].Trim().Trim('"');
+        List<string> Named(string facet, string how) =>
+            Strings(vocabulary[facet], v => (string?)v).Where(term => Mention(words, term!) == how).ToList()!;
+
+        List<string> Wanted(string facet) => Named(facet, "seed").Concat(Named(facet, "require")).ToList();
+        var seeds = Wanted("topArtists").Take(3).Select(v => new { type = "artist", value = v })
+            .Concat(Wanted("genres").Select(v => new { type = "genre", value = v }))
+            .Concat(Wanted("moods").Select(v => new { type = "mood", value = v })).ToList();
+        var decade = Regex.Match(words, @"\b(19|20)?(\d)0'?s\b", RegexOptions.IgnoreCase);
+        int? eraStart = decade.Success
+            ? int.Parse((decade.Groups[1].Success ? decade.Groups[1].Value : decade.Groups[2].Value[0] >= '3' ? "19" : "20") + decade.Groups[2].Value + "0")
+            : null;
+        var count = Regex.Match(words, @"\b(\d+) (songs|tracks)\b", RegexOptions.IgnoreCase);
+        var plan = new JsonObject
+        {
+            ["suggestedName"] = string.Join(" ", seeds.Take(2).Select(s => s.value).Append(decade.Success ? decade.Value : null)
+                .Where(v => v is not null)) + " Mix",
+            ["interpretation"] = $"Music around {(seeds.Count > 0 ? string.Join(", ", seeds.Select(s => s.value)) : "the named styles")}"
+                + (eraStart is null ? "" : $" from {eraStart}-{eraStart + 9}") + ".",
+            ["seeds"] = JsonSerializer.SerializeToNode(seeds),
+            ["requiredLanguage"] = Named("languages", "require").FirstOrDefault(),
+            ["eraStartYear"] = eraStart,
+            ["eraEndYear"] = eraStart + 9,
+            ["requireTopTracksOnly"] = Regex.IsMatch(words, @"\b(best of|greatest hits|hits)\b", RegexOptions.IgnoreCase),
+            ["excludeLiveTracks"] = Regex.IsMatch(words, @"\b(studio|no live)\b", RegexOptions.IgnoreCase),
+            ["resultLimit"] = count.Success ? int.Parse(count.Groups[1].Value) : 60,
+            ["minSimilarityThreshold"] = 40,
+            ["weights"] = null,
+        };
+        var named = seeds.Count > 0 || eraStart is not null;
+        foreach (var (facet, field) in new[] { ("genres", "Genres"), ("subgenres", "Subgenres"), ("moods", "Moods"),
+                     ("themes", "Themes"), ("instruments", "Instruments"), ("vocalTypes", "VocalTypes"),
+                     ("productionStyles", "ProductionStyles") })
+        {
+            foreach (var (how, prefix) in new[] { ("require", "required"), ("exclude", "excluded") })
+            {
+                var terms = Named(facet, how);
+                named |= terms.Count > 0;
+                if (how == "require" || facet is not ("vocalTypes" or "productionStyles"))
+                    plan[prefix + field] = JsonSerializer.SerializeToNode(terms);
+            }
+        }
+        return named ? plan.ToJsonString() : "{}";
+    }
+
+    /// <summary>How the words name <paramref name="term"/> (whole words, any case), or null when they don't.</summary>
+    private static string? Mention(string words, string term)
+    {
+        var match = Regex.Match(words, $@"\b{Regex.Escape(term)}\b", RegexOptions.IgnoreCase);
+        if (!match.Success)
+            return null;
+        var clause = words[(match.Index == 0 ? 0 : words.LastIndexOfAny([',', '.', ';'], match.Index - 1) + 1)..match.Index];
+        return Regex.IsMatch(clause, @"\b(no|not|without|avoid)\b", RegexOptions.IgnoreCase) ? "exclude"
+            : Regex.IsMatch(clause, @"\b(only|must)\b", RegexOptions.IgnoreCase) ? "require" : "seed";
+    }
+
     private static List<T> Strings<T>(JsonNode? array, Func<JsonNode?, T> select) =>
         (array as JsonArray ?? []).Select(select).Where(v => v is not null).ToList();
 
     public sealed record GenerateRequest(string? Model, string? Prompt);
+
+    public sealed record ChatRequest(string? Model, List<ChatMessage>? Messages);
+
+    public sealed record ChatMessage(string? Role, string? Content);
 }

@@ -3,7 +3,9 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
+using PelvaZo.Data;
 using PelvaZo.Domain.Models;
 
 namespace PelvaZo.Services.OpenAiCompatible;
@@ -24,6 +26,15 @@ public static class OpenAiCompatibleCompletionClient
         || string.Equals(preferences.OpenAiCompatibleProfile ?? "auto", "auto", StringComparison.OrdinalIgnoreCase)
             && Uri.TryCreate(preferences.OpenAiCompatibleBaseUrl, UriKind.Absolute, out var uri)
             && uri.Host.EndsWith("openrouter.ai", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>The first preferences row by Id, or the defaults when there is none.</summary>
+    public static async Task<UserPreferences> LoadPreferencesAsync(
+        IDbContextFactory<PelvaZoDbContext> contextFactory, CancellationToken ct)
+    {
+        await using var ctx = await contextFactory.CreateDbContextAsync(ct);
+        return await ctx.UserPreferences.AsNoTracking().OrderBy(p => p.Id).FirstOrDefaultAsync(ct)
+            ?? new UserPreferences();
+    }
 
     /// <summary>
     /// Asks for a reply that follows <paramref name="schema"/> (a JSON schema, sent strict). An

@@ -61,7 +61,7 @@ public sealed class OpenAiCompatiblePromptToPlaylistProvider : IPromptToPlaylist
 
             // Every non-success kind collapses to Failed, passing the client's message through
             // unchanged.
-            if (result.Kind != OpenAiCompatibleCompletionErrorKind.Success)
+            if (result.Kind != OpenAiCompatibleCompletionKind.Success)
             {
                 return new PromptToPlaylistProviderResult(ProviderName, PromptToPlaylistProviderStatus.Failed, null, result.Message);
             }
