@@ -12,6 +12,9 @@ using PelvaZo.Services.DapSync;
 using PelvaZo.Services.FileOrganization;
 using PelvaZo.Services.Library;
 using PelvaZo.Services.Playback;
+using PelvaZo.Services.Network;
+using PelvaZo.Services.Playlists.AiProviders;
+using PelvaZo.Services.Scrobbling;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 
@@ -44,6 +47,9 @@ public static class DesktopBackgroundTaskRegistration
         services.TryAddEnumerable(ServiceDescriptor.Singleton<ITrackMetadataSuggestionProvider,
             OllamaTrackMetadataSuggestionProvider>());
         services.TryAddSingleton<IMetadataEnrichmentService, MetadataEnrichmentService>();
+        services.TryAddSingleton<IEnrichmentDiagnosticsService, EnrichmentDiagnosticsService>();
+        // The AI providers' usage caps, which the AI services check before each call.
+        services.TryAddSingleton<IAiUsageCapService, AiUsageCapService>();
         services.TryAddSingleton<IAiMetadataSuggestionService, AiMetadataSuggestionService>();
         services.TryAddSingleton<IEnrichmentReviewAssistanceService, EnrichmentReviewAssistanceService>();
         services.TryAddSingleton<IPendingEnrichmentBulkAcceptanceService, PendingEnrichmentBulkAcceptanceService>();
@@ -51,6 +57,28 @@ public static class DesktopBackgroundTaskRegistration
         // MusicBrainz artist lookup (which asks for a user agent).
         services.TryAddEnumerable(ServiceDescriptor.Singleton<ILibrarySummaryProvider, OllamaLibrarySummaryProvider>());
         services.TryAddSingleton<IAiLibrarySummaryService, AiLibrarySummaryService>();
+        // The AI providers of prompt-to-playlist, of the generated playlist notes and of Expand
+        // Library discovery; each service picks one by the configured provider name. Ollama and
+        // the OpenAI-compatible endpoint take their addresses from the preferences, the hosted
+        // APIs relative paths; the CLI providers run their tools through the process runner.
+        services.AddHttpClient("Ollama");
+        services.AddHttpClient("OpenAiCompatible");
+        services.AddHttpClient("Anthropic", c => c.BaseAddress = new Uri("https://api.anthropic.com/"));
+        services.AddHttpClient("Gemini", c => c.BaseAddress = new Uri("https://generativelanguage.googleapis.com/"));
+        services.TryAddSingleton<ICloudCliProcessLauncher, SystemCloudCliProcessLauncher>();
+        services.TryAddSingleton<CloudCliProcessRunner>();
+        services.TryAddSingleton<GeminiCliProcessHost>();
+        services.TryAddEnumerable([
+            ServiceDescriptor.Singleton<IPromptToPlaylistProvider, OllamaPromptToPlaylistProvider>(),
+            ServiceDescriptor.Singleton<IPromptToPlaylistProvider, OpenAiCompatiblePromptToPlaylistProvider>(),
+            ServiceDescriptor.Singleton<IPromptToPlaylistProvider, AnthropicPromptToPlaylistProvider>(),
+            ServiceDescriptor.Singleton<IPromptToPlaylistProvider, AnthropicCliPromptToPlaylistProvider>(),
+            ServiceDescriptor.Singleton<IPromptToPlaylistProvider, GeminiPromptToPlaylistProvider>(),
+            ServiceDescriptor.Singleton<IPromptToPlaylistProvider, GeminiCliPromptToPlaylistProvider>(),
+            ServiceDescriptor.Singleton<IPromptToPlaylistProvider, GithubCopilotCliPromptToPlaylistProvider>()]);
+        services.TryAddEnumerable(ServiceDescriptor.Singleton<IPlaylistCurationProvider, OllamaPlaylistCurationProvider>());
+        services.TryAddEnumerable(ServiceDescriptor.Singleton<ILibraryExpansionDiscoveryProvider,
+            OllamaLibraryExpansionDiscoveryProvider>());
         services.AddHttpClient("MusicBrainz", c =>
         {
             c.BaseAddress = new Uri("https://musicbrainz.org/ws/2/");
@@ -83,6 +111,14 @@ public static class DesktopBackgroundTaskRegistration
         // of these calls does not matter.
         services.TryAddSingleton<IBackgroundTaskCoordinator,
             BackgroundTaskCoordinator>();
+        // Last.fm scrobbling of the desktop's plays, queued in the database until delivered, and
+        // the account link it delivers to.
+        services.AddHttpClient("LastFmScrobbling", c => c.BaseAddress = new Uri("https://ws.audioscrobbler.com/2.0/"));
+        services.TryAddSingleton<ILastFmAccountSessionService, LastFmAccountSessionService>();
+        services.TryAddSingleton<ILastFmScrobblingService, LastFmScrobblingService>();
+        // The network view's client for the DAAP shares that its scan finds.
+        services.AddHttpClient("Daap");
+        services.TryAddEnumerable(ServiceDescriptor.Singleton<INetworkLibraryClient, DaapLibraryClient>());
         // The desktop's DAP sync screen with its removable-drive detection, and the lookahead of
         // its gapless playback.
         services.AddDapSyncSafety().AddLocalPlaybackNavigation();

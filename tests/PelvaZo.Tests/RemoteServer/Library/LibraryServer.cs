@@ -46,7 +46,8 @@ public sealed class LibraryServer : IAsyncLifetime
         Http = await StartAsync(null, "--max-transcodes", "1");
     }
 
-    private ProcessStartInfo Remote(string[] args)
+    /// <summary>How pelvazo-remote is started on this data.</summary>
+    public ProcessStartInfo Remote(params string[] args)
     {
         var start = new ProcessStartInfo("dotnet", ["pelvazo-remote.dll", .. args])
         {
