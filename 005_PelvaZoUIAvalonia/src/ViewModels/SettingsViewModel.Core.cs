@@ -50,6 +50,7 @@ public partial class SettingsViewModel : SettingsViewModelBase
     private readonly ITagNormalizationService _tagNormalizationService;
     private readonly IMetadataEnrichmentService _enrichmentService;
     private readonly ISpotifyConnectorService _spotifyConnector;
+    private readonly IAiUsageCapService _capService;
     private readonly IFileDialogService _fileDialogs;
     private readonly AppStorageProfile _storageProfile;
     private readonly ILastFmAccountSessionService? _lastFmAccounts;
@@ -75,6 +76,7 @@ public partial class SettingsViewModel : SettingsViewModelBase
         ITagNormalizationService tagNormalizationService,
         IMetadataEnrichmentService enrichmentService,
         ISpotifyConnectorService spotifyConnector,
+        IAiUsageCapService capService,
         IFileDialogService fileDialogs,
         IUiDispatcher dispatcher,
         AppStorageProfile storageProfile,
@@ -99,6 +101,7 @@ public partial class SettingsViewModel : SettingsViewModelBase
         _tagNormalizationService = tagNormalizationService;
         _enrichmentService = enrichmentService;
         _spotifyConnector = spotifyConnector;
+        _capService = capService;
         _fileDialogs = fileDialogs;
         _storageProfile = storageProfile;
         ReconstructionService = reconstructionService;
@@ -297,23 +300,22 @@ public partial class SettingsViewModel : SettingsViewModelBase
         }
     }
 
-    /// <summary>Calls and tokens each provider used this month, from the AI usage log.</summary>
+    /// <summary>Each AI provider's calls in its cap period against its call cap.</summary>
     private async Task RefreshAiUsageSummariesAsync(CancellationToken ct = default)
     {
-        await using var db = await _contextFactory.CreateDbContextAsync(ct);
-        var monthStart = new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, 1, 0, 0, 0, DateTimeKind.Utc);
-        var usage = await db.AiUsageLogs.Where(l => l.CalledAt >= monthStart)
-            .GroupBy(l => l.Provider)
-            .Select(g => new { Provider = g.Key, Calls = g.Count() })
-            .ToDictionaryAsync(x => x.Provider, x => x.Calls, ct);
-        string Line(string provider, int cap) => FormatCapLine(usage.GetValueOrDefault(provider), cap);
-        AiUsageSummaryAnthropicApi = Line("anthropic", AiMonthlyCallCapAnthropicApi);
-        AiUsageSummaryAnthropicCli = Line("anthropic-cli", AiMonthlyCallCapAnthropicCli);
-        AiUsageSummaryCopilotCli = Line("copilot-cli", AiMonthlyCallCapCopilotCli);
-        AiUsageSummaryOllama = Line("ollama", AiMonthlyCallCapOllama);
-        AiUsageSummaryGeminiApi = Line("gemini", AiMonthlyCallCapGeminiApi);
-        AiUsageSummaryGeminiCli = Line("gemini-cli", AiMonthlyCallCapGeminiCli);
-        AiUsageSummaryOpenAiCompatible = Line("openai-compatible", AiMonthlyCallCapOpenAiCompatible);
+        async Task<string> Line(string provider)
+        {
+            var (calls, limit, _) = await _capService.GetUsageAsync(provider, ct);
+            return FormatCapLine(calls, limit);
+        }
+
+        AiUsageSummaryAnthropicApi = await Line("anthropic");
+        AiUsageSummaryAnthropicCli = await Line("anthropic-cli");
+        AiUsageSummaryCopilotCli = await Line("copilot-cli");
+        AiUsageSummaryOllama = await Line("ollama");
+        AiUsageSummaryGeminiApi = await Line("gemini");
+        AiUsageSummaryGeminiCli = await Line("gemini-cli");
+        AiUsageSummaryOpenAiCompatible = await Line("openai-compatible");
     }
 
     /// <summary>Tests a metadata service's key: the typed one, else the stored one.</summary>
