@@ -88,6 +88,7 @@ public static class DesktopBackgroundTaskRegistration
         // File-tag writes of approved enrichments and artist corrections (both take it optionally),
         // and the file organization screen, which moves library files by template.
         services.TryAddSingleton<ITagWritingService, TagWritingService>();
+        services.TryAddSingleton<ITrackEditService, TrackEditService>();
         services.TryAddSingleton<IFileOrganizationService, FileOrganizationService>();
         services.TryAddSingleton<IEnrichmentQueueService,
             EnrichmentQueueService>();

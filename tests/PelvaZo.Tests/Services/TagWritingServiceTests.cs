@@ -85,6 +85,28 @@ public sealed class TagWritingServiceTests
         Assert.False((await writer.WriteArtistTagsAsync(track.Id, read.FilePath + ".old", read.Values, new(["ABBA"], []), true, false)).Success);
     }
 
+    [Fact]
+    public async Task A_track_edit_saves_the_library_row_and_with_writeToFile_the_file_tags()
+    {
+        await using var host = await ServicesHost.CreateAsync(s => s
+            .AddSingleton<ITagWritingService, TagWritingService>()
+            .AddSingleton<ITrackEditService, TrackEditService>());
+        var track = await TaggedTrackAsync(host, "Ann", "Draft");
+
+        var result = await host.Get<ITrackEditService>().UpdateTrackAsync(track.Id,
+            new TrackEditDto(Title: "Final", Year: 2001, Genres: "Jazz, Blues, jazz"), writeToFile: true);
+        Assert.True(result.Success, result.ErrorMessage);
+        await host.Get<ITrackEditService>().UpdateTrackAsync(track.Id, new TrackEditDto(Year: TrackEditDto.ClearInt), writeToFile: false);
+
+        await using var db = await host.Db.CreateDbContextAsync();
+        var row = await db.Tracks.Include(t => t.Genres).SingleAsync(t => t.Id == track.Id);
+        Assert.Equal(("Final", "Ann", (int?)null), (row.Title, row.Artist, row.Year));
+        Assert.Equal(["Jazz", "Blues"], row.Genres.OrderByDescending(g => g.IsPrimary).Select(g => g.Genre));
+        var tags = new TagLibMetadataExtractor().Extract(track.FilePath);
+        Assert.Equal(("Final", 2001), (tags.Title, tags.Year));
+        Assert.Equal(["Jazz", "Blues"], tags.Genres);
+    }
+
     /// <summary>A library track with an MP3 file at its path, tagged with its artist and title.</summary>
     private static async Task<Track> TaggedTrackAsync(ServicesHost host, string artist, string title)
     {
