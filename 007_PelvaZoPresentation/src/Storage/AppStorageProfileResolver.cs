@@ -7,7 +7,7 @@ public static class AppStorageProfileResolver
     public static AppStorageProfile Resolve(string startupDirectory)
     {
         var roamingAppDataPath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
             "PelvaZo");
 
         // Always returns the production profile, with both data paths pointing at the same
