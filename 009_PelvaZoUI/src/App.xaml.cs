@@ -1,18 +1,38 @@
 using System.Windows;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using PelvaZo.Data;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
 using PelvaZo.Hosting;
 using PelvaZo.Playback.NAudio;
 using PelvaZo.Presentation.Columns;
+using PelvaZo.Presentation.ContextMenus;
+using PelvaZo.Remote.Client;
+using PelvaZo.Remote.Contracts;
+using PelvaZo.Remote.Server;
+using PelvaZo.Remote.Server.Abstractions;
+using PelvaZo.Remote.Server.Internal;
+using PelvaZo.Remote.Server.Security;
+using PelvaZo.Remote.Server.Tls;
+using PelvaZo.Services;
+using PelvaZo.Services.Events;
+using PelvaZo.Services.Library;
+using PelvaZo.Services.LibraryBrowsing;
+using PelvaZo.Services.LocalArtwork;
+using PelvaZo.Services.MetadataEnrichment;
+using PelvaZo.Services.Network;
+using PelvaZo.Services.Playback;
+using PelvaZo.Services.Playlists;
+using PelvaZo.Services.SimilarityEngine;
 using PelvaZo.Presentation.Services;
 using PelvaZo.Presentation.Storage;
 using PelvaZo.Presentation.ViewModels;
 using PelvaZo.UI.Services;
 using PelvaZo.UI.ViewModels;
 using PelvaZo.UI.Views;
+using Spotify.Connector;
 
 namespace PelvaZo.UI;
 
@@ -39,20 +59,57 @@ public partial class App : Application
         Services = services.BuildServiceProvider();
 
         await splash.UpdateStatusAsync("Migrating the database", 2, steps);
+        // The data and log folders exist before the database opens in them.
+        Services.GetRequiredService<DevelopmentStorageBootstrapper>().EnsureInitialized();
         var factory = Services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>();
+        UserPreferences? prefs;
         await using (var db = await factory.CreateDbContextAsync())
         {
             await db.Database.MigrateAsync();
             await splash.UpdateStatusAsync("Loading your groove", 3, steps);
-            var prefs = await db.UserPreferences.AsNoTracking().OrderBy(p => p.Id).FirstOrDefaultAsync();
+            prefs = await db.UserPreferences.AsNoTracking().OrderBy(p => p.Id).FirstOrDefaultAsync();
             Services.GetRequiredService<IThemeService>().ApplyTheme(prefs?.Theme ?? string.Empty);
         }
+
+        // Scrobbling starts with the account link loaded; the hook lives as long as the app.
+        await Services.GetRequiredService<ILastFmAccountSessionService>().InitializeAsync();
+        Services.GetRequiredService<ScrobblingPlaybackHook>();
+        if (prefs?.RemoteServerEnabled == true) await StartRemoteServerAsync(prefs);
 
         await splash.UpdateStatusAsync("Ready to jam!", steps, steps);
         var window = Services.GetRequiredService<MainWindow>();
         MainWindow = window;
         window.Show();
         splash.Close();
+    }
+
+    /// <summary>
+    /// Starts the hosted server with the options that the settings saved, as their save applies
+    /// them; a failed bind or certificate is logged and the app starts without it.
+    /// </summary>
+    private async Task StartRemoteServerAsync(UserPreferences prefs)
+    {
+        try
+        {
+            await Services.GetRequiredService<RemoteServerController>().ApplyAsync(o =>
+            {
+                o.Enabled = true;
+                o.BindMode = RemoteServerPreferences.ParseBindMode(prefs.RemoteServerBindMode);
+                o.Port = Math.Clamp(prefs.RemoteServerPort, 1, 65535);
+                o.AdvertiseMdns = prefs.RemoteServerAdvertiseMdns;
+                o.TlsMode = RemoteServerPreferences.ParseTlsMode(prefs.RemoteServerTlsMode);
+                o.UserCertPath = prefs.RemoteServerUserCertPath;
+                o.UserCertPasswordRef = prefs.RemoteServerUserCertPath is null ? null : prefs.RemoteServerUserCertPasswordRef;
+                o.TrustForwardedHeaders = prefs.RemoteServerTrustForwardedHeaders;
+                o.ForwardedHeadersKnownNetworks = (prefs.RemoteServerForwardedHeadersKnownNetworks ?? string.Empty)
+                    .Split([',', ';', '\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+                o.PublicEndpoint = prefs.RemoteServerPublicEndpoint;
+            });
+        }
+        catch (Exception ex)
+        {
+            Services.GetRequiredService<ILogger<App>>().LogError(ex, "The remote server did not start.");
+        }
     }
 
     private static void Register(IServiceCollection services, AppStorageProfile profile)
@@ -66,6 +123,55 @@ public partial class App : Application
         services.AddDesktopBackgroundTasks();
         services.AddFavoritesExportInfrastructure();
         services.AddPlaylistExportWriter();
+
+        // Services (011) that the view models take; the Spotify connection is the stand-in.
+        services.AddSingleton<IDomainEventBus, InMemoryDomainEventBus>();
+        services.AddSingleton<IShuffleStrategy, CryptoShuffleStrategy>();
+        services.AddSingleton<ITagNormalizationService, TagNormalizationService>();
+        services.AddSingleton<SeedProfileBuilder>();
+        services.AddSingleton<IAiPlaylistCurationService, AiPlaylistCurationService>();
+        services.AddSingleton<IPlaylistGeneratorService, PlaylistGeneratorService>();
+        services.AddSingleton<IPromptToPlaylistService, PromptToPlaylistService>();
+        services.AddSingleton<ILocalArtworkResolver, LocalArtworkResolver>();
+        services.AddSingleton<IArtworkCacheService, ArtworkCacheService>();
+        services.AddSingleton<ISemanticTrackSearchService, SemanticTrackSearchService>();
+        services.AddSingleton<ILibraryBrowseService, LibraryBrowseService>();
+        services.AddSingleton<FilterPresetService>();
+        services.AddSingleton<IPlayEventService, PlayEventService>();
+        services.AddSingleton<ILibraryFolderService, LibraryFolderService>();
+        services.AddSingleton<IPlaylistService, PlaylistService>();
+        services.AddSingleton<IQueueService, QueueService>();
+        services.AddSingleton<IPlaylistSessionService, PlaylistSessionService>();
+        services.AddSingleton<IPlaybackStateService, PlaybackStateService>();
+        services.AddSingleton<ITrackFavoriteService, TrackFavoriteService>();
+        services.AddSingleton<ITrackRatingService, TrackRatingService>();
+        services.AddSingleton<ITrackRemovalService, TrackRemovalService>();
+        services.AddSingleton<IArtistCompilationService, ArtistCompilationService>();
+        services.AddSingleton<IDuplicateTrackDetectionService, TrackDuplicateDetectionService>();
+        // The background runner takes any generator and playlist service, so it serves the local ones too.
+        services.AddSingleton<IPlaylistGenerationBackgroundService, RemotePlaylistGenerationBackgroundService>();
+        services.AddSingleton<IPlaylistImportExportService, PlaylistImportExportService>();
+        services.AddSingleton<INetworkDiscoveryService, NetworkDiscoveryService>();
+        services.AddSingleton<PlaylistAddWorkflow>();
+        services.AddSingleton<ISpotifyConnectorService, UnconnectedSpotifyConnector>();
+
+        // Last.fm scrobbling (007): the hook watches the player through the observation source
+        // that the playback controls report to.
+        services.AddSingleton(TimeProvider.System);
+        services.AddSingleton<PlaybackObservationSource>();
+        services.AddSingleton<IPlaybackObservationSource>(sp => sp.GetRequiredService<PlaybackObservationSource>());
+        services.AddSingleton<ScrobblingPlaybackHook>();
+
+        // The remote server (004) that the app hosts over its library and player; its token lives
+        // in the credential store, its certificate and the certificate passwords in the app's folder.
+        services.AddSingleton<ISecureTokenStore, CredentialStoreTokenStore>();
+        services.AddSingleton<ICertificatePasswordStore>(
+            new FileBackedCertificatePasswordStore(System.IO.Path.Combine(profile.AppDataPath, "remote-server-passwords.json")));
+        services.AddSingleton(sp => new CertificateProvisioner(System.IO.Path.Combine(profile.AppDataPath, "remote-server.pfx"),
+            sp.GetRequiredService<ICertificatePasswordStore>(), sp.GetRequiredService<ILogger<CertificateProvisioner>>()));
+        services.AddSingleton<IHostPlayback>(sp => sp.GetRequiredService<PlaybackControlsViewModel>()
+            .CreateHostPlayback(sp.GetRequiredService<IUiDispatcher>(), sp.GetRequiredService<IPlaylistService>()));
+        services.AddPelvaZoRemoteServer();
 
         // Playback (010)
         services.AddSingleton<AudioOutputSettings>();
