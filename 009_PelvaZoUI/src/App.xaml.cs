@@ -74,6 +74,8 @@ public partial class App : Application
         // Scrobbling starts with the account link loaded; the hook lives as long as the app.
         await Services.GetRequiredService<ILastFmAccountSessionService>().InitializeAsync();
         Services.GetRequiredService<ScrobblingPlaybackHook>();
+        // The background workers (enrichment, AI suggestions, backups, similarity, discovery).
+        await Services.GetRequiredService<IBackgroundTaskCoordinator>().StartAsync();
         if (prefs?.RemoteServerEnabled == true) await StartRemoteServerAsync(prefs);
 
         await splash.UpdateStatusAsync("Ready to jam!", steps, steps);
