@@ -59,6 +59,14 @@ public partial class App : Application
         await splash.UpdateStatusAsync("Migrating the database", 5, steps);
         await AppComposition.MigrateDatabaseAsync(Services);
 
+        // In Remote mode the services are composed again over the stored pairing.
+        if (await AppComposition.ReadRemoteConnectionAsync(Services) is { } remote)
+        {
+            await ((ServiceProvider)Services).DisposeAsync();
+            Services = AppComposition.Build(profile, remote);
+        }
+        await AppComposition.StartAsync(Services);
+
         await splash.UpdateStatusAsync("Loading the library", 6, steps);
         // The theme saved in the preferences; a blank or unknown one falls back to dark.
         await using var db = await Services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>().CreateDbContextAsync();

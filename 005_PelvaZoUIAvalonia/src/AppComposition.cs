@@ -1,5 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.Logging;
 using PelvaZo.Data;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
@@ -8,6 +10,7 @@ using PelvaZo.Playback.LibVlc;
 using PelvaZo.Presentation.Columns;
 using PelvaZo.Presentation.ContextMenus;
 using PelvaZo.Remote.Client;
+using PelvaZo.Remote.Contracts;
 using PelvaZo.Services;
 using PelvaZo.Services.Events;
 using PelvaZo.Services.Scrobbling;
@@ -35,14 +38,15 @@ namespace PelvaZo.UI.Avalonia;
 /// </summary>
 internal static class AppComposition
 {
-    public static ServiceProvider Build(AppStorageProfile profile)
+    /// <param name="remote">The stored pairing when the app starts in Remote mode; null for Local.</param>
+    public static ServiceProvider Build(AppStorageProfile profile, PairingBlob? remote = null)
     {
         var services = new ServiceCollection();
-        Register(services, profile);
+        Register(services, profile, remote);
         return services.BuildServiceProvider();
     }
 
-    public static void Register(IServiceCollection services, AppStorageProfile profile)
+    public static void Register(IServiceCollection services, AppStorageProfile profile, PairingBlob? remote = null)
     {
         services.AddLogging();
 
@@ -84,9 +88,18 @@ internal static class AppComposition
         services.AddSingleton<IPlaylistGenerationBackgroundService, RemotePlaylistGenerationBackgroundService>();
         services.AddSingleton<IPlaylistImportExportService, PlaylistImportExportService>();
         services.AddSingleton<INetworkDiscoveryService, NetworkDiscoveryService>();
-        services.AddSingleton<ILastFmAccountSessionService, LastFmAccountSessionService>();
         services.AddSingleton<LibraryReconstructionService>();
         services.AddSingleton<PlaylistAddWorkflow>();
+
+        // Remote mode (002 through Hosting) in place of the local library, playlists and plays.
+        if (remote is not null)
+            services.AddRemoteMode(remote);
+
+        // Scrobbling (007): the player's observations reach Last.fm through the hook.
+        services.TryAddSingleton(TimeProvider.System);
+        services.AddSingleton<PlaybackObservationSource>();
+        services.AddSingleton<IPlaybackObservationSource>(sp => sp.GetRequiredService<PlaybackObservationSource>());
+        services.AddSingleton<ScrobblingPlaybackHook>();
 
         // Avalonia services
         services.AddSingleton<IUiDispatcher, AvaloniaUiDispatcher>();
@@ -116,6 +129,41 @@ internal static class AppComposition
         services.AddTransient<SettingsViewModel>();
         services.AddSingleton<MainWindowViewModel>();
         services.AddSingleton<MainWindow>();
+    }
+
+    /// <summary>
+    /// The stored pairing when the preferences say Remote and a pairing is stored (as the
+    /// Connect-to-remote dialog leaves them); otherwise null, and the app stays local.
+    /// </summary>
+    public static async Task<PairingBlob?> ReadRemoteConnectionAsync(IServiceProvider services)
+    {
+        await using var db = await services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>().CreateDbContextAsync();
+        var mode = await db.UserPreferences.AsNoTracking().OrderBy(p => p.Id).Select(p => p.ConnectionMode).FirstOrDefaultAsync();
+        return string.Equals(mode, "Remote", StringComparison.OrdinalIgnoreCase)
+            ? services.GetRequiredService<IRemoteConnectionStore>().TryLoad()
+            : null;
+    }
+
+    /// <summary>
+    /// Starts what runs beside the windows: the Last.fm account state and the scrobbling hook,
+    /// and in Remote mode the hub session. A server that cannot be reached leaves the session
+    /// disconnected, which the window's remote status shows.
+    /// </summary>
+    public static async Task StartAsync(IServiceProvider services)
+    {
+        await services.GetRequiredService<ILastFmAccountSessionService>().InitializeAsync();
+        services.GetRequiredService<ScrobblingPlaybackHook>();
+        if (services.GetService<IRemoteSession>() is not { } session)
+            return;
+        services.GetRequiredService<Presentation.ViewModels.RemoteSessionPresentationState>();
+        try
+        {
+            await session.StartAsync();
+        }
+        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
+        {
+            services.GetRequiredService<ILogger<ServiceProvider>>().LogWarning(ex, "The remote server could not be reached");
+        }
     }
 
     /// <summary>Brings the app's database to the latest migration, creating it on first start.</summary>

@@ -37,16 +37,19 @@ public static class CredentialStoreFactory
     }
 }
 
-/// <summary>One JSON object of "resource/account" keys, rewritten whole on every change.</summary>
+/// <summary>
+/// One JSON object of "resource/account" keys, rewritten whole on every change. Callers block on
+/// these tasks (from the UI thread too), so no continuation waits for the caller's context.
+/// </summary>
 public sealed class FileCredentialStore(string path) : ICredentialStore
 {
     private readonly SemaphoreSlim _lock = new(1, 1);
 
     public async Task<string?> GetAsync(string resource, string account, CancellationToken cancellationToken = default)
-        => (await ReadAsync(cancellationToken)).GetValueOrDefault(Key(resource, account));
+        => (await ReadAsync(cancellationToken).ConfigureAwait(false)).GetValueOrDefault(Key(resource, account));
 
     public async Task<bool> ExistsAsync(string resource, string account, CancellationToken cancellationToken = default)
-        => (await ReadAsync(cancellationToken)).ContainsKey(Key(resource, account));
+        => (await ReadAsync(cancellationToken).ConfigureAwait(false)).ContainsKey(Key(resource, account));
 
     public Task SetAsync(string resource, string account, string secret, CancellationToken cancellationToken = default)
         => ChangeAsync(values => values[Key(resource, account)] = secret, cancellationToken);
@@ -58,21 +61,21 @@ public sealed class FileCredentialStore(string path) : ICredentialStore
 
     private async Task<Dictionary<string, string>> ReadAsync(CancellationToken ct)
     {
-        await _lock.WaitAsync(ct);
-        try { return await LoadAsync(ct); }
+        await _lock.WaitAsync(ct).ConfigureAwait(false);
+        try { return await LoadAsync(ct).ConfigureAwait(false); }
         finally { _lock.Release(); }
     }
 
     private async Task ChangeAsync(Action<Dictionary<string, string>> change, CancellationToken ct)
     {
-        await _lock.WaitAsync(ct);
+        await _lock.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            var values = await LoadAsync(ct);
+            var values = await LoadAsync(ct).ConfigureAwait(false);
             change(values);
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             var temp = path + ".tmp";
-            await File.WriteAllTextAsync(temp, JsonSerializer.Serialize(values), ct);
+            await File.WriteAllTextAsync(temp, JsonSerializer.Serialize(values), ct).ConfigureAwait(false);
             if (!OperatingSystem.IsWindows())
                 File.SetUnixFileMode(temp, UnixFileMode.UserRead | UnixFileMode.UserWrite);
             File.Move(temp, path, overwrite: true);
@@ -84,7 +87,7 @@ public sealed class FileCredentialStore(string path) : ICredentialStore
     {
         // An unreadable file throws rather than reading as empty, so no later write replaces it.
         return File.Exists(path)
-            ? JsonSerializer.Deserialize<Dictionary<string, string>>(await File.ReadAllTextAsync(path, ct)) ?? new()
+            ? JsonSerializer.Deserialize<Dictionary<string, string>>(await File.ReadAllTextAsync(path, ct).ConfigureAwait(false)) ?? new()
             : new();
     }
 }

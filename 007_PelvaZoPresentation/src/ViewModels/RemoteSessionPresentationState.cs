@@ -9,7 +9,7 @@ namespace PelvaZo.Presentation.ViewModels;
 /// Mirrors an IRemoteSession as bindable state; subscribes to session events in the constructor, so
 /// Dispose must be called to detach them.
 /// </summary>
-public sealed class RemoteSessionPresentationState : ObservableObject, IDisposable
+public sealed class RemoteSessionPresentationState : ObservableObject, IRemoteWriteGate, IDisposable
 {
     private readonly IRemoteSession _session;
     private readonly RemoteClient _client;
@@ -48,7 +48,7 @@ public sealed class RemoteSessionPresentationState : ObservableObject, IDisposab
 
             OnPropertyChanged(nameof(IsConnected));
             OnPropertyChanged(nameof(IsReconnecting));
-            OnPropertyChanged(nameof(WritesEnabled));
+            OnPropertyChanged(nameof(WritesEnabled)); WritesEnabledChanged?.Invoke(WritesEnabled);
             OnPropertyChanged(nameof(ConnectionState));
             OnPropertyChanged(nameof(StatusText));
         }
@@ -62,6 +62,8 @@ public sealed class RemoteSessionPresentationState : ObservableObject, IDisposab
     public bool IsReconnecting => HubState == HubConnectionState.Reconnecting;
 
     public bool WritesEnabled => IsConnected;
+
+    public event Action<bool>? WritesEnabledChanged;
 
     public RemoteConnectionState ConnectionState
     {
@@ -249,7 +251,7 @@ public sealed class RemoteSessionPresentationState : ObservableObject, IDisposab
         // One-way: nothing in this class clears the revoked flag.
         _isRevoked = true;
         OnPropertyChanged(nameof(IsConnected));
-        OnPropertyChanged(nameof(WritesEnabled));
+        OnPropertyChanged(nameof(WritesEnabled)); WritesEnabledChanged?.Invoke(WritesEnabled);
         OnPropertyChanged(nameof(ConnectionState));
         OnPropertyChanged(nameof(StatusText));
     }
