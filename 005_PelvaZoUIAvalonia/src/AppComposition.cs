@@ -93,7 +93,11 @@ internal static class AppComposition
 
         // Remote mode (002 through Hosting) in place of the local library, playlists and plays.
         if (remote is not null)
+        {
             services.AddRemoteMode(remote);
+            // The server's tracks are read through the client that carries the device token.
+            services.AddSingleton<IAudioPlayer>(sp => new LibVlcAudioPlayer(sp.GetRequiredService<LibVlcPlayerFactory>(), sp.GetRequiredService<RemoteClient>().Http));
+        }
 
         // Scrobbling (007): the player's observations reach Last.fm through the hook.
         services.TryAddSingleton(TimeProvider.System);

@@ -18,6 +18,9 @@ public sealed class LibVlcAudioPlayer : IAudioPlayer
     private readonly float[] _eqGains = new float[10];
     private readonly object _sync = new();
     private Media? _media;
+    private MediaInput? _input;
+    private readonly HttpClient? _http;
+    private long _requests;
     private string? _currentFilePath;
     private TimeSpan _startPosition;
     private bool _started;
@@ -26,9 +29,13 @@ public sealed class LibVlcAudioPlayer : IAudioPlayer
     private long _generation;
     private bool _disposed;
 
-    public LibVlcAudioPlayer(LibVlcPlayerFactory factory)
+    /// <param name="httpClient">When given, http(s) tracks are fetched through it (a client that
+    /// sends the remote server's token and pins its certificate) and played from memory; without
+    /// it LibVLC opens the URL itself.</param>
+    public LibVlcAudioPlayer(LibVlcPlayerFactory factory, HttpClient? httpClient = null)
     {
         _factory = factory;
+        _http = httpClient;
         _player = factory.CreateMediaPlayer();
         _player.TimeChanged += OnTimeChanged;
         _player.EndReached += OnEndReached;
@@ -99,14 +106,15 @@ public sealed class LibVlcAudioPlayer : IAudioPlayer
     public Task PlayAsync(string filePath, string? fileFormat = null)
         => PlayFromPositionAsync(filePath, TimeSpan.Zero, fileFormat);
 
-    public Task PlayFromPositionAsync(string filePath, TimeSpan startPosition, string? fileFormat = null)
+    public async Task PlayFromPositionAsync(string filePath, TimeSpan startPosition, string? fileFormat = null)
     {
+        var (request, input) = await FetchAsync(filePath).ConfigureAwait(false);
         lock (_sync)
         {
-            Load(filePath, startPosition);
+            if (request != _requests) return;
+            Load(filePath, startPosition, input);
             Start();
         }
-        return Task.CompletedTask;
     }
 
     /// <summary>
@@ -115,9 +123,11 @@ public sealed class LibVlcAudioPlayer : IAudioPlayer
     public async Task PrepareAsync(string filePath, TimeSpan startPosition, string? fileFormat = null)
     {
         Media media;
+        var (request, input) = await FetchAsync(filePath).ConfigureAwait(false);
         lock (_sync)
         {
-            media = Load(filePath, startPosition);
+            if (request != _requests) return;
+            media = Load(filePath, startPosition, input);
             State = AudioPlayerState.Paused;
         }
         await media.Parse(IsUrl(filePath) ? MediaParseOptions.ParseNetwork : MediaParseOptions.ParseLocal)
@@ -167,7 +177,7 @@ public sealed class LibVlcAudioPlayer : IAudioPlayer
             var target = position < TimeSpan.Zero ? TimeSpan.Zero : position;
             // LibVLC seeks only a started track; a prepared one is loaded again at the new start.
             if (_started) _player.Time = (long)target.TotalMilliseconds;
-            else Load(_currentFilePath, target);
+            else Load(_currentFilePath, target, _input);
         }
     }
 
@@ -188,11 +198,33 @@ public sealed class LibVlcAudioPlayer : IAudioPlayer
     public float GetEqualizerBand(int bandIndex)
         => bandIndex < 0 || bandIndex >= _eqGains.Length ? 0f : _eqGains[bandIndex];
 
-    private Media Load(string filePath, TimeSpan startPosition)
+    /// <summary>
+    /// Reads an http(s) track whole through the client, when there is one; the number tells a
+    /// later request apart, whose track wins. A failed read is reported as a playback error.
+    /// </summary>
+    private async Task<(long Request, MediaInput? Input)> FetchAsync(string filePath)
+    {
+        var request = Interlocked.Increment(ref _requests);
+        if (_http is null || !IsUrl(filePath)) return (request, null);
+        try
+        {
+            var bytes = await _http.GetByteArrayAsync(new Uri(filePath)).ConfigureAwait(false);
+            return (request, new StreamMediaInput(new MemoryStream(bytes, writable: false)));
+        }
+        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
+        {
+            PlaybackError?.Invoke(this, new PlaybackErrorEventArgs(filePath, "PlaybackFailed", ex));
+            return (0, null);
+        }
+    }
+
+    private Media Load(string filePath, TimeSpan startPosition, MediaInput? input = null)
     {
         _generation++;
         _player.Stop();
-        var media = IsUrl(filePath)
+        var media = input is not null
+            ? new Media(_factory.LibVLC, input)
+            : IsUrl(filePath)
             ? new Media(_factory.LibVLC, new Uri(filePath))
             : new Media(_factory.LibVLC, filePath, FromType.FromPath);
         if (startPosition > TimeSpan.Zero)
@@ -200,6 +232,8 @@ public sealed class LibVlcAudioPlayer : IAudioPlayer
         _player.Media = media;
         _media?.Dispose();
         _media = media;
+        if (!ReferenceEquals(_input, input)) _input?.Dispose();
+        _input = input;
         _currentFilePath = filePath;
         _startPosition = startPosition;
         _started = false;
@@ -268,6 +302,7 @@ public sealed class LibVlcAudioPlayer : IAudioPlayer
             _player.Stop();
             _player.Dispose();
             _media?.Dispose();
+            _input?.Dispose();
             _equalizer.Dispose();
         }
     }

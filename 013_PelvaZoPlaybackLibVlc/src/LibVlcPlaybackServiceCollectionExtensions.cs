@@ -10,7 +10,7 @@ public static class LibVlcPlaybackServiceCollectionExtensions
         // The container hands out the process-wide instance, so disposing it also clears Instance
         // and the next access builds a new engine.
         services.AddSingleton<LibVlcPlayerFactory>(_ => LibVlcPlayerFactory.Instance);
-        services.AddSingleton<IAudioPlayer, LibVlcAudioPlayer>();
+        services.AddSingleton<IAudioPlayer>(sp => new LibVlcAudioPlayer(sp.GetRequiredService<LibVlcPlayerFactory>()));
         services.AddSingleton<IWaveformService, LibVlcWaveformService>();
         return services;
     }
