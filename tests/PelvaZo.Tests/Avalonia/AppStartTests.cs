@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PelvaZo.Data;
 using PelvaZo.Domain.Models;
+using PelvaZo.Presentation.Services;
 using PelvaZo.Presentation.Storage;
 using PelvaZo.UI.Avalonia;
 using PelvaZo.UI.Avalonia.ViewModels;
@@ -30,6 +31,7 @@ public sealed class AppStartTests : IAsyncLifetime
         _services = AppComposition.Build(new AppStorageProfile("Test", _root.FullName, _root.FullName, string.Empty));
         _services.GetRequiredService<DevelopmentStorageBootstrapper>().EnsureInitialized();
         await AppComposition.MigrateDatabaseAsync(_services);
+        await AppComposition.StartAsync(_services);
     });
 
     [Fact]
@@ -42,6 +44,9 @@ public sealed class AppStartTests : IAsyncLifetime
         window.Show();
 
         Assert.Same(_services.GetRequiredService<MainWindowViewModel>(), window.DataContext);
+        // The player's observations reach the scrobbling hook through one source.
+        Assert.Same(_services.GetRequiredService<PlaybackObservationSource>(), _services.GetRequiredService<IPlaybackObservationSource>());
+        Assert.NotNull(_services.GetRequiredService<ScrobblingPlaybackHook>());
         window.Close();
     });
 
