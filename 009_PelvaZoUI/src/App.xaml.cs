@@ -54,35 +54,62 @@ public partial class App : Application
         const int steps = 4;
         await splash.UpdateStatusAsync("Configuring services", 1, steps);
         var profile = AppStorageProfileResolver.Resolve(AppContext.BaseDirectory);
-        var services = new ServiceCollection();
-        Register(services, profile);
-        Services = services.BuildServiceProvider();
+        var services = Build(profile, null);
+        Services = services;
 
         await splash.UpdateStatusAsync("Migrating the database", 2, steps);
         // The data and log folders exist before the database opens in them.
         Services.GetRequiredService<DevelopmentStorageBootstrapper>().EnsureInitialized();
-        var factory = Services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>();
         UserPreferences? prefs;
-        await using (var db = await factory.CreateDbContextAsync())
+        await using (var db = await Services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>().CreateDbContextAsync())
         {
             await db.Database.MigrateAsync();
-            await splash.UpdateStatusAsync("Loading your groove", 3, steps);
             prefs = await db.UserPreferences.AsNoTracking().OrderBy(p => p.Id).FirstOrDefaultAsync();
-            Services.GetRequiredService<IThemeService>().ApplyTheme(prefs?.Theme ?? string.Empty);
         }
 
+        // Remote mode, as the Connect-to-remote dialog saves it with its pairing: the services are
+        // composed again over the paired server.
+        var pairing = string.Equals(prefs?.ConnectionMode, "Remote", StringComparison.OrdinalIgnoreCase)
+            ? Services.GetRequiredService<IRemoteConnectionStore>().TryLoad()
+            : null;
+        if (pairing is not null)
+        {
+            await services.DisposeAsync();
+            Services = Build(profile, pairing);
+        }
+
+        await splash.UpdateStatusAsync("Loading your groove", 3, steps);
+        Services.GetRequiredService<IThemeService>().ApplyTheme(prefs?.Theme ?? string.Empty);
         // Scrobbling starts with the account link loaded; the hook lives as long as the app.
         await Services.GetRequiredService<ILastFmAccountSessionService>().InitializeAsync();
         Services.GetRequiredService<ScrobblingPlaybackHook>();
         // The background workers (enrichment, AI suggestions, backups, similarity, discovery).
         await Services.GetRequiredService<IBackgroundTaskCoordinator>().StartAsync();
-        if (prefs?.RemoteServerEnabled == true) await StartRemoteServerAsync(prefs);
+        if (pairing is not null) await StartRemoteSessionAsync();
+        else if (prefs?.RemoteServerEnabled == true) await StartRemoteServerAsync(prefs);
 
         await splash.UpdateStatusAsync("Ready to jam!", steps, steps);
         var window = Services.GetRequiredService<MainWindow>();
         MainWindow = window;
         window.Show();
         splash.Close();
+    }
+
+    /// <summary>
+    /// Connects the hub session to the paired server; one that cannot be reached leaves the
+    /// session disconnected, which the window's remote status shows.
+    /// </summary>
+    private async Task StartRemoteSessionAsync()
+    {
+        Services.GetRequiredService<RemoteSessionPresentationState>();
+        try
+        {
+            await Services.GetRequiredService<IRemoteSession>().StartAsync();
+        }
+        catch (Exception ex) when (ex is System.Net.Http.HttpRequestException or OperationCanceledException)
+        {
+            Services.GetRequiredService<ILogger<App>>().LogWarning(ex, "The remote server could not be reached.");
+        }
     }
 
     /// <summary>
@@ -112,6 +139,16 @@ public partial class App : Application
         {
             Services.GetRequiredService<ILogger<App>>().LogError(ex, "The remote server did not start.");
         }
+    }
+
+    private static ServiceProvider Build(AppStorageProfile profile, PairingBlob? pairing)
+    {
+        var services = new ServiceCollection();
+        Register(services, profile);
+        // Remote mode (002 through Hosting): the paired server's library, playlists and plays in
+        // place of the local ones.
+        if (pairing is not null) services.AddRemoteMode(pairing);
+        return services.BuildServiceProvider();
     }
 
     private static void Register(IServiceCollection services, AppStorageProfile profile)
@@ -178,7 +215,9 @@ public partial class App : Application
         // Playback (010)
         services.AddSingleton<AudioOutputSettings>();
         services.AddSingleton<IWavePlayerFactory, WasapiPlayerFactory>();
-        services.AddSingleton<IAudioPlayer, AudioPlayer>();
+        // In Remote mode the player reads the server's streams with the device token and pin.
+        services.AddSingleton<IAudioPlayer>(sp => new AudioPlayer(sp.GetRequiredService<IWavePlayerFactory>(),
+            sp.GetRequiredService<AudioOutputSettings>(), sp.GetService<RemoteClient>()?.Http));
         services.AddSingleton<INAudioOutputDeviceProvider, NAudioOutputDeviceProvider>();
         services.AddSingleton<IWaveformService, WaveformService>();
 
