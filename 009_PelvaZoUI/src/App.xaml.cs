@@ -86,13 +86,15 @@ public partial class App : Application
         // The background workers (enrichment, AI suggestions, backups, similarity, discovery).
         await Services.GetRequiredService<IBackgroundTaskCoordinator>().StartAsync();
         if (pairing is not null) await StartRemoteSessionAsync();
-        else if (prefs?.RemoteServerEnabled == true) await StartRemoteServerAsync(prefs);
 
         await splash.UpdateStatusAsync("Ready to jam!", steps, steps);
         var window = Services.GetRequiredService<MainWindow>();
         MainWindow = window;
         window.Show();
         splash.Close();
+        // After the window, so the playback view model that the server's player routes use is
+        // built on the UI thread.
+        if (pairing is null && prefs?.RemoteServerEnabled == true) await StartRemoteServerAsync(prefs);
     }
 
     /// <summary>
