@@ -61,33 +61,7 @@ internal static class AppComposition
         services.AddLibVlcPlayback();
 
         // Services (011)
-        services.AddSingleton<IDomainEventBus, InMemoryDomainEventBus>();
-        services.AddSingleton<IShuffleStrategy, CryptoShuffleStrategy>();
-        services.AddSingleton<ITagNormalizationService, TagNormalizationService>();
-        services.AddSingleton<SeedProfileBuilder>();
-        services.AddSingleton<IAiPlaylistCurationService, AiPlaylistCurationService>();
-        services.AddSingleton<IPlaylistGeneratorService, PlaylistGeneratorService>();
-        services.AddSingleton<IPromptToPlaylistService, PromptToPlaylistService>();
-        services.AddSingleton<ILocalArtworkResolver, LocalArtworkResolver>();
-        services.AddSingleton<IArtworkCacheService, ArtworkCacheService>();
-        services.AddSingleton<SemanticTrackSearchService>();
-        services.AddSingleton<ILibraryBrowseService, LibraryBrowseService>();
-        services.AddSingleton<FilterPresetService>();
-        services.AddSingleton<IPlayEventService, PlayEventService>();
-        services.AddSingleton<ILibraryFolderService, LibraryFolderService>();
-        services.AddSingleton<IPlaylistService, PlaylistService>();
-        services.AddSingleton<IQueueService, QueueService>();
-        services.AddSingleton<IPlaylistSessionService, PlaylistSessionService>();
-        services.AddSingleton<IPlaybackStateService, PlaybackStateService>();
-        services.AddSingleton<ITrackFavoriteService, TrackFavoriteService>();
-        services.AddSingleton<ITrackRatingService, TrackRatingService>();
-        services.AddSingleton<ITrackRemovalService, TrackRemovalService>();
-        services.AddSingleton<IArtistCompilationService, ArtistCompilationService>();
-        services.AddSingleton<ISemanticTrackSearchService>(sp => sp.GetRequiredService<SemanticTrackSearchService>());
-        // The background runner takes any generator and playlist service, so it serves the local ones too.
-        services.AddSingleton<IPlaylistGenerationBackgroundService, RemotePlaylistGenerationBackgroundService>();
-        services.AddSingleton<IPlaylistImportExportService, PlaylistImportExportService>();
-        services.AddSingleton<INetworkDiscoveryService, NetworkDiscoveryService>();
+        services.AddDesktopLibraryServices();
         services.AddSingleton<LibraryReconstructionService>();
         services.AddSingleton<PlaylistAddWorkflow>();
 

@@ -166,35 +166,10 @@ public partial class App : Application
         services.AddPlaylistExportWriter();
 
         // Services (011) that the view models take; the Spotify connection is the stand-in.
-        services.AddSingleton<IDomainEventBus, InMemoryDomainEventBus>();
-        services.AddSingleton<IShuffleStrategy, CryptoShuffleStrategy>();
-        services.AddSingleton<ITagNormalizationService, TagNormalizationService>();
-        services.AddSingleton<SeedProfileBuilder>();
-        services.AddSingleton<IAiPlaylistCurationService, AiPlaylistCurationService>();
-        services.AddSingleton<IPlaylistGeneratorService, PlaylistGeneratorService>();
-        services.AddSingleton<IPromptToPlaylistService, PromptToPlaylistService>();
-        services.AddSingleton<ILocalArtworkResolver, LocalArtworkResolver>();
-        services.AddSingleton<IArtworkCacheService, ArtworkCacheService>();
-        services.AddSingleton<ISemanticTrackSearchService, SemanticTrackSearchService>();
-        services.AddSingleton<ILibraryBrowseService, LibraryBrowseService>();
-        services.AddSingleton<FilterPresetService>();
-        services.AddSingleton<IPlayEventService, PlayEventService>();
-        services.AddSingleton<ILibraryFolderService, LibraryFolderService>();
-        services.AddSingleton<IPlaylistService, PlaylistService>();
-        services.AddSingleton<IQueueService, QueueService>();
-        services.AddSingleton<IPlaylistSessionService, PlaylistSessionService>();
-        services.AddSingleton<IPlaybackStateService, PlaybackStateService>();
-        services.AddSingleton<ITrackFavoriteService, TrackFavoriteService>();
-        services.AddSingleton<ITrackRatingService, TrackRatingService>();
-        services.AddSingleton<ITrackRemovalService, TrackRemovalService>();
-        services.AddSingleton<IArtistCompilationService, ArtistCompilationService>();
+        services.AddDesktopLibraryServices();
         services.AddSingleton<IDuplicateTrackDetectionService, TrackDuplicateDetectionService>();
-        // The background runner takes any generator and playlist service, so it serves the local ones too.
-        services.AddSingleton<IPlaylistGenerationBackgroundService, RemotePlaylistGenerationBackgroundService>();
-        services.AddSingleton<IPlaylistImportExportService, PlaylistImportExportService>();
-        services.AddSingleton<INetworkDiscoveryService, NetworkDiscoveryService>();
-        services.AddSingleton<PlaylistAddWorkflow>();
         services.AddSingleton<ISpotifyConnectorService, UnconnectedSpotifyConnector>();
+        services.AddSingleton<PlaylistAddWorkflow>();
 
         // Last.fm scrobbling (007): the hook watches the player through the observation source
         // that the playback controls report to.

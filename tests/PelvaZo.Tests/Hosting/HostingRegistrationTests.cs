@@ -17,7 +17,8 @@ public sealed class HostingRegistrationTests : IDisposable
             .AddPelvaZoCredentialStorage()
             .AddDesktopBackgroundTasks()
             .AddPlaylistExportWriter()
-            .AddFavoritesExportInfrastructure();
+            .AddFavoritesExportInfrastructure()
+            .AddDesktopLibraryServices();
         var services = new ServiceCollection().AddLogging();
         foreach (var descriptor in hosting) services.Add(descriptor);
 
