@@ -486,22 +486,7 @@ public partial class MetadataEnrichmentService
                 ExplanationText = row.ExplanationText,
                 FetchedAt = row.FetchedAt,
                 ProposedData = proposed,
-                CurrentSnapshot = new TrackSnapshot(
-                    track.Bpm, track.EnergyLevel, track.Brightness, track.Warmth, track.DistortionLevel, track.DynamicRange,
-                    track.VocalProminence,
-                    track.Genres.Select(g => g.Genre).ToList(),
-                    track.Moods.Select(m => m.Mood).ToList(),
-                    track.Themes.Select(t => t.Theme).ToList(),
-                    track.Instruments.Select(i => i.Instrument).ToList(),
-                    track.VocalCharacteristics?.VocalGender,
-                    track.VocalCharacteristics?.VocalStyle,
-                    track.ProductionStyle?.ProductionStyle,
-                    track.Subgenres.Select(s => s.Subgenre).ToList(),
-                    track.VocalCharacteristics?.VocalProminence,
-                    track.ProductionStyle?.ProductionQuality,
-                    track.Language,
-                    track.MusicVideoUrl,
-                    track.ArtworkUrl),
+                CurrentSnapshot = SnapshotOf(track),
             });
         }
         return pending;
@@ -526,4 +511,22 @@ public partial class MetadataEnrichmentService
         bool ShouldRetryAfterCooldown = false,
         bool Skipped = false,
         string? Error = null);
+
+    /// <summary>The track's current values, as a proposal's review compares them.</summary>
+    private static TrackSnapshot SnapshotOf(Track track) => new(
+        track.Bpm, track.EnergyLevel, track.Brightness, track.Warmth, track.DistortionLevel, track.DynamicRange,
+        track.VocalProminence,
+        track.Genres.Select(g => g.Genre).ToList(),
+        track.Moods.Select(m => m.Mood).ToList(),
+        track.Themes.Select(t => t.Theme).ToList(),
+        track.Instruments.Select(i => i.Instrument).ToList(),
+        track.VocalCharacteristics?.VocalGender,
+        track.VocalCharacteristics?.VocalStyle,
+        track.ProductionStyle?.ProductionStyle,
+        track.Subgenres.Select(s => s.Subgenre).ToList(),
+        track.VocalCharacteristics?.VocalProminence,
+        track.ProductionStyle?.ProductionQuality,
+        track.Language,
+        track.MusicVideoUrl,
+        track.ArtworkUrl);
 }

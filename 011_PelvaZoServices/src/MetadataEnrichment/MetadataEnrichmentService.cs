@@ -184,27 +184,7 @@ namespace PelvaZo.Services.MetadataEnrichment;
 
                     if (beforeTrack is not null)
                     {
-                        beforeSnapshot = new TrackSnapshot(
-                            beforeTrack.Bpm,
-                            beforeTrack.EnergyLevel,
-                            beforeTrack.Brightness,
-                            beforeTrack.Warmth,
-                            beforeTrack.DistortionLevel,
-                            beforeTrack.DynamicRange,
-                            beforeTrack.VocalProminence,
-                            beforeTrack.Genres.Select(g => g.Genre).ToList(),
-                            beforeTrack.Moods.Select(m => m.Mood).ToList(),
-                            beforeTrack.Themes.Select(th => th.Theme).ToList(),
-                            beforeTrack.Instruments.Select(i => i.Instrument).ToList(),
-                            beforeTrack.VocalCharacteristics?.VocalGender,
-                            beforeTrack.VocalCharacteristics?.VocalStyle,
-                            beforeTrack.ProductionStyle?.ProductionStyle,
-                            beforeTrack.Subgenres.Select(s => s.Subgenre).ToList(),
-                            beforeTrack.VocalCharacteristics?.VocalProminence,
-                            beforeTrack.ProductionStyle?.ProductionQuality,
-                            beforeTrack.Language,
-                            beforeTrack.MusicVideoUrl,
-                            beforeTrack.ArtworkUrl);
+                        beforeSnapshot = SnapshotOf(beforeTrack);
                     }
                 }
 
