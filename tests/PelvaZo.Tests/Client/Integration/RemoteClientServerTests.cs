@@ -228,10 +228,15 @@ public sealed class RemoteClientServerTests(LibraryServer server)
         string[] netns = ["-n", "sh", "-c", "ip link set lo up multicast on && ip route add 224.0.0.0/4 dev lo && exec \"$@\"", "sh", "dotnet"];
         for (var i = 0; i < netns.Length; i++) start.ArgumentList.Insert(i, netns[i]);
         using var advertiser = Process.Start(start)!;
-        advertiser.OutputDataReceived += (_, _) => { };
-        advertiser.ErrorDataReceived += (_, _) => { };
+        var log = new System.Text.StringBuilder();
+        advertiser.OutputDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
+        advertiser.ErrorDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
         advertiser.BeginOutputReadLine();
         advertiser.BeginErrorReadLine();
+        // Until unshare has made its namespace, /proc/<pid>/ns/net still names this process's own.
+        string NetNs(string pid) => File.ResolveLinkTarget($"/proc/{pid}/ns/net", false)!.Name;
+        for (var wait = 0; wait < 200 && !advertiser.HasExited && NetNs(advertiser.Id.ToString()) == NetNs("self"); wait++)
+            await Task.Delay(50);
         IReadOnlyList<PelvaZo.Remote.Client.DiscoveredServer> found = [];
         var discovery = new ServerDiscoveryService(new ConnectivityService(server.Db));
         var joined = -1;
@@ -243,7 +248,7 @@ public sealed class RemoteClientServerTests(LibraryServer server)
             joined = setns((int)ns.DangerousGetHandle(), 0x40000000);
             try
             {
-                for (var attempt = 0; joined == 0 && attempt < 20 && found.Count == 0 && !advertiser.HasExited; attempt++)
+                for (var attempt = 0; joined == 0 && attempt < 30 && found.Count == 0 && !advertiser.HasExited; attempt++)
                     found = discovery.DiscoverAsync(TimeSpan.FromSeconds(1)).GetAwaiter().GetResult();
             }
             catch (Exception e) { failure = e; }
@@ -254,7 +259,8 @@ public sealed class RemoteClientServerTests(LibraryServer server)
 
         Assert.Equal(0, joined);
         Assert.Null(failure);
-        var discovered = Assert.Single(found);
+        Assert.True(found.Count == 1, $"{found.Count} servers found; the advertiser printed:\n{log}");
+        var discovered = found[0];
         Assert.Equal(($"PelvaZo on {Environment.MachineName}", new Uri($"https://127.0.0.1:{port}"), 1), (discovered.DisplayName, discovered.Endpoint, discovered.ApiMajor));
     }
 }
