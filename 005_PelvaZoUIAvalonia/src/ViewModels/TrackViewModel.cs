@@ -4,7 +4,7 @@ using PelvaZo.Presentation.ViewModels;
 
 namespace PelvaZo.UI.Avalonia.ViewModels;
 
-public partial class TrackViewModel : ObservableObject
+public partial class TrackViewModel : ObservableObject, IPlaybackTrackRow
 {
     public ReplayGainTrack PlaybackGainMetadata { get; }
 

@@ -9,55 +9,16 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace PelvaZo.UI.ViewModels;
 
-public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
+partial class PlaybackControlsViewModel
 {
     /// <summary>
     /// A track number that does not parse becomes null. A missing duration becomes zero.
     /// </summary>
-    private static PlaybackTrackSnapshot Snapshot(TrackViewModel track) => new(track.Id, track.Title, track.Artist, track.Album,
+    protected override PlaybackTrackSnapshot Snapshot(TrackViewModel track) => new(track.Id, track.Title, track.Artist, track.Album,
         track.AlbumArtist, int.TryParse(track.TrackNumber, out var n) ? n : null,
         TimeSpan.FromMilliseconds(track.DurationMs ?? 0));
 
-    private void PauseLocalAudio()
-    {
-        if (_playbackObservations?.CurrentHandle is { } handle) _playbackObservations.Pause(handle);
-        _audioPlayer.Pause();
-    }
-
-    private void ResumeLocalAudio()
-    {
-        _audioPlayer.Resume();
-        // Resume reverses Pause's order: audio before observations here, observations before audio
-        // there.
-        if (_playbackObservations?.CurrentHandle is { } handle) _playbackObservations.Resume(handle);
-    }
-
-    private void StopLocalAudio()
-    {
-        _playbackObservations?.Stop();
-        _audioPlayer.Stop();
-    }
-
-    private async Task ChooseQueueItemAsync(int queueItemId, TrackViewModel track, Func<Task> save, IReadOnlyList<(int Id, QueueItemStatus Status)> changed)
-    {
-        Interlocked.Increment(ref _audioStartVersion);
-        ResetGaplessSequence();
-        _currentQueueItemId = queueItemId;
-        PresentQueueTrack(track);
-        await SaveQueueAsync(save, changed);
-    }
-
-    private async Task SaveQueueAsync(Func<Task> save, IReadOnlyList<(int Id, QueueItemStatus Status)> changed)
-    {
-        try { await save(); }
-        catch (Exception ex) { _notifications.Show("The play queue could not be saved: " + ex.Message, NotificationType.Warning, 5000); }
-        // Status events and the label update happen even when the save failed. The UI reflects the
-        // choice, and a warning reports the failure.
-        foreach (var (id, status) in changed) QueueItemStatusChanged?.Invoke(id, status);
-        UpdatePlaybackContextLabel();
-    }
-
-    private Task SwitchToQueueItemAsync(int queueItemId, TrackViewModel track, Func<Task> save)
+    protected override Task SwitchToQueueItemAsync(int queueItemId, TrackViewModel track, Func<Task> save)
     {
         var previous = _currentQueueItemId;
         SetContextMode(PlaybackContextMode.Queue);
@@ -74,7 +35,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         return ChooseQueueItemAsync(queueItemId, track, save, changed);
     }
 
-    private async Task StartQueueItemAsync(TrackViewModel track)
+    protected override async Task StartQueueItemAsync(TrackViewModel track)
     {
         // Only the still-current track whose load has not started may start. A later choice or an
         // earlier start makes this call a no-op.
@@ -90,7 +51,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
 
     /// <summary>Persists a paused state when local playback is shown as playing but the engine has stopped
     /// and no track load is pending.</summary>
-    private async Task SettlePlaybackAsync()
+    protected override async Task SettlePlaybackAsync()
     {
         // This applies only to local playback shown as playing, with no pending load and the
         // engine stopped.
@@ -99,12 +60,10 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         await PersistStateAsync(isPaused: true);
     }
 
-    private SettleOnExit SettleWhenDone() => new(this);
-
     /// <summary>Marks the current item completed or skipped, makes the first pending item after it current (or,
     /// when the session repeats, the queue head after resetting every item to pending) and starts it. Ends
     /// playback when nothing follows.</summary>
-    private async Task AdvanceQueueAsync(bool wasSkipped, Func<bool> superseded)
+    protected override async Task AdvanceQueueAsync(bool wasSkipped, Func<bool> superseded)
     {
         TrackViewModel? chosen = null;
         Task? ending = null;
@@ -163,7 +122,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
 
     /// <summary>Goes back to the nearest earlier queue item that is marked completed or playing and starts it.
     /// Does nothing when there is no such item.</summary>
-    private async Task PreviousQueueItemAsync(long request)
+    protected override async Task PreviousQueueItemAsync(long request)
     {
         TrackViewModel? track;
         await _queueChanges.WaitAsync();
@@ -191,38 +150,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         await StartQueueItemAsync(track);
     }
 
-    public event Action? HostQueueChanged;
-
-    public int? CurrentPlayingQueueItemId => IsHostSelected
-        ? _hostSnapshot is { State: "stopped" } ? null : _hostSnapshot?.QueueItemId
-        : _currentQueueItemId;
-
-    public bool HasHostPlayback => _hasHostPlayback;
-    public bool IsHostSelected => _selectedPlaybackDestination == 1;
-    public bool PlaybackControlsEnabled => !IsHostSelected || _hostAvailable;
-    public NowPlayingViewModel NowPlaying => IsHostSelected && _hostNowPlaying is not null ? _hostNowPlaying : _nowPlaying;
-
-    public int SelectedPlaybackDestination
-    {
-        get => _selectedPlaybackDestination;
-        set
-        {
-            // Only 0 and 1 are accepted. 1 requires host playback, and setting the current value
-            // again changes nothing.
-            if (value is < 0 or > 1
-                || value == 1 && !HasHostPlayback
-                || value == _selectedPlaybackDestination) return;
-            // Gapless lookahead is dropped before the switch so a preloaded local track does not
-            // carry over.
-            InvalidateGaplessLookahead();
-            _selectedPlaybackDestination = value;
-            NotifyPlaybackPresentation();
-            HostQueueChanged?.Invoke();
-            if (IsHostSelected) _ = RefreshHostAsync();
-        }
-    }
-
-    private void ConfigureHostPlayback(IServiceProvider services)
+    protected override void ConfigureHostPlayback(IServiceProvider services)
     {
         _hostClient = services.GetService<RemoteClient>();
         _hostSession = services.GetService<IRemoteSession>();
@@ -257,7 +185,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
             _ = OnUiAsync(async () => { _hostSnapshot = null; await RefreshHostAsync(); });
     }
 
-    private async Task OnUiAsync(Func<Task> action)
+    protected override async Task OnUiAsync(Func<Task> action)
     {
         // Once the host lifetime is cancelled, late callbacks are dropped.
         if (_hostLifetime.IsCancellationRequested) return;
@@ -270,13 +198,13 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         if (inner is not null) await inner;
     }
 
-    private void NotifyPlaybackPresentation()
+    protected override void NotifyPlaybackPresentation()
     {
         foreach (var name in new[] { nameof(SelectedPlaybackDestination), nameof(PlaybackControlsEnabled), nameof(NowPlaying), nameof(IsPlaying), nameof(CurrentPlayingTrackId), nameof(Volume), nameof(ShuffleEnabled), nameof(RepeatIcon), nameof(RepeatTooltip), nameof(IsRepeatActive), nameof(CurrentTrackIsFavorite), nameof(CurrentTrackRating), nameof(PlaybackContextLabel), nameof(IsQueueContextActive), nameof(CurrentPlayingQueueItemId) }) OnPropertyChanged(name);
         OnPropertyChanged(nameof(PlayPauseIcon));
     }
 
-    private async Task<bool> SendHostAsync(HostPlaybackCommandDto command)
+    protected override async Task<bool> SendHostAsync(HostPlaybackCommandDto command)
     {
         // An unavailable host is reported as a warning and a false result, not an exception.
         if (_hostClient is null || !_hostAvailable)
@@ -315,7 +243,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         }
     }
 
-    private async Task<bool> PauseHostBeforeLocalStartAsync()
+    protected override async Task<bool> PauseHostBeforeLocalStartAsync()
     {
         // Without host playback there is nothing to pause, so local start proceeds. A failed pause
         // returns false.

@@ -10,17 +10,9 @@ using Microsoft.Extensions.Logging;
 
 namespace PelvaZo.UI.ViewModels;
 
-public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
+partial class PlaybackControlsViewModel
 {
-    private enum PlaybackContextMode
-    {
-        None,
-        Library,
-        Queue,
-        Playlist,
-    }
-
-    private async Task RefreshHostAsync()
+    protected override async Task RefreshHostAsync()
     {
         if (_hostClient is null || _hostSession is null)
             return;

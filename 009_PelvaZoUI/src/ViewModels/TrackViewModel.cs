@@ -10,7 +10,7 @@ namespace PelvaZo.UI.ViewModels;
 /// One track row of the library, queue and playlist lists. The property names are the binding
 /// paths that <see cref="Services.TrackColumnService"/> gives its columns.
 /// </summary>
-public partial class TrackViewModel : ObservableObject
+public partial class TrackViewModel : ObservableObject, IPlaybackTrackRow
 {
     public int Id { get; }
     public string FilePath { get; }

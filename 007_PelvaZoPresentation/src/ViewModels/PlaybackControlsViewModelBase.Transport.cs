@@ -11,11 +11,12 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
 
-namespace PelvaZo.UI.ViewModels;
+namespace PelvaZo.Presentation.ViewModels;
 
-public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
+public abstract partial class PlaybackControlsViewModelBase<TTrack, TNowPlaying> : ObservableObject, IDisposable
+    where TTrack : class, IPlaybackTrackRow
+    where TNowPlaying : NowPlayingViewModelBase
 {
     #region Commands
 
@@ -23,7 +24,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
     /// Cycles repeat mode: Off- All- One- Off, relayed to the host when one is selected.
     /// </summary>
     [RelayCommand]
-    private void CycleRepeat()
+    protected void CycleRepeat()
     {
         if (IsHostSelected)
         {
@@ -41,7 +42,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
     /// the current level and zeroes it when not.
     /// </summary>
     [RelayCommand]
-    private void ToggleMute()
+    protected void ToggleMute()
     {
         // The saved level is written only when muting from a non-zero volume, so unmuting always
         // restores a level above 0, with 0.5 as the fallback.
@@ -58,11 +59,11 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
 
     /// <summary>Raises the volume by one keyboard/media-key step (5%), capped at 100%.</summary>
     [RelayCommand]
-    private void VolumeUp() => Volume = Math.Min(1.0, Volume + 0.05);
+    protected void VolumeUp() => Volume = Math.Min(1.0, Volume + 0.05);
 
     /// <summary>Lowers the volume by one keyboard/media-key step (5%), floored at 0%. See <see cref="VolumeUp"/>.</summary>
     [RelayCommand]
-    private void VolumeDown() => Volume = Math.Max(0.0, Volume - 0.05);
+    protected void VolumeDown() => Volume = Math.Max(0.0, Volume - 0.05);
 
     #endregion
 
@@ -70,7 +71,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
 
     #region Track Switching Entry Points
 
-    public async Task PlayTrackAsync(TrackViewModel track, IReadOnlyList<TrackViewModel>? queue = null, int index = -1)
+    public async Task PlayTrackAsync(TTrack track, IReadOnlyList<TTrack>? queue = null, int index = -1)
     {
         await using var settle = SettleWhenDone();
         // Copies the caller's list so that later changes to it do not shift the list being played
@@ -111,7 +112,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
             IsPlaying = EngineIsPlaying;
             _trackStartedAt = DateTime.UtcNow;
 
-            _nowPlaying.Update(track);
+            UpdateNowPlaying(track);
             ShowTrackChangeNotification(track);
             await RecordPlayHistoryAsync(track, wasSkipped: false, false, false);
             await PersistStateAsync(isPaused: !IsPlaying);
@@ -119,7 +120,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         }
     }
 
-    public async Task PlayTrackInPlaylistAsync(TrackViewModel track, IReadOnlyList<TrackViewModel> playlistTracks, int index, int playlistId)
+    public async Task PlayTrackInPlaylistAsync(TTrack track, IReadOnlyList<TTrack> playlistTracks, int index, int playlistId)
     {
         await using var settle = SettleWhenDone();
         if (IsHostSelected)
@@ -155,7 +156,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
             IsPlaying = EngineIsPlaying;
             _trackStartedAt = DateTime.UtcNow;
 
-            _nowPlaying.Update(track);
+            UpdateNowPlaying(track);
             ShowTrackChangeNotification(track);
             await _sessionService.RecordTrackPlayedAsync(resumed.Id, track.Id);
             await RecordPlayHistoryAsync(track, wasSkipped: false, false, false);
@@ -164,7 +165,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         }
     }
 
-    public async Task PlayFromQueueAsync(int queueItemId, TrackViewModel track)
+    public async Task PlayFromQueueAsync(int queueItemId, TTrack track)
     {
         await using var settle = SettleWhenDone();
         if (IsHostSelected)
@@ -188,7 +189,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                 {
                     // When the hold succeeds or the item is already playing, the double-click
                     // changes nothing.
-                    if (TryHoldPlayState(play: false) || _audioPlayer.State is AudioPlayerState.Playing)
+                    if (TryHoldPlayState(play: RechosenItemHoldsPlay) || _audioPlayer.State is AudioPlayerState.Playing)
                     {
                         return;
                     }
@@ -260,7 +261,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
             return;
         }
 
-        var firstVm = new TrackViewModel(firstItem.Track);
+        var firstVm = CreateTrackViewModel(firstItem.Track);
         await PlayFromQueueAsync(firstItem.Id, firstVm);
     }
 
@@ -269,7 +270,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
     /// <see cref="IQueueService.InsertNextAsync"/> and immediately plays it from there, unless
     /// the request was superseded meanwhile.
     /// </summary>
-    public async Task InsertAndPlayInQueueAsync(int trackId, TrackViewModel trackVm)
+    public async Task InsertAndPlayInQueueAsync(int trackId, TTrack trackVm)
     {
         await using var settle = SettleWhenDone();
         var superseded = BeginPlaybackRequest();
@@ -295,7 +296,11 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
 
     #region Context Mode Management
 
-    private void SetContextMode(PlaybackContextMode newMode)
+    /// <summary>What a double-click on the current queue item holds while it is still loading: true
+    /// holds play, false holds pause.</summary>
+    protected virtual bool RechosenItemHoldsPlay => false;
+
+    protected void SetContextMode(PlaybackContextMode newMode)
     {
         var oldLabel = GetContextModeLabel(_contextMode);
         _contextMode = newMode;
@@ -338,7 +343,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
     /// Unknown modes map to an empty label. Two such modes compare equal, so no change event is
     /// raised between them.
     /// </summary>
-    private static string GetContextModeLabel(PlaybackContextMode mode) => mode switch
+    protected static string GetContextModeLabel(PlaybackContextMode mode) => mode switch
     {
         PlaybackContextMode.Library => nameof(PlaybackContextMode.Library),
         PlaybackContextMode.Queue => nameof(PlaybackContextMode.Queue),
@@ -349,7 +354,10 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
     /// <summary>
     /// async void: any exception is caught inside, and the label falls back to the bare mode name.
     /// </summary>
-    private async void UpdatePlaybackContextLabel()
+    protected async void UpdatePlaybackContextLabel() => await RefreshContextLabelAsync();
+
+    /// <summary>Rebuilds the "Playing from" label for the current playback context.</summary>
+    public async Task RefreshContextLabelAsync()
     {
         try
         {
@@ -367,7 +375,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         }
     }
 
-    private async Task<string> BuildQueueContextLabelAsync()
+    protected async Task<string> BuildQueueContextLabelAsync()
     {
         var (currentIndex, totalItems) = await _queueService.GetProgressAsync();
         // Clamped so the label never shows a position past the total. Index 5 of 5 items shows
@@ -376,7 +384,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         return $"Playing from: Queue ({displayIndex}/{totalItems})";
     }
 
-    private string BuildPlaylistContextLabel()
+    protected string BuildPlaylistContextLabel()
     {
         if (_activePlaylistId == null) return "Playing from: Library";
         return $"Playing from: Playlist";
@@ -390,7 +398,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
     /// Clears the flag on the previous track before setting it on the new one, so at most one track
     /// view model is marked as playing. Passing null clears the flag and the bound properties.
     /// </summary>
-    private void SetCurrentlyPlaying(TrackViewModel? track)
+    protected void SetCurrentlyPlaying(TTrack? track)
     {
         if (_currentTrack != null)
         {
@@ -413,18 +421,18 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
 
     #region Audio Event Handlers
 
-    private void OnFftData(object? sender, float[] data)
+    protected void OnFftData(object? sender, float[] data)
     {
         _nowPlaying.UpdateSpectrum(data);
     }
 
-    private void OnPositionChanged(object? sender, TimeSpan position)
+    protected void OnPositionChanged(object? sender, TimeSpan position)
     {
         // Skips posting while the user drags the seek bar. The check is repeated on the UI thread
         // because a drag can begin between the post and its run.
         if (_isSeekDragInProgress) return;
 
-        Application.Current.Dispatcher.InvokeAsync(() =>
+        PostToUiThread(() =>
         {
             if (!_isSeekDragInProgress)
             {
@@ -433,7 +441,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         });
     }
     
-    private void OnTrackEnded(object? sender, EventArgs e)
+    protected void OnTrackEnded(object? sender, EventArgs e)
     {
         // Ends that a gapless switch has already handled are not driven again here.
         if (HandleGaplessTerminal(e))
@@ -483,11 +491,11 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         });
     }
     
-    private void OnPlaybackError(object? sender, PlaybackErrorEventArgs e)
+    protected void OnPlaybackError(object? sender, PlaybackErrorEventArgs e)
     {
         // Dispatched via InvokeAsync, never Invoke: OnPlaybackError fires on the audio
         // thread, and a synchronous wait for the UI thread could deadlock against it.
-        Application.Current.Dispatcher.InvokeAsync(async () =>
+        PostToUiThread(async () =>
         {
             var superseded = SupersededCheck(automatic: true);
             var failedTrack = _currentTrack;
@@ -537,9 +545,9 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         });
     }
     
-    private void OnTrackFavoriteChanged(object? sender, TrackFavoriteChangedEventArgs e)
+    protected void OnTrackFavoriteChanged(object? sender, TrackFavoriteChangedEventArgs e)
     {
-        Application.Current.Dispatcher.InvokeAsync(() =>
+        PostToUiThread(() =>
         {
             // The host companion is a separate object from _currentTrack while redirected;
             // keep its star in sync too.
@@ -562,9 +570,9 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         });
     }
 
-    private void OnTrackRatingChanged(object? sender, TrackRatingChangedEventArgs e)
+    protected void OnTrackRatingChanged(object? sender, TrackRatingChangedEventArgs e)
     {
-        Application.Current.Dispatcher.InvokeAsync(() =>
+        PostToUiThread(() =>
         {
             // Kept in sync for the host companion and the host Now Playing surface.
             if (_hostTrack?.Id == e.TrackId)
@@ -595,7 +603,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
 
     #region Core Playback Logic
 
-    private async Task AdvanceToNextAsync(bool wasSkipped, Func<bool>? superseded = null)
+    protected async Task AdvanceToNextAsync(bool wasSkipped, Func<bool>? superseded = null)
     {
         superseded ??= SupersededCheck(automatic: true);
         if (wasSkipped)
@@ -633,7 +641,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
             return;
         }
 
-        TrackViewModel? nextVm;
+        TTrack? nextVm;
         if (_activePlaylistId.HasValue && _currentTrack is not null)
         {
             // Playlist mode: the session picks the next track, honouring shuffle and repeat.
@@ -650,7 +658,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                 return;
             }
 
-            TrackViewModel? from = null;
+            TTrack? from = null;
             nextVm = null;
             // Repeats the lookup when _currentTrack changes during the awaits, so the successor is
             // always computed from the track that is current now. The loop ends once a pass starts
@@ -682,7 +690,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
 
                         if (fullTrack is not null)
                         {
-                            nextVm = new TrackViewModel(fullTrack);
+                            nextVm = CreateTrackViewModel(fullTrack);
                         }
                     }
                 }
@@ -707,7 +715,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                 IsPlaying = EngineIsPlaying;
                 _trackStartedAt = DateTime.UtcNow;
                 
-                _nowPlaying.Update(nextVm);
+                UpdateNowPlaying(nextVm);
                 ShowTrackChangeNotification(nextVm);
 
                 if (_activeSessionId.HasValue)
@@ -761,7 +769,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                 IsPlaying = EngineIsPlaying;
                 _trackStartedAt = DateTime.UtcNow;
                 
-                _nowPlaying.Update(nextVm);
+                UpdateNowPlaying(nextVm);
                 ShowTrackChangeNotification(nextVm);
                 await PersistStateAsync(isPaused: !IsPlaying);
             }
@@ -788,7 +796,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
     /// Stops local playback and clears the playing track when the end of the queue, playlist or
     /// library list is reached without a successor.
     /// </summary>
-    private async Task EndPlaybackAsync()
+    protected async Task EndPlaybackAsync()
     {
         // Bumping the version makes any pending end or load callbacks for the stopped track drop
         // themselves.
@@ -810,7 +818,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
 
     #region Helper Methods
 
-    private async Task RecordPlayHistoryAsync(TrackViewModel track, bool wasSkipped, bool wasCompleted, bool isFinal)
+    protected async Task RecordPlayHistoryAsync(TTrack track, bool wasSkipped, bool wasCompleted = false, bool isFinal = false)
     {
         try
         {
@@ -825,7 +833,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         }
     }
     
-    private async Task UpdateTrackStatsAsync(TrackViewModel track, int playedMs, bool wasSkipped, bool wasCompleted)
+    protected async Task UpdateTrackStatsAsync(TTrack track, int playedMs, bool wasSkipped, bool wasCompleted)
     {
         try
         {

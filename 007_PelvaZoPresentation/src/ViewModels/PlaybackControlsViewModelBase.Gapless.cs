@@ -15,14 +15,16 @@ using PelvaZo.Presentation.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
-namespace PelvaZo.UI.ViewModels
+namespace PelvaZo.Presentation.ViewModels
 {
     /// <summary>
     /// View model for the playback controls bar.
     /// Owns the audio player and the queue/playback logic, and bridges between the audio
-    /// engine and the display layer (NowPlayingViewModel).
+    /// engine and the display layer (TNowPlaying).
     /// </summary>
-    public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
+    public abstract partial class PlaybackControlsViewModelBase<TTrack, TNowPlaying> : ObservableObject, IDisposable
+        where TTrack : class, IPlaybackTrackRow
+        where TNowPlaying : NowPlayingViewModelBase
     {
         public async Task RestoreStateAsync()
         {
@@ -70,13 +72,13 @@ namespace PelvaZo.UI.ViewModels
                         }
                         catch (Exception ex)
                         {
-                            Serilog.Log.Warning(ex, "RestoreStateAsync: remote queue lookup failed; cannot cue roaming resume.");
+                            LogWarning(ex, "RestoreStateAsync: remote queue lookup failed; cannot cue roaming resume.");
                         }
                     }
 
                     if (track is not null && !superseded())
                     {
-                        var trackVm = new TrackViewModel(track);
+                        var trackVm = CreateTrackViewModel(track);
 
                         // Restore playback context
                         _activePlaylistId = state.CurrentPlaylistId;
@@ -129,7 +131,7 @@ namespace PelvaZo.UI.ViewModels
                                 : TimeSpan.FromMilliseconds(state.CurrentPositionMs);
                             _restoredPositionMs = (int)restoredPosition.TotalMilliseconds;
                             SetCurrentlyPlaying(trackVm);
-                            _nowPlaying.Update(trackVm);
+                            UpdateNowPlaying(trackVm);
                             _nowPlaying.UpdatePosition(restoredPosition, TimeSpan.FromMilliseconds(track.DurationMs ?? 0));
                             // The engine may already be playing after the load: set IsPlaying directly.
                             if (EngineIsPlaying)
@@ -151,11 +153,11 @@ namespace PelvaZo.UI.ViewModels
             }
             catch (Exception ex)
             {
-                Serilog.Log.Warning(ex, "RestoreStateAsync failed. Startup will continue without restoring playback state.");
+                LogWarning(ex, "RestoreStateAsync failed. Startup will continue without restoring playback state.");
             }
         }
 
-        public void TryRestoreLibraryContext(IReadOnlyList<TrackViewModel> libraryTracks)
+        public void TryRestoreLibraryContext(IReadOnlyList<TTrack> libraryTracks)
         {
             // This applies only when restore left Library mode with a track. It swaps in the
             // matching row from the freshly loaded list, so highlighting and next/previous use
@@ -211,7 +213,7 @@ namespace PelvaZo.UI.ViewModels
             }
             catch (Exception ex)
             {
-                Serilog.Log.Warning(ex, "SaveStateSync failed.");
+                LogWarning(ex, "SaveStateSync failed.");
             }
         }
 
@@ -257,13 +259,13 @@ namespace PelvaZo.UI.ViewModels
             }
             catch (Exception ex)
             {
-                Serilog.Log.Warning(ex, "RefreshPreferencesAsync failed.");
+                LogWarning(ex, "RefreshPreferencesAsync failed.");
             }
             // This runs even when loading preferences failed.
             await RefreshGaplessLookaheadAsync();
         }
 
-        private void ShowTrackChangeNotification(TrackViewModel track)
+        protected void ShowTrackChangeNotification(TTrack track)
         {
             if (_notifyOnTrackChange)
                 _notifications.Show($"{track.Title} – {track.Artist}", NotificationType.Info, 2000);
@@ -287,10 +289,10 @@ namespace PelvaZo.UI.ViewModels
             _audioPlayer.Dispose();
         }
 
-        private PlaybackTransitionPreferences GaplessPreferences =>
+        protected PlaybackTransitionPreferences GaplessPreferences =>
             new(_pendingTrackTransition, _pendingReplayGainMode, _pendingNormalization);
 
-        private void InitializeGaplessPlayback(IServiceProvider? services)
+        protected void InitializeGaplessPlayback(IServiceProvider? services)
         {
             if (services is null)
                 return;
@@ -324,7 +326,7 @@ namespace PelvaZo.UI.ViewModels
             _gaplessBackend.TrackTransitioned += OnGaplessTransitioned;
         }
 
-        private static PlaybackTrackDescriptor Descriptor(TrackViewModel track) =>
+        protected static PlaybackTrackDescriptor Descriptor(TTrack track) =>
             new(track.Id, track.FilePath, track.FileFormat, track.PlaybackGainMetadata,
                 TimeSpan.FromMilliseconds(track.DurationMs ?? 0), track.Title);
 
@@ -332,7 +334,7 @@ namespace PelvaZo.UI.ViewModels
         /// Only local .wav and .flac paths qualify. UNC paths starting with \\ and non-file
         /// absolute URIs are excluded.
         /// </summary>
-        private static bool EligibleLocalTrack(TrackViewModel track) =>
+        protected static bool EligibleLocalTrack(TTrack track) =>
             !track.FilePath.StartsWith(@"\\", StringComparison.Ordinal)
             && !(Uri.TryCreate(track.FilePath, UriKind.Absolute, out var uri) && !uri.IsFile)
             && Path.GetExtension(track.FilePath).ToLowerInvariant() switch
@@ -341,14 +343,14 @@ namespace PelvaZo.UI.ViewModels
                 _ => false
             };
 
-        private void ResetGaplessSequence()
+        protected void ResetGaplessSequence()
         {
             lock (_gaplessBuildSync)
             {
                 // The build version is incremented under the same lock as publication, so any
                 // build started before this reset can never publish.
                 _gaplessBuildVersion++;
-                Volatile.Write(ref _gaplessRows, (IReadOnlyDictionary<string, TrackViewModel>)FrozenDictionary<string, TrackViewModel>.Empty);
+                Volatile.Write(ref _gaplessRows, (IReadOnlyDictionary<string, TTrack>)FrozenDictionary<string, TTrack>.Empty);
                 Volatile.Write(ref _gaplessSnapshots, (IReadOnlyDictionary<string, PlaybackTrackSnapshot>)FrozenDictionary<string, PlaybackTrackSnapshot>.Empty);
                 _gaplessContext = null;
                 _gaplessApplication = null;
@@ -358,7 +360,7 @@ namespace PelvaZo.UI.ViewModels
             _playbackObservations?.ResetSequence();
         }
 
-        private async Task<bool> TryStartGaplessAsync(TrackViewModel track, long version, TimeSpan? position, bool prepare, PlaybackTrackRequest? reserved, PlaybackOccurrenceHandle? occurrence)
+        protected async Task<bool> TryStartGaplessAsync(TTrack track, long version, TimeSpan? position, bool prepare, PlaybackTrackRequest? reserved, PlaybackOccurrenceHandle? occurrence)
         {
             // Gapless start applies only with a coordinator and backend, no host target, the
             // "Gapless" transition, and an eligible local track. Otherwise the caller uses the
@@ -383,7 +385,7 @@ namespace PelvaZo.UI.ViewModels
             return true;
         }
 
-        private async Task RefreshGaplessLookaheadAsync()
+        protected async Task RefreshGaplessLookaheadAsync()
         {
             // The lookahead is not rebuilt while a presentation is still pending, so that decision
             // is not replaced.
@@ -400,7 +402,7 @@ namespace PelvaZo.UI.ViewModels
             await _gaplessCoordinator.RefreshNextAsync(build.Context, GaplessPreferences);
         }
 
-        private bool TryPublishGaplessContext(ContextBuildResult build, long audioVersion,
+        protected bool TryPublishGaplessContext(ContextBuildResult build, long audioVersion,
             PlaybackNavigationContext? expected = null)
         {
             // Publication is the acceptance point. A snapshot that lost its sequence,
@@ -426,7 +428,7 @@ namespace PelvaZo.UI.ViewModels
             }
         }
 
-        private async Task<bool> SynchronizeGaplessControlsAsync()
+        protected async Task<bool> SynchronizeGaplessControlsAsync()
         {
             if (_gaplessContext is null || _gaplessBackend is null)
                 return false;
@@ -446,7 +448,7 @@ namespace PelvaZo.UI.ViewModels
             return wasPlaying;
         }
 
-        private async Task ResumeGaplessControlAsync(bool wasPlaying)
+        protected async Task ResumeGaplessControlAsync(bool wasPlaying)
         {
             // Resume only if playback was running before synchronizing and no pause was applied
             // since. A cleared current track means the sequence ended, so audio is stopped
@@ -466,14 +468,14 @@ namespace PelvaZo.UI.ViewModels
             }
         }
 
-        private void InvalidateGaplessLookahead()
+        protected void InvalidateGaplessLookahead()
         {
             lock (_gaplessBuildSync)
                 _gaplessBuildVersion++;
             _gaplessCoordinator?.InvalidateLookahead();
         }
 
-        private void SeekLocalAudio(TimeSpan position)
+        protected void SeekLocalAudio(TimeSpan position)
         {
             // A held seek is applied later by the load path. Otherwise the lookahead is
             // invalidated before moving, because the prepared next track assumed the old position.
@@ -486,7 +488,7 @@ namespace PelvaZo.UI.ViewModels
             QueueGaplessAction(RefreshGaplessLookaheadAsync);
         }
 
-        private void OnGaplessTransitioned(object? sender, PlaybackTransitionEventArgs boundary)
+        protected void OnGaplessTransitioned(object? sender, PlaybackTransitionEventArgs boundary)
         {
             QueueGaplessAction(async () =>
             {
@@ -496,17 +498,20 @@ namespace PelvaZo.UI.ViewModels
                     return;
                 var decision = await _gaplessCoordinator.ConsumeBoundaryAsync(boundary);
                 if (decision is not null)
-                    await EvaluatePlaybackDecisionAsync(decision);
+                    await ApplyGaplessDecisionAsync(decision);
             });
         }
 
-        private Task QueueGaplessAction(Func<Task> action)
+        /// <summary>Applies a decision of the gapless coordinator.</summary>
+        protected virtual Task ApplyGaplessDecisionAsync(PlaybackTransitionDecision decision) => EvaluatePlaybackDecisionAsync(decision);
+
+        protected Task QueueGaplessAction(Func<Task> action)
         {
             lock (_gaplessEventSync)
                 return _gaplessEvents = RunGaplessActionAsync(_gaplessEvents, action);
         }
 
-        private async Task RunGaplessActionAsync(Task previous, Func<Task> action)
+        protected async Task RunGaplessActionAsync(Task previous, Func<Task> action)
         {
             // Yielding first means the caller never runs the chain inline while holding
             // _gaplessEventSync.
@@ -536,7 +541,7 @@ namespace PelvaZo.UI.ViewModels
         /// gapless context exists and the event is not a sequence-ended event, so the caller
         /// handles it.
         /// </summary>
-        private bool HandleGaplessTerminal(EventArgs args)
+        protected bool HandleGaplessTerminal(EventArgs args)
         {
             // Terminal completion can arrive before its no-gap parent fence. Queue the
             // observation rather than consuming it; a fallback is taken only after the
@@ -564,7 +569,7 @@ namespace PelvaZo.UI.ViewModels
         /// for its candidate's token is taken. While anything is still pending, a retry is
         /// scheduled and the terminal is not acted on.
         /// </summary>
-        private async Task ProcessGaplessTerminalAsync()
+        protected async Task ProcessGaplessTerminalAsync()
         {
             if (_gaplessCoordinator is null || _gaplessContext is null)
                 return;
@@ -577,7 +582,7 @@ namespace PelvaZo.UI.ViewModels
                         ? await _gaplessCoordinator.ConsumeBoundaryAsync(retryBoundary)
                         : await _gaplessCoordinator.TakeFallbackAsync(pending.Candidate.Context.CurrentToken);
                 if (resumed is not null)
-                    await EvaluatePlaybackDecisionAsync(resumed);
+                    await ApplyGaplessDecisionAsync(resumed);
                 if (_gaplessCoordinator.PendingPresentation is not null)
                 {
                     ScheduleGaplessRetry();
@@ -594,12 +599,12 @@ namespace PelvaZo.UI.ViewModels
             // queue path.
             var decision = await _gaplessCoordinator.TakeFallbackAsync(_gaplessContext.CurrentToken);
             if (decision is not null)
-                await EvaluatePlaybackDecisionAsync(decision);
+                await ApplyGaplessDecisionAsync(decision);
             else
                 await AdvanceToNextAsync(false);
         }
 
-        private void ScheduleGaplessRetry()
+        protected void ScheduleGaplessRetry()
         {
             // At most one retry is outstanding. The flag is cleared both inside the queued action
             // and by the continuation, so a skipped or faulted action cannot leave it stuck.
@@ -622,7 +627,7 @@ namespace PelvaZo.UI.ViewModels
             });
         }
 
-        private void DisposeGaplessPlayback()
+        protected void DisposeGaplessPlayback()
         {
             lock (_gaplessBuildSync)
             {

@@ -5,20 +5,30 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 
-namespace PelvaZo.UI.ViewModels;
+namespace PelvaZo.Presentation.ViewModels;
 
-public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
+public abstract partial class PlaybackControlsViewModelBase<TTrack, TNowPlaying> : ObservableObject, IDisposable
+    where TTrack : class, IPlaybackTrackRow
+    where TNowPlaying : NowPlayingViewModelBase
 {
-    private sealed record ContextBuildResult(
+    protected enum PlaybackContextMode
+    {
+        None,
+        Library,
+        Queue,
+        Playlist,
+    }
+
+    protected sealed record ContextBuildResult(
         long Generation,
         long NavigationRevision,
         PlaybackNavigationContext Context,
-        IReadOnlyDictionary<string, TrackViewModel> Rows,
+        IReadOnlyDictionary<string, TTrack> Rows,
         IReadOnlyDictionary<string, PlaybackTrackSnapshot> Snapshots);
 
-    private sealed class DecisionApplication(
+    protected sealed class DecisionApplication(
         Guid token,
-        TrackViewModel outgoing,
+        TTrack outgoing,
         DateTime startedAt,
         int? playlistId,
         int? queueItemId,
@@ -26,7 +36,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         TimeSpan previousDuration)
     {
         public Guid Token { get; } = token;
-        public TrackViewModel Outgoing { get; } = outgoing;
+        public TTrack Outgoing { get; } = outgoing;
         public DateTime StartedAt { get; } = startedAt;
         public int? PlaylistId { get; } = playlistId;
         public int? QueueItemId { get; } = queueItemId;
@@ -37,7 +47,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         /// StartedAt, which the caller supplies.
         /// </summary>
         public DateTime IncomingStartedAt { get; } = DateTime.UtcNow;
-        public TrackViewModel? Incoming { get; set; }
+        public TTrack? Incoming { get; set; }
         public bool Finalized { get; set; }
         public bool Presented { get; set; }
         public bool AudioStarted { get; set; }
@@ -46,7 +56,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         public bool ReconciliationReported { get; set; }
     }
 
-    private readonly struct SettleOnExit(PlaybackControlsViewModel player) : IAsyncDisposable
+    protected readonly struct SettleOnExit(PlaybackControlsViewModelBase<TTrack, TNowPlaying> player) : IAsyncDisposable
     {
         /// <summary>
         /// Settling starts only when the scope is disposed, so under await using it runs on every
@@ -55,7 +65,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         public ValueTask DisposeAsync() => new(player.SettlePlaybackAsync());
     }
 
-    private sealed class TrackLoad(int trackId, bool onTheBar, TimeSpan trackDuration)
+    protected sealed class TrackLoad(int trackId, bool onTheBar, TimeSpan trackDuration)
     {
         public int TrackId { get; } = trackId;
         public TimeSpan TrackDuration { get; } = trackDuration;

@@ -2,31 +2,22 @@ using CommunityToolkit.Mvvm.Input;
 using System.Collections.Frozen;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.EntityFrameworkCore;
-using Serilog;
-using System.Windows;
 using PelvaZo.Data;
 using PelvaZo.Domain.Enums;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
-using PelvaZo.Playback.NAudio;
-using System.Windows.Controls;
 
-namespace PelvaZo.UI.ViewModels;
-using PelvaZo.UI.Services;
+namespace PelvaZo.Presentation.ViewModels;
 using Microsoft.Extensions.DependencyInjection;
-using PelvaZo.Hosting;
 using PelvaZo.Remote.Contracts;
 using PelvaZo.Remote.Client;
 
-using SWindows = System.Windows;
-using SWControls = System.Windows.Controls;
-using HorizontalAlignment = System.Windows.HorizontalAlignment;
-using VerticalAlignment = System.Windows.VerticalAlignment;
-using Orientation = System.Windows.Controls.Orientation;
 
-public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
+public abstract partial class PlaybackControlsViewModelBase<TTrack, TNowPlaying> : ObservableObject, IDisposable
+    where TTrack : class, IPlaybackTrackRow
+    where TNowPlaying : NowPlayingViewModelBase
 {
-    private async Task PersistStateAsync(bool propagateErrors = false, bool isPaused = false)
+    protected async Task PersistStateAsync(bool propagateErrors = false, bool isPaused = false)
     {
         try
         {
@@ -58,7 +49,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                 throw;
             }
 
-            Log.Warning(ex, "PersistStateAsync failed.");
+            LogWarning(ex, "PersistStateAsync failed.");
         }
 
         // The refresh runs after a successful save, or after a failed one that was only logged. A
@@ -66,9 +57,9 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         await RefreshGaplessLookaheadAsync();
     }
 
-    private async Task<ContextBuildResult?> BuildPlaybackContextAsync(Guid sequence, Guid token)
+    protected async Task<ContextBuildResult?> BuildPlaybackContextAsync(Guid sequence, Guid token)
     {
-        TrackViewModel? currentTrack = _currentTrack;
+        TTrack? currentTrack = _currentTrack;
         if (currentTrack is null)
         {
             return null;
@@ -93,11 +84,11 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         PlaybackContextMode contextMode = _contextMode;
         int? currentQueueId = _currentQueueItemId;
         int? playlistId = _activePlaylistId;
-        TrackViewModel[] queueSnapshot = [.. _queue];
+        TTrack[] queueSnapshot = [.. _queue];
         int currentIndex = _currentIndex;
         bool shuffle = shuffleEnabled;
         RepeatMode repeatMode = RepeatMode;
-        Dictionary<string, TrackViewModel> tracksByEntryId = new(StringComparer.Ordinal);
+        Dictionary<string, TTrack> tracksByEntryId = new(StringComparer.Ordinal);
         List<PlaybackNavigationEntry> entries = [];
         string? focusedEntryId = null;
         PlaybackNavigationKind kind = PlaybackNavigationKind.Library;
@@ -133,7 +124,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                         // Ids carry the session and item ids, so a track queued twice still gets
                         // two distinct entries.
                         string entryId = $"queue:{session.Id}:{item.Id}";
-                        TrackViewModel track = new(item.Track);
+                        TTrack track = CreateTrackViewModel(item.Track);
                         entries.Add(new PlaybackNavigationEntry(entryId, Descriptor(track), item.Position, item.Status));
                         tracksByEntryId[entryId] = track;
                         if (item.Id == focusedQueueId)
@@ -170,10 +161,10 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                     // The existing view model is reused only when the queue snapshot holds the
                     // same track at the same index. Otherwise a fresh one is built from the
                     // database row.
-                    TrackViewModel track = index < queueSnapshot.Length &&
+                    TTrack track = index < queueSnapshot.Length &&
                         queueSnapshot[index].Id == item.TrackId
                         ? queueSnapshot[index]
-                        : new TrackViewModel(item.Track);
+                        : CreateTrackViewModel(item.Track);
                     entries.Add(new PlaybackNavigationEntry(entryId, Descriptor(track), item.Position));
                     tracksByEntryId[entryId] = track;
                     // The first row with the current track takes focus. A later row with the same
@@ -189,7 +180,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
             else
             {
                 // An empty queue still yields a one-entry context holding the current track.
-                TrackViewModel[] orderedTracks = queueSnapshot.Length > 0
+                TTrack[] orderedTracks = queueSnapshot.Length > 0
                     ? queueSnapshot
                     : [currentTrack];
                 int focusedIndex = currentIndex;
@@ -208,7 +199,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                 {
                     // Ids are index-based, so duplicate tracks in the library list stay distinct.
                     string entryId = $"library:{index}";
-                    TrackViewModel track = orderedTracks[index];
+                    TTrack track = orderedTracks[index];
                     entries.Add(new PlaybackNavigationEntry(entryId, Descriptor(track), index));
                     tracksByEntryId[entryId] = track;
                     if (index == focusedIndex)
