@@ -14,9 +14,9 @@ using Microsoft.EntityFrameworkCore;
 
 namespace PelvaZo.UI.Avalonia.ViewModels;
 
-public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
+partial class PlaybackControlsViewModel
 {
-    private async Task ApplyGaplessDecisionAsync(PlaybackTransitionDecision decision)
+    protected override async Task ApplyGaplessDecisionAsync(PlaybackTransitionDecision decision)
     {
         if (_gaplessContext?.SequenceId != decision.Request.SequenceId || _gaplessCoordinator == null)
             return;
@@ -100,7 +100,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                 // key; int.Parse throws if that field is missing or not a number.
                 _currentQueueItemId = int.Parse(decision.Candidate.Next.OccurrenceKey.Split(':')[2]);
                 if (application.QueueItemId is int previousItemId)
-                    QueueItemStatusChanged?.Invoke(previousItemId, QueueItemStatus.Played);
+                    OnQueueItemStatusChanged(previousItemId, QueueItemStatus.Played);
                 // A session wrap sets every entry back to Pending before the new item is marked
                 // Playing, so the new item ends up Playing.
                 if (decision.Candidate.WrapsSession)
@@ -108,12 +108,12 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                     foreach (var entry in _gaplessContext.LibraryOrder)
                     {
                         int reset = int.Parse(entry.OccurrenceKey.Split(':')[2]);
-                        QueueItemStatusChanged?.Invoke(reset, QueueItemStatus.Unplayed);
+                        OnQueueItemStatusChanged(reset, QueueItemStatus.Unplayed);
                     }
                 }
-                QueueItemStatusChanged?.Invoke(_currentQueueItemId.Value, QueueItemStatus.Playing);
+                OnQueueItemStatusChanged(_currentQueueItemId.Value, QueueItemStatus.Playing);
                 OnPropertyChanged(nameof(CurrentPlayingQueueItemId));
-                HostQueueChanged?.Invoke();
+                OnHostQueueChanged();
             }
 
             if (_activePlaylistId is int playlist)
@@ -234,7 +234,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
             if (presentationChanged)
                 NotifyPlaybackPresentation();
             if (queueChanged)
-                HostQueueChanged?.Invoke();
+                OnHostQueueChanged();
         }
     }
 }

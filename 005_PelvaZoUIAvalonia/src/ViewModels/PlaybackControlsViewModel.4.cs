@@ -19,16 +19,8 @@ using PelvaZo.Remote.Contracts;
 
 namespace PelvaZo.UI.Avalonia.ViewModels;
 
-public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
+partial class PlaybackControlsViewModel
 {
-    private enum PlaybackContextMode
-    {
-        None,
-        Library,
-        Queue,
-        Playlist
-    }
-
     private async Task RefreshHostPlaybackPresentationAsync()
     {
         if (_hostClient == null || _hostSession == null)
@@ -226,7 +218,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
             navigationKind, sequence, token, currentNavigationId,
             activePlaylistId, entries, shuffle, repeatMode);
         var snapshots = descriptors.ToFrozenDictionary(
-            static pair => pair.Key, static pair => Snapshot(pair.Value));
+            static pair => pair.Key, pair => Snapshot(pair.Value));
         return new ContextBuildResult(
             buildVersion, snapshotNavigationRevision, context,
             descriptors.ToFrozenDictionary(), snapshots);

@@ -11,13 +11,13 @@ using PelvaZo.Remote.Contracts;
 using PelvaZo.Remote.Client;
 namespace PelvaZo.UI.Avalonia.ViewModels;
 
-public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
+partial class PlaybackControlsViewModel
 {
     /// <summary>
     /// Switches playback to a specific queue item: the previously current item
     /// is marked played and the chosen one becomes current.
     /// </summary>
-    private Task SwitchToQueueItemAsync(
+    protected override Task SwitchToQueueItemAsync(
         int queueItemId,
         TrackViewModel track,
         Func<Task> save)
@@ -45,7 +45,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
     /// Starts the chosen track, unless it has already started or another track
     /// was chosen in the meantime.
     /// </summary>
-    private async Task StartQueueItemAsync(TrackViewModel track)
+    protected override async Task StartQueueItemAsync(TrackViewModel track)
     {
         // This returns unless a load exists that has not started yet and the chosen track is still
         // the current reference. A later choice replaces _currentTrack, so a stale start finishes
@@ -68,13 +68,13 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         await RecordPlayHistoryAsync(track, false);
         // When the engine did not end up playing, the track is saved as the startup track so it
         // can be resumed later.
-        await PersistStateAsync(setAsStartupTrack: !IsPlaying);
+        await PersistStateAsync(isPaused: !IsPlaying);
     }
 
     /// <summary>
     /// Records the natural end of the queue once the player has stopped.
     /// </summary>
-    private async Task SettlePlaybackAsync()
+    protected override async Task SettlePlaybackAsync()
     {
         // This applies only to local playback with no track load in flight, where the view still
         // believes it is playing but the engine has already stopped.
@@ -85,17 +85,14 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         }
 
         IsPlaying = false;
-        await PersistStateAsync(setAsStartupTrack: true);
+        await PersistStateAsync(isPaused: true);
     }
-
-    /// <summary>Completes the queue-end settlement after an asynchronous advance.</summary>
-    private SettleOnExit SettleWhenDone() => new(this);
 
     /// <summary>
     /// Advances the queue to the item after current, or, with session repeat, to
     /// the front of the queue. End of queue stops.
     /// </summary>
-    private async Task AdvanceQueueAsync(bool wasSkipped, Func<bool> superseded)
+    protected override async Task AdvanceQueueAsync(bool wasSkipped, Func<bool> superseded)
     {
         int currentId;
         TrackViewModel? chosen = null;
@@ -205,7 +202,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
     /// Moves to the item before the current one in the queue; nothing happens
     /// when there is none.
     /// </summary>
-    private async Task PreviousQueueItemAsync(long request)
+    protected override async Task PreviousQueueItemAsync(long request)
     {
         // Assignment is deferred until after the lock is taken; every path that leaves track
         // unassigned returns before the start below.
@@ -262,52 +259,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         await StartQueueItemAsync(track);
     }
 
-    /// <summary>
-    /// Raised when host playback state or the shared queue changes.
-    /// </summary>
-    public event Action? HostQueueChanged;
-
-    /// <summary>
-    /// Id of the queue item currently playing, or <c>null</c> — locally or on the
-    /// application selected as the host player.
-    /// </summary>
-    public int? CurrentPlayingQueueItemId =>
-        IsHostSelected
-            ? _hostSnapshot?.State == "stopped" ? null : _hostSnapshot?.QueueItemId
-            : _currentQueueItemId;
-
-    public bool HasHostPlayback => _hasHostPlayback;
-
-    public bool IsHostSelected => _selectedPlaybackDestination == 1;
-    public bool PlaybackControlsEnabled => !IsHostSelected || _hostAvailable;
-    public NowPlayingViewModel NowPlaying => IsHostSelected && _hostNowPlaying is not null
-        ? _hostNowPlaying : _nowPlaying;
-
-    public int SelectedPlaybackDestination
-    {
-        get => _selectedPlaybackDestination;
-        set
-        {
-            // Only 0 (local) and 1 (host) are accepted, and the host only when host playback
-            // exists. Setting the same value again is ignored, so nothing is re-raised.
-            if (value is < 0 or > 1 || (value == 1 && !HasHostPlayback) ||
-                value == _selectedPlaybackDestination)
-            {
-                return;
-            }
-            // Lookahead prepared for the old destination is dropped before the switch.
-            InvalidateGaplessLookahead();
-            _selectedPlaybackDestination = value;
-            NotifyPlaybackPresentation();
-            HostQueueChanged?.Invoke();
-            if (IsHostSelected)
-            {
-                _ = RefreshHostAsync();
-            }
-        }
-    }
-
-    private void ConfigureHostPlayback(IServiceProvider services)
+    protected override void ConfigureHostPlayback(IServiceProvider services)
     {
         _hostClient = services.GetService<RemoteClient>();
         _hostSession = services.GetService<IRemoteSession>();
@@ -357,7 +309,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         }
     }
 
-    private async Task OnUiAsync(Func<Task> action)
+    protected override async Task OnUiAsync(Func<Task> action)
     {
         // After disposal, queued host callbacks do nothing.
         if (_hostLifetime.IsCancellationRequested)
@@ -379,7 +331,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         }
     }
 
-    private async Task RefreshHostAsync()
+    protected override async Task RefreshHostAsync()
     {
         if (_hostClient is null || _hostSession is null)
         {
@@ -400,7 +352,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         }
     }
 
-    private void NotifyPlaybackPresentation()
+    protected override void NotifyPlaybackPresentation()
     {
         string[] names =
         [
@@ -422,7 +374,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(HasPlaybackContext));
     }
 
-    private async Task<bool> SendHostAsync(HostPlaybackCommandDto command)
+    protected override async Task<bool> SendHostAsync(HostPlaybackCommandDto command)
     {
         if (_hostClient is null || !_hostAvailable)
         {
@@ -443,7 +395,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                     {
                         PauseLocalAudio();
                         IsPlaying = false;
-                        await PersistStateAsync(setAsStartupTrack: true);
+                        await PersistStateAsync(isPaused: true);
                     }
                 }
 
@@ -478,7 +430,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
     /// <summary>
     /// Pauses the host before local playback starts.
     /// </summary>
-    private async Task<bool> PauseHostBeforeLocalStartAsync()
+    protected override async Task<bool> PauseHostBeforeLocalStartAsync()
     {
         // With no host there is nothing to pause, so local start may proceed.
         if (!HasHostPlayback || _hostClient is null)
@@ -541,11 +493,11 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
             case "pause":
                 // Local audio is paused only when TryHoldPlayState does not take the request and
                 // the engine is actually playing.
-                if (!TryHoldPlayState(playing: false) && _audioPlayer.State == AudioPlayerState.Playing)
+                if (!TryHoldPlayState(play: false) && _audioPlayer.State == AudioPlayerState.Playing)
                 {
                     PauseLocalAudio();
                     IsPlaying = false;
-                    await PersistStateAsync(setAsStartupTrack: true);
+                    await PersistStateAsync(isPaused: true);
                 }
                 break;
             case "stop":
@@ -650,7 +602,7 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
                     }
                     await PlayNowFromLibraryAsync(contextTrackIds);
                 }
-                else if (!TryHoldPlayState(playing: true) && _audioPlayer.State != AudioPlayerState.Playing)
+                else if (!TryHoldPlayState(play: true) && _audioPlayer.State != AudioPlayerState.Playing)
                 {
                     await PlayPauseAsync();
                 }
@@ -658,10 +610,10 @@ public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
         }
         // State is saved after every command. The track becomes the startup track whenever the
         // engine is not playing.
-        await PersistStateAsync(setAsStartupTrack: _audioPlayer.State != AudioPlayerState.Playing);
+        await PersistStateAsync(isPaused: _audioPlayer.State != AudioPlayerState.Playing);
     }
 
-    private void DisposeHostPlayback()
+    protected override void DisposeHostPlayback()
     {
         // Cancelling first makes pending OnUiAsync callbacks and waiting host commands stop before
         // the handlers are detached.

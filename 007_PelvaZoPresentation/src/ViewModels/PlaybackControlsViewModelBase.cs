@@ -162,6 +162,9 @@ public abstract partial class PlaybackControlsViewModelBase<TTrack, TNowPlaying>
 
     public Func<(TTrack? Track, IReadOnlyList<TTrack> Source, int Index)>? GetDefaultPlayContext { get; set; }
     public event Action<int, QueueItemStatus>? QueueItemStatusChanged;
+
+    /// <summary>Raises <see cref="QueueItemStatusChanged"/> for the front ends' queue code.</summary>
+    protected void OnQueueItemStatusChanged(int queueItemId, QueueItemStatus status) => QueueItemStatusChanged?.Invoke(queueItemId, status);
     public event Action<string?, string?, int>? PlaybackContextChanged;
     public bool IsPlaying
     {
