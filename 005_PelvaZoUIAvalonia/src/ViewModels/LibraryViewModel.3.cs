@@ -59,7 +59,7 @@ public partial class LibraryViewModel : LibraryViewModelBase, IDisposable, ILibr
         }
     }
 
-    private async Task LoadGenresAsync()
+    protected override async Task LoadGenresAsync()
     {
         var groups = await _browseService.GetGenreFacetsAsync(SearchText);
         // The existing nodes are cleared before the new results are added, so the status count
@@ -70,14 +70,14 @@ public partial class LibraryViewModel : LibraryViewModelBase, IDisposable, ILibr
         StatusMessage = $"{groups.Count} genres";
     }
 
-    private async Task LoadMoodsAsync()
+    protected override async Task LoadMoodsAsync()
     {
         var groups = await _browseService.GetMoodFacetsAsync(SearchText);
         MoodBrowse.Load(groups);
         StatusMessage = $"{groups.Count} moods";
     }
 
-    private async Task LoadLocationsAsync()
+    protected override async Task LoadLocationsAsync()
     {
         var folders = await _browseService.GetFolderTreeAsync();
         LocationTree.Folders.Clear();

@@ -13,7 +13,6 @@ namespace PelvaZo.UI.Avalonia.ViewModels;
 public partial class LibraryViewModel
 {
     private readonly IDbContextFactory<PelvaZoDbContext> _contextFactory;
-    private readonly IUiDispatcher _uiDispatcher;
     private readonly IPlatformShell _platformShell;
     private readonly ILibraryScanner _scanner;
     private readonly ILibraryFolderService _folderService;
@@ -44,15 +43,9 @@ public partial class LibraryViewModel
     private readonly ITrackEditService _trackEditService;
     private readonly IArtistCorrectionService _artistCorrectionService;
 
-    /// <summary>How long a burst of track changes waits before the list refreshes once.</summary>
-    private readonly TimeSpan _refreshDebounce = TimeSpan.FromMilliseconds(300);
-
     private LibraryFilter? _facetFilter;
-    private CancellationTokenSource? _searchDebounce;
-    private CancellationTokenSource? _pendingRefreshCts;
     private CancellationTokenSource? _scanCts;
     private CancellationTokenSource? _enrichCts;
-    private NavigationEntry? _currentEntry;
     private long _libraryTrackLoadVersion;
     private int? _currentLoadedPlaylistId;
     private bool _disposed;
@@ -60,7 +53,6 @@ public partial class LibraryViewModel
     private LibraryFollowController? _libraryFollowController;
     private TrackViewModel? _temporaryPlayingTrack;
     private bool _libraryFollowReloadRequired;
-    private bool _resettingForLibraryFollow;
 
     private TrackViewModel[] _contextTracks = [];
     private int[] _contextTrackIds = [];

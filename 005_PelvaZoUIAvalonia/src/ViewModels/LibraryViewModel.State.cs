@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using Avalonia.Collections;
 using Avalonia.Data.Converters;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -29,40 +30,35 @@ public partial class LibraryViewModel
     [NotifyPropertyChangedFor(nameof(ReviewPendingButtonText))]
     private bool _isReviewPendingLaunchInProgress;
 
-    /// <summary>
-    /// Every Is...View property derives from the mode, so each one must be notified when the mode
-    /// changes.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsTracksView))]
-    [NotifyPropertyChangedFor(nameof(IsArtistsView))]
-    [NotifyPropertyChangedFor(nameof(IsAlbumsView))]
-    [NotifyPropertyChangedFor(nameof(IsGenresView))]
-    [NotifyPropertyChangedFor(nameof(IsMoodsView))]
-    [NotifyPropertyChangedFor(nameof(IsLocationView))]
-    [NotifyPropertyChangedFor(nameof(IsPlaylistsView))]
-    [NotifyPropertyChangedFor(nameof(IsPlaylistEditorView))]
-    [NotifyPropertyChangedFor(nameof(IsAlbumDetailView))]
-    [NotifyPropertyChangedFor(nameof(IsNetworkView))]
-    private LibraryViewMode _activeViewMode = LibraryViewMode.Tracks;
-
     [ObservableProperty] private string _searchText = string.Empty;
     [ObservableProperty] private SortOption _sortOption = SortOption.DateAdded;
     [ObservableProperty] private bool _sortDescending = true;
     [ObservableProperty] private bool _isFacetSidebarVisible = true;
 
     /// <summary>
-    /// Album detail view depends on the drill values, so a change to either one re-raises it.
+    /// Every Is...View property derives from the mode, and the album detail view from the drill
+    /// values too (the mode and the drill values live in the base class), so each one is notified
+    /// when they change.
     /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsAlbumDetailView))]
-    private string? _drillArtist;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsAlbumDetailView))]
-    private string? _drillAlbum;
-
-    [ObservableProperty] private string? _drillGenre;
+    protected override void OnPropertyChanged(PropertyChangedEventArgs e)
+    {
+        base.OnPropertyChanged(e);
+        if (e.PropertyName == nameof(ActiveViewMode))
+        {
+            OnPropertyChanged(nameof(IsTracksView));
+            OnPropertyChanged(nameof(IsArtistsView));
+            OnPropertyChanged(nameof(IsAlbumsView));
+            OnPropertyChanged(nameof(IsGenresView));
+            OnPropertyChanged(nameof(IsMoodsView));
+            OnPropertyChanged(nameof(IsLocationView));
+            OnPropertyChanged(nameof(IsPlaylistsView));
+            OnPropertyChanged(nameof(IsPlaylistEditorView));
+            OnPropertyChanged(nameof(IsAlbumDetailView));
+            OnPropertyChanged(nameof(IsNetworkView));
+        }
+        else if (e.PropertyName is nameof(DrillArtist) or nameof(DrillAlbum))
+            OnPropertyChanged(nameof(IsAlbumDetailView));
+    }
 
     partial void OnTrackDisplayLimitChanged(int value)
     {
@@ -102,10 +98,4 @@ public partial class LibraryViewModel
 
     [RelayCommand]
     private Task NavigateToView(LibraryViewMode mode) => NavigateToViewAsync(mode);
-
-    [RelayCommand]
-    private Task GoBack() => GoBackAsync();
-
-    [RelayCommand]
-    private Task GoForward() => GoForwardAsync();
 }

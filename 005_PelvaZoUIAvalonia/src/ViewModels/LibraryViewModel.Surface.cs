@@ -17,8 +17,6 @@ public partial class LibraryViewModel
 
     [ObservableProperty] private TrackViewModel? _selectedTrack;
     [ObservableProperty] private int _selectedCount;
-    [ObservableProperty] private bool _canGoBack;
-    [ObservableProperty] private bool _canGoForward;
     [ObservableProperty] private bool _isInitialLoadInProgress = true;
     [ObservableProperty] private string _temporaryPlayingTrackNotice = string.Empty;
 

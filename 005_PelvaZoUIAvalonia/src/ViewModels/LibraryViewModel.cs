@@ -25,11 +25,6 @@ public partial class LibraryViewModel : LibraryViewModelBase, IDisposable, ILibr
 
     public record SortOptionItem(string Label, SortOption Value);
 
-    private record NavigationEntry(
-        LibraryViewMode Mode,
-        string DrillContext,
-        string Label);
-
     private static readonly int[] AvailableDisplayLimits = [500, 1000, 2500, 5000, 10000, 0];
     /// <summary>
     /// Static, so the limit of eight concurrent holders is shared by every instance of the view

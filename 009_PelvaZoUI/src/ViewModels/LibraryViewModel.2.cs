@@ -159,44 +159,11 @@ private async Task<bool> LoadTracksForFollowAsync(CancellationToken cancellation
             t.IsCurrentlyPlaying = t.Id == playingId;
     }
 
-    /// <summary>Merge a primary filter with a facet sidebar filter (additive only).</summary>
-    private static LibraryFilter? MergeFilters(LibraryFilter? primary, LibraryFilter? facet)
-    {
-        // An empty side is dropped so the other is returned as it is, with no copy.
-        if (facet is null || facet.IsEmpty) return primary;
-        if (primary is null || primary.IsEmpty) return facet;
-
-        // Genres and moods are merged; everything else is taken from the primary filter
-        return new LibraryFilter
-        {
-            RequiredGenres = primary.RequiredGenres.Concat(facet.RequiredGenres).Distinct().ToList(),
-            ExcludedGenres = primary.ExcludedGenres,
-            RequiredSubgenres = primary.RequiredSubgenres,
-            ExcludedSubgenres = primary.ExcludedSubgenres,
-            RequiredMoods = primary.RequiredMoods.Concat(facet.RequiredMoods).Distinct().ToList(),
-            ExcludedMoods = primary.ExcludedMoods,
-            RequiredThemes = primary.RequiredThemes,
-            ExcludedThemes = primary.ExcludedThemes,
-            RequiredTags = primary.RequiredTags,
-            ExcludedTags = primary.ExcludedTags,
-            RequiredInstruments = primary.RequiredInstruments,
-            ExcludedInstruments = primary.ExcludedInstruments,
-            RequiredVocalTypes = primary.RequiredVocalTypes,
-            RequiredProductionStyles = primary.RequiredProductionStyles,
-
-            // Range constraints — primary wins
-            EraRange = primary.EraRange,
-            MinRating = primary.MinRating,
-            PlayCountRange = primary.PlayCountRange,
-            UnplayedOnly = primary.UnplayedOnly
-        };
-    }
-
     // =========================================================================
     // SWITCH VIEW DATA LOADERS — grid/tree browse modes
     // =========================================================================
 
-    private async Task LoadArtistsAsync()
+    protected override async Task LoadArtistsAsync()
     {
         var searchText = SearchText;
         var filter     = Filter.BuildFilter();
@@ -210,7 +177,7 @@ private async Task<bool> LoadTracksForFollowAsync(CancellationToken cancellation
             : $"{artists.Count} artist{(artists.Count == 1 ? "" : "s")}";
     }
 
-    private async Task LoadAlbumsAsync()
+    protected override async Task LoadAlbumsAsync()
     {
         var searchText   = SearchText;
         var filterArtist = AlbumGrid.FilterArtist;
@@ -225,7 +192,7 @@ private async Task<bool> LoadTracksForFollowAsync(CancellationToken cancellation
             : $"{albums.Count} album{(albums.Count == 1 ? "" : "s")}";
     }
 
-    private async Task LoadGenresAsync()
+    protected override async Task LoadGenresAsync()
     {
         var searchText = SearchText;
         var facets     = await Task.Run(async () =>
@@ -238,7 +205,7 @@ private async Task<bool> LoadTracksForFollowAsync(CancellationToken cancellation
             : $"{facets.Count} genre result{(facets.Count == 1 ? "" : "s")}";
     }
 
-    private async Task LoadMoodsAsync()
+    protected override async Task LoadMoodsAsync()
     {
         var searchText = SearchText;
         var facets     = await Task.Run(async () =>
@@ -251,7 +218,7 @@ private async Task<bool> LoadTracksForFollowAsync(CancellationToken cancellation
             : $"{facets.Count} mood result{(facets.Count == 1 ? "" : "s")}";
     }
 
-    private async Task LoadLocationsAsync()
+    protected override async Task LoadLocationsAsync()
     {
         var nodes = await Task.Run(async () => await _browseService.GetFolderTreeAsync());
         LocationTree.LoadFolders(nodes);

@@ -11,8 +11,6 @@ public partial class LibraryViewModel
 {
     private LibraryFollowController? _libraryFollow;
     private TrackViewModel? _temporaryPlayingTrack;
-    /// <summary>Raised while filters are cleared for a reveal, so the clears start no reload.</summary>
-    private bool _resettingForLibraryFollow;
 
     /// <summary>Asks the view to bring the row of the given track id into view.</summary>
     public event Action<int>? ScrollPlayingTrackRequested;

@@ -22,7 +22,6 @@ public partial class LibraryViewModel
     private static readonly int[] AvailableDisplayLimits = [1000, 2500, 5000, 10000, 25000, 0];
 
     private readonly IDbContextFactory<PelvaZoDbContext> _contextFactory;
-    private readonly Presentation.Services.IUiDispatcher _uiDispatcher;
     private readonly ILibraryScanner _scanner;
     private readonly ILibraryFolderService _folderService;
     private readonly PlaybackControlsViewModel _playback;
@@ -52,26 +51,14 @@ public partial class LibraryViewModel
     private readonly ITrackEditService _trackEditService;
     private readonly IArtistCorrectionService _artistCorrectionService;
 
-    /// <summary>How long a burst of background invalidations is gathered before one reload.</summary>
-    private readonly TimeSpan _refreshDebounce = TimeSpan.FromMilliseconds(500);
-
-    private NavigationEntry? _currentEntry;
-    private CancellationTokenSource? _searchDebounce;
     private CancellationTokenSource? _scanCts;
     private CancellationTokenSource? _enrichCts;
-    private CancellationTokenSource? _pendingRefreshCts;
     private int _libraryTrackLoadVersion;
     private IReadOnlyList<int>? _contextTrackIds;
     private LibraryFilter? _facetFilter;
 
     [ObservableProperty] private TrackViewModel? selectedTrack;
-    [ObservableProperty] private LibraryViewMode activeViewMode = LibraryViewMode.Tracks;
-    [ObservableProperty] private string? drillArtist;
-    [ObservableProperty] private string? drillAlbum;
-    [ObservableProperty] private string? drillGenre;
     [ObservableProperty] private bool sortDescending;
-    [ObservableProperty] private bool canGoBack;
-    [ObservableProperty] private bool canGoForward;
     [ObservableProperty] private bool isFacetSidebarVisible;
     [ObservableProperty] private bool isBackgroundEnrichmentPaused;
     [ObservableProperty] private int pendingEnrichmentCount;
