@@ -727,10 +727,14 @@ public sealed class LibraryController : RemoteApiControllerBase
         history.WasCompleted = playEvent.WasCompleted;
         history.WasSkipped = playEvent.WasSkipped;
         var metadataChanged = false;
+        // The track and played-at time identify the listening, so a final event retried after
+        // its row was counted (the track's last play is this start) updates the row again but
+        // counts nothing twice.
+        var alreadyCounted = existing is not null && track.LastPlayedAt == playedAt;
         // When IsFinal is absent, the event counts as final only if it was completed and not
         // skipped. For example, completed=true with skipped=false raises PlayCount by one, while
         // completed=false adds a history row but leaves the counters alone.
-        if (playEvent.IsFinal ?? (playEvent.WasCompleted && !playEvent.WasSkipped))
+        if (!alreadyCounted && (playEvent.IsFinal ?? (playEvent.WasCompleted && !playEvent.WasSkipped)))
         {
             track.PlayCount += 1;
             track.LastPlayedAt = playedAt;

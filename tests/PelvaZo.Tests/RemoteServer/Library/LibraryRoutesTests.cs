@@ -165,10 +165,12 @@ public sealed class LibraryRoutesTests(LibraryServer server)
         await server.Http.PatchAsJsonAsync($"/api/v1/tracks/{id}", new TrackPatchDto(0, null));
         Assert.Null((await Get<TrackDto>($"/api/v1/tracks/{id}")).UserRating);
 
-        // A progress upload, then the final one for the same start: one history row, one play.
+        // A progress upload, then the final one for the same start, sent twice as a retry does:
+        // one history row, one play.
         var song = server.Ids["Night Drive"];
         var at = DateTime.UtcNow.AddMinutes(-1);
-        foreach (var play in new[] { new PlayEventDto(at, 900, false, false, false), new PlayEventDto(at, 2000, true, false, true) })
+        var final = new PlayEventDto(at, 2000, true, false, true);
+        foreach (var play in new[] { new PlayEventDto(at, 900, false, false, false), final, final })
             Assert.Equal(HttpStatusCode.NoContent, (await server.Http.PostAsJsonAsync($"/api/v1/tracks/{song}/plays", play)).StatusCode);
         await using var check = await server.Db.CreateDbContextAsync();
         var row = await check.PlayHistories.SingleAsync(h => h.TrackId == song);
