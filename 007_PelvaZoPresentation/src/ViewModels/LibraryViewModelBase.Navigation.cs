@@ -162,12 +162,12 @@ public abstract partial class LibraryViewModelBase
         var token = _searchDebounce.Token;
 
         // Waits 300 ms and refreshes only if no newer trigger has cancelled this token, so a burst
-        // of filter or search changes causes a single reload. The continuation runs on the default
-        // task scheduler, not on the calling thread.
+        // of filter or search changes causes a single reload. The wait ends on the default task
+        // scheduler; the reload, which replaces the bound lists, runs on the UI thread.
         Task.Delay(300, token).ContinueWith(async _ =>
         {
             if (token.IsCancellationRequested) return;
-            await RefreshCurrentViewAsync();
+            await _uiDispatcher.InvokeAsync(() => RefreshCurrentViewAsync());
         }, TaskScheduler.Default);
     }
 
