@@ -17,6 +17,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 
 using PelvaZo.Presentation.ContextMenus;
+using PelvaZo.Presentation.ViewModels;
 using PelvaZo.UI.Avalonia.ViewModels;
 using PelvaZo.UI.Avalonia.Views.Menus;
 

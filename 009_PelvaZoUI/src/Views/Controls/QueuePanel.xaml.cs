@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using PelvaZo.Presentation.ViewModels;
 using PelvaZo.UI.ViewModels;
 using PelvaZo.UI.Views.Menus;
 using MenuAction = PelvaZo.Presentation.ContextMenus.TrackMenuAction;

@@ -1,6 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 
-namespace PelvaZo.UI.ViewModels;
+namespace PelvaZo.Presentation.ViewModels;
 
 /// <summary>
 /// Display shell for a queue group-header row. Carries only the fields a group-header row

@@ -2,7 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using PelvaZo.Domain.Enums;
 using PelvaZo.Domain.Models;
 
-namespace PelvaZo.UI.ViewModels;
+namespace PelvaZo.Presentation.ViewModels;
 
 /// <summary>
 /// UI-local display shell for a queue track row.
