@@ -217,8 +217,8 @@ public partial class QueuePanelControl : UserControl
         }
 
         // Only newly added items are checked, because anything selected earlier already passed
-        // this filter.
-        foreach (object? added in e.AddedItems)
+        // this filter. They are copied first: removing one from the selection changes AddedItems.
+        foreach (object? added in e.AddedItems.Cast<object?>().ToList())
         {
             if (added is not QueueItemViewModel)
             {
