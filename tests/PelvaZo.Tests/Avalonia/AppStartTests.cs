@@ -72,6 +72,32 @@ public sealed class AppStartTests : IAsyncLifetime
         Assert.False(second.IsDirty);
     });
 
+    [Fact]
+    public Task Typing_in_the_search_box_narrows_the_track_list_on_the_ui_thread() => OnUiThread(async () =>
+    {
+        await using (var db = await _services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>().CreateDbContextAsync())
+        {
+            var folder = new LibraryFolder { FolderName = "Music", FolderPath = _root.FullName, IsEnabled = true };
+            foreach (var title in new[] { "Low Tide", "Silver Fjord" })
+                db.Tracks.Add(new Track { LibraryFolder = folder, FilePath = Path.Combine(_root.FullName, title + ".flac"), Title = title, CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow });
+            await db.SaveChangesAsync();
+        }
+        // Heard before the grid's own handler, which throws on a change from another thread and
+        // so leaves the grid showing the old list.
+        var library = _services.GetRequiredService<LibraryViewModel>();
+        var changedOffUiThread = false;
+        library.Tracks.CollectionChanged += (_, _) => changedOffUiThread |= !global::Avalonia.Threading.Dispatcher.UIThread.CheckAccess();
+        var window = _services.GetRequiredService<MainWindow>();
+        window.Show();
+        await library.LoadTracksAsync();
+
+        library.SearchText = "tide";
+        for (var wait = 0; wait < 50 && library.Tracks.Count != 1; wait++) await Task.Delay(100);
+        Assert.Equal("Low Tide", Assert.Single(library.Tracks).Title);
+        Assert.False(changedOffUiThread);
+        window.Close();
+    });
+
     public async Task DisposeAsync()
     {
         // The container holds controls' collections, so it is disposed on the UI thread.
