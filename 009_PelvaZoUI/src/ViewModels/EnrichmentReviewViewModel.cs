@@ -5,6 +5,7 @@ using CommunityToolkit.Mvvm.Input;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
 using PelvaZo.Services.MetadataEnrichment;
+using PelvaZo.Presentation.ViewModels;
 
 namespace PelvaZo.UI.ViewModels;
 

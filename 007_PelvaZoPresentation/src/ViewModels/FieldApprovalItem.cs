@@ -1,7 +1,7 @@
 using PelvaZo.Domain.Models;
 using CommunityToolkit.Mvvm.ComponentModel;
 
-namespace PelvaZo.UI.Avalonia.ViewModels;
+namespace PelvaZo.Presentation.ViewModels;
 
 public partial class FieldApprovalItem : ObservableObject
 {
