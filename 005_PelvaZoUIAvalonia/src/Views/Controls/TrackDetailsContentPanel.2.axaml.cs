@@ -14,7 +14,6 @@ namespace PelvaZo.UI.Avalonia.Views.Controls
         /// child elements are used.
         /// </summary>
         static void InitializeComponent(TrackDetailsContentPanel c) => AvaloniaXamlLoader.Load(c);
-        new void InitializeComponent() => InitializeComponent(this);
 
         /// <summary>
         /// Returns a factory rather than a panel, so each items control that uses it builds its own

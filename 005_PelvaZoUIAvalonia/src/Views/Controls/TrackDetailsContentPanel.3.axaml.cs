@@ -43,10 +43,11 @@ namespace PelvaZo.UI.Avalonia.Views.Controls
                 BindResource(card, Border.BackgroundProperty, "AppSurfaceElevatedBrush");
                 // Menu items reach their commands through this Tag, so the card must carry the
                 // ItemsControl's Tag before the menu opens.
-                card.Bind(Control.TagProperty, new ReflectionBinding("$parent[ItemsControl].Tag"));
+                card.Bind(Control.TagProperty, new ReflectionBinding("Tag") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) } });
 
                 var menu = new ContextMenu();
                 card.ContextMenu = menu;
+                menu.PlacementTarget = card;
                 menu.Items.Add(CreateMenuItem("▶ Play Now", "PlaySimilarTrackCommand", true));
                 menu.Items.Add(CreateMenuItem("⏭ Play Next", "PlayNextSimilarTrackCommand", true));
                 menu.Items.Add(CreateMenuItem("+ Add to Queue", "QueueSimilarTrackCommand", true));
