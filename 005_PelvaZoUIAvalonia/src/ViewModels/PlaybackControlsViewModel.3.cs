@@ -184,7 +184,7 @@ partial class PlaybackControlsViewModel
         await RefreshGaplessLookaheadAsync();
     }
 
-    private async Task ApplyHostSnapshotAsync(HostPlaybackSnapshotDto snapshot)
+    public override async Task ApplyHostSnapshotAsync(HostPlaybackSnapshotDto snapshot)
     {
         if (_hostSession == null || _hostSession.HubState != HubConnectionState.Connected || _hostSession.IsRevoked)
             return;

@@ -259,78 +259,6 @@ partial class PlaybackControlsViewModel
         await StartQueueItemAsync(track);
     }
 
-    protected override void ConfigureHostPlayback(IServiceProvider services)
-    {
-        _hostClient = services.GetService<RemoteClient>();
-        _hostSession = services.GetService<IRemoteSession>();
-        _uiDispatcher = services.GetRequiredService<IUiDispatcher>();
-        // Without both a client and a session, _hostNowPlaying stays null and no handlers are
-        // attached. ApplyHostSnapshotAsync is only reached through these handlers or through
-        // RefreshHostAsync, which has the same guard.
-        if (_hostClient is null || _hostSession is null)
-        {
-            return;
-        }
-        _hostNowPlaying = ActivatorUtilities.CreateInstance<NowPlayingViewModel>(services);
-        _hostSession.PlaybackChanged += OnHostPlaybackChanged;
-        _hostSession.HubStateChanged += OnHostConnectionChanged;
-        _hostSession.Revoked += OnHostRevoked;
-        _ = RefreshHostAsync();
-    }
-
-    private void OnHostPlaybackChanged(HostPlaybackSnapshotDto snapshot) =>
-        _ = OnUiAsync(() => ApplyHostSnapshotAsync(snapshot));
-
-    private void OnHostRevoked(RevokedDto _) => OnHostConnectionChanged(HubConnectionState.Disconnected);
-
-    private void OnHostConnectionChanged(HubConnectionState state)
-    {
-        _ = OnUiAsync(() =>
-        {
-            // Raising the epoch makes SendHostAsync discard any reply that was requested before
-            // this connection change.
-            _hostConnectionEpoch++;
-            _hostAvailable = false;
-            if (IsHostSelected)
-            {
-                NotifyPlaybackPresentation();
-            }
-            return Task.CompletedTask;
-        });
-        // This is queued after the invalidation above, so a reconnect first marks the host
-        // unavailable and then refetches from an empty snapshot.
-        if (state == HubConnectionState.Connected)
-        {
-            _ = OnUiAsync(async () =>
-            {
-                _hostSnapshot = null;
-                await RefreshHostAsync();
-            });
-        }
-    }
-
-    protected override async Task OnUiAsync(Func<Task> action)
-    {
-        // After disposal, queued host callbacks do nothing.
-        if (_hostLifetime.IsCancellationRequested)
-        {
-            return;
-        }
-        if (_uiDispatcher is null)
-        {
-            await action();
-            return;
-        }
-        Task? task = null;
-        // Only the start of the action runs inside the dispatcher call. Its task is awaited
-        // afterwards, so an asynchronous action does not hold the dispatcher.
-        await _uiDispatcher.InvokeAsync(() => { task = action(); });
-        if (task is not null)
-        {
-            await task;
-        }
-    }
-
     protected override async Task RefreshHostAsync()
     {
         if (_hostClient is null || _hostSession is null)
@@ -477,15 +405,6 @@ partial class PlaybackControlsViewModel
         return _desktopPlayback;
     }
 
-    private void OnDesktopPlaybackPropertyChanged(object? sender, PropertyChangedEventArgs e)
-    {
-        if (e.PropertyName is nameof(IsPlaying) or nameof(CurrentPlayingTrackId)
-            or nameof(ShuffleEnabled) or nameof(RepeatMode) or nameof(Volume))
-        {
-            _desktopPlayback?.NotifyChanged();
-        }
-    }
-
     private async Task ExecuteHostCommandAsync(HostPlaybackCommandDto command, IPlaylistService playlists)
     {
         switch (command.Command)
@@ -611,19 +530,5 @@ partial class PlaybackControlsViewModel
         // State is saved after every command. The track becomes the startup track whenever the
         // engine is not playing.
         await PersistStateAsync(isPaused: _audioPlayer.State != AudioPlayerState.Playing);
-    }
-
-    protected override void DisposeHostPlayback()
-    {
-        // Cancelling first makes pending OnUiAsync callbacks and waiting host commands stop before
-        // the handlers are detached.
-        _hostLifetime.Cancel();
-        if (_hostSession is not null)
-        {
-            _hostSession.PlaybackChanged -= OnHostPlaybackChanged;
-            _hostSession.HubStateChanged -= OnHostConnectionChanged;
-            _hostSession.Revoked -= OnHostRevoked;
-        }
-        PropertyChanged -= OnDesktopPlaybackPropertyChanged;
     }
 }

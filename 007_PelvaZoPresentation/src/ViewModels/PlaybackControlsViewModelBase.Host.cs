@@ -1,6 +1,9 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using PelvaZo.Presentation.Services;
+using PelvaZo.Remote.Client;
 using PelvaZo.Remote.Contracts;
+using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace PelvaZo.Presentation.ViewModels;
 
@@ -44,6 +47,62 @@ public abstract partial class PlaybackControlsViewModelBase<TTrack, TNowPlaying>
         }
     }
 
+    private void ConfigureHostPlayback(IServiceProvider services)
+    {
+        _hostClient = services.GetService<RemoteClient>();
+        _hostSession = services.GetService<IRemoteSession>();
+        _uiDispatcher = services.GetRequiredService<IUiDispatcher>();
+        // Host services are optional. Without both, no handlers are attached and the host view
+        // model stays null.
+        if (_hostClient is null || _hostSession is null) return;
+        _hostNowPlaying = ActivatorUtilities.CreateInstance<TNowPlaying>(services);
+        _hostSession.PlaybackChanged += OnHostPlaybackChanged;
+        _hostSession.HubStateChanged += OnHostConnectionChanged;
+        _hostSession.Revoked += OnHostRevoked;
+        _ = RefreshHostAsync();
+    }
+
+    private void OnHostPlaybackChanged(HostPlaybackSnapshotDto snapshot) =>
+        _ = OnUiAsync(() => ApplyHostSnapshotAsync(snapshot));
+
+    private void OnHostRevoked(RevokedDto revoked) => OnHostConnectionChanged(HubConnectionState.Disconnected);
+
+    private void OnHostConnectionChanged(HubConnectionState state)
+    {
+        _ = OnUiAsync(() =>
+        {
+            // Every state change, including a revoke, bumps the epoch and marks the host
+            // unavailable until a refresh succeeds.
+            _hostConnectionEpoch++;
+            _hostAvailable = false;
+            if (IsHostSelected) NotifyPlaybackPresentation();
+            return Task.CompletedTask;
+        });
+        if (state == HubConnectionState.Connected)
+            _ = OnUiAsync(async () => { _hostSnapshot = null; await RefreshHostAsync(); });
+    }
+
+    protected async Task OnUiAsync(Func<Task> action)
+    {
+        // Once the host lifetime is cancelled, late callbacks are dropped.
+        if (_hostLifetime.IsCancellationRequested) return;
+        // Without a dispatcher the action runs inline on the caller's thread.
+        if (_uiDispatcher is null) { await action(); return; }
+        Task? inner = null;
+        // InvokeAsync takes a plain action here, so the task it starts is captured and awaited
+        // separately. Otherwise the async body would not be awaited.
+        await _uiDispatcher.InvokeAsync(() => { inner = action(); });
+        if (inner is not null) await inner;
+    }
+
+    protected void OnDesktopPlaybackPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        // Only these properties change the desktop snapshot, so others do not notify host
+        // listeners.
+        if (e.PropertyName is nameof(IsPlaying) or nameof(CurrentPlayingTrackId) or nameof(ShuffleEnabled)
+            or nameof(RepeatMode) or nameof(Volume)) _desktopPlayback?.NotifyChanged();
+    }
+
     // Each front end's queue moves and host playback.
     protected abstract PlaybackTrackSnapshot Snapshot(TTrack track);
     protected abstract Task SwitchToQueueItemAsync(int queueItemId, TTrack track, Func<Task> save);
@@ -51,11 +110,9 @@ public abstract partial class PlaybackControlsViewModelBase<TTrack, TNowPlaying>
     protected abstract Task SettlePlaybackAsync();
     protected abstract Task AdvanceQueueAsync(bool wasSkipped, Func<bool> superseded);
     protected abstract Task PreviousQueueItemAsync(long request);
-    protected abstract void ConfigureHostPlayback(IServiceProvider services);
-    protected abstract Task OnUiAsync(Func<Task> action);
     protected abstract void NotifyPlaybackPresentation();
     protected abstract Task<bool> SendHostAsync(HostPlaybackCommandDto command);
     protected abstract Task<bool> PauseHostBeforeLocalStartAsync();
     protected abstract Task RefreshHostAsync();
-    protected abstract void DisposeHostPlayback();
+    public abstract Task ApplyHostSnapshotAsync(HostPlaybackSnapshotDto snapshot);
 }

@@ -25,6 +25,19 @@ namespace PelvaZo.Presentation.ViewModels
         where TTrack : class, IPlaybackTrackRow
         where TNowPlaying : NowPlayingViewModelBase
     {
+        private void DisposeHostPlayback()
+        {
+            // Cancelled first so host work in flight stops before the handlers are detached.
+            _hostLifetime.Cancel();
+            if (_hostSession != null)
+            {
+                _hostSession.PlaybackChanged -= OnHostPlaybackChanged;
+                _hostSession.HubStateChanged -= OnHostConnectionChanged;
+                _hostSession.Revoked -= OnHostRevoked;
+            }
+            PropertyChanged -= OnDesktopPlaybackPropertyChanged;
+        }
+
         /// <summary>
         /// Loads and starts the engine for a track. A seek or pause applied
         /// while the track is loading is held on the load and applied once the

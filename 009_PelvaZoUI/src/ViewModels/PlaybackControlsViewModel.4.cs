@@ -150,54 +150,6 @@ partial class PlaybackControlsViewModel
         await StartQueueItemAsync(track);
     }
 
-    protected override void ConfigureHostPlayback(IServiceProvider services)
-    {
-        _hostClient = services.GetService<RemoteClient>();
-        _hostSession = services.GetService<IRemoteSession>();
-        _uiDispatcher = services.GetRequiredService<IUiDispatcher>();
-        // Host services are optional. Without both, no handlers are attached and the host view
-        // model stays null.
-        if (_hostClient is null || _hostSession is null) return;
-        _hostNowPlaying = ActivatorUtilities.CreateInstance<NowPlayingViewModel>(services);
-        _hostSession.PlaybackChanged += OnHostPlaybackChanged;
-        _hostSession.HubStateChanged += OnHostConnectionChanged;
-        _hostSession.Revoked += OnHostRevoked;
-        _ = RefreshHostAsync();
-    }
-
-    private void OnHostPlaybackChanged(HostPlaybackSnapshotDto snapshot) =>
-        _ = OnUiAsync(() => ApplyHostSnapshotAsync(snapshot));
-
-    private void OnHostRevoked(RevokedDto revoked) => OnHostConnectionChanged(HubConnectionState.Disconnected);
-
-    private void OnHostConnectionChanged(HubConnectionState state)
-    {
-        _ = OnUiAsync(() =>
-        {
-            // Every state change, including a revoke, bumps the epoch and marks the host
-            // unavailable until a refresh succeeds.
-            _hostConnectionEpoch++;
-            _hostAvailable = false;
-            if (IsHostSelected) NotifyPlaybackPresentation();
-            return Task.CompletedTask;
-        });
-        if (state == HubConnectionState.Connected)
-            _ = OnUiAsync(async () => { _hostSnapshot = null; await RefreshHostAsync(); });
-    }
-
-    protected override async Task OnUiAsync(Func<Task> action)
-    {
-        // Once the host lifetime is cancelled, late callbacks are dropped.
-        if (_hostLifetime.IsCancellationRequested) return;
-        // Without a dispatcher the action runs inline on the caller's thread.
-        if (_uiDispatcher is null) { await action(); return; }
-        Task? inner = null;
-        // InvokeAsync takes a plain action here, so the task it starts is captured and awaited
-        // separately. Otherwise the async body would not be awaited.
-        await _uiDispatcher.InvokeAsync(() => { inner = action(); });
-        if (inner is not null) await inner;
-    }
-
     protected override void NotifyPlaybackPresentation()
     {
         foreach (var name in new[] { nameof(SelectedPlaybackDestination), nameof(PlaybackControlsEnabled), nameof(NowPlaying), nameof(IsPlaying), nameof(CurrentPlayingTrackId), nameof(Volume), nameof(ShuffleEnabled), nameof(RepeatIcon), nameof(RepeatTooltip), nameof(IsRepeatActive), nameof(CurrentTrackIsFavorite), nameof(CurrentTrackRating), nameof(PlaybackContextLabel), nameof(IsQueueContextActive), nameof(CurrentPlayingQueueItemId) }) OnPropertyChanged(name);
@@ -271,13 +223,5 @@ partial class PlaybackControlsViewModel
             command => ExecuteHostCommandAsync(command, playlists));
         PropertyChanged += OnDesktopPlaybackPropertyChanged;
         return _desktopPlayback;
-    }
-
-    private void OnDesktopPlaybackPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
-    {
-        // Only these properties change the desktop snapshot, so others do not notify host
-        // listeners.
-        if (e.PropertyName is nameof(IsPlaying) or nameof(CurrentPlayingTrackId) or nameof(ShuffleEnabled)
-            or nameof(RepeatMode) or nameof(Volume)) _desktopPlayback?.NotifyChanged();
     }
 }

@@ -126,18 +126,5 @@ namespace PelvaZo.UI.ViewModels
             // it? No: exceptions skip this, so state is saved only for commands that completed.
             await PersistStateAsync(_audioPlayer.State != AudioPlayerState.Playing, false);
         }
-
-        protected override void DisposeHostPlayback()
-        {
-            // Cancelled first so host work in flight stops before the handlers are detached.
-            _hostLifetime.Cancel();
-            if (_hostSession != null)
-            {
-                _hostSession.PlaybackChanged -= OnHostPlaybackChanged;
-                _hostSession.HubStateChanged -= OnHostConnectionChanged;
-                _hostSession.Revoked -= OnHostRevoked;
-            }
-            PropertyChanged -= OnDesktopPlaybackPropertyChanged;
-        }
     }
 }

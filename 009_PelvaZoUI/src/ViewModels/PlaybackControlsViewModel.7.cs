@@ -14,7 +14,7 @@ namespace PelvaZo.UI.ViewModels;
 partial class PlaybackControlsViewModel
 {
     // ── Host-mode remote playback ────────────────────────────────────────
-    public async Task ApplyHostSnapshotAsync(
+    public override async Task ApplyHostSnapshotAsync(
         HostPlaybackSnapshotDto snapshot) {
         // Snapshots are ignored unless the hub is connected and the session is not revoked.
         if (_hostSession?.HubState !=
