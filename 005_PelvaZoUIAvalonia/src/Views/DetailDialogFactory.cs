@@ -32,6 +32,26 @@ internal static class DetailDialogFactory
             services.GetService<IRemoteWriteGate>());
     }
 
+    /// <summary>An album's details; the AI summary service is handed over only in local mode.</summary>
+    public static AlbumDetailsViewModel CreateAlbum(string albumTitle, string artistName)
+    {
+        var services = App.Services;
+        var isLocalMode = services.GetService<IRemoteModeGate>() is not { IsRemote: true };
+        return new AlbumDetailsViewModel(
+            services.GetRequiredService<ILibraryBrowseService>(),
+            services.GetRequiredService<ILocalArtworkResolver>(),
+            albumTitle,
+            artistName,
+            isLocalMode ? services.GetRequiredService<IAiLibrarySummaryService>() : null,
+            services.GetRequiredService<IQueueService>(),
+            services.GetRequiredService<MainWindowViewModel>().Playback,
+            services.GetRequiredService<IPlaylistService>(),
+            services.GetRequiredService<INotificationService>(),
+            services.GetRequiredService<IArtworkCacheService>(),
+            isLocalMode,
+            services.GetService<IRemoteWriteGate>());
+    }
+
     /// <summary>
     /// Asks for a playlist (or a new one) and adds the recommendation's sample track to it; an
     /// exact duplicate is skipped and a likely one needs confirmation.

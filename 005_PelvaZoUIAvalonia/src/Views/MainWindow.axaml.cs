@@ -147,5 +147,11 @@ public partial class MainWindow
             new SettingsWindow(_services.GetRequiredService<SettingsViewModel>()).ShowDialog(this);
         viewModel.Library.ScanFoldersRequested += () =>
             new ScanFoldersDialog(_services.GetRequiredService<ScanFoldersViewModel>()).ShowDialog(this);
+        viewModel.Library.ViewTrackDetailsRequested += trackId =>
+            new TrackDetailsDialog(TrackDetailsDialog.CreateViewModel(trackId)).ShowDialog(this);
+        viewModel.Library.ViewArtistDetailsRequested += artist =>
+            new ArtistDetailsDialog(DetailDialogFactory.CreateArtist(artist.Name)).ShowDialog(this);
+        viewModel.Library.ViewAlbumDetailsRequested += album =>
+            new AlbumDetailsDialog(DetailDialogFactory.CreateAlbum(album.Album, album.Artist)).ShowDialog(this);
     }
 }

@@ -121,7 +121,7 @@ public partial class TrackDetailsDialog : Window
         Closed -= OnDialogClosed;
     }
 
-    private static TrackDetailsViewModel CreateViewModel(int trackId) =>
+    internal static TrackDetailsViewModel CreateViewModel(int trackId) =>
         new(
             trackId,
             App.Services.GetRequiredService<ILibraryBrowseService>(),
