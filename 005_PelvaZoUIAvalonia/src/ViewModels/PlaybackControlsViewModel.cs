@@ -63,6 +63,7 @@ partial class PlaybackControlsViewModel
 
         IsPlaying = EngineIsPlaying;
         _trackStartedAt = DateTime.UtcNow;
+        UpdateNowPlaying(track);
         ShowTrackChangeNotification(track);
 
         await RecordPlayHistoryAsync(track, false);
