@@ -9,7 +9,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace PelvaZo.UI.Avalonia.ViewModels;
 
-public partial class LibraryViewModel : LibraryViewModelBase, IDisposable, ILibraryFollowSurface
+public partial class LibraryViewModel : LibraryViewModelBase<TrackViewModel>, IDisposable, ILibraryFollowSurface
 {
     [RelayCommand]
     public async Task CreateArtistCompilationAsync(ArtistCardViewModel? artist)
@@ -460,7 +460,7 @@ public partial class LibraryViewModel : LibraryViewModelBase, IDisposable, ILibr
         await LoadTracksAsync();
     }
 
-    private async Task RefreshPendingCountAsync()
+    protected override async Task RefreshPendingCountAsync()
     {
         try
         {
@@ -505,7 +505,7 @@ public partial class LibraryViewModel : LibraryViewModelBase, IDisposable, ILibr
     /// Syncs <see cref="BackgroundEnrichStatusText"/> from current queue state.
     /// Called on <see cref="IEnrichmentQueueService.StateChanged"/>.
     /// </summary>
-    private void UpdateBackgroundEnrichmentStatus()
+    protected override void UpdateBackgroundEnrichmentStatus()
     {
         var remaining = _enrichmentQueue.RemainingCount;
         IsBackgroundEnriching = remaining > 0;

@@ -9,7 +9,7 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace PelvaZo.UI.Avalonia.ViewModels;
 
-public partial class LibraryViewModel : LibraryViewModelBase, IDisposable, ILibraryFollowSurface
+public partial class LibraryViewModel : LibraryViewModelBase<TrackViewModel>, IDisposable, ILibraryFollowSurface
 {
     private async Task ResolveAlbumArtworkAsync(AlbumCardViewModel card, string sampleFilePath)
     {
@@ -86,7 +86,7 @@ public partial class LibraryViewModel : LibraryViewModelBase, IDisposable, ILibr
         StatusMessage = $"{folders.Count} locations";
     }
 
-    private async Task RefreshFacetSidebarAsync(LibraryFilter filter, string? searchText)
+    protected override async Task RefreshFacetSidebarAsync(LibraryFilter filter, string? searchText)
     {
         var facets = await _browseService.GetTrackFacetsAsync(filter, searchText);
         // Facet groups are rebuilt from scratch for each filter and search pair.

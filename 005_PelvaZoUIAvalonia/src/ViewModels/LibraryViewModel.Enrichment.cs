@@ -14,7 +14,7 @@ namespace PelvaZo.UI.Avalonia.ViewModels
     /// <summary>
     /// MVVM ViewModel for library management — scanning, enrichment, navigation, and metadata editing.
     /// </summary>
-    public partial class LibraryViewModel : LibraryViewModelBase, ILibraryFollowSurface
+    public partial class LibraryViewModel : LibraryViewModelBase<TrackViewModel>, ILibraryFollowSurface
     {
         #region Playback Overrides
 

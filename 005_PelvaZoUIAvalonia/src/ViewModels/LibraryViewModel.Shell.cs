@@ -38,7 +38,7 @@ public partial class LibraryViewModel
         RemoveTemporaryTrack();
     }
 
-    public Task RequestLibraryFollowAsync(bool listReloaded = false)
+    public override Task RequestLibraryFollowAsync(bool listReloaded = false)
         => _libraryFollowController?.RequestAsync(listReloaded) ?? Task.CompletedTask;
 
     private void FollowPlaybackChanged(object? sender, PropertyChangedEventArgs e)
@@ -72,7 +72,7 @@ public partial class LibraryViewModel
             RemoveTemporaryTrack();
     }
 
-    private void RemoveTemporaryTrack()
+    protected override void RemoveTemporaryTrack()
     {
         if (_temporaryPlayingTrack != null)
             Tracks.Remove(_temporaryPlayingTrack);

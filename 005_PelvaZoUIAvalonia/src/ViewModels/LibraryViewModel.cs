@@ -14,7 +14,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace PelvaZo.UI.Avalonia.ViewModels;
 
-public partial class LibraryViewModel : LibraryViewModelBase, IDisposable, ILibraryFollowSurface
+public partial class LibraryViewModel : LibraryViewModelBase<TrackViewModel>, IDisposable, ILibraryFollowSurface
 {
     internal enum TrackSetAction
     {

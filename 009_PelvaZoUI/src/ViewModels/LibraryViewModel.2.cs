@@ -22,134 +22,8 @@ using Microsoft.EntityFrameworkCore;
 
 namespace PelvaZo.UI.ViewModels;
 
-public partial class LibraryViewModel : LibraryViewModelBase, PelvaZo.Presentation.Services.ILibraryFollowSurface
+public partial class LibraryViewModel : LibraryViewModelBase<TrackViewModel>, PelvaZo.Presentation.Services.ILibraryFollowSurface
 {
-private async Task<bool> LoadTracksForFollowAsync(CancellationToken cancellationToken)
-    {
-        // Each call takes a new version number; only the call still holding the latest number may
-        // write Tracks and the status line.
-        var loadVersion = ++_libraryTrackLoadVersion;
-        var loadedMode = ActiveViewMode;
-        LibraryFilter? combinedFilter = null;
-        int? totalTrackCount = null;
-
-        // Snapshot search/filter state for this load
-        var drillArtist = DrillArtist;
-        var drillAlbum = DrillAlbum;
-        var drillGenre = DrillGenre;
-        var searchText = SearchText;
-        var sortOption = SortOption;
-        var sortDescending = SortDescending;
-
-        IReadOnlyList<TrackViewModel> trackViewModels;
-
-        if (drillArtist != null && drillAlbum != null)
-        {
-            // Drilled into an album — load tracks by album+artist
-            trackViewModels = await Task.Run(async () =>
-            {
-                // The caller's token is not passed to the query; cancellation is checked only
-                // after the data returns.
-                var tracks = await _browseService.GetTracksByAlbumAsync(drillAlbum, drillArtist!, cancellationToken: default);
-                return tracks.Select(t => new TrackViewModel(t, false)).ToList();
-            });
-        }
-        else if (drillGenre != null)
-        {
-            trackViewModels = await Task.Run(async () =>
-            {
-                var tracks = await _browseService.GetTracksByGenreAsync(drillGenre, cancellationToken: default);
-                return tracks.Select(t => new TrackViewModel(t, false)).ToList();
-            });
-        }
-        else
-        {
-            // Normal track list with facet filter
-            combinedFilter = MergeFilters(Filter.BuildFilter(), _facetFilter);
-            var localFilter = combinedFilter;
-            // The display cap applies only with no search text and no active filter. Any search or
-            // filter returns every match, so the cap never hides a real result.
-            var isUnbounded = string.IsNullOrWhiteSpace(searchText)
-                              && (localFilter is null || localFilter.IsEmpty);
-            // Zero or a negative TrackDisplayLimit means no cap.
-            var searchResultLimit = TrackDisplayLimit <= 0 ? (int?)null : TrackDisplayLimit;
-            var displayLimit = isUnbounded ? searchResultLimit : null;
-
-            trackViewModels = await Task.Run(async () =>
-            {
-                var results = await _browseService.SearchTracksAsync(
-                    searchText, localFilter, sortOption, sortDescending, displayLimit, cancellationToken: default);
-                return results.Select(r => new TrackViewModel(r.Track, r.IsSemanticMatch, r.SemanticMatchLabel, r.SemanticMatchReason)).ToList();
-            });
-
-            // The extra count query runs only when the capped list came back full. With a limit of
-            // 500 and 500 rows returned, the total, say 12,000, yields "Showing 500 of 12,000
-            // tracks".
-            if (isUnbounded
-                && displayLimit.HasValue
-                && trackViewModels.Count >= displayLimit.Value)
-            {
-                totalTrackCount = await Task.Run(() =>
-                    _browseService.GetTotalTrackCountAsync(cancellationToken: default));
-            }
-        }
-
-        cancellationToken.ThrowIfCancellationRequested();
-        // A newer load or a view-mode switch while awaiting makes this result stale; returning
-        // false leaves the list the newer load produced untouched.
-        if (loadVersion != _libraryTrackLoadVersion || loadedMode != ActiveViewMode)
-        {
-            return false;
-        }
-
-        // The temporary track is removed before ReplaceAll so it never survives into the new list.
-        RemoveTemporaryTrack();
-
-        Tracks.ReplaceAll(trackViewModels);
-
-        // Mark currently playing track
-        if (_playback.CurrentPlayingTrackId is { } playingId)
-        {
-            // Only the new list is marked; the view models were just built, so none carry a stale
-            // playing flag.
-            var playingTrack = Tracks.FirstOrDefault(t => t.Id == playingId);
-            if (playingTrack is not null)
-                playingTrack.IsCurrentlyPlaying = true;
-        }
-
-        var semanticMatchCount = trackViewModels.Count(t => t.IsSemanticMatch);
-        var hasActiveSearchOrFilter = !string.IsNullOrWhiteSpace(searchText) || (combinedFilter is not null && !combinedFilter.IsEmpty);
-
-        // The truncated message takes precedence; the empty and semantic-match messages apply only
-        // when the full result set is shown.
-        if (totalTrackCount is int total && Tracks.Count < total)
-            StatusMessage = $"Showing {Tracks.Count:N0} of {total:N0} tracks — use search or filters to narrow results";
-        else if (Tracks.Count == 0)
-            StatusMessage = hasActiveSearchOrFilter
-                ? "No tracks match the current search/filter."
-                : "Library empty. Use File > Manage Folders to add music.";
-        else if (semanticMatchCount > 0)
-            StatusMessage = $"{Tracks.Count:N0} track{(Tracks.Count == 1 ? "" : "s")} ({semanticMatchCount} semantic matches)";
-        else
-            StatusMessage = $"{Tracks.Count:N0} track{(Tracks.Count == 1 ? "" : "s")}";
-
-        // Re-evaluate follow state after the data has settled
-        RequestLibraryFollowAsync(true);
-
-        // Update facet sidebar counts
-        if (IsFacetSidebarVisible)
-        {
-            // Detail views leave combinedFilter null, so the sidebar falls back to the primary
-            // filter alone.
-            var f = combinedFilter ?? Filter.BuildFilter();
-            // Not awaited; the sidebar fills in later and cannot delay or fail the load, because
-            // RefreshFacetSidebarAsync swallows its own errors.
-            _ = RefreshFacetSidebarAsync(f, searchText);
-        }
-
-        return true;
-    }
-
     /// <summary>Flip IsCurrentlyPlaying bit on every TrackViewModel in the
     /// current list, without rebuilding.</summary>
     private void UpdateNowPlayingHighlight()
@@ -225,7 +99,7 @@ private async Task<bool> LoadTracksForFollowAsync(CancellationToken cancellation
     }
 
     /// <summary>Refresh the facet sidebar with updated counts (async, non-blocking).</summary>
-    private async Task RefreshFacetSidebarAsync(LibraryFilter filter, string searchText)
+    protected override async Task RefreshFacetSidebarAsync(LibraryFilter filter, string? searchText)
     {
         // Facet counts are secondary; any failure leaves the sidebar showing its previous
         // contents.

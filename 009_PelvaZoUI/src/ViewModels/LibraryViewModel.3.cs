@@ -15,7 +15,7 @@ namespace PelvaZo.UI.ViewModels
     /// <summary>
     /// MVVM ViewModel for library management — scanning, enrichment, navigation, and metadata editing.
     /// </summary>
-    public partial class LibraryViewModel : LibraryViewModelBase, ILibraryFollowSurface
+    public partial class LibraryViewModel : LibraryViewModelBase<TrackViewModel>, ILibraryFollowSurface
     {
         #region Playback Overrides
 
@@ -588,7 +588,7 @@ namespace PelvaZo.UI.ViewModels
             finally { await ctx.DisposeAsync(); }
         }
 
-        private async Task RefreshPendingCountAsync()
+        protected override async Task RefreshPendingCountAsync()
         {
             var ctx = await _contextFactory.CreateDbContextAsync();
             try

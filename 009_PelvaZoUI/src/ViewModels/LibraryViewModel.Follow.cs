@@ -16,7 +16,7 @@ public partial class LibraryViewModel
     public event Action<int>? ScrollPlayingTrackRequested;
 
     /// <summary>Follows the playing track when it changes.</summary>
-    private Task RequestLibraryFollowAsync(bool listReloaded = false) =>
+    public override Task RequestLibraryFollowAsync(bool listReloaded = false) =>
         (_libraryFollow ??= new LibraryFollowController(this)).RequestAsync(listReloaded);
 
     int? ILibraryFollowSurface.CurrentTrackId => _playback.CurrentPlayingTrackId;
@@ -33,7 +33,7 @@ public partial class LibraryViewModel
             RemoveTemporaryTrack();
     }
 
-    private void RemoveTemporaryTrack()
+    protected override void RemoveTemporaryTrack()
     {
         if (_temporaryPlayingTrack is not null)
             Tracks.Remove(_temporaryPlayingTrack);

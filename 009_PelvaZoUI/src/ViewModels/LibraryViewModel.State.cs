@@ -21,41 +21,10 @@ public partial class LibraryViewModel
     /// <summary>The track-count caps offered; 0 shows every track.</summary>
     private static readonly int[] AvailableDisplayLimits = [1000, 2500, 5000, 10000, 25000, 0];
 
-    private readonly IDbContextFactory<PelvaZoDbContext> _contextFactory;
-    private readonly ILibraryScanner _scanner;
-    private readonly ILibraryFolderService _folderService;
     private readonly PlaybackControlsViewModel _playback;
-    private readonly IMetadataEnrichmentService _enrichmentService;
-    private readonly IEnrichmentReviewAssistanceService _reviewAssistanceService;
-    private readonly ILibraryBrowseService _browseService;
-    private readonly IAiLibrarySummaryService _summaryService;
-    private readonly bool _isLocalMode;
-    private readonly PelvaZo.Remote.Client.IRemoteWriteGate? _remoteWriteGate;
-    private readonly INotificationService _notifications;
-    private readonly IEnrichmentQueueService _enrichmentQueue;
-    private readonly IPendingEnrichmentBulkAcceptanceService _pendingEnrichmentBulkAcceptanceService;
-    private readonly IQueueService _queueService;
-    private readonly IPlaylistService _playlistService;
-    private readonly IDuplicateTrackDetectionService _duplicateDetector;
-    private readonly ILocalArtworkResolver _artworkResolver;
-    private readonly IArtworkCacheService _artworkCache;
-    private readonly ITrackColumnService _columnService;
-    private readonly ITrackFavoriteService _trackFavoriteService;
-    private readonly ITrackRatingService _trackRatingService;
-    private readonly IPlaylistGenerationBackgroundService _generationService;
-    private readonly IArtistCompilationService _compilationService;
     private readonly QueueViewModel _queueViewModel;
-    private readonly IConfirmationDialogService _confirmationDialogService;
-    private readonly ITrackRemovalService _trackRemovalService;
-    private readonly ISimilarityWarmupService _warmupService;
-    private readonly ITrackEditService _trackEditService;
-    private readonly IArtistCorrectionService _artistCorrectionService;
 
-    private CancellationTokenSource? _scanCts;
-    private CancellationTokenSource? _enrichCts;
-    private int _libraryTrackLoadVersion;
     private IReadOnlyList<int>? _contextTrackIds;
-    private LibraryFilter? _facetFilter;
 
     [ObservableProperty] private TrackViewModel? selectedTrack;
     [ObservableProperty] private bool sortDescending;

@@ -21,7 +21,7 @@ namespace PelvaZo.UI.ViewModels;
 /// Library browsing — Tracks, Artists, Albums, Genres, Location views with
 /// drill-down navigation and full filter/search/sort capability.
 /// </summary>
-public partial class LibraryViewModel : LibraryViewModelBase, ILibraryFollowSurface
+public partial class LibraryViewModel : LibraryViewModelBase<TrackViewModel>, ILibraryFollowSurface
 {
     // ===== View mode =====
 
@@ -47,7 +47,6 @@ public partial class LibraryViewModel : LibraryViewModelBase, ILibraryFollowSurf
 
     // ===== Track views =====
 
-    public BulkObservableCollection<TrackViewModel> Tracks { get; } = new();
     public GenreTreeViewModel GenreTree { get; } = new();
     public MoodBrowseViewModel MoodBrowse { get; } = new();
     public LocationTreeViewModel LocationTree { get; } = new();
@@ -84,40 +83,16 @@ public partial class LibraryViewModel : LibraryViewModelBase, ILibraryFollowSurf
         Presentation.Services.IUiDispatcher uiDispatcher,
         PelvaZo.Services.IRemoteModeGate? remoteModeGate = null,
         PelvaZo.Remote.Client.IRemoteWriteGate? remoteWriteGate = null)
-        : base(uiDispatcher, TimeSpan.FromMilliseconds(500))
+        : base(contextFactory, scanner, folderService, enrichmentService, reviewAssistanceService,
+            browseService, summaryService, notifications, enrichmentQueue, pendingEnrichmentBulkAcceptanceService,
+            queueService, playlistService, duplicateDetector, artworkResolver, artworkCache, columnService,
+            trackFavoriteService, trackRatingService, generationService, compilationService,
+            confirmationDialogService, trackRemovalService, warmupService, trackEditService,
+            artistCorrectionService, uiDispatcher, TimeSpan.FromMilliseconds(500), remoteModeGate, remoteWriteGate)
     {
-        _contextFactory = contextFactory;
-        InitializeLibraryFollowPreferences(contextFactory);
-        _scanner = scanner;
-        _folderService = folderService;
         _playback = playback;
-        _enrichmentService = enrichmentService;
-        _reviewAssistanceService = reviewAssistanceService;
-        _browseService = browseService;
-        _summaryService = summaryService;
-        // With no remote-mode gate supplied, the view model runs in local mode.
-        _isLocalMode = remoteModeGate is null or { IsRemote: false };
-        _remoteWriteGate = remoteWriteGate;
         Filter = filter;
-        _notifications = notifications;
-        _enrichmentQueue = enrichmentQueue;
-        _pendingEnrichmentBulkAcceptanceService = pendingEnrichmentBulkAcceptanceService;
-        _queueService = queueService;
-        _playlistService = playlistService;
-        _duplicateDetector = duplicateDetector;
-        _artworkResolver = artworkResolver;
-        _artworkCache = artworkCache;
-        _columnService = columnService;
-        _trackFavoriteService = trackFavoriteService;
-        _trackRatingService = trackRatingService;
-        _generationService = generationService;
-        _compilationService = compilationService;
         _queueViewModel = queueViewModel;
-        _confirmationDialogService = confirmationDialogService;
-        _trackRemovalService = trackRemovalService;
-        _warmupService = warmupService;
-        _trackEditService = trackEditService;
-        _artistCorrectionService = artistCorrectionService;
         ArtistGrid = new ArtistGridViewModel(artworkResolver);
         AlbumGrid = new AlbumGridViewModel(artworkResolver);
         FacetSidebar = new FacetedSidebarViewModel(browseService);
