@@ -25,7 +25,7 @@ namespace PelvaZo.UI.Avalonia.ViewModels
         /// Despite its name, this reloads the queue view model on every call, without checking
         /// whether the queue is visible.
         /// </summary>
-        private Task RefreshQueueIfVisibleAsync()
+        protected override Task RefreshQueueIfVisibleAsync()
             => _queueViewModel.LoadAsync();
         #endregion
 
