@@ -4,6 +4,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
 using PelvaZo.Data;
 using PelvaZo.Domain.Interfaces;
+using PelvaZo.Domain.Models;
 using PelvaZo.Presentation.ViewModels;
 
 namespace PelvaZo.UI.Avalonia.ViewModels;
@@ -15,12 +16,9 @@ namespace PelvaZo.UI.Avalonia.ViewModels;
 public partial class PlaylistsViewModel : PlaylistsViewModelBase
 {
     private readonly IPlaylistService _playlistService;
-    private readonly IFavoritesPlaylistService _favoritesService;
     private readonly PlaybackControlsViewModel _playback;
     private readonly INotificationService _notifications;
-    private readonly IConfirmationDialogService _confirmation;
 
-    [ObservableProperty] private int _favoritesPlaylistId;
     [ObservableProperty] private int _favoritesTrackCount;
 
     public PlaylistsViewModel(
@@ -31,18 +29,14 @@ public partial class PlaylistsViewModel : PlaylistsViewModelBase
         PlaybackControlsViewModel playback,
         INotificationService notifications,
         IConfirmationDialogService confirmation)
-        : base(playlistService, contextFactory, promptToPlaylistService)
+        : base(playlistService, contextFactory, promptToPlaylistService, favoritesService, notifications, confirmation)
     {
         _playlistService = playlistService;
-        _favoritesService = favoritesService;
         _playback = playback;
         _notifications = notifications;
-        _confirmation = confirmation;
         // A playlist made from a prompt opens in the editor like one the user picked.
         PlaylistEditorRequested += OpenPlaylistEditor;
     }
-
-    public ObservableCollection<PlaylistSummaryViewModel> Playlists { get; } = [];
 
     /// <summary>Raised with a playlist id for the shell to load it into the editor and show it.</summary>
     public event EventHandler<int>? PlaylistEditRequested;
@@ -59,35 +53,11 @@ public partial class PlaylistsViewModel : PlaylistsViewModelBase
     [RelayCommand]
     public Task LoadAsync() => LoadPlaylistsAsync();
 
-    protected override void ClearPlaylistSummaries() => Playlists.Clear();
+    /// <summary>The Favorites row taken out of the list keeps its size for that row.</summary>
+    protected override async Task OnFavoritesRowTakenAsync(int favoritesId, PlaylistSummaryViewModel? row) =>
+        FavoritesTrackCount = row?.TrackCount ?? (await _playlistService.GetPlaylistTracksAsync(favoritesId)).Count;
 
-    protected override void AddPlaylistSummary(PlaylistSummaryData summary) =>
-        Playlists.Add(new PlaylistSummaryViewModel
-        {
-            Id = summary.Id,
-            Name = summary.Name,
-            IsSpotifyLinked = summary.IsSpotifyLinked,
-            Description = summary.Description,
-            AiGeneratedDescription = summary.AiGeneratedDescription,
-            TrackCount = summary.TrackCount,
-            LastPlayedAt = summary.LastPlayedAt,
-            PlaylistType = summary.PlaylistType,
-            IsDynamic = summary.PlaylistType == "dynamic"
-        });
-
-    /// <summary>
-    /// The Favorites playlist is shown as its own row, so it is taken out of the list and its id
-    /// and size kept for that row.
-    /// </summary>
-    protected override async Task RefreshFavoritesAfterLoadAsync()
-    {
-        var favorites = await _favoritesService.GetOrCreateFavoritesPlaylistAsync();
-        FavoritesPlaylistId = favorites.Id;
-        var row = Playlists.FirstOrDefault(p => p.Id == favorites.Id);
-        if (row is not null)
-            Playlists.Remove(row);
-        FavoritesTrackCount = row?.TrackCount ?? (await _playlistService.GetPlaylistTracksAsync(favorites.Id)).Count;
-    }
+    protected override int NoticeDurationMs => 2500;
 
     [RelayCommand]
     private Task GenerateFromPrompt() => GenerateFromPromptCoreAsync();
@@ -98,30 +68,10 @@ public partial class PlaylistsViewModel : PlaylistsViewModelBase
     [RelayCommand]
     private void OpenEditDynamicPlaylist(int playlistId) => EditDynamicPlaylistRequested?.Invoke(this, playlistId);
 
-    [RelayCommand]
-    private Task PlayPlaylist(int playlistId) => PlayPlaylistAsync(playlistId);
-
-    [RelayCommand]
-    private async Task PlayFavoritesAsync()
+    protected override Task PlayFromFirstTrackAsync(IReadOnlyList<Track> tracks, int playlistId)
     {
-        var favorites = await _favoritesService.GetOrCreateFavoritesPlaylistAsync();
-        await PlayPlaylistAsync(favorites.Id);
-    }
-
-    /// <summary>Plays a playlist from its first track; an empty playlist is reported and not played.</summary>
-    private async Task PlayPlaylistAsync(int playlistId)
-    {
-        var tracks = (await _playlistService.GetPlaylistTracksAsync(playlistId))
-            .OrderBy(pt => pt.Position)
-            .Select(pt => new TrackViewModel(pt.Track))
-            .ToList();
-        if (tracks.Count == 0)
-        {
-            _notifications.Show("This playlist has no tracks.", NotificationType.Warning, 2500);
-            return;
-        }
-
-        await _playback.PlayTrackInPlaylistAsync(tracks[0], tracks, 0, playlistId);
+        var rows = tracks.Select(t => new TrackViewModel(t)).ToList();
+        return _playback.PlayTrackInPlaylistAsync(rows[0], rows, 0, playlistId);
     }
 
     [RelayCommand]
@@ -138,31 +88,19 @@ public partial class PlaylistsViewModel : PlaylistsViewModelBase
         OpenPlaylistEditor(playlist.Id);
     }
 
-    [RelayCommand]
-    private async Task RenamePlaylistAsync(int playlistId)
-    {
-        var row = Playlists.FirstOrDefault(p => p.Id == playlistId);
-        if (row is null || PromptForText is null)
-            return;
-        var name = await PromptForText("Rename Playlist", "Enter a new name:", row.Name);
-        if (string.IsNullOrWhiteSpace(name) || name.Trim() == row.Name)
-            return;
+    protected override Task<string?> AskForNameAsync(string title, string message, string? current) =>
+        PromptForText is null ? Task.FromResult<string?>(null) : PromptForText(title, message, current);
 
-        await _playlistService.RenamePlaylistAsync(playlistId, name.Trim(), row.Description);
-        row.Name = name.Trim();
+    protected override Task OnPlaylistRenamedAsync(PlaylistSummaryViewModel row, string name)
+    {
+        row.Name = name;
+        return Task.CompletedTask;
     }
 
-    [RelayCommand]
-    private async Task DeletePlaylistAsync(int playlistId)
+    protected override Task OnPlaylistDeletedAsync(PlaylistSummaryViewModel row)
     {
-        var row = Playlists.FirstOrDefault(p => p.Id == playlistId);
-        if (row is null)
-            return;
-        if (!await _confirmation.ConfirmAsync($"Delete the playlist '{row.Name}'?", "Delete Playlist"))
-            return;
-
-        await _playlistService.DeletePlaylistAsync(playlistId);
         Playlists.Remove(row);
-        _notifications.Show($"Deleted \"{row.Name}\"", NotificationType.Success, 2500);
+        _notifications.Show($"Deleted \"{row.Name}\"", NotificationType.Success, NoticeDurationMs);
+        return Task.CompletedTask;
     }
 }

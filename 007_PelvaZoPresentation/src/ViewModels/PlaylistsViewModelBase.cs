@@ -1,32 +1,48 @@
+using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using PelvaZo.Data;
 using PelvaZo.Domain.Interfaces;
+using PelvaZo.Domain.Models;
 using Microsoft.EntityFrameworkCore;
 using System.ComponentModel;
 
 namespace PelvaZo.Presentation.ViewModels;
 
 /// <summary>
-/// Shared data-load logic for the playlist view models. Each derived class
-/// exposes its own typed collection and receives every loaded row through
-/// <see cref="AddPlaylistSummary"/>.
+/// Shared data-load logic for the playlist view models, and the row commands both front ends run
+/// alike (play, play the favorites, rename, delete). Each derived class supplies the platform
+/// parts: the track rows it plays, how it asks for a name, and what follows a rename or delete.
 /// </summary>
 public abstract partial class PlaylistsViewModelBase : ObservableObject
 {
     private readonly IPlaylistService _playlistService;
     private readonly IDbContextFactory<PelvaZoDbContext> _contextFactory;
     private readonly IPromptToPlaylistService _promptToPlaylistService;
+    private readonly IFavoritesPlaylistService _favoritesService;
+    private readonly INotificationService _notifications;
+    private readonly IConfirmationDialogService _confirmation;
     private bool _isPromptBusy;
+
+    [ObservableProperty] private int _favoritesPlaylistId;
 
     protected PlaylistsViewModelBase(
         IPlaylistService playlistService,
         IDbContextFactory<PelvaZoDbContext> contextFactory,
-        IPromptToPlaylistService promptToPlaylistService)
+        IPromptToPlaylistService promptToPlaylistService,
+        IFavoritesPlaylistService favoritesService,
+        INotificationService notifications,
+        IConfirmationDialogService confirmation)
     {
         _playlistService = playlistService;
         _contextFactory = contextFactory;
         _promptToPlaylistService = promptToPlaylistService;
+        _favoritesService = favoritesService;
+        _notifications = notifications;
+        _confirmation = confirmation;
     }
+
+    public ObservableCollection<PlaylistSummaryViewModel> Playlists { get; } = [];
 
     [ObservableProperty]
     public partial string PromptText { get; set; } = string.Empty;
@@ -53,22 +69,110 @@ public abstract partial class PlaylistsViewModelBase : ObservableObject
         PlaylistEditorRequested?.Invoke(playlistId);
 
     /// <summary>
-    /// Clears the derived class's playlist-summary collection. Called from
+    /// Clears the playlist-summary collection. Called from
     /// <see cref="LoadPlaylistsAsync"/> before the loaded rows are added.
     /// </summary>
-    protected abstract void ClearPlaylistSummaries();
+    protected void ClearPlaylistSummaries() => Playlists.Clear();
 
     /// <summary>
-    /// Appends a single summary row to the derived class's collection. Called
+    /// Appends a single summary row to the collection. Called
     /// once per row by <see cref="LoadPlaylistsAsync"/>.
     /// </summary>
-    protected abstract void AddPlaylistSummary(PlaylistSummaryData summary);
+    protected void AddPlaylistSummary(PlaylistSummaryData summary) =>
+        Playlists.Add(new PlaylistSummaryViewModel
+        {
+            Id = summary.Id,
+            Name = summary.Name,
+            IsSpotifyLinked = summary.IsSpotifyLinked,
+            Description = summary.Description,
+            AiGeneratedDescription = summary.AiGeneratedDescription,
+            TrackCount = summary.TrackCount,
+            LastPlayedAt = summary.LastPlayedAt,
+            PlaylistType = summary.PlaylistType,
+            IsDynamic = summary.PlaylistType == "dynamic"
+        });
 
     /// <summary>
-    /// Triggers the derived class's own "refresh favourites badges" post-pass
-    /// after <see cref="LoadPlaylistsAsync"/> has filled the collection.
+    /// The "refresh favourites" post-pass after <see cref="LoadPlaylistsAsync"/> has filled the
+    /// collection: Favorites has its own row, so it leaves the list and its id is kept.
     /// </summary>
-    protected abstract Task RefreshFavoritesAfterLoadAsync();
+    private async Task RefreshFavoritesAfterLoadAsync()
+    {
+        var favorites = await _favoritesService.GetOrCreateFavoritesPlaylistAsync();
+        FavoritesPlaylistId = favorites.Id;
+        var row = Playlists.FirstOrDefault(p => p.Id == favorites.Id);
+        if (row is not null)
+            Playlists.Remove(row);
+        await OnFavoritesRowTakenAsync(favorites.Id, row);
+    }
+
+    /// <summary>Called with the Favorites row taken out of the list (null when it wasn't there).</summary>
+    protected virtual Task OnFavoritesRowTakenAsync(int favoritesId, PlaylistSummaryViewModel? row) =>
+        Task.CompletedTask;
+
+    /// <summary>How long the playlist notices stay up, in milliseconds.</summary>
+    protected virtual int NoticeDurationMs => 3000;
+
+    [RelayCommand]
+    private Task PlayPlaylistAsync(int playlistId) => PlayFromStartAsync(playlistId);
+
+    [RelayCommand]
+    private async Task PlayFavoritesAsync()
+    {
+        var favorites = await _favoritesService.GetOrCreateFavoritesPlaylistAsync();
+        await PlayFromStartAsync(favorites.Id);
+    }
+
+    /// <summary>Plays the playlist from its first track; an empty playlist is only reported.</summary>
+    private async Task PlayFromStartAsync(int playlistId)
+    {
+        var tracks = (await _playlistService.GetPlaylistTracksAsync(playlistId))
+            .OrderBy(pt => pt.Position)
+            .Select(pt => pt.Track)
+            .ToList();
+        if (tracks.Count == 0)
+        {
+            _notifications.Show("This playlist has no tracks.", NotificationType.Warning, NoticeDurationMs);
+            return;
+        }
+
+        await PlayFromFirstTrackAsync(tracks, playlistId);
+    }
+
+    /// <summary>Hands the playlist's tracks, in order, to the platform's player from the first one.</summary>
+    protected abstract Task PlayFromFirstTrackAsync(IReadOnlyList<Track> tracks, int playlistId);
+
+    [RelayCommand]
+    private async Task RenamePlaylistAsync(int playlistId)
+    {
+        if (Playlists.FirstOrDefault(p => p.Id == playlistId) is not { } row)
+            return;
+        var name = (await AskForNameAsync("Rename Playlist", "Enter a new name:", row.Name))?.Trim() ?? string.Empty;
+        if (name.Length == 0 || name == row.Name)
+            return;
+        await _playlistService.RenamePlaylistAsync(playlistId, name, row.Description);
+        await OnPlaylistRenamedAsync(row, name);
+    }
+
+    /// <summary>Asks the user for a name (title, prompt, current value); null when nothing was given.</summary>
+    protected abstract Task<string?> AskForNameAsync(string title, string message, string? current);
+
+    /// <summary>Shows a rename that has been saved.</summary>
+    protected abstract Task OnPlaylistRenamedAsync(PlaylistSummaryViewModel row, string name);
+
+    [RelayCommand]
+    private async Task DeletePlaylistAsync(int playlistId)
+    {
+        if (Playlists.FirstOrDefault(p => p.Id == playlistId) is not { } row)
+            return;
+        if (!await _confirmation.ConfirmAsync($"Delete the playlist '{row.Name}'?", "Delete Playlist"))
+            return;
+        await _playlistService.DeletePlaylistAsync(playlistId);
+        await OnPlaylistDeletedAsync(row);
+    }
+
+    /// <summary>Shows a delete that has been saved.</summary>
+    protected abstract Task OnPlaylistDeletedAsync(PlaylistSummaryViewModel row);
 
     protected async Task LoadPlaylistsAsync()
     {
