@@ -422,6 +422,7 @@ public partial class SettingsViewModel : SettingsViewModelBase
     /// <summary>The mirror of LoadAsync: every preference it reads from the row.</summary>
     private void ApplyTo(UserPreferences prefs)
     {
+        ApplyBaseSettingsTo(prefs);
         prefs.EnableMetadataAutoAccept = AutoAcceptEnabled;
         prefs.AutoEnrichOnScan = AutoEnrichOnScan;
         prefs.WriteEnrichedMetadataToFiles = WriteEnrichedMetadataToFiles;
@@ -429,10 +430,6 @@ public partial class SettingsViewModel : SettingsViewModelBase
         prefs.SyncArtworkToMusicFolders = SyncArtworkToMusicFolders;
         prefs.SyncArtworkToNfoFiles = SyncArtworkToNfoFiles;
         prefs.Theme = SelectedTheme;
-        prefs.NotifyOnTrackChange = NotifyOnTrackChange;
-        prefs.NotifyOnScanComplete = NotifyOnScanComplete;
-        prefs.NotifyOnEnrichComplete = NotifyOnEnrichComplete;
-        prefs.NotifyOnError = NotifyOnError;
         prefs.RemoteServerEnabled = RemoteServerEnabled;
         prefs.RemoteServerBindMode = RemoteServerBindMode;
         prefs.RemoteServerPort = RemoteServerPort;
@@ -442,20 +439,6 @@ public partial class SettingsViewModel : SettingsViewModelBase
         prefs.RemoteServerTrustForwardedHeaders = RemoteServerTrustForwardedHeaders;
         prefs.RemoteServerForwardedHeadersKnownNetworks = RemoteServerForwardedHeadersKnownNetworks;
         prefs.RemoteServerPublicEndpoint = NullIfBlank(RemoteServerPublicEndpoint);
-        prefs.MinimizeToTray = MinimizeToTray;
-        prefs.CloseToTray = CloseToTray;
-        prefs.ShowVisualizer = ShowVisualizer;
-        prefs.ShowWaveform = ShowWaveform;
-        prefs.DefaultShuffle = DefaultShuffle;
-        prefs.DefaultRepeatMode = DefaultRepeatMode.ToDbString();
-        prefs.DefaultCrossfadeEnabled = DefaultCrossfadeEnabled;
-        prefs.DefaultCrossfadeDurationMs = DefaultCrossfadeDurationMs;
-        prefs.DefaultTrackTransition = DefaultTrackTransition;
-        prefs.ReplayGainMode = ReplayGainMode;
-        prefs.SuppressDoubleClickResetPrompt = SuppressDoubleClickResetPrompt;
-        prefs.TrackActiveSongInQueue = TrackActiveSongInQueue;
-        prefs.TrackActiveSongInLibrary = TrackActiveSongInLibrary;
-        prefs.AlwaysRevealPlayingSongInLibrary = AlwaysRevealPlayingSongInLibrary;
         prefs.EnableAiMetadataSuggestions = EnableAiMetadataSuggestions;
         prefs.EnableSemanticSearch = EnableSemanticSearch;
         prefs.AiMetadataSuggestMoods = AiMetadataSuggestMoods;

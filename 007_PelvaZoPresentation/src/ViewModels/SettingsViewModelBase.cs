@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using PelvaZo.Domain.Enums;
 using PelvaZo.Domain.Interfaces;
+using PelvaZo.Domain.Models;
 
 namespace PelvaZo.Presentation.ViewModels;
 
@@ -36,6 +37,32 @@ public abstract partial class SettingsViewModelBase : ObservableObject
     [ObservableProperty] private bool volumeNormalizationEnabled;
     [ObservableProperty] private bool minimizeToTray;
     [ObservableProperty] private bool closeToTray;
+
+    /// <summary>
+    /// Writes the settings this base holds (notifications, tray, visualizer, playback defaults and
+    /// active-song tracking) into the preferences row; each side's save writes the rest.
+    /// </summary>
+    protected void ApplyBaseSettingsTo(UserPreferences prefs)
+    {
+        prefs.NotifyOnTrackChange              = NotifyOnTrackChange;
+        prefs.NotifyOnScanComplete             = NotifyOnScanComplete;
+        prefs.NotifyOnEnrichComplete           = NotifyOnEnrichComplete;
+        prefs.NotifyOnError                    = NotifyOnError;
+        prefs.MinimizeToTray                   = MinimizeToTray;
+        prefs.CloseToTray                      = CloseToTray;
+        prefs.ShowVisualizer                   = ShowVisualizer;
+        prefs.ShowWaveform                     = ShowWaveform;
+        prefs.DefaultShuffle                   = DefaultShuffle;
+        prefs.DefaultRepeatMode                = DefaultRepeatMode.ToDbString();
+        prefs.DefaultCrossfadeEnabled          = DefaultCrossfadeEnabled;
+        prefs.DefaultCrossfadeDurationMs       = DefaultCrossfadeDurationMs;
+        prefs.DefaultTrackTransition           = DefaultTrackTransition;
+        prefs.ReplayGainMode                   = ReplayGainMode;
+        prefs.SuppressDoubleClickResetPrompt   = SuppressDoubleClickResetPrompt;
+        prefs.TrackActiveSongInQueue           = TrackActiveSongInQueue;
+        prefs.TrackActiveSongInLibrary         = TrackActiveSongInLibrary;
+        prefs.AlwaysRevealPlayingSongInLibrary = AlwaysRevealPlayingSongInLibrary;
+    }
 
     /// <summary>
     /// Only InitializePlaybackCapabilities sets this, and it raises no change notification, so
