@@ -6,6 +6,7 @@ using PelvaZo.Data;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
 using PelvaZo.Presentation.ViewModels;
+using PelvaZo.UI.Avalonia.Views;
 
 namespace PelvaZo.UI.Avalonia.ViewModels;
 
@@ -45,10 +46,12 @@ public partial class PlaylistsViewModel : PlaylistsViewModelBase
     public event EventHandler<int>? EditDynamicPlaylistRequested;
 
     /// <summary>
-    /// Asks the user for a text (title, prompt, current value); the view assigns it. While unset,
-    /// the commands that need a name do nothing.
+    /// Asks the user for a text (title, prompt, current value): by default a TextInputDialog over
+    /// the main window, which nothing else assigned. While unset, the commands that need a name do
+    /// nothing.
     /// </summary>
-    public Func<string, string, string?, Task<string?>>? PromptForText { get; set; }
+    public Func<string, string, string?, Task<string?>>? PromptForText { get; set; } = static async (title, prompt, current) =>
+        MainWindow.Current is { } owner ? await new TextInputDialog(title, prompt, current).ShowDialog<string?>(owner) : null;
 
     [RelayCommand]
     public Task LoadAsync() => LoadPlaylistsAsync();
