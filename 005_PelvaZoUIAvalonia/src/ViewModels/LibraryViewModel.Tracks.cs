@@ -24,13 +24,8 @@ public partial class LibraryViewModel : LibraryViewModelBase<TrackViewModel>, Pe
     // SWITCH VIEW DATA LOADERS — grid/tree browse modes
     // =========================================================================
 
-    protected override async Task LoadArtistsAsync()
+    protected override void ShowArtists(IReadOnlyList<ArtistSummary> artists)
     {
-        var searchText = SearchText;
-        var filter     = Filter.BuildFilter();
-        var artists    = await Task.Run(async () =>
-            await _browseService.GetArtistsAsync(searchText, filter));
-
         ArtistGrid.Artists.Clear();
         foreach (var artist in artists)
         {
@@ -44,20 +39,10 @@ public partial class LibraryViewModel : LibraryViewModelBase<TrackViewModel>, Pe
             ArtistGrid.Artists.Add(card);
             _ = ResolveArtistArtworkAsync(card, artist.SampleFilePath, artist.Name);
         }
-        var semanticMatchCount = artists.Count(a => a.IsSemanticMatch);
-        StatusMessage = semanticMatchCount > 0
-            ? $"{artists.Count} artist{(artists.Count == 1 ? "" : "s")} ({semanticMatchCount} semantic matches)"
-            : $"{artists.Count} artist{(artists.Count == 1 ? "" : "s")}";
     }
 
-    protected override async Task LoadAlbumsAsync()
+    protected override void ShowAlbums(IReadOnlyList<AlbumSummary> albums)
     {
-        var searchText   = SearchText;
-        var filterArtist = AlbumGrid.FilterArtist;
-        var filter       = Filter.BuildFilter();
-        var albums       = await Task.Run(async () =>
-            await _browseService.GetAlbumsAsync(searchText, filterArtist, filter));
-
         AlbumGrid.Albums.Clear();
         foreach (var album in albums)
         {
@@ -65,11 +50,9 @@ public partial class LibraryViewModel : LibraryViewModelBase<TrackViewModel>, Pe
             AlbumGrid.Albums.Add(card);
             _ = ResolveAlbumArtworkAsync(card, album.SampleFilePath);
         }
-        var semanticMatchCount = albums.Count(a => a.IsSemanticMatch);
-        StatusMessage = semanticMatchCount > 0
-            ? $"{albums.Count} album{(albums.Count == 1 ? "" : "s")} ({semanticMatchCount} semantic matches)"
-            : $"{albums.Count} album{(albums.Count == 1 ? "" : "s")}";
     }
+
+    protected override string? AlbumFilterArtist => AlbumGrid.FilterArtist;
 
     // =========================================================================
     // LIBRARY COMMANDS

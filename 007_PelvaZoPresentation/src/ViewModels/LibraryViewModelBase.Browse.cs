@@ -5,14 +5,52 @@ using PelvaZo.Presentation.Services;
 namespace PelvaZo.Presentation.ViewModels;
 
 /// <summary>
-/// What both front ends' library view models do when the mood chips change or the location tree
-/// asks to exclude, rescan or queue a folder; each constructor hands its own browse view models'
-/// events to these.
+/// What both front ends' library view models do to load the artist and album grids, and when the
+/// mood chips change or the location tree asks to exclude, rescan or queue a folder; each
+/// constructor hands its own browse view models' events to these.
 /// </summary>
 public abstract partial class LibraryViewModelBase<TTrack>
 {
     /// <summary>Reloads the queue view after tracks were queued.</summary>
     protected abstract Task RefreshQueueIfVisibleAsync();
+
+    /// <summary>Fills the front end's artist grid.</summary>
+    protected abstract void ShowArtists(IReadOnlyList<ArtistSummary> artists);
+
+    /// <summary>Fills the front end's album grid.</summary>
+    protected abstract void ShowAlbums(IReadOnlyList<AlbumSummary> albums);
+
+    /// <summary>The artist the album grid is narrowed to, if any.</summary>
+    protected abstract string? AlbumFilterArtist { get; }
+
+    protected override async Task LoadArtistsAsync()
+    {
+        var searchText = TrackSearchText;
+        var filter     = BuildPrimaryFilter();
+        var artists    = await Task.Run(async () =>
+            await _browseService.GetArtistsAsync(searchText, filter));
+
+        ShowArtists(artists);
+        var semanticMatchCount = artists.Count(a => a.IsSemanticMatch);
+        StatusMessage = semanticMatchCount > 0
+            ? $"{artists.Count} artist{(artists.Count == 1 ? "" : "s")} ({semanticMatchCount} semantic matches)"
+            : $"{artists.Count} artist{(artists.Count == 1 ? "" : "s")}";
+    }
+
+    protected override async Task LoadAlbumsAsync()
+    {
+        var searchText   = TrackSearchText;
+        var filterArtist = AlbumFilterArtist;
+        var filter       = BuildPrimaryFilter();
+        var albums       = await Task.Run(async () =>
+            await _browseService.GetAlbumsAsync(searchText, filterArtist, filter));
+
+        ShowAlbums(albums);
+        var semanticMatchCount = albums.Count(a => a.IsSemanticMatch);
+        StatusMessage = semanticMatchCount > 0
+            ? $"{albums.Count} album{(albums.Count == 1 ? "" : "s")} ({semanticMatchCount} semantic matches)"
+            : $"{albums.Count} album{(albums.Count == 1 ? "" : "s")}";
+    }
 
     protected async Task ApplyMoodSelectionAsync(MoodBrowseViewModel moodBrowse)
     {

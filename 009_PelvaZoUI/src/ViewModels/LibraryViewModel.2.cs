@@ -37,35 +37,6 @@ public partial class LibraryViewModel : LibraryViewModelBase<TrackViewModel>, Pe
     // SWITCH VIEW DATA LOADERS — grid/tree browse modes
     // =========================================================================
 
-    protected override async Task LoadArtistsAsync()
-    {
-        var searchText = SearchText;
-        var filter     = Filter.BuildFilter();
-        var artists    = await Task.Run(async () =>
-            await _browseService.GetArtistsAsync(searchText, filter));
-
-        ArtistGrid.Load(artists);
-        var semanticMatchCount = artists.Count(a => a.IsSemanticMatch);
-        StatusMessage = semanticMatchCount > 0
-            ? $"{artists.Count} artist{(artists.Count == 1 ? "" : "s")} ({semanticMatchCount} semantic matches)"
-            : $"{artists.Count} artist{(artists.Count == 1 ? "" : "s")}";
-    }
-
-    protected override async Task LoadAlbumsAsync()
-    {
-        var searchText   = SearchText;
-        var filterArtist = AlbumGrid.FilterArtist;
-        var filter       = Filter.BuildFilter();
-        var albums       = await Task.Run(async () =>
-            await _browseService.GetAlbumsAsync(searchText, filterArtist, filter));
-
-        AlbumGrid.Load(albums);
-        var semanticMatchCount = albums.Count(a => a.IsSemanticMatch);
-        StatusMessage = semanticMatchCount > 0
-            ? $"{albums.Count} album{(albums.Count == 1 ? "" : "s")} ({semanticMatchCount} semantic matches)"
-            : $"{albums.Count} album{(albums.Count == 1 ? "" : "s")}";
-    }
-
     protected override async Task LoadGenresAsync()
     {
         var searchText = SearchText;

@@ -25,6 +25,9 @@ public partial class LibraryViewModel : LibraryViewModelBase<TrackViewModel>, IL
     protected override TrackViewModel? SelectedTrackRow { get => SelectedTrack; set => SelectedTrack = value; }
     protected override int? PlayingTrackId => _playback.CurrentPlayingTrackId;
     protected override void UpdateBackgroundEnrichmentStatus() => UpdateBackgroundEnrichmentStatus(null);
+    protected override void ShowArtists(IReadOnlyList<ArtistSummary> artists) => ArtistGrid.Load(artists);
+    protected override void ShowAlbums(IReadOnlyList<AlbumSummary> albums) => AlbumGrid.Load(albums);
+    protected override string? AlbumFilterArtist => AlbumGrid.FilterArtist;
     private enum TrackSetAction
     {
         PlayNow,
