@@ -52,7 +52,7 @@ public partial class LibraryViewModel : LibraryViewModelBase<TrackViewModel>, Pe
         }
     }
 
-    protected override string? AlbumFilterArtist => AlbumGrid.FilterArtist;
+    protected override string? AlbumFilterArtist { get => AlbumGrid.FilterArtist; set => AlbumGrid.FilterArtist = value; }
 
     // =========================================================================
     // LIBRARY COMMANDS

@@ -21,7 +21,7 @@ public abstract partial class LibraryViewModelBase<TTrack>
     protected abstract void ShowAlbums(IReadOnlyList<AlbumSummary> albums);
 
     /// <summary>The artist the album grid is narrowed to, if any.</summary>
-    protected abstract string? AlbumFilterArtist { get; }
+    protected abstract string? AlbumFilterArtist { get; set; }
 
     protected override async Task LoadArtistsAsync()
     {
@@ -50,6 +50,46 @@ public abstract partial class LibraryViewModelBase<TTrack>
         StatusMessage = semanticMatchCount > 0
             ? $"{albums.Count} album{(albums.Count == 1 ? "" : "s")} ({semanticMatchCount} semantic matches)"
             : $"{albums.Count} album{(albums.Count == 1 ? "" : "s")}";
+    }
+
+    public async Task NavigateToViewAsync(LibraryViewMode mode)
+    {
+        DrillArtist = null;
+        DrillAlbum = null;
+        DrillGenre = null;
+
+        // The artist filter from an artist drill-down carries over only into the Albums view.
+        if (mode != LibraryViewMode.Albums)
+            AlbumFilterArtist = null;
+
+        PushNavigationEntry(new NavigationEntry(mode, null, ViewModeName(mode)));
+        // A new navigation discards forward history, as a browser does.
+        _forwardStack.Clear();
+        UpdateNavState();
+        ActiveViewMode = mode;
+        await RefreshCurrentViewAsync();
+    }
+
+    protected async Task NavigateToAlbumTracksAsync(string artist, string title)
+    {
+        DrillArtist = artist;
+        DrillAlbum = title;
+        DrillGenre = null;
+
+        // FilterArtist is still set when the album was reached through an artist, so the
+        // breadcrumb names that path.
+        var label = string.IsNullOrEmpty(AlbumFilterArtist)
+            ? $"Albums › {artist} › {title}"
+            : $"Artists › {AlbumFilterArtist} › {title}";
+
+        // The entry keeps mode Albums, not Tracks. On restore, RefreshCurrentViewAsync shows
+        // tracks because both drill names come back from the context.
+        PushNavigationEntry(new NavigationEntry(LibraryViewMode.Albums,
+            $"{artist}|{title}", label));
+        _forwardStack.Clear();
+        UpdateNavState();
+        ActiveViewMode = LibraryViewMode.Albums;
+        await LoadTracksAsync();
     }
 
     protected async Task ApplyMoodSelectionAsync(MoodBrowseViewModel moodBrowse)

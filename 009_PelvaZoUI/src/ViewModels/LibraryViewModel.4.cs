@@ -27,7 +27,7 @@ public partial class LibraryViewModel : LibraryViewModelBase<TrackViewModel>, IL
     protected override void UpdateBackgroundEnrichmentStatus() => UpdateBackgroundEnrichmentStatus(null);
     protected override void ShowArtists(IReadOnlyList<ArtistSummary> artists) => ArtistGrid.Load(artists);
     protected override void ShowAlbums(IReadOnlyList<AlbumSummary> albums) => AlbumGrid.Load(albums);
-    protected override string? AlbumFilterArtist => AlbumGrid.FilterArtist;
+    protected override string? AlbumFilterArtist { get => AlbumGrid.FilterArtist; set => AlbumGrid.FilterArtist = value; }
     private enum TrackSetAction
     {
         PlayNow,

@@ -135,7 +135,7 @@ public partial class LibraryViewModel : LibraryViewModelBase<TrackViewModel>, IL
 
         AlbumGrid.AlbumDrillDown += async (_, album) =>
         {
-            await NavigateToAlbumTracksAsync(album);
+            await NavigateToAlbumTracksAsync(album.Artist, album.Title);
         };
 
         GenreTree.GenreSelected += async (_, genre) =>
@@ -194,45 +194,7 @@ public partial class LibraryViewModel : LibraryViewModelBase<TrackViewModel>, IL
     // ===== Navigation Commands =====
 
     [RelayCommand]
-    public async Task NavigateToViewAsync(LibraryViewMode mode)
-    {
-        DrillArtist = null;
-        DrillAlbum = null;
-        DrillGenre = null;
-
-        // The artist filter from an artist drill-down carries over only into the Albums view.
-        if (mode != LibraryViewMode.Albums)
-            AlbumGrid.FilterArtist = null;
-
-        PushNavigationEntry(new NavigationEntry(mode, null, ViewModeName(mode)));
-        // A new navigation discards forward history, as a browser does.
-        _forwardStack.Clear();
-        UpdateNavState();
-        ActiveViewMode = mode;
-        await RefreshCurrentViewAsync();
-    }
-
-    private async Task NavigateToAlbumTracksAsync(AlbumSummary album)
-    {
-        DrillArtist = album.Artist;
-        DrillAlbum = album.Title;
-        DrillGenre = null;
-
-        // FilterArtist is still set when the album was reached through an artist, so the
-        // breadcrumb names that path.
-        var label = string.IsNullOrEmpty(AlbumGrid.FilterArtist)
-            ? $"Albums › {album.Artist} › {album.Title}"
-            : $"Artists › {AlbumGrid.FilterArtist} › {album.Title}";
-
-        // The entry keeps mode Albums, not Tracks. On restore, RefreshCurrentViewAsync shows
-        // tracks because both drill names come back from the context.
-        PushNavigationEntry(new NavigationEntry(LibraryViewMode.Albums,
-            $"{album.Artist}|{album.Title}", label));
-        _forwardStack.Clear();
-        UpdateNavState();
-        ActiveViewMode = LibraryViewMode.Albums;
-        await LoadTracksAsync();
-    }
+    private Task NavigateToView(LibraryViewMode mode) => NavigateToViewAsync(mode);
 
     [RelayCommand]
     private async Task GoUpAsync()
