@@ -64,8 +64,7 @@ public partial class QueueViewModel : QueueViewModelBase
 
     protected override void ShowTrackDetails(int trackId)
     {
-        var detailsVm = new TrackDetailsViewModel(trackId, _browseService, _queueService, _playback, _playlistService, _notifications, _artworkResolver, _trackFavoriteService, _trackRatingService, _warmupService, _trackEditService);
-        var dialog = new Views.TrackDetailsDialog(detailsVm);
+        var dialog = new Views.TrackDetailsDialog(Views.TrackDetailsDialog.CreateViewModel(trackId));
         // The dialog gets the main window as owner when one is open; otherwise it opens without
         // one.
         if (Views.MainWindow.Current is { } owner) dialog.ShowDialog(owner);
