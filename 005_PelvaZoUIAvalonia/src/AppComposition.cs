@@ -124,13 +124,15 @@ internal static class AppComposition
 
     /// <summary>
     /// Starts what runs beside the windows: the Last.fm account state and the scrobbling hook,
-    /// and in Remote mode the hub session. A server that cannot be reached leaves the session
+    /// the background workers (enrichment, AI suggestions, backups, rescans, similarity,
+    /// discovery; none in Remote mode), and in Remote mode the hub session. A server that cannot be reached leaves the session
     /// disconnected, which the window's remote status shows.
     /// </summary>
     public static async Task StartAsync(IServiceProvider services)
     {
         await services.GetRequiredService<ILastFmAccountSessionService>().InitializeAsync();
         services.GetRequiredService<ScrobblingPlaybackHook>();
+        await services.GetRequiredService<IBackgroundTaskCoordinator>().StartAsync();
         if (services.GetService<IRemoteSession>() is not { } session)
             return;
         services.GetRequiredService<Presentation.ViewModels.RemoteSessionPresentationState>();

@@ -1,15 +1,21 @@
+using System.ComponentModel;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using PelvaZo.Domain.Enums;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Presentation.Columns;
+using PelvaZo.Presentation.ContextMenus;
 using PelvaZo.Presentation.Services;
 using PelvaZo.UI.Avalonia.Services;
 using PelvaZo.UI.Avalonia.ViewModels;
 using PelvaZo.UI.Avalonia.Views.Controls;
+using PelvaZo.UI.Avalonia.Views.Menus;
 
 namespace PelvaZo.UI.Avalonia.Views;
 
@@ -19,6 +25,9 @@ public partial class MainWindow
     private readonly IServiceProvider _services;
     /// <summary>The library whose playing track the list follows; set once following starts.</summary>
     private LibraryViewModel? _followLibrary;
+    /// <summary>The column chooser's entries; the grid's menu shows them for a right-click on a header.</summary>
+    private List<CheckBox> _columnToggles = [];
+    private bool _columnMenuRequested;
 
     /// <summary>The open main window, the owner of pickers and dialogs started from view models.</summary>
     public static MainWindow? Current { get; private set; }
@@ -58,6 +67,8 @@ public partial class MainWindow
                 TrackDataGrid.ScrollIntoView(track, null);
         };
 
+        TrackDataGrid.AddHandler(PointerPressedEvent, TrackGrid_PointerPressedTunnel, RoutingStrategies.Tunnel);
+        InitializeShiftShortcuts(viewModel.Playback);
         services.GetRequiredService<AvaloniaConfirmationDialogService>().Initialize(this);
         Opened += async (_, _) =>
         {
@@ -66,8 +77,16 @@ public partial class MainWindow
             library.StartLibraryFollow();
             await viewModel.Queue.LoadAsync();
             await viewModel.Playlists.LoadAsync();
+            // The saved volume, modes and current track (cued, paused) come back; a track of the
+            // loaded list stands in as its row.
+            await viewModel.Playback.RestoreStateAsync();
+            viewModel.Playback.TryRestoreLibraryContext(library.Tracks);
         };
-        Closed += (_, _) => library.StopLibraryFollow();
+        Closed += (_, _) =>
+        {
+            library.StopLibraryFollow();
+            viewModel.Playback.SaveStateSync();
+        };
     }
 
     /// <summary>
@@ -100,7 +119,9 @@ public partial class MainWindow
             {
                 Header = column.Header,
                 Binding = new ReflectionBinding(column.BindingPath),
-                Width = new DataGridLength(column.DefaultWidth)
+                Width = new DataGridLength(column.DefaultWidth),
+                CanUserSort = column.SortBy.HasValue,
+                Tag = column
             });
         }
 
@@ -115,12 +136,109 @@ public partial class MainWindow
             category = column.Category;
         }
 
-        ColumnMenu.ItemsSource = items.Select(item =>
+        _columnToggles = items.Select(item =>
         {
             var check = new CheckBox { Content = item.Header, IsChecked = item.IsActive };
             check.IsCheckedChanged += (_, _) => item.IsActive = check.IsChecked == true;
             return check;
         }).ToList();
+    }
+
+    /// <summary>
+    /// The F1 dialog's Shift shortcuts, heard before the focused control (so the track list's
+    /// Shift+arrow selection gives way), but not in a text box, where Shift types and selects.
+    /// Window key bindings would be tried before any control, the text box too.
+    /// </summary>
+    private void InitializeShiftShortcuts(PlaybackControlsViewModel playback)
+    {
+        var shortcuts = new Dictionary<Key, System.Windows.Input.ICommand>
+        {
+            [Key.F] = playback.NextTrackCommand,
+            [Key.B] = playback.PreviousTrackCommand,
+            [Key.Right] = playback.SkipForward10Command,
+            [Key.Left] = playback.SkipBack10Command,
+            [Key.Up] = playback.VolumeUpCommand,
+            [Key.Down] = playback.VolumeDownCommand
+        };
+        AddHandler(KeyDownEvent, (_, e) =>
+        {
+            if (e.KeyModifiers == KeyModifiers.Shift && e.Source is not TextBox
+                && shortcuts.TryGetValue(e.Key, out var command) && command.CanExecute(null))
+            {
+                command.Execute(null);
+                e.Handled = true;
+            }
+        }, RoutingStrategies.Tunnel);
+    }
+
+    /// <summary>
+    /// A header click sorts the library by that column's sort key in its natural direction (the
+    /// arrow of its sort label), a second click the other way; the library loads in that order, so
+    /// the grid sorts nothing itself.
+    /// </summary>
+    private void TrackDataGrid_Sorting(object? sender, DataGridColumnEventArgs e)
+    {
+        e.Handled = true;
+        if (Vm?.Library is not { } library || e.Column.Tag is not TrackColumnDefinition { SortBy: { } sortBy } column)
+            return;
+        if (library.SortOption == sortBy)
+        {
+            library.SortDescending = !library.SortDescending;
+            return;
+        }
+        library.SortOption = sortBy;
+        library.SortDescending = column.SortNaturallyDescending;
+    }
+
+    /// <summary>
+    /// A right-click on a row outside the selection selects that row, so the menu acts on it; one
+    /// on a column header asks for the column chooser.
+    /// </summary>
+    private void TrackGrid_PointerPressedTunnel(object? sender, PointerPressedEventArgs e)
+    {
+        if (!e.GetCurrentPoint(TrackDataGrid).Properties.IsRightButtonPressed)
+            return;
+        var source = e.Source as Visual;
+        _columnMenuRequested = source?.FindAncestorOfType<DataGridColumnHeader>(true) is not null;
+        if (source?.FindAncestorOfType<DataGridRow>(true) is { DataContext: TrackViewModel track, IsSelected: false })
+            TrackDataGrid.SelectedItem = track;
+    }
+
+    /// <summary>The track menu of the selected rows, as the album and folder grids build it.</summary>
+    private void TrackContextMenu_Opening(object? sender, CancelEventArgs e)
+    {
+        var columns = _columnMenuRequested;
+        _columnMenuRequested = false;
+        if (columns)
+        {
+            TrackContextMenu.ItemsSource = _columnToggles;
+            return;
+        }
+
+        var selected = TrackDataGrid.SelectedItems.OfType<TrackViewModel>().ToHashSet();
+        var tracks = TrackDataGrid.CollectionView?.OfType<TrackViewModel>().Where(selected.Contains).ToArray() ?? [];
+        if (Vm is not { } vm || tracks.Length == 0)
+        {
+            e.Cancel = true;
+            return;
+        }
+
+        vm.Library.SetContextTracks(tracks);
+        var selection = TrackMenuSelection.From(tracks.Select(t => (t.Id, t.IsFavorite, t.UserRating)));
+        var single = tracks.Length == 1 ? tracks[0] : null;
+        TrackContextMenuBuilder.Populate(
+            TrackContextMenu,
+            selection,
+            TrackMenuSurface.Library,
+            TrackContextMenuBuilder.CreateContext(vm, isInLibraryView: true),
+            async (action, rating) =>
+            {
+                vm.Library.SetContextTracks(tracks);
+                await TrackContextMenuBuilder.TryExecuteCommonAsync(
+                    TrackDataGrid, vm, action, rating, single?.Id, single?.FilePath);
+            },
+            TrackContextMenuBuilder.LoadPlaylistsAsync,
+            TrackContextMenuBuilder.CreateAddToPlaylist(TrackDataGrid, vm, selection.TrackIds));
     }
 
     /// <summary>Marks the sidebar button of the shown view.</summary>

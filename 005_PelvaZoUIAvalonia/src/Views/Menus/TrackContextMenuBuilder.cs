@@ -282,7 +282,7 @@ internal static class TrackContextMenuBuilder
                 // Re-enrich runs synchronously and is not awaited, unlike the other commands.
                 library.ReEnrichContextTracksCommand.Execute(null);
                 return true;
-            case TrackMenuAction.RemoveFromPlaylist:
+            case TrackMenuAction.RemoveFromLibrary:
                 await library.RemoveContextTracksCommand.ExecuteAsync(null);
                 return true;
             case TrackMenuAction.Reveal:

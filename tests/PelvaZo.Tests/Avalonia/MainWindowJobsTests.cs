@@ -1,0 +1,177 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using PelvaZo.Data;
+using PelvaZo.Domain.Enums;
+using PelvaZo.Domain.Interfaces;
+using PelvaZo.Domain.Models;
+using PelvaZo.Presentation.Storage;
+using PelvaZo.UI.Avalonia;
+using PelvaZo.UI.Avalonia.ViewModels;
+using PelvaZo.UI.Avalonia.Views;
+
+namespace PelvaZo.Tests.Avalonia;
+
+/// <summary>
+/// What the started app runs beside its windows, and the main window's track list, shortcuts and
+/// playback state, on the app's own composition and Avalonia's headless platform.
+/// </summary>
+public sealed class MainWindowJobsTests : IAsyncLifetime
+{
+    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(App));
+    private readonly DirectoryInfo _root = Directory.CreateTempSubdirectory("pelvazo-window-");
+    private ServiceProvider _services = null!;
+
+    private static Task OnUiThread(Func<Task> body) =>
+        Session.Dispatch(async () => { await body(); return true; }, CancellationToken.None);
+
+    public Task InitializeAsync() => OnUiThread(async () =>
+    {
+        _services = AppComposition.Build(new AppStorageProfile("Test", _root.FullName, _root.FullName, string.Empty));
+        _services.GetRequiredService<DevelopmentStorageBootstrapper>().EnsureInitialized();
+        await AppComposition.MigrateDatabaseAsync(_services);
+        await AppComposition.StartAsync(_services);
+    });
+
+    private async Task<List<Track>> AddTracksAsync(params string[] titles)
+    {
+        await using var db = await _services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>().CreateDbContextAsync();
+        var folder = new LibraryFolder { FolderName = "Music", FolderPath = _root.FullName, IsEnabled = true };
+        var tracks = titles.Select((title, i) => new Track
+        {
+            LibraryFolder = folder, FilePath = Path.Combine(_root.FullName, title + ".mp3"), Title = title,
+            Artist = $"Artist {(char)('Z' - i)}", CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow
+        }).ToList();
+        db.Tracks.AddRange(tracks);
+        await db.SaveChangesAsync();
+        return tracks;
+    }
+
+    private async Task<(MainWindow Window, LibraryViewModel Library, DataGrid Grid)> ShowTracksAsync()
+    {
+        var window = _services.GetRequiredService<MainWindow>();
+        window.Show();
+        var library = _services.GetRequiredService<LibraryViewModel>();
+        await library.LoadTracksAsync();
+        Dispatcher.UIThread.RunJobs();
+        window.UpdateLayout();
+        return (window, library, window.FindControl<DataGrid>("TrackDataGrid")!);
+    }
+
+    private static async Task WaitUntil(Func<bool> done)
+    {
+        for (var wait = 0; wait < 50 && !done(); wait++)
+        {
+            await Task.Delay(100);
+            Dispatcher.UIThread.RunJobs();
+        }
+    }
+
+    private static void Click(MainWindow window, Visual target, MouseButton button)
+    {
+        var at = target.TranslatePoint(new Point(8, 8), window)!.Value;
+        window.MouseDown(at, button);
+        window.MouseUp(at, button);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    [Fact]
+    public Task The_started_app_works_off_the_ai_suggestion_queue_in_the_background() => OnUiThread(async () =>
+    {
+        // Enriching a track queues it for AI suggestions; the queue runs once the app started it.
+        var queue = _services.GetRequiredService<IAiMetadataSuggestionQueueService>();
+        await queue.EnqueueAsync((await AddTracksAsync("Low Tide"))[0].Id);
+
+        await WaitUntil(() => queue.RemainingCount == 0);
+        Assert.Equal(0, queue.RemainingCount);
+    });
+
+    [Fact]
+    public Task Right_clicking_a_track_row_opens_the_track_menu_whose_add_to_queue_queues_it() => OnUiThread(async () =>
+    {
+        await AddTracksAsync("Low Tide", "Silver Fjord");
+        var (window, library, grid) = await ShowTracksAsync();
+        var row = grid.GetVisualDescendants().OfType<DataGridRow>().Single(r => r.DataContext is TrackViewModel { Title: "Silver Fjord" });
+
+        Click(window, row, MouseButton.Right);
+        var items = grid.ContextMenu!.Items.OfType<MenuItem>().ToList();
+        Assert.Contains(items, i => i.Header as string == "ℹ View Details…");
+        items.Single(i => i.Header as string == "+ Add to Queue").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+
+        var queue = _services.GetRequiredService<QueueViewModel>();
+        await WaitUntil(() => queue.Items.Count > 0);
+        Assert.Equal("Silver Fjord", Assert.Single(queue.Items.OfType<PelvaZo.Presentation.ViewModels.QueueItemViewModel>()).Title);
+        window.Close();
+    });
+
+    [Fact]
+    public Task A_column_header_click_sorts_the_track_list_by_that_column_and_a_second_the_other_way() => OnUiThread(async () =>
+    {
+        // The artists run the other way from the titles.
+        await AddTracksAsync("Amber", "Birch", "Cedar");
+        var (window, library, grid) = await ShowTracksAsync();
+        var header = grid.GetVisualDescendants().OfType<DataGridColumnHeader>().Single(h => h.Content as string == "Artist");
+
+        Click(window, header, MouseButton.Left);
+        await WaitUntil(() => library.Tracks.FirstOrDefault()?.Title == "Cedar");
+        Assert.Equal((SortOption.Artist, false), (library.SortOption, library.SortDescending));
+        Assert.Equal(["Cedar", "Birch", "Amber"], library.Tracks.Select(t => t.Title));
+
+        Click(window, header, MouseButton.Left);
+        await WaitUntil(() => library.Tracks.FirstOrDefault()?.Title == "Amber");
+        Assert.Equal(["Amber", "Birch", "Cedar"], library.Tracks.Select(t => t.Title));
+        window.Close();
+    });
+
+    [Fact]
+    public Task The_listed_shortcuts_work_in_the_main_window_and_shift_ones_not_in_the_search_box() => OnUiThread(async () =>
+    {
+        await AddTracksAsync("Low Tide");
+        var (window, _, grid) = await ShowTracksAsync();
+        var playback = _services.GetRequiredService<PlaybackControlsViewModel>();
+        playback.Volume = 0.5;
+
+        grid.Focus();
+        window.KeyPress(Key.Down, RawInputModifiers.Shift, PhysicalKey.ArrowDown, null);
+        Assert.Equal(0.45, playback.Volume, 3);
+        window.KeyPress(Key.M, RawInputModifiers.Control, PhysicalKey.M, "m");
+        Assert.Equal(0, playback.Volume, 3);
+
+        var search = window.FindControl<TextBox>("SearchBox")!;
+        search.Focus();
+        window.KeyPress(Key.M, RawInputModifiers.Control, PhysicalKey.M, "m");
+        window.KeyPress(Key.Down, RawInputModifiers.Shift, PhysicalKey.ArrowDown, null);
+        Assert.Equal(0.45, playback.Volume, 3);
+        window.Close();
+    });
+
+    [Fact]
+    public Task The_main_window_brings_back_the_saved_volume_and_current_track() => OnUiThread(async () =>
+    {
+        var track = (await AddTracksAsync("Low Tide", "Silver Fjord"))[1];
+        await _services.GetRequiredService<IPlaybackStateService>().SaveStateAsync(
+            new PlaybackState { CurrentTrackId = track.Id, Volume = 0.4, RepeatMode = "off" });
+
+        var window = _services.GetRequiredService<MainWindow>();
+        window.Show();
+        var playback = _services.GetRequiredService<PlaybackControlsViewModel>();
+        await WaitUntil(() => playback.CurrentPlayingTrackId == track.Id);
+
+        Assert.Equal(track.Id, playback.CurrentPlayingTrackId);
+        Assert.Equal(0.4, playback.Volume, 3);
+        window.Close();
+    });
+
+    public async Task DisposeAsync()
+    {
+        await OnUiThread(async () => await _services.DisposeAsync());
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        _root.Delete(recursive: true);
+    }
+}
