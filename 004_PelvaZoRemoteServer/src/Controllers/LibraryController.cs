@@ -771,9 +771,10 @@ public sealed class LibraryController : RemoteApiControllerBase
     }
 
     /// <summary>
-    /// Values are decoded only here. Length and blank checks apply to the decoded value.
+    /// Values are decoded only here. Length and blank checks apply to the decoded value; model
+    /// binding hands a blank segment over as null, which decodes to an empty (invalid) value.
     /// </summary>
-    private static string DecodeSegment(string value) => Uri.UnescapeDataString(value);
+    private static string DecodeSegment(string? value) => Uri.UnescapeDataString(value ?? string.Empty);
 
     /// <summary>
     /// A value is accepted when it is not blank and has at most 256 characters.

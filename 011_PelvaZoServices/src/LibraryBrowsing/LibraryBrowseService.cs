@@ -389,6 +389,11 @@ public partial class LibraryBrowseService : ILibraryBrowseService
             "genre" => await context.TrackGenres.Where(g => ids.Contains(g.TrackId)).Select(g => g.Genre).Distinct().ToListAsync(cancellationToken),
             "subgenre" => await context.TrackSubgenres.Where(g => ids.Contains(g.TrackId)).Select(g => g.Subgenre).Distinct().ToListAsync(cancellationToken),
             "mood" => await context.TrackMoods.Where(m => ids.Contains(m.TrackId)).Select(m => m.Mood).Distinct().ToListAsync(cancellationToken),
+            "theme" => await context.TrackThemes.Where(x => ids.Contains(x.TrackId)).Select(x => x.Theme).Distinct().ToListAsync(cancellationToken),
+            "instrument" => await context.TrackInstruments.Where(i => ids.Contains(i.TrackId)).Select(i => i.Instrument).Distinct().ToListAsync(cancellationToken),
+            // The vocal type is the value a vocal-type filter reads: the track's vocal gender.
+            "vocaltype" => await context.TrackVocalCharacteristics.Where(v => ids.Contains(v.TrackId) && v.VocalGender != null).Select(v => v.VocalGender!).Distinct().ToListAsync(cancellationToken),
+            "productionstyle" => await context.TrackProductionStyles.Where(p => ids.Contains(p.TrackId) && p.ProductionStyle != null).Select(p => p.ProductionStyle!).Distinct().ToListAsync(cancellationToken),
             "artist" or "artisttitle" => await tracks.Where(t => t.Artist != null).Select(t => t.Artist!).Distinct().ToListAsync(cancellationToken),
             "album" => await tracks.Where(t => t.Album != null).Select(t => t.Album!).Distinct().ToListAsync(cancellationToken),
             "fileformat" => await tracks.Where(t => t.FileFormat != null).Select(t => t.FileFormat!).Distinct().ToListAsync(cancellationToken),
@@ -594,26 +599,26 @@ public partial class LibraryBrowseService : ILibraryBrowseService
     }
 
     /// <summary>
-    /// Each required list needs one of its values on the track, each excluded list none; tags
-    /// stand for genres, subgenres, moods, themes and instruments alike.
+    /// Reads a filter as the /tracks query does: each required value must be on the track (the
+    /// values combine with AND), each excluded list drops a track that carries any of its values,
+    /// values match exactly, and tags stand for genres, subgenres, moods, themes and instruments alike.
     /// </summary>
     private static IQueryable<Track> ApplyFilter(IQueryable<Track> tracks, LibraryFilter filter)
     {
-        static List<string> L(IReadOnlyList<string> values) => values.Select(v => v.ToLower()).ToList();
-        if (filter.RequiredGenres.Count > 0) { var v = L(filter.RequiredGenres); tracks = tracks.Where(t => t.Genres.Any(g => v.Contains(g.Genre.ToLower()))); }
-        if (filter.ExcludedGenres.Count > 0) { var v = L(filter.ExcludedGenres); tracks = tracks.Where(t => !t.Genres.Any(g => v.Contains(g.Genre.ToLower()))); }
-        if (filter.RequiredSubgenres.Count > 0) { var v = L(filter.RequiredSubgenres); tracks = tracks.Where(t => t.Subgenres.Any(g => v.Contains(g.Subgenre.ToLower()))); }
-        if (filter.ExcludedSubgenres.Count > 0) { var v = L(filter.ExcludedSubgenres); tracks = tracks.Where(t => !t.Subgenres.Any(g => v.Contains(g.Subgenre.ToLower()))); }
-        if (filter.RequiredMoods.Count > 0) { var v = L(filter.RequiredMoods); tracks = tracks.Where(t => t.Moods.Any(m => v.Contains(m.Mood.ToLower()))); }
-        if (filter.ExcludedMoods.Count > 0) { var v = L(filter.ExcludedMoods); tracks = tracks.Where(t => !t.Moods.Any(m => v.Contains(m.Mood.ToLower()))); }
-        if (filter.RequiredThemes.Count > 0) { var v = L(filter.RequiredThemes); tracks = tracks.Where(t => t.Themes.Any(x => v.Contains(x.Theme.ToLower()))); }
-        if (filter.ExcludedThemes.Count > 0) { var v = L(filter.ExcludedThemes); tracks = tracks.Where(t => !t.Themes.Any(x => v.Contains(x.Theme.ToLower()))); }
-        if (filter.RequiredInstruments.Count > 0) { var v = L(filter.RequiredInstruments); tracks = tracks.Where(t => t.Instruments.Any(i => v.Contains(i.Instrument.ToLower()))); }
-        if (filter.ExcludedInstruments.Count > 0) { var v = L(filter.ExcludedInstruments); tracks = tracks.Where(t => !t.Instruments.Any(i => v.Contains(i.Instrument.ToLower()))); }
-        if (filter.RequiredTags.Count > 0) { var v = L(filter.RequiredTags); tracks = tracks.Where(t => t.Genres.Any(g => v.Contains(g.Genre.ToLower())) || t.Subgenres.Any(g => v.Contains(g.Subgenre.ToLower())) || t.Moods.Any(m => v.Contains(m.Mood.ToLower())) || t.Themes.Any(x => v.Contains(x.Theme.ToLower())) || t.Instruments.Any(i => v.Contains(i.Instrument.ToLower()))); }
-        if (filter.ExcludedTags.Count > 0) { var v = L(filter.ExcludedTags); tracks = tracks.Where(t => !(t.Genres.Any(g => v.Contains(g.Genre.ToLower())) || t.Subgenres.Any(g => v.Contains(g.Subgenre.ToLower())) || t.Moods.Any(m => v.Contains(m.Mood.ToLower())) || t.Themes.Any(x => v.Contains(x.Theme.ToLower())) || t.Instruments.Any(i => v.Contains(i.Instrument.ToLower())))); }
-        if (filter.RequiredVocalTypes.Count > 0) { var v = L(filter.RequiredVocalTypes); tracks = tracks.Where(t => t.VocalCharacteristics != null && t.VocalCharacteristics.VocalStyle != null && v.Contains(t.VocalCharacteristics.VocalStyle.ToLower())); }
-        if (filter.RequiredProductionStyles.Count > 0) { var v = L(filter.RequiredProductionStyles); tracks = tracks.Where(t => t.ProductionStyle != null && t.ProductionStyle.ProductionStyle != null && v.Contains(t.ProductionStyle.ProductionStyle.ToLower())); }
+        foreach (var v in filter.RequiredGenres) tracks = tracks.Where(t => t.Genres.Any(g => g.Genre == v));
+        if (filter.ExcludedGenres.Count > 0) { var v = filter.ExcludedGenres; tracks = tracks.Where(t => !t.Genres.Any(g => v.Contains(g.Genre))); }
+        foreach (var v in filter.RequiredSubgenres) tracks = tracks.Where(t => t.Subgenres.Any(g => g.Subgenre == v));
+        if (filter.ExcludedSubgenres.Count > 0) { var v = filter.ExcludedSubgenres; tracks = tracks.Where(t => !t.Subgenres.Any(g => v.Contains(g.Subgenre))); }
+        foreach (var v in filter.RequiredMoods) tracks = tracks.Where(t => t.Moods.Any(m => m.Mood == v));
+        if (filter.ExcludedMoods.Count > 0) { var v = filter.ExcludedMoods; tracks = tracks.Where(t => !t.Moods.Any(m => v.Contains(m.Mood))); }
+        foreach (var v in filter.RequiredThemes) tracks = tracks.Where(t => t.Themes.Any(x => x.Theme == v));
+        if (filter.ExcludedThemes.Count > 0) { var v = filter.ExcludedThemes; tracks = tracks.Where(t => !t.Themes.Any(x => v.Contains(x.Theme))); }
+        foreach (var v in filter.RequiredInstruments) tracks = tracks.Where(t => t.Instruments.Any(i => i.Instrument == v));
+        if (filter.ExcludedInstruments.Count > 0) { var v = filter.ExcludedInstruments; tracks = tracks.Where(t => !t.Instruments.Any(i => v.Contains(i.Instrument))); }
+        foreach (var v in filter.RequiredTags) tracks = tracks.Where(t => t.Genres.Any(g => g.Genre == v) || t.Subgenres.Any(g => g.Subgenre == v) || t.Moods.Any(m => m.Mood == v) || t.Themes.Any(x => x.Theme == v) || t.Instruments.Any(i => i.Instrument == v));
+        if (filter.ExcludedTags.Count > 0) { var v = filter.ExcludedTags; tracks = tracks.Where(t => !(t.Genres.Any(g => v.Contains(g.Genre)) || t.Subgenres.Any(g => v.Contains(g.Subgenre)) || t.Moods.Any(m => v.Contains(m.Mood)) || t.Themes.Any(x => v.Contains(x.Theme)) || t.Instruments.Any(i => v.Contains(i.Instrument)))); }
+        if (filter.RequiredVocalTypes.Count > 0) { var v = filter.RequiredVocalTypes; tracks = tracks.Where(t => t.VocalCharacteristics != null && v.Contains(t.VocalCharacteristics.VocalGender)); }
+        if (filter.RequiredProductionStyles.Count > 0) { var v = filter.RequiredProductionStyles; tracks = tracks.Where(t => t.ProductionStyle != null && v.Contains(t.ProductionStyle.ProductionStyle)); }
         if (filter.EraRange is { } era) tracks = tracks.Where(t => t.Year >= era.Min && t.Year <= era.Max);
         if (filter.MinRating is { } rating) tracks = tracks.Where(t => t.UserRating >= rating);
         if (filter.PlayCountRange is { } plays) tracks = tracks.Where(t => t.PlayCount >= plays.Min && t.PlayCount <= plays.Max);

@@ -38,6 +38,8 @@ public sealed class LibraryErrorTests(LibraryServer server)
                      "/api/v1/tracks?sort=loudest", "/api/v1/tracks?eraMin=2000", "/api/v1/tracks?minRating=6",
                      "/api/v1/library/tracks/search?maxResults=0", "/api/v1/library/values/year", "/api/v1/albums/%21%21/tracks",
                      "/api/v1/library/folders/tracks?folderKey=short", "/api/v1/tracks/0/similar",
+                     "/api/v1/artists/%20", "/api/v1/artists/%20/tracks", "/api/v1/artists/%20/thumbnail",
+                     "/api/v1/library/genres/%20/tracks", "/api/v1/library/moods/%20/tracks",
                      $"/api/v1/tracks/{id}/stream?quality=lossless", $"/api/v1/tracks/{id}/stream?startSeconds=5",
                  })
             Assert.Equal((HttpStatusCode.BadRequest, "bad-request"), await Send(HttpMethod.Get, path));

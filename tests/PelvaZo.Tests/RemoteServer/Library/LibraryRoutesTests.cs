@@ -42,6 +42,11 @@ public sealed class LibraryRoutesTests(LibraryServer server)
         var found = await Get<List<TrackSearchResultDto>>("/api/v1/library/tracks/search?q=jazz&sort=TrackNumber");
         Assert.Equal(["Night Drive", "Blue Hour"], found.Select(r => r.Track.Title));
         Assert.Single(await Get<List<TrackSearchResultDto>>("/api/v1/library/tracks/search?q=jazz&maxResults=1"));
+        // The search reads a filter as /api/v1/tracks does: values combine with AND and match
+        // exactly, and a vocal type is the vocal gender.
+        Assert.Empty(await Get<List<TrackSearchResultDto>>("/api/v1/library/tracks/search?requiredGenre=Jazz&requiredGenre=Rock"));
+        Assert.Empty(await Get<List<TrackSearchResultDto>>("/api/v1/library/tracks/search?requiredGenre=jazz"));
+        Assert.Equal("Night Drive", (await Get<List<TrackSearchResultDto>>("/api/v1/library/tracks/search?requiredVocalType=Female")).Single().Track.Title);
 
         var artists = await Get<List<ArtistSummaryDto>>("/api/v1/library/artists");
         var trio = artists.Single(a => a.Name == Jazz);
@@ -101,7 +106,8 @@ public sealed class LibraryRoutesTests(LibraryServer server)
 
         Assert.Equal(["Cool Jazz"], await Get<List<string>>("/api/v1/library/values/subgenre"));
         Assert.Equal(["Calm", "Energetic", "Melancholic"], await Get<List<string>>("/api/v1/library/values/Mood"));
-        Assert.Empty(await Get<List<string>>("/api/v1/library/values/theme"));
+        foreach (var (dimension, value) in new[] { ("theme", "Night"), ("instrument", "Piano"), ("vocaltype", "Female"), ("productionstyle", "Lo-fi") })
+            Assert.Equal([value], await Get<List<string>>($"/api/v1/library/values/{dimension}"));
         Assert.Equal(2, (await Get<List<BrowseTrackDto>>("/api/v1/library/genres/jazz/tracks")).Count);
         Assert.Equal("Sunrise", (await Get<List<BrowseTrackDto>>("/api/v1/library/moods/Energetic/tracks")).Single().Title);
     }

@@ -11,7 +11,8 @@ namespace PelvaZo.Tests.RemoteServer.Library;
 /// <summary>
 /// A library the way the desktop makes one: tagged audio files made with ffmpeg and sox (folder
 /// art for one album, embedded art for another), scanned by the LibraryScanner into
-/// &lt;data&gt;/pelvazo.db, plus the mood, subgenre and similarity rows the scan does not write.
+/// &lt;data&gt;/pelvazo.db, plus the mood, subgenre, theme, instrument, vocal, production and
+/// similarity rows the scan does not write.
 /// </summary>
 public static class TestLibrary
 {
@@ -54,6 +55,10 @@ public static class TestLibrary
             Mood("Blue Hour", "Melancholic");
             Mood("Sunrise", "Energetic");
             db.TrackSubgenres.Add(new TrackSubgenre { TrackId = tracks["Night Drive"].Id, Subgenre = "Cool Jazz", Confidence = 80, Source = "test" });
+            db.TrackThemes.Add(new TrackTheme { TrackId = tracks["Night Drive"].Id, Theme = "Night", Confidence = 80, Source = "test" });
+            db.TrackInstruments.Add(new TrackInstrument { TrackId = tracks["Night Drive"].Id, Instrument = "Piano", Confidence = 80, Source = "test" });
+            db.TrackVocalCharacteristics.Add(new TrackVocalCharacteristics { TrackId = tracks["Night Drive"].Id, VocalGender = "Female", VocalStyle = "Breathy" });
+            db.TrackProductionStyles.Add(new TrackProductionStyle { TrackId = tracks["Night Drive"].Id, ProductionStyle = "Lo-fi" });
             db.SongSimilarityCache.Add(new SongSimilarityCache
             {
                 TrackAId = tracks["Night Drive"].Id, TrackBId = tracks["Blue Hour"].Id, OverallSimilarityScore = 87, CacheVersion = 4, ComputedAt = DateTime.UtcNow,
