@@ -206,14 +206,25 @@ public sealed class PlaylistsController : RemoteApiControllerBase
     public async Task<IActionResult> Delete(
         int id,
         [FromServices] IPlaylistService playlists,
+        [FromServices] IQueueService queue,
+        [FromServices] IDbContextFactory<PelvaZoDbContext> factory,
         [FromServices] IDomainEventBus bus,
         CancellationToken cancellationToken)
     {
         Playlist? playlist = await playlists.GetPlaylistByIdAsync(id, cancellationToken);
         if (playlist is null)
             return NotFoundProblem("Playlist not found.");
+        // The playlist's items leave the active queue through the queue's own removal, which closes
+        // their positions, before the delete would take them out by cascade and leave a gap.
+        await using PelvaZoDbContext db = await factory.CreateDbContextAsync(cancellationToken);
+        List<int> queued = await db.QueueItems.Where(item => item.PlaylistId == id && item.QueueSession.IsActive)
+            .Select(item => item.Id).ToListAsync(cancellationToken);
+        if (queued.Count > 0)
+            await queue.RemoveItemsAsync(queued, cancellationToken);
         await playlists.DeletePlaylistAsync(id, cancellationToken);
         bus.Publish(new PlaylistChangedEvent(id, "deleted"));
+        if (queued.Count > 0)
+            bus.Publish(new RemoteSessionChangedEvent("queue"));
         return NoContent();
     }
 
@@ -480,7 +491,11 @@ public sealed class PlaylistsController : RemoteApiControllerBase
                 .ToHashSetAsync(cancellationToken);
             int[] imported = trackIds.Where(existing.Contains).ToArray();
             if (imported.Length > 0)
+            {
                 await playlists.AddTracksAsync(playlist.Id, imported, cancellationToken);
+                // Read back, so the answer counts the tracks just added.
+                playlist = await playlists.GetPlaylistByIdAsync(playlist.Id, cancellationToken) ?? playlist;
+            }
         }
         bus.Publish(new PlaylistChangedEvent(playlist.Id, "created"));
         return Ok(ToDto(playlist));
@@ -506,6 +521,13 @@ public sealed class PlaylistsController : RemoteApiControllerBase
         DynamicPlaylistSettingsDto body,
         CancellationToken cancellationToken)
     {
+        // The contracts' required members are checked here, since none is implicitly required.
+        if (string.IsNullOrWhiteSpace(body.Name))
+            return "Playlist name is required.";
+        if (body.Seeds is null)
+            return "Seeds are required.";
+        if (body.Seeds.Any(seed => seed?.SeedType is null || (seed.SeedType == "track" && seed.SeedTrackId is null)))
+            return "Each seed needs a seedType, and a track seed its seedTrackId.";
         int[] trackIds = body.Seeds.Where(seed => seed.SeedType == "track")
             .Select(seed => seed.SeedTrackId!.Value).Distinct().ToArray();
         int found = trackIds.Length == 0 ? 0 : await db.Tracks.AsNoTracking()

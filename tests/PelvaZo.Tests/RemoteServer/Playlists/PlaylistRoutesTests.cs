@@ -68,6 +68,32 @@ public sealed class PlaylistRoutesTests(LibraryServer server)
     }
 
     [Fact]
+    public async Task Deleting_a_queued_playlist_closes_the_queue_over_its_items_and_tells_the_hub()
+    {
+        var changes = new ConcurrentQueue<SessionChangedDto>();
+        await using var hub = new HubConnectionBuilder()
+            .WithUrl(new Uri(Http.BaseAddress!, "/hub/v1"), o => o.AccessTokenProvider = () => Task.FromResult<string?>(server.Token)).Build();
+        hub.On<SessionChangedDto>(HubMethods.SessionChanged, changes.Enqueue);
+        await hub.StartAsync();
+        async Task Heard(int count)
+        {
+            for (var wait = 0; wait < 50 && changes.Count < count; wait++)
+                await Task.Delay(100);
+            Assert.Equal(count, changes.Count);
+        }
+
+        var id = await CreateAsync("Queued", "Blue Hour");
+        await Http.DeleteAsync("/api/v1/queue");
+        await Http.PostAsJsonAsync("/api/v1/queue/playlist", new AddQueuePlaylistDto(id));
+        await Http.PostAsJsonAsync("/api/v1/queue/tracks", new AddQueueTracksDto(Ids("Sunrise")));
+        await Heard(3);
+        await Http.DeleteAsync($"{P}/{id}");
+        await Heard(4);
+        var queue = await Http.GetFromJsonAsync<QueueDto>("/api/v1/queue");
+        Assert.Equal([(0, "Sunrise")], queue!.Items.Select(item => (item.Position, item.Track!.Title)));
+    }
+
+    [Fact]
     public async Task Tracks_are_added_once_removed_and_reordered_one_at_a_time_or_as_a_selection()
     {
         var id = await CreateAsync("Order", "Night Drive", "Blue Hour", "Sunrise");
@@ -168,7 +194,7 @@ public sealed class PlaylistRoutesTests(LibraryServer server)
             var content = await Http.GetStringAsync($"{P}/{id}/export/{format}");
             var response = await Http.PostAsJsonAsync($"{P}/import", new PlaylistTransferDto(format, "Back " + format, content));
             var imported = await response.Content.ReadFromJsonAsync<PlaylistDto>();
-            Assert.Equal("Back " + format, imported!.Name);
+            Assert.Equal(("Back " + format, 3), (imported!.Name, imported.TrackCount));
             Assert.Equal(["Sunrise", "hum", "Night Drive"], await TitlesAsync(imported.Id));
         }
     }
@@ -202,6 +228,10 @@ public sealed class PlaylistRoutesTests(LibraryServer server)
                      Http.GetAsync($"{P}/{id}/generation-history?limit=51"),
                      Http.PostAsJsonAsync($"{P}/{id}/generate", new GeneratePlaylistDto()),
                      Http.PostAsJsonAsync($"{P}/dynamic", Dynamic("x", false, new DynamicPlaylistSeedDto("track", "gone", 999999))),
+                     Http.PostAsJsonAsync($"{P}/dynamic", new { name = "x" }),
+                     Http.PostAsJsonAsync($"{P}/dynamic", new { seeds = Array.Empty<object>() }),
+                     Http.PostAsJsonAsync($"{P}/dynamic", Dynamic("x", false, new DynamicPlaylistSeedDto("track", "no id", null))),
+                     Http.PutAsJsonAsync($"{P}/{id}/dynamic", Dynamic("  ", false, new DynamicPlaylistSeedDto("genre", "Jazz", null))),
                  })
             await Expect(call, HttpStatusCode.BadRequest, "bad-request");
     }
