@@ -254,6 +254,9 @@ public static class Program
             if (trustForwarded) o.TrustForwardedHeaders = true;
             if (knownNetworks.Count > 0) o.ForwardedHeadersKnownNetworks = knownNetworks;
         });
+        // The TLS mode binds in the spellings --add-device reads and the help names ("user-cert").
+        if (RemoteServerPreferences.ParseTlsMode(builder.Configuration["RemoteServer:TlsMode"]) is { } tls)
+            builder.Configuration["RemoteServer:TlsMode"] = tls.ToString();
         builder.Services.BindRemoteServerConfiguration(builder.Configuration.GetSection("RemoteServer"));
 
         // The password is stored under the key "user-cert" before the host is built. PostConfigure
