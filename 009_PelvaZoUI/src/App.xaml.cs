@@ -80,6 +80,13 @@ public partial class App : Application
 
         await splash.UpdateStatusAsync("Loading your groove", 3, steps);
         Services.GetRequiredService<IThemeService>().ApplyTheme(prefs?.Theme ?? string.Empty);
+        // The saved audio output, as the settings load and save it, before anything plays.
+        var output = Services.GetRequiredService<AudioOutputSettings>();
+        output.DeviceId = prefs?.AudioOutputDeviceId;
+        output.Exclusive = prefs?.AudioOutputExclusive ?? false;
+        output.Channels = prefs?.AudioOutputChannels ?? 0;
+        output.DesiredLatency = prefs?.AudioBufferLatencyMs ?? 300;
+        output.NumberOfBuffers = prefs?.AudioBufferCount ?? 3;
         // Scrobbling starts with the account link loaded; the hook lives as long as the app.
         await Services.GetRequiredService<ILastFmAccountSessionService>().InitializeAsync();
         Services.GetRequiredService<ScrobblingPlaybackHook>();
@@ -220,6 +227,12 @@ public partial class App : Application
         services.AddSingleton<PlaylistEditorViewModel>();
         services.AddSingleton<ViewModels.NetworkViewModel>();
         services.AddTransient<SettingsViewModel>();
+        // The screens the main window opens.
+        services.AddTransient<ViewModels.ScanFoldersViewModel>();
+        services.AddTransient<DapSyncViewModel>();
+        services.AddTransient<ViewModels.FileOrganizationViewModel>();
+        services.AddTransient<ViewModels.EqualizerViewModel>();
+        services.AddTransient(sp => ActivatorUtilities.CreateInstance<ViewModels.TechnicalsViewModel>(sp, profile.LogDirectoryPath));
         services.AddSingleton<MainWindowViewModel>();
         services.AddSingleton<MainWindow>();
     }

@@ -225,6 +225,69 @@ namespace PelvaZo.UI.ViewModels
             _notifications.Show($"Queued: {label} ({ids.Count} tracks)", NotificationType.Info);
         }
 
+        // The album and artist menus' Enrich and Remove run the track commands (the re-enrichment
+        // and removal dialogs) over the cards' tracks.
+
+        [RelayCommand]
+        public async Task EnrichAlbumAsync(AlbumCardViewModel album)
+            => await RunOnTracksAsync(await GetAlbumTrackIdsAsync(album), ReEnrichContextTracksAsync);
+
+        [RelayCommand]
+        public async Task RemoveAlbumAsync(AlbumCardViewModel album)
+            => await RunOnTracksAsync(await GetAlbumTrackIdsAsync(album), RemoveSelectedTracksAsync);
+
+        [RelayCommand]
+        public async Task EnrichArtistAsync(ArtistCardViewModel artist)
+            => await RunOnTracksAsync(await GetArtistTrackIdsAsync(artist), ReEnrichContextTracksAsync);
+
+        [RelayCommand]
+        public async Task RemoveArtistAsync(ArtistCardViewModel artist)
+            => await RunOnTracksAsync(await GetArtistTrackIdsAsync(artist), RemoveSelectedTracksAsync);
+
+        /// <summary>Runs a selection command with the given tracks as its context tracks.</summary>
+        private async Task RunOnTracksAsync(List<int> trackIds, Func<Task> command)
+        {
+            ContextTrackIds = trackIds;
+            try
+            {
+                await command();
+            }
+            finally
+            {
+                ContextTrackIds = null;
+            }
+        }
+
+        /// <summary>Reads the artists' files' tags again, then reloads the view.</summary>
+        [RelayCommand]
+        public async Task RescanArtistAsync(ArtistCardViewModel artist)
+        {
+            var ids = await GetArtistTrackIdsAsync(artist);
+            if (ids.Count == 0) return;
+            try
+            {
+                var updated = await _scanner.RescanTracksAsync(ids);
+                _notifications.Show($"Rescan complete — {updated} of {ids.Count} tracks updated", NotificationType.Success);
+                await RefreshCurrentViewAsync();
+            }
+            catch (Exception ex)
+            {
+                _notifications.Show($"Rescan error: {ex.Message}", NotificationType.Error);
+            }
+        }
+
+        /// <summary>Opens the artist-name review on this artist's spellings, then reloads the view.</summary>
+        [RelayCommand]
+        public async Task RenameArtistAsync(ArtistCardViewModel artist)
+        {
+            var dialog = new ArtistNamesDialog(new ArtistNamesViewModel(_artistCorrectionService, artist.Name))
+            {
+                Owner = System.Windows.Application.Current.Windows.OfType<MainWindow>().FirstOrDefault(),
+            };
+            dialog.ShowDialog();
+            await RefreshCurrentViewAsync();
+        }
+
 
         [RelayCommand]
         public void ViewTrackDetails(TrackViewModel? track)

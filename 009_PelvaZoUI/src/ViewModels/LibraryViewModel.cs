@@ -191,6 +191,20 @@ public partial class LibraryViewModel : LibraryViewModelBase<TrackViewModel>, IL
         };
     }
 
+    /// <summary>A new search reloads the shown view after the typing pauses.</summary>
+    partial void OnSearchTextChanged(string value) => TriggerSearchDebounce();
+
+    /// <summary>
+    /// Showing the facets reloads the list, which fills them; hiding them drops their filter, so no
+    /// hidden facet keeps narrowing the list.
+    /// </summary>
+    partial void OnIsFacetSidebarVisibleChanged(bool value)
+    {
+        if (!value)
+            _facetFilter = null;
+        TriggerSearchDebounce();
+    }
+
     // ===== Navigation Commands =====
 
     [RelayCommand]

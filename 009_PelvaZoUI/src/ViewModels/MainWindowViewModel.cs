@@ -223,9 +223,17 @@ public partial class MainWindowViewModel : ObservableObject
         OpenShortcutsRequested?.Invoke();
     }
 
+    /// <summary>Generate Dynamic Playlist (Ctrl+G): the playlist generator for a new playlist.</summary>
+    [RelayCommand]
+    private void GenerateDynamicPlaylist()
+    {
+        GenerateDynamicPlaylistRequested?.Invoke();
+    }
+
     public Action? SearchFocusRequested { get; set; }
     public Action? OpenSettingsRequested { get; set; }
     public Action? OpenShortcutsRequested { get; set; }
+    public Action? GenerateDynamicPlaylistRequested { get; set; }
     public LibraryViewModel Library { get; }
     public PlaybackControlsViewModel Playback { get; }
     public NowPlayingViewModel NowPlaying => Playback.NowPlaying;

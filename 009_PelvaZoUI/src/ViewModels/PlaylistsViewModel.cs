@@ -18,6 +18,7 @@ namespace PelvaZo.UI.ViewModels;
 /// </summary>
 public partial class PlaylistsViewModel : PlaylistsViewModelBase
 {
+    private readonly IPlaylistService _playlistService;
     private readonly IFavoritesPlaylistService _favoritesService;
     private readonly PlaybackControlsViewModel _playback;
     private readonly INotificationService _notifications;
@@ -32,6 +33,7 @@ public partial class PlaylistsViewModel : PlaylistsViewModelBase
         IConfirmationDialogService confirmation)
         : base(playlistService, contextFactory, promptToPlaylistService, favoritesService, notifications, confirmation)
     {
+        _playlistService = playlistService;
         _favoritesService = favoritesService;
         _playback = playback;
         _notifications = notifications;
@@ -44,6 +46,18 @@ public partial class PlaylistsViewModel : PlaylistsViewModelBase
 
     [RelayCommand]
     private void OpenPlaylistEditor(int playlistId) => RequestPlaylistEditor(playlistId);
+
+    /// <summary>New Playlist (Ctrl+N): asks for a name, creates the playlist and opens it in the editor.</summary>
+    [RelayCommand]
+    private async Task CreatePlaylistAsync()
+    {
+        var name = (await AskForNameAsync("New Playlist", "Enter a name:", null))?.Trim() ?? string.Empty;
+        if (name.Length == 0)
+            return;
+        var playlist = await _playlistService.CreatePlaylistAsync(name);
+        await LoadAsync();
+        RequestPlaylistEditor(playlist.Id);
+    }
 
     [RelayCommand]
     private async Task OpenFavoritesEditorAsync()

@@ -31,6 +31,13 @@ public partial class LibraryByAlbumView : UserControl
         // Lets a menu opened from the keyboard rebuild itself, since that path never passes
         // through the right-button handler below.
         _trackMenu.AttachKeyboardFallback(AlbumTrackListView, RebuildMenu);
+        // The album menu is the item style's; the markup compiler connects no handlers inside a
+        // style's setter values, so they are hooked here.
+        var albumMenu = (ContextMenu)AlbumListBox.ItemContainerStyle.Setters.OfType<Setter>()
+            .Single(s => s.Property == ContextMenuProperty).Value;
+        albumMenu.Opened += AlbumContextMenu_Opened;
+        albumMenu.Closed += AlbumContextMenu_Closed;
+        albumMenu.AddHandler(MenuItem.ClickEvent, new RoutedEventHandler(AlbumMenuItem_Click));
     }
 
     /// <summary>
@@ -144,6 +151,42 @@ public partial class LibraryByAlbumView : UserControl
                 vm.Library.ContextAlbums = null;
             }
         });
+    }
+
+    /// <summary>
+    /// Runs the album command the clicked item's Tag names on the menu's context albums (the
+    /// commands take the whole selection from them; the first stands for a single album).
+    /// </summary>
+    private async void AlbumMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        if (e.OriginalSource is not MenuItem { Tag: string tag }
+            || DataContext is not MainWindowViewModel vm
+            || vm.Library.ContextAlbums?.FirstOrDefault() is not { } album)
+        {
+            return;
+        }
+
+        var library = vm.Library;
+        switch (tag)
+        {
+            case "PlayNow": await library.PlayNowAlbumCommand.ExecuteAsync(album); break;
+            case "PlayNext": await library.PlayNextAlbumCommand.ExecuteAsync(album); break;
+            case "Queue": await library.QueueAlbumCommand.ExecuteAsync(album); break;
+            case "Enrich": await library.EnrichAlbumCommand.ExecuteAsync(album); break;
+            case "AlbumDetails": library.ViewAlbumDetailsCommand.Execute(album); break;
+            case "Remove": await library.RemoveAlbumCommand.ExecuteAsync(album); break;
+        }
+    }
+
+    /// <summary>
+    /// Opens the double-clicked album: its tracks show beside the album list.
+    /// </summary>
+    private void AlbumItem_DoubleClick(object sender, MouseButtonEventArgs e)
+    {
+        if (sender is ListBoxItem { DataContext: AlbumCardViewModel album } && DataContext is MainWindowViewModel vm)
+        {
+            vm.Library.AlbumGrid.SelectAlbumCommand.Execute(album);
+        }
     }
 
     /// <summary>

@@ -17,6 +17,13 @@ public partial class LibraryByArtistView : UserControl
     public LibraryByArtistView()
     {
         InitializeComponent();
+        // The artist menu is the item style's; the markup compiler connects no handlers inside a
+        // style's setter values, so they are hooked here.
+        var artistMenu = (ContextMenu)ArtistListBox.ItemContainerStyle.Setters.OfType<Setter>()
+            .Single(s => s.Property == ContextMenuProperty).Value;
+        artistMenu.Opened += ArtistContextMenu_Opened;
+        artistMenu.Closed += ArtistContextMenu_Closed;
+        artistMenu.AddHandler(MenuItem.ClickEvent, new RoutedEventHandler(ArtistMenuItem_Click));
     }
 
     /// <summary>
@@ -105,6 +112,44 @@ public partial class LibraryByArtistView : UserControl
             // Rename and Details each act on exactly one artist, so they are enabled only when the
             // count is 1.
             item.IsEnabled = count == 1;
+        }
+    }
+
+    /// <summary>
+    /// Runs the artist command the clicked item's Tag names on the menu's context artists (the
+    /// commands take the whole selection from them; the first stands for a single artist).
+    /// </summary>
+    private async void ArtistMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        if (e.OriginalSource is not MenuItem { Tag: string tag }
+            || DataContext is not MainWindowViewModel vm
+            || vm.Library.ContextArtists?.FirstOrDefault() is not { } artist)
+        {
+            return;
+        }
+
+        var library = vm.Library;
+        switch (tag)
+        {
+            case "PlayNow": await library.PlayNowArtistCommand.ExecuteAsync(artist); break;
+            case "PlayNext": await library.PlayNextArtistCommand.ExecuteAsync(artist); break;
+            case "Queue": await library.QueueArtistCommand.ExecuteAsync(artist); break;
+            case "Enrich": await library.EnrichArtistCommand.ExecuteAsync(artist); break;
+            case "Rescan": await library.RescanArtistCommand.ExecuteAsync(artist); break;
+            case "RenameArtist": await library.RenameArtistCommand.ExecuteAsync(artist); break;
+            case "ArtistDetails": library.ViewArtistDetailsCommand.Execute(artist); break;
+            case "Remove": await library.RemoveArtistCommand.ExecuteAsync(artist); break;
+        }
+    }
+
+    /// <summary>
+    /// Opens the double-clicked artist: the albums view, narrowed to that artist.
+    /// </summary>
+    private void ArtistItem_DoubleClick(object sender, MouseButtonEventArgs e)
+    {
+        if (sender is ListBoxItem { DataContext: ArtistCardViewModel artist } && DataContext is MainWindowViewModel vm)
+        {
+            vm.Library.ArtistGrid.SelectArtistCommand.Execute(artist);
         }
     }
 

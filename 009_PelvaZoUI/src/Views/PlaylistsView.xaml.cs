@@ -33,6 +33,16 @@ public partial class PlaylistsView : UserControl
             Vm?.Playlists.OpenPlaylistEditorCommand.Execute(SelectedPlaylist.Id);
     }
 
+    /// <summary>Plays the editor's double-clicked track within its playlist.</summary>
+    private async void EditorTrack_DoubleClick(object sender, MouseButtonEventArgs e)
+    {
+        if (sender is ListViewItem { DataContext: TrackViewModel track } && Vm is { } vm)
+        {
+            var tracks = vm.PlaylistEditor.Tracks.ToList();
+            await vm.Playback.PlayTrackInPlaylistAsync(track, tracks, tracks.IndexOf(track), vm.PlaylistEditor.PlaylistId);
+        }
+    }
+
     private void Play_Click(object sender, RoutedEventArgs e)
     {
         if (SelectedPlaylist is not null)

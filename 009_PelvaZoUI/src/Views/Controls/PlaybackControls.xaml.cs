@@ -6,6 +6,19 @@ using PelvaZo.UI.ViewModels;
 namespace PelvaZo.UI.Views.Controls;
 
 /// <summary>
+/// The player bar: previous, play/pause and next, the playing track, the visualizer and waveform
+/// the settings turn on, the seek slider and the volume.
+/// </summary>
+public partial class PlaybackControls : UserControl
+{
+    public PlaybackControls()
+    {
+        InitializeComponent();
+        SeekSliderInteraction.Attach(SeekSlider, () => (DataContext as MainWindowViewModel)?.Playback);
+    }
+}
+
+/// <summary>
 /// Turns slider input into seek calls: while the pointer is down, value changes only update the
 /// drag preview, and the seek is committed once on release, on lost capture, or on an arrow, page,
 /// Home or End key.

@@ -5,7 +5,7 @@ namespace PelvaZo.UI.Views.Controls;
 public partial class TechnicalsOperationsTab : UserControl
 {
     /// <summary>
-    /// Placeholder tab with no content; only loads its empty XAML.
+    /// The background operations (AI suggestions, similarity warmup, enrichment queue) and their controls.
     /// </summary>
     public TechnicalsOperationsTab()
     {

@@ -5,7 +5,7 @@ namespace PelvaZo.UI.Views.Controls;
 public partial class TechnicalsProvidersTab : UserControl
 {
     /// <summary>
-    /// Placeholder tab with no content; only loads its empty XAML.
+    /// The API clients' retries, waits and call times.
     /// </summary>
     public TechnicalsProvidersTab()
     {

@@ -5,7 +5,7 @@ namespace PelvaZo.UI.Views.Controls;
 public partial class TechnicalsRecentRunsTab : UserControl
 {
     /// <summary>
-    /// Placeholder tab with no content; only loads its empty XAML.
+    /// The latest enrichment runs.
     /// </summary>
     public TechnicalsRecentRunsTab()
     {

@@ -5,7 +5,7 @@ namespace PelvaZo.UI.Views.Controls;
 public partial class TechnicalsSourcesTab : UserControl
 {
     /// <summary>
-    /// Placeholder tab with no content; only loads its empty XAML.
+    /// The enrichment sources' outcomes and call times.
     /// </summary>
     public TechnicalsSourcesTab()
     {
