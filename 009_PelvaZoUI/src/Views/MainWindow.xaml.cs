@@ -31,8 +31,12 @@ public partial class MainWindow : Window
         InitializeComponent();
         DataContext = vm;
         vm.SearchFocusRequested = () => SearchBox.Focus();
-        vm.OpenSettingsRequested = () =>
+        // The player re-reads the settings it shows (visualizer, waveform) once they are saved.
+        vm.OpenSettingsRequested = async () =>
+        {
             new SettingsDialog(services.GetRequiredService<SettingsViewModel>()) { Owner = this }.ShowDialog();
+            await vm.Playback.RefreshPreferencesAsync();
+        };
         vm.OpenShortcutsRequested = () => new KeyboardShortcutsDialog { Owner = this }.ShowDialog();
         vm.GenerateDynamicPlaylistRequested = () => OpenPlaylistGenerator(null);
         vm.Playlists.EditDynamicPlaylistRequested += id => OpenPlaylistGenerator(id);
@@ -41,12 +45,17 @@ public partial class MainWindow : Window
         vm.Library.ScrollPlayingTrackRequested += TracksView.ScrollPlayingTrackIntoView;
         vm.Library.PropertyChanged += Library_PropertyChanged;
         TracksView.ShowColumns(services.GetRequiredService<ITrackColumnService>());
+        // The player starts from its saved state and settings (the track it had, the visualizer
+        // and waveform), takes up the loaded library list, and saves its state on the way out.
         Loaded += async (_, _) =>
         {
+            await vm.Playback.RestoreStateAsync();
             await vm.Library.LoadTracksAsync();
+            vm.Playback.TryRestoreLibraryContext(vm.Library.Tracks);
             await vm.Playlists.LoadAsync();
             await vm.Queue.LoadAsync();
         };
+        Closing += (_, _) => vm.Playback.SaveStateSync();
     }
 
     /// <summary>A tab shows its view mode: picking one navigates the library there.</summary>
