@@ -105,6 +105,11 @@ internal static class AppComposition
         services.AddSingleton<NetworkViewModel>();
         services.AddTransient<ScanFoldersViewModel>();
         services.AddTransient<SettingsViewModel>();
+        services.AddTransient<EqualizerViewModel>();
+        services.AddTransient<FileOrganizationViewModel>();
+        services.AddTransient<DapSyncViewModel>();
+        services.AddTransient(sp => ActivatorUtilities.CreateInstance<Presentation.ViewModels.TechnicalsViewModel>(
+            sp, sp.GetRequiredService<AppStorageProfile>().LogDirectoryPath));
         services.AddSingleton<MainWindowViewModel>();
         services.AddSingleton<MainWindow>();
     }

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -13,6 +14,12 @@ public partial class FacetedSidebarViewModel : ObservableObject
 
     public event EventHandler? FacetSelectionChanged;
 
+    /// <summary>Set while ClearAll unticks the items, so their changes raise no event of their own.</summary>
+    private bool _clearing;
+
+    /// <summary>Whether any value is ticked; the panel shows its Clear button then.</summary>
+    public bool HasActiveSelections => FacetGroups.Any(g => g.Items.Any(i => i.IsSelected));
+
     /// <summary>
     /// Raises FacetSelectionChanged once, after every item is cleared, even when nothing was
     /// selected.
@@ -20,14 +27,53 @@ public partial class FacetedSidebarViewModel : ObservableObject
     [RelayCommand]
     private void ClearAll()
     {
-        foreach (var group in FacetGroups)
+        _clearing = true;
+        try
+        {
+            foreach (var group in FacetGroups)
+            {
+                foreach (var item in group.Items)
+                {
+                    item.IsSelected = false;
+                }
+            }
+        }
+        finally
+        {
+            _clearing = false;
+        }
+
+        OnPropertyChanged(nameof(HasActiveSelections));
+        FacetSelectionChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>
+    /// Replaces the groups with freshly counted ones; a value ticked before stays ticked when its
+    /// group and value come back. Ticking or unticking a value raises FacetSelectionChanged.
+    /// </summary>
+    public void Load(IEnumerable<FacetGroup> groups)
+    {
+        var ticked = FacetGroups
+            .SelectMany(g => g.Items.Where(i => i.IsSelected).Select(i => (g.Name, i.Value)))
+            .ToHashSet();
+        FacetGroups.Clear();
+        foreach (var group in groups)
         {
             foreach (var item in group.Items)
             {
-                item.IsSelected = false;
+                item.IsSelected = ticked.Contains((group.Name, item.Value));
+                item.PropertyChanged += OnItemChanged;
             }
+            FacetGroups.Add(group);
         }
+        OnPropertyChanged(nameof(HasActiveSelections));
+    }
 
+    private void OnItemChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName != nameof(FacetItem.IsSelected) || _clearing)
+            return;
+        OnPropertyChanged(nameof(HasActiveSelections));
         FacetSelectionChanged?.Invoke(this, EventArgs.Empty);
     }
 }

@@ -89,15 +89,16 @@ public partial class LibraryViewModel : LibraryViewModelBase<TrackViewModel>, ID
     protected override async Task RefreshFacetSidebarAsync(LibraryFilter filter, string? searchText)
     {
         var facets = await _browseService.GetTrackFacetsAsync(filter, searchText);
-        // Facet groups are rebuilt from scratch for each filter and search pair.
-        FacetSidebar.FacetGroups.Clear();
+        // Facet groups are rebuilt for each filter and search pair; the ticked values stay ticked.
+        var groups = new List<FacetGroup>();
         foreach (var dim in facets)
         {
             var group = new FacetGroup { Name = dim.Dimension };
             foreach (var val in dim.Values)
                 group.Items.Add(new FacetItem { Value = val.Label, Count = val.Count });
-            FacetSidebar.FacetGroups.Add(group);
+            groups.Add(group);
         }
+        FacetSidebar.Load(groups);
     }
 
     /// <summary>

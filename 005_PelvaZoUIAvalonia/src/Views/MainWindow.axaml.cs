@@ -154,4 +154,65 @@ public partial class MainWindow
         viewModel.Library.ViewAlbumDetailsRequested += album =>
             new AlbumDetailsDialog(DetailDialogFactory.CreateAlbum(album.Album, album.Artist)).ShowDialog(this);
     }
+
+    // ===== The screens the sidebar and the transport bar open =====
+
+    private MiniPlayerWindow? _miniPlayer;
+    private EqualizerWindow? _equalizer;
+
+    /// <summary>The mini player over this window's view model; a second click brings it forward.</summary>
+    private void MiniPlayer_Click(object? sender, RoutedEventArgs e)
+    {
+        if (_miniPlayer is null)
+        {
+            _miniPlayer = new MiniPlayerWindow { DataContext = Vm };
+            _miniPlayer.Closed += (_, _) => _miniPlayer = null;
+            _miniPlayer.Show();
+        }
+        _miniPlayer.Activate();
+    }
+
+    /// <summary>The equalizer with its saved settings, which it applies to the player.</summary>
+    private async void Equalizer_Click(object? sender, RoutedEventArgs e)
+    {
+        if (_equalizer is not null)
+        {
+            _equalizer.Activate();
+            return;
+        }
+        _equalizer = new EqualizerWindow { DataContext = _services.GetRequiredService<EqualizerViewModel>() };
+        _equalizer.Closed += (_, _) => _equalizer = null;
+        _equalizer.Show(this);
+        try
+        {
+            await _equalizer.LoadAsync();
+        }
+        catch (Exception ex)
+        {
+            CrashLog.Write("UI._OnEqualizerLoad", ex);
+        }
+    }
+
+    private void Technicals_Click(object? sender, RoutedEventArgs e)
+    {
+        var viewModel = _services.GetRequiredService<Presentation.ViewModels.TechnicalsViewModel>();
+        var dialog = new TechnicalsDialog(viewModel);
+        dialog.Closed += (_, _) => viewModel.Dispose();
+        dialog.ShowDialog(this);
+    }
+
+    /// <summary>Organizes the tracks chosen in the track list, or else all the list shows.</summary>
+    private void OrganizeFiles_Click(object? sender, RoutedEventArgs e)
+    {
+        var chosen = TrackDataGrid.SelectedItems.OfType<TrackViewModel>().Select(t => t.Id).ToList();
+        var viewModel = _services.GetRequiredService<FileOrganizationViewModel>();
+        viewModel.TrackIds = chosen.Count > 0 ? chosen : Vm!.Library.Tracks.Select(t => t.Id).ToList();
+        // "Review artist names…" opens the library's artist review, where the window handles one.
+        if (Vm!.Library.ArtistNamesReviewRequested is { } review)
+            viewModel.ReviewArtistNamesRequested = () => review(string.Empty);
+        new FileOrganizationDialog { DataContext = viewModel }.ShowDialog(this);
+    }
+
+    private void DapSync_Click(object? sender, RoutedEventArgs e) =>
+        new DapSyncDialog(_services.GetRequiredService<DapSyncViewModel>()).ShowDialog(this);
 }

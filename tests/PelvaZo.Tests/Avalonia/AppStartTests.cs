@@ -18,7 +18,7 @@ namespace PelvaZo.Tests.Avalonia;
 /// </summary>
 public sealed class AppStartTests : IAsyncLifetime
 {
-    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(App));
+    internal static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(App));
     private readonly DirectoryInfo _root = Directory.CreateTempSubdirectory("pelvazo-app-");
     private ServiceProvider _services = null!;
 
