@@ -32,13 +32,15 @@ public static class DesktopBackgroundTaskRegistration
     {
         // The enrichment and AI suggestion services the two queues work through, with the
         // enrichers and the AI provider they call; the enrichers' relative URLs need these bases.
-        services.AddHttpClient("LastFm", c => c.BaseAddress = new Uri("https://ws.audioscrobbler.com/2.0/"));
+        // Each base is the service's own unless its PELVAZO_…_BASE_URL environment variable names
+        // another (such as the stand-in stubs/MetadataApiServer).
+        services.AddHttpClient("LastFm", c => c.BaseAddress = BaseAddress("PELVAZO_LASTFM_API_BASE_URL", "https://ws.audioscrobbler.com/2.0/"));
         services.AddHttpClient("Discogs", c =>
         {
-            c.BaseAddress = new Uri("https://api.discogs.com/");
+            c.BaseAddress = BaseAddress("PELVAZO_DISCOGS_API_BASE_URL", "https://api.discogs.com/");
             c.DefaultRequestHeaders.UserAgent.ParseAdd("PelvaZo/1.0");
         });
-        services.AddHttpClient("TheAudioDb", c => c.BaseAddress = new Uri("https://www.theaudiodb.com/api/v1/json/"));
+        services.AddHttpClient("TheAudioDb", c => c.BaseAddress = BaseAddress("PELVAZO_THEAUDIODB_API_BASE_URL", "https://www.theaudiodb.com/api/v1/json/"));
         services.TryAddSingleton<ApiRateLimiter>();
         services.TryAddEnumerable([
             ServiceDescriptor.Singleton<IMetadataEnricher, LastFmEnricher>(),
@@ -81,7 +83,7 @@ public static class DesktopBackgroundTaskRegistration
             OllamaLibraryExpansionDiscoveryProvider>());
         services.AddHttpClient("MusicBrainz", c =>
         {
-            c.BaseAddress = new Uri("https://musicbrainz.org/ws/2/");
+            c.BaseAddress = BaseAddress("PELVAZO_MUSICBRAINZ_API_BASE_URL", "https://musicbrainz.org/ws/2/");
             c.DefaultRequestHeaders.UserAgent.ParseAdd("PelvaZo/1.0");
         });
         services.TryAddSingleton<IArtistCorrectionService, ArtistCorrectionService>();
@@ -114,7 +116,7 @@ public static class DesktopBackgroundTaskRegistration
             BackgroundTaskCoordinator>();
         // Last.fm scrobbling of the desktop's plays, queued in the database until delivered, and
         // the account link it delivers to.
-        services.AddHttpClient("LastFmScrobbling", c => c.BaseAddress = new Uri("https://ws.audioscrobbler.com/2.0/"));
+        services.AddHttpClient("LastFmScrobbling", c => c.BaseAddress = BaseAddress("PELVAZO_LASTFM_SCROBBLING_BASE_URL", "https://ws.audioscrobbler.com/2.0/"));
         services.TryAddSingleton<ILastFmAccountSessionService, LastFmAccountSessionService>();
         services.TryAddSingleton<ILastFmScrobblingService, LastFmScrobblingService>();
         // The network view's client for the DAAP shares that its scan finds.
@@ -125,5 +127,12 @@ public static class DesktopBackgroundTaskRegistration
         services.AddDapSyncSafety().AddLocalPlaybackNavigation();
         services.TryAddSingleton<IDeviceDetectionService>(_ => new DeviceDetectionService());
         return services;
+    }
+
+    /// <summary>The address the environment variable holds; blank or unset gives the default.</summary>
+    private static Uri BaseAddress(string variable, string defaultAddress)
+    {
+        var configured = Environment.GetEnvironmentVariable(variable)?.Trim();
+        return new Uri(string.IsNullOrWhiteSpace(configured) ? defaultAddress : configured);
     }
 }
