@@ -72,7 +72,9 @@ public sealed class MetadataApiStandInTests : IAsyncLifetime
         var stored = await check.Tracks.Include(t => t.Genres).Include(t => t.Moods).SingleAsync(t => t.Id == track.Id);
         Assert.Contains("soul jazz", stored.Genres.Select(g => g.Genre));
         Assert.Equal(["late night"], stored.Moods.Select(m => m.Mood));
-        var attempts = _host.Get<IEnrichmentDiagnosticsService>().GetSnapshot().Sources;
+        // The diagnostics list every source timed in this process; the skipped one made no attempt.
+        var attempts = _host.Get<IEnrichmentDiagnosticsService>().GetSnapshot().Sources
+            .Where(s => s.SuccessCount + s.NoResultCount + s.FailureCount > 0);
         Assert.Equal([("discogs", 1L), ("lastfm", 1L)], attempts.Select(s => (s.SourceName, s.SuccessCount)));
     }
 
