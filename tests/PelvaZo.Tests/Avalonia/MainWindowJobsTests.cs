@@ -12,6 +12,7 @@ using PelvaZo.Domain.Enums;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
 using PelvaZo.Presentation.Storage;
+using PelvaZo.Tests.Playback;
 using PelvaZo.UI.Avalonia;
 using PelvaZo.UI.Avalonia.ViewModels;
 using PelvaZo.UI.Avalonia.Views;
@@ -24,7 +25,8 @@ namespace PelvaZo.Tests.Avalonia;
 /// </summary>
 public sealed class MainWindowJobsTests : IAsyncLifetime
 {
-    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(App));
+    /// <summary>Avalonia allows one headless session in a process; the app's start tests hold it.</summary>
+    private static HeadlessUnitTestSession Session => AppStartTests.Session;
     private readonly DirectoryInfo _root = Directory.CreateTempSubdirectory("pelvazo-window-");
     private ServiceProvider _services = null!;
 
@@ -53,12 +55,14 @@ public sealed class MainWindowJobsTests : IAsyncLifetime
         return tracks;
     }
 
-    private async Task<(MainWindow Window, LibraryViewModel Library, DataGrid Grid)> ShowTracksAsync()
+    /// <summary>The window once its start (the library's first load, the restore) is through.</summary>
+    private async Task<(MainWindow Window, LibraryViewModel Library, DataGrid Grid)> ShowTracksAsync(int count)
     {
         var window = _services.GetRequiredService<MainWindow>();
         window.Show();
         var library = _services.GetRequiredService<LibraryViewModel>();
-        await library.LoadTracksAsync();
+        await WaitUntil(() => library.Tracks.Count == count);
+        await Task.Delay(500);
         Dispatcher.UIThread.RunJobs();
         window.UpdateLayout();
         return (window, library, window.FindControl<DataGrid>("TrackDataGrid")!);
@@ -96,8 +100,8 @@ public sealed class MainWindowJobsTests : IAsyncLifetime
     public Task Right_clicking_a_track_row_opens_the_track_menu_whose_add_to_queue_queues_it() => OnUiThread(async () =>
     {
         await AddTracksAsync("Low Tide", "Silver Fjord");
-        var (window, library, grid) = await ShowTracksAsync();
-        var row = grid.GetVisualDescendants().OfType<DataGridRow>().Single(r => r.DataContext is TrackViewModel { Title: "Silver Fjord" });
+        var (window, _, grid) = await ShowTracksAsync(2);
+        var row = grid.GetVisualDescendants().OfType<DataGridRow>().Single(r => r.IsVisible && r.DataContext is TrackViewModel { Title: "Silver Fjord" });
 
         Click(window, row, MouseButton.Right);
         var items = grid.ContextMenu!.Items.OfType<MenuItem>().ToList();
@@ -115,7 +119,7 @@ public sealed class MainWindowJobsTests : IAsyncLifetime
     {
         // The artists run the other way from the titles.
         await AddTracksAsync("Amber", "Birch", "Cedar");
-        var (window, library, grid) = await ShowTracksAsync();
+        var (window, library, grid) = await ShowTracksAsync(3);
         var header = grid.GetVisualDescendants().OfType<DataGridColumnHeader>().Single(h => h.Content as string == "Artist");
 
         Click(window, header, MouseButton.Left);
@@ -132,10 +136,11 @@ public sealed class MainWindowJobsTests : IAsyncLifetime
     [Fact]
     public Task The_listed_shortcuts_work_in_the_main_window_and_shift_ones_not_in_the_search_box() => OnUiThread(async () =>
     {
-        await AddTracksAsync("Low Tide");
-        var (window, _, grid) = await ShowTracksAsync();
+        // The window's start restores this volume; the keys come after it.
+        await _services.GetRequiredService<IPlaybackStateService>().SaveStateAsync(new PlaybackState { Volume = 0.5, RepeatMode = "off" });
+        var (window, _, grid) = await ShowTracksAsync(0);
         var playback = _services.GetRequiredService<PlaybackControlsViewModel>();
-        playback.Volume = 0.5;
+        await WaitUntil(() => Math.Abs(playback.Volume - 0.5) < 0.001);
 
         grid.Focus();
         window.KeyPress(Key.Down, RawInputModifiers.Shift, PhysicalKey.ArrowDown, null);
@@ -143,8 +148,7 @@ public sealed class MainWindowJobsTests : IAsyncLifetime
         window.KeyPress(Key.M, RawInputModifiers.Control, PhysicalKey.M, "m");
         Assert.Equal(0, playback.Volume, 3);
 
-        var search = window.FindControl<TextBox>("SearchBox")!;
-        search.Focus();
+        window.FindControl<TextBox>("SearchBox")!.Focus();
         window.KeyPress(Key.M, RawInputModifiers.Control, PhysicalKey.M, "m");
         window.KeyPress(Key.Down, RawInputModifiers.Shift, PhysicalKey.ArrowDown, null);
         Assert.Equal(0.45, playback.Volume, 3);
@@ -154,17 +158,23 @@ public sealed class MainWindowJobsTests : IAsyncLifetime
     [Fact]
     public Task The_main_window_brings_back_the_saved_volume_and_current_track() => OnUiThread(async () =>
     {
+        using var audio = new GeneratedAudio();
+        var file = audio.Make("fjord.wav", "-r 8000 -c 1", "synth 3 sine 330");
         var track = (await AddTracksAsync("Low Tide", "Silver Fjord"))[1];
+        await using (var db = await _services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>().CreateDbContextAsync())
+            await db.Tracks.Where(t => t.Id == track.Id).ExecuteUpdateAsync(t => t.SetProperty(x => x.FilePath, file));
         await _services.GetRequiredService<IPlaybackStateService>().SaveStateAsync(
             new PlaybackState { CurrentTrackId = track.Id, Volume = 0.4, RepeatMode = "off" });
 
         var window = _services.GetRequiredService<MainWindow>();
         window.Show();
         var playback = _services.GetRequiredService<PlaybackControlsViewModel>();
-        await WaitUntil(() => playback.CurrentPlayingTrackId == track.Id);
+        await WaitUntil(() => playback.NowPlaying.Title == "Silver Fjord");
 
+        Assert.Equal("Silver Fjord", playback.NowPlaying.Title);
         Assert.Equal(track.Id, playback.CurrentPlayingTrackId);
         Assert.Equal(0.4, playback.Volume, 3);
+        Assert.False(playback.IsPlaying);
         window.Close();
     });
 
