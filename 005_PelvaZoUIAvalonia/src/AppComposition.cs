@@ -124,13 +124,19 @@ internal static class AppComposition
 
     /// <summary>
     /// Starts what runs beside the windows: the Last.fm account state and the scrobbling hook,
-    /// and in Remote mode the hub session. A server that cannot be reached leaves the session
+    /// the Favorites playlist's upkeep, and in Remote mode the hub session. A server that cannot be reached leaves the session
     /// disconnected, which the window's remote status shows.
     /// </summary>
     public static async Task StartAsync(IServiceProvider services)
     {
         await services.GetRequiredService<ILastFmAccountSessionService>().InitializeAsync();
         services.GetRequiredService<ScrobblingPlaybackHook>();
+        // The Favorites playlist is reconciled with the tracks marked favourite now and after each
+        // change (the coordinator does nothing in Remote mode).
+        var changes = services.GetRequiredService<IFavoritesLibraryChangeNotifier>();
+        services.GetRequiredService<ITrackFavoriteService>().FavoriteChanged += (_, e) =>
+            changes.Publish(FavoritesLibraryChangeKind.MetadataChanged, [e.TrackId]);
+        await services.GetRequiredService<IFavoritesExportCoordinator>().StartAsync();
         if (services.GetService<IRemoteSession>() is not { } session)
             return;
         services.GetRequiredService<Presentation.ViewModels.RemoteSessionPresentationState>();

@@ -266,8 +266,10 @@ public sealed class LibVlcAudioPlayer : IAudioPlayer
     // LibVLC raises its events on its own thread, where calling back into the player (as a handler
     // starting the next track does) would deadlock; the end and error are raised from the pool, and
     // only if no newer track was loaded meanwhile.
+    // A track that ran to its end reports its full length as its position, so a handler that
+    // reads Position after the end sees how far it was played.
     private void OnEndReached(object? sender, EventArgs e)
-        => Finish(Volatile.Read(ref _generation), () => TrackEnded?.Invoke(this, EventArgs.Empty));
+        => Finish(Volatile.Read(ref _generation), () => TrackEnded?.Invoke(this, EventArgs.Empty), ended: true);
 
     private void OnEncounteredError(object? sender, EventArgs e)
     {
@@ -276,13 +278,14 @@ public sealed class LibVlcAudioPlayer : IAudioPlayer
             () => PlaybackError?.Invoke(this, new PlaybackErrorEventArgs(filePath, "PlaybackFailed")));
     }
 
-    private void Finish(long generation, Action raise)
+    private void Finish(long generation, Action raise, bool ended = false)
     {
         ThreadPool.QueueUserWorkItem(_ =>
         {
             lock (_sync)
             {
                 if (_disposed || generation != _generation) return;
+                if (ended) _startPosition = Duration;
                 _started = false;
                 State = AudioPlayerState.Stopped;
             }

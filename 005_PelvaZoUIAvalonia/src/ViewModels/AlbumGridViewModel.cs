@@ -19,6 +19,9 @@ public partial class AlbumGridViewModel : ObservableObject
 
     public event EventHandler<AlbumCardViewModel> AlbumSelected;
 
+    /// <summary>Raised when the user clears the "Albums by" chip, so the grid shows every album again.</summary>
+    public event EventHandler ArtistFilterCleared;
+
     [RelayCommand]
     private void SelectAlbum(AlbumCardViewModel album)
     {
@@ -33,6 +36,7 @@ public partial class AlbumGridViewModel : ObservableObject
     {
         FilterArtist = null;
         HasFilterArtist = false;
+        ArtistFilterCleared?.Invoke(this, EventArgs.Empty);
     }
 
     /// <summary>

@@ -259,6 +259,7 @@ public partial class SettingsViewModel : SettingsViewModelBase
         _originalTheme = theme;
         await LoadAudioDevicesAsync();
         SelectedOutputDeviceId = prefs?.AudioOutputDeviceId;
+        AudioOutputExclusive = prefs?.AudioOutputExclusive ?? false;
         AudioOutputChannels = prefs?.AudioOutputChannels ?? 0;
         // Non-positive buffer values fall back to 300 ms of latency and 3 buffers.
         AudioBufferLatencyMs = prefs?.AudioBufferLatencyMs is > 0 ? prefs.AudioBufferLatencyMs!.Value : 300;
@@ -284,8 +285,8 @@ public partial class SettingsViewModel : SettingsViewModelBase
         FavoritesExportUseRelativePaths = prefs?.FavoritesExportUseRelativePaths ?? false;
 
         // This runs only after every assignment and awaited load above, so a value set later would
-        // count as a user change. Some members passed here, such as AudioOutputExclusive and the
-        // AiCallCapPeriod values, are not assigned in this method. They go into the snapshot with
+        // count as a user change. Some members passed here, such as the AiCallCapPeriod values,
+        // are not assigned in this method. They go into the snapshot with
         // whatever value they already had.
         _snapshot = new Snapshot(
             SelectedTheme,

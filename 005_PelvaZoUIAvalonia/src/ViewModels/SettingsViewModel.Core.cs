@@ -509,6 +509,7 @@ public partial class SettingsViewModel : SettingsViewModelBase
         prefs.SimilarityWeightEra = SimilarityWeightEra;
         prefs.SimilarityWeightSubgenre = SimilarityWeightSubgenre;
         prefs.AudioOutputDeviceId = SelectedOutputDeviceId;
+        prefs.AudioOutputExclusive = AudioOutputExclusive;
         prefs.AudioOutputChannels = AudioOutputChannels;
         prefs.AudioBufferLatencyMs = AudioBufferLatencyMs;
         prefs.AudioBufferCount = AudioBufferCount;

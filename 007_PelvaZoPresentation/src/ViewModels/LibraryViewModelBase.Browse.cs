@@ -57,6 +57,8 @@ public abstract partial class LibraryViewModelBase<TTrack>
         DrillArtist = null;
         DrillAlbum = null;
         DrillGenre = null;
+        // A mood pick's filter belongs to the view it opened; a view picked anew shows everything.
+        _facetFilter = null;
 
         // The artist filter from an artist drill-down carries over only into the Albums view.
         if (mode != LibraryViewMode.Albums)

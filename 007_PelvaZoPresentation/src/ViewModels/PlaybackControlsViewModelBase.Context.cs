@@ -17,7 +17,7 @@ public abstract partial class PlaybackControlsViewModelBase<TTrack, TNowPlaying>
     where TTrack : class, IPlaybackTrackRow
     where TNowPlaying : NowPlayingViewModelBase
 {
-    protected async Task PersistStateAsync(bool propagateErrors = false, bool isPaused = false)
+    protected async Task PersistStateAsync(bool isPaused = false, bool propagateErrors = false)
     {
         try
         {

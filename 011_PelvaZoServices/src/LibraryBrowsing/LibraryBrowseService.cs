@@ -405,6 +405,8 @@ public partial class LibraryBrowseService : ILibraryBrowseService
         return await TrackQueryExtensions.WithTags(context.Tracks.AsNoTracking())
             .Include(t => t.ProcessingStatus)
             .Include(t => t.LibraryFolder)
+            // The track's recent plays, newest first, for its details.
+            .Include(t => t.PlayHistories.OrderByDescending(h => h.PlayedAt).Take(10))
             .FirstOrDefaultAsync(t => t.Id == trackId, cancellationToken);
     }
 
