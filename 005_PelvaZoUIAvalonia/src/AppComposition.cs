@@ -132,11 +132,18 @@ internal static class AppComposition
         await services.GetRequiredService<ILastFmAccountSessionService>().InitializeAsync();
         services.GetRequiredService<ScrobblingPlaybackHook>();
         // The Favorites playlist is reconciled with the tracks marked favourite now and after each
-        // change (the coordinator does nothing in Remote mode).
+        // change, and the playlists view shows it once a pass is done (the coordinator does
+        // nothing in Remote mode).
         var changes = services.GetRequiredService<IFavoritesLibraryChangeNotifier>();
         services.GetRequiredService<ITrackFavoriteService>().FavoriteChanged += (_, e) =>
             changes.Publish(FavoritesLibraryChangeKind.MetadataChanged, [e.TrackId]);
-        await services.GetRequiredService<IFavoritesExportCoordinator>().StartAsync();
+        var favorites = services.GetRequiredService<IFavoritesExportCoordinator>();
+        favorites.StatusChanged += (_, status) =>
+        {
+            if (status.CompletedGeneration == status.RequestedGeneration)
+                _ = services.GetRequiredService<IUiDispatcher>().InvokeAsync(() => _ = services.GetRequiredService<PlaylistsViewModel>().LoadAsync());
+        };
+        await favorites.StartAsync();
         if (services.GetService<IRemoteSession>() is not { } session)
             return;
         services.GetRequiredService<Presentation.ViewModels.RemoteSessionPresentationState>();

@@ -1,0 +1,64 @@
+using Avalonia.Headless;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using PelvaZo.Data;
+using PelvaZo.Domain.Models;
+using PelvaZo.Presentation.Storage;
+using PelvaZo.UI.Avalonia;
+
+namespace PelvaZo.Tests.Avalonia;
+
+/// <summary>
+/// The desktop app composed as App does it, on a temporary storage folder and one headless
+/// session; the collection runs alone, apart from other tests' sessions.
+/// </summary>
+[CollectionDefinition(nameof(HeadlessApp), DisableParallelization = true)]
+public sealed class HeadlessApp : IAsyncDisposable
+{
+    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(App));
+    private readonly DirectoryInfo _root = Directory.CreateTempSubdirectory("pelvazo-app-");
+
+    public ServiceProvider Services { get; private set; } = null!;
+    public string Folder => _root.FullName;
+
+    /// <summary>Runs on the headless UI thread; the awaited result carries a failure back.</summary>
+    public static Task OnUiThread(Func<Task> body) =>
+        Session.Dispatch(async () => { await body(); return true; }, CancellationToken.None);
+
+    public async Task StartAsync()
+    {
+        Services = AppComposition.Build(new AppStorageProfile("Test", Folder, Folder, string.Empty));
+        Services.GetRequiredService<DevelopmentStorageBootstrapper>().EnsureInitialized();
+        await AppComposition.MigrateDatabaseAsync(Services);
+    }
+
+    public async Task<Track[]> AddTracksAsync(params Track[] tracks)
+    {
+        await using var db = await Services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>().CreateDbContextAsync();
+        var folder = new LibraryFolder { FolderName = "Music", FolderPath = Folder, IsEnabled = true };
+        foreach (var track in tracks)
+        {
+            track.LibraryFolder = folder;
+            if (string.IsNullOrEmpty(track.FilePath)) track.FilePath = Path.Combine(Folder, track.Title + ".flac");
+            track.CreatedAt = track.UpdatedAt = DateTime.UtcNow;
+            db.Tracks.Add(track);
+        }
+        await db.SaveChangesAsync();
+        return tracks;
+    }
+
+    /// <summary>Waits up to ten seconds on the UI thread for the condition.</summary>
+    public static async Task<bool> WaitForAsync(Func<bool> condition)
+    {
+        for (var wait = 0; wait < 200 && !condition(); wait++) await Task.Delay(50);
+        return condition();
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        // The container holds controls' collections, so it is disposed on the UI thread.
+        if (Services is not null) await OnUiThread(async () => await Services.DisposeAsync());
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        _root.Delete(recursive: true);
+    }
+}
