@@ -102,6 +102,6 @@ public sealed class AppStartTests : IAsyncLifetime
     {
         // The container holds controls' collections, so it is disposed on the UI thread.
         await OnUiThread(async () => await _services.DisposeAsync());
-        _root.Delete(recursive: true);
+        await HeadlessApp.DeleteFolderAsync(_root);
     }
 }

@@ -15,7 +15,8 @@ namespace PelvaZo.Tests.Avalonia;
 [CollectionDefinition(nameof(HeadlessApp), DisableParallelization = true)]
 public sealed class HeadlessApp : IAsyncDisposable
 {
-    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(App));
+    // Avalonia allows one headless session a process: the one AppStartTests starts.
+    private static HeadlessUnitTestSession Session => AppStartTests.Session;
     private readonly DirectoryInfo _root = Directory.CreateTempSubdirectory("pelvazo-app-");
 
     public ServiceProvider Services { get; private set; } = null!;
@@ -58,7 +59,20 @@ public sealed class HeadlessApp : IAsyncDisposable
     {
         // The container holds controls' collections, so it is disposed on the UI thread.
         if (Services is not null) await OnUiThread(async () => await Services.DisposeAsync());
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        _root.Delete(recursive: true);
+        await DeleteFolderAsync(_root);
+    }
+
+    /// <summary>
+    /// Deletes a test's app folder; work the app started (a Favorites pass, a reload it asked the
+    /// UI thread for) may still open the database there for a moment after the container is gone.
+    /// </summary>
+    public static async Task DeleteFolderAsync(DirectoryInfo folder)
+    {
+        for (var attempt = 0; ; attempt++)
+        {
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            try { folder.Delete(recursive: true); return; }
+            catch (IOException) when (attempt < 20) { await Task.Delay(100); }
+        }
     }
 }

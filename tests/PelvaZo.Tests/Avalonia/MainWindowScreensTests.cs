@@ -136,6 +136,7 @@ public sealed class MainWindowScreensTests : IAsyncLifetime
     [Fact]
     public Task File_organization_previews_the_tracks_chosen_in_the_list() => OnUiThread(async () =>
     {
+        await WaitFor(() => Library.Tracks.Any(t => t.Title == "Smoke"));
         var chosen = Library.Tracks.Single(t => t.Title == "Smoke");
         _window.TrackDataGrid.SelectedItems.Add(chosen);
 
@@ -241,7 +242,6 @@ public sealed class MainWindowScreensTests : IAsyncLifetime
             _window.Close();
             await _services.DisposeAsync();
         });
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        _root.Delete(recursive: true);
+        await HeadlessApp.DeleteFolderAsync(_root);
     }
 }
