@@ -34,8 +34,11 @@ public partial class App : Application
                 desktop.MainWindow = window;
                 window.Show();
                 splash.Close();
+                // After the window, so the player that the server's playback routes drive is built.
+                await AppComposition.StartRemoteServerAsync(Services);
             };
             splash.Show();
+            desktop.Exit += (_, _) => AppComposition.StopRemoteServer(Services);
         }
 
         base.OnFrameworkInitializationCompleted();

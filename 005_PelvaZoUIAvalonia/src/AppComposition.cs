@@ -11,6 +11,11 @@ using PelvaZo.Presentation.Columns;
 using PelvaZo.Presentation.ContextMenus;
 using PelvaZo.Remote.Client;
 using PelvaZo.Remote.Contracts;
+using PelvaZo.Remote.Server;
+using PelvaZo.Remote.Server.Abstractions;
+using PelvaZo.Remote.Server.Internal;
+using PelvaZo.Remote.Server.Security;
+using PelvaZo.Remote.Server.Tls;
 using PelvaZo.Services;
 using PelvaZo.Services.Events;
 using PelvaZo.Services.Scrobbling;
@@ -79,6 +84,18 @@ internal static class AppComposition
         services.AddSingleton<IPlaybackObservationSource>(sp => sp.GetRequiredService<PlaybackObservationSource>());
         services.AddSingleton<ScrobblingPlaybackHook>();
 
+        // The remote server (004) that the app hosts over its library and player, as the WPF app
+        // registers it: its token in the credential store, its certificate and the certificate
+        // passwords in the app's folder.
+        services.AddSingleton<ISecureTokenStore, CredentialStoreTokenStore>();
+        services.AddSingleton<ICertificatePasswordStore>(
+            new FileBackedCertificatePasswordStore(Path.Combine(profile.AppDataPath, "remote-server-passwords.json")));
+        services.AddSingleton(sp => new CertificateProvisioner(Path.Combine(profile.AppDataPath, "remote-server.pfx"),
+            sp.GetRequiredService<ICertificatePasswordStore>(), sp.GetRequiredService<ILogger<CertificateProvisioner>>()));
+        services.AddSingleton<IHostPlayback>(sp => sp.GetRequiredService<PlaybackControlsViewModel>()
+            .CreateHostPlayback(sp.GetRequiredService<IUiDispatcher>(), sp.GetRequiredService<IPlaylistService>()));
+        services.AddPelvaZoRemoteServer();
+
         // Avalonia services
         services.AddSingleton<IUiDispatcher, AvaloniaUiDispatcher>();
         services.AddSingleton<ThemeService>();
@@ -142,6 +159,56 @@ internal static class AppComposition
         {
             services.GetRequiredService<ILogger<ServiceProvider>>().LogWarning(ex, "The remote server could not be reached");
         }
+    }
+
+    /// <summary>
+    /// Starts the hosted remote server when the saved settings enable it and no remote pairing is
+    /// in use, with the options those settings give, as the WPF app does at start; a failed bind
+    /// or certificate is logged and the app runs without it.
+    /// </summary>
+    public static async Task StartRemoteServerAsync(IServiceProvider services)
+    {
+        if (services.GetService<IRemoteSession>() is not null)
+            return;
+        UserPreferences? prefs;
+        await using (var db = await services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>().CreateDbContextAsync())
+            prefs = await db.UserPreferences.AsNoTracking().OrderBy(p => p.Id).FirstOrDefaultAsync();
+        if (prefs?.RemoteServerEnabled != true)
+            return;
+        try
+        {
+            // Started on the thread pool, so that none of the server's continuations run on (or
+            // wait for) the UI thread.
+            var controller = services.GetRequiredService<RemoteServerController>();
+            await Task.Run(() => controller.ApplyAsync(o =>
+            {
+                o.Enabled = true;
+                o.BindMode = RemoteServerPreferences.ParseBindMode(prefs.RemoteServerBindMode);
+                o.Port = Math.Clamp(prefs.RemoteServerPort, 1, 65535);
+                o.AdvertiseMdns = prefs.RemoteServerAdvertiseMdns;
+                o.TlsMode = RemoteServerPreferences.ParseTlsMode(prefs.RemoteServerTlsMode);
+                o.UserCertPath = string.IsNullOrWhiteSpace(prefs.RemoteServerUserCertPath) ? null : prefs.RemoteServerUserCertPath;
+                o.UserCertPasswordRef = o.UserCertPath is null ? null : prefs.RemoteServerUserCertPasswordRef;
+                o.TrustForwardedHeaders = prefs.RemoteServerTrustForwardedHeaders;
+                o.ForwardedHeadersKnownNetworks = (prefs.RemoteServerForwardedHeadersKnownNetworks ?? string.Empty)
+                    .Split([',', ';', '\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+                o.PublicEndpoint = prefs.RemoteServerPublicEndpoint;
+            }));
+        }
+        catch (Exception ex)
+        {
+            services.GetRequiredService<ILogger<ServiceProvider>>().LogError(ex, "The remote server did not start");
+        }
+    }
+
+    /// <summary>
+    /// Stops the hosted remote server as the app exits. The stop runs on the thread pool: ASP.NET
+    /// Core's awaits would wait for the UI thread that waits here.
+    /// </summary>
+    public static void StopRemoteServer(IServiceProvider? services)
+    {
+        if (services?.GetService<RemoteServerController>() is { } controller)
+            Task.Run(() => controller.StopAsync()).GetAwaiter().GetResult();
     }
 
     /// <summary>Brings the app's database to the latest migration, creating it on first start.</summary>

@@ -19,8 +19,8 @@ namespace PelvaZo.UI.Avalonia.ViewModels;
 
 /// <summary>
 /// The settings screen's services, the settings its pieces read and set that none of them
-/// declares, and the helpers they call. The remote-server services are optional: this app hosts
-/// no remote server, so without them the server's token, certificate and devices stay empty.
+/// declares, and the helpers they call. The remote-server services are optional: without them
+/// the server's token, certificate and devices stay empty.
 /// </summary>
 public partial class SettingsViewModel : SettingsViewModelBase
 {
@@ -143,6 +143,10 @@ public partial class SettingsViewModel : SettingsViewModelBase
     [ObservableProperty] private string discogsToken = string.Empty;
     [ObservableProperty] private string acoustIdApiKey = string.Empty;
     [ObservableProperty] private string theAudioDbApiKey = string.Empty;
+    // The AI providers' keys typed into the similarity tab, stored the same way.
+    [ObservableProperty] private string anthropicApiKey = string.Empty;
+    [ObservableProperty] private string geminiApiKey = string.Empty;
+    [ObservableProperty] private string openAiCompatibleApiKey = string.Empty;
 
     [ObservableProperty] private bool remoteServerEnabled;
     [ObservableProperty] private string remoteServerBindMode = "Loopback";
@@ -361,6 +365,7 @@ public partial class SettingsViewModel : SettingsViewModelBase
                 (LastFmResource, LastFmApiKey), (LastFmSharedSecretResource, LastFmSharedSecret),
                 (GeniusResource, GeniusToken), (DiscogsResource, DiscogsToken),
                 (AcoustIdResource, AcoustIdApiKey), (TheAudioDbResource, TheAudioDbApiKey),
+                (AnthropicResource, AnthropicApiKey), (GeminiResource, GeminiApiKey), (OpenAiCompatibleResource, OpenAiCompatibleApiKey),
             })
             {
                 if (!string.IsNullOrWhiteSpace(value))
@@ -402,6 +407,7 @@ public partial class SettingsViewModel : SettingsViewModelBase
             _originalTheme = SelectedTheme;
             _savedRemoteServerPublicEndpoint = RemoteServerPublicEndpoint ?? string.Empty;
             LastFmApiKey = LastFmSharedSecret = GeniusToken = DiscogsToken = AcoustIdApiKey = TheAudioDbApiKey = string.Empty;
+            AnthropicApiKey = GeminiApiKey = OpenAiCompatibleApiKey = string.Empty;
             _snapshot = CaptureSnapshot();
             StatusMessage = "Settings saved.";
             Saved?.Invoke(this, EventArgs.Empty);
@@ -436,6 +442,9 @@ public partial class SettingsViewModel : SettingsViewModelBase
         prefs.RemoteServerAdvertiseMdns = RemoteServerAdvertiseMdns;
         prefs.RemoteServerTlsMode = RemoteServerTlsMode;
         prefs.RemoteServerUserCertPath = RemoteServerUserCertPath;
+        // The tab saves the certificate's password under "user-cert"; the server's start reads it there.
+        if (!string.IsNullOrWhiteSpace(RemoteServerUserCertPath))
+            prefs.RemoteServerUserCertPasswordRef = "user-cert";
         prefs.RemoteServerTrustForwardedHeaders = RemoteServerTrustForwardedHeaders;
         prefs.RemoteServerForwardedHeadersKnownNetworks = RemoteServerForwardedHeadersKnownNetworks;
         prefs.RemoteServerPublicEndpoint = NullIfBlank(RemoteServerPublicEndpoint);
@@ -646,7 +655,8 @@ public partial class SettingsViewModel : SettingsViewModelBase
         var (endpoint, fingerprint) = RemotePairingEndpoint.Resolve(
             RemoteServerPublicEndpoint, $"{(tlsOff ? "http" : "https")}://{host}:{RemoteServerPort}",
             tlsOff ? string.Empty : RemoteServerCertFingerprint ?? string.Empty);
-        var dialog = new AddDeviceDialog(_tokenService, endpoint, Environment.MachineName, fingerprint);
+        // Without TLS there is no certificate to pin: the pairing carries no fingerprint, not an empty one.
+        var dialog = new AddDeviceDialog(_tokenService, endpoint, Environment.MachineName, NullIfBlank(fingerprint));
         await dialog.ShowDialog(owner);
         if (dialog.CreatedTokenId is not null)
             await LoadDevicesAsync();

@@ -50,7 +50,8 @@ public partial class SettingsWindow : Window
             return;
         }
 
-        var typedSecret = new[] { _vm.LastFmApiKey, _vm.LastFmSharedSecret, _vm.GeniusToken, _vm.DiscogsToken, _vm.AcoustIdApiKey, _vm.TheAudioDbApiKey }
+        var typedSecret = new[] { _vm.LastFmApiKey, _vm.LastFmSharedSecret, _vm.GeniusToken, _vm.DiscogsToken, _vm.AcoustIdApiKey, _vm.TheAudioDbApiKey,
+                _vm.AnthropicApiKey, _vm.GeminiApiKey, _vm.OpenAiCompatibleApiKey }
             .Any(s => !string.IsNullOrWhiteSpace(s));
         if (!typedSecret && !_vm.IsDirty && _editSnapshot?.HasChanges(_vm) != true)
         {
