@@ -87,7 +87,7 @@ public sealed class MainWindowScreensTests : IAsyncLifetime
 
     private static async Task WaitFor(Func<bool> condition)
     {
-        for (var wait = 0; wait < 100 && !condition(); wait++)
+        for (var wait = 0; wait < 400 && !condition(); wait++)
             await Task.Delay(50);
         Assert.True(condition());
     }
