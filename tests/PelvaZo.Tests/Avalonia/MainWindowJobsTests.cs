@@ -181,7 +181,6 @@ public sealed class MainWindowJobsTests : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await OnUiThread(async () => await _services.DisposeAsync());
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        _root.Delete(recursive: true);
+        await HeadlessApp.DeleteFolderAsync(_root);
     }
 }
