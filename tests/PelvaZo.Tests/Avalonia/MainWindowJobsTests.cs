@@ -21,8 +21,10 @@ namespace PelvaZo.Tests.Avalonia;
 
 /// <summary>
 /// What the started app runs beside its windows, and the main window's track list, shortcuts and
-/// playback state, on the app's own composition and Avalonia's headless platform.
+/// playback state, on the app's own composition and Avalonia's headless platform. They run apart
+/// from other tests: a container that goes disposes the process's one LibVLC engine.
 /// </summary>
+[Collection(nameof(HeadlessApp))]
 public sealed class MainWindowJobsTests : IAsyncLifetime
 {
     /// <summary>Avalonia allows one headless session in a process; the app's start tests hold it.</summary>
@@ -160,7 +162,8 @@ public sealed class MainWindowJobsTests : IAsyncLifetime
     {
         using var audio = new GeneratedAudio();
         var file = audio.Make("fjord.wav", "-r 8000 -c 1", "synth 3 sine 330");
-        var track = (await AddTracksAsync("Low Tide", "Silver Fjord"))[1];
+        // One track, so no next one is looked ahead at while the app is taken down.
+        var track = (await AddTracksAsync("Silver Fjord"))[0];
         await using (var db = await _services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>().CreateDbContextAsync())
             await db.Tracks.Where(t => t.Id == track.Id).ExecuteUpdateAsync(t => t.SetProperty(x => x.FilePath, file));
         await _services.GetRequiredService<IPlaybackStateService>().SaveStateAsync(
@@ -169,7 +172,10 @@ public sealed class MainWindowJobsTests : IAsyncLifetime
         var window = _services.GetRequiredService<MainWindow>();
         window.Show();
         var playback = _services.GetRequiredService<PlaybackControlsViewModel>();
-        await WaitUntil(() => playback.NowPlaying.Title == "Silver Fjord");
+        // Cued: the player has the file loaded (its length known) and the bar its waveform, the
+        // LibVLC work that must be through before the app is taken down.
+        var player = _services.GetRequiredService<IAudioPlayer>();
+        await WaitUntil(() => player.Duration > TimeSpan.Zero && playback.NowPlaying.WaveformData.Length > 0);
 
         Assert.Equal("Silver Fjord", playback.NowPlaying.Title);
         Assert.Equal(track.Id, playback.CurrentPlayingTrackId);
