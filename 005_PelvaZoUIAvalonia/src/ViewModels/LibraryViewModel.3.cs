@@ -633,7 +633,7 @@ public partial class LibraryViewModel : LibraryViewModelBase<TrackViewModel>, ID
         {
             var changed = await ArtistNamesReviewRequested(artist.Name);
             // The browse list is reloaded only when the review reports a change.
-            if (changed) await InitializeAsync();
+            if (changed) await RefreshAfterMetadataChangeAsync();
         }
         catch (Exception ex)
         {

@@ -24,6 +24,7 @@ public partial class LibraryViewModel
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasPendingEnrichments))]
+    [NotifyPropertyChangedFor(nameof(ReviewPendingButtonText))]
     private int _pendingEnrichmentCount;
 
     [ObservableProperty]

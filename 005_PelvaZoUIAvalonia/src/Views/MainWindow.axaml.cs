@@ -46,6 +46,8 @@ public partial class MainWindow
         WireLibraryPlayingTracking(library);
         InitializeSidebarNavigation(library);
         WireRequests(viewModel);
+        WirePlaylistGenerator(viewModel);
+        WireEnrichmentDialogs(library);
 
         _columnService.ColumnsChanged += (_, _) => RebuildTrackColumns();
         RebuildTrackColumns();

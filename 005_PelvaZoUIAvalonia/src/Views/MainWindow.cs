@@ -6,7 +6,10 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Microsoft.Extensions.DependencyInjection;
 using PelvaZo.Domain.Interfaces;
+using PelvaZo.Presentation.Services;
+using PelvaZo.Presentation.ViewModels;
 using PelvaZo.UI.Avalonia.Services;
 using PelvaZo.UI.Avalonia.ViewModels;
 
@@ -102,6 +105,13 @@ public partial class MainWindow : Window
 
             await viewModel.PlaylistEditor.LoadTracksAsync();
             await viewModel.Playlists.LoadAsync();
+            await viewModel.Library.NavigateToViewAsync(LibraryViewMode.PlaylistEditor);
+        };
+
+        viewModel.PlaylistEditor.BackRequested += async (_, _) =>
+        {
+            await viewModel.Playlists.LoadAsync();
+            await viewModel.Library.NavigateToViewAsync(LibraryViewMode.Playlists);
         };
     }
 
@@ -183,5 +193,53 @@ public partial class MainWindow : Window
                     UpdateSidebarForViewMode(library.ActiveViewMode);
             };
         }
+    }
+
+    /// <summary>
+    /// Opens the dynamic playlist dialog for a new playlist (the library's request) or for a saved
+    /// one's settings (the playlists' and the editor's); the editor reloads when its playlist's
+    /// generation completes.
+    /// </summary>
+    private void WirePlaylistGenerator(MainWindowViewModel viewModel)
+    {
+        viewModel.Library.GenerateDynamicPlaylistRequested += () => _ = ShowPlaylistGeneratorAsync(null);
+        viewModel.Playlists.EditDynamicPlaylistRequested += (_, id) => _ = ShowPlaylistGeneratorAsync(id);
+        viewModel.PlaylistEditor.EditDynamicSettingsRequested += (_, id) =>
+        {
+            SubscribePlaylistGenerationCompleted(
+                _services.GetRequiredService<IPlaylistGenerationBackgroundService>(),
+                _services.GetRequiredService<IPlaylistService>());
+            _ = ShowPlaylistGeneratorAsync(id);
+        };
+    }
+
+    private async Task ShowPlaylistGeneratorAsync(int? playlistId)
+    {
+        var generator = playlistId is int id
+            ? ActivatorUtilities.CreateInstance<PlaylistGeneratorViewModel>(_services, id)
+            : ActivatorUtilities.CreateInstance<PlaylistGeneratorViewModel>(_services);
+        await new PlaylistGeneratorDialog { DataContext = generator }.ShowDialog(this);
+        await Vm!.Playlists.LoadAsync();
+    }
+
+    /// <summary>Opens re-enrichment, the review of pending enrichments and the artist-name review for the library.</summary>
+    private void WireEnrichmentDialogs(LibraryViewModel library)
+    {
+        library.ReEnrichmentRequested += (ids, label) => new ReEnrichmentDialog(
+            ActivatorUtilities.CreateInstance<ReEnrichmentViewModel>(_services, ids, label)).ShowDialog(this);
+        library.ReviewEnrichmentRequested = (pending, writeToFile) => new EnrichmentReviewDialog(
+            ActivatorUtilities.CreateInstance<EnrichmentReviewViewModel>(_services, pending, writeToFile)).ShowDialog(this);
+        library.ArtistNamesReviewRequested = ShowArtistNamesReviewAsync;
+    }
+
+    /// <summary>Shows the artist-name review; true when a correction was applied or undone there.</summary>
+    private async Task<bool> ShowArtistNamesReviewAsync(string focusArtist)
+    {
+        var review = ActivatorUtilities.CreateInstance<ArtistNamesViewModel>(_services, focusArtist);
+        await review.LoadAsync();
+        string Corrections() => string.Join(";", review.History.Select(s => $"{s.Id}:{s.LibraryUndoneAt}"));
+        var before = Corrections();
+        await new ArtistNamesDialog { DataContext = review }.ShowDialog(this);
+        return Corrections() != before;
     }
 }

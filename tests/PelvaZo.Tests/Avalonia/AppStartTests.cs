@@ -18,7 +18,7 @@ namespace PelvaZo.Tests.Avalonia;
 /// </summary>
 public sealed class AppStartTests : IAsyncLifetime
 {
-    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(App));
+    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(AppStartTests).Assembly);
     private readonly DirectoryInfo _root = Directory.CreateTempSubdirectory("pelvazo-app-");
     private ServiceProvider _services = null!;
 

@@ -1,0 +1,183 @@
+using Avalonia.Headless;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using PelvaZo.Data;
+using PelvaZo.Domain.Interfaces;
+using PelvaZo.Domain.Models;
+using PelvaZo.Presentation.Services;
+using PelvaZo.Presentation.Storage;
+using PelvaZo.Presentation.ViewModels;
+using PelvaZo.UI.Avalonia;
+using PelvaZo.UI.Avalonia.ViewModels;
+using PelvaZo.UI.Avalonia.Views;
+
+namespace PelvaZo.Tests.Avalonia;
+
+/// <summary>
+/// The screens the main window opens for the view models' requests, on the app as it is composed
+/// at start: the playlist editor, the dynamic playlist dialog and the enrichment and artist-name
+/// dialogs.
+/// </summary>
+public sealed class MainWindowScreensTests : IAsyncLifetime
+{
+    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(MainWindowScreensTests).Assembly);
+    private readonly DirectoryInfo _root = Directory.CreateTempSubdirectory("pelvazo-screens-");
+    private ServiceProvider _services = null!;
+    private MainWindow _window = null!;
+    private MainWindowViewModel Vm => (MainWindowViewModel)_window.DataContext!;
+
+    private static Task OnUiThread(Func<Task> body) =>
+        Session.Dispatch(async () => { await body(); return true; }, CancellationToken.None);
+
+    public Task InitializeAsync() => OnUiThread(async () =>
+    {
+        _services = AppComposition.Build(new AppStorageProfile("Test", _root.FullName, _root.FullName, string.Empty));
+        _services.GetRequiredService<DevelopmentStorageBootstrapper>().EnsureInitialized();
+        await AppComposition.MigrateDatabaseAsync(_services);
+        _window = _services.GetRequiredService<MainWindow>();
+        _window.Show();
+    });
+
+    [Fact]
+    public Task A_playlist_opened_for_editing_shows_the_editor_and_Back_returns_to_the_playlists() => OnUiThread(async () =>
+    {
+        var ids = await AddTracksAsync(("One", "Ann"), ("Two", "Ann"), ("Three", "Ann"));
+        var playlists = _services.GetRequiredService<IPlaylistService>();
+        var playlist = await playlists.CreatePlaylistAsync("Road");
+        await playlists.AddTracksAsync(playlist.Id, ids);
+
+        Vm.Playlists.OpenPlaylistEditorCommand.Execute(playlist.Id);
+        await Until(() => Vm.Library.IsPlaylistEditorView && Vm.PlaylistEditor.TracksView.Count == 3);
+        await Vm.PlaylistEditor.MoveTracksAsync([ids[2]], -1);
+        await Vm.PlaylistEditor.RemoveTracksAsync([ids[0]]);
+        Assert.Equal(["Three", "Two"], Vm.PlaylistEditor.TracksView.Cast<PlaylistTrackViewModel>().Select(r => r.Title));
+
+        Vm.PlaylistEditor.BackCommand.Execute(null);
+        await Until(() => Vm.Library.IsPlaylistsView && Vm.Playlists.Playlists.Single(p => p.Id == playlist.Id).TrackCount == 2);
+    });
+
+    [Fact]
+    public Task The_library_generator_saves_a_dynamic_playlist_that_the_playlists_list() => OnUiThread(async () =>
+    {
+        await AddTracksAsync(("One", "Ann"), ("Two", "Ann"), ("Elsewhere", "Bo"));
+
+        Vm.Library.GenerateDynamicPlaylistCommand.Execute(null);
+        var dialog = await Until(() => _window.OwnedWindows.OfType<PlaylistGeneratorDialog>().SingleOrDefault());
+        var generator = (PlaylistGeneratorViewModel)dialog.DataContext!;
+        generator.PlaylistName = "Ann Mix";
+        generator.AddArtistSeedCommand.Execute("Ann");
+        await generator.GeneratePlaylistCommand.ExecuteAsync(null);
+
+        var row = await Until(() => Vm.Playlists.Playlists.SingleOrDefault(p => p.Name == "Ann Mix"));
+        Assert.True(row.IsDynamic);
+        Assert.Empty(_window.OwnedWindows);
+        var playlists = _services.GetRequiredService<IPlaylistService>();
+        await Until(async () => (await playlists.GetPlaylistTracksAsync(row.Id)).Count > 0);
+    });
+
+    [Fact]
+    public Task Reviewing_pending_enrichments_accepts_a_stored_AI_suggestion() => OnUiThread(async () =>
+    {
+        var ids = await AddTracksAsync(("One", "Ann"));
+        await using (var db = await Db())
+        {
+            db.TrackMetadataEnrichments.Add(new TrackMetadataEnrichment
+            {
+                TrackId = ids[0], Source = "ai", FeatureKind = "ai_metadata_suggestion", ProviderName = "ollama",
+                EnrichmentStatus = "pending", FetchedAt = DateTime.UtcNow,
+                ProposedData = """{"source":"ai","moods":[{"mood":"Calm","confidence":80}]}""",
+            });
+            await db.SaveChangesAsync();
+        }
+
+        var review = Vm.Library.ReviewPendingQueueCommand.ExecuteAsync(null);
+        var dialog = await Until(() => _window.OwnedWindows.OfType<EnrichmentReviewDialog>().SingleOrDefault());
+        await ((EnrichmentReviewViewModel)dialog.DataContext!).AcceptSelectedCommand.ExecuteAsync(null);
+        await review;
+
+        await using (var db = await Db())
+        {
+            Assert.Equal("approved", (await db.TrackMetadataEnrichments.SingleAsync()).EnrichmentStatus);
+            Assert.Equal("Calm", (await db.Tracks.Include(t => t.Moods).SingleAsync()).Moods.Single().Mood);
+        }
+        Assert.False(Vm.Library.HasPendingEnrichments);
+    });
+
+    [Fact]
+    public Task Re_enriching_a_track_opens_the_re_enrichment_dialog_for_it() => OnUiThread(async () =>
+    {
+        var ids = await AddTracksAsync(("One", "Ann"));
+        await using (var db = await Db())
+            Vm.Library.ReEnrichSelectedTrackCommand.Execute(new TrackViewModel(await db.Tracks.SingleAsync(t => t.Id == ids[0])));
+        var dialog = await Until(() => _window.OwnedWindows.OfType<ReEnrichmentDialog>().SingleOrDefault());
+        var reEnrichment = (ReEnrichmentViewModel)dialog.DataContext!;
+        Assert.Equal(("One", 1), (reEnrichment.ScopeLabel, reEnrichment.TotalTrackCount));
+        reEnrichment.CancelCommand.Execute(null);
+        await Until(() => _window.OwnedWindows.Count == 0);
+    });
+
+    [Fact]
+    public Task An_artist_name_applied_in_the_review_shows_in_the_artist_grid() => OnUiThread(async () =>
+    {
+        await AddTracksAsync(("One", "Nina Blue"), ("Two", "nina blue"));
+        await Vm.Library.NavigateToViewAsync(LibraryViewMode.Artists);
+        Assert.Equal(2, Vm.Library.ArtistGrid.Artists.Count);
+
+        var rename = Vm.Library.RenameArtistCommand.ExecuteAsync(Vm.Library.ArtistGrid.Artists.First(a => a.Name == "Nina Blue"));
+        var dialog = await Until(() => _window.OwnedWindows.OfType<ArtistNamesDialog>().SingleOrDefault());
+        var names = (ArtistNamesViewModel)dialog.DataContext!;
+        names.CanonicalName = "Nina Blue";
+        await names.PreviewCommand.ExecuteAsync(null);
+        await names.ApplyCommand.ExecuteAsync(null);
+        dialog.Close();
+        await rename;
+
+        Assert.Equal("Nina Blue", Assert.Single(Vm.Library.ArtistGrid.Artists).Name);
+    });
+
+    private async Task<PelvaZoDbContext> Db() =>
+        await _services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>().CreateDbContextAsync();
+
+    private async Task<int[]> AddTracksAsync(params (string Title, string Artist)[] tracks)
+    {
+        await using var db = await Db();
+        var folder = new LibraryFolder { FolderName = "Music", FolderPath = _root.FullName, IsEnabled = true };
+        var rows = tracks.Select(t => new Track
+        {
+            LibraryFolder = folder, FilePath = Path.Combine(_root.FullName, t.Title + ".mp3"), Title = t.Title,
+            Artist = t.Artist, AlbumArtist = t.Artist, Album = "Album", CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow,
+        }).ToList();
+        db.Tracks.AddRange(rows);
+        await db.SaveChangesAsync();
+        return rows.Select(r => r.Id).ToArray();
+    }
+
+    private static async Task<T> Until<T>(Func<T?> value) where T : class
+    {
+        for (var wait = 0; wait < 100; wait++)
+        {
+            if (value() is { } found) return found;
+            await Task.Delay(100);
+        }
+        throw new TimeoutException("The screen did not show what was awaited.");
+    }
+
+    private static Task Until(Func<bool> condition) => Until(() => condition() ? "" : null);
+
+    private static async Task Until(Func<Task<bool>> condition)
+    {
+        for (var wait = 0; wait < 100 && !await condition(); wait++) await Task.Delay(100);
+        Assert.True(await condition());
+    }
+
+    public async Task DisposeAsync()
+    {
+        await OnUiThread(async () =>
+        {
+            _window.Close();
+            await _services.DisposeAsync();
+        });
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        _root.Delete(recursive: true);
+    }
+}
