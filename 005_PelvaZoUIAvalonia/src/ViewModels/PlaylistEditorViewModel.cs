@@ -20,6 +20,7 @@ public partial class PlaylistEditorViewModel : PlaylistEditorViewModelBase
     private readonly PlaybackControlsViewModel _playback;
     private readonly INotificationService _notifications;
     private readonly ISpotifyConnectorService _spotify;
+    private readonly IAiPlaylistCurationService _curation;
     private readonly ObservableCollection<PlaylistTrackViewModel> _tracks = [];
 
     public PlaylistEditorViewModel(
@@ -29,7 +30,8 @@ public partial class PlaylistEditorViewModel : PlaylistEditorViewModelBase
         IFileDialogService fileDialogs,
         PlaybackControlsViewModel playback,
         INotificationService notifications,
-        ISpotifyConnectorService spotify)
+        ISpotifyConnectorService spotify,
+        IAiPlaylistCurationService curation)
     {
         _playlistService = playlistService;
         _importExport = importExport;
@@ -38,6 +40,7 @@ public partial class PlaylistEditorViewModel : PlaylistEditorViewModelBase
         _playback = playback;
         _notifications = notifications;
         _spotify = spotify;
+        _curation = curation;
         TracksView = new DataGridCollectionView(_tracks);
     }
 
@@ -71,6 +74,7 @@ public partial class PlaylistEditorViewModel : PlaylistEditorViewModelBase
         foreach (var entry in entries.OrderBy(e => e.Position))
             _tracks.Add(new PlaylistTrackViewModel(entry));
         ExcludedTrackCount = await _playlistService.GetExcludedTrackCountAsync(PlaylistId);
+        await LoadNotesAsync();
     }
 
     /// <summary>Plays the playlist from the given track, in playlist order.</summary>

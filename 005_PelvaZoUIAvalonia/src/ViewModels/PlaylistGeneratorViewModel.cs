@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
@@ -19,6 +18,7 @@ public partial class PlaylistGeneratorViewModel : ObservableObject
     private readonly IDbContextFactory<PelvaZoDbContext> _contextFactory;
     private readonly ILibraryBrowseService _browseService;
     private readonly IPlaylistGenerationBackgroundService _generationService;
+    private readonly IPromptToPlaylistService _promptService;
     private readonly int? _playlistId;
 
     [ObservableProperty]
@@ -32,6 +32,11 @@ public partial class PlaylistGeneratorViewModel : ObservableObject
     [ObservableProperty] private string _moodText = string.Empty;
     [ObservableProperty] private string _statusMessage = string.Empty;
     [ObservableProperty] private bool _showAdvancedFilters;
+    [ObservableProperty] private string _promptText = string.Empty;
+    [ObservableProperty] private bool _isInterpreting;
+    [ObservableProperty] private string _interpretationStatus = string.Empty;
+    [ObservableProperty] private bool _restrictToSeedGenres;
+    [ObservableProperty] private bool _restrictToSeedMoods;
 
     [ObservableProperty] private int _resultLimit = 50;
     [ObservableProperty] private int _minSimilarityThreshold;
@@ -70,11 +75,13 @@ public partial class PlaylistGeneratorViewModel : ObservableObject
         IDbContextFactory<PelvaZoDbContext> contextFactory,
         ILibraryBrowseService browseService,
         IPlaylistGenerationBackgroundService generationService,
+        IPromptToPlaylistService promptService,
         int? playlistId = null)
     {
         _contextFactory = contextFactory;
         _browseService = browseService;
         _generationService = generationService;
+        _promptService = promptService;
         _playlistId = playlistId;
         ResetWeights();
         Seeds.CollectionChanged += (_, _) =>
@@ -121,14 +128,14 @@ public partial class PlaylistGeneratorViewModel : ObservableObject
         ExcludeLiveTracks = c.ExcludeLiveTracks;
         GenerateAiPlaylistNotes = c.GenerateAiPlaylistNotes;
         AiMatchingMode = c.AiMatchingMode;
-        RequiredGenresText = string.Join(", ", FromJson(c.RequiredGenres));
-        RequiredMoodsText = string.Join(", ", FromJson(c.RequiredMoods));
+        RequiredGenresText = ToText(c.RequiredGenres);
+        RequiredMoodsText = ToText(c.RequiredMoods);
         (ExcludedGenres, ExcludedMoods, ExcludedThemes, ExcludedInstruments) =
-            (c.ExcludedGenres, c.ExcludedMoods, c.ExcludedThemes, c.ExcludedInstruments);
+            (ToText(c.ExcludedGenres), ToText(c.ExcludedMoods), ToText(c.ExcludedThemes), ToText(c.ExcludedInstruments));
         (RequiredSubgenres, ExcludedSubgenres, RequiredThemes, RequiredInstruments) =
-            (c.RequiredSubgenres, c.ExcludedSubgenres, c.RequiredThemes, c.RequiredInstruments);
+            (ToText(c.RequiredSubgenres), ToText(c.ExcludedSubgenres), ToText(c.RequiredThemes), ToText(c.RequiredInstruments));
         (RequiredVocalTypes, RequiredProductionStyles, RequiredLanguage) =
-            (c.RequiredVocalTypes, c.RequiredProductionStyles, c.RequiredLanguage);
+            (ToText(c.RequiredVocalTypes), ToText(c.RequiredProductionStyles), c.RequiredLanguage);
         (EraStartYear, EraEndYear) = (c.EraStartYear, c.EraEndYear);
         (WeightGenre, WeightSubgenre, WeightTone, WeightMood, WeightVocal) =
             (c.WeightGenre, c.WeightSubgenre, c.WeightTone, c.WeightMood, c.WeightVocal);
@@ -141,6 +148,9 @@ public partial class PlaylistGeneratorViewModel : ObservableObject
             var label = seed.SeedTrack is { } t ? $"{t.Title} — {t.Artist}" : seed.SeedValue ?? seed.SeedType;
             Seeds.Add(new SeedItemViewModel(seed.SeedType, label, seed.SeedValue, seed.SeedTrackId));
         }
+        // A required list that is the seeds' own list was saved while following them.
+        RestrictToSeedGenres = GenreSeeds.Any() && ToStored(RequiredGenresText) == SeedList(GenreSeeds);
+        RestrictToSeedMoods = MoodSeeds.Any() && ToStored(RequiredMoodsText) == SeedList(MoodSeeds);
         NotifySeedsChanged();
     }
 
@@ -275,14 +285,14 @@ public partial class PlaylistGeneratorViewModel : ObservableObject
         c.ExcludeLiveTracks = ExcludeLiveTracks;
         c.GenerateAiPlaylistNotes = GenerateAiPlaylistNotes;
         c.AiMatchingMode = AiMatchingMode is "Off" or "Assist" or "Review" ? AiMatchingMode : "Assist";
-        c.RequiredGenres = ToJson(RequiredGenresText);
-        c.RequiredMoods = ToJson(RequiredMoodsText);
+        c.RequiredGenres = ToStored(RequiredGenresText);
+        c.RequiredMoods = ToStored(RequiredMoodsText);
         (c.ExcludedGenres, c.ExcludedMoods, c.ExcludedThemes, c.ExcludedInstruments) =
-            (ExcludedGenres, ExcludedMoods, ExcludedThemes, ExcludedInstruments);
+            (ToStored(ExcludedGenres), ToStored(ExcludedMoods), ToStored(ExcludedThemes), ToStored(ExcludedInstruments));
         (c.RequiredSubgenres, c.ExcludedSubgenres, c.RequiredThemes, c.RequiredInstruments) =
-            (RequiredSubgenres, ExcludedSubgenres, RequiredThemes, RequiredInstruments);
+            (ToStored(RequiredSubgenres), ToStored(ExcludedSubgenres), ToStored(RequiredThemes), ToStored(RequiredInstruments));
         (c.RequiredVocalTypes, c.RequiredProductionStyles, c.RequiredLanguage) =
-            (RequiredVocalTypes, RequiredProductionStyles, RequiredLanguage);
+            (ToStored(RequiredVocalTypes), ToStored(RequiredProductionStyles), RequiredLanguage);
         (c.EraStartYear, c.EraEndYear) = (EraStartYear, EraEndYear);
         (c.WeightGenre, c.WeightSubgenre, c.WeightTone, c.WeightMood, c.WeightVocal) =
             (WeightGenre, WeightSubgenre, WeightTone, WeightMood, WeightVocal);
@@ -302,20 +312,94 @@ public partial class PlaylistGeneratorViewModel : ObservableObject
         OnPropertyChanged(nameof(TrackSeeds));
         OnPropertyChanged(nameof(GenreSeeds));
         OnPropertyChanged(nameof(MoodSeeds));
+        FollowSeeds();
     }
 
-    /// <summary>"rock, jazz" becomes the JSON array ["rock","jazz"]; blank text stores nothing.</summary>
-    private static string? ToJson(string text)
+    partial void OnRestrictToSeedGenresChanged(bool value) => FollowSeeds();
+    partial void OnRestrictToSeedMoodsChanged(bool value) => FollowSeeds();
+
+    /// <summary>While restricted, the required genres (moods) are the genre (mood) seeds.</summary>
+    private void FollowSeeds()
     {
-        var values = text.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        return values.Length == 0 ? null : JsonSerializer.Serialize(values);
+        if (RestrictToSeedGenres)
+            RequiredGenresText = ToText(SeedList(GenreSeeds));
+        if (RestrictToSeedMoods)
+            RequiredMoodsText = ToText(SeedList(MoodSeeds));
     }
 
-    private static IReadOnlyList<string> FromJson(string? json)
+    private static string? SeedList(IEnumerable<SeedItemViewModel> seeds) =>
+        ToStored(string.Join('|', seeds.Select(s => s.SeedValue)));
+
+    /// <summary>
+    /// Asks the AI provider to read the description and fills the name (when empty), the seeds, the
+    /// filters and the weights from its plan.
+    /// </summary>
+    [RelayCommand]
+    private async Task InterpretPromptAsync()
     {
-        if (string.IsNullOrWhiteSpace(json))
-            return [];
-        try { return JsonSerializer.Deserialize<List<string>>(json) ?? []; }
-        catch (JsonException) { return []; }
+        if (string.IsNullOrWhiteSpace(PromptText))
+            return;
+        IsInterpreting = true;
+        InterpretationStatus = "Interpreting…";
+        try
+        {
+            var result = await _promptService.InterpretAsync(PromptText.Trim());
+            if (result?.GroundedResponse is not { } plan)
+            {
+                InterpretationStatus = result?.Message ?? "The AI provider gave no usable interpretation.";
+                return;
+            }
+            if (string.IsNullOrWhiteSpace(PlaylistName))
+                PlaylistName = plan.SuggestedName;
+            Seeds.Clear();
+            foreach (var seed in plan.Seeds)
+                Seeds.Add(new SeedItemViewModel(seed.SeedType, seed.Value, seed.Value));
+            string Text(IReadOnlyList<string> values) => ToText(string.Join('|', values));
+            (RequiredGenresText, RequiredMoodsText) = (Text(plan.RequiredGenres), Text(plan.RequiredMoods));
+            (ExcludedGenres, ExcludedMoods, ExcludedThemes, ExcludedInstruments) =
+                (Text(plan.ExcludedGenres), Text(plan.ExcludedMoods), Text(plan.ExcludedThemes), Text(plan.ExcludedInstruments));
+            (RequiredSubgenres, ExcludedSubgenres, RequiredThemes, RequiredInstruments) =
+                (Text(plan.RequiredSubgenres), Text(plan.ExcludedSubgenres), Text(plan.RequiredThemes), Text(plan.RequiredInstruments));
+            (RequiredVocalTypes, RequiredProductionStyles, RequiredLanguage) =
+                (Text(plan.RequiredVocalTypes), Text(plan.RequiredProductionStyles), plan.RequiredLanguage);
+            (EraStartYear, EraEndYear) = (plan.EraStartYear, plan.EraEndYear);
+            RequireTopTracksOnly = plan.RequireTopTracksOnly ?? RequireTopTracksOnly;
+            ExcludeLiveTracks = plan.ExcludeLiveTracks ?? ExcludeLiveTracks;
+            ResultLimit = plan.ResultLimit ?? ResultLimit;
+            MinSimilarityThreshold = plan.MinSimilarityThreshold ?? MinSimilarityThreshold;
+            if (plan.Weights is { } w)
+            {
+                (WeightGenre, WeightSubgenre, WeightTone, WeightMood, WeightVocal) =
+                    (w.Genre ?? WeightGenre, w.Subgenre ?? WeightSubgenre, w.Tone ?? WeightTone, w.Mood ?? WeightMood, w.Vocal ?? WeightVocal);
+                (WeightEra, WeightTempo, WeightInstrumentation, WeightLyrical, WeightProduction) =
+                    (w.Era ?? WeightEra, w.Tempo ?? WeightTempo, w.Instrumentation ?? WeightInstrumentation, w.Lyrical ?? WeightLyrical, w.Production ?? WeightProduction);
+            }
+            NotifySeedsChanged();
+            InterpretationStatus = plan.Interpretation;
+        }
+        finally
+        {
+            IsInterpreting = false;
+        }
+    }
+
+    /// <summary>
+    /// A list as the form shows it: "Jazz, Soul"; where a name holds a comma, "|" separates the
+    /// names, and a single such name is followed by "|" (as the filter panel tells the user).
+    /// </summary>
+    private static string ToText(string? stored)
+    {
+        var values = (stored ?? string.Empty).Split('|', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        return values.Any(v => v.Contains(','))
+            ? string.Join("|", values) + (values.Length == 1 ? "|" : string.Empty)
+            : string.Join(", ", values);
+    }
+
+    /// <summary>The form's text as the "|"-separated list the generator's filters read; blank text stores nothing.</summary>
+    private static string? ToStored(string? text)
+    {
+        var separator = text?.Contains('|') == true ? '|' : ',';
+        var values = (text ?? string.Empty).Split(separator, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        return values.Length == 0 ? null : string.Join('|', values);
     }
 }

@@ -1,4 +1,5 @@
 using Avalonia.Headless;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PelvaZo.Data;
@@ -7,6 +8,8 @@ using PelvaZo.Domain.Models;
 using PelvaZo.Presentation.Services;
 using PelvaZo.Presentation.Storage;
 using PelvaZo.Presentation.ViewModels;
+using PelvaZo.Stubs.AiChat;
+using PelvaZo.Tests.RemoteServer;
 using PelvaZo.UI.Avalonia;
 using PelvaZo.UI.Avalonia.ViewModels;
 using PelvaZo.UI.Avalonia.Views;
@@ -57,22 +60,44 @@ public sealed class MainWindowScreensTests : IAsyncLifetime
     });
 
     [Fact]
-    public Task The_library_generator_saves_a_dynamic_playlist_that_the_playlists_list() => OnUiThread(async () =>
+    public Task The_editor_regenerates_AI_notes_through_the_stand_in_and_takes_them_over_as_the_description() => OnUiThread(async () =>
     {
-        await AddTracksAsync(("One", "Ann"), ("Two", "Ann"), ("Elsewhere", "Bo"));
+        await using var ai = await StartAiStandInAsync();
+        var playlists = _services.GetRequiredService<IPlaylistService>();
+        var playlist = await playlists.CreatePlaylistAsync("Road");
+        await playlists.AddTracksAsync(playlist.Id, await AddTracksAsync(("One", "Ann")));
+        Vm.Playlists.OpenPlaylistEditorCommand.Execute(playlist.Id);
+        await Until(() => Vm.Library.IsPlaylistEditorView && Vm.PlaylistEditor.TracksView.Count == 1);
+
+        await Vm.PlaylistEditor.RefreshAiNotesCommand.ExecuteAsync(null);
+        Assert.StartsWith("Road gathers 1", Vm.PlaylistEditor.AiGeneratedDescription);
+        Assert.Contains("Keep the Ann tracks apart", Vm.PlaylistEditor.AiGeneratedCurationHints);
+        await Vm.PlaylistEditor.UseAiGeneratedDescriptionCommand.ExecuteAsync(null);
+        Assert.Equal(Vm.PlaylistEditor.AiGeneratedDescription, (await playlists.GetPlaylistByIdAsync(playlist.Id))!.Description);
+    });
+
+    [Fact]
+    public Task The_library_generator_fills_itself_from_a_description_and_saves_a_dynamic_playlist_that_the_playlists_list() => OnUiThread(async () =>
+    {
+        await using var ai = await StartAiStandInAsync();
+        await AddTracksAsync(("One", "Ann", "Jazz"), ("Two", "Ann", "Jazz"), ("Loud", "Ann", "Rock"), ("Elsewhere", "Bo", "Pop"));
 
         Vm.Library.GenerateDynamicPlaylistCommand.Execute(null);
         var dialog = await Until(() => _window.OwnedWindows.OfType<PlaylistGeneratorDialog>().SingleOrDefault());
         var generator = (PlaylistGeneratorViewModel)dialog.DataContext!;
-        generator.PlaylistName = "Ann Mix";
-        generator.AddArtistSeedCommand.Execute("Ann");
+        generator.PromptText = "Ann, only jazz, without rock";
+        await generator.InterpretPromptCommand.ExecuteAsync(null);
+        Assert.Equal(("Jazz", "Rock"), (generator.RequiredGenresText, generator.ExcludedGenres));
+        Assert.Contains(generator.ArtistSeeds, s => s.SeedValue == "Ann");
+        generator.AiMatchingMode = "Off";
         await generator.GeneratePlaylistCommand.ExecuteAsync(null);
 
-        var row = await Until(() => Vm.Playlists.Playlists.SingleOrDefault(p => p.Name == "Ann Mix"));
+        var row = await Until(() => Vm.Playlists.Playlists.SingleOrDefault(p => p.Name == generator.PlaylistName));
         Assert.True(row.IsDynamic);
         Assert.Empty(_window.OwnedWindows);
         var playlists = _services.GetRequiredService<IPlaylistService>();
         await Until(async () => (await playlists.GetPlaylistTracksAsync(row.Id)).Count > 0);
+        Assert.DoesNotContain((await playlists.GetPlaylistTracksAsync(row.Id)).Select(t => t.Track.Title), t => t is "Loud" or "Elsewhere");
     });
 
     [Fact]
@@ -138,7 +163,24 @@ public sealed class MainWindowScreensTests : IAsyncLifetime
     private async Task<PelvaZoDbContext> Db() =>
         await _services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>().CreateDbContextAsync();
 
-    private async Task<int[]> AddTracksAsync(params (string Title, string Artist)[] tracks)
+    /// <summary>The AI stand-in as the app's Ollama provider.</summary>
+    private async Task<WebApplication> StartAiStandInAsync()
+    {
+        var ai = AiChatServer.Build(["--urls", $"http://127.0.0.1:{RemoteServerHostTests.FreePort()}"]);
+        await ai.StartAsync();
+        await using var db = await Db();
+        var prefs = await db.UserPreferences.OrderBy(p => p.Id).FirstOrDefaultAsync();
+        if (prefs is null)
+            db.UserPreferences.Add(prefs = new UserPreferences { Id = 1 });
+        (prefs.SemanticTagProvider, prefs.OllamaBaseUrl, prefs.OllamaMetadataSuggestionModel) = ("ollama", ai.Urls.Single(), "stand-in");
+        await db.SaveChangesAsync();
+        return ai;
+    }
+
+    private Task<int[]> AddTracksAsync(params (string Title, string Artist)[] tracks) =>
+        AddTracksAsync(tracks.Select(t => (t.Title, t.Artist, (string?)null)).ToArray());
+
+    private async Task<int[]> AddTracksAsync(params (string Title, string Artist, string? Genre)[] tracks)
     {
         await using var db = await Db();
         var folder = new LibraryFolder { FolderName = "Music", FolderPath = _root.FullName, IsEnabled = true };
@@ -146,6 +188,7 @@ public sealed class MainWindowScreensTests : IAsyncLifetime
         {
             LibraryFolder = folder, FilePath = Path.Combine(_root.FullName, t.Title + ".mp3"), Title = t.Title,
             Artist = t.Artist, AlbumArtist = t.Artist, Album = "Album", CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow,
+            Genres = t.Genre is null ? [] : [new TrackGenre { Genre = t.Genre, Confidence = 100 }],
         }).ToList();
         db.Tracks.AddRange(rows);
         await db.SaveChangesAsync();
