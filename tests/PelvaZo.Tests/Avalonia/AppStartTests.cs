@@ -16,9 +16,10 @@ namespace PelvaZo.Tests.Avalonia;
 /// platform: the composition root, the storage bootstrapper and the migration, then the main
 /// window and the settings screen.
 /// </summary>
+[Collection(nameof(HeadlessApp))]
 public sealed class AppStartTests : IAsyncLifetime
 {
-    internal static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(App));
+    internal static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(AppStartTests).Assembly);
     private readonly DirectoryInfo _root = Directory.CreateTempSubdirectory("pelvazo-app-");
     private ServiceProvider _services = null!;
 

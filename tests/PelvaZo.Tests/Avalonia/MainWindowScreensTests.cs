@@ -23,6 +23,7 @@ namespace PelvaZo.Tests.Avalonia;
 /// The screens the main window opens from its sidebar, its top bar and its transport bar, each
 /// from its entry in the window as the app composes it, on a small library.
 /// </summary>
+[Collection(nameof(HeadlessApp))]
 public sealed class MainWindowScreensTests : IAsyncLifetime
 {
     /// <summary>Avalonia allows one headless session in a process; the app's start tests hold it.</summary>

@@ -16,7 +16,7 @@ namespace PelvaZo.Tests.Avalonia;
 /// The settings window's Similarity and Remote Server tabs, typed into as a user does: what the
 /// Similarity tab sets is saved and loaded again by the next settings screen.
 /// </summary>
-[Collection(nameof(AppSession))]
+[Collection(nameof(HeadlessApp))]
 public sealed class SettingsSimilarityTabTests : IDisposable
 {
     private readonly DirectoryInfo _root = Directory.CreateTempSubdirectory("pelvazo-app-settings-");
