@@ -7,6 +7,7 @@ using PelvaZo.Data;
 using PelvaZo.Domain.Enums;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
+using PelvaZo.Presentation.Scrobbling;
 using PelvaZo.Presentation.Services;
 using PelvaZo.Presentation.ViewModels;
 using PelvaZo.Remote.Server;
@@ -54,6 +55,7 @@ public partial class SettingsViewModel : SettingsViewModelBase
     private readonly IFileDialogService _fileDialogs;
     private readonly AppStorageProfile _storageProfile;
     private readonly ILastFmAccountSessionService? _lastFmAccounts;
+    private readonly ILastFmScrobblingService? _lastFmScrobbling;
     private readonly ISecureTokenStore? _remoteTokenStore;
     private readonly ITokenService? _tokenService;
     private readonly CertificateProvisioner? _certificateProvisioner;
@@ -87,7 +89,8 @@ public partial class SettingsViewModel : SettingsViewModelBase
         ISecureTokenStore? remoteTokenStore = null,
         ITokenService? tokenService = null,
         CertificateProvisioner? certificateProvisioner = null,
-        ICertificatePasswordStore? certificatePasswordStore = null)
+        ICertificatePasswordStore? certificatePasswordStore = null,
+        ILastFmScrobblingService? lastFmScrobbling = null)
     {
         _contextFactory = contextFactory;
         _credentials = credentials;
@@ -110,6 +113,7 @@ public partial class SettingsViewModel : SettingsViewModelBase
         _tokenService = tokenService;
         _certificateProvisioner = certificateProvisioner;
         _certificatePasswordStore = certificatePasswordStore;
+        _lastFmScrobbling = lastFmScrobbling;
         InitializePlaybackCapabilities(audioPlayer);
         FavoritesExport = new FavoritesExportSettingsViewModel(favoritesCoordinator, dispatcher);
     }
@@ -675,11 +679,13 @@ public partial class SettingsViewModel : SettingsViewModelBase
 
     // ------------------------------------------------------------ Last.fm account
 
-    /// <summary>The connected account and its queued plays, from the account service.</summary>
+    /// <summary>The connected account, its queued plays and their delivery, from the account and scrobbling services.</summary>
     private async Task RefreshLastFmOwnershipAsync(CancellationToken ct = default)
     {
         if (_lastFmAccounts is null)
             return;
+        if (_lastFmScrobbling is not null)
+            LastFmDeliveryStatus = LastFmDeliveryStatusFormatter.Format(await _lastFmScrobbling.GetDeliveryStatusAsync(ct));
         var summary = await _lastFmAccounts.GetOwnershipSummaryAsync(ct);
         var state = _lastFmAccounts.State;
         IsLastFmAuthenticated = state.SessionFingerprint is not null;

@@ -10,6 +10,8 @@ using PelvaZo.Stubs.MetadataApi;
 using PelvaZo.Tests.Client;
 using PelvaZo.Tests.RemoteServer;
 using PelvaZo.Tests.Services;
+using PelvaZo.UI.Avalonia;
+using PelvaZo.UI.Avalonia.ViewModels;
 
 namespace PelvaZo.Tests.Hosting;
 
@@ -103,6 +105,30 @@ public sealed class MetadataApiStandInTests : IAsyncLifetime
         var received = await http.GetFromJsonAsync<Scrobble[]>(_standIn.Urls.Single() + "/scrobbles");
         Assert.Equal([new Scrobble("Nocturne Trio", "Blue Hour", "Night Sessions", 1_700_000_000, 200)], received);
         Assert.Equal(0, await _host.Get<ILastFmScrobblingService>().GetPendingCountAsync());
+    }
+
+    [Fact]
+    public async Task The_desktop_settings_show_the_Last_fm_delivery_of_the_connected_account()
+    {
+        var root = Directory.CreateTempSubdirectory("pelvazo-settings-lastfm-");
+        var collection = new ServiceCollection();
+        AppComposition.Register(collection, new AppStorageProfile("Test", root.FullName, root.FullName, string.Empty));
+        collection.AddSingleton<IApiCredentialProvider>(_credentials);
+        await using (var services = collection.BuildServiceProvider())
+        {
+            await AppComposition.MigrateDatabaseAsync(services);
+            var accounts = services.GetRequiredService<ILastFmAccountSessionService>();
+            await accounts.BeginAuthenticationAsync("lastfm-key", "lastfm-secret");
+            await accounts.CompleteAuthenticationAsync();
+            await accounts.SaveSettingsAsync(true);
+
+            var settings = services.GetRequiredService<SettingsViewModel>();
+            await settings.RefreshLastFmQueueCommand.ExecuteAsync(null);
+
+            Assert.Equal("Automatic delivery ready. No queue attempt recorded this session.", settings.LastFmDeliveryStatus);
+        }
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        root.Delete(recursive: true);
     }
 
     public async Task DisposeAsync()
