@@ -10,7 +10,7 @@ namespace PelvaZo.Tests.Avalonia;
 
 /// <summary>
 /// The desktop app composed as App does it, on a temporary storage folder and one headless
-/// session; the collection runs alone, apart from other tests' sessions.
+/// session; the collection (every test that uses the session) runs alone, after the parallel ones.
 /// </summary>
 [CollectionDefinition(nameof(HeadlessApp), DisableParallelization = true)]
 public sealed class HeadlessApp : IAsyncDisposable

@@ -21,9 +21,8 @@ namespace PelvaZo.Tests.Avalonia;
 
 /// <summary>
 /// Avalonia keeps one UI dispatcher a process, so these tests dispatch on the headless session
-/// that AppStartTests started, and run alone, after the parallel collections.
+/// that AppStartTests started, in HeadlessApp's collection.
 /// </summary>
-[CollectionDefinition(nameof(AppSession), DisableParallelization = true)]
 public sealed class AppSession
 {
     public static HeadlessUnitTestSession Session => AppStartTests.Session;
@@ -34,7 +33,7 @@ public sealed class AppSession
 /// starts it after the main window, over the app's library and player, and stopped as the app
 /// exits.
 /// </summary>
-[Collection(nameof(AppSession))]
+[Collection(nameof(HeadlessApp))]
 public sealed class HostedRemoteServerTests : IAsyncLifetime
 {
     private readonly DirectoryInfo _root = Directory.CreateTempSubdirectory("pelvazo-app-server-");
