@@ -3,7 +3,9 @@
 // playlist-notes prompt of OllamaPlaylistCurationProvider: it reads the JSON after "Context:" in
 // the prompt and writes the description and hints from the playlist's name, seeds, tracks, genres
 // and moods. It answers the prompt-to-playlist prompt (PromptToPlaylistPromptBuilder) with a plan
-// built from the vocabulary terms the listener's words name. Start it with --urls
+// built from the vocabulary terms the listener's words name, and the metadata-suggestion prompt
+// (TrackMetadataSuggestionPrompt) with moods, instruments and themes worked out from the track's
+// genres and title. Start it with --urls
 // http://127.0.0.1:11434 and point UserPreferences.OllamaBaseUrl at that address, or
 // OpenAiCompatibleBaseUrl at that address followed by /v1.
 using System.Text.Json;
@@ -48,6 +50,8 @@ public static class AiChatServer
     {
         if (prompt.Contains("Library vocabulary:", StringComparison.Ordinal))
             return ComposePlaylistPlan(prompt);
+        if (prompt.Contains("Return only JSON of this shape:", StringComparison.Ordinal) && prompt.Contains("}. Track:", StringComparison.Ordinal))
+            return ComposeMetadataSuggestion(prompt);
         var at = prompt.IndexOf("Context:", StringComparison.Ordinal);
         if (at < 0 || JsonNode.Parse(prompt[(at + "Context:".Length)..]) is not JsonObject context)
             return "{}";
@@ -128,6 +132,61 @@ public static class AiChatServer
             }
         }
         return named ? plan.ToJsonString() : "{}";
+    }
+
+    /// <summary>The moods and instruments a style named in a genre or subgenre brings.</summary>
+    private static readonly Dictionary<string, (string[] Moods, string[] Instruments)> Styles = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["rock"] = (["energetic"], ["electric guitar", "bass guitar", "drums"]),
+        ["metal"] = (["aggressive", "intense"], ["distorted guitar", "drums"]),
+        ["punk"] = (["rebellious"], ["electric guitar", "drums"]),
+        ["pop"] = (["upbeat"], ["synthesizer", "drums"]),
+        ["jazz"] = (["smooth"], ["saxophone", "double bass", "piano"]),
+        ["blues"] = (["melancholic"], ["guitar", "harmonica"]),
+        ["classical"] = (["majestic"], ["strings", "piano"]),
+        ["folk"] = (["warm"], ["acoustic guitar"]),
+        ["country"] = (["nostalgic"], ["acoustic guitar", "fiddle"]),
+        ["electronic"] = (["hypnotic"], ["synthesizer", "drum machine"]),
+        ["techno"] = (["hypnotic", "driving"], ["drum machine", "synthesizer"]),
+        ["house"] = (["danceable"], ["drum machine", "synthesizer"]),
+        ["ambient"] = (["calm", "dreamy"], ["synthesizer"]),
+        ["hop"] = (["confident"], ["drum machine", "sampler"]),
+        ["soul"] = (["soulful"], ["bass guitar", "horns"]),
+        ["funk"] = (["groovy"], ["bass guitar", "horns"]),
+        ["reggae"] = (["laid-back"], ["bass guitar", "organ"]),
+    };
+
+    /// <summary>
+    /// Reads the track after "Track:". Each word of its genres and subgenres that names a style
+    /// brings that style's moods and instruments (confidence 60); the title's words of four or
+    /// more letters become themes (confidence 40). Only the lists the prompt's shape asks for are
+    /// filled, nothing the track already has is named again, and a list holds at most five.
+    /// </summary>
+    public static string ComposeMetadataSuggestion(string prompt)
+    {
+        var shapeAt = prompt.IndexOf("Return only JSON of this shape:", StringComparison.Ordinal);
+        var trackAt = prompt.IndexOf("}. Track:", shapeAt, StringComparison.Ordinal);
+        if (JsonNode.Parse(prompt[(trackAt + "}. Track:".Length)..]) is not JsonObject track)
+            return "{}";
+        var shape = prompt[shapeAt..trackAt];
+        var styles = Strings(track["genres"], g => (string?)g).Concat(Strings(track["subgenres"], g => (string?)g))
+            .SelectMany(g => Regex.Split(g!, @"[^\p{L}]+")).Where(Styles.ContainsKey).Select(w => Styles[w]).ToList();
+        var titleWords = Regex.Matches((string?)track["title"] ?? "", @"\p{L}{4,}").Select(m => m.Value.ToLowerInvariant())
+            .Where(w => w is not ("with" or "from" or "that" or "this" or "your" or "into" or "over" or "when" or "what" or "have"));
+        var answer = new JsonObject();
+        void Fill(string list, string existing, IEnumerable<string> names, int confidence)
+        {
+            if (!shape.Contains($"\"{list}\":", StringComparison.Ordinal))
+                return;
+            var has = Strings(track[existing], e => (string?)e);
+            answer[list] = JsonSerializer.SerializeToNode(names.Distinct(StringComparer.OrdinalIgnoreCase)
+                .Where(n => !has.Contains(n, StringComparer.OrdinalIgnoreCase)).Take(5)
+                .Select(name => new { name, confidence }));
+        }
+        Fill("moods", "existingMoods", styles.SelectMany(s => s.Moods), 60);
+        Fill("themes", "existingThemes", titleWords, 40);
+        Fill("instruments", "existingInstruments", styles.SelectMany(s => s.Instruments), 60);
+        return answer.ToJsonString();
     }
 
     /// <summary>How the words name <paramref name="term"/> (whole words, any case), or null when they don't.</summary>

@@ -12,7 +12,9 @@ using PelvaZo.Domain.Enums;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
 using PelvaZo.Presentation.Storage;
+using PelvaZo.Stubs.AiChat;
 using PelvaZo.Tests.Playback;
+using PelvaZo.Tests.RemoteServer;
 using PelvaZo.UI.Avalonia;
 using PelvaZo.UI.Avalonia.ViewModels;
 using PelvaZo.UI.Avalonia.Views;
@@ -90,12 +92,28 @@ public sealed class MainWindowJobsTests : IAsyncLifetime
     [Fact]
     public Task The_started_app_works_off_the_ai_suggestion_queue_in_the_background() => OnUiThread(async () =>
     {
-        // Enriching a track queues it for AI suggestions; the queue runs once the app started it.
+        // Enriching a track queues it for AI suggestions; the queue runs once the app started it
+        // and stores the AI stand-in's answer (as the app's Ollama provider) for the review.
+        await using var ai = AiChatServer.Build(["--urls", $"http://127.0.0.1:{RemoteServerHostTests.FreePort()}"]);
+        await ai.StartAsync();
+        await using (var db = await _services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>().CreateDbContextAsync())
+        {
+            var prefs = await db.UserPreferences.OrderBy(p => p.Id).FirstOrDefaultAsync();
+            if (prefs is null)
+                db.UserPreferences.Add(prefs = new UserPreferences { Id = 1 });
+            (prefs.EnableAiMetadataSuggestions, prefs.SemanticTagProvider, prefs.OllamaBaseUrl, prefs.OllamaMetadataSuggestionModel) =
+                (true, "ollama", ai.Urls.Single(), "stand-in");
+            await db.SaveChangesAsync();
+        }
         var queue = _services.GetRequiredService<IAiMetadataSuggestionQueueService>();
-        await queue.EnqueueAsync((await AddTracksAsync("Low Tide"))[0].Id);
+        var track = (await AddTracksAsync("Low Tide"))[0];
+        await queue.EnqueueAsync(track.Id);
 
         await WaitUntil(() => queue.RemainingCount == 0);
         Assert.Equal(0, queue.RemainingCount);
+        var proposal = Assert.Single(await _services.GetRequiredService<IMetadataEnrichmentService>().GetPendingEnrichmentsAsync(track.Id));
+        Assert.Equal("AI suggestion", proposal.KindLabel);
+        Assert.Contains("tide", proposal.ProposedData.Themes!.Select(t => t.Theme));
     });
 
     [Fact]
