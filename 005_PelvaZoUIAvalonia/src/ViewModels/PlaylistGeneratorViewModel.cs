@@ -5,6 +5,7 @@ using Microsoft.EntityFrameworkCore;
 using PelvaZo.Data;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
+using PelvaZo.Presentation.ViewModels;
 
 namespace PelvaZo.UI.Avalonia.ViewModels;
 
@@ -354,7 +355,7 @@ public partial class PlaylistGeneratorViewModel : ObservableObject
             Seeds.Clear();
             foreach (var seed in plan.Seeds)
                 Seeds.Add(new SeedItemViewModel(seed.SeedType, seed.Value, seed.Value));
-            string Text(IReadOnlyList<string> values) => ToText(string.Join('|', values));
+            string Text(IReadOnlyList<string> values) => RequiredTagList.Format(values);
             (RequiredGenresText, RequiredMoodsText) = (Text(plan.RequiredGenres), Text(plan.RequiredMoods));
             (ExcludedGenres, ExcludedMoods, ExcludedThemes, ExcludedInstruments) =
                 (Text(plan.ExcludedGenres), Text(plan.ExcludedMoods), Text(plan.ExcludedThemes), Text(plan.ExcludedInstruments));
@@ -383,23 +384,9 @@ public partial class PlaylistGeneratorViewModel : ObservableObject
         }
     }
 
-    /// <summary>
-    /// A list as the form shows it: "Jazz, Soul"; where a name holds a comma, "|" separates the
-    /// names, and a single such name is followed by "|" (as the filter panel tells the user).
-    /// </summary>
-    private static string ToText(string? stored)
-    {
-        var values = (stored ?? string.Empty).Split('|', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        return values.Any(v => v.Contains(','))
-            ? string.Join("|", values) + (values.Length == 1 ? "|" : string.Empty)
-            : string.Join(", ", values);
-    }
+    /// <summary>A stored "|"-separated list as the form shows it (Presentation's RequiredTagList).</summary>
+    private static string ToText(string? stored) => RequiredTagList.TextFromStored(stored);
 
     /// <summary>The form's text as the "|"-separated list the generator's filters read; blank text stores nothing.</summary>
-    private static string? ToStored(string? text)
-    {
-        var separator = text?.Contains('|') == true ? '|' : ',';
-        var values = (text ?? string.Empty).Split(separator, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        return values.Length == 0 ? null : string.Join('|', values);
-    }
+    private static string? ToStored(string? text) => RequiredTagList.StoredFromText(text ?? string.Empty);
 }
