@@ -3,7 +3,6 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using Avalonia.Controls;
-using Avalonia.Headless;
 using Avalonia.Interactivity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -16,17 +15,9 @@ using PelvaZo.Tests.Client;
 using PelvaZo.UI.Avalonia;
 using PelvaZo.UI.Avalonia.ViewModels;
 using PelvaZo.UI.Avalonia.Views;
+using static PelvaZo.Tests.Avalonia.HeadlessApp;
 
 namespace PelvaZo.Tests.Avalonia;
-
-/// <summary>
-/// Avalonia keeps one UI dispatcher a process, so these tests dispatch on the headless session
-/// that AppStartTests started, in HeadlessApp's collection.
-/// </summary>
-public sealed class AppSession
-{
-    public static HeadlessUnitTestSession Session => AppStartTests.Session;
-}
 
 /// <summary>
 /// The remote server the desktop app hosts: enabled and saved in the settings, started as App
@@ -40,9 +31,6 @@ public sealed class HostedRemoteServerTests : IAsyncLifetime
     private readonly int _port = FreePort();
     private ServiceProvider _services = null!;
     private HttpClient _http = null!;
-
-    private static Task OnUiThread(Func<Task> body) =>
-        AppSession.Session.Dispatch(async () => { await body(); return true; }, CancellationToken.None);
 
     private static int FreePort()
     {

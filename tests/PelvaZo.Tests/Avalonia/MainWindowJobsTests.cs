@@ -18,6 +18,7 @@ using PelvaZo.Tests.RemoteServer;
 using PelvaZo.UI.Avalonia;
 using PelvaZo.UI.Avalonia.ViewModels;
 using PelvaZo.UI.Avalonia.Views;
+using static PelvaZo.Tests.Avalonia.HeadlessApp;
 
 namespace PelvaZo.Tests.Avalonia;
 
@@ -29,13 +30,8 @@ namespace PelvaZo.Tests.Avalonia;
 [Collection(nameof(HeadlessApp))]
 public sealed class MainWindowJobsTests : IAsyncLifetime
 {
-    /// <summary>Avalonia allows one headless session in a process; the app's start tests hold it.</summary>
-    private static HeadlessUnitTestSession Session => AppStartTests.Session;
     private readonly DirectoryInfo _root = Directory.CreateTempSubdirectory("pelvazo-window-");
     private ServiceProvider _services = null!;
-
-    private static Task OnUiThread(Func<Task> body) =>
-        Session.Dispatch(async () => { await body(); return true; }, CancellationToken.None);
 
     public Task InitializeAsync() => OnUiThread(async () =>
     {

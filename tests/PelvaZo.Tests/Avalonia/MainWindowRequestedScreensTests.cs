@@ -1,4 +1,3 @@
-using Avalonia.Headless;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -13,6 +12,7 @@ using PelvaZo.Tests.RemoteServer;
 using PelvaZo.UI.Avalonia;
 using PelvaZo.UI.Avalonia.ViewModels;
 using PelvaZo.UI.Avalonia.Views;
+using static PelvaZo.Tests.Avalonia.HeadlessApp;
 
 namespace PelvaZo.Tests.Avalonia;
 
@@ -24,14 +24,10 @@ namespace PelvaZo.Tests.Avalonia;
 [Collection(nameof(HeadlessApp))]
 public sealed class MainWindowRequestedScreensTests : IAsyncLifetime
 {
-    private static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.GetOrStartForAssembly(typeof(MainWindowRequestedScreensTests).Assembly);
     private readonly DirectoryInfo _root = Directory.CreateTempSubdirectory("pelvazo-screens-");
     private ServiceProvider _services = null!;
     private MainWindow _window = null!;
     private MainWindowViewModel Vm => (MainWindowViewModel)_window.DataContext!;
-
-    private static Task OnUiThread(Func<Task> body) =>
-        Session.Dispatch(async () => { await body(); return true; }, CancellationToken.None);
 
     public Task InitializeAsync() => OnUiThread(async () =>
     {

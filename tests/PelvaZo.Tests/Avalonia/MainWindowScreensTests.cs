@@ -1,7 +1,6 @@
 using Avalonia.Automation.Peers;
 using Avalonia.Automation.Provider;
 using Avalonia.Controls;
-using Avalonia.Headless;
 using Avalonia.VisualTree;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -16,6 +15,7 @@ using PelvaZo.Tests.RemoteServer;
 using PelvaZo.UI.Avalonia;
 using PelvaZo.UI.Avalonia.ViewModels;
 using PelvaZo.UI.Avalonia.Views;
+using static PelvaZo.Tests.Avalonia.HeadlessApp;
 
 namespace PelvaZo.Tests.Avalonia;
 
@@ -26,8 +26,6 @@ namespace PelvaZo.Tests.Avalonia;
 [Collection(nameof(HeadlessApp))]
 public sealed class MainWindowScreensTests : IAsyncLifetime
 {
-    /// <summary>Avalonia allows one headless session in a process; the app's start tests hold it.</summary>
-    private static HeadlessUnitTestSession Session => AppStartTests.Session;
     private readonly DirectoryInfo _root = Directory.CreateTempSubdirectory("pelvazo-screens-");
     private readonly List<Window> _opened = [];
     private IDisposable? _openedHandler;
@@ -36,9 +34,6 @@ public sealed class MainWindowScreensTests : IAsyncLifetime
 
     private string Music => Path.Combine(_root.FullName, "music");
     private LibraryViewModel Library => _services.GetRequiredService<LibraryViewModel>();
-
-    private static Task OnUiThread(Func<Task> body) =>
-        Session.Dispatch(async () => { await body(); return true; }, CancellationToken.None);
 
     /// <summary>Four tracks with files (two Rock by Ana, two Jazz by Bo) and a playlist of the Rock ones.</summary>
     public Task InitializeAsync() => OnUiThread(async () =>

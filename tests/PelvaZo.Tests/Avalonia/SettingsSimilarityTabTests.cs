@@ -23,7 +23,7 @@ public sealed class SettingsSimilarityTabTests : IDisposable
     private readonly MemoryCredentials _credentials = new();
 
     [Fact]
-    public Task A_weight_and_a_providers_model_and_key_set_on_the_similarity_tab_are_kept() => AppSession.Session.Dispatch(async () =>
+    public Task A_weight_and_a_providers_model_and_key_set_on_the_similarity_tab_are_kept() => AppStartTests.Session.Dispatch(async () =>
     {
         var collection = new ServiceCollection();
         AppComposition.Register(collection, new AppStorageProfile("Test", _root.FullName, _root.FullName, string.Empty));
