@@ -52,7 +52,7 @@ public partial class LibraryByGenreView : UserControl
             return;
         }
 
-        foreach (var menuItem in ((ContextMenu)sender).Items.OfType<MenuItem>())
+        foreach (var menuItem in ((TreeView)sender).ContextMenu.Items.OfType<MenuItem>())
         {
             // Items stay visible but are disabled while writes are off.
             menuItem.IsEnabled = vm.WritesEnabled;

@@ -63,7 +63,7 @@ public partial class ArtistDetailsContentPanel : UserControl
 
         // Playback items follow the details view's write access.
         var open = (DataContext as ArtistDetailsViewModel)?.WritesEnabled ?? false;
-        foreach (var item in ((ContextMenu)sender).Items.OfType<MenuItem>()
+        foreach (var item in DiscographyContextMenu.Items.OfType<MenuItem>()
                      .Where(i => i.Tag as string is "PlayNow" or "PlayNext" or "Queue"))
             item.IsEnabled = open;
     }
