@@ -19,6 +19,22 @@ public partial class LibraryViewModel
     public override Task RequestLibraryFollowAsync(bool listReloaded = false) =>
         (_libraryFollow ??= new LibraryFollowController(this)).RequestAsync(listReloaded);
 
+    /// <summary>
+    /// "Show in Library": the tracks view with the track selected and in view; when the tracks view
+    /// is not shown or does not hold it, the reset that following the playing track uses comes first.
+    /// </summary>
+    public async Task ShowTrackInLibraryAsync(int trackId)
+    {
+        ILibraryFollowSurface surface = this;
+        if (ActiveViewMode != LibraryViewMode.Tracks || !surface.IsTrackVisible(trackId))
+            await surface.RevealLibraryAsync(CancellationToken.None);
+        if (Tracks.FirstOrDefault(t => t.Id == trackId) is { } track)
+        {
+            SelectedTrack = track;
+            ScrollPlayingTrackRequested?.Invoke(trackId);
+        }
+    }
+
     int? ILibraryFollowSurface.CurrentTrackId => _playback.CurrentPlayingTrackId;
     bool ILibraryFollowSurface.FollowEnabled => TrackActiveSongInLibrary;
     bool ILibraryFollowSurface.AlwaysReveal => AlwaysRevealPlayingSongInLibrary;

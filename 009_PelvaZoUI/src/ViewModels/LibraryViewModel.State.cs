@@ -30,9 +30,10 @@ public partial class LibraryViewModel
     [ObservableProperty] private bool sortDescending;
     [ObservableProperty] private bool isFacetSidebarVisible;
     [ObservableProperty] private bool isBackgroundEnrichmentPaused;
-    [ObservableProperty] private int pendingEnrichmentCount;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasPendingEnrichments))] private int pendingEnrichmentCount;
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(ReviewPendingQueueCommand))] private bool isReviewPendingLaunchInProgress;
 
+    public bool HasPendingEnrichments => PendingEnrichmentCount > 0;
     public LibraryFilterViewModel Filter { get; }
     public ArtistGridViewModel ArtistGrid { get; }
     public AlbumGridViewModel AlbumGrid { get; }

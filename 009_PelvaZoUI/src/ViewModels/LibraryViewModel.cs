@@ -189,10 +189,19 @@ public partial class LibraryViewModel : LibraryViewModelBase<TrackViewModel>, IL
                 _ = RequestLibraryFollowAsync();
             }
         };
+        // A library-follow setting that changes (read again once Settings saved) applies at once.
+        LibraryFollowSettingsChanged += (_, _) => _uiDispatcher.InvokeAsync(() => _ = RequestLibraryFollowAsync());
+
+        // The count the main window's "Review pending (N)" shows, from the start.
+        _ = RefreshPendingCountAsync();
     }
 
     /// <summary>A new search reloads the shown view after the typing pauses.</summary>
     partial void OnSearchTextChanged(string value) => TriggerSearchDebounce();
+
+    /// <summary>A new sort (the picker or a column header) reloads the list in that order.</summary>
+    partial void OnSortOptionChanged(SortOption value) => TriggerSearchDebounce();
+    partial void OnSortDescendingChanged(bool value) => TriggerSearchDebounce();
 
     /// <summary>
     /// Showing the facets reloads the list, which fills them; hiding them drops their filter, so no
@@ -243,6 +252,8 @@ public partial class LibraryViewModel : LibraryViewModelBase<TrackViewModel>, IL
         // Restore selection if the option is still available
         if (!AvailableSortOptions.Any(s => s.Value == current))
             SortOption = AvailableSortOptions.FirstOrDefault()?.Value ?? SortOption.Title;
+        // The picker lost its selection with the Clear; it takes the sort up again.
+        OnPropertyChanged(nameof(SortOption));
     }
 
     [RelayCommand]

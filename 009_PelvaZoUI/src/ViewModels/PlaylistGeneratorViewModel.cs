@@ -24,7 +24,7 @@ public partial class PlaylistGeneratorViewModel : ObservableObject
     private readonly ILibraryBrowseService _browseService;
     private readonly IDbContextFactory<PelvaZoDbContext> _contextFactory;
     private readonly IPlaylistGenerationBackgroundService _generationService;
-    private readonly int? _playlistId;
+    private int? _playlistId;
 
     [ObservableProperty] private string _trackSearchText = string.Empty;
     [ObservableProperty] private string _playlistName = string.Empty;
@@ -137,7 +137,8 @@ public partial class PlaylistGeneratorViewModel : ObservableObject
             foreach (var track in SeedTracks)
                 playlist.DynamicConfig.Seeds.Add(new DynamicPlaylistSeed { SeedType = "track", SeedTrackId = track.Id });
             await db.SaveChangesAsync();
-            playlistId = playlist.Id;
+            // Saving again updates this playlist instead of creating another.
+            _playlistId = playlistId = playlist.Id;
         }
 
         var start = await _generationService.StartGenerationAsync(playlistId);

@@ -17,6 +17,7 @@ namespace PelvaZo.UI.Views;
 public partial class LibraryTracksView : UserControl
 {
     private readonly TrackMenuController _trackMenu;
+    private readonly Dictionary<GridViewColumn, TrackColumnDefinition> _columnDefinitions = new();
 
     public LibraryTracksView()
     {
@@ -31,14 +32,17 @@ public partial class LibraryTracksView : UserControl
         void Build()
         {
             TrackGridView.Columns.Clear();
+            _columnDefinitions.Clear();
             foreach (var column in columns.ActiveColumns)
             {
-                TrackGridView.Columns.Add(new GridViewColumn
+                var gridColumn = new GridViewColumn
                 {
                     Header = column.Header,
                     DisplayMemberBinding = new Binding(column.BindingPath),
                     Width = column.DefaultWidth,
-                });
+                };
+                _columnDefinitions[gridColumn] = column;
+                TrackGridView.Columns.Add(gridColumn);
             }
         }
 
@@ -62,6 +66,27 @@ public partial class LibraryTracksView : UserControl
         {
             await vm.Library.PlayTrackAsync(track);
         }
+    }
+
+    /// <summary>
+    /// A header click sorts the library by that column's sort key in its natural direction (the
+    /// arrow of its sort label), a second click the other way; the list reloads in that order.
+    /// </summary>
+    private void TrackList_HeaderClick(object sender, RoutedEventArgs e)
+    {
+        if (e.OriginalSource is not GridViewColumnHeader { Column: { } gridColumn } || DataContext is not MainWindowViewModel vm
+            || !_columnDefinitions.TryGetValue(gridColumn, out var column) || column.SortBy is not { } sortBy)
+        {
+            return;
+        }
+
+        if (vm.Library.SortOption == sortBy)
+        {
+            vm.Library.SortDescending = !vm.Library.SortDescending;
+            return;
+        }
+        vm.Library.SortOption = sortBy;
+        vm.Library.SortDescending = column.SortNaturallyDescending;
     }
 
     /// <summary>As the album's track list: a header click clears the menu, a row click selects it first.</summary>

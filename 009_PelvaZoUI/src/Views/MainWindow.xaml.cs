@@ -31,11 +31,13 @@ public partial class MainWindow : Window
         InitializeComponent();
         DataContext = vm;
         vm.SearchFocusRequested = () => SearchBox.Focus();
-        // The player re-reads the settings it shows (visualizer, waveform) once they are saved.
+        // The player re-reads the settings it shows (visualizer, waveform) once they are saved, and
+        // the library its follow settings.
         vm.OpenSettingsRequested = async () =>
         {
             new SettingsDialog(services.GetRequiredService<SettingsViewModel>()) { Owner = this }.ShowDialog();
             await vm.Playback.RefreshPreferencesAsync();
+            await vm.Library.RefreshLibraryFollowPreferencesAsync();
         };
         vm.OpenShortcutsRequested = () => new KeyboardShortcutsDialog { Owner = this }.ShowDialog();
         vm.GenerateDynamicPlaylistRequested = () => OpenPlaylistGenerator(null);
@@ -44,6 +46,7 @@ public partial class MainWindow : Window
         vm.Library.ScrollPlayingTrackRequested += AlbumView.ScrollPlayingTrackIntoView;
         vm.Library.ScrollPlayingTrackRequested += TracksView.ScrollPlayingTrackIntoView;
         vm.Library.PropertyChanged += Library_PropertyChanged;
+        vm.Library.ShowInLibraryRequested += id => _ = vm.Library.ShowTrackInLibraryAsync(id);
         TracksView.ShowColumns(services.GetRequiredService<ITrackColumnService>());
         // The player starts from its saved state and settings (the track it had, the visualizer
         // and waveform), takes up the loaded library list, and saves its state on the way out.
