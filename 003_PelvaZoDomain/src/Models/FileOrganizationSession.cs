@@ -21,5 +21,9 @@ public class FileOrganizationSession
 
     public string Summary => $"{MovedFiles} moved, {SkippedFiles} skipped, {FailedFiles} failed of {TotalFiles} file(s).";
 
+    /// <summary>The errors its files' log entries hold, one line each; empty when none has one.</summary>
+    public string ErrorSummary => string.Join(Environment.NewLine,
+        Logs.Where(l => l.Error is not null).Select(l => $"{Path.GetFileName(l.OriginalPath)}: {l.Error}"));
+
     public ICollection<FileOrganizationLog> Logs { get; set; } = new List<FileOrganizationLog>();
 }

@@ -295,8 +295,12 @@ public partial class FileOrganizationViewModel : ObservableObject
         _operation = new CancellationTokenSource();
         Progress = 0;
 
+        // Progress<T> posts reports asynchronously; those that arrive once the undo returned are
+        // ignored so they don't overwrite its final status.
+        var finished = false;
         var progress = new Progress<FileOrganizationProgress>(p =>
         {
+            if (finished) return;
             Progress = p.Total > 0 ? 100.0 * p.Current / p.Total : 0;
             StatusText = $"Reverting {p.Current}/{p.Total}: {System.IO.Path.GetFileName(p.CurrentFile)}";
         });
@@ -304,6 +308,7 @@ public partial class FileOrganizationViewModel : ObservableObject
         try
         {
             var success = await _organizationService.UndoOrganizationAsync(sessionId, progress, _operation.Token);
+            finished = true;
             StatusText = success ? "Undo complete."
                 : "Undo failed — some files could not be reverted.";
             Progress = 100;
@@ -311,6 +316,7 @@ public partial class FileOrganizationViewModel : ObservableObject
         }
         catch (Exception ex)
         {
+            finished = true;
             _logger.LogError(ex, "Undo failed for session {SessionId}", sessionId);
             StatusText = "Undo error: " + ex.Message;
         }

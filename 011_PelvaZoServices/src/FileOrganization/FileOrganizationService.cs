@@ -271,7 +271,7 @@ public sealed class FileOrganizationService(
     public async Task<List<FileOrganizationSession>> GetOrganizationHistoryAsync(CancellationToken ct = default)
     {
         await using var db = await contextFactory.CreateDbContextAsync(ct);
-        return await db.FileOrganizationSessions.AsNoTracking().OrderByDescending(s => s.Id).ToListAsync(ct);
+        return await db.FileOrganizationSessions.AsNoTracking().Include(s => s.Logs).OrderByDescending(s => s.Id).ToListAsync(ct);
     }
 
     /// <summary>
