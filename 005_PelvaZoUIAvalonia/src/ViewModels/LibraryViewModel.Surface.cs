@@ -53,7 +53,7 @@ public partial class LibraryViewModel
         set
         {
             if (value is not null)
-                SortOption = value.Value;
+                (SortOption, SortDescending) = (value.Value, value.Descending);
         }
     }
 

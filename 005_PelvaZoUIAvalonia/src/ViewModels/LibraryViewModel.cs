@@ -23,7 +23,8 @@ public partial class LibraryViewModel : LibraryViewModelBase<TrackViewModel>, ID
         Queue
     }
 
-    public record SortOptionItem(string Label, SortOption Value);
+    /// <summary>Descending is the direction the label's arrow names.</summary>
+    public record SortOptionItem(string Label, SortOption Value, bool Descending);
 
     private static readonly int[] AvailableDisplayLimits = [500, 1000, 2500, 5000, 10000, 0];
     /// <summary>

@@ -273,6 +273,7 @@ public partial class MainWindow
             new ArtistDetailsDialog(DetailDialogFactory.CreateArtist(artist.Name)).ShowDialog(this);
         viewModel.Library.ViewAlbumDetailsRequested += album =>
             new AlbumDetailsDialog(DetailDialogFactory.CreateAlbum(album.Album, album.Artist)).ShowDialog(this);
+        viewModel.Queue.ShowInLibraryRequested += trackId => _ = ShowTrackInLibraryAsync(trackId);
     }
 
     // ===== The screens the sidebar and the transport bar open =====
