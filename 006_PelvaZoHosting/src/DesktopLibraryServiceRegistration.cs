@@ -27,6 +27,10 @@ public static class DesktopLibraryServiceRegistration
         services.AddSingleton<ITagNormalizationService, TagNormalizationService>();
         services.AddSingleton<SeedProfileBuilder>();
         services.AddSingleton<IAiPlaylistCurationService, AiPlaylistCurationService>();
+        // The playlist editor's learned weight suggestions and library expansion recommendations.
+        services.AddSingleton<IPlaylistPreferenceLearningService, PlaylistPreferenceLearningService>();
+        services.AddSingleton<ILibraryExpansionRecommendationService, LibraryExpansionRecommendationService>();
+        services.AddSingleton<ILibraryExpansionRecommendationBackgroundService, LibraryExpansionRecommendationBackgroundService>();
         services.AddSingleton<IPlaylistGeneratorService, PlaylistGeneratorService>();
         services.AddSingleton<IPromptToPlaylistService, PromptToPlaylistService>();
         services.AddSingleton<ILocalArtworkResolver, LocalArtworkResolver>();

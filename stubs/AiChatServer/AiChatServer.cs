@@ -5,7 +5,9 @@
 // and moods. It answers the prompt-to-playlist prompt (PromptToPlaylistPromptBuilder) with a plan
 // built from the vocabulary terms the listener's words name, and the metadata-suggestion prompt
 // (TrackMetadataSuggestionPrompt) with moods, instruments and themes worked out from the track's
-// genres and title. Start it with --urls
+// genres and title. It answers the Expand Library discovery prompt (LibraryExpansionDiscoveryPrompt)
+// with artists and albums of the styles its seeds, playlist name and albums name, from a small
+// table of records, leaving out what the library's known items hold. Start it with --urls
 // http://127.0.0.1:11434 and point UserPreferences.OllamaBaseUrl at that address, or
 // OpenAiCompatibleBaseUrl at that address followed by /v1.
 using System.Text.Json;
@@ -48,6 +50,8 @@ public static class AiChatServer
     /// <summary>An empty object when the prompt carries no context to write about.</summary>
     public static string Compose(string prompt)
     {
+        if (prompt.Contains("Do not recommend artists already listed in knownLibraryArtists.", StringComparison.Ordinal))
+            return ComposeLibraryExpansionDiscovery(prompt);
         if (prompt.Contains("Library vocabulary:", StringComparison.Ordinal))
             return ComposePlaylistPlan(prompt);
         if (prompt.Contains("Return only JSON of this shape:", StringComparison.Ordinal) && prompt.Contains("}. Track:", StringComparison.Ordinal))
@@ -187,6 +191,84 @@ public static class AiChatServer
         Fill("themes", "existingThemes", titleWords, 40);
         Fill("instruments", "existingInstruments", styles.SelectMany(s => s.Instruments), 60);
         return answer.ToJsonString();
+    }
+
+    /// <summary>Two records of each style, as a model knows them: an artist with an entry track, and an album.</summary>
+    private static readonly Dictionary<string, (string Artist, string Album, string Track)[]> Records = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["rock"] = [("Television", "Marquee Moon", "See No Evil"), ("Wire", "Pink Flag", "Ex Lion Tamer")],
+        ["metal"] = [("Sleep", "Holy Mountain", "Dragonaut"), ("Mastodon", "Leviathan", "Blood and Thunder")],
+        ["punk"] = [("Wipers", "Youth of America", "No Fair"), ("Minutemen", "Double Nickels on the Dime", "History Lesson – Part II")],
+        ["pop"] = [("Robyn", "Body Talk", "Dancing on My Own"), ("Carly Rae Jepsen", "Emotion", "Run Away with Me")],
+        ["jazz"] = [("Alice Coltrane", "Journey in Satchidananda", "Shiva-Loka"), ("Yusef Lateef", "Eastern Sounds", "The Plum Blossom")],
+        ["blues"] = [("Junior Kimbrough", "All Night Long", "All Night Long"), ("R.L. Burnside", "Too Bad Jim", "Old Black Mattie")],
+        ["classical"] = [("Arvo Pärt", "Tabula Rasa", "Fratres"), ("Henryk Górecki", "Symphony No. 3", "Lento e largo")],
+        ["folk"] = [("Vashti Bunyan", "Just Another Diamond Day", "Diamond Day"), ("Bert Jansch", "Bert Jansch", "Needle of Death")],
+        ["country"] = [("Townes Van Zandt", "Our Mother the Mountain", "Kathleen"), ("Gillian Welch", "Time (The Revelator)", "Everything Is Free")],
+        ["electronic"] = [("Boards of Canada", "Music Has the Right to Children", "Roygbiv"), ("Four Tet", "Rounds", "Hands")],
+        ["techno"] = [("Basic Channel", "BCD", "Phylyps Trak"), ("Robert Hood", "Minimal Nation", "Minus")],
+        ["house"] = [("Larry Heard", "Amnesia", "Can You Feel It"), ("Moodymann", "Silentintroduction", "Sunday Morning")],
+        ["ambient"] = [("Harold Budd", "The Pearl", "Late October"), ("Hiroshi Yoshimura", "Music for Nine Post Cards", "Clouds")],
+        ["hop"] = [("Madvillain", "Madvillainy", "Accordion"), ("Digable Planets", "Blowout Comb", "The May 4th Movement")],
+        ["soul"] = [("Shuggie Otis", "Inspiration Information", "Strawberry Letter 23"), ("Syl Johnson", "Is It Because I'm Black", "Is It Because I'm Black")],
+        ["funk"] = [("The Meters", "Rejuvenation", "Hey Pocky A-Way"), ("Funkadelic", "Maggot Brain", "Can You Get to That")],
+        ["reggae"] = [("Augustus Pablo", "King Tubbys Meets Rockers Uptown", "Keep On Dubbing"), ("The Congos", "Heart of the Congos", "Fisherman")],
+    };
+
+    /// <summary>
+    /// Reads the context after "Context:" of the Expand Library discovery prompt
+    /// (LibraryExpansionDiscoveryPrompt). Each word of a seed value, the playlist name or a sample
+    /// track's album that names a style is a cue for it; per style, most cues first, its first
+    /// record's artist becomes an artist recommendation and its second record's album an album
+    /// one, unless the known library items hold them (at most two of each). Confidence grows with
+    /// the cues (40 + 15 each, at most 90). No style named gives an empty list.
+    /// </summary>
+    public static string ComposeLibraryExpansionDiscovery(string prompt)
+    {
+        var at = prompt.LastIndexOf("Context:", StringComparison.Ordinal);
+        if (at < 0 || JsonNode.Parse(prompt[(at + "Context:".Length)..]) is not JsonObject context)
+            return "{}";
+        var name = (string?)context["playlistName"] ?? string.Empty;
+        var knownArtists = Strings(context["knownLibraryArtists"], a => (string?)a);
+        var knownAlbums = Strings(context["knownLibraryAlbums"], a => (string?)a);
+        var samples = Strings(context["sampleTracks"], t => ((string?)t?["title"], (string?)t?["artist"], (string?)t?["album"]));
+        var cues = Strings(context["seeds"], s => (string?)s?["value"]).Select(v => (Text: v!, Label: $"seed {v}"))
+            .Append((Text: name, Label: $"playlist name \"{name}\""))
+            .Concat(samples.Select(t => (Text: t.Item3 ?? "", Label: $"album {t.Item3}")))
+            .SelectMany(cue => Regex.Split(cue.Text, @"[^\p{L}]+").Where(Records.ContainsKey).Distinct(StringComparer.OrdinalIgnoreCase)
+                .Select(style => (Style: style.ToLowerInvariant(), cue.Label)))
+            .GroupBy(cue => cue.Style).OrderByDescending(g => g.Count()).ThenBy(g => g.Key).ToList();
+        var sample = samples.FirstOrDefault();
+        bool Known(List<string?> known, string value) => known.Contains(value, StringComparer.OrdinalIgnoreCase);
+
+        var recommendations = new List<object>();
+        int artists = 0, albums = 0;
+        foreach (var style in cues)
+        {
+            var (artist, _, track) = Records[style.Key][0];
+            var (albumArtist, album, _) = Records[style.Key][1];
+            var labels = style.Select(c => c.Label).Distinct().ToList();
+            var moods = string.Join(", ", Styles.TryGetValue(style.Key, out var s) ? s.Moods : []);
+            object Recommendation(string type, string who, string? title, string? entry, string explanation) => new
+            {
+                recommendationType = type, artistName = who, albumTitle = title,
+                normalizedConfidence = Math.Min(90, 40 + 15 * labels.Count), supportingSignalCount = Math.Min(12, labels.Count),
+                recommendedTrackTitle = entry, descriptorSummary = moods.Length > 0 ? $"{style.Key}, {moods}" : style.Key,
+                seedSummary = $"From the {string.Join(", ", labels.Take(3))}", explanation,
+            };
+            var beside = sample.Item1 is null ? "" : $", beside {sample.Item2}'s \"{sample.Item1}\" in {name}";
+            if (artists < 2 && !Known(knownArtists, artist))
+            {
+                artists++;
+                recommendations.Add(Recommendation("artist", artist, null, track, $"{artist} plays the {style.Key} this playlist points to{beside}; the library holds nothing by them yet."));
+            }
+            if (albums < 2 && !Known(knownAlbums, album))
+            {
+                albums++;
+                recommendations.Add(Recommendation("album", albumArtist, album, null, $"{album} by {albumArtist} is {style.Key} the library lacks{beside}."));
+            }
+        }
+        return JsonSerializer.Serialize(new { recommendations });
     }
 
     /// <summary>How the words name <paramref name="term"/> (whole words, any case), or null when they don't.</summary>

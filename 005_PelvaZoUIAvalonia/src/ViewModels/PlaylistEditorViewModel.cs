@@ -31,7 +31,10 @@ public partial class PlaylistEditorViewModel : PlaylistEditorViewModelBase
         PlaybackControlsViewModel playback,
         INotificationService notifications,
         ISpotifyConnectorService spotify,
-        IAiPlaylistCurationService curation)
+        IAiPlaylistCurationService curation,
+        IPlaylistPreferenceLearningService learning,
+        ILibraryExpansionRecommendationService expansion,
+        ILibraryExpansionRecommendationBackgroundService expansionRunner)
     {
         _playlistService = playlistService;
         _importExport = importExport;
@@ -42,6 +45,7 @@ public partial class PlaylistEditorViewModel : PlaylistEditorViewModelBase
         _spotify = spotify;
         _curation = curation;
         TracksView = new DataGridCollectionView(_tracks);
+        InitializeLearning(learning, expansion, expansionRunner);
     }
 
     /// <summary>The rows as the grid shows them; a column sort here means the view is not in playlist order.</summary>
@@ -75,6 +79,7 @@ public partial class PlaylistEditorViewModel : PlaylistEditorViewModelBase
             _tracks.Add(new PlaylistTrackViewModel(entry));
         ExcludedTrackCount = await _playlistService.GetExcludedTrackCountAsync(PlaylistId);
         await LoadNotesAsync();
+        await LoadLearningAsync();
     }
 
     /// <summary>Plays the playlist from the given track, in playlist order.</summary>

@@ -135,7 +135,7 @@ public partial class PlaylistEditorNotesPanel : UserControl
         // up to the nearest UserControl ancestor and using that control's DataContext. Until the
         // card sits in a tree under a UserControl, the command stays unresolved and the button has
         // nothing to run.
-        applyButton.Bind(Button.CommandProperty, new ReflectionBinding("$parent[UserControl].DataContext.PlaylistEditor.ApproveLearnedPreferenceCommand"));
+        applyButton.Bind(Button.CommandProperty, new ReflectionBinding("DataContext.PlaylistEditor.ApproveLearnedPreferenceCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) } });
         // Passes the item's Id so the shared command knows which preference to approve. The reject
         // button below uses the same pattern.
         applyButton.Bind(Button.CommandParameterProperty, new ReflectionBinding("Id"));
@@ -146,7 +146,7 @@ public partial class PlaylistEditorNotesPanel : UserControl
         rejectButton.Bind(Button.BackgroundProperty, rejectButton.GetResourceObservable("AppNavButtonHoverBrush"));
         rejectButton.Bind(Button.ForegroundProperty, rejectButton.GetResourceObservable("AppTextPrimaryBrush"));
         rejectButton.BorderThickness = new Thickness(0);
-        rejectButton.Bind(Button.CommandProperty, new ReflectionBinding("$parent[UserControl].DataContext.PlaylistEditor.RejectLearnedPreferenceCommand"));
+        rejectButton.Bind(Button.CommandProperty, new ReflectionBinding("DataContext.PlaylistEditor.RejectLearnedPreferenceCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) } });
         rejectButton.Bind(Button.CommandParameterProperty, new ReflectionBinding("Id"));
         rejectButton.Content = new TextBlock { Text = "Reject" };
 
