@@ -133,7 +133,7 @@ public partial class PlaylistEditorViewModel
             LearnedPreferenceStatusMessage = suggestions.Count > 0
                 ? $"{suggestions.Count} learned preference suggestion{(suggestions.Count == 1 ? "" : "s")} to review."
                 : "No new suggestions: too few completed plays and skips from this playlist yet to tell what you keep "
-                  + "from what you skip, or none of them changes a weight.";
+                  + "from what you skip, or no listening since the last suggestions that changes a weight.";
             await LoadLearnedPreferencesAsync();
         }
         catch (Exception ex)

@@ -56,8 +56,8 @@ public sealed class PlaylistPreferenceLearningService : IPlaylistPreferenceLearn
     }
 
     /// <summary>
-    /// Returns the pending suggestions of the playlist's current signals and weights: new ones,
-    /// and those an earlier check of the same input stored. Pending suggestions of another input
+    /// Returns the pending suggestions of the playlist's current signals: new ones, and those an
+    /// earlier check of the same signals stored. Pending suggestions of another input
     /// become stale; a dimension reviewed for this input is not suggested again. Empty for a
     /// playlist without a dynamic config or with too few signals.
     /// </summary>
@@ -81,11 +81,10 @@ public sealed class PlaylistPreferenceLearningService : IPlaylistPreferenceLearn
             return [];
         }
 
-        var hash = AiPersistenceConventions.ComputeInputSnapshotHash(new
-        {
-            Weights = Dimensions.Select(d => d.Weight(config)),
-            Signals = signals.Select(s => new { s.Track.Id, s.Positive, s.Negative }).OrderBy(s => s.Id),
-        }, default);
+        // The input is the signals alone, so a dimension applied or rejected is not suggested
+        // again until the playlist has been listened to further.
+        var hash = AiPersistenceConventions.ComputeInputSnapshotHash(
+            signals.Select(s => new { s.Track.Id, s.Positive, s.Negative }).OrderBy(s => s.Id), default);
         var seed = await _seedProfiles.BuildAsync(config, cancellationToken);
         var scored = signals.Select(s => (Signal: s, Result: _calculator.Compute(seed, s.Track, config))).ToList();
 

@@ -64,6 +64,9 @@ public sealed class PlaylistEditorLearningTests : IAsyncLifetime
         await Press("Apply Suggestion", genre.Id);
         await Press("Reject", era.Id);
         Assert.DoesNotContain(editor.LearnedPreferences, p => p.Id == genre.Id || p.Id == era.Id);
+        // Without further listening a reviewed dimension is not suggested again.
+        await editor.RefreshLearnedPreferencesCommand.ExecuteAsync(null);
+        Assert.DoesNotContain(editor.LearnedPreferences, p => p.DimensionName is "genre" or "era");
         await using var db = await Db();
         var config = await db.DynamicPlaylistConfigs.SingleAsync(c => c.PlaylistId == playlistId);
         Assert.Equal((genre.SuggestedWeight, era.CurrentWeight), (config.WeightGenre, config.WeightEra));
