@@ -6,12 +6,12 @@
 // holds the four under their own paths; Hosting points each HTTP client at it by an environment
 // variable (here for --urls http://127.0.0.1:57210):
 //   PELVAZO_LASTFM_API_BASE_URL and PELVAZO_LASTFM_SCROBBLING_BASE_URL = http://127.0.0.1:57210/lastfm/2.0/
-//     GET ?method=track.getInfo (LastFmEnricher); signed POSTs auth.getToken, auth.getSession,
+//     GET ?method=track.getInfo (LastFmEnricher), chart.getTopTracks (the settings' key test); signed POSTs auth.getToken, auth.getSession,
 //     user.getInfo (LastFmAccountSessionService), track.updateNowPlaying and track.scrobble
 //     (LastFmScrobblingService)
 //   PELVAZO_DISCOGS_API_BASE_URL = http://127.0.0.1:57210/discogs/: GET database/search (DiscogsEnricher)
 //   PELVAZO_THEAUDIODB_API_BASE_URL = http://127.0.0.1:57210/theaudiodb/api/v1/json/:
-//     GET {key}/searchtrack.php and {key}/track-mb-id.php (TheAudioDbEnricher)
+//     GET {key}/searchtrack.php and {key}/track-mb-id.php (TheAudioDbEnricher), {key}/search.php (the settings' key test)
 //   PELVAZO_MUSICBRAINZ_API_BASE_URL = http://127.0.0.1:57210/musicbrainz/ws/2/:
 //     GET artist/?query= (the artist-name corrections' lookup)
 //   GET /scrobbles lists the plays received so far (the stand-in's own route).
@@ -98,6 +98,16 @@ public static class MetadataApiServer
             AudioDbTracks(key, track => Same(track.Artist, s) && Same(track.Title, t)));
         app.MapGet("/theaudiodb/api/v1/json/{key}/track-mb-id.php", (string key, string? i) =>
             AudioDbTracks(key, track => track.Mbid is not null && Same(track.Mbid, i)));
+        // The artists of that name.
+        app.MapGet("/theaudiodb/api/v1/json/{key}/search.php", (string key, string? s) =>
+        {
+            if (key != keys.TheAudioDbKey) return Results.StatusCode(401);
+            var found = (catalogue.Artists ?? []).Where(a => Same(a.Name, s)).Select(a => new
+            {
+                strArtist = a.Name, strMusicBrainzID = a.Mbid, strCountry = a.Country,
+            }).ToList();
+            return Results.Json(new { artists = found.Count > 0 ? found : null });
+        });
         IResult AudioDbTracks(string key, Func<CatalogueTrack, bool> match)
         {
             if (key != keys.TheAudioDbKey) return Results.StatusCode(401);
@@ -170,6 +180,8 @@ public static class MetadataApiServer
         {
             if (p.GetValueOrDefault("api_key") != catalogue.Keys.LastFmApiKey)
                 return Error(p, 10, "Invalid API key - You must be granted a valid key by last.fm");
+            if (Same(p.GetValueOrDefault("method"), "chart.getTopTracks"))
+                return TopTracks(p);
             if (!Same(p.GetValueOrDefault("method"), "track.getInfo"))
                 return Error(p, 3, "Invalid Method - No method with that name in this package");
             var track = (catalogue.Tracks ?? []).FirstOrDefault(t =>
@@ -182,6 +194,25 @@ public static class MetadataApiServer
                     name = track.Title, mbid = track.Mbid, artist = new { name = track.Artist },
                     album = track.Album is null ? null : new { title = track.Album },
                     toptags = new { tag = (track.Tags ?? []).Select(t => new { name = t.Name, count = t.Count }) },
+                },
+            });
+        }
+
+        /// <summary>The catalogue's tracks in its order, a page of limit (50 unless given) at a time.</summary>
+        private IResult TopTracks(Dictionary<string, string> p)
+        {
+            var tracks = catalogue.Tracks ?? [];
+            var limit = int.TryParse(p.GetValueOrDefault("limit"), out var l) && l > 0 ? l : 50;
+            var page = int.TryParse(p.GetValueOrDefault("page"), out var n) && n > 0 ? n : 1;
+            return Results.Json(new
+            {
+                tracks = new Dictionary<string, object>
+                {
+                    ["track"] = tracks.Skip((page - 1) * limit).Take(limit).Select(t => new
+                    {
+                        name = t.Title, mbid = t.Mbid ?? string.Empty, artist = new { name = t.Artist },
+                    }),
+                    ["@attr"] = new { page, perPage = limit, total = tracks.Count, totalPages = (tracks.Count + limit - 1) / limit },
                 },
             });
         }

@@ -176,7 +176,7 @@ namespace PelvaZo.UI.Avalonia.ViewModels
         [RelayCommand]
         private async Task TestLastFmAsync(CancellationToken cancellationToken = default) =>
             LastFmTestResult = await TestApiKeyAsync(LastFmApiKey, LastFmResource, key => Get(
-                $"https://ws.audioscrobbler.com/2.0/?method=chart.gettoptracks&api_key={Uri.EscapeDataString(key)}&format=json&limit=1"), cancellationToken);
+                $"?method=chart.gettoptracks&api_key={Uri.EscapeDataString(key)}&format=json&limit=1"), cancellationToken, "LastFm");
 
         [RelayCommand]
         private async Task TestGeniusAsync(CancellationToken cancellationToken = default) =>
@@ -191,11 +191,10 @@ namespace PelvaZo.UI.Avalonia.ViewModels
         private async Task TestDiscogsAsync(CancellationToken cancellationToken = default) =>
             DiscogsTestResult = await TestApiKeyAsync(DiscogsToken, DiscogsResource, key =>
             {
-                var req = Get("https://api.discogs.com/database/search?q=test&type=release&per_page=1");
+                var req = Get("database/search?q=test&type=release&per_page=1");
                 req.Headers.Add("Authorization", $"Discogs token={key}");
-                req.Headers.UserAgent.ParseAdd("PelvaZo/1.0");
                 return req;
-            }, cancellationToken);
+            }, cancellationToken, "Discogs");
 
         [RelayCommand]
         private async Task TestAcoustIdAsync(CancellationToken cancellationToken = default) =>
@@ -205,7 +204,7 @@ namespace PelvaZo.UI.Avalonia.ViewModels
         [RelayCommand]
         private async Task TestTheAudioDbAsync(CancellationToken cancellationToken = default) =>
             TheAudioDbTestResult = await TestApiKeyAsync(TheAudioDbApiKey, TheAudioDbResource, key => Get(
-                $"https://www.theaudiodb.com/api/v1/json/{Uri.EscapeDataString(key)}/search.php?s=test"), cancellationToken);
+                $"{Uri.EscapeDataString(key)}/search.php?s=test"), cancellationToken, "TheAudioDb");
 
         [RelayCommand]
         private void TriggerWarmup() { }

@@ -14,6 +14,7 @@ using PelvaZo.Remote.Server;
 using PelvaZo.Remote.Server.Abstractions;
 using PelvaZo.Remote.Server.Tls;
 using PelvaZo.Services;
+using PelvaZo.Services.Maintenance;
 using PelvaZo.UI.Avalonia.Views;
 
 namespace PelvaZo.UI.Avalonia.ViewModels;
@@ -326,8 +327,11 @@ public partial class SettingsViewModel : SettingsViewModelBase
         AiUsageSummaryOpenAiCompatible = await Line("openai-compatible");
     }
 
-    /// <summary>Tests a metadata service's key: the typed one, else the stored one.</summary>
-    private async Task<string> TestApiKeyAsync(string typedKey, string resource, Func<string, HttpRequestMessage> request, CancellationToken ct)
+    /// <summary>
+    /// Tests a metadata service's key: the typed one, else the stored one. A named client sends it
+    /// at the address Hosting gives that client; the unnamed one takes absolute URLs.
+    /// </summary>
+    private async Task<string> TestApiKeyAsync(string typedKey, string resource, Func<string, HttpRequestMessage> request, CancellationToken ct, string clientName = "")
     {
         var key = string.IsNullOrWhiteSpace(typedKey) ? _credentials.GetCredential(resource) : typedKey.Trim();
         if (string.IsNullOrEmpty(key))
@@ -335,7 +339,7 @@ public partial class SettingsViewModel : SettingsViewModelBase
         try
         {
             using var req = request(key);
-            using var resp = await _httpClientFactory.CreateClient().SendAsync(req, ct);
+            using var resp = await _httpClientFactory.CreateClient(clientName).SendAsync(req, ct);
             return resp.IsSuccessStatusCode ? "Connected successfully." : $"Failed: HTTP {(int)resp.StatusCode}";
         }
         catch (Exception ex)
@@ -384,8 +388,11 @@ public partial class SettingsViewModel : SettingsViewModelBase
                 db.UserPreferences.Add(prefs);
             }
 
+            // The schedules as they were, so an edited schedule restarts its clock at this save.
+            var scheduleBefore = SchedulePreferencesSnapshot.Capture(prefs);
             ApplyTo(prefs);
             prefs.UpdatedAt = DateTime.UtcNow;
+            scheduleBefore.ApplyChanges(prefs, prefs.UpdatedAt);
 
             var sources = await db.MetadataSourcesConfigs.ToListAsync(ct);
             foreach (var (name, enabled) in new[]

@@ -3,6 +3,7 @@ using PelvaZo.Data;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
 using PelvaZo.Services.Events;
+using PelvaZo.Services.MetadataEnrichment;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
@@ -12,7 +13,8 @@ namespace PelvaZo.Services.LibraryScanning;
 /// The program's own library scan: walks an enabled library folder, reads each audio file's tags
 /// through IMetadataExtractor and writes the tracks into the database. A file whose content hash
 /// is unchanged since the last scan keeps its stored tags; tracks whose file has gone are kept
-/// and marked missing.
+/// and marked missing. The tracks a scan adds go to the enrichment queue when the preferences
+/// enrich on scan.
 /// </summary>
 public sealed class LibraryScanner(
     IDbContextFactory<PelvaZoDbContext> factory,
@@ -20,7 +22,8 @@ public sealed class LibraryScanner(
     FileHashService hashes,
     IFileSystem fileSystem,
     ILogger<LibraryScanner> logger,
-    IDomainEventBus? bus = null) : ILibraryScanner
+    IDomainEventBus? bus = null,
+    IEnrichmentQueueService? enrichmentQueue = null) : ILibraryScanner
 {
     private const string TagSource = "Tags";
     private const int SaveBatchSize = 200;
@@ -106,6 +109,7 @@ public sealed class LibraryScanner(
             .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
         progress?.Report(new ScanProgress(0, files.Count, string.Empty));
+        var added = new List<Track>();
         var processed = 0;
         foreach (var file in files)
         {
@@ -114,7 +118,10 @@ public sealed class LibraryScanner(
             {
                 track = new Track { LibraryFolderId = folder.Id, FilePath = file, CreatedAt = DateTime.UtcNow };
                 if (await TryReadAsync(track, file, force: true, ct).ConfigureAwait(false))
+                {
                     db.Tracks.Add(track);
+                    added.Add(track);
+                }
             }
             else
             {
@@ -139,6 +146,10 @@ public sealed class LibraryScanner(
         folder.LastScanFileCount = files.Count;
         folder.UpdatedAt = DateTime.UtcNow;
         await db.SaveChangesAsync(ct).ConfigureAwait(false);
+
+        if (enrichmentQueue is not null && added.Count > 0
+            && await db.IsAutoEnrichOnScanEnabledAsync(ct).ConfigureAwait(false))
+            await enrichmentQueue.EnqueueRangeAsync(added.Select(t => t.Id).ToList()).ConfigureAwait(false);
     }
 
     /// <summary>

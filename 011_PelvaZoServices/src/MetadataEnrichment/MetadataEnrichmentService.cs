@@ -260,11 +260,13 @@ namespace PelvaZo.Services.MetadataEnrichment;
 
                 // Deferred-only runs are recorded as "no_data" here, unlike the progress message.
                 var outcome = enrichedCount > 0 ? "enriched" : "no_data";
+                // Attempted: the sources that returned a result; skipped and deferred ones did not.
+                var attemptedCount = singleSourceOutcomes.Count(x => x.Result is not null);
                 EnrichmentTelemetry.RecordRunSummary(
                     trackId,
                     displayTitle,
                     enrichedCount,
-                    singleSourceOutcomes.Count,
+                    attemptedCount,
                     stopwatch.Elapsed,
                     outcome);
 
@@ -274,7 +276,7 @@ namespace PelvaZo.Services.MetadataEnrichment;
                     displayTitle,
                     outcome,
                     enrichedCount,
-                    singleSourceOutcomes.Count,
+                    attemptedCount,
                     stopwatch.Elapsed.TotalMilliseconds);
 
                 return new TrackEnrichmentExecutionOutcome(trackId, enrichedCount, deferredSourceNames.ToArray());
