@@ -28,6 +28,9 @@ public static class DesktopLibraryServiceRegistration
         services.AddSingleton<SeedProfileBuilder>();
         services.AddSingleton<IAiPlaylistCurationService, AiPlaylistCurationService>();
         services.AddSingleton<IPlaylistGeneratorService, PlaylistGeneratorService>();
+        // The generator's AI matching (Assist / Review) through the AI provider the preferences name.
+        services.AddSingleton<IPlaylistMatchingTextClient, OllamaPlaylistMatchingTextClient>();
+        services.AddSingleton<IPlaylistMatchingAiService, PlaylistMatchingAiService>();
         services.AddSingleton<IPromptToPlaylistService, PromptToPlaylistService>();
         services.AddSingleton<ILocalArtworkResolver, LocalArtworkResolver>();
         services.AddSingleton<IArtworkCacheService, ArtworkCacheService>();

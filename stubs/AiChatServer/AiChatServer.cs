@@ -5,7 +5,8 @@
 // and moods. It answers the prompt-to-playlist prompt (PromptToPlaylistPromptBuilder) with a plan
 // built from the vocabulary terms the listener's words name, and the metadata-suggestion prompt
 // (TrackMetadataSuggestionPrompt) with moods, instruments and themes worked out from the track's
-// genres and title. Start it with --urls
+// genres and title, and the playlist-matching prompts (PlaylistMatchingPrompt) with the seed
+// styles each track's genres name. Start it with --urls
 // http://127.0.0.1:11434 and point UserPreferences.OllamaBaseUrl at that address, or
 // OpenAiCompatibleBaseUrl at that address followed by /v1.
 using System.Text.Json;
@@ -48,6 +49,9 @@ public static class AiChatServer
     /// <summary>An empty object when the prompt carries no context to write about.</summary>
     public static string Compose(string prompt)
     {
+        if (prompt.StartsWith("Classify musical style", StringComparison.Ordinal)
+            || prompt.StartsWith("Review these borderline tracks", StringComparison.Ordinal))
+            return ComposePlaylistMatching(prompt);
         if (prompt.Contains("Library vocabulary:", StringComparison.Ordinal))
             return ComposePlaylistPlan(prompt);
         if (prompt.Contains("Return only JSON of this shape:", StringComparison.Ordinal) && prompt.Contains("}. Track:", StringComparison.Ordinal))
@@ -187,6 +191,38 @@ public static class AiChatServer
         Fill("themes", "existingThemes", titleWords, 40);
         Fill("instruments", "existingInstruments", styles.SelectMany(s => s.Instruments), 60);
         return answer.ToJsonString();
+    }
+
+    /// <summary>
+    /// The playlist-matching prompts (PlaylistMatchingPrompt) in their {"tracks":[…]} shape. A
+    /// track's style words are the words of its genres and subgenres, or, when it has none, those
+    /// of its artist's other tracks in the batch; a seed style fits when all its words are among
+    /// them. Classification labels each track with the seed styles that fit (at most three, none
+    /// when it has no style words); the review keeps a track that some seed style fits (adjustment
+    /// 5 a fitting style, at most 10) or that has no style words (0), and rejects the rest.
+    /// </summary>
+    public static string ComposePlaylistMatching(string prompt)
+    {
+        var at = prompt.IndexOf("Context:", StringComparison.Ordinal);
+        if (at < 0 || JsonNode.Parse(prompt[(at + "Context:".Length)..]) is not JsonObject context)
+            return "{}";
+        static string[] Words(string? text) => Regex.Split((text ?? "").ToLowerInvariant(), @"[^\p{L}\p{Nd}]+").Where(w => w.Length > 0).ToArray();
+        var seedStyles = Strings(context["seedStyles"], s => (string?)s).Select(s => (Name: s!, Words: Words(s))).Where(s => s.Words.Length > 0).ToList();
+        var tracks = (context["tracks"] as JsonArray ?? []).OfType<JsonObject>().Select(t => (Id: (int?)t["id"], Artist: (string?)t["artist"] ?? "",
+            Words: Strings(t["genres"], g => (string?)g).Concat(Strings(t["subgenres"], g => (string?)g)).SelectMany(Words).ToHashSet())).ToList();
+        var byArtist = tracks.GroupBy(t => t.Artist, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.SelectMany(t => t.Words).ToHashSet(), StringComparer.OrdinalIgnoreCase);
+        var review = prompt.StartsWith("Review", StringComparison.Ordinal);
+        var answers = new JsonArray();
+        foreach (var track in tracks.Where(t => t.Id is not null))
+        {
+            var words = track.Words.Count > 0 ? track.Words : byArtist[track.Artist];
+            var fits = seedStyles.Where(s => s.Words.All(words.Contains)).Select(s => s.Name).ToList();
+            answers.Add(review
+                ? new JsonObject { ["id"] = track.Id, ["include"] = fits.Count > 0 || words.Count == 0, ["adjustment"] = Math.Min(10, 5 * fits.Count) }
+                : new JsonObject { ["id"] = track.Id, ["styles"] = JsonSerializer.SerializeToNode(fits.Take(3)) });
+        }
+        return new JsonObject { ["tracks"] = answers }.ToJsonString();
     }
 
     /// <summary>How the words name <paramref name="term"/> (whole words, any case), or null when they don't.</summary>

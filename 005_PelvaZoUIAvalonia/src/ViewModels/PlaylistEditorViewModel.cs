@@ -21,6 +21,7 @@ public partial class PlaylistEditorViewModel : PlaylistEditorViewModelBase
     private readonly INotificationService _notifications;
     private readonly ISpotifyConnectorService _spotify;
     private readonly IAiPlaylistCurationService _curation;
+    private readonly IPlaylistSessionService _sessions;
     private readonly ObservableCollection<PlaylistTrackViewModel> _tracks = [];
 
     public PlaylistEditorViewModel(
@@ -31,7 +32,8 @@ public partial class PlaylistEditorViewModel : PlaylistEditorViewModelBase
         PlaybackControlsViewModel playback,
         INotificationService notifications,
         ISpotifyConnectorService spotify,
-        IAiPlaylistCurationService curation)
+        IAiPlaylistCurationService curation,
+        IPlaylistSessionService sessions)
     {
         _playlistService = playlistService;
         _importExport = importExport;
@@ -41,6 +43,7 @@ public partial class PlaylistEditorViewModel : PlaylistEditorViewModelBase
         _notifications = notifications;
         _spotify = spotify;
         _curation = curation;
+        _sessions = sessions;
         TracksView = new DataGridCollectionView(_tracks);
     }
 
@@ -163,6 +166,17 @@ public partial class PlaylistEditorViewModel : PlaylistEditorViewModelBase
         {
             IsResyncingSpotifyPlaylist = false;
         }
+    }
+
+    /// <summary>
+    /// Starts the playlist's playback session afresh: its played tracks are cleared and, with
+    /// shuffle on, a new shuffle order is drawn.
+    /// </summary>
+    [RelayCommand]
+    private async Task StartOverAsync()
+    {
+        await _sessions.ResetSessionAsync(PlaylistId, _playback.ShuffleEnabled);
+        _notifications.Show($"Started \"{PlaylistName}\" over.", NotificationType.Success, 2500);
     }
 
     [RelayCommand]

@@ -6,6 +6,7 @@ using PelvaZo.Data;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
 using PelvaZo.Presentation.ViewModels;
+using PelvaZo.Remote.Client;
 
 namespace PelvaZo.UI.Avalonia.ViewModels;
 
@@ -20,6 +21,7 @@ public partial class PlaylistGeneratorViewModel : ObservableObject
     private readonly ILibraryBrowseService _browseService;
     private readonly IPlaylistGenerationBackgroundService _generationService;
     private readonly IPromptToPlaylistService _promptService;
+    private readonly RemoteClient? _remoteClient;
     private readonly int? _playlistId;
 
     [ObservableProperty]
@@ -38,6 +40,8 @@ public partial class PlaylistGeneratorViewModel : ObservableObject
     [ObservableProperty] private string _interpretationStatus = string.Empty;
     [ObservableProperty] private bool _restrictToSeedGenres;
     [ObservableProperty] private bool _restrictToSeedMoods;
+    /// <summary>Why the library host cannot keep some tag filters; null when it can (or the library is local).</summary>
+    [ObservableProperty] private string? _hostFilterNotice;
 
     [ObservableProperty] private int _resultLimit = 50;
     [ObservableProperty] private int _minSimilarityThreshold;
@@ -77,13 +81,15 @@ public partial class PlaylistGeneratorViewModel : ObservableObject
         ILibraryBrowseService browseService,
         IPlaylistGenerationBackgroundService generationService,
         IPromptToPlaylistService promptService,
-        int? playlistId = null)
+        int? playlistId = null,
+        RemoteClient? remoteClient = null)
     {
         _contextFactory = contextFactory;
         _browseService = browseService;
         _generationService = generationService;
         _promptService = promptService;
         _playlistId = playlistId;
+        _remoteClient = remoteClient;
         ResetWeights();
         Seeds.CollectionChanged += (_, _) =>
         {
@@ -113,6 +119,8 @@ public partial class PlaylistGeneratorViewModel : ObservableObject
     /// <summary>Fills the dialog from the edited playlist's saved configuration; a new playlist starts empty.</summary>
     public async Task LoadSuggestionsAsync()
     {
+        if (_remoteClient is not null && !await HostTagFilterSupport.IsSupportedAsync(_remoteClient))
+            HostFilterNotice = HostTagFilterSupport.Notice;
         if (_playlistId is not int id)
             return;
         await using var db = await _contextFactory.CreateDbContextAsync();

@@ -61,6 +61,7 @@ namespace PelvaZo.Presentation.ViewModels
         private bool isLoading = true;
 
         public bool HasSimilarArtists => Details?.SimilarArtists.Count > 0;
+        public IReadOnlyList<SimilarArtistRecommendation> SimilarArtists => Details?.SimilarArtists ?? [];
         public bool HasAiSummaryContent => !string.IsNullOrWhiteSpace(AiSummary) || !string.IsNullOrWhiteSpace(AiSummaryStatus);
         public bool HasAiSummaryAudit => !string.IsNullOrWhiteSpace(AiSummaryAuditText);
 
@@ -161,6 +162,7 @@ namespace PelvaZo.Presentation.ViewModels
             // are computed or plain and would otherwise stay stale in bindings.
             IsLoading = false;
             OnPropertyChanged(nameof(HasSimilarArtists));
+            OnPropertyChanged(nameof(SimilarArtists));
             OnPropertyChanged(nameof(TotalPlayTimeFormatted));
             OnPropertyChanged(nameof(Playlists));
 

@@ -488,7 +488,10 @@ public partial class LibraryBrowseService : ILibraryBrowseService
             .ToList();
     }
 
-    /// <summary>Other artists whose cached similarity to these tracks is highest on average, top five.</summary>
+    /// <summary>
+    /// Other artists whose cached similarity to these tracks is highest on average, top five; the
+    /// average 0-100 score is given as a fraction (0.86 for 86), as SimilarArtistRecommendation has it.
+    /// </summary>
     private async Task<IReadOnlyList<SimilarArtistRecommendation>> GetSimilarArtistsAsync(IReadOnlyList<Track> tracks, CancellationToken ct)
     {
         await using var context = await _contextFactory.CreateDbContextAsync(ct);
@@ -504,7 +507,7 @@ public partial class LibraryBrowseService : ILibraryBrowseService
             .Select(g =>
             {
                 var best = g.MaxBy(p => p.Score)!;
-                return new SimilarArtistRecommendation(g.Key, others[best.Other].Title ?? string.Empty, best.Other, g.Average(p => p.Score));
+                return new SimilarArtistRecommendation(g.Key, others[best.Other].Title ?? string.Empty, best.Other, g.Average(p => p.Score) / 100);
             })
             .OrderByDescending(a => a.AverageSimilarity).ThenBy(a => a.ArtistName, StringComparer.OrdinalIgnoreCase)
             .Take(5)
