@@ -5,9 +5,11 @@
 // and moods. It answers the prompt-to-playlist prompt (PromptToPlaylistPromptBuilder) with a plan
 // built from the vocabulary terms the listener's words name, and the metadata-suggestion prompt
 // (TrackMetadataSuggestionPrompt) with moods, instruments and themes worked out from the track's
-// genres and title. It answers the Expand Library discovery prompt (LibraryExpansionDiscoveryPrompt)
-// with artists and albums of the styles its seeds, playlist name and albums name, from a small
-// table of records, leaving out what the library's known items hold. Start it with --urls
+// genres and title, and the playlist-matching prompts (PlaylistMatchingPrompt) with the seed
+// styles each track's genres name. It answers the Expand Library discovery prompt
+// (LibraryExpansionDiscoveryPrompt) with artists and albums of the styles its seeds, playlist
+// name and albums name, from a small table of records, leaving out what the library's known
+// items hold. Start it with --urls
 // http://127.0.0.1:11434 and point UserPreferences.OllamaBaseUrl at that address, or
 // OpenAiCompatibleBaseUrl at that address followed by /v1.
 using System.Text.Json;
@@ -52,6 +54,9 @@ public static class AiChatServer
     {
         if (prompt.Contains("Do not recommend artists already listed in knownLibraryArtists.", StringComparison.Ordinal))
             return ComposeLibraryExpansionDiscovery(prompt);
+        if (prompt.StartsWith("Classify musical style", StringComparison.Ordinal)
+            || prompt.StartsWith("Review these borderline tracks", StringComparison.Ordinal))
+            return ComposePlaylistMatching(prompt);
         if (prompt.Contains("Library vocabulary:", StringComparison.Ordinal))
             return ComposePlaylistPlan(prompt);
         if (prompt.Contains("Return only JSON of this shape:", StringComparison.Ordinal) && prompt.Contains("}. Track:", StringComparison.Ordinal))
@@ -269,6 +274,38 @@ public static class AiChatServer
             }
         }
         return JsonSerializer.Serialize(new { recommendations });
+    }
+
+    /// <summary>
+    /// The playlist-matching prompts (PlaylistMatchingPrompt) in their {"tracks":[…]} shape. A
+    /// track's style words are the words of its genres and subgenres, or, when it has none, those
+    /// of its artist's other tracks in the batch; a seed style fits when all its words are among
+    /// them. Classification labels each track with the seed styles that fit (at most three, none
+    /// when it has no style words); the review keeps a track that some seed style fits (adjustment
+    /// 5 a fitting style, at most 10) or that has no style words (0), and rejects the rest.
+    /// </summary>
+    public static string ComposePlaylistMatching(string prompt)
+    {
+        var at = prompt.IndexOf("Context:", StringComparison.Ordinal);
+        if (at < 0 || JsonNode.Parse(prompt[(at + "Context:".Length)..]) is not JsonObject context)
+            return "{}";
+        static string[] Words(string? text) => Regex.Split((text ?? "").ToLowerInvariant(), @"[^\p{L}\p{Nd}]+").Where(w => w.Length > 0).ToArray();
+        var seedStyles = Strings(context["seedStyles"], s => (string?)s).Select(s => (Name: s!, Words: Words(s))).Where(s => s.Words.Length > 0).ToList();
+        var tracks = (context["tracks"] as JsonArray ?? []).OfType<JsonObject>().Select(t => (Id: (int?)t["id"], Artist: (string?)t["artist"] ?? "",
+            Words: Strings(t["genres"], g => (string?)g).Concat(Strings(t["subgenres"], g => (string?)g)).SelectMany(Words).ToHashSet())).ToList();
+        var byArtist = tracks.GroupBy(t => t.Artist, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.SelectMany(t => t.Words).ToHashSet(), StringComparer.OrdinalIgnoreCase);
+        var review = prompt.StartsWith("Review", StringComparison.Ordinal);
+        var answers = new JsonArray();
+        foreach (var track in tracks.Where(t => t.Id is not null))
+        {
+            var words = track.Words.Count > 0 ? track.Words : byArtist[track.Artist];
+            var fits = seedStyles.Where(s => s.Words.All(words.Contains)).Select(s => s.Name).ToList();
+            answers.Add(review
+                ? new JsonObject { ["id"] = track.Id, ["include"] = fits.Count > 0 || words.Count == 0, ["adjustment"] = Math.Min(10, 5 * fits.Count) }
+                : new JsonObject { ["id"] = track.Id, ["styles"] = JsonSerializer.SerializeToNode(fits.Take(3)) });
+        }
+        return new JsonObject { ["tracks"] = answers }.ToJsonString();
     }
 
     /// <summary>How the words name <paramref name="term"/> (whole words, any case), or null when they don't.</summary>
