@@ -201,20 +201,7 @@ internal static class AppComposition
             // Started on the thread pool, so that none of the server's continuations run on (or
             // wait for) the UI thread.
             var controller = services.GetRequiredService<RemoteServerController>();
-            await Task.Run(() => controller.ApplyAsync(o =>
-            {
-                o.Enabled = true;
-                o.BindMode = RemoteServerPreferences.ParseBindMode(prefs.RemoteServerBindMode);
-                o.Port = Math.Clamp(prefs.RemoteServerPort, 1, 65535);
-                o.AdvertiseMdns = prefs.RemoteServerAdvertiseMdns;
-                o.TlsMode = RemoteServerPreferences.ParseTlsMode(prefs.RemoteServerTlsMode);
-                o.UserCertPath = string.IsNullOrWhiteSpace(prefs.RemoteServerUserCertPath) ? null : prefs.RemoteServerUserCertPath;
-                o.UserCertPasswordRef = o.UserCertPath is null ? null : prefs.RemoteServerUserCertPasswordRef;
-                o.TrustForwardedHeaders = prefs.RemoteServerTrustForwardedHeaders;
-                o.ForwardedHeadersKnownNetworks = (prefs.RemoteServerForwardedHeadersKnownNetworks ?? string.Empty)
-                    .Split([',', ';', '\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
-                o.PublicEndpoint = prefs.RemoteServerPublicEndpoint;
-            }));
+            await Task.Run(() => controller.ApplyAsync(o => RemoteServerPreferences.ApplyTo(o, prefs)));
         }
         catch (Exception ex)
         {

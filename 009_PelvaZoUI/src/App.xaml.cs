@@ -129,20 +129,7 @@ public partial class App : Application
     {
         try
         {
-            await Services.GetRequiredService<RemoteServerController>().ApplyAsync(o =>
-            {
-                o.Enabled = true;
-                o.BindMode = RemoteServerPreferences.ParseBindMode(prefs.RemoteServerBindMode);
-                o.Port = Math.Clamp(prefs.RemoteServerPort, 1, 65535);
-                o.AdvertiseMdns = prefs.RemoteServerAdvertiseMdns;
-                o.TlsMode = RemoteServerPreferences.ParseTlsMode(prefs.RemoteServerTlsMode);
-                o.UserCertPath = prefs.RemoteServerUserCertPath;
-                o.UserCertPasswordRef = prefs.RemoteServerUserCertPath is null ? null : prefs.RemoteServerUserCertPasswordRef;
-                o.TrustForwardedHeaders = prefs.RemoteServerTrustForwardedHeaders;
-                o.ForwardedHeadersKnownNetworks = (prefs.RemoteServerForwardedHeadersKnownNetworks ?? string.Empty)
-                    .Split([',', ';', '\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
-                o.PublicEndpoint = prefs.RemoteServerPublicEndpoint;
-            });
+            await Services.GetRequiredService<RemoteServerController>().ApplyAsync(o => RemoteServerPreferences.ApplyTo(o, prefs));
         }
         catch (Exception ex)
         {
