@@ -1,9 +1,12 @@
 using Avalonia.Headless;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PelvaZo.Data;
 using PelvaZo.Domain.Models;
 using PelvaZo.Presentation.Storage;
+using PelvaZo.Stubs.AiChat;
+using PelvaZo.Tests.RemoteServer;
 using PelvaZo.UI.Avalonia;
 
 namespace PelvaZo.Tests.Avalonia;
@@ -46,6 +49,24 @@ public sealed class HeadlessApp : IAsyncDisposable
         }
         await db.SaveChangesAsync();
         return tracks;
+    }
+
+    /// <summary>
+    /// Starts the AI stand-in and makes it the app's Ollama provider in the first preferences row,
+    /// with what <paramref name="alsoSet"/> changes there too.
+    /// </summary>
+    public async Task<WebApplication> StartAiStandInAsync(Action<UserPreferences>? alsoSet = null)
+    {
+        var ai = AiChatServer.Build(["--urls", $"http://127.0.0.1:{RemoteServerHostTests.FreePort()}"]);
+        await ai.StartAsync();
+        await using var db = await Services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>().CreateDbContextAsync();
+        var prefs = await db.UserPreferences.OrderBy(p => p.Id).FirstOrDefaultAsync();
+        if (prefs is null)
+            db.UserPreferences.Add(prefs = new UserPreferences { Id = 1 });
+        (prefs.SemanticTagProvider, prefs.OllamaBaseUrl, prefs.OllamaMetadataSuggestionModel) = ("ollama", ai.Urls.Single(), "stand-in");
+        alsoSet?.Invoke(prefs);
+        await db.SaveChangesAsync();
+        return ai;
     }
 
     /// <summary>Waits up to ten seconds on the UI thread for the condition.</summary>

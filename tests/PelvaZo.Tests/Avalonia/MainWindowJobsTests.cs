@@ -11,10 +11,7 @@ using PelvaZo.Data;
 using PelvaZo.Domain.Enums;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
-using PelvaZo.Presentation.Storage;
-using PelvaZo.Stubs.AiChat;
 using PelvaZo.Tests.Playback;
-using PelvaZo.Tests.RemoteServer;
 using PelvaZo.UI.Avalonia;
 using PelvaZo.UI.Avalonia.ViewModels;
 using PelvaZo.UI.Avalonia.Views;
@@ -30,37 +27,26 @@ namespace PelvaZo.Tests.Avalonia;
 [Collection(nameof(HeadlessApp))]
 public sealed class MainWindowJobsTests : IAsyncLifetime
 {
-    private readonly DirectoryInfo _root = Directory.CreateTempSubdirectory("pelvazo-window-");
-    private ServiceProvider _services = null!;
+    private readonly HeadlessApp _app = new();
 
     public Task InitializeAsync() => OnUiThread(async () =>
     {
-        _services = AppComposition.Build(new AppStorageProfile("Test", _root.FullName, _root.FullName, string.Empty));
-        _services.GetRequiredService<DevelopmentStorageBootstrapper>().EnsureInitialized();
-        await AppComposition.MigrateDatabaseAsync(_services);
-        await AppComposition.StartAsync(_services);
+        await _app.StartAsync();
+        await AppComposition.StartAsync(_app.Services);
     });
 
-    private async Task<List<Track>> AddTracksAsync(params string[] titles)
-    {
-        await using var db = await _services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>().CreateDbContextAsync();
-        var folder = new LibraryFolder { FolderName = "Music", FolderPath = _root.FullName, IsEnabled = true };
-        var tracks = titles.Select((title, i) => new Track
+    private Task<Track[]> AddTracksAsync(params string[] titles) =>
+        _app.AddTracksAsync(titles.Select((title, i) => new Track
         {
-            LibraryFolder = folder, FilePath = Path.Combine(_root.FullName, title + ".mp3"), Title = title,
-            Artist = $"Artist {(char)('Z' - i)}", CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow
-        }).ToList();
-        db.Tracks.AddRange(tracks);
-        await db.SaveChangesAsync();
-        return tracks;
-    }
+            FilePath = Path.Combine(_app.Folder, title + ".mp3"), Title = title, Artist = $"Artist {(char)('Z' - i)}"
+        }).ToArray());
 
     /// <summary>The window once its start (the library's first load, the restore) is through.</summary>
     private async Task<(MainWindow Window, LibraryViewModel Library, DataGrid Grid)> ShowTracksAsync(int count)
     {
-        var window = _services.GetRequiredService<MainWindow>();
+        var window = _app.Services.GetRequiredService<MainWindow>();
         window.Show();
-        var library = _services.GetRequiredService<LibraryViewModel>();
+        var library = _app.Services.GetRequiredService<LibraryViewModel>();
         await WaitUntil(() => library.Tracks.Count == count);
         await Task.Delay(500);
         Dispatcher.UIThread.RunJobs();
@@ -90,24 +76,14 @@ public sealed class MainWindowJobsTests : IAsyncLifetime
     {
         // Enriching a track queues it for AI suggestions; the queue runs once the app started it
         // and stores the AI stand-in's answer (as the app's Ollama provider) for the review.
-        await using var ai = AiChatServer.Build(["--urls", $"http://127.0.0.1:{RemoteServerHostTests.FreePort()}"]);
-        await ai.StartAsync();
-        await using (var db = await _services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>().CreateDbContextAsync())
-        {
-            var prefs = await db.UserPreferences.OrderBy(p => p.Id).FirstOrDefaultAsync();
-            if (prefs is null)
-                db.UserPreferences.Add(prefs = new UserPreferences { Id = 1 });
-            (prefs.EnableAiMetadataSuggestions, prefs.SemanticTagProvider, prefs.OllamaBaseUrl, prefs.OllamaMetadataSuggestionModel) =
-                (true, "ollama", ai.Urls.Single(), "stand-in");
-            await db.SaveChangesAsync();
-        }
-        var queue = _services.GetRequiredService<IAiMetadataSuggestionQueueService>();
+        await using var ai = await _app.StartAiStandInAsync(prefs => prefs.EnableAiMetadataSuggestions = true);
+        var queue = _app.Services.GetRequiredService<IAiMetadataSuggestionQueueService>();
         var track = (await AddTracksAsync("Low Tide"))[0];
         await queue.EnqueueAsync(track.Id);
 
         await WaitUntil(() => queue.RemainingCount == 0);
         Assert.Equal(0, queue.RemainingCount);
-        var proposal = Assert.Single(await _services.GetRequiredService<IMetadataEnrichmentService>().GetPendingEnrichmentsAsync(track.Id));
+        var proposal = Assert.Single(await _app.Services.GetRequiredService<IMetadataEnrichmentService>().GetPendingEnrichmentsAsync(track.Id));
         Assert.Equal("AI suggestion", proposal.KindLabel);
         Assert.Contains("tide", proposal.ProposedData.Themes!.Select(t => t.Theme));
     });
@@ -124,7 +100,7 @@ public sealed class MainWindowJobsTests : IAsyncLifetime
         Assert.Contains(items, i => i.Header as string == "ℹ View Details…");
         items.Single(i => i.Header as string == "+ Add to Queue").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
 
-        var queue = _services.GetRequiredService<QueueViewModel>();
+        var queue = _app.Services.GetRequiredService<QueueViewModel>();
         await WaitUntil(() => queue.Items.Count > 0);
         Assert.Equal("Silver Fjord", Assert.Single(queue.Items.OfType<PelvaZo.Presentation.ViewModels.QueueItemViewModel>()).Title);
         window.Close();
@@ -153,9 +129,9 @@ public sealed class MainWindowJobsTests : IAsyncLifetime
     public Task The_listed_shortcuts_work_in_the_main_window_and_shift_ones_not_in_the_search_box() => OnUiThread(async () =>
     {
         // The window's start restores this volume; the keys come after it.
-        await _services.GetRequiredService<IPlaybackStateService>().SaveStateAsync(new PlaybackState { Volume = 0.5, RepeatMode = "off" });
+        await _app.Services.GetRequiredService<IPlaybackStateService>().SaveStateAsync(new PlaybackState { Volume = 0.5, RepeatMode = "off" });
         var (window, _, grid) = await ShowTracksAsync(0);
-        var playback = _services.GetRequiredService<PlaybackControlsViewModel>();
+        var playback = _app.Services.GetRequiredService<PlaybackControlsViewModel>();
         await WaitUntil(() => Math.Abs(playback.Volume - 0.5) < 0.001);
 
         grid.Focus();
@@ -178,17 +154,17 @@ public sealed class MainWindowJobsTests : IAsyncLifetime
         var file = audio.Make("fjord.wav", "-r 8000 -c 1", "synth 3 sine 330");
         // One track, so no next one is looked ahead at while the app is taken down.
         var track = (await AddTracksAsync("Silver Fjord"))[0];
-        await using (var db = await _services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>().CreateDbContextAsync())
+        await using (var db = await _app.Services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>().CreateDbContextAsync())
             await db.Tracks.Where(t => t.Id == track.Id).ExecuteUpdateAsync(t => t.SetProperty(x => x.FilePath, file));
-        await _services.GetRequiredService<IPlaybackStateService>().SaveStateAsync(
+        await _app.Services.GetRequiredService<IPlaybackStateService>().SaveStateAsync(
             new PlaybackState { CurrentTrackId = track.Id, Volume = 0.4, RepeatMode = "off" });
 
-        var window = _services.GetRequiredService<MainWindow>();
+        var window = _app.Services.GetRequiredService<MainWindow>();
         window.Show();
-        var playback = _services.GetRequiredService<PlaybackControlsViewModel>();
+        var playback = _app.Services.GetRequiredService<PlaybackControlsViewModel>();
         // Cued: the player has the file loaded (its length known) and the bar its waveform, the
         // LibVLC work that must be through before the app is taken down.
-        var player = _services.GetRequiredService<IAudioPlayer>();
+        var player = _app.Services.GetRequiredService<IAudioPlayer>();
         await WaitUntil(() => player.Duration > TimeSpan.Zero && playback.NowPlaying.WaveformData.Length > 0);
 
         Assert.Equal("Silver Fjord", playback.NowPlaying.Title);
@@ -198,9 +174,5 @@ public sealed class MainWindowJobsTests : IAsyncLifetime
         window.Close();
     });
 
-    public async Task DisposeAsync()
-    {
-        await OnUiThread(async () => await _services.DisposeAsync());
-        await HeadlessApp.DeleteFolderAsync(_root);
-    }
+    public async Task DisposeAsync() => await _app.DisposeAsync();
 }

@@ -1,15 +1,10 @@
-using Microsoft.AspNetCore.Builder;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PelvaZo.Data;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
 using PelvaZo.Presentation.Services;
-using PelvaZo.Presentation.Storage;
 using PelvaZo.Presentation.ViewModels;
-using PelvaZo.Stubs.AiChat;
-using PelvaZo.Tests.RemoteServer;
-using PelvaZo.UI.Avalonia;
 using PelvaZo.UI.Avalonia.ViewModels;
 using PelvaZo.UI.Avalonia.Views;
 using static PelvaZo.Tests.Avalonia.HeadlessApp;
@@ -24,17 +19,14 @@ namespace PelvaZo.Tests.Avalonia;
 [Collection(nameof(HeadlessApp))]
 public sealed class MainWindowRequestedScreensTests : IAsyncLifetime
 {
-    private readonly DirectoryInfo _root = Directory.CreateTempSubdirectory("pelvazo-screens-");
-    private ServiceProvider _services = null!;
+    private readonly HeadlessApp _app = new();
     private MainWindow _window = null!;
     private MainWindowViewModel Vm => (MainWindowViewModel)_window.DataContext!;
 
     public Task InitializeAsync() => OnUiThread(async () =>
     {
-        _services = AppComposition.Build(new AppStorageProfile("Test", _root.FullName, _root.FullName, string.Empty));
-        _services.GetRequiredService<DevelopmentStorageBootstrapper>().EnsureInitialized();
-        await AppComposition.MigrateDatabaseAsync(_services);
-        _window = _services.GetRequiredService<MainWindow>();
+        await _app.StartAsync();
+        _window = _app.Services.GetRequiredService<MainWindow>();
         _window.Show();
     });
 
@@ -42,7 +34,7 @@ public sealed class MainWindowRequestedScreensTests : IAsyncLifetime
     public Task A_playlist_opened_for_editing_shows_the_editor_and_Back_returns_to_the_playlists() => OnUiThread(async () =>
     {
         var ids = await AddTracksAsync(("One", "Ann"), ("Two", "Ann"), ("Three", "Ann"));
-        var playlists = _services.GetRequiredService<IPlaylistService>();
+        var playlists = _app.Services.GetRequiredService<IPlaylistService>();
         var playlist = await playlists.CreatePlaylistAsync("Road");
         await playlists.AddTracksAsync(playlist.Id, ids);
 
@@ -59,8 +51,8 @@ public sealed class MainWindowRequestedScreensTests : IAsyncLifetime
     [Fact]
     public Task The_editor_regenerates_AI_notes_through_the_stand_in_and_takes_them_over_as_the_description() => OnUiThread(async () =>
     {
-        await using var ai = await StartAiStandInAsync();
-        var playlists = _services.GetRequiredService<IPlaylistService>();
+        await using var ai = await _app.StartAiStandInAsync();
+        var playlists = _app.Services.GetRequiredService<IPlaylistService>();
         var playlist = await playlists.CreatePlaylistAsync("Road");
         await playlists.AddTracksAsync(playlist.Id, await AddTracksAsync(("One", "Ann")));
         Vm.Playlists.OpenPlaylistEditorCommand.Execute(playlist.Id);
@@ -76,7 +68,7 @@ public sealed class MainWindowRequestedScreensTests : IAsyncLifetime
     [Fact]
     public Task The_library_generator_fills_itself_from_a_description_and_saves_a_dynamic_playlist_that_the_playlists_list() => OnUiThread(async () =>
     {
-        await using var ai = await StartAiStandInAsync();
+        await using var ai = await _app.StartAiStandInAsync();
         await AddTracksAsync(("One", "Ann", "Jazz"), ("Two", "Ann", "Jazz"), ("Loud", "Ann", "Rock"), ("Elsewhere", "Bo", "Pop"));
 
         Vm.Library.GenerateDynamicPlaylistCommand.Execute(null);
@@ -92,7 +84,7 @@ public sealed class MainWindowRequestedScreensTests : IAsyncLifetime
         var row = await Until(() => Vm.Playlists.Playlists.SingleOrDefault(p => p.Name == generator.PlaylistName));
         Assert.True(row.IsDynamic);
         Assert.Empty(_window.OwnedWindows);
-        var playlists = _services.GetRequiredService<IPlaylistService>();
+        var playlists = _app.Services.GetRequiredService<IPlaylistService>();
         await Until(async () => (await playlists.GetPlaylistTracksAsync(row.Id)).Count > 0);
         Assert.DoesNotContain((await playlists.GetPlaylistTracksAsync(row.Id)).Select(t => t.Track.Title), t => t is "Loud" or "Elsewhere");
     });
@@ -158,39 +150,18 @@ public sealed class MainWindowRequestedScreensTests : IAsyncLifetime
     });
 
     private async Task<PelvaZoDbContext> Db() =>
-        await _services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>().CreateDbContextAsync();
-
-    /// <summary>The AI stand-in as the app's Ollama provider.</summary>
-    private async Task<WebApplication> StartAiStandInAsync()
-    {
-        var ai = AiChatServer.Build(["--urls", $"http://127.0.0.1:{RemoteServerHostTests.FreePort()}"]);
-        await ai.StartAsync();
-        await using var db = await Db();
-        var prefs = await db.UserPreferences.OrderBy(p => p.Id).FirstOrDefaultAsync();
-        if (prefs is null)
-            db.UserPreferences.Add(prefs = new UserPreferences { Id = 1 });
-        (prefs.SemanticTagProvider, prefs.OllamaBaseUrl, prefs.OllamaMetadataSuggestionModel) = ("ollama", ai.Urls.Single(), "stand-in");
-        await db.SaveChangesAsync();
-        return ai;
-    }
+        await _app.Services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>().CreateDbContextAsync();
 
     private Task<int[]> AddTracksAsync(params (string Title, string Artist)[] tracks) =>
         AddTracksAsync(tracks.Select(t => (t.Title, t.Artist, (string?)null)).ToArray());
 
-    private async Task<int[]> AddTracksAsync(params (string Title, string Artist, string? Genre)[] tracks)
-    {
-        await using var db = await Db();
-        var folder = new LibraryFolder { FolderName = "Music", FolderPath = _root.FullName, IsEnabled = true };
-        var rows = tracks.Select(t => new Track
+    private async Task<int[]> AddTracksAsync(params (string Title, string Artist, string? Genre)[] tracks) =>
+        (await _app.AddTracksAsync(tracks.Select(t => new Track
         {
-            LibraryFolder = folder, FilePath = Path.Combine(_root.FullName, t.Title + ".mp3"), Title = t.Title,
-            Artist = t.Artist, AlbumArtist = t.Artist, Album = "Album", CreatedAt = DateTime.UtcNow, UpdatedAt = DateTime.UtcNow,
+            FilePath = Path.Combine(_app.Folder, t.Title + ".mp3"), Title = t.Title,
+            Artist = t.Artist, AlbumArtist = t.Artist, Album = "Album",
             Genres = t.Genre is null ? [] : [new TrackGenre { Genre = t.Genre, Confidence = 100 }],
-        }).ToList();
-        db.Tracks.AddRange(rows);
-        await db.SaveChangesAsync();
-        return rows.Select(r => r.Id).ToArray();
-    }
+        }).ToArray())).Select(r => r.Id).ToArray();
 
     private static async Task<T> Until<T>(Func<T?> value) where T : class
     {
@@ -212,12 +183,7 @@ public sealed class MainWindowRequestedScreensTests : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
-        await OnUiThread(async () =>
-        {
-            _window.Close();
-            await _services.DisposeAsync();
-        });
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        _root.Delete(recursive: true);
+        await OnUiThread(() => { _window.Close(); return Task.CompletedTask; });
+        await _app.DisposeAsync();
     }
 }

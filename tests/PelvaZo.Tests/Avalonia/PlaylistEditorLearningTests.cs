@@ -1,14 +1,11 @@
 using Avalonia.Controls;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Microsoft.AspNetCore.Builder;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PelvaZo.Data;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
-using PelvaZo.Stubs.AiChat;
-using PelvaZo.Tests.RemoteServer;
 using PelvaZo.UI.Avalonia.ViewModels;
 using PelvaZo.UI.Avalonia.Views;
 using static PelvaZo.Tests.Avalonia.HeadlessApp;
@@ -89,7 +86,7 @@ public sealed class PlaylistEditorLearningTests : IAsyncLifetime
         Assert.Contains("no AI provider is configured", editor.LibraryExpansionStatusMessage);
         Assert.Equal(["album Night", "artist Bo"], Shown(editor, external: false));
 
-        await using var ai = await StartAiStandInAsync();
+        await using var ai = await _app.StartAiStandInAsync();
         await editor.RefreshLibraryExpansionRecommendationsCommand.ExecuteAsync(null);
         Assert.True(await WaitForAsync(() => editor.PendingLibraryExpansionRecommendationsView.Count == 4 && !editor.IsLibraryExpansionGenerationRunning));
         Assert.Equal(["album Eastern Sounds", "artist Alice Coltrane"], Shown(editor, external: true));
@@ -166,18 +163,6 @@ public sealed class PlaylistEditorLearningTests : IAsyncLifetime
         Assert.True(await WaitForAsync(() => vm.Library.IsPlaylistEditorView && vm.PlaylistEditor.PlaylistId == playlistId
                                               && vm.PlaylistEditor.TracksView.Count == count));
         return vm.PlaylistEditor;
-    }
-
-    /// <summary>The AI stand-in as the app's Ollama provider.</summary>
-    private async Task<WebApplication> StartAiStandInAsync()
-    {
-        var ai = AiChatServer.Build(["--urls", $"http://127.0.0.1:{RemoteServerHostTests.FreePort()}"]);
-        await ai.StartAsync();
-        await using var db = await Db();
-        var prefs = await db.UserPreferences.OrderBy(p => p.Id).FirstAsync();
-        (prefs.SemanticTagProvider, prefs.OllamaBaseUrl, prefs.OllamaMetadataSuggestionModel) = ("ollama", ai.Urls.Single(), "stand-in");
-        await db.SaveChangesAsync();
-        return ai;
     }
 
     private Task<PelvaZoDbContext> Db() =>

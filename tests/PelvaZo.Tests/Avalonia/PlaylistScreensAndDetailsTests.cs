@@ -8,9 +8,7 @@ using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
 using PelvaZo.Presentation.ViewModels;
 using PelvaZo.Remote.Contracts;
-using PelvaZo.Stubs.AiChat;
 using PelvaZo.Tests.Client;
-using PelvaZo.Tests.RemoteServer;
 using PelvaZo.UI.Avalonia.ViewModels;
 using PelvaZo.UI.Avalonia.Views;
 using static PelvaZo.Tests.Avalonia.HeadlessApp;
@@ -87,16 +85,7 @@ public sealed class PlaylistScreensAndDetailsTests : IAsyncLifetime
     [Fact]
     public Task AI_matching_Assist_admits_a_track_whose_style_the_AI_stand_in_names_after_the_seeds() => OnUiThread(async () =>
     {
-        await using var ai = AiChatServer.Build(["--urls", $"http://127.0.0.1:{RemoteServerHostTests.FreePort()}"]);
-        await ai.StartAsync();
-        await using (var db = await Get<IDbContextFactory<PelvaZoDbContext>>().CreateDbContextAsync())
-        {
-            var prefs = await db.UserPreferences.OrderBy(p => p.Id).FirstOrDefaultAsync();
-            if (prefs is null)
-                db.UserPreferences.Add(prefs = new UserPreferences { Id = 1 });
-            (prefs.SemanticTagProvider, prefs.OllamaBaseUrl, prefs.OllamaMetadataSuggestionModel) = ("ollama", ai.Urls.Single(), "stand-in");
-            await db.SaveChangesAsync();
-        }
+        await using var ai = await _app.StartAiStandInAsync();
         static Track Tagged(string title, string artist, string genre) =>
             new() { Title = title, Artist = artist, Genres = [new TrackGenre { Genre = genre, Confidence = 100 }] };
         var seed = (await _app.AddTracksAsync(Tagged("Morning Road", "Alpha Band", "Rock"), Tagged("Evening Road", "Alpha Band", "Rock"),
