@@ -61,8 +61,7 @@ public static class AiChatServer
             return ComposePlaylistPlan(prompt);
         if (prompt.Contains("Return only JSON of this shape:", StringComparison.Ordinal) && prompt.Contains("}. Track:", StringComparison.Ordinal))
             return ComposeMetadataSuggestion(prompt);
-        var at = prompt.IndexOf("Context:", StringComparison.Ordinal);
-        if (at < 0 || JsonNode.Parse(prompt[(at + "Context:".Length)..]) is not JsonObject context)
+        if (ContextOf(prompt) is not { } context)
             return "{}";
         var name = (string?)context["playlistName"] ?? "This playlist";
         var tracks = Strings(context["tracks"], t => ((string?)t?["title"], (string?)t?["artist"]));
@@ -230,8 +229,7 @@ public static class AiChatServer
     /// </summary>
     public static string ComposeLibraryExpansionDiscovery(string prompt)
     {
-        var at = prompt.LastIndexOf("Context:", StringComparison.Ordinal);
-        if (at < 0 || JsonNode.Parse(prompt[(at + "Context:".Length)..]) is not JsonObject context)
+        if (ContextOf(prompt) is not { } context)
             return "{}";
         var name = (string?)context["playlistName"] ?? string.Empty;
         var knownArtists = Strings(context["knownLibraryArtists"], a => (string?)a);
@@ -286,8 +284,7 @@ public static class AiChatServer
     /// </summary>
     public static string ComposePlaylistMatching(string prompt)
     {
-        var at = prompt.IndexOf("Context:", StringComparison.Ordinal);
-        if (at < 0 || JsonNode.Parse(prompt[(at + "Context:".Length)..]) is not JsonObject context)
+        if (ContextOf(prompt) is not { } context)
             return "{}";
         static string[] Words(string? text) => Regex.Split((text ?? "").ToLowerInvariant(), @"[^\p{L}\p{Nd}]+").Where(w => w.Length > 0).ToArray();
         var seedStyles = Strings(context["seedStyles"], s => (string?)s).Select(s => (Name: s!, Words: Words(s))).Where(s => s.Words.Length > 0).ToList();
@@ -317,6 +314,13 @@ public static class AiChatServer
         var clause = words[(match.Index == 0 ? 0 : words.LastIndexOfAny([',', '.', ';'], match.Index - 1) + 1)..match.Index];
         return Regex.IsMatch(clause, @"\b(no|not|without|avoid)\b", RegexOptions.IgnoreCase) ? "exclude"
             : Regex.IsMatch(clause, @"\b(only|must)\b", RegexOptions.IgnoreCase) ? "require" : "seed";
+    }
+
+    /// <summary>The JSON object after the prompt's "Context:" label, or null when it has none.</summary>
+    private static JsonObject? ContextOf(string prompt)
+    {
+        var at = prompt.IndexOf("Context:", StringComparison.Ordinal);
+        return at < 0 ? null : JsonNode.Parse(prompt[(at + "Context:".Length)..]) as JsonObject;
     }
 
     private static List<T> Strings<T>(JsonNode? array, Func<JsonNode?, T> select) =>
