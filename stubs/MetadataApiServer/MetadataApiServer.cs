@@ -102,10 +102,7 @@ public static class MetadataApiServer
         app.MapGet("/theaudiodb/api/v1/json/{key}/search.php", (string key, string? s) =>
         {
             if (key != keys.TheAudioDbKey) return Results.StatusCode(401);
-            var found = (catalogue.Artists ?? []).Where(a => Same(a.Name, s)).Select(a => new
-            {
-                strArtist = a.Name, strMusicBrainzID = a.Mbid, strCountry = a.Country,
-            }).ToList();
+            var found = (catalogue.Artists ?? []).Where(a => Same(a.Name, s)).Select(a => new { strArtist = a.Name }).ToList();
             return Results.Json(new { artists = found.Count > 0 ? found : null });
         });
         IResult AudioDbTracks(string key, Func<CatalogueTrack, bool> match)
@@ -198,21 +195,15 @@ public static class MetadataApiServer
             });
         }
 
-        /// <summary>The catalogue's tracks in its order, a page of limit (50 unless given) at a time.</summary>
+        /// <summary>The catalogue's first tracks, limit (50 unless given) of them.</summary>
         private IResult TopTracks(Dictionary<string, string> p)
         {
-            var tracks = catalogue.Tracks ?? [];
             var limit = int.TryParse(p.GetValueOrDefault("limit"), out var l) && l > 0 ? l : 50;
-            var page = int.TryParse(p.GetValueOrDefault("page"), out var n) && n > 0 ? n : 1;
             return Results.Json(new
             {
-                tracks = new Dictionary<string, object>
+                tracks = new
                 {
-                    ["track"] = tracks.Skip((page - 1) * limit).Take(limit).Select(t => new
-                    {
-                        name = t.Title, mbid = t.Mbid ?? string.Empty, artist = new { name = t.Artist },
-                    }),
-                    ["@attr"] = new { page, perPage = limit, total = tracks.Count, totalPages = (tracks.Count + limit - 1) / limit },
+                    track = (catalogue.Tracks ?? []).Take(limit).Select(t => new { name = t.Title, artist = new { name = t.Artist } }),
                 },
             });
         }

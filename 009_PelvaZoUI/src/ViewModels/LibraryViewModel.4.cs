@@ -35,5 +35,6 @@ public partial class LibraryViewModel : LibraryViewModelBase<TrackViewModel>, IL
         Queue
     }
 
-    public record SortOptionItem(string Label, SortOption Value);
+    /// <summary>Descending is the direction the label's arrow names.</summary>
+    public record SortOptionItem(string Label, SortOption Value, bool Descending);
 }

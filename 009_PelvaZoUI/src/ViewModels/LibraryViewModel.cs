@@ -199,8 +199,15 @@ public partial class LibraryViewModel : LibraryViewModelBase<TrackViewModel>, IL
     /// <summary>A new search reloads the shown view after the typing pauses.</summary>
     partial void OnSearchTextChanged(string value) => TriggerSearchDebounce();
 
-    /// <summary>A new sort (the picker or a column header) reloads the list in that order.</summary>
-    partial void OnSortOptionChanged(SortOption value) => TriggerSearchDebounce();
+    /// <summary>
+    /// A new sort (the picker or a column header) takes the direction its label names and reloads
+    /// the list in that order.
+    /// </summary>
+    partial void OnSortOptionChanged(SortOption value)
+    {
+        SortDescending = AvailableSortOptions.FirstOrDefault(o => o.Value == value)?.Descending ?? SortDescending;
+        TriggerSearchDebounce();
+    }
     partial void OnSortDescendingChanged(bool value) => TriggerSearchDebounce();
 
     /// <summary>
@@ -246,7 +253,7 @@ public partial class LibraryViewModel : LibraryViewModelBase<TrackViewModel>, IL
         {
             // Only columns that declare a sort key become sort options.
             if (col.SortBy.HasValue)
-                AvailableSortOptions.Add(new SortOptionItem(col.SortLabel, col.SortBy.Value));
+                AvailableSortOptions.Add(new SortOptionItem(col.SortLabel, col.SortBy.Value, col.SortNaturallyDescending));
         }
 
         // Restore selection if the option is still available
