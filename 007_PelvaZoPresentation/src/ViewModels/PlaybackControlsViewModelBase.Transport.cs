@@ -135,7 +135,7 @@ public abstract partial class PlaybackControlsViewModelBase<TTrack, TNowPlaying>
             if (superseded()) { return; }
         {
             // Reuses the playlist's open session or opens one. Its Id is stored in
-            // _activeSessionId so that later advances record plays against the same session.
+            // _activeSessionId; later advances record plays against the playlist's active session.
             var resumed = await _sessionService.GetOrCreateActiveSessionAsync(playlistId);
             // The session lookup is awaited, so supersession is checked again before any state is
             // overwritten.
@@ -720,6 +720,9 @@ public abstract partial class PlaybackControlsViewModelBase<TTrack, TNowPlaying>
 
                 if (_activeSessionId.HasValue)
                 {
+                    // Start Over and a shuffle change replace the playlist's session, so the play
+                    // goes to the session that is active now.
+                    _activeSessionId = (await _sessionService.GetOrCreateActiveSessionAsync(_activePlaylistId.Value)).Id;
                     await _sessionService.RecordTrackPlayedAsync(_activeSessionId.Value, nextVm.Id);
                 }
 
