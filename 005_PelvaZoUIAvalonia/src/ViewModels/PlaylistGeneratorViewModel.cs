@@ -13,7 +13,8 @@ namespace PelvaZo.UI.Avalonia.ViewModels;
 /// <summary>
 /// The dynamic playlist dialog: seeds (tracks and artists), filters and similarity weights are
 /// saved as the playlist's dynamic configuration, then generation starts in the background.
-/// Opened with a playlist id it edits that playlist's configuration.
+/// Opened with a playlist id it edits that playlist's configuration. In Remote mode (with the
+/// remote client) the playlist is the library host's, read and saved through its settings routes.
 /// </summary>
 public partial class PlaylistGeneratorViewModel : ObservableObject
 {
@@ -124,7 +125,9 @@ public partial class PlaylistGeneratorViewModel : ObservableObject
         if (_playlistId is not int id)
             return;
         await using var db = await _contextFactory.CreateDbContextAsync();
-        var playlist = await db.Playlists.AsNoTracking()
+        var playlist = _remoteClient is not null
+            ? await RemoteDynamicPlaylistMapper.ReadAsync(_remoteClient, _browseService, id)
+            : await db.Playlists.AsNoTracking()
             .Include(p => p.DynamicConfig).ThenInclude(c => c!.Seeds).ThenInclude(s => s.SeedTrack)
             .SingleOrDefaultAsync(p => p.Id == id);
         if (playlist?.DynamicConfig is not { } c)
@@ -246,7 +249,9 @@ public partial class PlaylistGeneratorViewModel : ObservableObject
     {
         StatusMessage = "Saving…";
         int playlistId;
-        await using (var db = await _contextFactory.CreateDbContextAsync())
+        if (_remoteClient is not null)
+            playlistId = await SaveToHostAsync(_remoteClient);
+        else await using (var db = await _contextFactory.CreateDbContextAsync())
         {
             Playlist playlist;
             if (_playlistId is int id)
@@ -281,6 +286,18 @@ public partial class PlaylistGeneratorViewModel : ObservableObject
             ? "Another playlist is still generating; this one starts when asked again."
             : "Generating…";
         PlaylistGenerated?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>Remote mode: the configuration saved as the host's playlist (created when new); returns its id.</summary>
+    private async Task<int> SaveToHostAsync(RemoteClient client)
+    {
+        var playlist = new Playlist { Id = _playlistId ?? 0, DynamicConfig = new DynamicPlaylistConfig() };
+        ApplyTo(playlist);
+        var settings = RemoteDynamicPlaylistMapper.ToSettings(playlist, await HostTagFilterSupport.IsSupportedAsync(client));
+        if (_playlistId is not int id)
+            return (await client.CreateDynamicPlaylistAsync(settings))!.PlaylistId;
+        await client.UpdateDynamicPlaylistSettingsAsync(id, settings);
+        return id;
     }
 
     private void ApplyTo(Playlist playlist)

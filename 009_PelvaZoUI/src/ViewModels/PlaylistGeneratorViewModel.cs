@@ -5,6 +5,8 @@ using Microsoft.EntityFrameworkCore;
 using PelvaZo.Data;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
+using PelvaZo.Presentation.ViewModels;
+using PelvaZo.Remote.Client;
 
 namespace PelvaZo.UI.ViewModels;
 
@@ -12,6 +14,8 @@ namespace PelvaZo.UI.ViewModels;
 /// The playlist generator: a dynamic playlist's name and seed tracks (a library search whose
 /// results can be added as seeds), saved as its dynamic configuration before generation starts.
 /// Opened with a playlist id it edits that playlist; its other seeds and settings stay as they are.
+/// In Remote mode (with the remote client) the playlist is the library host's, read and saved
+/// through its settings routes.
 /// </summary>
 public partial class PlaylistGeneratorViewModel : ObservableObject
 {
@@ -24,6 +28,7 @@ public partial class PlaylistGeneratorViewModel : ObservableObject
     private readonly ILibraryBrowseService _browseService;
     private readonly IDbContextFactory<PelvaZoDbContext> _contextFactory;
     private readonly IPlaylistGenerationBackgroundService _generationService;
+    private readonly RemoteClient? _remoteClient;
     private int? _playlistId;
 
     [ObservableProperty] private string _trackSearchText = string.Empty;
@@ -34,12 +39,14 @@ public partial class PlaylistGeneratorViewModel : ObservableObject
         ILibraryBrowseService browseService,
         IDbContextFactory<PelvaZoDbContext> contextFactory,
         IPlaylistGenerationBackgroundService generationService,
-        int? playlistId = null)
+        int? playlistId = null,
+        RemoteClient? remoteClient = null)
     {
         _browseService = browseService;
         _contextFactory = contextFactory;
         _generationService = generationService;
         _playlistId = playlistId;
+        _remoteClient = remoteClient;
     }
 
     public ObservableCollection<TrackViewModel> TrackSuggestions { get; } = [];
@@ -51,7 +58,9 @@ public partial class PlaylistGeneratorViewModel : ObservableObject
         if (_playlistId is not int id)
             return;
         await using var db = await _contextFactory.CreateDbContextAsync();
-        var playlist = await db.Playlists.AsNoTracking()
+        var playlist = _remoteClient is not null
+            ? await RemoteDynamicPlaylistMapper.ReadAsync(_remoteClient, _browseService, id)
+            : await db.Playlists.AsNoTracking()
             .Include(p => p.DynamicConfig).ThenInclude(c => c!.Seeds).ThenInclude(s => s.SeedTrack)
             .SingleOrDefaultAsync(p => p.Id == id);
         if (playlist is null)
@@ -104,7 +113,9 @@ public partial class PlaylistGeneratorViewModel : ObservableObject
         }
 
         int playlistId;
-        await using (var db = await _contextFactory.CreateDbContextAsync())
+        if (_remoteClient is not null)
+            _playlistId = playlistId = await SaveToHostAsync(_remoteClient);
+        else await using (var db = await _contextFactory.CreateDbContextAsync())
         {
             Playlist playlist;
             if (_playlistId is int id)
@@ -145,6 +156,24 @@ public partial class PlaylistGeneratorViewModel : ObservableObject
         StatusMessage = start.Status == PlaylistGenerationStartStatus.AlreadyRunning
             ? "Saved. Another playlist is still generating; this one starts when asked again."
             : "Saved. Generating…";
+    }
+
+    /// <summary>
+    /// Remote mode: the same save as the host's playlist, read from the host when edited so that its
+    /// other seeds and settings stay; returns its id.
+    /// </summary>
+    private async Task<int> SaveToHostAsync(RemoteClient client)
+    {
+        var playlist = (_playlistId is int id ? await RemoteDynamicPlaylistMapper.ReadAsync(client, _browseService, id) : null)
+            ?? new Playlist { DynamicConfig = NewConfig() };
+        playlist.Name = PlaylistName.Trim();
+        playlist.DynamicConfig!.Seeds = playlist.DynamicConfig.Seeds.Where(s => s.SeedType != "track")
+            .Concat(SeedTracks.Select(t => new DynamicPlaylistSeed { SeedType = "track", SeedTrackId = t.Id })).ToList();
+        var settings = RemoteDynamicPlaylistMapper.ToSettings(playlist, await HostTagFilterSupport.IsSupportedAsync(client));
+        if (_playlistId is not int existing)
+            return (await client.CreateDynamicPlaylistAsync(settings))!.PlaylistId;
+        await client.UpdateDynamicPlaylistSettingsAsync(existing, settings);
+        return existing;
     }
 
     /// <summary>A new configuration with the built-in similarity weights.</summary>

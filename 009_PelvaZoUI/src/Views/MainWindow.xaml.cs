@@ -10,6 +10,7 @@ using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
 using PelvaZo.Presentation.Columns;
 using PelvaZo.Presentation.Services;
+using PelvaZo.Remote.Client;
 using PelvaZo.UI.ViewModels;
 
 namespace PelvaZo.UI.Views;
@@ -132,21 +133,16 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// The generator for the given dynamic playlist, or for a new one; the playlists reload when it
-    /// closes. It keeps the dynamic configuration in the local database, so it opens in local mode only.
+    /// closes. In Remote mode (the remote client registered) it reads and saves the host's playlist.
     /// </summary>
     private async void OpenPlaylistGenerator(int? playlistId)
     {
-        if (!_vm.IsLocalMode)
-        {
-            _vm.Notifications.Show("Dynamic playlists are edited on the library's own computer.", NotificationType.Info);
-            return;
-        }
-
         var generator = new PlaylistGeneratorViewModel(
             _services.GetRequiredService<ILibraryBrowseService>(),
             _services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>(),
             _services.GetRequiredService<IPlaylistGenerationBackgroundService>(),
-            playlistId);
+            playlistId,
+            _services.GetService<RemoteClient>());
         new PlaylistGeneratorWindow(generator) { Owner = this }.ShowDialog();
         await _vm.Playlists.LoadAsync();
     }
