@@ -222,7 +222,7 @@ public sealed class ProgramTests : IDisposable
                 try { health = await http.GetAsync("/api/v1/health"); } catch (HttpRequestException) { }
             }
 
-            Assert.True(health?.StatusCode == HttpStatusCode.OK, log.ToString());
+            lock (log) Assert.True(health?.StatusCode == HttpStatusCode.OK, log.ToString());
             Assert.True(File.Exists(Path.Combine(_data, "pelvazo.db")));
 
             var token = KeyValues((await RunAsync("--add-device", "phone")).Out)["token"];
@@ -247,7 +247,8 @@ public sealed class ProgramTests : IDisposable
             Assert.Equal(HttpStatusCode.Unauthorized, (await Get("/api/v1/me", token)).StatusCode);
 
             Assert.Equal(0, kill(server.Id, 2));
-            Assert.True(server.WaitForExit(30_000), log.ToString());
+            var exited = server.WaitForExit(30_000);
+            lock (log) Assert.True(exited, log.ToString());
             Assert.Equal(0, server.ExitCode);
         }
         finally

@@ -259,7 +259,7 @@ public sealed class RemoteClientServerTests(LibraryServer server)
 
         Assert.Equal(0, joined);
         Assert.Null(failure);
-        Assert.True(found.Count == 1, $"{found.Count} servers found; the advertiser printed:\n{log}");
+        lock (log) Assert.True(found.Count == 1, $"{found.Count} servers found; the advertiser printed:\n{log}");
         var discovered = found[0];
         Assert.Equal(($"PelvaZo on {Environment.MachineName}", new Uri($"https://127.0.0.1:{port}"), 1), (discovered.DisplayName, discovered.Endpoint, discovered.ApiMajor));
     }

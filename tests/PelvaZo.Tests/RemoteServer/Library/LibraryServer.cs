@@ -101,7 +101,7 @@ public sealed class LibraryServer : IAsyncLifetime
             }
             await Task.Delay(250);
         }
-        throw new InvalidOperationException("pelvazo-remote did not start: " + log);
+        lock (log) throw new InvalidOperationException("pelvazo-remote did not start: " + log);
     }
 
     public async Task<T> GetAsync<T>(string path, HttpClient? http = null)
