@@ -93,8 +93,8 @@ public sealed class FileBackedSecureTokenStore : ISecureTokenStore
     }
 
     /// <summary>
-    /// Caller must hold the gate. The file is written with default permissions first and tightened
-    /// afterwards.
+    /// Caller must hold the gate. On POSIX hosts the file is created owner-only before the token is
+    /// written.
     /// </summary>
     private async Task<string> WriteNewLocked(CancellationToken ct)
     {
@@ -102,7 +102,17 @@ public sealed class FileBackedSecureTokenStore : ISecureTokenStore
         var dir = Path.GetDirectoryName(_path);
         if (!string.IsNullOrEmpty(dir))
             Directory.CreateDirectory(dir);
-        await File.WriteAllTextAsync(_path, token, ct).ConfigureAwait(false);
+        var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
+        if (OperatingSystem.IsLinux() || OperatingSystem.IsMacOS())
+        {
+            options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+            if (File.Exists(_path))
+                TryHardenPermissions(_path);
+        }
+        await using (var writer = new StreamWriter(_path, options))
+        {
+            await writer.WriteAsync(token.AsMemory(), ct).ConfigureAwait(false);
+        }
         TryHardenPermissions(_path);
         return token;
     }
