@@ -37,6 +37,7 @@ public sealed class LinuxMediaKeyService : IGlobalMediaKeyService
     private nint              _display = 0;
     private nint              _rootWindow = 0;
     private CancellationTokenSource? _cts;
+    private Task?             _pollTask;
     private bool              _started;
 
     public event EventHandler<MediaKeyAction>? MediaKeyPressed;
@@ -100,9 +101,10 @@ public sealed class LinuxMediaKeyService : IGlobalMediaKeyService
 
     public void Start()
     {
-        // A second Start while running is ignored. Once Stop has run, Start opens a new display
-        // connection.
+        // A second Start while running is ignored. Once Stop has run, Start releases the old
+        // display connection and opens a new one.
         if (_started) return;
+        if (_display != 0) Dispose();
 
         try
         {
@@ -133,7 +135,7 @@ public sealed class LinuxMediaKeyService : IGlobalMediaKeyService
 
             // The loop polls the same display connection that holds the grabs; Dispose must close
             // it only after cancellation.
-            Task.Run(() => PollLoop(_cts.Token));
+            _pollTask = Task.Run(() => PollLoop(_cts.Token));
 
             _logger.LogInformation("LinuxMediaKeyService: XGrabKey media key capture started");
         }
@@ -206,6 +208,7 @@ public sealed class LinuxMediaKeyService : IGlobalMediaKeyService
     public void Dispose()
     {
         _cts?.Cancel();
+        try { _pollTask?.Wait(); } catch { }
 
         // Each keycode is looked up again, so the ungrab matches the keys grabbed under the same
         // keymap.
@@ -227,5 +230,6 @@ public sealed class LinuxMediaKeyService : IGlobalMediaKeyService
         }
 
         _cts?.Dispose();
+        _cts = null;
     }
 }
