@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using Avalonia.Threading;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.UI.Avalonia.ViewModels;
 
@@ -32,13 +33,16 @@ public sealed class AvaloniaNotificationService : INotificationService, IDisposa
             var timer = new System.Timers.Timer(durationMs) { AutoReset = false };
             timer.Elapsed += (_, _) =>
             {
-                lock (_lock)
+                Dispatcher.UIThread.Post(() =>
                 {
-                    // Runs on a timer thread, not the interface thread, so the removal happens
-                    // under the same lock as Show; removing an item already cleared by Dispose
-                    // does nothing.
-                    _notifications.Remove(item);
-                }
+                    lock (_lock)
+                    {
+                        // Elapsed runs on a timer thread, so the removal is posted to the interface
+                        // thread and happens under the same lock as Show; removing an item already
+                        // cleared by Dispose does nothing.
+                        _notifications.Remove(item);
+                    }
+                });
 
                 timer.Dispose();
             };
