@@ -598,9 +598,13 @@ public partial class LibraryViewModel : LibraryViewModelBase<TrackViewModel>, ID
             IsScanning = false;
             ScanStatusDetail = string.Empty;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
             // Startup scan errors are non-fatal; library browsing still works with prior data.
+            IsScanning = false;
+            ScanProgress = 0;
+            ScanStatusDetail = string.Empty;
+            StatusMessage = $"Scan error: {ex.Message}";
         }
         finally
         {

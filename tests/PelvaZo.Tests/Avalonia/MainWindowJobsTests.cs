@@ -174,5 +174,24 @@ public sealed class MainWindowJobsTests : IAsyncLifetime
         window.Close();
     });
 
+    [Fact]
+    public Task A_startup_rescan_of_a_folder_that_is_gone_ends_the_scan() => OnUiThread(async () =>
+    {
+        await using (var db = await _app.Services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>().CreateDbContextAsync())
+        {
+            db.LibraryFolders.Add(new LibraryFolder
+            {
+                FolderName = "Unplugged", FolderPath = Path.Combine(_app.Folder, "Unplugged"), IsEnabled = true, RescanOnStartup = true
+            });
+            await db.SaveChangesAsync();
+        }
+        var library = _app.Services.GetRequiredService<LibraryViewModel>();
+
+        await library.InitializeAsync();
+
+        Assert.False(library.IsScanning);
+        Assert.Equal(string.Empty, library.ScanStatusDetail);
+    });
+
     public async Task DisposeAsync() => await _app.DisposeAsync();
 }
