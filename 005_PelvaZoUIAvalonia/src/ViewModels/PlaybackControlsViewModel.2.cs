@@ -12,7 +12,7 @@ using Microsoft.EntityFrameworkCore;
 namespace PelvaZo.UI.Avalonia.ViewModels;
 
 /// <summary>Audio player controls: transport, volume, seek, equalizer, repeat/shuffle.</summary>
-public class PlaybackControlsViewModel : ObservableObject, IDisposable
+public partial class PlaybackControlsViewModel : ObservableObject, IDisposable
 {
     /// <summary>
     /// Holds the track pair one decision applies to; either field may stay null, so readers must
