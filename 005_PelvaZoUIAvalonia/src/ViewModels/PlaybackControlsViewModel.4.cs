@@ -70,6 +70,11 @@ partial class PlaybackControlsViewModel
         }
         catch
         {
+            if (epoch != _hostConnectionEpoch)
+            {
+                return;
+            }
+
             await OnUiAsync(() =>
             {
                 _hostAvailable = false;
