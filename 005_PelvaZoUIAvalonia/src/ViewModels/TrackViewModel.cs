@@ -61,6 +61,7 @@ public partial class TrackViewModel : ObservableObject, IPlaybackTrackRow
     private bool _isFavorite;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(StarDisplay), nameof(UserRating))]
     private int? _rating;
 
     [ObservableProperty]
@@ -300,8 +301,8 @@ public partial class TrackViewModel : ObservableObject, IPlaybackTrackRow
     }
 
     /// <summary>
-    /// Alias for Rating. Change notification is raised only under Rating's name, and StarDisplay is
-    /// not notified.
+    /// Alias for Rating. Rating's generated setter raises the change under both names and notifies
+    /// StarDisplay.
     /// </summary>
     public int? UserRating
     {

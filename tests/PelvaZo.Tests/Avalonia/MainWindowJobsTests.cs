@@ -175,6 +175,22 @@ public sealed class MainWindowJobsTests : IAsyncLifetime
     });
 
     [Fact]
+    public Task A_rating_set_on_a_listed_track_shows_in_its_rating_column() => OnUiThread(async () =>
+    {
+        await AddTracksAsync("Low Tide");
+        _app.Services.GetRequiredService<PelvaZo.Presentation.Columns.ITrackColumnService>().ToggleColumn("Rating");
+        var (window, library, grid) = await ShowTracksAsync(1);
+        var row = grid.GetVisualDescendants().OfType<DataGridRow>().Single(r => r.IsVisible);
+
+        await library.SetRatingForTrackAsync(3, library.Tracks[0]);
+        Dispatcher.UIThread.RunJobs();
+
+        var cell = (TextBlock)grid.Columns.Single(c => c.Header as string == "Rating").GetCellContent(row)!;
+        Assert.Equal("3", cell.Text);
+        window.Close();
+    });
+
+    [Fact]
     public Task A_startup_rescan_of_a_folder_that_is_gone_ends_the_scan() => OnUiThread(async () =>
     {
         await using (var db = await _app.Services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>().CreateDbContextAsync())
