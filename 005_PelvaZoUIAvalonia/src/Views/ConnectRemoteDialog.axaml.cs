@@ -134,7 +134,15 @@ public partial class ConnectRemoteDialog : Window
             }
 
             using var testCts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-            var result = await _validator.ValidateAsync(_parsedBlob, testCts.Token).ConfigureAwait(true);
+            var testedBlob = _parsedBlob;
+            var result = await _validator.ValidateAsync(testedBlob, testCts.Token).ConfigureAwait(true);
+
+            // The pairing string was edited while the request was in flight, so this result
+            // belongs to a different blob and must not be applied.
+            if (!ReferenceEquals(testedBlob, _parsedBlob))
+            {
+                return;
+            }
 
             // A success result without ServerInfo counts as a failure, because the info panel and
             // Save both depend on it.

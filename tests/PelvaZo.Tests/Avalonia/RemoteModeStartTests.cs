@@ -1,3 +1,6 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PelvaZo.Data;
@@ -8,6 +11,7 @@ using PelvaZo.Remote.Contracts;
 using PelvaZo.Tests.Client;
 using PelvaZo.Tests.RemoteServer.Library;
 using PelvaZo.UI.Avalonia;
+using PelvaZo.UI.Avalonia.Views;
 
 namespace PelvaZo.Tests.Avalonia;
 
@@ -53,6 +57,41 @@ public sealed class RemoteModeStartTests(LibraryServer server) : IDisposable
         var tracks = await app.GetRequiredService<ILibraryBrowseService>().SearchTracksAsync(null);
         Assert.Equal(server.Ids.Keys.Order(), tracks.Select(t => t.Track.Title!).Order());
         Assert.Equal(Microsoft.AspNetCore.SignalR.Client.HubConnectionState.Connected, app.GetRequiredService<IRemoteSession>().HubState);
+    }
+
+    [Fact]
+    public Task A_test_that_ends_after_the_pairing_string_was_edited_does_not_enable_Save() => AppStartTests.Session.Dispatch(async () =>
+    {
+        await using var app = Build(null);
+        await AppComposition.MigrateDatabaseAsync(app);
+        var release = new TaskCompletionSource();
+        var validator = new HeldValidator(release.Task);
+        var dialog = new ConnectRemoteDialog(app.GetRequiredService<IRemoteConnectionStore>(), app.GetRequiredService<IPinnedCertStore>(),
+            app.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>(), null, validator);
+        dialog.Show();
+        var pairing = new PairingBlob(1, server.Http.BaseAddress!.ToString(), "vm", "desktop", server.Token, null);
+
+        dialog.BlobBox.Text = pairing.Encode();
+        Dispatcher.UIThread.RunJobs();
+        dialog.TestButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        dialog.BlobBox.Text = (pairing with { Token = "not-the-token" }).Encode();
+        Dispatcher.UIThread.RunJobs();
+        release.SetResult();
+        Assert.True((await validator.Checked!).IsSuccess);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.False(dialog.SaveButton.IsEnabled);
+        dialog.Close();
+        return true;
+    }, CancellationToken.None);
+
+    /// <summary>The app's validator, asked only once the test releases it.</summary>
+    private sealed class HeldValidator(Task released) : IRemoteConnectionValidator
+    {
+        public Task<RemoteConnectionValidationResult>? Checked { get; private set; }
+
+        public Task<RemoteConnectionValidationResult> ValidateAsync(PairingBlob pairing, CancellationToken cancellationToken = default) =>
+            Checked = released.ContinueWith(_ => new RemoteConnectionValidator().ValidateAsync(pairing, cancellationToken)).Unwrap();
     }
 
     public void Dispose()
