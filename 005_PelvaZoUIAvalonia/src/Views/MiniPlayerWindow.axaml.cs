@@ -47,8 +47,8 @@ public partial class MiniPlayerWindow : Window
         // Leaves a 20-pixel gap from the right and bottom edges; for example, a 1920×1040 working
         // area at 0,0 and a 320×290 window give a position of (1580, 730).
         Position = new PixelPoint(
-            area.X + area.Width - (int)Width - 20,
-            area.Y + area.Height - (int)Height - 20);
+            area.X + area.Width - (int)(Width * screen.Scaling) - 20,
+            area.Y + area.Height - (int)(Height * screen.Scaling) - 20);
     }
 
     private void TitleBar_PointerPressed(object? sender, PointerPressedEventArgs e)
