@@ -81,7 +81,7 @@ public partial class UpdateAvailableDialog : Window
             return;
         }
 
-        var url = _releasePageUrl ?? _downloadUrl;
+        var url = string.IsNullOrWhiteSpace(_releasePageUrl) ? _downloadUrl : _releasePageUrl;
         if (!string.IsNullOrWhiteSpace(url))
         {
             SelectedAction = UpdateAvailableDialogAction.OpenDownloadPage;
