@@ -267,18 +267,24 @@ public sealed class GaplessPlaybackCoordinator : IDisposable
         }
         // A missing, revoked or out-of-revision reservation is replaced by a fresh peek, because
         // the song is about to play either way.
+        var fresh = false;
         if (reservation is null || !reservation.Candidate.Lease.IsValid || reservation.Candidate.Revision != _revision.Revision)
         {
             var candidate = await _navigation.PeekNextAsync(context, cancellationToken).ConfigureAwait(false);
             if (candidate is null) return null;
             reservation = new Reservation(candidate,
                 CreateRequest(candidate.Context, preferences, candidate.Next, candidate.IncomingToken));
+            fresh = true;
         }
         lock (_sync)
         {
             // TryConsume makes the fallback and the player's own consumption mutually exclusive.
             // The epoch check drops work superseded during the peek.
-            if (_epoch != epoch || _disposed || !reservation.Candidate.Lease.TryConsume()) return null;
+            if (_epoch != epoch || _disposed || !reservation.Candidate.Lease.TryConsume())
+            {
+                if (fresh) reservation.Candidate.Lease.Revoke();
+                return null;
+            }
             _consumed = reservation;
         }
         // The next song plays through the fallback path, so any staged preload must not play as
