@@ -114,6 +114,8 @@ public partial class FileOrganizationViewModel : ObservableObject
         if (preset is not null)
         {
             SelectedPreset = preset;
+            // Reapplying the same preset raises no selection change, so its template is restored here.
+            Template = preset.Template;
         }
     }
 
