@@ -246,6 +246,8 @@ public partial class LibraryFilterViewModel(
     // Era/rating/play-state setters emit FilterChanged so the parent picks up
     // changes that do not come through a chip.
     partial void OnEraFilterEnabledChanged(bool value) => FilterChanged?.Invoke(this, EventArgs.Empty);
+    partial void OnEraMinChanged(int value) => FilterChanged?.Invoke(this, EventArgs.Empty);
+    partial void OnEraMaxChanged(int value) => FilterChanged?.Invoke(this, EventArgs.Empty);
     partial void OnMinRatingChanged(int? value) => FilterChanged?.Invoke(this, EventArgs.Empty);
     partial void OnUnplayedOnlyChanged(bool value) => FilterChanged?.Invoke(this, EventArgs.Empty);
 

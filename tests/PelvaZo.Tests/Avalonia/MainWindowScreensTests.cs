@@ -228,6 +228,26 @@ public sealed class MainWindowScreensTests : IAsyncLifetime
         Assert.Equal(["Iron", "Stone"], Library.Tracks.Select(t => t.Title).Order());
     });
 
+    [Fact]
+    public Task Moving_an_era_bound_in_the_filter_panel_narrows_the_track_list() => OnUiThread(async () =>
+    {
+        await using (var db = await _services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>().CreateDbContextAsync())
+        {
+            foreach (var track in await db.Tracks.ToListAsync())
+                track.Year = track.Title switch { "Stone" => 1975, "Iron" => 1985, "Smoke" => 1995, _ => 2005 };
+            await db.SaveChangesAsync();
+        }
+        _window.FiltersToggle.IsChecked = true;
+        Library.Filter.EraMax = 1990;
+        Library.Filter.EraFilterEnabled = true;
+        await WaitFor(() => Library.Tracks.Count == 2);
+
+        Library.Filter.EraMin = 1980;
+
+        await WaitFor(() => Library.Tracks.Count == 1);
+        Assert.Equal("Iron", Library.Tracks.Single().Title);
+    });
+
     public async Task DisposeAsync()
     {
         await OnUiThread(async () =>
