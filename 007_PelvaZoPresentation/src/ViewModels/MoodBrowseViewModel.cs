@@ -116,7 +116,7 @@ namespace PelvaZo.Presentation.ViewModels
 
             // Caps the reveal at the total, e.g. 250 shown of 600 with a chunk of 250 gives a
             // target of 500, and the next chunk gives 600.
-            int targetCount = System.Math.Min(TotalMoodCount, DisplayedMoodCount + count);
+            int targetCount = DisplayedMoodCount + System.Math.Min(count, TotalMoodCount - DisplayedMoodCount);
             for (int I = DisplayedMoodCount; I < targetCount; I++)
             {
                 MoodChips.Add(_allMoodChips[I]);
