@@ -22,6 +22,8 @@ public partial class NetworkViewModel : ObservableObject
     [ObservableProperty] private bool _isScanning;
     [ObservableProperty] private bool _isLoadingTracks;
 
+    private int _loadTracksVersion;
+
     public string SelectedServerName => SelectedServer?.Name ?? "Select a server";
     public int RemoteTrackCount => RemoteTracks.Count;
 
@@ -90,6 +92,7 @@ public partial class NetworkViewModel : ObservableObject
 
     private async Task LoadTracksAsync(DiscoveredServer server)
     {
+        var version = ++_loadTracksVersion;
         try
         {
             IsLoadingTracks = true;
@@ -108,6 +111,7 @@ public partial class NetworkViewModel : ObservableObject
             }
 
             var tracks = await client.GetTracksAsync(server);
+            if (version != _loadTracksVersion) return;
             // Replaced rather than filled, so bindings get one property change instead of one per
             // track.
             RemoteTracks = new ObservableCollection<RemoteTrack>(tracks);
@@ -119,7 +123,10 @@ public partial class NetworkViewModel : ObservableObject
         }
         finally
         {
-            IsLoadingTracks = false;
+            if (version == _loadTracksVersion)
+            {
+                IsLoadingTracks = false;
+            }
         }
     }
 

@@ -2,6 +2,7 @@ using Avalonia.Automation.Peers;
 using Avalonia.Automation.Provider;
 using Avalonia.Controls;
 using Avalonia.VisualTree;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PelvaZo.Data;
@@ -165,6 +166,46 @@ public sealed class MainWindowScreensTests : IAsyncLifetime
 
         await WaitFor(() => view.RemoteTrackGrid.ItemsSource is IEnumerable<RemoteTrack> songs && songs.Any());
         Assert.Contains("shared", ((IEnumerable<RemoteTrack>)view.RemoteTrackGrid.ItemsSource!).Select(t => t.Title));
+    });
+
+    [Fact]
+    public Task A_share_that_answers_late_does_not_replace_the_songs_of_the_share_picked_after_it() => OnUiThread(async () =>
+    {
+        using var slowAudio = new GeneratedAudio();
+        using var fastAudio = new GeneratedAudio();
+        slowAudio.Make("slow.wav", "-r 8000 -c 1", "synth 1 sine 220");
+        fastAudio.Make("fast.wav", "-r 8000 -c 1", "synth 1 sine 330");
+        var (slowPort, fastPort) = (RemoteServerHostTests.FreePort(), RemoteServerHostTests.FreePort());
+        await using var slow = DaapShareServer.Build(["--folder", slowAudio.Folder, "--name", "Slow", "--urls", $"http://127.0.0.1:{slowPort}"]);
+        await using var fast = DaapShareServer.Build(["--folder", fastAudio.Folder, "--name", "Fast", "--urls", $"http://127.0.0.1:{fastPort}"]);
+        // The slow share holds every request until released, and says when it has sent its songs.
+        var release = new TaskCompletionSource();
+        var songsSent = new TaskCompletionSource();
+        slow.Use(async (context, next) =>
+        {
+            await release.Task;
+            await next(context);
+            if (context.Request.Path == "/databases/1/items") songsSent.TrySetResult();
+        });
+        await slow.StartAsync();
+        await fast.StartAsync();
+
+        await Click(_window.NavNetwork);
+        await WaitFor(() => Library.IsNetworkView);
+        var view = _window.GetVisualDescendants().OfType<NetworkView>().Single();
+        DiscoveredServer Share(string name, int port) => new() { Id = name + "._daap._tcp.local", Name = name, Host = "127.0.0.1", Port = port, Protocol = NetworkProtocol.Daap };
+        var (slowServer, fastServer) = (Share("Slow", slowPort), Share("Fast", fastPort));
+        _services.GetRequiredService<NetworkViewModel>().Servers = [slowServer, fastServer];
+        view.ServerList.SelectedItem = slowServer;
+        view.ServerList.SelectedItem = fastServer;
+        IEnumerable<string> Shown() => ((IEnumerable<RemoteTrack>?)view.RemoteTrackGrid.ItemsSource ?? []).Select(t => t.Title);
+        await WaitFor(() => Shown().Contains("fast"));
+
+        release.SetResult();
+        await songsSent.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        await Task.Delay(500);
+
+        Assert.Equal(["fast"], Shown());
     });
 
     [Fact]
