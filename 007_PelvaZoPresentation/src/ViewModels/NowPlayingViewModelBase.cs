@@ -15,6 +15,7 @@ namespace PelvaZo.Presentation.ViewModels
         private readonly IWaveformService _waveformService;
         private readonly IUiDispatcher _dispatcher;
         private readonly IRemoteModeGate? _remoteModeGate;
+        private int _loadGeneration;
 
         [ObservableProperty]
         private string title = "No track playing";
@@ -124,7 +125,8 @@ namespace PelvaZo.Presentation.ViewModels
             WaveformData = Array.Empty<float>();
             SpectrumData = Array.Empty<float>();
             // Neither load is awaited. TrackChanged fires before artwork or peaks arrive, and each
-            // load sets its property whenever it completes.
+            // load sets its property when it completes, unless a newer track has started.
+            _loadGeneration++;
             _ = LoadArtworkAsync(filePath, trackId);
             // With no gate the waveform always loads. It is skipped only when the gate reports
             // remote mode.
@@ -152,6 +154,7 @@ namespace PelvaZo.Presentation.ViewModels
 
         private async Task LoadArtworkAsync(string filePath, int trackId)
         {
+            int generation = _loadGeneration;
             try
             {
                 // Cover art embedded in the audio file itself wins over a resolved album image.
@@ -160,25 +163,42 @@ namespace PelvaZo.Presentation.ViewModels
                 // thread, then the cached path. Any exception leaves no artwork.
                 string? artwork = embedded ?? await Task.Run(() => _artworkResolver.ResolveAlbumArt(filePath));
                 artwork ??= _artworkCache.GetCachedPath(trackId);
+                if (generation != _loadGeneration)
+                {
+                    return;
+                }
                 ArtworkPath = artwork;
             }
             catch
             {
-                ArtworkPath = null;
+                if (generation == _loadGeneration)
+                {
+                    ArtworkPath = null;
+                }
             }
         }
 
         private async Task LoadWaveformAsync(string filePath)
         {
+            int generation = _loadGeneration;
             try
             {
-                WaveformData = await _waveformService.GetPeaksAsync(filePath, 250);
+                float[] peaks = await _waveformService.GetPeaksAsync(filePath, 250);
+                if (generation != _loadGeneration)
+                {
+                    return;
+                }
+                WaveformData = peaks;
                 // Rebuilt here so bars appear at the current position without waiting for the next
                 // position update.
                 SpectrumData = CreateDisplaySpectrum(WaveformData, PositionFraction, 64);
             }
             catch
             {
+                if (generation != _loadGeneration)
+                {
+                    return;
+                }
                 WaveformData = Array.Empty<float>();
                 SpectrumData = Array.Empty<float>();
             }
