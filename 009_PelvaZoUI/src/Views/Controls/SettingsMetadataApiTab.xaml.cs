@@ -122,8 +122,10 @@ public partial class SettingsMetadataApiTab : UserControl
     }
 
     /// <summary>
-    /// Only an exact match is stripped; text typed after the placeholder is passed through whole.
+    /// A leading placeholder is stripped; only text typed after it is passed through.
     /// </summary>
     private static string StripPlaceholder(string value) =>
-        value == SavedPlaceholder ? string.Empty : value;
+        value.StartsWith(SavedPlaceholder, System.StringComparison.Ordinal)
+            ? value.Substring(SavedPlaceholder.Length)
+            : value;
 }
