@@ -18,6 +18,9 @@ public sealed class PlaybackTrackSource : ISampleProvider, IDisposable
     private readonly SharedPlaybackDspState _shared;
     private VolumeNormalizationSampleProvider _processed;
     private ReplayGainSampleProvider _gain;
+    private ReplayGainSelection _gainSelection;
+    private bool _replayGainEnabled;
+    private bool _normalizationRequested;
     private readonly TimeSpan _duration;
     private float[] _prefix = [];
     private int _prefixOffset;
@@ -45,6 +48,9 @@ public sealed class PlaybackTrackSource : ISampleProvider, IDisposable
         CancellationToken ct)
     {
         Request = request;
+        _gainSelection = request.Gain;
+        _replayGainEnabled = request.ReplayGainEnabled;
+        _normalizationRequested = request.NormalizationRequested;
         _reader = reader;
         _duration = reader.TotalTime;
         _raw = reader is AudioFileReader file ? file : reader.ToSampleProvider();
@@ -105,14 +111,14 @@ public sealed class PlaybackTrackSource : ISampleProvider, IDisposable
     /// </summary>
     private VolumeNormalizationSampleProvider CreateProcessingChain()
     {
-        var request = Request;
+        var gain = _gainSelection;
         _gain = new ReplayGainSampleProvider(new DspSource(this));
-        _gain.SetGain(request.Gain.GainDb, request.Gain.Peak);
-        _gain.Enabled = request.ReplayGainEnabled;
+        _gain.SetGain(gain.GainDb, gain.Peak);
+        _gain.Enabled = _replayGainEnabled;
         return new VolumeNormalizationSampleProvider(_gain)
         {
-            Enabled = request.NormalizationRequested &&
-                (!request.ReplayGainEnabled || !request.Gain.HasGain)
+            Enabled = _normalizationRequested &&
+                (!_replayGainEnabled || !gain.HasGain)
         };
     }
 
@@ -228,6 +234,9 @@ public sealed class PlaybackTrackSource : ISampleProvider, IDisposable
 
     internal void ConfigureGain(ReplayGainSelection gain, bool enabled, bool normalize)
     {
+        _gainSelection = gain;
+        _replayGainEnabled = enabled;
+        _normalizationRequested = normalize;
         _gain.SetGain(gain.GainDb, gain.Peak);
         _gain.Enabled = enabled;
         _processed.Enabled = normalize && (!enabled || !gain.HasGain);

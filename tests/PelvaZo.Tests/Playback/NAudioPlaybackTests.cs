@@ -44,6 +44,23 @@ public sealed class NAudioPlaybackTests : IDisposable
     }
 
     [Fact]
+    public async Task Replay_gain_switched_on_during_playback_still_applies_after_a_seek()
+    {
+        var file = _audio.Make("tone.wav", "-r 44100 -c 2 -b 16", "synth 1 sine 440");
+        var factory = new HeldPlayerFactory();
+        using var player = new AudioPlayer(factory, new AudioOutputSettings());
+        await player.StartSequenceAsync(Request(file) with { Gain = new ReplayGainSelection(-20f, null) }, TimeSpan.Zero, prepare: true);
+
+        player.ReplayGainEnabled = true;
+        player.Seek(TimeSpan.FromSeconds(0.5));
+        player.Resume();
+
+        var samples = new float[8820];
+        Assert.Equal(samples.Length, factory.Source!.Read(samples));
+        Assert.InRange(samples.Max(MathF.Abs), 0.05f, 0.15f);
+    }
+
+    [Fact]
     public void Equalizer_boosts_only_its_band_and_only_while_enabled()
     {
         static float Rms(EqualizerSampleProvider eq)
@@ -80,6 +97,26 @@ public sealed class NAudioPlaybackTests : IDisposable
     private sealed class PullingPlayerFactory : IWavePlayerFactory
     {
         public IWavePlayer Create() => new PullingPlayer();
+    }
+
+    /// <summary>Keeps the source it is given, so the test reads the samples itself.</summary>
+    private sealed class HeldPlayerFactory : IWavePlayerFactory
+    {
+        public ISampleProvider? Source { get; private set; }
+        public IWavePlayer Create() => new HeldPlayer(this);
+
+        private sealed class HeldPlayer(HeldPlayerFactory owner) : IWavePlayer
+        {
+            public float Volume { get; set; } = 1f;
+            public PlaybackState PlaybackState => PlaybackState.Stopped;
+            public WaveFormat OutputWaveFormat => owner.Source!.WaveFormat;
+            public event EventHandler<StoppedEventArgs> PlaybackStopped { add { } remove { } }
+            public void Init(IWaveProvider waveProvider) => owner.Source = waveProvider.ToSampleProvider();
+            public void Play() { }
+            public void Pause() { }
+            public void Stop() { }
+            public void Dispose() { }
+        }
     }
 
     private sealed class PullingPlayer : IWavePlayer
