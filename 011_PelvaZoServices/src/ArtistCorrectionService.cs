@@ -40,7 +40,7 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
         if (request.Kind == ArtistCorrectionKind.Display && !request.ApplyToLibraryMetadata)
         {
             cleanupAliases = (await db.PresentationCleanupCorrections.AsNoTracking().ToListAsync(ct))
-                .ToDictionary(item => item.RawName, item => item.CanonicalName, StringComparer.Ordinal);
+                .DistinctBy(item => Key(item.RawName)).ToDictionary(item => Key(item.RawName), item => item.CanonicalName, StringComparer.Ordinal);
         }
         var fields = request.Kind == ArtistCorrectionKind.Tag
             ? new[] { request.ArtistTagField!.Value }
@@ -85,10 +85,10 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
             FileWriteUnavailableCount = fileFeatures.Unavailable,
             FileWriteRelationship = request.ApplyToLibraryMetadata ? "Separate from mapping approval" : "",
             PresentationCleanupUsableDependencyCount = cleanupAliases.Count(alias =>
-                Key(alias.Value) == canonicalKey && request.RawNames.Contains(alias.Key, StringComparer.Ordinal)),
+                Key(alias.Value) == canonicalKey && request.RawNames.Any(n => Key(n) == alias.Key)),
             PresentationCleanupAffectedHistoryCount = cleanupAliases.Count(alias =>
                 (Key(alias.Key) != canonicalKey && dependencies.Any(d => Key(d.RawArtistName) == Key(alias.Key))) ||
-                (alias.Value is not null && Key(alias.Value) != canonicalKey && Key(ResolveName(alias.Value, cleanupAliases)) == canonicalKey && !request.RawNames.Contains(alias.Key, StringComparer.Ordinal)))
+                (alias.Value is not null && Key(alias.Value) != canonicalKey && Key(ResolveName(alias.Value, cleanupAliases)) == canonicalKey && !request.RawNames.Any(n => Key(n) == alias.Key)))
         };
     }
 
@@ -210,6 +210,12 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
                         if (item is null || Changed(item, desired))
                         {
                             var row = existing.FirstOrDefault(x => x.RawValueNormalized == desired.RawKey);
+                            if (row is null)
+                            {
+                                row = new TagNormalizationMapping { RawValue = desired.RawName, RawValueNormalized = desired.RawKey,
+                                    TagFieldKind = Enum.Parse<TagFieldKind>(desired.Kind) };
+                                existing.Add(row);
+                            }
                             await _etchArtistCorrectionMappingAsync(db, row, desired.CanonicalName, desired.Source, now,
                                 desired.IpiCode, desired.ArtistType, entry.ArtistId,
                                 desired.RawKey == Key(entry.Raw) ? entry.Disambiguation : null);
@@ -217,15 +223,15 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
                         }
                     }
                 }
+                var before = await db.TagNormalizationMappings
+                    .Where(m => m.TagFieldKind == TagFieldKind.Artist || m.TagFieldKind == TagFieldKind.AlbumArtist)
+                    .AsNoTracking()
+                    .ToDictionaryAsync(m => m.RawValueNormalized, m => new MappingSnapshot(m.Id, m.RawValue.Contains(':') ? "Album artist" : "Artist", m.RawValue, m.RawValueNormalized, m.CanonicalValue, m.ArtistIpiCode, m.ArtistType, m.DecisionSource.ToString(), m.MusicBrainzArtistId, m.MusicBrainzDisambiguation), ct);
                 await db.SaveChangesAsync(ct);
                 if (ArtistCorrectionPersistencePolicy.ShouldCommit(saved))
                 {
                     var rawNames = decisions.Values.Select(d => d.Raw).ToArray();
                     var canonicalName = decisions.Values.First().Canonical;
-                    var before = await db.TagNormalizationMappings
-                        .Where(m => m.TagFieldKind == TagFieldKind.Artist || m.TagFieldKind == TagFieldKind.AlbumArtist)
-                        .AsNoTracking()
-                        .ToDictionaryAsync(m => m.RawValueNormalized, m => new MappingSnapshot(m.Id, m.RawValue.Contains(':') ? "Album artist" : "Artist", m.RawValue, m.RawValueNormalized, m.CanonicalValue, m.ArtistIpiCode, m.ArtistType, m.DecisionSource.ToString(), m.MusicBrainzArtistId, m.MusicBrainzDisambiguation), ct);
                     var afterRows = await db.TagNormalizationMappings
                         .Where(m => m.TagFieldKind == TagFieldKind.Artist || m.TagFieldKind == TagFieldKind.AlbumArtist)
                         .AsNoTracking().ToListAsync(ct);
@@ -239,11 +245,11 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
                             rawNames.Contains(m.RawValue, StringComparer.Ordinal)), 0), [], summary, scope?.OwnershipId, scope?.ChangeSetId, ct);
                     await db.ArtistCorrectionChanges.Where(c => c.Id == id).ExecuteUpdateAsync(action =>
                         action.SetProperty(c => c.AppliedAtUtc, _clock.UtcNow), ct);
-                    var changes = before.Values.Where(v => !after.Contains(v)).Select(v => new {
-                        value = v, beforeCanonical = v.CanonicalName,
-                        beforeIpi = v.IpiCode, beforeType = v.ArtistType,
-                        beforeSource = v.Source, beforeMbid = v.MusicBrainzArtistId,
-                        beforeDisambiguation = v.MusicBrainzDisambiguation }).ToArray();
+                    var changes = after.Where(v => !before.TryGetValue(v.Key, out var prior) || prior with { Kind = v.Kind } != v).Select(v => new {
+                        value = v, beforeCanonical = before.GetValueOrDefault(v.Key)?.CanonicalName,
+                        beforeIpi = before.GetValueOrDefault(v.Key)?.IpiCode, beforeType = before.GetValueOrDefault(v.Key)?.ArtistType,
+                        beforeSource = before.GetValueOrDefault(v.Key)?.Source, beforeMbid = before.GetValueOrDefault(v.Key)?.MusicBrainzArtistId,
+                        beforeDisambiguation = before.GetValueOrDefault(v.Key)?.MusicBrainzDisambiguation }).ToArray();
                     var changeRows = new List<ArtistCorrectionChange>(changes.Length);
                     foreach (var change in changes)
                     {
@@ -393,7 +399,7 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
                         foreach (var field in fields)
                         {
                             var current = field == TagFieldKind.Artist ? track.Artist : track.AlbumArtist;
-                            if (current != null && selected.Any(s => s.Snapshot?.RawName == current && !Changed(s.Snapshot, canonical)))
+                            if (current != null && selected.Any(s => s.Snapshot?.RawName == current))
                             { if (field == TagFieldKind.Artist) track.Artist = canonical; else track.AlbumArtist = canonical; }
                         }
                         if (track.Artist == originalFields[track.Id].Artist && track.AlbumArtist == originalFields[track.Id].AlbumArtist) continue;
@@ -485,11 +491,11 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
                         ArtistCorrectionMappingId = c.value.Id,
                         MappingKind = c.value.RawName.Contains('(') || c.value.Kind == TagFieldKind.AlbumArtist.ToString() ? "Album artist" : "Artist",
                         RawName = c.value.RawName, BeforeCanonicalName = c.previous, AfterCanonicalName = c.value.CanonicalName,
-                        BeforeIpiCode = existing.FirstOrDefault(m => m.RawValueNormalized == c.value.Key)?.ArtistIpiCode,
-                        BeforeArtistType = existing.FirstOrDefault(m => m.RawValueNormalized == c.value.Key)?.ArtistType,
-                        BeforeMusicBrainzSource = existing.FirstOrDefault(m => m.RawValueNormalized == c.value.Key)?.DecisionSource.ToString(),
-                        BeforeMusicBrainzArtistId = existing.FirstOrDefault(m => m.RawValueNormalized == c.value.Key)?.MusicBrainzArtistId,
-                        BeforeMusicBrainzDisambiguation = existing.FirstOrDefault(m => m.RawValueNormalized == c.value.Key)?.MusicBrainzDisambiguation,
+                        BeforeIpiCode = before.GetValueOrDefault(c.value.Key)?.IpiCode,
+                        BeforeArtistType = before.GetValueOrDefault(c.value.Key)?.ArtistType,
+                        BeforeMusicBrainzSource = before.GetValueOrDefault(c.value.Key)?.Source,
+                        BeforeMusicBrainzArtistId = before.GetValueOrDefault(c.value.Key)?.MusicBrainzArtistId,
+                        BeforeMusicBrainzDisambiguation = before.GetValueOrDefault(c.value.Key)?.MusicBrainzDisambiguation,
                         AfterIpiCode = c.value.IpiCode,
                         AfterArtistType = c.value.ArtistType,
                         AfterMusicBrainzSource = c.value.Source,
@@ -547,7 +553,7 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
         {
             var canonicalKey = Key(request.CanonicalName);
             var cleanup = await db.PresentationCleanupCorrections.AsNoTracking().ToListAsync(ct);
-            var cleanupAliases = cleanup.ToDictionary(item => item.RawName, item => item.CanonicalName, StringComparer.Ordinal);
+            var cleanupAliases = cleanup.DistinctBy(item => Key(item.RawName)).ToDictionary(item => Key(item.RawName), item => item.CanonicalName, StringComparer.Ordinal);
             var before = cleanup.Where(c => request.RawNames.Contains(c.RawName, StringComparer.Ordinal)).ToArray();
             var after = before.Concat(cleanup.Where(c =>
             {
@@ -663,7 +669,7 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
 
     private static string ResolveName(string name, IEnumerable<MappingSnapshot> mappings, ArtistCorrectionKind kind = ArtistCorrectionKind.Display)
     {
-        var aliases = mappings.Where(m => m.Kind == kind.ToString()).ToDictionary(m => m.RawKey, m => m.CanonicalName, StringComparer.Ordinal);
+        var aliases = mappings.Where(m => m.Kind == kind.ToString() || Enum.IsDefined(typeof(TagFieldKind), m.Kind)).ToDictionary(m => m.RawKey, m => m.CanonicalName, StringComparer.Ordinal);
         return ResolveName(name, aliases);
     }
 
