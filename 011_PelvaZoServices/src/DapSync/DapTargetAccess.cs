@@ -122,7 +122,8 @@ public sealed class DapTargetAccess(IDbContextFactory<PelvaZoDbContext> contexts
         // Only relative paths are accepted; a rooted value would ignore the root when combined.
         if (string.IsNullOrWhiteSpace(relative) || files.Path.IsPathRooted(relative))
             throw new InvalidOperationException("Invalid recorded device path.");
-        var fullPath = files.Path.GetFullPath(files.Path.Combine(NormalizeRoot(root), relative));
+        root = NormalizeRoot(root);
+        var fullPath = files.Path.GetFullPath(files.Path.Combine(root, relative));
         // Containment is checked after GetFullPath, so ".." parts that climb out of the root are
         // caught.
         if (!ContainsPath(root!, fullPath) || PathComparer.Equals(root!, fullPath))
