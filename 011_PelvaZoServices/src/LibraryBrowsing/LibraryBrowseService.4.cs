@@ -18,7 +18,7 @@ public partial class LibraryBrowseService(IDbContextFactory<PelvaZoDbContext> co
     {
         await using PelvaZoDbContext context = await contextFactory.CreateDbContextAsync(cancellationToken);
 
-        IQueryable<Track> baseQuery = CreateBrowseBaseQuery(context, filter, albumArtist);
+        IQueryable<Track> baseQuery = ApplyTextQuery(CreateBrowseBaseQuery(context, filter, albumArtist), query);
 
         // Apply sorting.
         baseQuery = ApplyTrackSort(baseQuery, sortColumn, sortDirection);
