@@ -300,14 +300,18 @@ internal static class StandaloneHostConfiguration
 
         // Trimming keeps stray whitespace or a trailing newline from the variable out of the
         // stored token.
-        File.WriteAllText(paths.TokenFile, legacy.Trim());
+        var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
+        if (OperatingSystem.IsLinux() || OperatingSystem.IsMacOS())
+            options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+        using (var writer = new StreamWriter(paths.TokenFile, options))
+            writer.Write(legacy.Trim());
         if (OperatingSystem.IsLinux() || OperatingSystem.IsMacOS())
         {
             try
             {
-                // The file is restricted to owner read/write (0600) after it is written, so it
-                // briefly has default permissions. A failure here leaves it written but does not
-                // stop startup.
+                // The file is created owner read/write (0600); the mode is set again in case a file
+                // appeared there meanwhile. A failure here leaves it written but does not stop
+                // startup.
                 File.SetUnixFileMode(paths.TokenFile, UnixFileMode.UserRead | UnixFileMode.UserWrite);
             }
             catch
