@@ -43,7 +43,7 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
 
         IEnumerable<ArtistNameVariant> variants = names.Select(name => new ArtistNameVariant(
             name,
-            ArtistTagVariantBuilder.NormalizeForMatch(aliases.TryGetValue(name, out string? alias) ? alias : name),
+            ArtistTagVariantBuilder.NormalizeForMatch(aliases.TryGetValue(Key(name), out string? alias) ? alias : name),
             artistCounts.GetValueOrDefault(name),
             albumArtistCounts.GetValueOrDefault(name)));
 
