@@ -129,7 +129,12 @@ public partial class ConnectRemoteDialog : Window
             // The whole validation is given 15 seconds; when it runs out, cancellation is reported
             // as a timeout below.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
-            var result = await _validator.ValidateAsync(_parsedBlob, cts.Token).ConfigureAwait(true);
+            var testedBlob = _parsedBlob;
+            var result = await _validator.ValidateAsync(testedBlob, cts.Token).ConfigureAwait(true);
+
+            // The pairing string was edited while the request was in flight, so this result
+            // belongs to a different blob and must not be applied.
+            if (!ReferenceEquals(testedBlob, _parsedBlob)) return;
 
             // A success without server info is treated as a failure, since the info panel cannot
             // be filled.
