@@ -69,8 +69,11 @@ public partial class SettingsSimilarityTab : UserControl
     }
 
     /// <summary>
-    /// The placeholder maps to an empty string, so an untouched field reports no new key.
+    /// A leading placeholder is stripped, so an untouched field reports no new key and text typed
+    /// after it is passed through alone.
     /// </summary>
     private static string StripPlaceholder(string value) =>
-        value == SavedPlaceholder ? string.Empty : value;
+        value.StartsWith(SavedPlaceholder, System.StringComparison.Ordinal)
+            ? value.Substring(SavedPlaceholder.Length)
+            : value;
 }
