@@ -18,8 +18,8 @@ public partial class SettingsConnectorsTab : UserControl
         SpotifyClientIdPasswordBox.PasswordChanged += (_, _) =>
         {
             if (DataContext is SettingsViewModel vm)
-                vm.SpotifyClientId = SpotifyClientIdPasswordBox.Password == SavedPlaceholder
-                    ? string.Empty
+                vm.SpotifyClientId = SpotifyClientIdPasswordBox.Password.StartsWith(SavedPlaceholder, System.StringComparison.Ordinal)
+                    ? SpotifyClientIdPasswordBox.Password.Substring(SavedPlaceholder.Length)
                     : SpotifyClientIdPasswordBox.Password;
         };
     }
