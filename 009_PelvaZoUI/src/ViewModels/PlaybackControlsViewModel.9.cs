@@ -50,6 +50,9 @@ partial class PlaybackControlsViewModel
         }
         catch (Exception ex)
         {
+            if (epoch != _hostConnectionEpoch)
+                return;
+
             // Any failure other than cancellation during shutdown hands control back to the local
             // player.
             Serilog.Log.Debug(ex, "Host playback not available; local player remains active.");
