@@ -266,6 +266,7 @@ partial class PlaybackControlsViewModel
         {
             return;
         }
+        var epoch = _hostConnectionEpoch;
         try
         {
             var snapshot = await _hostClient.GetHostPlaybackAsync();
@@ -273,6 +274,10 @@ partial class PlaybackControlsViewModel
         }
         catch (Exception)
         {
+            if (epoch != _hostConnectionEpoch)
+            {
+                return;
+            }
             _hostAvailable = false;
             if (IsHostSelected)
             {
