@@ -2,6 +2,7 @@ using Avalonia.Automation.Peers;
 using Avalonia.Automation.Provider;
 using Avalonia.Controls;
 using Avalonia.VisualTree;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using PelvaZo.Data;
@@ -168,6 +169,46 @@ public sealed class MainWindowScreensTests : IAsyncLifetime
     });
 
     [Fact]
+    public Task A_share_that_answers_late_does_not_replace_the_songs_of_the_share_picked_after_it() => OnUiThread(async () =>
+    {
+        using var slowAudio = new GeneratedAudio();
+        using var fastAudio = new GeneratedAudio();
+        slowAudio.Make("slow.wav", "-r 8000 -c 1", "synth 1 sine 220");
+        fastAudio.Make("fast.wav", "-r 8000 -c 1", "synth 1 sine 330");
+        var (slowPort, fastPort) = (RemoteServerHostTests.FreePort(), RemoteServerHostTests.FreePort());
+        await using var slow = DaapShareServer.Build(["--folder", slowAudio.Folder, "--name", "Slow", "--urls", $"http://127.0.0.1:{slowPort}"]);
+        await using var fast = DaapShareServer.Build(["--folder", fastAudio.Folder, "--name", "Fast", "--urls", $"http://127.0.0.1:{fastPort}"]);
+        // The slow share holds every request until released, and says when it has sent its songs.
+        var release = new TaskCompletionSource();
+        var songsSent = new TaskCompletionSource();
+        slow.Use(async (context, next) =>
+        {
+            await release.Task;
+            await next(context);
+            if (context.Request.Path == "/databases/1/items") songsSent.TrySetResult();
+        });
+        await slow.StartAsync();
+        await fast.StartAsync();
+
+        await Click(_window.NavNetwork);
+        await WaitFor(() => Library.IsNetworkView);
+        var view = _window.GetVisualDescendants().OfType<NetworkView>().Single();
+        DiscoveredServer Share(string name, int port) => new() { Id = name + "._daap._tcp.local", Name = name, Host = "127.0.0.1", Port = port, Protocol = NetworkProtocol.Daap };
+        var (slowServer, fastServer) = (Share("Slow", slowPort), Share("Fast", fastPort));
+        _services.GetRequiredService<NetworkViewModel>().Servers = [slowServer, fastServer];
+        view.ServerList.SelectedItem = slowServer;
+        view.ServerList.SelectedItem = fastServer;
+        IEnumerable<string> Shown() => ((IEnumerable<RemoteTrack>?)view.RemoteTrackGrid.ItemsSource ?? []).Select(t => t.Title);
+        await WaitFor(() => Shown().Contains("fast"));
+
+        release.SetResult();
+        await songsSent.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        await Task.Delay(500);
+
+        Assert.Equal(["fast"], Shown());
+    });
+
+    [Fact]
     public Task Device_sync_copies_a_playlists_files_and_its_m3u_into_the_device_folder() => OnUiThread(async () =>
     {
         var device = Directory.CreateDirectory(Path.Combine(_root.FullName, "player")).FullName;
@@ -226,6 +267,26 @@ public sealed class MainWindowScreensTests : IAsyncLifetime
         Library.Filter.GenreChips.Single(c => c.Value == "Rock").CycleStateCommand.Execute(null);
         await WaitFor(() => Library.Tracks.Count == 2);
         Assert.Equal(["Iron", "Stone"], Library.Tracks.Select(t => t.Title).Order());
+    });
+
+    [Fact]
+    public Task Moving_an_era_bound_in_the_filter_panel_narrows_the_track_list() => OnUiThread(async () =>
+    {
+        await using (var db = await _services.GetRequiredService<IDbContextFactory<PelvaZoDbContext>>().CreateDbContextAsync())
+        {
+            foreach (var track in await db.Tracks.ToListAsync())
+                track.Year = track.Title switch { "Stone" => 1975, "Iron" => 1985, "Smoke" => 1995, _ => 2005 };
+            await db.SaveChangesAsync();
+        }
+        _window.FiltersToggle.IsChecked = true;
+        Library.Filter.EraMax = 1990;
+        Library.Filter.EraFilterEnabled = true;
+        await WaitFor(() => Library.Tracks.Count == 2);
+
+        Library.Filter.EraMin = 1980;
+
+        await WaitFor(() => Library.Tracks.Count == 1);
+        Assert.Equal("Iron", Library.Tracks.Single().Title);
     });
 
     public async Task DisposeAsync()
