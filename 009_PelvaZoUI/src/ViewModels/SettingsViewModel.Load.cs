@@ -246,17 +246,17 @@ public partial class SettingsViewModel : SettingsViewModelBase
         SimilarityComputationTime = prefs?.SimilarityComputationTime ?? "02:00";
 
         // Load similarity weights
-        UserPreferences? schedPrefs = prefs != null && SimilarityWeightDefaults.HasGlobalWeights(prefs) ? prefs : null;
-        SimilarityWeightGenre = schedPrefs?.SimilarityWeightGenre ?? 0.15;
-        SimilarityWeightMood = schedPrefs?.SimilarityWeightMood ?? 0.13;
-        SimilarityWeightTempo = schedPrefs?.SimilarityWeightTempo ?? 0.11;
-        SimilarityWeightTone = schedPrefs?.SimilarityWeightTone ?? 0.10;
-        SimilarityWeightInstrumentation = schedPrefs?.SimilarityWeightInstrumentation ?? 0.10;
-        SimilarityWeightVocalStyle = schedPrefs?.SimilarityWeightVocalStyle ?? 0.10;
-        SimilarityWeightLyricalThemes = schedPrefs?.SimilarityWeightLyricalThemes ?? 0.10;
-        SimilarityWeightProductionStyle = schedPrefs?.SimilarityWeightProductionStyle ?? 0.10;
-        SimilarityWeightEra = schedPrefs?.SimilarityWeightEra ?? 0.11;
-        SimilarityWeightSubgenre = schedPrefs?.SimilarityWeightSubgenre ?? 0.10;
+        UserPreferences? effectiveWeights = prefs != null && SimilarityWeightDefaults.HasGlobalWeights(prefs) ? prefs : null;
+        SimilarityWeightGenre = effectiveWeights?.SimilarityWeightGenre ?? 0.15;
+        SimilarityWeightMood = effectiveWeights?.SimilarityWeightMood ?? 0.13;
+        SimilarityWeightTempo = effectiveWeights?.SimilarityWeightTempo ?? 0.11;
+        SimilarityWeightTone = effectiveWeights?.SimilarityWeightTone ?? 0.10;
+        SimilarityWeightInstrumentation = effectiveWeights?.SimilarityWeightInstrumentation ?? 0.10;
+        SimilarityWeightVocalStyle = effectiveWeights?.SimilarityWeightVocalStyle ?? 0.10;
+        SimilarityWeightLyricalThemes = effectiveWeights?.SimilarityWeightLyricalThemes ?? 0.10;
+        SimilarityWeightProductionStyle = effectiveWeights?.SimilarityWeightProductionStyle ?? 0.10;
+        SimilarityWeightEra = effectiveWeights?.SimilarityWeightEra ?? 0.11;
+        SimilarityWeightSubgenre = effectiveWeights?.SimilarityWeightSubgenre ?? 0.10;
 
         // Warmup state
         IsWarmupRunning = _warmupService.IsRunning;
