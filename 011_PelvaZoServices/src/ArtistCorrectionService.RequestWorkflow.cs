@@ -216,7 +216,7 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
                                     TagFieldKind = Enum.Parse<TagFieldKind>(desired.Kind) };
                                 existing.Add(row);
                             }
-                            await _etchArtistCorrectionMappingAsync(db, row, desired.CanonicalName, desired.Source, now,
+                            await UpdateArtistCorrectionMappingAsync(db, row, desired.CanonicalName, desired.Source, now,
                                 desired.IpiCode, desired.ArtistType, entry.ArtistId,
                                 desired.RawKey == Key(entry.Raw) ? entry.Disambiguation : null);
                             saved++;
@@ -356,11 +356,11 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
                 // every selected non-canonical spelling are known, user-approved links.
                 // This keeps the latter visible in history immediately, even when the
                 // selected target still depends on a third spelling.
-                var selectedMappingsToEtch = selected
+                var selectedMappingsToUpdate = selected
                     .Where(item => request.Kind == ArtistCorrectionKind.Display ||
                         Key(item.Snapshot?.RawName ?? item.Originals.FirstOrDefault()?.RawValue ?? string.Empty) == Key(request.CanonicalName))
                     .ToArray();
-                var selectedEtchCreated = selectedMappingsToEtch.Sum(item => item.Originals.Count == 0 ? 1 : 0);
+                var selectedMappingsCreated = selectedMappingsToUpdate.Sum(item => item.Originals.Count == 0 ? 1 : 0);
                 var dependentActions = snapshots.Where(m => m.Kind == request.Kind.ToString() && Key(m.CanonicalName) != Key(canonical))
                     .Select(m => new
                     {
@@ -372,7 +372,7 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
                             m.MusicBrainzArtistId, m.MusicBrainzDisambiguation)
                     })
                     .Where(x => x.Dependents.Length > 0 && !selected.Any(n => n.Snapshot?.RawKey == x.Snapshot.RawKey)).ToArray();
-                var splitMappingsToEtch = dependentActions.Where(x => existing.Any(r => r.RawValueNormalized == x.Snapshot.RawKey)).ToArray();
+                var splitMappingsToUpdate = dependentActions.Where(x => existing.Any(r => r.RawValueNormalized == x.Snapshot.RawKey)).ToArray();
                 var splitDependentCount = dependentActions.Sum(x => x.Dependents.Length);
                 // Keep local split latitude: break only the chosen dependent alias, leaving every other artist
                 // Artist and album-artist contexts on the old canonical. Do not create a transitive dependency by
@@ -389,7 +389,7 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
                     {
                         if (alias.Snapshot is not null && Key(alias.Snapshot.RawName) != Key(request.CanonicalName))
                         {
-                            await _etchArtistCorrectionMappingAsync(db, alias.Originals.FirstOrDefault(), alias.Snapshot.RawName,
+                            await UpdateArtistCorrectionMappingAsync(db, alias.Originals.FirstOrDefault(), alias.Snapshot.RawName,
                                 TagNormalizationDecisionSource.User.ToString(), now);
                             saved++;
                         }
@@ -425,11 +425,11 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
                         }
                         if (fields.Contains(TagFieldKind.Artist) && mapSelection.HasEtch)
                         {
-                            await _etchArtistCorrectionMappingAsync(db, null, track.Artist!, TagNormalizationDecisionSource.System.ToString(), now);
+                            await UpdateArtistCorrectionMappingAsync(db, null, track.Artist!, TagNormalizationDecisionSource.System.ToString(), now);
                         }
                         if (fields.Contains(TagFieldKind.AlbumArtist) && mapSelection.HasEtch)
                         {
-                            await _etchArtistCorrectionMappingAsync(db, null, track.AlbumArtist!, TagNormalizationDecisionSource.System.ToString(), now);
+                            await UpdateArtistCorrectionMappingAsync(db, null, track.AlbumArtist!, TagNormalizationDecisionSource.System.ToString(), now);
                         }
                         var writeError = ArtistCorrectionTagWritePolicy.Write(path, track.Artist, track.AlbumArtist, _log,
                             ArtistIdentityWritePolicy.ShouldWriteStrongIdentifiers(request, ipiSelected, typeSelected, track, request.CanonicalName),
@@ -442,8 +442,8 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
                         fileChanged++;
                     }
                 }
-                await _etchArtistDependentMappingsAsync(db, splitMappingsToEtch.Select(x => (x.Snapshot, x.Dependents)).ToArray(), sourceText: TagNormalizationDecisionSource.User.ToString(), updatedAtUtc: now, persist: true);
-                await _etchArtistCorrectionMappingsAsync(db, selectedMappingsToEtch.Select(item => (item.Snapshot!, canonical)).ToArray(), sourceText: TagNormalizationDecisionSource.User.ToString(), updatedAtUtc: now, persist: true);
+                await UpdateArtistDependentMappingsAsync(db, splitMappingsToUpdate.Select(x => (x.Snapshot, x.Dependents)).ToArray(), sourceText: TagNormalizationDecisionSource.User.ToString(), updatedAtUtc: now, persist: true);
+                await UpsertArtistCorrectionMappingsAsync(db, selectedMappingsToUpdate.Select(item => (item.Snapshot!, canonical)).ToArray(), sourceText: TagNormalizationDecisionSource.User.ToString(), updatedAtUtc: now, persist: true);
                 selected = request.RawNames.Select(name => new { Originals = existing.Where(m => m.RawValue == name).ToList(), Snapshot = snapshots.FirstOrDefault(m => m.RawName == name) })
                     .Where(item => item.Originals.Count > 0 || item.Snapshot is not null).ToArray();
                 foreach (var item in selected)
@@ -451,7 +451,7 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
                     if (item.Snapshot is null) throw new InvalidOperationException("Selected mapping disappeared before save.");
                     if (request.Kind == ArtistCorrectionKind.Display && Key(item.Snapshot.RawName) != Key(request.CanonicalName))
                     {
-                        await _etchArtistCorrectionMappingAsync(db, item.Originals.FirstOrDefault(), item.Snapshot.RawName,
+                        await UpdateArtistCorrectionMappingAsync(db, item.Originals.FirstOrDefault(), item.Snapshot.RawName,
                             TagNormalizationDecisionSource.User.ToString(), now);
                         saved++;
                     }
@@ -557,9 +557,9 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
             var before = cleanup.Where(c => request.RawNames.Contains(c.RawName, StringComparer.Ordinal)).ToArray();
             var after = before.Concat(cleanup.Where(c =>
             {
-                var alpha = c.CanonicalName is not null && ResolveName(c.CanonicalName,
+                var resolvesToCanonical = c.CanonicalName is not null && ResolveName(c.CanonicalName,
                     request.RawNames.Where(n => Key(n) == canonicalKey).Select(n => new MappingSnapshot(0, request.Kind.ToString(), n, Key(n), request.CanonicalName, null, null, TagNormalizationDecisionSource.User.ToString(), null, null)), request.Kind) == request.CanonicalName;
-                return !request.RawNames.Contains(c.RawName, StringComparer.Ordinal) && (Key(c.RawName) == canonicalKey || alpha || (c.CanonicalName is not null && Key(ResolveName(c.CanonicalName, cleanupAliases)) == canonicalKey));
+                return !request.RawNames.Contains(c.RawName, StringComparer.Ordinal) && (Key(c.RawName) == canonicalKey || resolvesToCanonical || (c.CanonicalName is not null && Key(ResolveName(c.CanonicalName, cleanupAliases)) == canonicalKey));
             })).DistinctBy(c => c.Id).ToArray();
             var changedCount = before.Concat(after).DistinctBy(c => c.Id).Count(c => !before.Contains(c) || before.Single(b => b.RawName == c.RawName).CanonicalName != c.CanonicalName);
             session.CleanupChangeCount = changedCount; session.CleanupApplied = changedCount > 0;
@@ -569,7 +569,7 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
         return session.Id;
     }
 
-    private static async Task _etchArtistCorrectionMappingAsync(
+    private static async Task UpdateArtistCorrectionMappingAsync(
         PelvaZoDbContext db,
         TagNormalizationMapping? mapping,
         string correctedValue,
@@ -593,7 +593,7 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
         if (persist) { await db.SaveChangesAsync(); }
     }
 
-    private static async Task _etchArtistDependentMappingsAsync(
+    private static async Task UpdateArtistDependentMappingsAsync(
         PelvaZoDbContext db,
         IEnumerable<(MappingSnapshot item, string[] names)> dependents,
         string? artistIpiCode = null,
@@ -608,7 +608,7 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
             var mapping = await db.TagNormalizationMappings.FirstOrDefaultAsync(m => m.RawValueNormalized == dependent.item.RawKey);
             if (mapping is null) { continue; }
             var raw = mapping.RawValue;
-            await _etchArtistCorrectionMappingAsync(
+            await UpdateArtistCorrectionMappingAsync(
                 db,
                 mapping,
                 $"({string.Join(';', dependent.names.ToArray())}){(raw.Contains(':') ? raw[(raw.IndexOf(':') + 1)..] : "")}",
@@ -622,7 +622,7 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
         if (persist) { await db.SaveChangesAsync(); }
     }
 
-    private static async Task _etchArtistCorrectionMappingsAsync(
+    private static async Task UpsertArtistCorrectionMappingsAsync(
         PelvaZoDbContext db,
         IEnumerable<(MappingSnapshot item, string? name)> mappings,
         string? artistIpiCode = null,
@@ -655,7 +655,7 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
                 });
                 continue;
             }
-            await _etchArtistCorrectionMappingAsync(db, saved, correctedName,
+            await UpdateArtistCorrectionMappingAsync(db, saved, correctedName,
                 sourceText ?? saved.DecisionSource.ToString(), updatedAtUtc == default ? updated : updatedAtUtc,
                 artistIpiCode ?? saved.ArtistIpiCode,
                 artistType ?? saved.ArtistType);
