@@ -70,12 +70,12 @@ public partial class LibraryBrowseService(IDbContextFactory<PelvaZoDbContext> co
                 List<AlbumBrowseRow> fuzzyAlbumRows = await ProjectAlbumSummaryRows(baseQuery.Where(t => t.Album != null && fuzzyAlbums.Contains(t.Album)))
                     .ToListAsync(cancellationToken);
 
-                List<AlbumSummary> fuzzyAlbummm = fuzzyAlbumRows.Select(MapAlbumSummary).ToList();
+                List<AlbumSummary> fuzzyAlbumSummaries = fuzzyAlbumRows.Select(MapAlbumSummary).ToList();
 
                 // Deduplicating on (Title, Artist) keeps one entry per album when the text and
                 // fuzzy results overlap. The merged list is then re-sorted into browse order.
                 albums = albums
-                    .Concat(fuzzyAlbummm)
+                    .Concat(fuzzyAlbumSummaries)
                     .DistinctBy(a => (a.Title, a.Artist))
                     .OrderBy(a => a.Artist, StringComparer.OrdinalIgnoreCase)
                     .ThenBy(a => a.Year)
