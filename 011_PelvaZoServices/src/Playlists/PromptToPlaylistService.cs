@@ -57,8 +57,7 @@ public sealed class PromptToPlaylistService : IPromptToPlaylistService
         prefs = await ctx.UserPreferences.AsNoTracking()
             .OrderBy(p => p.Id)
             .FirstOrDefaultAsync(cancellationToken);
-        var ctx2 = AiProviderContext.FromPreferences(prefs);
-        var providerName = ctx2.ProviderName;
+        var providerName = AiProviderContext.FromPreferences(prefs).ProviderName;
         // An unknown provider name does not throw. The placeholder provider supplies the status
         // and message instead.
         var provider = _providers.GetValueOrDefault(providerName)
