@@ -20,7 +20,7 @@ public sealed class DapFileFingerprinting
     {
         ct.ThrowIfCancellationRequested();
         await using var stream = _files.FileStream.New(
-            path, FileMode.Open, FileAccess.Read, FileShare.Read, bufferSize: 81920,
+            path, FileMode.Open, FileAccess.Read, FileShare.Read, bufferSize: DefaultBufferSize,
             FileOptions.Asynchronous | FileOptions.SequentialScan);
         return await ReadAsync(stream, ct, progress);
     }

@@ -106,7 +106,7 @@ public partial class LibraryBrowseService : ILibraryBrowseService
         var bestMatchByAlbum = rawTracks
             .GroupBy(t => (t.Title, t.Artist))
             .Select(g => new { Key = g.Key, Match = g.Select(t => matchByTrackId.GetValueOrDefault(t.Id)).Where(m => m != null).Select(m => m!).MaxBy(m => m.Score) })
-            .Where(x => x.Match != null && x.Match.Score >= 60 && !directAlbumKeys.Contains(x.Key))
+            .Where(x => x.Match != null && x.Match.Score >= MinSemanticScore && !directAlbumKeys.Contains(x.Key))
             .ToDictionary(x => x.Key, x => x.Match);
 
         if (bestMatchByAlbum.Count == 0)
