@@ -88,7 +88,7 @@ public sealed class FavoritesExportCoordinator : IFavoritesExportCoordinator, IA
             // A fresh publish stamps now; otherwise the previous success time is kept only while
             // the destination is unchanged, e.g. switching paths drops the old timestamp.
             var success = published
-                ? (DateTimeOffset?)_clock.GetUtcNow()
+                ? _clock.GetUtcNow()
                 : !clearSuccess && _status.DestinationPath == destination ? _status.LastSuccessfulExportUtc : null;
             _status = snapshot = new FavoritesExportStatus(state, destination, _requested, _completed, success, error);
         }

@@ -289,8 +289,8 @@ public sealed class PromptToPlaylistService : IPromptToPlaylistService
             .GroupBy(_ => 1)
             .Select(g => new
             {
-                Min = (int?)g.Min(t => t.Year),
-                Max = (int?)g.Max(t => t.Year)
+                Min = g.Min(t => t.Year),
+                Max = g.Max(t => t.Year)
             })
             .FirstOrDefaultAsync(ct);
 
