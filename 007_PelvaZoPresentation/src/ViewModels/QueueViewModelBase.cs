@@ -225,19 +225,19 @@ public abstract partial class QueueViewModelBase : ObservableObject
             .OrderBy(g => g.Min(i => i.Position));
         foreach (var group in groups)
         {
-            var goodGroup = group.OrderBy(i => i.Position).ToList();
+            var groupItems = group.OrderBy(i => i.Position).ToList();
             // Only playlist groups get a header; a solo group is a single item with no source
             // playlist.
-            if (goodGroup[0].GroupSourcePlaylistId is { } playlistId)
+            if (groupItems[0].GroupSourcePlaylistId is { } playlistId)
             {
                 var isExpanded = !CollapsedGroups.Contains(playlistId);
-                var troepertjes = goodGroup.Count(i => i.Status is QueueItemStatus.Played or QueueItemStatus.Skipped);
-                flat.Add(new QueueGroupHeaderViewModel(goodGroup[0].GroupName ?? "Playlist", troepertjes, goodGroup.Count, playlistId, isExpanded));
+                var playedCount = groupItems.Count(i => i.Status is QueueItemStatus.Played or QueueItemStatus.Skipped);
+                flat.Add(new QueueGroupHeaderViewModel(groupItems[0].GroupName ?? "Playlist", playedCount, groupItems.Count, playlistId, isExpanded));
                 // A collapsed group shows only its header and none of its items.
                 if (!isExpanded) continue;
             }
             // solo items and expanded group children
-            foreach (var item in goodGroup)
+            foreach (var item in groupItems)
                 flat.Add(new QueueItemViewModel(item));
         }
 
