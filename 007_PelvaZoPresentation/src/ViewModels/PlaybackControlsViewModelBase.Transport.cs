@@ -460,7 +460,7 @@ public abstract partial class PlaybackControlsViewModelBase<TTrack, TNowPlaying>
                 return;
             }
 
-            if (_nextsUnderWay > 0 && _trackLeftByNext == version)
+            if (_pendingNextRequests > 0 && _trackLeftByNext == version)
             {
                 // A gapless switch already took over from the track this event reports as ended.
                 return;

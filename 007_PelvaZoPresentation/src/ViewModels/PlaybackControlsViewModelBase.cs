@@ -60,7 +60,7 @@ public abstract partial class PlaybackControlsViewModelBase<TTrack, TNowPlaying>
     protected long _audioStartVersion;
     protected TrackLoad? _trackLoad;
     protected bool _pauseAppliedAfterLoad;
-    protected int _nextsUnderWay;
+    protected int _pendingNextRequests;
     protected long _trackLeftByNext;
     protected (int TrackId, TimeSpan Position)? _seekAppliedToLoad;
     protected int? _barTrackId;
@@ -456,15 +456,15 @@ public abstract partial class PlaybackControlsViewModelBase<TTrack, TNowPlaying>
         }
         _latestNext = NewRequest();
         var superseded = SupersededCheck(false);
-        // _nextsUnderWay counts Next requests still running, and every path decrements it once,
-        // including a failed host pause.
-        _nextsUnderWay++;
+        // _pendingNextRequests counts Next requests still running, and every path decrements it
+        // once, including a failed host pause.
+        _pendingNextRequests++;
         // Records which audio start Next is leaving, so a later track-ended event for that start
         // can be told apart from a natural end.
         _trackLeftByNext = Volatile.Read(ref _audioStartVersion);
         if (!await PauseHostBeforeLocalStartAsync())
         {
-            _nextsUnderWay--;
+            _pendingNextRequests--;
             return;
         }
         var resume = await SynchronizeGaplessControlsAsync();
@@ -474,7 +474,7 @@ public abstract partial class PlaybackControlsViewModelBase<TTrack, TNowPlaying>
         }
         finally
         {
-            _nextsUnderWay--;
+            _pendingNextRequests--;
             await ResumeGaplessControlAsync(resume);
         }
     }
