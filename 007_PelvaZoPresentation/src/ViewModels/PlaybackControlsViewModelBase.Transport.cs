@@ -533,7 +533,7 @@ public abstract partial class PlaybackControlsViewModelBase<TTrack, TNowPlaying>
             // After five failures in a row, playback stops instead of stepping through the rest of
             // the list. The count is reset by a track that plays to its end and by a new play
             // request.
-            if (_consecutivePlaybackErrors >= 5)
+            if (_consecutivePlaybackErrors >= MaxConsecutiveErrors)
             {
                 _notifications.Show($"Stopped: {_consecutivePlaybackErrors} consecutive playback errors", NotificationType.Error, durationMs: 5000);
                 SetCurrentlyPlaying(null);
