@@ -350,8 +350,8 @@ namespace PelvaZo.Presentation.ViewModels
                 // The build version is incremented under the same lock as publication, so any
                 // build started before this reset can never publish.
                 _gaplessBuildVersion++;
-                Volatile.Write(ref _gaplessRows, (IReadOnlyDictionary<string, TTrack>)FrozenDictionary<string, TTrack>.Empty);
-                Volatile.Write(ref _gaplessSnapshots, (IReadOnlyDictionary<string, PlaybackTrackSnapshot>)FrozenDictionary<string, PlaybackTrackSnapshot>.Empty);
+                Volatile.Write(ref _gaplessRows, FrozenDictionary<string, TTrack>.Empty);
+                Volatile.Write(ref _gaplessSnapshots, FrozenDictionary<string, PlaybackTrackSnapshot>.Empty);
                 _gaplessContext = null;
                 _gaplessApplication = null;
                 _gaplessTerminal = null;
