@@ -57,8 +57,7 @@ public sealed class PromptToPlaylistService : IPromptToPlaylistService
         prefs = await ctx.UserPreferences.AsNoTracking()
             .OrderBy(p => p.Id)
             .FirstOrDefaultAsync(cancellationToken);
-        var ctx2 = AiProviderContext.FromPreferences(prefs);
-        var providerName = ctx2.ProviderName;
+        var providerName = AiProviderContext.FromPreferences(prefs).ProviderName;
         // An unknown provider name does not throw. The placeholder provider supplies the status
         // and message instead.
         var provider = _providers.GetValueOrDefault(providerName)
@@ -290,8 +289,8 @@ public sealed class PromptToPlaylistService : IPromptToPlaylistService
             .GroupBy(_ => 1)
             .Select(g => new
             {
-                Min = (int?)g.Min(t => t.Year),
-                Max = (int?)g.Max(t => t.Year)
+                Min = g.Min(t => t.Year),
+                Max = g.Max(t => t.Year)
             })
             .FirstOrDefaultAsync(ct);
 
