@@ -1,70 +1,70 @@
-namespace PelvaZo.Data.Migrations;
-
 using Microsoft.EntityFrameworkCore.Migrations;
-using PelvaZo.Data;
-using Microsoft.EntityFrameworkCore.Infrastructure;
 
-/// <inheritdoc />
-[DbContext(typeof(PelvaZoDbContext))]
-[Migration("20260416195645_AddLiveTrackDetectionAndExclusion")]
-public partial class AddLiveTrackDetectionAndExclusion : Migration
+#nullable disable
+
+namespace PelvaZo.Data.Migrations
 {
     /// <inheritdoc />
-    protected override void Up(MigrationBuilder migrationBuilder)
+    public partial class AddLiveTrackDetectionAndExclusion : Migration
     {
-        // Each new column is NOT NULL with default false, so rows that already exist are filled
-        // with false and no live-track exclusion takes effect until a user or playlist opts in.
-        // SQLite stores the bool as INTEGER 0 or 1.
-        migrationBuilder.AddColumn<bool>(
-            name: "ExcludeLiveTracksByDefaultOnDynamicPlaylists",
-            table: "user_preferences",
-            type: "INTEGER",
-            nullable: false,
-            defaultValue: false);
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // Existing rows get IsLive = 0 (false), so no track counts as live until something
+            // sets the flag; NOT NULL needs this default for tables that already have rows.
+            migrationBuilder.AddColumn<bool>(
+                name: "IsLive",
+                table: "tracks",
+                type: "INTEGER",
+                nullable: false,
+                defaultValue: false);
 
-        migrationBuilder.AddColumn<bool>(
-            name: "ExcludeLiveTracksByDefaultOnSpotifyImport",
-            table: "user_preferences",
-            type: "INTEGER",
-            nullable: false,
-            defaultValue: false);
+            // Defaults to false so existing dynamic playlists keep every track they selected
+            // before this step.
+            migrationBuilder.AddColumn<bool>(
+                name: "ExcludeLiveTracks",
+                table: "dynamic_playlist_config",
+                type: "INTEGER",
+                nullable: false,
+                defaultValue: false);
 
-        // Tracks present before this migration read as not live until something sets the flag; the
-        // column alone does not classify them.
-        migrationBuilder.AddColumn<bool>(
-            name: "IsLive",
-            table: "tracks",
-            type: "INTEGER",
-            nullable: false,
-            defaultValue: false);
+            // Both preference defaults match the seeded user_preferences row, which the check
+            // constraint keeps to id 1.
+            migrationBuilder.AddColumn<bool>(
+                name: "ExcludeLiveTracksByDefaultOnDynamicPlaylists",
+                table: "user_preferences",
+                type: "INTEGER",
+                nullable: false,
+                defaultValue: false);
 
-        migrationBuilder.AddColumn<bool>(
-            name: "ExcludeLiveTracks",
-            table: "dynamic_playlist_config",
-            type: "INTEGER",
-            nullable: false,
-            defaultValue: false);
-    }
+            migrationBuilder.AddColumn<bool>(
+                name: "ExcludeLiveTracksByDefaultOnSpotifyImport",
+                table: "user_preferences",
+                type: "INTEGER",
+                nullable: false,
+                defaultValue: false);
+        }
 
-    /// <inheritdoc />
-    protected override void Down(MigrationBuilder migrationBuilder)
-    {
-        // Dropping these columns discards every stored flag and setting, so rolling back and then
-        // reapplying resets all of them to false.
-        migrationBuilder.DropColumn(
-            name: "ExcludeLiveTracksByDefaultOnDynamicPlaylists",
-            table: "user_preferences");
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            // Dropping these columns discards any stored live flags and exclusion choices; running
+            // Up again does not restore them.
+            migrationBuilder.DropColumn(
+                name: "IsLive",
+                table: "tracks");
 
-        migrationBuilder.DropColumn(
-            name: "ExcludeLiveTracksByDefaultOnSpotifyImport",
-            table: "user_preferences");
+            migrationBuilder.DropColumn(
+                name: "ExcludeLiveTracks",
+                table: "dynamic_playlist_config");
 
-        migrationBuilder.DropColumn(
-            name: "IsLive",
-            table: "tracks");
+            migrationBuilder.DropColumn(
+                name: "ExcludeLiveTracksByDefaultOnDynamicPlaylists",
+                table: "user_preferences");
 
-        migrationBuilder.DropColumn(
-            name: "ExcludeLiveTracks",
-            table: "dynamic_playlist_config");
+            migrationBuilder.DropColumn(
+                name: "ExcludeLiveTracksByDefaultOnSpotifyImport",
+                table: "user_preferences");
+        }
     }
 }

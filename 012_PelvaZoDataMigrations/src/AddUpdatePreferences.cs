@@ -1,24 +1,53 @@
-using System; using System.Collections.Generic; using Microsoft.EntityFrameworkCore.Migrations; using Microsoft.EntityFrameworkCore; using Microsoft.EntityFrameworkCore.Infrastructure; using PelvaZo.Data;
+using PelvaZo.Data;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
+
 #nullable disable
-namespace PelvaZo.Data.Migrations {
+
+namespace PelvaZo.Data.Migrations
+{
     [DbContext(typeof(PelvaZoDbContext))]
     [Migration("20260414165358_AddUpdatePreferences")]
-    public partial class AddUpdatePreferences : Migration {
-        /// <summary>
-        /// Both columns are NOT NULL with default true, so existing artist rows get updates
-        /// switched on when the migration runs. SQLite stores the bool as INTEGER.
-        /// </summary>
-        protected override void Up(MigrationBuilder migrationBuilder) {
-            migrationBuilder.AddColumn<bool>(name: "AutoUpdateAlbums", table: "Artists", type: "INTEGER", nullable: false, defaultValue: true);
-            migrationBuilder.AddColumn<bool>(name: "AutoUpdate", table: "Artists", type: "INTEGER", nullable: false, defaultValue: true);
+    public partial class AddUpdatePreferences : Migration
+    {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.AddColumn<bool>(
+                name: "EnableStartupUpdateChecks",
+                table: "user_preferences",
+                type: "INTEGER",
+                nullable: false,
+                defaultValue: true);
+
+            migrationBuilder.AddColumn<string>(
+                name: "SkippedUpdateVersion",
+                table: "user_preferences",
+                type: "TEXT",
+                maxLength: 64,
+                nullable: true);
+
+            // Ensure existing user data aligns with new defaults after migration.
+            migrationBuilder.UpdateData(
+                table: "user_preferences",
+                keyColumn: "Id",
+                keyValue: 1,
+                columns: new[] { "EnableStartupUpdateChecks", "SkippedUpdateVersion" },
+                values: new object[] { true, null });
         }
-        /// <summary>
-        /// Dropping the columns discards every stored per-artist preference. Reapplying Up resets
-        /// them all to true.
-        /// </summary>
-        protected override void Down(MigrationBuilder migrationBuilder) {
-            migrationBuilder.DropColumn(name: "AutoUpdateAlbums", table: "Artists");
-            migrationBuilder.DropColumn(name: "AutoUpdate", table: "Artists");
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "EnableStartupUpdateChecks",
+                table: "user_preferences");
+
+            migrationBuilder.DropColumn(
+                name: "SkippedUpdateVersion",
+                table: "user_preferences");
         }
     }
 }
