@@ -25,10 +25,10 @@ namespace PelvaZo.UI.Avalonia.Views.Controls
 {
     public partial class TrackDetailsContentPanel : global::Avalonia.Controls.UserControl
     {
-        private partial class XamlClosure_28
+        private partial class SimilarTrackCard
         {
             // Card for one similar track; commands come from the owning ItemsControl's Tag.
-            public static object Build_2(global::System.IServiceProvider prov)
+            public static object Build(global::System.IServiceProvider serviceProvider)
             {
                 // The fixed width of 160 limits the text area, so long titles and artist names are
                 // cut off with an ellipsis instead of widening the card.

@@ -19,7 +19,7 @@ public partial class TrackDetailsContentPanel : UserControl
         // the list's Tag.
         SimilarTracksList.ItemsPanel = CreateWrapItemsPanel();
         SimilarTracksList.ItemTemplate = new global::Avalonia.Controls.Templates.FuncDataTemplate<object>(
-            (_, _) => (Control)XamlClosure_28.Build_2(null!));
+            (_, _) => (Control)SimilarTrackCard.Build(null!));
     }
 
     private void RecentPlaysContextMenu_Opening(object? sender, System.ComponentModel.CancelEventArgs e)
