@@ -40,7 +40,7 @@ public partial class SettingsViewModel : SettingsViewModelBase
         bool TrackActiveSongInQueue, bool TrackActiveSongInLibrary,
         bool AlwaysRevealPlayingSongInLibrary,
         bool AiMetadataEnabled, bool SemanticSearchEnabled,
-        // Phase B (v0.2.2): per-field-pass enables and AI backend
+        // Per-field-pass enables and AI backend
         // authentication. Included in the snapshot so SaveAsync
         // detects flips of these toggles and rebuilds the enrich
         // ServiceProvider — without it, e.g. enabling Suggested
@@ -83,15 +83,15 @@ public partial class SettingsViewModel : SettingsViewModelBase
         bool LastFmScrobbling,
         // Favorites .m3u auto-export.
         bool FavAutoExport, string FavAutoExportPath, bool FavExportRelative,
-        // Bulk-AI scheduling (Stage 4). Touches the throttle classifier the running scan reads
+        // Bulk-AI scheduling. Touches the throttle classifier the running scan reads
         // — flipping mode mid-flight changes whether submissionGate sleeps. Treat as global so
         // a live scan respects the user's typed window without requiring a Restart Now prompt.
         string AiProcessingScheduleMode, string AiProcessingWindowStart, string AiProcessingWindowEnd,
         // Bulk-AI multiplexing — batch composition + submission parallelism. Live-applied
         // via IOptionsMonitor on the next submission, no service-provider rebuild needed.
         int AiBatchSize, int AiBatchInterBatchDelayMs, int AiMaxConcurrency,
-        // Similar-to-track weight vector — per-component tunability for RelationshipDiscovery
-        // (v0.2.19). Default weights match the historic constants, so existing users see
+        // Similar-to-track weight vector — per-component tunability for RelationshipDiscovery.
+        // Default weights match the historic constants, so existing users see
         // identical similar-tracks scores until they explicitly nudge a value.
         double WtGenre, double WtMood, double WtTempo, double WtTone, double WtInstr,
         double WtVocal, double WtLyrical, double WtProduction, double WtEra, double WtSubgenre,
