@@ -157,7 +157,7 @@ public sealed class MacOsMediaKeyService : IGlobalMediaKeyService
                                 NX_KEYTYPE_NEXT     => MediaKeyAction.Next,
                                 NX_KEYTYPE_PREVIOUS => MediaKeyAction.Previous,
                                 NX_KEYTYPE_FAST     => MediaKeyAction.Next,
-                                _                   => (MediaKeyAction?)null
+                                _                   => null
                             };
 
                             // Subscribers always run on the Avalonia UI thread, never on the tap
