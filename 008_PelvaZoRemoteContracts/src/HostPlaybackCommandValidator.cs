@@ -21,7 +21,7 @@ public static class HostPlaybackCommandValidator
         if (body is { PlaylistId: not null, QueueItemId: not null })
             return "Choose either a playlist or a queue item.";
         // Null or negative positions fail; 604,800,000 ms equals seven days.
-        if (body.Command == "seek" && body.PositionMs is not >= 0 or > 604_800_000)
+        if (body.Command == "seek" && body.PositionMs is not >= 0 or > RemoteRequestLimits.MaxPlaybackPositionMs)
             return "A valid playback position is required.";
         // Rejects missing, NaN, infinite, or out-of-range volume values.
         if (body.Command == "volume" && (body.Volume is not { } volume ||
