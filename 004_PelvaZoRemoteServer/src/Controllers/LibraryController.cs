@@ -673,7 +673,7 @@ public sealed class LibraryController : RemoteApiControllerBase
         {
             return BadRequestProblem("Request body required.");
         }
-        if (playEvent.PlayDurationMs is < 0 or > 86400000)
+        if (playEvent.PlayDurationMs is < 0 or > RemoteRequestLimits.MaxPlayDurationMs)
         {
             return BadRequestProblem("PlayDurationMs must be between 0 and 86400000.");
         }

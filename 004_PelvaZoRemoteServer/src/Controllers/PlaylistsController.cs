@@ -653,9 +653,9 @@ public sealed class PlaylistsController : RemoteApiControllerBase
         using StringReader reader = new(content);
         while (reader.ReadLine() is { } raw)
         {
-            if (raw.Length > 2048)
+            if (raw.Length > RemoteRequestLimits.MaxPlaylistLineLength)
             {
-                error = $"Playlist lines must be {2048} characters or fewer.";
+                error = $"Playlist lines must be {RemoteRequestLimits.MaxPlaylistLineLength} characters or fewer.";
                 return false;
             }
             string value = format == "m3u" ? raw.Trim() : ParsePlsFileValue(raw);
@@ -667,9 +667,9 @@ public sealed class PlaylistsController : RemoteApiControllerBase
                 return false;
             }
             trackIds.Add(trackId);
-            if (trackIds.Count > 5000)
+            if (trackIds.Count > RemoteRequestLimits.MaxPlaylistImportEntries)
             {
-                error = $"Playlist imports may contain at most {5000} entries.";
+                error = $"Playlist imports may contain at most {RemoteRequestLimits.MaxPlaylistImportEntries} entries.";
                 return false;
             }
         }

@@ -265,7 +265,7 @@ public sealed class QueueController : RemoteApiControllerBase
     private static bool ValidTrackIds(IReadOnlyList<int> trackIds)
     {
         // Between 1 and 500 ids inclusive, each one positive.
-        return trackIds is { Count: > 0 and <= 500 }
+        return trackIds is { Count: > 0 and <= RemoteRequestLimits.MaxTrackIdsPerMutation }
             && trackIds.All(id => id > 0);
     }
 
