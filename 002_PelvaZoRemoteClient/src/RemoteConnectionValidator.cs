@@ -101,11 +101,11 @@ public sealed class RemoteConnectionValidator : IRemoteConnectionValidator
 
             // Only major version 1 is accepted; a missing health payload and any other major
             // version fail before server info is requested.
-            if (health.ApiMajorVersion != 1)
+            if (health.ApiMajorVersion != ApiVersion.Major)
             {
                 return Result(
                     RemoteConnectionValidationOutcome.ApiVersionMismatch,
-                    $"Server API v{health.ApiMajorVersion} is incompatible with client API v{1}.");
+                    $"Server API v{health.ApiMajorVersion} is incompatible with client API v{ApiVersion.Major}.");
             }
 
             var info = await client.GetServerInfoAsync(token).ConfigureAwait(false);

@@ -22,10 +22,10 @@ public sealed class SystemController : RemoteApiControllerBase
     /// Health is the only anonymous endpoint here; it still exposes the version and uptime.
     /// </summary>
     [HttpGet("/api/v1/health"), AllowAnonymous]
-    public ActionResult<HealthDto> Health() => Ok(new HealthDto("ok", 1, Version(), UptimeSeconds()));
+    public ActionResult<HealthDto> Health() => Ok(new HealthDto("ok", ApiVersion.Major, Version(), UptimeSeconds()));
 
     [HttpGet("/api/v1/me")]
-    public ActionResult<MeDto> Me() => Ok(new MeDto(HttpContext.Connection.RemoteIpAddress?.ToString() ?? "unknown", 1));
+    public ActionResult<MeDto> Me() => Ok(new MeDto(HttpContext.Connection.RemoteIpAddress?.ToString() ?? "unknown", ApiVersion.Major));
 
     [HttpGet("/api/v1/diag")]
     public ActionResult<DiagDto> Diag([FromServices] IHubConnectionRegistry hub, [FromServices] IOptions<RemoteServerOptions> options, [FromServices] IServiceProvider services)
