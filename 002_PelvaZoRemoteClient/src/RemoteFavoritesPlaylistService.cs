@@ -24,7 +24,7 @@ public sealed class RemoteFavoritesPlaylistService : IFavoritesPlaylistService
         List<Playlist> all = await playlists.GetAllPlaylistsAsync(ct);
         // The first playlist whose type is "favorites", compared ignoring case, is taken as the
         // favorites list.
-        Playlist summary = all.FirstOrDefault<Playlist>((Func<Playlist, bool>)((Playlist item) => string.Equals(item.PlaylistType, "favorites", StringComparison.OrdinalIgnoreCase)));
+        Playlist summary = all.FirstOrDefault(item => string.Equals(item.PlaylistType, "favorites", StringComparison.OrdinalIgnoreCase));
         if (summary is null)
         {
             // Id 0 marks a placeholder that exists only in memory; nothing is created on the

@@ -41,7 +41,7 @@ public sealed class SessionController : RemoteApiControllerBase
         {
             // Only items whose queue session is active count; the nullable projection lets a
             // missing row read as null instead of 0.
-            var itemTrackId = await db.QueueItems.AsNoTracking().Where(item => item.Id == queueItemId && item.QueueSession.IsActive).Select(item => (int?)item.TrackId).SingleOrDefaultAsync(cancellationToken);
+            var itemTrackId = await db.QueueItems.AsNoTracking().Where(item => item.Id == queueItemId && item.QueueSession.IsActive).Select(item => item.TrackId).SingleOrDefaultAsync(cancellationToken);
             if (itemTrackId is null) return BadRequestProblem("CurrentQueueItemId does not identify an item in the active queue.");
             if (body.CurrentTrackId != itemTrackId) return BadRequestProblem("CurrentTrackId must match the active queue item track.");
         }
