@@ -35,8 +35,7 @@ public sealed class FileBackedSecureTokenStore : ISecureTokenStore
                     return trimmed;
             }
 
-            var fresh = await WriteNewLocked(ct).ConfigureAwait(false);
-            return fresh;
+            return await WriteNewLocked(ct).ConfigureAwait(false);
         }
         finally
         {
@@ -69,8 +68,7 @@ public sealed class FileBackedSecureTokenStore : ISecureTokenStore
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            var fresh = await WriteNewLocked(ct).ConfigureAwait(false);
-            return fresh;
+            return await WriteNewLocked(ct).ConfigureAwait(false);
         }
         finally
         {
