@@ -4,7 +4,7 @@ using PelvaZo.Domain.Models;
 namespace PelvaZo.Domain.Interfaces;
 
 /// <summary>
-/// Phase 28.3: shuffle/repeat continuity for playback entrypoints. Owns
+/// Shuffle/repeat continuity for playback entrypoints. Owns
 /// persistent playlist playback session state — current played-track
 /// history, the next track to play, and resetting the session.
 /// </summary>

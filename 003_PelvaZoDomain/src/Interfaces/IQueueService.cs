@@ -4,7 +4,7 @@ using PelvaZo.Domain.Models;
 namespace PelvaZo.Domain.Interfaces;
 
 /// <summary>
-/// Phase 28.4: runtime playback queue orchestration.
+/// Runtime playback queue orchestration.
 /// </summary>
 public interface IQueueService
 {

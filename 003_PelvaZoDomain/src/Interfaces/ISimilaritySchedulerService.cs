@@ -1,8 +1,7 @@
 namespace PelvaZo.Domain.Interfaces;
 
 /// <summary>
-/// Long-running background service responsible for the "similarity" schedule type only
-/// (Phase 13 of MODEL_RUNTIME_MODERNIZATION).
+/// Long-running background service responsible for the "similarity" schedule type only.
 ///
 /// Scope:
 /// - Reads dbo.MaintenanceScheduler rows with ScheduleType = 'similarity'

@@ -26,14 +26,14 @@ public interface ISimilarityWarmupService
     /// gracefully, letting the current pair or track finish and discarding transactionally
     /// produced results that no longer belong to the current identity.
     ///
-    /// In the scheduled (Phase 13) flow this is driven by
+    /// In the scheduled flow this is driven by
     /// <see cref="ISchedulerCoordinator.StartAsync"/>; call this directly only for manual
     /// triggers such as a playlist-modal open or "Run Warmup Now".
     /// </summary>
     Task StartAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Phase 13: runs one scheduled pass over every track, invoked by the
+    /// Runs one scheduled pass over every track, invoked by the
     /// scheduler between pauses, and reports whether that pass finished all
     /// eligible work.
     /// </summary>
@@ -58,7 +58,7 @@ public interface ISimilarityWarmupService
     void TriggerNow();
 
     /// <summary>
-    /// Phase 9: per-track entry point. Computes (or verifies) the pair scores
+    /// Per-track entry point. Computes (or verifies) the pair scores
     /// between <paramref name="trackId"/> and every other track in the library.
     /// Idempotent — already-cached, recomputable-current pairs are skipped.
     /// Safe to call while the whole-library warm-up is also running.
@@ -76,7 +76,7 @@ public interface ISimilarityWarmupService
     int SeedsProcessed { get; }
 
     /// <summary>
-    /// Phase 10: total number of pair computations completed in the current run.
+    /// Total number of pair computations completed in the current run.
     /// Counts every track pair stored (not just seed pairs).
     /// </summary>
     int PairsCompleted { get; }
