@@ -6,15 +6,15 @@ namespace PelvaZo.Remote.Server.Abstractions;
 /// <summary>
 /// Stores and retrieves the password that protects an imported server
 /// certificate, so the operator is not re-prompted for the PFX password
-/// on every launch (#355). The password is a secret and must not be
-/// persisted in the plain settings store (.github/instructions/security-hardening.instructions.md).
+/// on every launch. The password is a secret and must not be
+/// persisted in the plain settings store.
 /// </summary>
 public interface ICertificatePasswordStore
 {
     /// <summary>
     /// The platform may present an interactive authentication dialog while
     /// reading protected storage, so implementations are async and the
-    /// runtime composition root owns the call (#355).
+    /// runtime composition root owns the call.
     /// </summary>
     ValueTask<string> TryGetAsync(string refKey, CancellationToken ct = default);
 

@@ -8,7 +8,7 @@ using PelvaZo.Remote.Contracts;
 /// Read-only access to the active library, projected for remote clients.
 /// Injected into the API and the session hub, so it must stay on the server
 /// project's leading dependency boundary: no MVVM Toolkit base types and no
-/// UI framework (#333 invariant).
+/// UI framework.
 /// </summary>
 public interface IRemoteLibraryQueryService
 {

@@ -6,7 +6,7 @@ using PelvaZo.Remote.Contracts;
 
 /// <summary>
 /// Read-only playlist management. No create, edit, or delete member: list
-/// and fetch only (#366, security-hardening.instructions.md).
+/// and fetch only.
 /// </summary>
 public interface IRemotePlaylistQueryService
 {

@@ -8,7 +8,7 @@ using PelvaZo.Remote.Contracts;
 /// <summary>
 /// Read-only access to the active play queue, projected for remote clients.
 /// Materializes volatile play orders server-side so clients can run modulo
-/// shuffle locally without a round-trip per skip (ADR-057).
+/// shuffle locally without a round-trip per skip.
 /// </summary>
 public interface IRemoteQueueQueryService
 {

@@ -8,7 +8,6 @@ namespace PelvaZo.Remote.Server.Abstractions;
 
 /// <summary>
 /// Token validation, minting, and storage-backed lifecycle.
-/// Contract: docs/security/token-service-contract.md
 /// </summary>
 public interface ITokenService
 {

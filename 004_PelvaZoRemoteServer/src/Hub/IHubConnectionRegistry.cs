@@ -5,7 +5,7 @@ namespace PelvaZo.Remote.Server.Hub;
 
 /// <summary>
 /// Live audio-relay connections by token, so a revoke can abort the ones that
-/// validated it before they expire on their own (#406). Keyed by connection id
+/// validated it before they expire on their own. Keyed by connection id
 /// rather than holding the HubCallerContext: that context is one per connection
 /// and owns the full HttpContext, so it must not be kept past the connection.
 /// </summary>

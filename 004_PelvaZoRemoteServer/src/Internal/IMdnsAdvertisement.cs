@@ -3,7 +3,7 @@ namespace PelvaZo.Remote.Server.Internal;
 /// <summary>
 /// Narrow seam over the mDNS responder for the TDD boundary tests. Not part of
 /// the extractable abstractions surface (consumers swap implementations through
-/// that surface, per the spec's Interface Discovery & Swappability Guide).
+/// that surface).
 /// </summary>
 internal interface IMdnsAdvertisement : IDisposable
 {

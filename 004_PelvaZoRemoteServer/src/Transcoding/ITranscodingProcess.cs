@@ -1,7 +1,7 @@
 namespace PelvaZo.Remote.Server.Transcoding;
 
 /// <summary>
-/// Seam between the transcoding service and the operating system process (ADR-011).
+/// Seam between the transcoding service and the operating system process.
 /// Owning the real Process is this type's job; it is the reason the service can be
 /// tested without spawning anything, and its absence is why a timed-out process
 /// would have to be left to finish on its own.

@@ -1,7 +1,7 @@
 namespace PelvaZo.Remote.Server.Transcoding;
 
 /// <summary>
-/// Converts stored library media into the browser-playable AAC stream (ADR-011).
+/// Converts stored library media into the browser-playable AAC stream.
 /// The service is the only thing that owns an <see cref="ITranscodingProcess"/>, so
 /// it is also the only place a timed-out encoder is guaranteed to be killed.
 /// </summary>
@@ -30,7 +30,7 @@ public interface ITranscodingService
 /// <summary>
 /// Why <see cref="ITranscodingService.TranscodeAsync"/> did not return a stream. Deliberately
 /// defined here rather than reusing <see cref="PelvaZo.Ffmpeg.FfmpegFailure"/>:
-/// the Remote Control server must not depend on a desktop MVVM project (#333).
+/// the Remote Control server must not depend on a desktop MVVM project.
 /// </summary>
 public enum TranscodingFailure
 {
