@@ -1,8 +1,7 @@
 #region snippet_SessionState
 namespace PelvaZo.Remote.Contracts;
 
-/// <summary>A track play event uploaded by a remote client
-/// (RM-FR-123, RM-DSC-037, RM-PL-173).</summary>
+/// <summary>A track play event uploaded by a remote client.</summary>
 /// <param name="PlayedAtUtc">The UTC moment playback started (null =
 /// endpoint time).</param>
 /// <param name="PlayDurationMs">The milliseconds actually played (1..86,400,000,
@@ -10,7 +9,7 @@ namespace PelvaZo.Remote.Contracts;
 /// <param name="WasCompleted">Whether playback reached the natural end.</param>
 /// <param name="WasSkipped">Whether playback was skipped.</param>
 /// <param name="IsFinal">Whether this is the final upload for a listening
-/// (false = incremental progress upload, RM-PL-237/-238).</param>
+/// (false = incremental progress upload).</param>
 /// <param name="PlaylistId">The playlist the track was played from, or null
 /// when unknown.</param>
 public sealed record PlayEventDto(

@@ -1,7 +1,7 @@
 namespace PelvaZo.Remote.Contracts;
 
 /// <summary>
-/// Maximum accepted sizes for remote requests (remote-api.md §5.6). The host
+/// Maximum accepted sizes for remote requests. The host
 /// rejects larger values with <c>400</c> <c>code=bad-request</c>; long
 /// listenings and track-only mutation batches are accepted at the maxima.
 /// </summary>

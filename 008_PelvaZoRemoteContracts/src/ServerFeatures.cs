@@ -1,7 +1,7 @@
 namespace PelvaZo.Remote.Contracts;
 
 /// <summary>
-/// Capability flags advertised by <c>GET /info</c> (RM-PL-222), so a client
+/// Capability flags advertised by <c>GET /info</c>, so a client
 /// can gate behavior against what this server actually does rather than
 /// inferring it from the build's version.
 /// </summary>
