@@ -49,7 +49,7 @@ public sealed class RemoteDynamicPlaylistTests(LibraryServer server) : IDisposab
 
     public void Dispose()
     {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        SqlitePool.Clear(Path.Combine(_root.FullName, "pelvazo.db"));
         _root.Delete(recursive: true);
     }
 }

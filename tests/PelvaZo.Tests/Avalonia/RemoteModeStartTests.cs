@@ -96,7 +96,7 @@ public sealed class RemoteModeStartTests(LibraryServer server) : IDisposable
 
     public void Dispose()
     {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        SqlitePool.Clear(Path.Combine(_root.FullName, "pelvazo.db"));
         _root.Delete(recursive: true);
     }
 }

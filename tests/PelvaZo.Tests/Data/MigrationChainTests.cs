@@ -47,7 +47,7 @@ public class MigrationChainTests
         }
         finally
         {
-            SqliteConnection.ClearAllPools();
+            SqlitePool.Clear(path);
             File.Delete(path);
         }
     }

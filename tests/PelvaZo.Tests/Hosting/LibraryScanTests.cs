@@ -128,7 +128,7 @@ public sealed class LibraryScanTests : IDisposable
     public void Dispose()
     {
         _services.Dispose();
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        SqlitePool.Clear(Path.Combine(_root.FullName, "data", "pelvazo.db"));
         _root.Delete(recursive: true);
     }
 }

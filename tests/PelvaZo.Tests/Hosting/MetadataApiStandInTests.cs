@@ -127,7 +127,7 @@ public sealed class MetadataApiStandInTests : IAsyncLifetime
 
             Assert.Equal("Automatic delivery ready. No queue attempt recorded this session.", settings.LastFmDeliveryStatus);
         }
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        SqlitePool.Clear(Path.Combine(root.FullName, "pelvazo.db"));
         root.Delete(recursive: true);
     }
 

@@ -115,7 +115,7 @@ internal sealed class ServicesHost : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         await Services.DisposeAsync();
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        SqlitePool.Clear(Path.Combine(Folder, "library.db"));
         try { Directory.Delete(Folder, recursive: true); } catch (IOException) { }
     }
 }

@@ -128,7 +128,7 @@ public sealed class LibraryServer : IAsyncLifetime
             server.Dispose();
         }
         await _services.DisposeAsync();
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        SqlitePool.Clear(Path.Combine(Data, "pelvazo.db"));
         _root.Delete(recursive: true);
     }
 }

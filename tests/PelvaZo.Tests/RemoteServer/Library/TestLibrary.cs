@@ -65,7 +65,7 @@ public static class TestLibrary
             });
             await db.SaveChangesAsync();
         }
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        SqlitePool.Clear(Path.Combine(data, "pelvazo.db"));
         return music;
     }
 
