@@ -86,9 +86,8 @@ internal static class RemoteLibraryBrowseMapper
             dto.SemanticScore);
 
     /// <summary>
-    /// Thumbnail fallback: MapArtwork returns null or whitespace unchanged, so with no builder and
-    /// a null path this resolves new Uri(baseAddress, null), which yields the base address itself;
-    /// a relative path such as "/thumbs/a.jpg" is resolved against the server root.
+    /// Thumbnail fallback: with no builder a relative path such as "/thumbs/a.jpg" is resolved
+    /// against the server root; a null or whitespace path stays as it is, so no artwork is shown.
     /// </summary>
     public static ArtistSummary ToDomain(ArtistSummaryDto dto, Uri baseAddress, Func<string, Uri>? artworkUriBuilder = null)
         => new(
@@ -96,7 +95,7 @@ internal static class RemoteLibraryBrowseMapper
             dto.AlbumCount,
             dto.TrackCount,
             null,
-            MapArtwork(dto.ThumbnailPath, artworkUriBuilder) ?? new Uri(baseAddress, dto.ThumbnailPath).ToString(),
+            MapArtwork(dto.ThumbnailPath, artworkUriBuilder ?? (path => new Uri(baseAddress, path))),
             dto.IsSemanticMatch,
             dto.SemanticMatchLabel,
             dto.SemanticMatchReason,
@@ -113,7 +112,7 @@ internal static class RemoteLibraryBrowseMapper
             dto.Year,
             dto.TrackCount,
             null,
-            MapArtwork(dto.ThumbnailPath, artworkUriBuilder) ?? new Uri(baseAddress, dto.ThumbnailPath).ToString(),
+            MapArtwork(dto.ThumbnailPath, artworkUriBuilder ?? (path => new Uri(baseAddress, path))),
             dto.IsSemanticMatch,
             dto.SemanticMatchLabel,
             dto.SemanticMatchReason,

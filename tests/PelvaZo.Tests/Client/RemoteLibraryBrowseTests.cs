@@ -51,4 +51,16 @@ public class RemoteLibraryBrowseTests
             + "&eraMin=1990&eraMax=1999&unplayedOnly=true&maxResults=10",
             handler.Requests.Single().PathAndQuery);
     }
+
+    [Fact]
+    public async Task Artist_and_album_thumbnails_resolve_against_the_server_and_a_missing_one_stays_missing()
+    {
+        var handler = new RecordingHandler(request => request.RequestUri!.AbsolutePath.EndsWith("/artists")
+            ? RecordingHandler.Json(new[] { new ArtistSummaryDto("Band", 1, 2, "/api/v1/artists/Band/thumbnail"), new ArtistSummaryDto("Quiet", 1, 1, null!) })
+            : RecordingHandler.Json(new[] { new AlbumSummaryDto("x", "Record", "Band", 2001, 2, "/api/v1/albums/x/thumbnail"), new AlbumSummaryDto("y", "Demo", "Quiet", null, 1, null!) }));
+        var browse = new RemoteLibraryBrowseService(handler.Client());
+
+        Assert.Equal(["http://127.0.0.1:5734/api/v1/artists/Band/thumbnail", null], (await browse.GetArtistsAsync()).Select(a => a.SampleArtworkUrl));
+        Assert.Equal(["http://127.0.0.1:5734/api/v1/albums/x/thumbnail", null], (await browse.GetAlbumsAsync()).Select(a => a.SampleArtworkUrl));
+    }
 }
