@@ -91,13 +91,15 @@ public sealed class RemoteHubSession : IRemoteSession, IAsyncDisposable
             // can trigger StopAfterOfflineAsync.
             _stopOffline.Dispose();
             _operation?.Dispose();
-            _operation = new ConnectivityOperationScope(_connectivity, ct);
+            // The scope outlives the start, so it takes no caller token: only a loss of
+            // connectivity fires it, and the hub is then stopped in the background. The callback
+            // cannot await the stop.
+            _operation = new ConnectivityOperationScope(_connectivity, CancellationToken.None);
             _operation.ThrowIfUnavailable();
-            // When the scope's token fires because connectivity is lost, the hub is stopped in the
-            // background. The callback cannot await the stop.
             _stopOffline = _operation.Token.Register(() => _ = StopAfterOfflineAsync());
         }
-        try { await _hub.StartAsync(_operation?.Token ?? ct).ConfigureAwait(false); }
+        using var start = CancellationTokenSource.CreateLinkedTokenSource(ct, _operation?.Token ?? CancellationToken.None);
+        try { await _hub.StartAsync(start.Token).ConfigureAwait(false); }
         catch
         {
             // A failed start is rethrown as the caller's cancellation or as the offline condition

@@ -92,12 +92,18 @@ public sealed class RemoteClientServerTests(LibraryServer server)
         var paired = await PairedAsync();
         var endpoint = new Uri(paired.Pairing.Endpoint);
         var (tablet, id) = await AddDeviceAsync("tablet", endpoint.Port);
-        await using var session = RemoteHubSession.Build(endpoint, tablet.Token, new CredentialProviderPinnedCertStore(paired.Credentials), tablet.ServerName);
+        using var connectivity = new ConnectivityService(server.Db);
+        await using var session = RemoteHubSession.Build(endpoint, tablet.Token, new CredentialProviderPinnedCertStore(paired.Credentials), tablet.ServerName, connectivity: connectivity);
         var changed = new TaskCompletionSource<PlaylistChangedDto>();
         var revoked = new TaskCompletionSource<RevokedDto>();
         session.PlaylistChanged += e => changed.TrySetResult(e);
         session.Revoked += e => revoked.TrySetResult(e);
-        await session.StartAsync();
+        // The token of a start bounds the start alone: cancelling it later keeps the connection.
+        using (var start = new CancellationTokenSource())
+        {
+            await session.StartAsync(start.Token);
+            start.Cancel();
+        }
         // A swapped certificate fails the pin: a session whose store pins another fingerprint is refused.
         var otherPin = new CredentialProviderPinnedCertStore(new MemoryCredentials());
         await otherPin.SetAsync($"localhost:{endpoint.Port}", string.Join(":", Enumerable.Repeat("AB", 32)));
