@@ -5,15 +5,18 @@ namespace PelvaZo.Services.Events;
 
 /// <summary>
 /// F-014: synchronous in-process pub/sub. Subscribers run inline on Publish (fire-and-forget;
-/// handlers swallowed so a misbehaving subscriber can't break the publisher).
+/// handlers swallowed so a misbehaving subscriber can't break the publisher). The newest event of
+/// each type is kept, and a new subscriber receives it on Subscribe.
 /// </summary>
 public sealed class InMemoryDomainEventBus(ILogger<InMemoryDomainEventBus> logger) : IDomainEventBus
 {
     private readonly ILogger<InMemoryDomainEventBus> _logger = logger;
     private readonly ConcurrentDictionary<Type, List<object>> _subscribers = new();
+    private readonly ConcurrentDictionary<Type, object?> _latest = new();
 
     public void Publish<T>(T @event)
     {
+        _latest[typeof(T)] = @event;
         // No subscriber has ever registered for this exact event type; lookup is by typeof(T), so
         // subscribers of a base type or interface are not reached.
         if (!_subscribers.TryGetValue(typeof(T), out var list))
@@ -67,6 +70,11 @@ public sealed class InMemoryDomainEventBus(ILogger<InMemoryDomainEventBus> logge
         lock (list)
         {
             list.Add(handler);
+        }
+
+        if (_latest.TryGetValue(typeof(T), out var latest))
+        {
+            this.RunHandlerAsync(handler, (T)latest!);
         }
 
         return new Unsubscriber(list, handler);
