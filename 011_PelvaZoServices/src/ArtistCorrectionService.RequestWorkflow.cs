@@ -65,7 +65,7 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
             .Where(m => m.TagFieldKind == TagFieldKind.Artist || m.TagFieldKind == TagFieldKind.AlbumArtist)
             .ToListAsync(ct);
         var affected = currentMappings.Select(ToSnapshot)
-            .Where(m => rawNames.Contains(m.RawName) && m.Kind == request.Kind.ToString()).Select(m => m.RawKey).ToHashSet(StringComparer.Ordinal);
+            .Where(m => rawNames.Contains(m.RawName) && fields.Any(f => f.ToString() == m.Kind)).Select(m => m.RawKey).ToHashSet(StringComparer.Ordinal);
         var dependencies = currentMappings.Select(ToSnapshot)
             .Where(m => affected.Contains(m.RawKey) || affected.Contains(Key(m.CanonicalName))).GroupBy(m => m.RawKey)
             .Select(g => new ArtistCorrectionDependency(g.First().RawName,
@@ -243,8 +243,8 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
                         []), new ArtistCorrectionPreview(ArtistCorrectionKind.Display, rawNames, canonicalName,
                         [], afterRows.Count(m => m.DecisionSource == TagNormalizationDecisionSource.User &&
                             rawNames.Contains(m.RawValue, StringComparer.Ordinal)), 0), [], summary, scope?.OwnershipId, scope?.ChangeSetId, ct);
-                    await db.ArtistCorrectionChanges.Where(c => c.Id == id).ExecuteUpdateAsync(action =>
-                        action.SetProperty(c => c.AppliedAtUtc, _clock.UtcNow), ct);
+                    await db.ArtistCorrectionSessions.Where(s => s.Id == id).ExecuteUpdateAsync(action =>
+                        action.SetProperty(s => s.AppliedAtUtc, _clock.UtcNow), ct);
                     var changes = after.Where(v => !before.TryGetValue(v.Key, out var prior) || prior with { Kind = v.Kind } != v).Select(v => new {
                         value = v, beforeCanonical = before.GetValueOrDefault(v.Key)?.CanonicalName,
                         beforeIpi = before.GetValueOrDefault(v.Key)?.IpiCode, beforeType = before.GetValueOrDefault(v.Key)?.ArtistType,
@@ -320,7 +320,7 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
                 var saved = 0;
                 var selected = request.RawNames.Select(name => new { Originals = existing.Where(m => m.RawValue == name).ToList(), Snapshot = snapshots.FirstOrDefault(m => m.RawName == name) })
                     .Where(item => item.Originals.Count > 0 || item.Snapshot is not null).ToArray();
-                var foreignDependents = snapshots.Where(m => selected.Any(n => n.Snapshot?.RawKey == m.RawKey) && m.Kind == request.Kind.ToString())
+                var foreignDependents = snapshots.Where(m => selected.Any(n => n.Snapshot?.RawKey == m.RawKey) && fields.Any(f => f.ToString() == m.Kind))
                     .Select(m => m.CanonicalName).Distinct(StringComparer.Ordinal).ToList();
                 if (foreignDependents.Any(name => Key(name) != Key(canonical)) &&
                     !request.ConfirmFullSplit)
@@ -334,7 +334,7 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
                 // back through preview in that state, whether or not confirmation was accidentally
                 // sent in a direct service call.
                 var remainingForeignDependents = snapshots
-                    .Where(m => m.Kind == request.Kind.ToString() &&
+                    .Where(m => fields.Any(f => f.ToString() == m.Kind) &&
                         !selected.Any(item => item.Snapshot?.RawKey == m.RawKey) &&
                         Key(m.CanonicalName) != Key(canonical) &&
                         foreignDependents.Any(name => Key(name) == Key(m.CanonicalName)))
@@ -361,7 +361,7 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
                         Key(item.Snapshot?.RawName ?? item.Originals.FirstOrDefault()?.RawValue ?? string.Empty) == Key(request.CanonicalName))
                     .ToArray();
                 var selectedMappingsCreated = selectedMappingsToUpdate.Sum(item => item.Originals.Count == 0 ? 1 : 0);
-                var dependentActions = snapshots.Where(m => m.Kind == request.Kind.ToString() && Key(m.CanonicalName) != Key(canonical))
+                var dependentActions = snapshots.Where(m => fields.Any(f => f.ToString() == m.Kind) && Key(m.CanonicalName) != Key(canonical))
                     .Select(m => new
                     {
                         Dependents = snapshots
@@ -480,8 +480,8 @@ public sealed partial class ArtistCorrectionService : IArtistCorrectionService
                     var summary = $"{saved} applied mapping row" + (saved == 1 ? "" : "s") + "; " + fileChanged + " managed file write" + (fileChanged == 1 ? "" : "s") + " succeeded.";
                     var id = await RecordAuditAsync(db, request, new ArtistCorrectionPreview(request.Kind, request.RawNames,
                         request.CanonicalName, [], existing.Count, 0), [], summary, scope?.OwnershipId, scope?.ChangeSetId, ct);
-                    await db.ArtistCorrectionChanges.Where(c => c.Id == id).ExecuteUpdateAsync(action =>
-                        action.SetProperty(c => c.AppliedAtUtc, _clock.UtcNow), ct);
+                    await db.ArtistCorrectionSessions.Where(s => s.Id == id).ExecuteUpdateAsync(action =>
+                        action.SetProperty(s => s.AppliedAtUtc, _clock.UtcNow), ct);
                     var changes = changedMappings.Select(v => new {
                         value = v, previous = existing.Any(m => m.RawValueNormalized == v.Key)
                             ? selected.FirstOrDefault(s => s.Originals.Any(m => m.RawValueNormalized == v.Key))?.Snapshot?.CanonicalName ?? v.CanonicalName : v.CanonicalName }).ToArray();
