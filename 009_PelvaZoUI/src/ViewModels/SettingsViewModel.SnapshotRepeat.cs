@@ -27,78 +27,78 @@ public partial class SettingsViewModel : SettingsViewModelBase
         /// takes part in the unsaved-change check. Assigning a snapshot copies all fields, so later
         /// edits to the live settings never change a stored copy.
         /// </summary>
-        public string GeminiCliModel                { get; set; }
+        public string GeminiCliModel                { get; set; } = GeminiCliModel;
         /// <summary>
         /// String properties compare ordinally and case-sensitively, so a change in letter case or
         /// trailing whitespace counts as an unsaved change. A null value and an empty string also
         /// count as different.
         /// </summary>
-        public string OpenAiCompatibleBaseUrl       { get; set; }
-        public string OpenAiCompatibleModel         { get; set; }
-        public string OpenAiCompatibleProfile       { get; set; }
-        public bool   OpenAiCompatibleDenyDataCollection { get; set; }
-        public int CapAnthropicApi                  { get; set; }
-        public int CapAnthropicCli                  { get; set; }
-        public int CapCopilotCli                    { get; set; }
-        public int CapOllama                        { get; set; }
-        public int CapGeminiApi                     { get; set; }
-        public int CapGeminiCli                     { get; set; }
-        public int CapOpenAiCompatible              { get; set; }
-        public int AiSummaryTimeoutSeconds          { get; set; }
+        public string OpenAiCompatibleBaseUrl       { get; set; } = OpenAiCompatibleBaseUrl;
+        public string OpenAiCompatibleModel         { get; set; } = OpenAiCompatibleModel;
+        public string OpenAiCompatibleProfile       { get; set; } = OpenAiCompatibleProfile;
+        public bool   OpenAiCompatibleDenyDataCollection { get; set; } = OpenAiCompatibleDenyDataCollection;
+        public int CapAnthropicApi                  { get; set; } = CapAnthropicApi;
+        public int CapAnthropicCli                  { get; set; } = CapAnthropicCli;
+        public int CapCopilotCli                    { get; set; } = CapCopilotCli;
+        public int CapOllama                        { get; set; } = CapOllama;
+        public int CapGeminiApi                     { get; set; } = CapGeminiApi;
+        public int CapGeminiCli                     { get; set; } = CapGeminiCli;
+        public int CapOpenAiCompatible              { get; set; } = CapOpenAiCompatible;
+        public int AiSummaryTimeoutSeconds          { get; set; } = AiSummaryTimeoutSeconds;
         /// <summary>
         /// Periods are kept as text and compared exactly as stored, not as parsed durations.
         /// </summary>
-        public string PeriodAnthropicApi            { get; set; }
-        public string PeriodAnthropicCli            { get; set; }
-        public string PeriodCopilotCli              { get; set; }
-        public string PeriodOllama                  { get; set; }
-        public string PeriodGeminiApi               { get; set; }
-        public string PeriodGeminiCli               { get; set; }
-        public string PeriodOpenAiCompatible        { get; set; }
-        public int RpmAnthropicApi                  { get; set; }
-        public int RpmAnthropicCli                  { get; set; }
-        public int RpmCopilotCli                    { get; set; }
-        public int RpmOllama                        { get; set; }
-        public int RpmGeminiApi                     { get; set; }
-        public int RpmGeminiCli                     { get; set; }
-        public int RpmOpenAiCompatible              { get; set; }
-        public int TpdAnthropicApi                  { get; set; }
-        public int TpdAnthropicCli                  { get; set; }
-        public int TpdCopilotCli                    { get; set; }
-        public int TpdOllama                        { get; set; }
-        public int TpdGeminiApi                     { get; set; }
-        public int TpdGeminiCli                     { get; set; }
-        public int TpdOpenAiCompatible              { get; set; }
-        public bool   MBEnabled          { get; set; }
-        public bool   ABEnabled          { get; set; }
-        public bool   LFmEnabled         { get; set; }
-        public bool   GeniusEn           { get; set; }
-        public bool   DiscogsEn          { get; set; }
-        public bool   AcoustIdEn         { get; set; }
-        public bool   TheAudioDbEn       { get; set; }
+        public string PeriodAnthropicApi            { get; set; } = PeriodAnthropicApi;
+        public string PeriodAnthropicCli            { get; set; } = PeriodAnthropicCli;
+        public string PeriodCopilotCli              { get; set; } = PeriodCopilotCli;
+        public string PeriodOllama                  { get; set; } = PeriodOllama;
+        public string PeriodGeminiApi               { get; set; } = PeriodGeminiApi;
+        public string PeriodGeminiCli               { get; set; } = PeriodGeminiCli;
+        public string PeriodOpenAiCompatible        { get; set; } = PeriodOpenAiCompatible;
+        public int RpmAnthropicApi                  { get; set; } = RpmAnthropicApi;
+        public int RpmAnthropicCli                  { get; set; } = RpmAnthropicCli;
+        public int RpmCopilotCli                    { get; set; } = RpmCopilotCli;
+        public int RpmOllama                        { get; set; } = RpmOllama;
+        public int RpmGeminiApi                     { get; set; } = RpmGeminiApi;
+        public int RpmGeminiCli                     { get; set; } = RpmGeminiCli;
+        public int RpmOpenAiCompatible              { get; set; } = RpmOpenAiCompatible;
+        public int TpdAnthropicApi                  { get; set; } = TpdAnthropicApi;
+        public int TpdAnthropicCli                  { get; set; } = TpdAnthropicCli;
+        public int TpdCopilotCli                    { get; set; } = TpdCopilotCli;
+        public int TpdOllama                        { get; set; } = TpdOllama;
+        public int TpdGeminiApi                     { get; set; } = TpdGeminiApi;
+        public int TpdGeminiCli                     { get; set; } = TpdGeminiCli;
+        public int TpdOpenAiCompatible              { get; set; } = TpdOpenAiCompatible;
+        public bool   MBEnabled          { get; set; } = MBEnabled;
+        public bool   ABEnabled          { get; set; } = ABEnabled;
+        public bool   LFmEnabled         { get; set; } = LFmEnabled;
+        public bool   GeniusEn           { get; set; } = GeniusEn;
+        public bool   DiscogsEn          { get; set; } = DiscogsEn;
+        public bool   AcoustIdEn         { get; set; } = AcoustIdEn;
+        public bool   TheAudioDbEn       { get; set; } = TheAudioDbEn;
         /// <summary>
         /// A null device id and an empty one compare unequal here.
         /// </summary>
-        public string AudioDeviceId      { get; set; }
-        public bool   AudioExclusive     { get; set; }
-        public int    AudioChannels      { get; set; }
-        public int    AudioLatency       { get; set; }
-        public int    AudioBuffers       { get; set; }
-        public bool   VolumeNormalization { get; set; }
-        public bool   LastFmScrobbling   { get; set; }
-        public bool   FavAutoExport            { get; set; }
-        public string FavAutoExportPath        { get; set; }
-        public bool   FavRelativePaths         { get; set; }
-        public bool   ForcedOfflineMode        { get; set; }
+        public string AudioDeviceId      { get; set; } = AudioDeviceId;
+        public bool   AudioExclusive     { get; set; } = AudioExclusive;
+        public int    AudioChannels      { get; set; } = AudioChannels;
+        public int    AudioLatency       { get; set; } = AudioLatency;
+        public int    AudioBuffers       { get; set; } = AudioBuffers;
+        public bool   VolumeNormalization { get; set; } = VolumeNormalization;
+        public bool   LastFmScrobbling   { get; set; } = LastFmScrobbling;
+        public bool   FavAutoExport            { get; set; } = FavAutoExport;
+        public string FavAutoExportPath        { get; set; } = FavAutoExportPath;
+        public bool   FavRelativePaths         { get; set; } = FavRelativePaths;
+        public bool   ForcedOfflineMode        { get; set; } = ForcedOfflineMode;
         /// <summary>
         /// The window bounds are compared as plain text, so two spellings of the same time register
         /// as a change.
         /// </summary>
-        public string AiProcessingScheduleMode { get; set; }
-        public string AiProcessingWindowStart  { get; set; }
-        public string AiProcessingWindowEnd    { get; set; }
-        public int    AiBatchSize              { get; set; }
-        public int    AiBatchInterBatchDelayMs { get; set; }
-        public int    AiMaxConcurrency         { get; set; }
+        public string AiProcessingScheduleMode { get; set; } = AiProcessingScheduleMode;
+        public string AiProcessingWindowStart  { get; set; } = AiProcessingWindowStart;
+        public string AiProcessingWindowEnd    { get; set; } = AiProcessingWindowEnd;
+        public int    AiBatchSize              { get; set; } = AiBatchSize;
+        public int    AiBatchInterBatchDelayMs { get; set; } = AiBatchInterBatchDelayMs;
+        public int    AiMaxConcurrency         { get; set; } = AiMaxConcurrency;
     }
 }
