@@ -155,8 +155,8 @@ internal static class RemoteLibraryBrowseMapper
 
     /// <summary>
     /// Top tracks reuse the track mapper with the same builders, so their stream and artwork links
-    /// match those produced by the other mappers. Unlike the summaries, a missing thumbnail stays
-    /// null here with no base-address fallback.
+    /// match those produced by the other mappers. A missing thumbnail stays null; unlike the
+    /// summaries, a relative one is not resolved against a base address.
     /// </summary>
     public static ArtistDetailsDto ToDomain(
         ArtistDetailsResponseDto dto,
