@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -86,6 +88,28 @@ public sealed class MainWindowJobsTests : IAsyncLifetime
         var proposal = Assert.Single(await _app.Services.GetRequiredService<IMetadataEnrichmentService>().GetPendingEnrichmentsAsync(track.Id));
         Assert.Equal("AI suggestion", proposal.KindLabel);
         Assert.Contains("tide", proposal.ProposedData.Themes!.Select(t => t.Theme));
+    });
+
+    [Fact]
+    public Task A_model_that_answers_too_late_fails_its_track_and_the_ai_queue_goes_on() => OnUiThread(async () =>
+    {
+        // A listener that never answers stands for a model still loading; the timeout is one second.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        try
+        {
+            await using var ai = await _app.StartAiStandInAsync(prefs => (prefs.EnableAiMetadataSuggestions, prefs.AiSummaryTimeoutSeconds, prefs.OllamaBaseUrl)
+                = (true, 1, $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}"));
+            var queue = _app.Services.GetRequiredService<IAiMetadataSuggestionQueueService>();
+            await queue.EnqueueRangeAsync((await AddTracksAsync("Low Tide", "Silver Fjord")).Select(t => t.Id).ToList());
+
+            await WaitUntil(() => queue.RemainingCount == 0);
+            Assert.Equal(0, queue.RemainingCount);
+        }
+        finally
+        {
+            silent.Stop();
+        }
     });
 
     [Fact]

@@ -64,7 +64,7 @@ public sealed class OllamaTrackMetadataSuggestionProvider : ITrackMetadataSugges
         httpRequest.Content = new StringContent(json, Encoding.UTF8, "application/json");
 
         // A timeout or caller cancellation raises OperationCanceledException. The catch filter
-        // lets that reach the caller instead of returning Failed.
+        // lets the caller's cancellation reach the caller; a timeout returns Failed.
         var timeoutCts = cancellationToken;
         CancellationTokenSource? linkedCts = null;
         // A value of zero or below sets no time limit, so only the caller's token applies.
@@ -114,7 +114,7 @@ public sealed class OllamaTrackMetadataSuggestionProvider : ITrackMetadataSugges
                 TrackMetadataSuggestionProviderStatus.Success,
                 suggestion);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             // This is set only once the body has been deserialized. A non-null value means Parse
             // threw, so the model's text is logged for diagnosis.
