@@ -1,4 +1,5 @@
 using PelvaZo.Data;
+using PelvaZo.Domain.Enums;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
 using Microsoft.EntityFrameworkCore;
@@ -15,7 +16,7 @@ public partial class LibraryBrowseService : ILibraryBrowseService
     {
         await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
 
-        var trackQuery = context.Tracks.AsQueryable();
+        var trackQuery = CreateBrowseBaseQuery(context, TrackQueryFilter.None, null);
         if (currentFilter != null)
             trackQuery = ApplyFilter(trackQuery, currentFilter);
 

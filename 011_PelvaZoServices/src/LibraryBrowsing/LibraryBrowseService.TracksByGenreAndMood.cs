@@ -1,4 +1,5 @@
 using PelvaZo.Data;
+using PelvaZo.Domain.Enums;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
 using Microsoft.EntityFrameworkCore;
@@ -28,7 +29,7 @@ public partial class LibraryBrowseService : ILibraryBrowseService
             .ToList();
 
         // An empty id list returns no tracks. Tracks without a number sort as 0, ahead of track 1.
-        return await context.Tracks
+        return await CreateBrowseBaseQuery(context, TrackQueryFilter.None, null)
             .Include(t => t.ProcessingStatus)
             .Where(t => matchingTrackIds.Contains(t.Id))
             .OrderBy(t => t.Artist)
@@ -54,7 +55,7 @@ public partial class LibraryBrowseService : ILibraryBrowseService
             .Distinct()
             .ToList();
 
-        return await context.Tracks
+        return await CreateBrowseBaseQuery(context, TrackQueryFilter.None, null)
             .Include(t => t.ProcessingStatus)
             .Where(t => matchingTrackIds.Contains(t.Id))
             .OrderBy(t => t.Artist)

@@ -36,6 +36,9 @@ public class LibraryBrowseServiceTests
         Assert.Equal((3, 2), (root.TrackCount, artistFolder.TrackCount));
         await browse.ExcludeFolderAsync(root.LibraryFolderId, artistFolder.Path);
         Assert.Equal(1, await browse.GetTotalTrackCountAsync());
+        Assert.Empty(await browse.GetTracksByGenreAsync("rock"));
+        Assert.Empty(await browse.GetTracksByMoodAsync("calm"));
+        Assert.Equal(["Jazz"], (await browse.GetTrackFacetsAsync()).Single(g => g.Dimension == "Genre").Values.Select(v => v.Label));
         Assert.True(Assert.Single((await browse.GetFolderTreeAsync())[0].Children).IsExcluded);
         await browse.IncludeFolderAsync(root.LibraryFolderId, artistFolder.Path);
         Assert.Equal(2, (await browse.GetTracksByFolderAsync(artistFolder.Path)).Count);
