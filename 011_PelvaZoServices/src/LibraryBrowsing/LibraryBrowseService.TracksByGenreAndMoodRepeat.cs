@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using PelvaZo.Data;
+using PelvaZo.Domain.Enums;
 using PelvaZo.Domain.Interfaces;
 using PelvaZo.Domain.Models;
 
@@ -28,7 +29,7 @@ public partial class LibraryBrowseService : ILibraryBrowseService
             .ToList();
 
         // Filter tracks in database query
-        return await context.Tracks
+        return await CreateBrowseBaseQuery(context, TrackQueryFilter.None, null)
             .Include(t => t.ProcessingStatus)
             .Where(t => matchingTrackIds.Contains(t.Id))
             .OrderBy(t => t.Artist).ThenBy(t => t.Album).ThenBy(t => t.TrackNumber ?? 0)
@@ -52,7 +53,7 @@ public partial class LibraryBrowseService : ILibraryBrowseService
             .ToList();
 
         // Filter tracks in database query
-        return await context.Tracks
+        return await CreateBrowseBaseQuery(context, TrackQueryFilter.None, null)
             .Include(t => t.ProcessingStatus)
             .Where(t => matchingTrackIds.Contains(t.Id))
             .OrderBy(t => t.Artist).ThenBy(t => t.Album).ThenBy(t => t.TrackNumber ?? 0)
